@@ -1,0 +1,5 @@
+namespace InRef.Systems.Diagnostics.Smoke;
+
+public static partial class ContextBarVisualSmokeHarness
+{
+}
