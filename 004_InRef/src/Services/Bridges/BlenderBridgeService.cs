@@ -274,7 +274,7 @@ internal static class BlenderBridgeService
             Name: !string.IsNullOrWhiteSpace(item.Name) ? item.Name : !string.IsNullOrWhiteSpace(item.PackedOriginalName) ? item.PackedOriginalName : Path.GetFileName(source),
             Extension: extension, ImageBytes: bytes, CenterX: bounds.X + bounds.Width * 0.5,
             CenterY: bounds.Y + bounds.Height * 0.5, Width: bounds.Width, Height: bounds.Height,
-            RotationRadians: item.Rotation, Opacity: item.Opacity, Order: item.Z);
+            RotationRadians: item.Rotation * Math.PI / 180.0, Opacity: item.Opacity, Order: item.Z);
     }
 
     private static byte[] EncodeCropPng(System.Windows.Media.Imaging.BitmapSource bitmap, ImageItemViewModel item)
