@@ -18,7 +18,7 @@ sealed class BrowserBridgeServer : IDisposable
     public const int MaximumHeaderBytes = 32 * 1024;
     public const int MaximumConcurrentClients = 4;
     public const int DefaultRequestTimeoutMilliseconds = 15_000;
-    private const int MaximumTokenHeaderChars = 128;
+    internal const int MaximumTokenHeaderChars = 128;
     private const int MaximumBoardIdHeaderChars = 256;
     private const int MaximumFileNameHeaderChars = 1_024;
     private const int MaximumSourceUrlHeaderChars = 8_192;
@@ -46,12 +46,12 @@ sealed class BrowserBridgeServer : IDisposable
         Func<IReadOnlyList<BrowserBridgeBoard>> getBoards,
         Func<BrowserBridgeImport, Task<BrowserBridgeImportResult>> importImage,
         int port = DefaultPort,
-        int maximumConcurrentClients = MaximumConcurrentClients,
+        int clientLimit = MaximumConcurrentClients,
         TimeSpan? requestTimeout = null)
     {
         if (!BrowserBridgeCredentialTokenStore.IsValidToken(token)) throw new ArgumentException("A valid Browser Bridge token is required.", nameof(token));
         if (port is < 0 or > 65_535) throw new ArgumentOutOfRangeException(nameof(port));
-        if (maximumConcurrentClients is < 1 or > 64) throw new ArgumentOutOfRangeException(nameof(maximumConcurrentClients));
+        if (clientLimit is < 1 or > 64) throw new ArgumentOutOfRangeException(nameof(clientLimit));
         var timeout = requestTimeout ?? TimeSpan.FromMilliseconds(DefaultRequestTimeoutMilliseconds);
         if (timeout < TimeSpan.FromMilliseconds(100) || timeout > TimeSpan.FromMinutes(2)) throw new ArgumentOutOfRangeException(nameof(requestTimeout));
 
@@ -59,9 +59,9 @@ sealed class BrowserBridgeServer : IDisposable
         _getBoards = getBoards ?? throw new ArgumentNullException(nameof(getBoards));
         _importImage = importImage ?? throw new ArgumentNullException(nameof(importImage));
         _port = port;
-        _maximumConcurrentClients = maximumConcurrentClients;
+        _maximumConcurrentClients = clientLimit;
         _requestTimeout = timeout;
-        _clientSlots = new SemaphoreSlim(maximumConcurrentClients, maximumConcurrentClients);
+        _clientSlots = new SemaphoreSlim(clientLimit, clientLimit);
     }
 
     public bool IsRunning => _listener is not null;
