@@ -15,7 +15,6 @@ using Microsoft.Win32;
 using InRef.Controls;
 using InRef.Models;
 using InRef.Models.AssetLibrary;
-using InRef.Local;
 using InRef.Services;
 using InRef.Shell;
 using InRef.UI;

@@ -15,25 +15,12 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.ComponentModel;
-using HelixToolkit.Wpf;
-using HelixToolkit.Wpf.SharpDX;
 using System.Windows.Media.Media3D;
 using InRef.ViewModels;
 using InRef.Controls;
 using InRef.Models;
 using InRef.Services;
-using InRef.Services.Collaboration;
-using InRef.Services.Tooling;
-using InRef.Services.Boards.Maintenance;
-using InRef.Services.Boards.Persistence;
-using InRef.Services.Maintenance;
-using InRef.Services.Extensions;
-using InRef.Services.Exports;
-using InRef.Services.UI;
 using InRef.UI;
-using InRef.UI.Guides;
-using InRef.Export;
-using InRef.Services.Boards;
 
 namespace InRef
 {

@@ -3,9 +3,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using InRef.Models.AssetLibrary;
-using InRef.Native;
-using HelixToolkit.Maths;
-using InRef.Rendering;
 using InRef.Services.AssetLibrary;
 using InRef.ViewModels;
 

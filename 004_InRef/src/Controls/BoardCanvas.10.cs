@@ -11,7 +11,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using InRef.Geom;
 using InRef.Services;
-using InRef.Utils;
 using InRef.ViewModels;
 
 namespace InRef.Controls;

@@ -14,10 +14,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using InRef.App.AppState;
 using InRef.Models;
 using InRef.Services;
-using InRef.Services.ModelPreview;
 using static InRef.Services.ScreenEffects;
 using InRef.ViewModels;
 

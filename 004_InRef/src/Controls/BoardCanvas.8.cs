@@ -12,8 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using InRef.Diagnostics;
-using InRef.Interaction;
 using InRef.Models;
 using InRef.ViewModels;
 using Shapes = System.Windows.Shapes;

@@ -1,5 +1,3 @@
-using InRef.Controls.BoardCanvasSupport;
-using InRef.Drawing;
 using InRef.Services;
 using InRef.Tools;
 using InRef.ViewModels;

@@ -8,16 +8,12 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using InRef.CodeBlock.Rendering;
-using InRef.Commands;
 using InRef.Controls;
 
-using InRef.Helpers;
 using DrawingPoint = System.Windows.Point;
 using DrawingSize = System.Windows.Size;
 using InRef.Overlays;
 using InRef.ViewModels;
-using InRef.Scripting;
 using WinMouseButton = System.Windows.Input.MouseButton;
 
 namespace InRef.Controls;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using InRef.DocumentModel;
 using InRef.Models;
 using InRef.Models.AssetLibrary;
 using InRef.UI;

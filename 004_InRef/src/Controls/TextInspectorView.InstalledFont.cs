@@ -1,6 +1,5 @@
 using InRef.Foundation;
 using InRef.Models;
-using InRef.Services.Media;
 
 namespace InRef.Controls;
 

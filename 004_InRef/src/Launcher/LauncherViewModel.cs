@@ -1,13 +1,11 @@
 using System.Windows;
 using System.Windows.Interop;
-using InRef.Collaboration.Client;
 using InRef.Collaboration.Protocol;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Models.Auth;
 using InRef.Services;
 using InRef.Services.Auth;
-using InRef.Services.Local;
 
 namespace InRef.Launcher;
 

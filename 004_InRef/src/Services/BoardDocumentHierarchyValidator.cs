@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.ViewModels;
 
 namespace InRef.Services;

@@ -21,7 +21,6 @@ using System.Runtime.InteropServices;
 using InRef.Controls;
 using InRef.ViewModels;
 using InRef.Models;
-using InRef.Models.Project;
 using InRef.Models.Assets;
 using InRef.Services.Package;
 using InRef.Systems.Diagnostics.Smoke;

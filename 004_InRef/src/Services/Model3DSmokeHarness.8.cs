@@ -4,11 +4,9 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
-using HelixToolkit.Maths;
 using InRef.Models;
 using InRef.ViewModels;
 using InRef.Controls;
-using InRef.Views;
 using Point = System.Windows.Point;
 
 namespace InRef.Services;

@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
-using HelixToolkit.Wpf.SharpDX;
 using InRef.Models;
 using InRef.Models.Assets;
 using InRef.ViewModels;

@@ -11,7 +11,6 @@ using System.Threading.Channels;
 using InRef.Models.AssetLibrary;
 using InRef.Controls;
 using SkiaSharp;
-using InRef.Pdf;
 using InRef.Collaboration;
 
 namespace InRef.Services;

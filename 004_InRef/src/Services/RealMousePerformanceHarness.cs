@@ -16,7 +16,6 @@ using InRef.Models;
 using InRef.Tools;
 using InRef.Tools.Raster;
 using InRef.ViewModels;
-using InRef.Views;
 using InRef.Controls;
 
 namespace InRef.Services;

@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using InRef.Foundation;
 using InRef.Models;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 
 namespace InRef.ViewModels;
 

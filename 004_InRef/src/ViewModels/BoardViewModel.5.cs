@@ -9,7 +9,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Windows;
-using HelixToolkit.Wpf.SharpDX;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Services;

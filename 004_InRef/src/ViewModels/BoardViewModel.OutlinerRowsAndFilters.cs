@@ -6,7 +6,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using InRef.Services;
-using InRef.Services.Validation;
 
 namespace InRef.ViewModels;
 

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Windows;
-using InRef.Commands;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Services;

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using InRef.Collaboration.Infrastructure;
 using InRef.Collaboration.Protocol;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 
 namespace InRef.ViewModels;
 

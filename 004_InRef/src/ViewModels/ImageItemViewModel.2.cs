@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using InRef.Foundation;
 using InRef.Models;
-using InRef.Ui.Colors;
 
 namespace InRef.ViewModels;
 

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using InRef.Services.Package;
-using InRef.Services.Workbench;
 
 public sealed partial class ImageItemViewModel : ObservableObject
 {

@@ -1,4 +1,3 @@
-using InRef.Core.Diagnostics;
 using InRef.Foundation;
 using InRef.Services;
 using System.ComponentModel;
@@ -6,7 +5,6 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using HelixToolkit.Wpf;
 
 #nullable enable
 

@@ -8,7 +8,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using InRef.Foundation;
 using InRef.Models;
-using InRef.Rendering;
 using InRef.Services;
 using SkiaSharp;
 

@@ -11,13 +11,8 @@ using System.Windows.Threading;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Models.Assets;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.Services;
-using InRef.Services.AssetStore;
-using InRef.Services.Collaboration;
-using InRef.Services.Collaboration.Framing;
-using InRef.Services.Editions;
-using InRef.Services.Misc;
 using InRef.Services.Package;
 
 namespace InRef.ViewModels

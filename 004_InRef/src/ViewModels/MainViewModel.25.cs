@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Windows;
 using InRef.Collaboration.Infrastructure;
 using InRef.Collaboration.Protocol;
-using InRef.Models.Documents;
 using System.Security.Cryptography;
 using System.Windows.Threading;
 using System.Threading;

@@ -9,7 +9,7 @@ using InRef.Collaboration.Protocol;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Models.Assets;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.Services;
 using InRef.Services.Package;
 

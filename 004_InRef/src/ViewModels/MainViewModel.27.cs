@@ -11,13 +11,10 @@ using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.Win32;
 using InRef.Collaboration.Protocol;
-using InRef.ClientServices.Clipboard;
 using InRef.Foundation;
-using InRef.Games;
 using InRef.Services;
 using InRef.Services.Auth;
 using InRef.Services.Licensing;
-using InRef.Services.Models;
 
 namespace InRef.ViewModels;
 

@@ -9,11 +9,8 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using InRef.Services;
-using InRef.Collaboration.Models;
-using InRef.Editions;
 using InRef.Foundation;
 using InRef.Models;
-using InRef.Rendering;
 using Microsoft.Web.WebView2.Wpf;
 
 namespace InRef.ViewModels;

@@ -10,8 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using InRef.App.Infrastructure;
-using InRef.App.Services;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Models.Assets;

@@ -9,8 +9,6 @@ using System.Windows.Media.Imaging;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Services;
-using InRef.Views;
-using InRef.Widgets;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Brush = System.Windows.Media.Brush;

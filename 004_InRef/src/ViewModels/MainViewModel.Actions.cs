@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media.Media3D;
 using System.Xml.Linq;
-using InRef.Io;
 using InRef.Models;
 using InRef.Services;
 

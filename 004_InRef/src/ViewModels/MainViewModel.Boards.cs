@@ -2,7 +2,6 @@ using InRef.Foundation;
 using InRef.Models;
 using InRef.Services;
 using InRef.Services.Package;
-using InRef.Services.Updates;
 using InRef.Windows;
 using Microsoft.Win32;
 using System;

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using InRef.App.Infrastructure;
 using InRef.Models;
-using InRef.Models.Text;
 using SharpDX.Direct3D11;
 
 namespace InRef.ViewModels;

@@ -5,18 +5,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
 using InRef.Collaboration.Protocol;
-using InRef.Compatibility.Pureref.Models;
-using InRef.Compatibility.Pureref.Project;
-using InRef.Compatibility.Pureref.Scene;
-using InRef.Compatibility.Pureref.Settings;
 using InRef.Models.Assets;
-using InRef.Services.Archive;
-using InRef.Services.Compatibility;
 using InRef.Services.Package;
-using InRef.Services.Persistence;
-using InRef.Services.Platform;
-using InRef.Services.Rendering;
-using InRef.Views.Overlays;
 
 namespace InRef.ViewModels;
 

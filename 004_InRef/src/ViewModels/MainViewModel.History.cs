@@ -6,8 +6,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using InRef.App.Infrastructure;
-using InRef.App.Services;
 using InRef.Foundation;
 using InRef.Models;
 

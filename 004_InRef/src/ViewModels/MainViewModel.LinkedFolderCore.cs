@@ -4,7 +4,6 @@ using System.IO;
 using System.Windows;
 using InRef.Models;
 using InRef.Models.AssetLibrary;
-using InRef.Serialization;
 using InRef.Services;
 using InRef.Services.AssetLibrary;
 

@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using InRef.Models.Assets;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.Services.Package;
 
 namespace InRef.ViewModels;

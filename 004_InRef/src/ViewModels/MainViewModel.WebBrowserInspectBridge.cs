@@ -1,4 +1,3 @@
-using InRef.App.Services;
 using InRef.Foundation;
 using InRef.Models;
 using InRef.Models.Assets;

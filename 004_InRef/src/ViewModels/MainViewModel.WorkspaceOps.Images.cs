@@ -6,15 +6,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using InRef.App.Infrastructure;
-using InRef.App.Services;
 using InRef.Models;
 using InRef.Models.Assets;
-using InRef.Video;
 using Path = System.IO.Path;
 
 namespace InRef.ViewModels;
-using InRef.App.Services.RasterImport.Results;
 
 public sealed partial class MainViewModel
 {

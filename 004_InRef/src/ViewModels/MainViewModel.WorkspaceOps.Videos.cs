@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using InRef.App.Infrastructure;
 using Path = System.IO.Path;
 using SysDiag = System.Diagnostics;
 

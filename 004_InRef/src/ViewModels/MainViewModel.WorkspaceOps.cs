@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using InRef.Models;
 using InRef.Models.Assets;
-using InRef.Models.VideoEditor;
 
 namespace InRef.ViewModels;
 

@@ -12,24 +12,13 @@ using InRef.Models.AssetLibrary;
 using InRef.Services;
 using InRef.Services.AssetLibrary;
 using InRef.Services.Bridges;
-using InRef.Services.Compare;
-using InRef.Services.Conversion;
-using InRef.Services.Media;
 using InRef.Services.Package;
-using InRef.Services.Processes;
-using InRef.Services.Rendering;
-using InRef.Services.Tables;
 using InRef.Systems.Boards.Application;
 using MediaPlayerClock = System.Windows.Threading.DispatcherTimer;
 using SysPoint = System.Windows.Point;
-using InRef.Collaboration.Client;
 using InRef.Collaboration.Infrastructure;
-using InRef.Collaboration.Client.Infrastructure;
-using InRef.Collaboration.Client.ViewModels;
 using InRef.Collaboration.Protocol;
 using InRef.Collaboration.Application;
-using InRef.Collaboration.Domain;
-using InRef.Services.LocalAssetActions;
 
 namespace InRef.ViewModels;
 

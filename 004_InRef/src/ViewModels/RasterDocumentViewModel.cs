@@ -14,7 +14,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using InRef.Foundation;
 using InRef.Services;
-using InRef.Surfaces;
 using SkiaSharp;
 using MediaText = System.Windows.Media.FormattedText;
 

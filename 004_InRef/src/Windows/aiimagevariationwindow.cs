@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using InRef.Media;
 using InRef.Services;
 
 namespace InRef.Windows

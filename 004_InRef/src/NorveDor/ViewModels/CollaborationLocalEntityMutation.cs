@@ -1,7 +1,7 @@
 using System;
 using System.Text.Json;
 
-namespace NorveDor.ViewModels;
+namespace InRef.ViewModels;
 
 /// <summary>
 /// PreviousState and CurrentState may be null, and record equality compares JsonElement fields by

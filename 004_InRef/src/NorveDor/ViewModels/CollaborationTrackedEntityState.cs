@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace NorveDor.ViewModels;
+namespace InRef.ViewModels;
 
 /// <summary>
 /// IsDeleted defaults to false, so an entry stays live unless deletion is passed explicitly.

@@ -1,17 +1,17 @@
 using System.Security.Cryptography;
 using System.Text;
-using NorveDor.Services.AssetLibrary;
-using NorveDor.Models;
-using NorveDor.Foundation;
+using InRef.Services.AssetLibrary;
+using InRef.Models;
+using InRef.Foundation;
 using System;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services;
+using InRef.Models.AssetLibrary;
+using InRef.Services;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-namespace NorveDor.ViewModels
+namespace InRef.ViewModels
 {
     public sealed partial class MainViewModel
     {

@@ -1,16 +1,15 @@
 using System.Security.Cryptography;
-using NorveDor.Foundation;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Models;
-using NorveDor.Services;
-using NorveDor.Models.Assets;
-using NorveDor.Services.Rasters;
+using InRef.Foundation;
+using InRef.Models.AssetLibrary;
+using InRef.Models;
+using InRef.Services;
+using InRef.Models.Assets;
 using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 
-namespace NorveDor.ViewModels
+namespace InRef.ViewModels
 {
     public sealed partial class MainViewModel
     {

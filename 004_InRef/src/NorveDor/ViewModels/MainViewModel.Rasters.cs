@@ -1,21 +1,21 @@
 using System.IO;
 using System.Security.Cryptography;
-using NorveDor.Services.AssetLibrary;
+using InRef.Services.AssetLibrary;
 using System.Windows;
-using NorveDor.Foundation;
-using NorveDor.Models;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services;
-using NorveDor.Models.Licensing;
-using NorveDor.Services.Licensing;
-using NorveDor.Models.Assets;
-using NorveDor.Models.BoardDocument;
+using InRef.Foundation;
+using InRef.Models;
+using InRef.Models.AssetLibrary;
+using InRef.Services;
+using InRef.Models.Licensing;
+using InRef.Services.Licensing;
+using InRef.Models.Assets;
+using static InRef.Models.BoardDocument;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 
-namespace NorveDor.ViewModels
+namespace InRef.ViewModels
 {
     public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
@@ -117,7 +117,7 @@ namespace NorveDor.ViewModels
         public bool CanCreateBoardItems(int requestedCount = 1)
             => HasOpenBoards && CanStartBoardItemCreation(requestedCount);
         public bool CanStartBoardItemCreation(int requestedCount = 1)
-            => NorveDor.Services.Licensing.LicensingFeatureGateService.EvaluateBoardItemCreation(
+            => InRef.Services.Licensing.LicensingFeatureGateService.EvaluateBoardItemCreation(
                 HasOpenBoards ? Board.Items.Count : 0,
                 requestedCount).Allowed;
         internal bool EnsureCanCreateBoardItems(int requestedCount, string actionName)

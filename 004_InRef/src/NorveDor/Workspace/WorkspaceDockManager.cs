@@ -1,4 +1,4 @@
-namespace NorveDor.Workspace;
+namespace InRef.Workspace;
 
 public sealed class WorkspaceDockManager
 {

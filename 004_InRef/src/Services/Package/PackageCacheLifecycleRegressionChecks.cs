@@ -1,7 +1,6 @@
 using System.IO;
 using InRef.Models;
 using InRef.Models.Assets;
-using InRef.Services.Assets;
 using InRef.ViewModels;
 
 namespace InRef.Services.Package;

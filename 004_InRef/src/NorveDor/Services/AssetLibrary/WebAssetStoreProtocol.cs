@@ -4,11 +4,11 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
-using NorveDor.Models.AssetLibrary;
+using InRef.Models.AssetLibrary;
 
-namespace NorveDor.Services.AssetLibrary;
+namespace InRef.Services.AssetLibrary;
 
-internal static class NorveDorWebAssetStoreProtocol
+internal static class InRefWebAssetStoreProtocol
 {
     internal const int MaximumMetadataTags = 16_384;
 

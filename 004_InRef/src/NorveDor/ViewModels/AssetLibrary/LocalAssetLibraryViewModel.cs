@@ -1,15 +1,15 @@
 using System.Collections.ObjectModel;
 using System.Windows.Media;
 
-using NorveDor.Controls;
-using NorveDor.Foundation;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services.AssetLibrary;
-using NorveDor.ViewModels;
+using InRef.Controls;
+using InRef.Foundation;
+using InRef.Models.AssetLibrary;
+using InRef.Services.AssetLibrary;
+using InRef.ViewModels;
 
 using SkiaSharp;
 
-namespace NorveDor.ViewModels.AssetLibrary;
+namespace InRef.ViewModels.AssetLibrary;
 
 public sealed class LocalAssetLibraryViewModel : ObservableObject, IDisposable
 {

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Windows;
-using HelixToolkit.Wpf.SharpDX;
 using InRef.ViewModels;
 using SharpDX;
 using MediaPoint = System.Windows.Point;

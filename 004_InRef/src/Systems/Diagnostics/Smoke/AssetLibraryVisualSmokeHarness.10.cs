@@ -11,7 +11,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using HelixToolkit.Wpf;
 using InRef.Models.AssetLibrary;
 using InRef.Services;
 using InRef.Services.AssetLibrary;

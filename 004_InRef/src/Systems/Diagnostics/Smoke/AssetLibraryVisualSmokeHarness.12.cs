@@ -19,8 +19,6 @@ using System.Windows.Interop;
 using InRef.Models.AssetLibrary;
 using InRef.Services;
 using InRef.Services.AssetLibrary;
-using InRef.Views;
-using HelixToolkit;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 

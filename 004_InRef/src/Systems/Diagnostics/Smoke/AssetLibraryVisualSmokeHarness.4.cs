@@ -6,7 +6,6 @@ using InRef.Services.AssetLibrary;
 using InRef.ViewModels.AssetLibrary;
 using InRef.Windows;
 using InRef.Controls;
-using InRef.Locales;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;

@@ -3,7 +3,6 @@ using InRef.Controls;
 using InRef.UI;
 using InRef.Windows;
 using Microsoft.Data.Sqlite;
-using InRef.Systems.AssetLibrary;
 using InRef.ViewModels.AssetLibrary;
 using System;
 using System.Buffers;

@@ -15,7 +15,7 @@ using System.Windows.Media.Imaging;
 using InRef.Controls;
 using InRef.Models.Assets;
 using InRef.Models.AssetLibrary;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.Services;
 using InRef.Services.AssetLibrary;
 using InRef.Services.Package;

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using InRef.Controls;
 using InRef.Models;
 using InRef.Services;
-using InRef.Systems.Documentation;
 using InRef.ViewModels;
 using InRef.UI;
 

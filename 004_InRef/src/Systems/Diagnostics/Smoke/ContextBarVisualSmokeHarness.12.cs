@@ -3,8 +3,6 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using InRef.Features.Color.Refs;
-using InRef.Features.Overview.Ui;
 using InRef.ViewModels;
 
 namespace InRef.Systems.Diagnostics.Smoke;

@@ -1,13 +1,4 @@
-using InRef.Assets;
 using InRef.Controls;
-using InRef.Documents;
-using InRef.Documents.ImportGeometry;
-using InRef.Documents.Paint;
-using InRef.Documents.Reference;
-using InRef.Paint;
-using InRef.Presentation.Viewport;
-using InRef.Rendering;
-using InRef.Selection;
 using InRef.Services;
 using System;
 using System.Collections.Generic;

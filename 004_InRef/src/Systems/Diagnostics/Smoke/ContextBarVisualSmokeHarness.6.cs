@@ -9,7 +9,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using HelixToolkit.Wpf;
 using InRef.Controls;
 using InRef.Models.Assets;
 using InRef.Services;

@@ -2,7 +2,7 @@ using InRef.Collaboration.Application;
 using InRef.Controls;
 using InRef.Models;
 using InRef.Models.Auth;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.Services;
 using InRef.Services.Auth;
 using InRef.ViewModels;

@@ -1,10 +1,7 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using InRef.Assets;
 using InRef.Systems.Diagnostics;
-using InRef.UI.Controls.Viewport3D;
-using InRef.UI.Controls.Viewport3D.Rendering;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using Point = System.Windows.Point;

@@ -8,23 +8,11 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using InRef.Controls;
-using InRef.Mechatronics.Taguchi.Studio.Dialogs;
 using InRef.Models;
 using InRef.Models.AssetLibrary;
 using InRef.Services;
 using InRef.Services.AssetLibrary;
-using InRef.Services.Lighting;
-using InRef.Services.ModelAnalysis;
-using HelixToolkit.SharpDX;
-using HelixToolkit.Wpf.SharpDX;
-using HelixEffect = HelixToolkit.Wpf.SharpDX.Effect;
-using HelixMaterial = HelixToolkit.Wpf.SharpDX.Material;
-using HelixTextureCoordinateArray = HelixToolkit.Wpf.SharpDX.TextureCoordinateArray;
-using HelixToolkitPhongMaterial = HelixToolkit.Wpf.SharpDX.PhongMaterial;
-using HelixToolkitPbrMaterial = HelixToolkit.Wpf.SharpDX.PBRMaterial;
 using StudioPhongMaterial = InRef.Services.PhongMaterial;
-using StudioPbrMaterial = HelixToolkit.Wpf.SharpDX.PBRMaterial;
-using PointColour = HelixToolkit.SharpDX.Color;
 
 namespace InRef.Systems.Diagnostics.Smoke;
 

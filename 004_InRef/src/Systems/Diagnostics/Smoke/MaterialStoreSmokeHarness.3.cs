@@ -13,14 +13,11 @@ using HelixToolkit.Wpf.SharpDX.Model;
 using System.Collections.Generic;
 using System.Text.Json;
 using InRef.Controls;
-using InRef.Diagnostics.Fixtures;
 using InRef.Models;
 using InRef.Models.AssetLibrary;
 using InRef.Services;
-using InRef.Threading;
 using InRef.UI;
 using InRef.ViewModels;
-using InRef.ViewModels.Panels;
 
 namespace InRef.Systems.Diagnostics.Smoke;
 

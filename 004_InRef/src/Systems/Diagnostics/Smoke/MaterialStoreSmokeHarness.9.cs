@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using HelixToolkit.Wpf.SharpDX;
 using InRef.Controls;
 using InRef.Models;
 using InRef.Models.AssetLibrary;

@@ -1,8 +1,6 @@
 using System.Reflection;
 using InRef.Controls;
 using InRef.Services;
-using InRef.Systems.Collaboration;
-using InRef.Systems.Annotations;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Automation;

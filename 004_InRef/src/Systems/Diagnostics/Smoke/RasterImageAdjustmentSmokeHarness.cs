@@ -1,6 +1,6 @@
 using System.Reflection;
 using System.Windows.Media.Imaging;
-using InRef.Models.BoardDocument;
+using static InRef.Models.BoardDocument;
 using InRef.ViewModels;
 
 namespace InRef.Systems.Diagnostics.Smoke;

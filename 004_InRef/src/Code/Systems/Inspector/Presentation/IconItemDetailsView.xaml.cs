@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using InRef.Shell.Presentation.IconCatalog;
 
 
 namespace InRef.Code.Systems.Inspector.Presentation;

@@ -4,12 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services.AssetLibrary;
-using NorveDor.ViewModels.AssetLibrary;
-using NorveDor.Windows;
+using InRef.Models.AssetLibrary;
+using InRef.Services.AssetLibrary;
+using InRef.ViewModels.AssetLibrary;
+using InRef.Windows;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
 // Deterministic UI verification for the production window.
 public static partial class AssetLibraryVisualSmokeHarness{
@@ -44,9 +44,9 @@ unresolvedAssetPackPath,
 "Opaque signed-delivery fixture. The resolver is intentionally unavailable.",
 new System.Text.UTF8Encoding(false));
 
-NorveDor.Services.NorveDorProjectFormat.Save(
+InRef.Services.InRefProjectFormat.Save(
 boardPackagePath,
-new NorveDor.Models.BoardDocument{Title="Asset Library board package fixture"});
+new InRef.Models.BoardDocument{Title="Asset Library board package fixture"});
 
 var boardBridge=new RecordingBoardBridge();
 var cartReportPath=Path.Combine(outputDirectory,"window-cart-"+fixtureSuffix+".json");
@@ -384,7 +384,7 @@ Require(narrowNarrowColumns<normalColumns,
 $"The gallery did not responsively reduce columns ({normalColumns} normal, {narrowNarrowColumns} narrow).");
 
 Layout(host,NormalWidth,NormalHeight);
-var sourceFilterCombo=Descendants(host).OfType<NorveDor.Controls.EditorDropDownButton>()
+var sourceFilterCombo=Descendants(host).OfType<InRef.Controls.EditorDropDownButton>()
 .SingleOrDefault(button=>string.Equals(
 System.Windows.Automation.AutomationProperties.GetAutomationId(button),
 "AssetLibrary.SourceFilter",StringComparison.Ordinal))??
@@ -407,7 +407,7 @@ var sourceFilterMenuCapture=RenderOpenDropDown(host,sourceFilterCombo,sourceFilt
 sourceFilterMenuPath,NormalWidth,NormalHeight);
 sourceFilterCombo.IsDropDownOpen=false;
 
-var linkedFolderMenuButton=Descendants(host).OfType<NorveDor.Controls.EditorDropDownButton>()
+var linkedFolderMenuButton=Descendants(host).OfType<InRef.Controls.EditorDropDownButton>()
 .SingleOrDefault(button=>string.Equals(
 System.Windows.Automation.AutomationProperties.GetAutomationId(button),
 "AssetLibrary.LocalMenu",StringComparison.Ordinal))??

@@ -15,12 +15,12 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services.AssetLibrary;
-using NorveDor.ViewModels.AssetLibrary;
-using NorveDor.Windows;
+using InRef.Models.AssetLibrary;
+using InRef.Services.AssetLibrary;
+using InRef.ViewModels.AssetLibrary;
+using InRef.Windows;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
 public static partial class AssetLibraryVisualSmokeHarness
 {
@@ -114,7 +114,7 @@ public static partial class AssetLibraryVisualSmokeHarness
 		Button back)
 	{
 		// Single() fails if Back has no tinted icon, or more than one.
-		var glyph = Descendants(back).OfType<NorveDor.UI.TintedIcon>().Single();
+		var glyph = Descendants(back).OfType<InRef.UI.TintedIcon>().Single();
 		// Both the button and its glyph are checked, because a press on the inner icon is the one
 		// that could reach the window's dock-detach drag.
 		Require(
@@ -330,7 +330,7 @@ public static partial class AssetLibraryVisualSmokeHarness
 			searchTags = Enumerable.Range(0, 10000)
 				.Select(index => $"metadata{index}").ToArray(),
 		}));
-		var protocolTags = NorveDorWebAssetStoreProtocol.ReadOptionalMetadataTags(
+		var protocolTags = InRefWebAssetStoreProtocol.ReadOptionalMetadataTags(
 			document.RootElement, "searchTags");
 		var entry = new LocalAssetLibraryEntry
 		{

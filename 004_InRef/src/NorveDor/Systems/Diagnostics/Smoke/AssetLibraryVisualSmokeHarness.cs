@@ -8,15 +8,15 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services;
-using NorveDor.Services.AssetLibrary;
-using NorveDor.UI;
-using NorveDor.ViewModels;
-using NorveDor.ViewModels.AssetLibrary;
-using NorveDor.Windows;
+using InRef.Models.AssetLibrary;
+using InRef.Services;
+using InRef.Services.AssetLibrary;
+using InRef.UI;
+using InRef.ViewModels;
+using InRef.ViewModels.AssetLibrary;
+using InRef.Windows;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
 public static partial class AssetLibraryVisualSmokeHarness
 {

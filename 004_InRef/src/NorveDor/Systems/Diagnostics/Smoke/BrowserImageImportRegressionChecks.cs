@@ -5,14 +5,14 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using NorveDor.Services;
-using NorveDor.ViewModels;
-using NorveDor.Services.AssetLibrary;
-using NorveDor.Services.Auth;
-using NorveDor.Services.Package;
-using NorveDor.ViewModels.AssetLibrary;
+using InRef.Services;
+using InRef.ViewModels;
+using InRef.Services.AssetLibrary;
+using InRef.Services.Auth;
+using InRef.Services.Package;
+using InRef.ViewModels.AssetLibrary;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
 /// <summary>Exercises browser image paste without relying on a foreground Clipboard object from a worker thread.</summary>
 internal static class BrowserImageImportRegressionChecks
@@ -203,7 +203,7 @@ internal static class BrowserImageImportRegressionChecks
         // The handler rejects every request, which simulates a live Vault that cannot be reached.
         RejectingHandler unusedHandler = new();
         string libraryRoot = Path.Combine(root, "offline-library");
-        using (NorveDorWebAssetStoreProvider offline = new(
+        using (InRefWebAssetStoreProvider offline = new(
             baseUri,
             offlineCache,
             unusedHandler,
@@ -224,12 +224,12 @@ internal static class BrowserImageImportRegressionChecks
             Uri liveUri = new("https://www.norvedor.example/");
             string liveCache = Path.Combine(root, "live-cache");
             libraryRoot = Path.Combine(root, "live-library");
-            using NorveDorWebAssetStoreProvider live = new(liveUri, liveCache, communityLibraryRootOverride: libraryRoot);
+            using InRefWebAssetStoreProvider live = new(liveUri, liveCache, communityLibraryRootOverride: libraryRoot);
             AssetLibraryStoreBrowsePage firstPage = await live.BrowseLibraryEntriesPageAsync(
-                new NorveDor.Models.AssetLibrary.AssetStoreCatalogQuery { SearchText = "cat", Limit = 3 },
+                new InRef.Models.AssetLibrary.AssetStoreCatalogQuery { SearchText = "cat", Limit = 3 },
                 CancellationToken.None).ConfigureAwait(false);
-            NorveDor.Models.AssetLibrary.LocalAssetLibraryEntry? image = firstPage.Entries
-                .FirstOrDefault(static entry => entry.Kind == NorveDor.Models.AssetLibrary.LocalAssetLibraryContentKind.Image);
+            InRef.Models.AssetLibrary.LocalAssetLibraryEntry? image = firstPage.Entries
+                .FirstOrDefault(static entry => entry.Kind == InRef.Models.AssetLibrary.LocalAssetLibraryContentKind.Image);
             Require(image is not null && firstPage.Message.Contains("Vault is connected", StringComparison.Ordinal),
                 "The public production Vault did not return the cat image in a live native catalogue read.");
             string preview = await live.ResolvePreviewFilePathAsync(image!.AssetId, CancellationToken.None).ConfigureAwait(false);
@@ -340,7 +340,7 @@ internal static class BrowserImageImportRegressionChecks
                 vm.ExitRasterImageEditMode();
             }
             Require(vm.SaveToPath(savedPath, true), name + ": saving after original deletion failed: " + vm.StatusText);
-            Require(!NorveDorPackageValidator.Validate(savedPath, verifyFiles: true).HasErrors,
+            Require(!InRefPackageValidator.Validate(savedPath, verifyFiles: true).HasErrors,
                 name + ": the saved board contains a missing or invalid packed image.");
         }
 
@@ -355,7 +355,7 @@ internal static class BrowserImageImportRegressionChecks
             // A null RasterDocument means no edit happened, so the packed bytes must hash exactly
             // like the dropped JPEG.
             Require(item2!.RasterDocument is null
-                && NorveDorPackageMediaSource.TryReadBytes(item2.GetPreferredImageSource(), out byte[]? packed, out _)
+                && InRefPackageMediaSource.TryReadBytes(item2.GetPreferredImageSource(), out byte[]? packed, out _)
                 && SHA256.HashData(packed).SequenceEqual(expectedHash),
                 name + ": saving without raster editing did not preserve the exact encoded original in the package.");
         }
@@ -564,7 +564,7 @@ internal static class BrowserImageImportRegressionChecks
         // ShutdownMode is switched to explicit so that closing these test windows cannot end the
         // application. The previous mode is restored in finally.
         ShutdownMode? previousShutdownMode = application?.ShutdownMode;
-        double previousUiScale = NorveDor.Services.UiScaleService.Instance.UiScale;
+        double previousUiScale = InRef.Services.UiScaleService.Instance.UiScale;
         try
         {
             if (application is not null)
@@ -573,10 +573,10 @@ internal static class BrowserImageImportRegressionChecks
             }
             // The UI scale is pinned to 1.0 so the pixel limits below hold. persist: false keeps
             // the user's saved scale untouched, and the prior value is restored afterwards.
-            NorveDor.Services.UiScaleService.Instance.SetUiScale(1.0, persist: false);
+            InRef.Services.UiScaleService.Instance.SetUiScale(1.0, persist: false);
             foreach (int width in new[] { 360, 900 })
             {
-                var window = new NorveDor.Windows.LocalAssetLibraryWindow(
+                var window = new InRef.Windows.LocalAssetLibraryWindow(
                     boardBridge: null,
                     vaultFolderPath: output,
                     contentKindFilter: null,
@@ -593,11 +593,11 @@ internal static class BrowserImageImportRegressionChecks
                 {
                     // The private _initialScanStarted field is set to true before Show. The notice
                     // layout is then measured against the fixed status text set below.
-                    typeof(NorveDor.Windows.LocalAssetLibraryWindow)
+                    typeof(InRef.Windows.LocalAssetLibraryWindow)
                         .GetField("_initialScanStarted", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.SetValue(window, true);
                     window.Show();
-                    var viewModel = (NorveDor.ViewModels.AssetLibrary.LocalAssetLibraryViewModel)window.DataContext;
-                    var status = typeof(NorveDor.ViewModels.AssetLibrary.LocalAssetLibraryViewModel)
+                    var viewModel = (InRef.ViewModels.AssetLibrary.LocalAssetLibraryViewModel)window.DataContext;
+                    var status = typeof(InRef.ViewModels.AssetLibrary.LocalAssetLibraryViewModel)
                         .GetProperty("StatusText")!;
                     // The status text is set through reflection because the property is not set
                     // directly from here.
@@ -640,7 +640,7 @@ internal static class BrowserImageImportRegressionChecks
         }
         finally
         {
-            NorveDor.Services.UiScaleService.Instance.SetUiScale(previousUiScale, persist: false);
+            InRef.Services.UiScaleService.Instance.SetUiScale(previousUiScale, persist: false);
             if (application is not null && previousShutdownMode is { } mode)
             {
                 application.ShutdownMode = mode;

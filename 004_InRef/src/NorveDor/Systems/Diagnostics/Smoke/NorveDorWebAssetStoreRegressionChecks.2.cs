@@ -7,12 +7,12 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.IO.Compression;
-using NorveDor.Models.AssetLibrary;
-using NorveDor.Services.AssetLibrary;
+using InRef.Models.AssetLibrary;
+using InRef.Services.AssetLibrary;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
-public static partial class NorveDorWebAssetStoreRegressionChecks
+public static partial class InRefWebAssetStoreRegressionChecks
 {
     private sealed partial class DeliveryFixtureHandler : HttpMessageHandler
     {
@@ -92,9 +92,9 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
         }
     }
 
-    private sealed class DeveloperVaultFixture : INorveDorAccountVaultClient
+    private sealed class DeveloperVaultFixture : IInRefAccountVaultClient
     {
-        public Uri AccountOrigin => NorveDorWebAssetStoreRegressionChecks.AccountOrigin;
+        public Uri AccountOrigin => InRefWebAssetStoreRegressionChecks.AccountOrigin;
 
         public bool AllowAccess { get; set; } = true;
 
@@ -108,12 +108,12 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
         /// OnSnapshot runs before the snapshot is built, so a check can change AllowAccess or
         /// record ordering mid-flow.
         /// </summary>
-        public Task<NorveDorAccountVaultSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
+        public Task<InRefAccountVaultSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
         {
             OnSnapshot?.Invoke();
-            IReadOnlyList<NorveDorAccountVaultOffer> offers =
+            IReadOnlyList<InRefAccountVaultOffer> offers =
             [
-                new NorveDorAccountVaultOffer(
+                new InRefAccountVaultOffer(
                     "dev-paid-offer",
                     "vault.asset-delivery.r3",
                     "Delivery Image",
@@ -126,10 +126,10 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
                     true,
                     true)
             ];
-            return Task.FromResult(new NorveDorAccountVaultSnapshot(500, offers, []));
+            return Task.FromResult(new InRefAccountVaultSnapshot(500, offers, []));
         }
 
-        public Task<NorveDorAccountVaultPurchase> PurchaseAsync(
+        public Task<InRefAccountVaultPurchase> PurchaseAsync(
             string offerId,
             string idempotencyKey,
             CancellationToken cancellationToken = default)
@@ -140,7 +140,7 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
             throw new InvalidOperationException("Dev access must not create purchases.");
         }
 
-        public Task<NorveDorAccountVaultAuthorization> AuthorizeAsync(
+        public Task<InRefAccountVaultAuthorization> AuthorizeAsync(
             string targetKind,
             string targetId,
             int revision,
@@ -150,7 +150,7 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
             AuthorizationRequests++;
             // Denial reports tier Basic and reason none, and access reports Dev and developer;
             // both follow AllowAccess together.
-            return Task.FromResult(new NorveDorAccountVaultAuthorization(
+            return Task.FromResult(new InRefAccountVaultAuthorization(
                 "dev-fixture",
                 AllowAccess ? "Dev" : "Basic",
                 false,
@@ -236,13 +236,13 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
         public string AuthorizationTarget { get; set; } = string.Empty;
     }
 
-    private sealed class RetainedAccountFixture(RetainedFixtureState state) : INorveDorAccountVaultClient
+    private sealed class RetainedAccountFixture(RetainedFixtureState state) : IInRefAccountVaultClient
     {
-        public Uri AccountOrigin => NorveDorWebAssetStoreRegressionChecks.AccountOrigin;
+        public Uri AccountOrigin => InRefWebAssetStoreRegressionChecks.AccountOrigin;
 
-        public Task<NorveDorAccountVaultSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
+        public Task<InRefAccountVaultSnapshot> GetSnapshotAsync(CancellationToken cancellationToken = default)
         {
-            NorveDorAccountVaultOwnership Owned(string kind, string id, int revision) => new(
+            InRefAccountVaultOwnership Owned(string kind, string id, int revision) => new(
                 "offer-" + id,
                 id,
                 id,
@@ -254,22 +254,22 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
                 DateTimeOffset.UtcNow);
             // Mode 0 owns two assets at revision 3, including one that appears only in the private
             // catalogue; mode 1 owns the pack alone; any other mode owns nothing.
-            IReadOnlyList<NorveDorAccountVaultOwnership> ownerships = state.Mode switch
+            IReadOnlyList<InRefAccountVaultOwnership> ownerships = state.Mode switch
             {
                 0 => [Owned("asset", "asset-retained", 3), Owned("asset", "asset-unlisted", 3)],
                 1 => [Owned("pack", "pack-retained", 2)],
                 _ => []
             };
-            return Task.FromResult(new NorveDorAccountVaultSnapshot(1000, [], ownerships));
+            return Task.FromResult(new InRefAccountVaultSnapshot(1000, [], ownerships));
         }
 
-        public Task<NorveDorAccountVaultPurchase> PurchaseAsync(
+        public Task<InRefAccountVaultPurchase> PurchaseAsync(
             string offerId,
             string idempotencyKey,
             CancellationToken cancellationToken = default)
             => throw new InvalidOperationException("Owned originals must never make another purchase.");
 
-        public Task<NorveDorAccountVaultAuthorization> AuthorizeAsync(
+        public Task<InRefAccountVaultAuthorization> AuthorizeAsync(
             string targetKind,
             string targetId,
             int revision,
@@ -287,7 +287,7 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
                 1 => targetKind == "pack" && targetId == "pack-retained" && revision == 2,
                 _ => false
             };
-            return Task.FromResult(new NorveDorAccountVaultAuthorization(
+            return Task.FromResult(new InRefAccountVaultAuthorization(
                 "account-retained",
                 "Basic",
                 false,

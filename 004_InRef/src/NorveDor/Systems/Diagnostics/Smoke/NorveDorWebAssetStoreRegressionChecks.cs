@@ -4,11 +4,11 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using NorveDor.Services.AssetLibrary;
+using InRef.Services.AssetLibrary;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
-public static partial class NorveDorWebAssetStoreRegressionChecks
+public static partial class InRefWebAssetStoreRegressionChecks
 {
     private sealed partial class FixtureHandler : HttpMessageHandler
     {
@@ -253,29 +253,29 @@ public static partial class NorveDorWebAssetStoreRegressionChecks
             Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized));
     }
 
-    private sealed class OwnershipSnapshotFixture : INorveDorAccountVaultClient
+    private sealed class OwnershipSnapshotFixture : IInRefAccountVaultClient
     {
-        public Uri AccountOrigin => NorveDorWebAssetStoreRegressionChecks.AccountOrigin;
+        public Uri AccountOrigin => InRefWebAssetStoreRegressionChecks.AccountOrigin;
         /// <summary>
         /// The snapshot is settable so a check can swap ownership state between reads; purchase and
         /// authorisation throw so that browsing ownership fails loudly if it ever reaches them.
         /// </summary>
-        public NorveDorAccountVaultSnapshot Snapshot { get; set; } =
-            new(0, Array.Empty<NorveDorAccountVaultOffer>(),
-                Array.Empty<NorveDorAccountVaultOwnership>());
+        public InRefAccountVaultSnapshot Snapshot { get; set; } =
+            new(0, Array.Empty<InRefAccountVaultOffer>(),
+                Array.Empty<InRefAccountVaultOwnership>());
 
-        public Task<NorveDorAccountVaultSnapshot> GetSnapshotAsync(
+        public Task<InRefAccountVaultSnapshot> GetSnapshotAsync(
             CancellationToken cancellationToken = default) =>
             Task.FromResult(Snapshot);
 
-        public Task<NorveDorAccountVaultPurchase> PurchaseAsync(
+        public Task<InRefAccountVaultPurchase> PurchaseAsync(
             string offerId,
             string idempotencyKey,
             CancellationToken cancellationToken = default) =>
             throw new InvalidOperationException(
                 "Ownership browsing must not create a purchase.");
 
-        public Task<NorveDorAccountVaultAuthorization> AuthorizeAsync(
+        public Task<InRefAccountVaultAuthorization> AuthorizeAsync(
             string targetKind,
             string targetId,
             int revision,

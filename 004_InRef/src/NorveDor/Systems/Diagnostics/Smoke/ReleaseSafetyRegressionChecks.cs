@@ -7,17 +7,17 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using NorveDor;
-using NorveDor.Controls;
-using NorveDor.Models.Licensing;
-using NorveDor.Services.Auth;
-using NorveDor.Services.Licensing;
-using NorveDor.Systems.Authentication;
-using NorveDor.Systems.Shell;
-using NorveDor.Systems.Shell.Presentation;
-using NorveDor.ViewModels;
+using InRef;
+using InRef.Controls;
+using InRef.Models.Licensing;
+using InRef.Services.Auth;
+using InRef.Services.Licensing;
+using InRef.Systems.Authentication;
+using InRef.Systems.Shell;
+using InRef.Systems.Shell.Presentation;
+using InRef.ViewModels;
 
-namespace NorveDor.Systems.Diagnostics.Smoke;
+namespace InRef.Systems.Diagnostics.Smoke;
 
 /// <summary>
 /// In-process release guards for account-mode policy.
