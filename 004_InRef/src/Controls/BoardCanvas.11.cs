@@ -12,9 +12,7 @@ using InRef.Collaboration.Protocol;
 using InRef.Services;
 using InRef.Tools.Arrow;
 using InRef.ViewModels;
-using AppItem = InRef.ViewModels.BoardItemViewModel;
 using AppImage = InRef.ViewModels.ImageItemViewModel;
-using PenStrokeWidthMode = InRef.ViewModels.PenStrokeWidthMode;
 using Point = System.Windows.Point;
 
 namespace InRef.Controls;

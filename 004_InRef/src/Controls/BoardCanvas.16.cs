@@ -16,7 +16,6 @@ using InRef.Services;
 using InRef.Tools;
 using InRef.Tools.Arrow;
 using InRef.Tools.Placement;
-using InRef.Tools.Pen;
 using InRef.Tools.Raster;
 using InRef.Tools.Selection;
 using InRef.Tools.Text;

@@ -120,20 +120,6 @@ public sealed partial class BoardCanvas : FrameworkElement
         bool RoundedCorners,
         Geometry Clip);
 
-    public readonly partial record struct OverviewPresentationSnapshot(
-        bool UsesCellOverview,
-        int VisibleMediaCount,
-        int ConfirmedReadyVisibleMediaCount,
-        int UnconfirmedVisibleMediaCount,
-        int VisibleCellCount,
-        int FinalVisibleCellCount,
-        int PartialVisibleCellCount,
-        int EmptyVisibleCellCount,
-        int DirtyVisibleCellCount,
-        int PendingCompositionCount,
-        int RetainedCellCount,
-        int ComposedReadyMediaFragments);
-
     private sealed class CellOverviewEntry
     {
         public BitmapSource? Bitmap

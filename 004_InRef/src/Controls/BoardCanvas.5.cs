@@ -162,7 +162,7 @@ namespace InRef.Controls
             SnapsToDevicePixels = true;
             // Clipping keeps board content drawn at any zoom inside the control's bounds.
             ClipToBounds = true;
-            _toolManager.Register(new InRef.Tools.Pen.PenTool());
+            _toolManager.Register(new InRef.Tools.PenTool());
             _toolManager.Register(new InRef.Tools.Text.TextTool());
             _toolManager.Register(new InRef.Tools.Placement.BoardItemPlacementTool());
             _toolManager.Register(new InRef.Tools.Arrow.ArrowTool());

@@ -18,7 +18,6 @@ using System.Windows.Media.Imaging;
 using InRef.Geom;
 using InRef.Systems.Boards.Application;
 using InRef.Tools.Arrow;
-using InRef.Tools.Pen;
 using InRef.Tools.Text;
 using InRef.Tools.Transform;
 using InRef.Tools;

@@ -1,23 +1,5 @@
 namespace InRef.Services;
 
-internal enum CodeSyntaxTokenKind
-{
-    Plain,
-    Comment,
-    String,
-    Keyword,
-    TypeName,
-    Number,
-    Operator,
-    Heading,
-    Quote,
-    List,
-    Emphasis,
-    DiffAdded,
-    DiffRemoved,
-    DiffHeader
-}
-
 /// <summary>
 /// Start and Length are character offsets into the highlighted text.
 /// </summary>

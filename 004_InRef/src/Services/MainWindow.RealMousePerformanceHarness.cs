@@ -108,35 +108,4 @@ public static partial class RealMousePerformanceHarness
         public int PendingBrushCommitsAfterMouseDown { get; set; }
         public int CommittedItemsAfterMouseUp { get; set; }
     }
-
-    private sealed partial record RapidBoardStrokeReport(
-        string ReportPath,
-        DateTime CreatedUtc,
-        string Gesture,
-        string Fixture,
-        int BoardItemCount,
-        int BoardLinkCount,
-        int RequestedStrokeCount,
-        int MovesPerStroke,
-        int InputIntervalMs,
-        int StrokeGapMs,
-        int CommittedStrokeCount,
-        double MouseDownHandlerMaxMs,
-        double MouseUpHandlerMaxMs,
-        double CompositionGapMaxMs,
-        double CompositionGapP95Ms,
-        bool UndoRedoPassed,
-        IReadOnlyList<int> UndoStrokeCounts,
-        IReadOnlyList<int> RedoStrokeCounts,
-        bool Passed,
-        IReadOnlyList<string> Failures,
-        IReadOnlyList<RapidStrokeSample> Strokes,
-        IReadOnlyList<double> CompositionEventTimesMs,
-        int ProcessedMouseMoveCount,
-        int RenderedFrameCount,
-        IReadOnlyList<double> BoardRenderEventTimesMs,
-        IReadOnlyList<double> BoardRenderDurationsMs,
-        BoardBrushFifoFlushResult BoardBrushFifoFlush,
-        ColdStrokeProbeResult ColdStart,
-        ColdStrokeGeometryResult FirstStrokeGeometry);
 }

@@ -13,16 +13,6 @@ namespace InRef.Services;
 
 public static partial class Model3DSmokeHarness
 {
-	private readonly partial record struct PbrMaterialResponseProbe(
-		int DiffuseCenterLuminance,
-		int LowRoughnessCenterLuminance,
-		int BlackAmbientCenterLuminance,
-		int DarkRockMedianLuminance,
-		int DarkRockHighlightPixels,
-		int DarkRockMedianRed,
-		int DarkRockMedianGreen,
-		int DarkRockMedianBlue,
-		int NeutralMedianLuminance);
 	/// <summary>
 	/// RepeatRms and MaximumDelta only mean something next to ComparedChannels.
 	/// </summary>
@@ -63,6 +53,4 @@ public static partial class Model3DSmokeHarness
 		System.Numerics.Vector2 First,
 		System.Numerics.Vector2 Second,
 		System.Numerics.Vector2 Third);
-
-	private readonly partial record struct UvCheckerSample(int VisiblePixels, int RedPixels, int BluePixels);
 }

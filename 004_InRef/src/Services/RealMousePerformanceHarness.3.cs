@@ -170,12 +170,4 @@ public static partial class RealMousePerformanceHarness
         IReadOnlyList<double> RenderingEventTimesMs);
 
     private readonly record struct WheelInputPlan(int DirectionChangeCount);
-
-    private sealed partial record DisplayedMotionAnalysis(
-        IReadOnlyList<double> EventTimesMs,
-        IReadOnlyList<double> FrameGapsMs,
-        double MaximumScaleRatioStep,
-        int DirectionChangeCount,
-        double MinimumScale,
-        double MaximumScale);
 }

@@ -19,26 +19,8 @@ namespace InRef.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-    internal const int DefaultModelCardWidth = 560;
-    internal const int DefaultModelCardHeight = 368;
-
-    private ImageItemViewModel? _activeModelItem;
-    private Model3DRenderMode _activeModelRenderMode;
-    private Model3DPbrMaterialResult? _activeModelPreparedPbrMaterial;
-    private int _activeModelMaterialRevision;
-    private readonly InRefAudioImportService _packedAudioImportService;
-    private readonly FileChangeWatcher _watcher;
-    private readonly InRefFontImportService _packedFontImportService;
-    private readonly Model3DPreviewService _model3DPreviewService;
-    private bool _modelAutoOrbitEnabled;
-    private readonly AudioPlaybackCoordinator _audioPlaybackCoordinator;
-    private BoardItemPlacementController BoardItemPlacementController { get; }
-
     internal event EventHandler? ModelInspectionResetRequested;
     internal event EventHandler? ModelInspectionCloseRequested;
-    public BoardViewModel Board { get; }
-    public AudioPlaybackCoordinator AudioPlayback { get; }
-    public string StatusText { get; set; }
 
     public void ImportAudioFiles(AudioBoardRole? forcedRole = null)
     {

@@ -696,29 +696,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// Snapshot of each source taken before any await, so later edits to an item do not change what
-    /// is joined or where the result is placed.
-    /// </summary>
-    private sealed class RasterJoinSourceState
-    {
-        public ImageItemViewModel Item { get; init; } = null!;
-        public string Path { get; init; } = string.Empty;
-        public Guid? ParentId { get; init; }
-        public Guid? FolderId { get; init; }
-        public int Z { get; init; }
-        public RasterDocumentViewModel? Document { get; init; }
-        public static RasterJoinSourceState Capture(ImageItemViewModel item) => new()
-        {
-            Item = item,
-            Path = item.StoredFilePath,
-            ParentId = item.ParentId,
-            FolderId = item.FolderId,
-            Z = item.Z,
-            Document = item.RasterDocument
-        };
-    }
-
-    /// <summary>
     /// Built lazily on first use.
     /// </summary>
     private EditorMenuCoordinator EditorMenus => _editorMenuCoordinator ??= new(this);

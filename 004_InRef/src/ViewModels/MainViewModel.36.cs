@@ -15,12 +15,6 @@ using System.Linq.Expressions;
 using System.Runtime.ExceptionServices;
 using InRef.Collaboration.Application;
 using InRef.Collaboration.Infrastructure;
-using AccountSessionCoordinator = InRef.Collaboration.Application.ServerAccountSessionCoordinator;
-using AccountAuthenticationState = InRef.Collaboration.Application.AccountAuthenticationState;
-using AccountAuthenticationStateMachine = InRef.Collaboration.Application.AccountAuthenticationStateMachine;
-using AccountAuthenticationTransition = InRef.Collaboration.Application.AccountAuthenticationTransition;
-using AccountAuthenticationEvent = InRef.Collaboration.Application.AccountAuthenticationEvent;
-using AccountServerCatalogUpdate = InRef.Collaboration.Application.AccountServerCatalogUpdate;
 
 namespace InRef.ViewModels
 {

@@ -22,7 +22,6 @@ using InRef.Models;
 using InRef.Services;
 using InRef.Services.Package;
 using InRef.Models.Assets;
-using PreviewValidationCode = InRef.Services.BoardDocumentHierarchyIssueCode;
 using InRef.Windows;
 using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;

@@ -26,58 +26,6 @@ namespace InRef.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
-    private readonly FileChangeWatcher _watcher;
-    private readonly InRefImageImportService _packedImageImportService = new();
-    public bool HasOpenBoards => Tabs.Count > 0;
-
-    public BoardTabViewModel? ActiveBoardTab
-    {
-        get;
-        set
-        {
-            // The outgoing tab's UI state is read before SetProperty replaces the field; reading
-            // it afterwards would capture the incoming tab instead. Re-assigning the same tab
-            // skips the capture.
-            var currentActiveTab = field;
-            if (!ReferenceEquals(currentActiveTab, value))
-            {
-                CaptureActiveTabUiState(currentActiveTab);
-            }
-
-            // When the value is unchanged, nothing below runs: no restore, no workspace save and
-            // no command refresh.
-            if (!SetProperty(ref field, value))
-            {
-                return;
-            }
-
-            if (field is not null)
-            {
-                RestoreActiveTabUiState(field);
-            }
-
-            // The workspace state is saved only once the active board is ready, so tab switches
-            // during startup are not written out.
-            if (_activeBoardReady)
-            {
-                SaveWorkspaceState();
-            }
-
-            RefreshBoardDependentCommands();
-            RefreshSketchState();
-            RefreshCanvasState();
-            RaiseDetailsInspectorBindings();
-        }
-    }
-
-    public BoardViewModel? Board => ActiveBoardTab?.Board;
-
-    public string StatusText
-    {
-        get;
-        set => SetProperty(ref field, value);
-    }
-
     /// <summary>
     /// Empty or whitespace paths become an empty string. Package media sources are returned
     /// unchanged because they are not file paths. If resolution throws, the stored text is kept as

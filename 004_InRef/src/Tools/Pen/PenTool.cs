@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using InRef.Services;
 
-namespace InRef.Tools.Pen;
+namespace InRef.Tools;
 
 /// <summary>
 /// A thin adapter that forwards every event to the canvas's own pen handling; the returned bools

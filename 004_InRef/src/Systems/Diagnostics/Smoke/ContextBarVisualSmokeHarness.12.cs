@@ -38,15 +38,4 @@ public static partial class ContextBarVisualSmokeHarness
     private sealed record NonActionBarPopupScaleGeometry(double UiScale, double HorizontalGapPx, double TopDeltaPx);
 
     private sealed record RenderedFrame(string Id, BitmapSource Bitmap, int Width, int Height, string FileName);
-
-    private sealed partial record GroupResponsiveGeometry(
-        double UiScale,
-        string WindowSize,
-        double WindowWidth,
-        double ViewportWidth,
-        double AvailableWidth,
-        double ChromeWidth,
-        double IntrinsicWidth,
-        int PrimaryRows,
-        int ExpandedRows);
 }
