@@ -50,7 +50,6 @@ using WpfQuaternion = System.Windows.Media.Media3D.Quaternion;
 using WpfRotateTransform3D = System.Windows.Media.Media3D.RotateTransform3D;
 using WpfSize = System.Windows.Size;
 using WpfMatrix3D = System.Windows.Media.Media3D.Matrix3D;
-using WpfMatrixConverter = System.Windows.MatrixConverter;
 using WpfVectorConverter = System.Windows.VectorConverter;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfVector = System.Windows.Vector;

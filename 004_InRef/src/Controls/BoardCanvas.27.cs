@@ -16,7 +16,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using InRef.Models;
 using InRef.Services;
-using static InRef.Services.ScreenEffects;
 using InRef.ViewModels;
 
 namespace InRef.Controls;
