@@ -14,11 +14,8 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using InRef.App.AppState;
 using InRef.Models;
 using InRef.Services;
-using InRef.Services.ModelPreview;
-using static InRef.Services.ScreenEffects;
 using InRef.ViewModels;
 
 namespace InRef.Controls;
@@ -121,20 +118,6 @@ public sealed partial class BoardCanvas : FrameworkElement
         double Rotation,
         bool RoundedCorners,
         Geometry Clip);
-
-    public readonly partial record struct OverviewPresentationSnapshot(
-        bool UsesCellOverview,
-        int VisibleMediaCount,
-        int ConfirmedReadyVisibleMediaCount,
-        int UnconfirmedVisibleMediaCount,
-        int VisibleCellCount,
-        int FinalVisibleCellCount,
-        int PartialVisibleCellCount,
-        int EmptyVisibleCellCount,
-        int DirtyVisibleCellCount,
-        int PendingCompositionCount,
-        int RetainedCellCount,
-        int ComposedReadyMediaFragments);
 
     private sealed class CellOverviewEntry
     {
