@@ -11,5 +11,6 @@ public enum AccountTier
     Basic,
     Pro,
     Studio,
-    Dev
+    Dev,
+    Enterprise
 }
