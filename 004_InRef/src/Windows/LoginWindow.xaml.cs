@@ -37,7 +37,7 @@ public partial class LoginWindow : Window
 
       // In Free mode there is no account service. The primary button then just closes the dialog
       // with success, and ErrorText is reused as an informational notice.
-      if (AuthServiceRegistry.Mode == AuthServiceMode.Free)
+      if (AuthServiceRegistry.Mode == AuthServiceMode.SignedOutFree)
       {
          SignInButton.Content = "Continue without account";
          ErrorText.Text = "Account services are not configured. Local boards remain available in Free mode.";
@@ -350,7 +350,7 @@ public partial class LoginWindow : Window
    /// </summary>
    private void Submit()
    {
-      if (AuthServiceRegistry.Mode == AuthServiceMode.Free)
+      if (AuthServiceRegistry.Mode == AuthServiceMode.SignedOutFree)
       {
          _passwordField.Clear();
          DialogResult = true;

@@ -30,7 +30,7 @@ public static class AuthServiceRegistry
     public static bool UsesBearerIdentity =>
         Mode is AuthServiceMode.AccountServer or AuthServiceMode.ExternalIdentity;
     public static bool UsesDevelopmentStubs => Mode == AuthServiceMode.DevelopmentStub;
-    public static bool IsAuthenticationConfigured => Mode != AuthServiceMode.None;
+    public static bool IsAuthenticationConfigured => Mode != AuthServiceMode.SignedOutFree;
 
     public static void InitializeDefaults()
     {
@@ -116,7 +116,7 @@ public static class AuthServiceRegistry
         Mode = authService is DevelopmentStubAuthService && licensingService is DevelopmentStubLicensingService
             ? AuthServiceMode.DevelopmentStub
             : authService is SignedOutFreeAuthService && licensingService is SignedOutFreeLicensingService
-                ? AuthServiceMode.None
+                ? AuthServiceMode.SignedOutFree
                 : authService is AccountServerAuthService && licensingService is AccountServerLicensingService
                     ? AuthServiceMode.AccountServer
                     : AuthServiceMode.ExternalIdentity;
@@ -336,7 +336,7 @@ internal sealed class AccountServerAuthService : IAuthService
     private readonly string _credentialTarget;
 
     public AccountServerAuthService(AccountServerHttpClient client)
-        : this(client, new WindowsCredentialStore())
+        : this(client, new WindowsCredentialSecretStore())
     {
     }
 

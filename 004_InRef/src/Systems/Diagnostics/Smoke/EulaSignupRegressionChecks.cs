@@ -356,8 +356,8 @@ public static class EulaSignupRegressionChecks
                 if (Unavailable) return new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
                 // Same text and version with a replaced 64-character hex hash, so only hash
                 // verification can catch the mismatch.
-                var document = BadHash ? Document() with { Sha256 = new string('a', 64) } : Document();
-                return Json(document);
+                var eula = BadHash ? Document() with { Sha256 = new string('a', 64) } : Document();
+                return Json(eula);
             }
             // Any route other than the two known ones fails the run, so unexpected client calls
             // are not silently answered.
@@ -395,7 +395,7 @@ public static class EulaSignupRegressionChecks
                 accessExpiresAt = DateTimeOffset.UtcNow.AddMinutes(10),
                 refreshExpiresAt = DateTimeOffset.UtcNow.AddDays(1),
                 user = new { id = "fixture-user", email = "alpha@example.invalid", displayName = "Alpha Tester" },
-                organization = new { id = "fixture-account", role = "Basic" }
+                account = new { id = "fixture-account", role = "Basic" }
             });
         }
 
