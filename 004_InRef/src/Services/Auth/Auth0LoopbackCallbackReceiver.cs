@@ -102,8 +102,6 @@ internal static class Auth0LoopbackCallbackReceiver
         var head = await ReadHeadAsync(stream, cancellationToken).ConfigureAwait(false);
         var lines = head.Split("\r\n");
         var requestLine = lines[0];
-        if (requestLine.Length > MaxRequestLineLength)
-            throw new InvalidDataException("The callback request line is too long.");
         // The head ends with "\r\n\r\n", so the split leaves two empty entries after the headers.
         if (lines.Length - 3 > MaxHeaderCount)
             throw new InvalidDataException("The callback request has too many headers.");
