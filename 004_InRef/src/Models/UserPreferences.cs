@@ -14,8 +14,10 @@ public sealed class UserPreferences
     public const double MinParentingBreakThresholdPx = 8d;
     public const double MaxParentingBreakThresholdPx = 160d;
 
+    public const string DefaultThemeId = BuiltInThemeIds.Default;
+
     [JsonPropertyName("themeId")]
-    public string ThemeId { get; set; } = "charcoal-arc";
+    public string ThemeId { get; set; } = DefaultThemeId;
 
     [JsonPropertyName("boardBackgroundMode")]
     public string BoardBackgroundMode { get; set; } = "Theme";

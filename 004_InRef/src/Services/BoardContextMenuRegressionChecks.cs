@@ -76,7 +76,7 @@ public static class BoardContextMenuRegressionChecks
             if (application is not null) application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // Run at 100% without saving the preference; the previous scale is
             // restored after the visual shell closes.
-            UiScaleService.Instance.SetUiScale(1, save: false);
+            UiScaleService.Instance.SetUiScale(1, persist: false);
 
             // The codeModeRouted flag and the fixed 1440x900 size give a repeatable shell for
             // visual comparison.
@@ -131,7 +131,7 @@ public static class BoardContextMenuRegressionChecks
             // Doubles are compared with a small tolerance, and the scale is only reset when it has
             // actually moved.
             if (Math.Abs(UiScaleService.Instance.UiScale - previousScale) > 0.0001)
-                UiScaleService.Instance.SetUiScale(previousScale, save: false);
+                UiScaleService.Instance.SetUiScale(previousScale, persist: false);
             if (application is not null && previousShutdownMode.HasValue)
                 application.ShutdownMode = previousShutdownMode.Value;
         }

@@ -3,10 +3,18 @@ namespace InRef.Theming;
 /// <summary>
 /// Describes one editable theme token; DefaultValue is kept as text whatever its Kind.
 /// </summary>
-public sealed record ThemeTokenDefinition(
-    string Key,
-    string DisplayName,
-    string Group,
-    string Description,
-    ThemeTokenKind Kind,
-    string DefaultValue);
+public sealed class ThemeTokenDefinition(
+    string key,
+    string displayName,
+    string category,
+    string description,
+    ThemeTokenKind kind,
+    string defaultValue)
+{
+    public string Key { get; } = key;
+    public string DisplayName { get; } = displayName;
+    public string Category { get; } = category;
+    public string Description { get; } = description;
+    public ThemeTokenKind Kind { get; } = kind;
+    public string DefaultValue { get; } = defaultValue;
+}

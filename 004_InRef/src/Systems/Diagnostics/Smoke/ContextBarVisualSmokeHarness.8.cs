@@ -59,7 +59,7 @@ public static partial class ContextBarVisualSmokeHarness
                     // Changing the scale only queues layout work. Waiting for the dispatcher and
                     // then running layout makes the Actual sizes below reflect the new scale
                     // rather than the previous one.
-                    InRef.Services.UiScaleService.Instance.SetUiScale(scale, triggerPreview: false);
+                    InRef.Services.UiScaleService.Instance.SetUiScale(scale, persist: false);
                     WaitForDispatcherIdle(window.Dispatcher);
                     Layout(root);
 
@@ -179,7 +179,7 @@ public static partial class ContextBarVisualSmokeHarness
             // have moved the window.
             window.Left = savedLeft;
             window.Top = savedTop;
-            InRef.Services.UiScaleService.Instance.SetUiScale(savedUiScale, triggerPreview: false);
+            InRef.Services.UiScaleService.Instance.SetUiScale(savedUiScale, persist: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
         }

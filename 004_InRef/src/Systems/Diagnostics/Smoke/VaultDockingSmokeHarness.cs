@@ -59,7 +59,7 @@ public static class VaultDockingSmokeHarness
             // Every width range in AssertDockedChrome assumes 1.0 scale unless a step sets another
             // scale on purpose. The false flag keeps the change from being treated as a user
             // choice.
-            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, markUserSet: false);
+            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, persist: false);
             // The window opens without a default canvas, so the Vault starts with no restored
             // state. Its fixed 1600x900 size is the base for the default dock-width range of 500
             // to 661 DIP.
@@ -366,13 +366,13 @@ public static class VaultDockingSmokeHarness
             // report.
             double noSidebarWidth = window.VaultDockHost.ActualWidth;
 
-            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.25, markUserSet: false);
+            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.25, persist: false);
             WaitForDispatcherIdle(window.Dispatcher);
             window.UpdateLayout();
             AssertDockedChrome(window, expectedColumn: 0);
             SavePng(window, Path.Combine(outputDirectory, "vault-docked-left-125.png"));
 
-            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, markUserSet: false);
+            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, persist: false);
             // At 980 DIP the dock must shrink into its compact range of 350 to 430 DIP.
             window.Width = 980;
             WaitForDispatcherIdle(window.Dispatcher);
@@ -548,7 +548,7 @@ public static class VaultDockingSmokeHarness
             // At 2.0 scale the compact window leaves very little space. The dock drops to 100 to
             // 130 DIP and the board to 90 DIP, which also triggers the narrow fallback for content
             // under 220 DIP in AssertDockedChrome.
-            global::InRef.Services.UiScaleService.Instance.SetUiScale(2.0, markUserSet: false);
+            global::InRef.Services.UiScaleService.Instance.SetUiScale(2.0, persist: false);
             WaitForDispatcherIdle(window.Dispatcher);
             window.UpdateLayout();
             AssertDockedChrome(
@@ -566,7 +566,7 @@ public static class VaultDockingSmokeHarness
 
             // The scale is reset and the fixture removed before the window widens, so the
             // full-width check that follows uses the default ranges.
-            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, markUserSet: false);
+            global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, persist: false);
             viewModel.Board.Remove(fixtureImage, mutate: false);
             WaitForDispatcherIdle(window.Dispatcher);
             window.UpdateLayout();
@@ -704,7 +704,7 @@ public static class VaultDockingSmokeHarness
         {
             // Runs even on failure, so the user's scale returns before the window closes. The
             // preference sandbox is disposed after this block.
-            global::InRef.Services.UiScaleService.Instance.SetUiScale(originalUiScale, markUserSet: false);
+            global::InRef.Services.UiScaleService.Instance.SetUiScale(originalUiScale, persist: false);
             if (window?.IsVisible == true)
             {
                 window.Close();
