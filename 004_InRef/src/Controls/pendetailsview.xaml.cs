@@ -34,6 +34,6 @@ public partial class PenDetailsView : UserControl
         e.Handled = true;
         // The current pen colour is offered to the saved-swatch menu; the three nulls leave the
         // optional arguments unset.
-        ColorPickerService.ShowSavedSwatchContextMenu(element, viewModel.ColorArgb, null, null, null);
+        ColorPickerService.ShowSavedSwatchContextMenu(element, viewModel.ColorArgb);
     }
 }

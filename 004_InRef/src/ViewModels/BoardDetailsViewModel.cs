@@ -1145,7 +1145,7 @@ public sealed class BoardDetailsViewModel : ObservableObject
 
 		// The picker works in WPF Color, so the stored packed value is unpacked here and repacked
 		// below; for example 0x80FF0000 becomes A=128, R=255, G=0, B=0.
-		var picked = ColorPickerService.PickColor(GetDialogOwner(), ToColor(currentArgb), allowAlpha: true, title: title, boardSettings: Board);
+		var picked = ColorPickerService.PickColor(GetDialogOwner(), ToColor(currentArgb), allowAlpha: true, title: title, board: Board);
 		if (!picked.HasValue)
 			return;
 

@@ -141,7 +141,7 @@ namespace InRef.ViewModels
                     SelectedColor,
                     title: "Edit Sampled Colour",
                     board: _owner.Board,
-                    preview: ApplySelectedColor,
+                    previewChanged: ApplySelectedColor,
                     placementTarget: placementTarget);
                 // Cancelling the dialog returns without setting the final status; any colour
                 // already applied through the preview callback is not undone here.

@@ -250,10 +250,10 @@ public sealed class RasterBrushOptionsBarContext : ObservableObject, IDisposable
             Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb),
             title: "Pick Brush Colour",
             board: _owner.Board,
-            previewColor: color => _owner.RasterBrushColorArgb = ToArgb(color),
+            previewChanged: color => _owner.RasterBrushColorArgb = ToArgb(color),
             placementTarget: placementTarget,
-            onGradientColorsPicked: gradient => pickedGradient = gradient?.ToList(),
-            currentGradientColors: _owner.RasterBrushGradientArgb);
+            gradientPicked: gradient => pickedGradient = gradient?.ToList(),
+            initialGradientArgb: _owner.RasterBrushGradientArgb);
         // A gradient needs at least two stops; when one is picked it takes the place of the single
         // colour, and the picked colour is ignored.
         if (pickedGradient is { Count: >= 2 })
