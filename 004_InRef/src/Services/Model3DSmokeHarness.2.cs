@@ -15,7 +15,7 @@ using PixelFormat = System.Windows.Media.PixelFormat;
 using SharpDX.Direct3D11;
 using Vector3 = System.Windows.Media.Media3D.Vector3D;
 using Vector3Numerics = System.Numerics.Vector3;
-using SharpDXMeshTopology = SharpDX.Direct3D11.PrimitiveTopology;
+using SharpDXMeshTopology = SharpDX.Direct3D.PrimitiveTopology;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using InRef.Controls;
