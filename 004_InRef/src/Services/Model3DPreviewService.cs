@@ -179,11 +179,19 @@ public sealed class Model3DPreviewService
 
         if (mode == Model3DRenderMode.Lit && (preparedMaterial is not null || material?.HasAnyMap == true))
         {
-            using var scene = Model3DPbrMaterialPipeline.CreateScene(model, material ?? new ModelMaterialSettings(),
-                yaw, pitch, zoom, threePointLighting, orbitLightAngleDegrees, preparedMaterial: preparedMaterial);
-            var captured = Model3DPbrMaterialPipeline.CaptureTransparentPreview(scene, pixelWidth, pixelHeight);
-            // Without a GPU renderer the capture comes back empty; the WPF renderer then draws the preview.
-            if (HasVisiblePixel(captured)) return captured;
+            // Without a GPU renderer (or its compiled shaders) the PBR capture fails or comes back
+            // empty; the WPF renderer then draws the preview.
+            try
+            {
+                using var scene = Model3DPbrMaterialPipeline.CreateScene(model, material ?? new ModelMaterialSettings(),
+                    yaw, pitch, zoom, threePointLighting, orbitLightAngleDegrees, preparedMaterial: preparedMaterial);
+                var captured = Model3DPbrMaterialPipeline.CaptureTransparentPreview(scene, pixelWidth, pixelHeight);
+                if (HasVisiblePixel(captured)) return captured;
+            }
+            catch (Exception exception) when (exception is IOException or InvalidOperationException or InvalidDataException)
+            {
+                AppLog.Warn("ModelPreview", "The PBR preview could not be rendered; using the WPF renderer.", exception);
+            }
         }
 
         Model3D shaded = mode switch

@@ -249,7 +249,7 @@ public static partial class Model3DSmokeHarness
                {
                    BaseColorPath = gray8,
                    RoughnessPath = rough,
-               }, 0, 0, 1, false, session: null))
+               }, 0, 0, 1, false))
         {
             // Every light except the key light is blacked out, and the key light shines straight
             // along -Z onto the +Z-facing quad. The centre pixel then measures pure direct
@@ -267,7 +267,7 @@ public static partial class Model3DSmokeHarness
                {
                    BaseColorPath = gray8,
                    RoughnessPath = lowRough,
-               }, 0, 0, 1, false, session: null))
+               }, 0, 0, 1, false))
         {
             scene.AmbientLight.Color = Colors.Black;
             scene.FillLight.Color = Colors.Black;
@@ -282,7 +282,7 @@ public static partial class Model3DSmokeHarness
                {
                    BaseColorPath = black,
                    RoughnessPath = rough,
-               }, 0, 0, 1, true, session: null))
+               }, 0, 0, 1, true))
         {
             // Here the ambient flag is true and all direct lights are black, so with a black base
             // colour any brightness comes from ambient alone.
@@ -298,7 +298,7 @@ public static partial class Model3DSmokeHarness
                {
                    BaseColorPath = dark,
                    RoughnessPath = rough,
-               }, 28, -18, 1, useSubstanceProbeAmbient: true, session: null))
+               }, 28, -18, 1, threePointLighting: true))
         {
             SavePng(Model3DPbrMaterialPipeline.CaptureTransparentPreview(
                 scene, UvCheckerTileWidth * 3 / 2, UvCheckerTileWidth), darkRock);
@@ -306,7 +306,7 @@ public static partial class Model3DSmokeHarness
         var neutral = Path.Combine(outputDirectory, "model-smoke-pbr-neutral.png");
         using (var scene = Model3DPbrMaterialPipeline.CreateScene(
                    CreateMaterialFreeProbeModel(sphere), new ModelMaterialSettings(),
-                   28, -18, 1, useSubstanceProbeAmbient: true, session: null))
+                   28, -18, 1, threePointLighting: true))
         {
             SavePng(Model3DPbrMaterialPipeline.CaptureTransparentPreview(
                 scene, UvCheckerTileWidth * 3 / 2, UvCheckerTileWidth), neutral);

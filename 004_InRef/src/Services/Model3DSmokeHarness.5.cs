@@ -299,14 +299,14 @@ public static partial class Model3DSmokeHarness
         using (var scene = Model3DPbrMaterialPipeline.CreateScene(
                    cylinderModel,
                    new ModelMaterialSettings(),
-                   yaw: 28,
-                   pitch: 62,
+                   yawDegrees: 28,
+                   pitchDegrees: 62,
                    zoom: 1.0,
-                   transparentBackground: true,
-                   selectionHighlight: 0,
-                   highSurfaceDetail: false,
-                   wireframeOverlay: false,
-                   uvCheckerPage: null))
+                   threePointLighting: true,
+                   orbitLightAngleDegrees: 0,
+                   wireframeOnly: false,
+                   materialShowcase: false,
+                   preparedMaterial: null))
         {
             // The lighting probe must be untextured, so shading differences come from normals
             // alone.
@@ -337,14 +337,14 @@ public static partial class Model3DSmokeHarness
         using (var legacyScene = Model3DPbrMaterialPipeline.CreateScene(
                    CreateLegacySharedCylinderModel(),
                    new ModelMaterialSettings(),
-                   yaw: 0,
-                   pitch: 0,
+                   yawDegrees: 0,
+                   pitchDegrees: 0,
                    zoom: 1.0,
-                   transparentBackground: true,
-                   selectionHighlight: 0,
-                   highSurfaceDetail: false,
-                   wireframeOverlay: false,
-                   uvCheckerPage: null))
+                   threePointLighting: true,
+                   orbitLightAngleDegrees: 0,
+                   wireframeOnly: false,
+                   materialShowcase: false,
+                   preparedMaterial: null))
         {
             legacyCapWallSplits = CountCapWallNormalSplits(
                 legacyScene, "legacy shared-vertex cylinder");
@@ -359,9 +359,9 @@ public static partial class Model3DSmokeHarness
             Path.GetDirectoryName(cylinderPath)!, BuiltInModelPrimitive.Cube + ".obj");
         using (var cubeScene = Model3DPbrMaterialPipeline.CreateScene(
                    service.LoadNormalizedModel(cubePath), new ModelMaterialSettings(),
-                   yaw: 0, pitch: 0, zoom: 1, transparentBackground: true,
-                   selectionHighlight: 0, highSurfaceDetail: false,
-                   wireframeOverlay: false, uvCheckerPage: null))
+                   yawDegrees: 0, pitchDegrees: 0, zoom: 1, threePointLighting: true,
+                   orbitLightAngleDegrees: 0, wireframeOnly: false,
+                   materialShowcase: false, preparedMaterial: null))
         {
             var cubeNormals = cubeScene.Meshes.SelectMany(mesh => mesh.Geometry switch
             {
@@ -402,10 +402,10 @@ public static partial class Model3DSmokeHarness
                            }
                        }
                    },
-                   new ModelMaterialSettings(), yaw: 0, pitch: 0, zoom: 1,
-                   transparentBackground: true, selectionHighlight: 0,
-                   highSurfaceDetail: false, wireframeOverlay: false,
-                   uvCheckerPage: null))
+                   new ModelMaterialSettings(), yawDegrees: 0, pitchDegrees: 0, zoom: 1,
+                   threePointLighting: true, orbitLightAngleDegrees: 0,
+                   wireframeOnly: false, materialShowcase: false,
+                   preparedMaterial: null))
         {
             var normals = authoredScene.Meshes.Single().Geometry
                 is HelixToolkit.SharpDX.MeshGeometry3D { Normals: { } values }

@@ -78,9 +78,9 @@ public static partial class Model3DSmokeHarness
 
         using var scene = Model3DPbrMaterialPipeline.CreateScene(
             new Model3DGroup { Children = { new GeometryModel3D { Geometry = new MeshGeometry3D { Positions = positions, TriangleIndices = indices } } } },
-            new ModelMaterialSettings(), yawDegrees: 0, pitchDegrees: 0, uniformScale: 1,
-            useSceneLighting: true, opacity: 0, showReconstructedRoomShell: false,
-            includeFloor: false, shellDefinition: null);
+            new ModelMaterialSettings(), yawDegrees: 0, pitchDegrees: 0, zoom: 1,
+            threePointLighting: true, orbitLightAngleDegrees: 0, wireframeOnly: false,
+            materialShowcase: false, preparedMaterial: null);
         // Counts vertices left at the origin. A single shared hub vertex means the smooth normals
         // merged across both edge-connected creases. If the result depended on face order, the hub
         // would be split into more than one vertex.
@@ -386,12 +386,12 @@ public static partial class Model3DSmokeHarness
             var material = new ModelMaterialSettings { EmissivePath = checkerTexturePath };
             using var scene = Model3DPbrMaterialPipeline.CreateScene(
                 source, material, yaw, pitch,
-                uniformScale: 1,
-                useSceneLighting: false,
-                opacity: 0,
-                showReconstructedRoomShell: false,
-                includeFloor: false,
-                shellDefinition: null);
+                zoom: 1,
+                threePointLighting: false,
+                orbitLightAngleDegrees: 0,
+                wireframeOnly: false,
+                materialShowcase: false,
+                preparedMaterial: null);
             // The only map is the emissive checker, so any other count means extra maps were bound
             // or the checker failed to load.
             if (scene.ActiveMapCount != 1)
