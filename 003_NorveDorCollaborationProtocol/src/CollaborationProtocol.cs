@@ -1,4 +1,4 @@
-namespace NorveDor.Collaboration.Protocol;
+namespace InRef.Collaboration.Protocol;
 
 public static class CollaborationProtocol
 {

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace NorveDor.Collaboration.Protocol;
+namespace InRef.Collaboration.Protocol;
 
 public static class CollaborationEntityKinds
 {

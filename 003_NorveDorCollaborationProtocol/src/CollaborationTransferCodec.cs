@@ -4,7 +4,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 
-namespace NorveDor.Collaboration.Protocol;
+namespace InRef.Collaboration.Protocol;
 
 /// <summary>
 /// PayloadLength and PayloadSha256 describe the bytes before encoding, which Decode checks after

@@ -1,4 +1,4 @@
-namespace NorveDor.Collaboration.Protocol;
+namespace InRef.Collaboration.Protocol;
 
 /// <summary>
 /// Sent after all chunks of a submitted operation to ask the server to assemble and apply it.

@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 using Microsoft.Extensions.Logging;
 
 /// <summary>Authoritative durable state and command pipeline for one live board.</summary>

@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace NorveDor.Collaboration.Server;

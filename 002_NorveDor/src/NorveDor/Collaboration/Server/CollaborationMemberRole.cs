@@ -1,4 +1,4 @@
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Server;
 

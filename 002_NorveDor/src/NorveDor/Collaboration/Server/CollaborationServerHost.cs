@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Net.WebSockets;
 using System.Text.Json;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

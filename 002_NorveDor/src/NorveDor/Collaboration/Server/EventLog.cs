@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Server;
 

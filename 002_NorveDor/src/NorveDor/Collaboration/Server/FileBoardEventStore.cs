@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Server;
 

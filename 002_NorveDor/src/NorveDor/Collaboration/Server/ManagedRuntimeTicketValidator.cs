@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Server;
 

@@ -6,7 +6,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NorveDor.Collaboration.Protocol;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Infrastructure;
 
