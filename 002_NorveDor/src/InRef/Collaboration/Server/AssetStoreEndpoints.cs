@@ -1,4 +1,4 @@
-namespace InRef.Collaboration.Server;
+namespace NorveDor.Collaboration.Server;
 
 internal static class AssetStoreEndpoints
 {

@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
-namespace InRef.Collaboration.Server;
+namespace NorveDor.Collaboration.Server;
 
 internal sealed partial class BoardInviteTokenRegistry : IDisposable
 {
@@ -764,8 +764,8 @@ internal sealed partial class BoardInviteTokenRegistry : IDisposable
 
     private static bool IsRole(CollaborationMemberRole role) =>
         role is CollaborationMemberRole.Viewer
-            or CollaborationMemberRole.Contributor
-            or CollaborationMemberRole.Admin;
+            or CollaborationMemberRole.Editor
+            or CollaborationMemberRole.Owner;
 
     private static string RequiredString(
         JsonElement root, string name, int maximum, bool allowEmpty = false)

@@ -12,7 +12,7 @@ using InRef.Collaboration.Protocol;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Hosting.WindowsServices;
 
-namespace InRef.Collaboration.Server;
+namespace NorveDor.Collaboration.Server;
 
 internal sealed class BoardRoomRegistry : IHostedService
 {

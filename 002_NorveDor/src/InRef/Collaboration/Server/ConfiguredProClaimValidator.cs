@@ -1,15 +1,15 @@
 using System.Security.Cryptography;
 using System.Text;
 
-namespace InRef.Collaboration.Server;
+namespace NorveDor.Collaboration.Server;
 
 /// <param name="BoardId">Session target used for application-level authorization context.</param>
-/// <param name="Claim">Opaque proof presented by the paired InRef client.</param>
+/// <param name="ProClaim">Opaque proof presented by the paired InRef client.</param>
 /// <param name="ClientInstanceId">Pairing identifier; preferred source for Pro identity mapping.</param>
 /// <param name="DisplayName">Client-asserted local name; used for identity mapping only when no instance id is given.</param>
 public sealed record ProClaimValidationRequest(
     string BoardId,
-    string Claim,
+    string ProClaim,
     string ClientInstanceId,
     string DisplayName);
 
@@ -44,7 +44,7 @@ internal sealed class ConfiguredProClaimValidator(string configuredClaim) : IPro
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var suppliedHash = SHA256.HashData(Encoding.UTF8.GetBytes(request.Claim ?? string.Empty));
+        var suppliedHash = SHA256.HashData(Encoding.UTF8.GetBytes(request.ProClaim ?? string.Empty));
         if (_expectedHash.Length == 0 ||
             !CryptographicOperations.FixedTimeEquals(_expectedHash, suppliedHash))
         {

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
-namespace InRef.Collaboration.Server;
+namespace NorveDor.Collaboration.Server;
 
 /// <summary>
 /// Immutable index of deliberately public brush listings. The catalog is loaded entirely at startup, giving

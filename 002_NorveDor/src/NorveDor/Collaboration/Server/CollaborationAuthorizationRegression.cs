@@ -668,9 +668,9 @@ internal static partial class CollaborationAuthorizationRegression
         using var request = new HttpRequestMessage(
             HttpMethod.Put,
             $"/v1/boards/{BoardId}/blobs/{blobId}");
-        request.Headers.Add("X-NorveDor-Invite-Token", token);
-        request.Headers.Add("X-NorveDor-Pro-Claim", proClaim);
-        request.Headers.Add("X-NorveDor-Client-Id", clientInstanceId ?? "blob-" + suffix);
+        request.Headers.Add("X-InRef-Invite-Token", token);
+        request.Headers.Add("X-InRef-Pro-Claim", proClaim);
+        request.Headers.Add("X-InRef-Client-Id", clientInstanceId ?? "blob-" + suffix);
         request.Content = new ByteArrayContent(payload);
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
         using var response = await client.SendAsync(request);

@@ -183,7 +183,7 @@ internal static class CollaborationServerSetupCli
 
         // Each value is escaped so that characters such as '&' or '=' in the endpoint cannot split
         // the query.
-        return "norvedor://join?endpoint=" + Uri.EscapeDataString(endpoint.AbsoluteUri)
+        return "inref://join?endpoint=" + Uri.EscapeDataString(endpoint.AbsoluteUri)
             + "&board=" + Uri.EscapeDataString(configuration.BoardId)
             + "&token=" + Uri.EscapeDataString(configuration.InviteToken);
     }

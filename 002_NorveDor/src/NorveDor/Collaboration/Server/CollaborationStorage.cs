@@ -2,6 +2,7 @@ using System.Buffers;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Server;
 

@@ -48,11 +48,11 @@ internal static class DesktopReleaseEndpoints
                 SchemaVersion = 1,
                 Channel = "stable",
                 Platform = "win-x64",
-                release.Version,
+                LatestVersion = release.Version,
                 release.MinimumOnlineVersion,
                 PackageUrl = BuildPackageUrl(context, options.PublicEndpoint),
-                release.Sha256,
-                release.SizeBytes
+                PackageSha256 = release.Sha256,
+                PackageSizeBytes = release.SizeBytes
             });
     }
 

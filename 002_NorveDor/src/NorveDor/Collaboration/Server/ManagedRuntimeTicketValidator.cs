@@ -41,6 +41,30 @@ internal sealed class ManagedRuntimeTicketValidator
     /// </summary>
     private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
 
+    /// <summary>
+    /// Reads the signing key from managed-signing-key-v1.json ({"keyId","base64"}) in the managed
+    /// signing data directory.
+    /// </summary>
+    public ManagedRuntimeTicketValidator(
+        string signingDataPath,
+        IEnumerable<string> allowedOrigins,
+        bool allowLoopbackWithoutOrigin,
+        string issuer,
+        string audience)
+        : this(LoadSigningKey(signingDataPath), allowedOrigins, allowLoopbackWithoutOrigin, issuer, audience)
+    {
+    }
+
+    private ManagedRuntimeTicketValidator(
+        StoredSigningKey key,
+        IEnumerable<string> allowedOrigins,
+        bool allowLoopbackWithoutOrigin,
+        string issuer,
+        string audience)
+        : this(key.KeyId, key.KeyMaterial, allowedOrigins, allowLoopbackWithoutOrigin, issuer, audience)
+    {
+    }
+
     public ManagedRuntimeTicketValidator(
         string keyId,
         string keyMaterial,
@@ -263,18 +287,34 @@ internal sealed class ManagedRuntimeTicketValidator
                 message + " " + inner.GetType().Name,
                 StatusCodes.Status401Unauthorized);
 
-    private sealed record StoredSigningKey(string KeyId, string KeyMaterial);
+    private sealed record StoredSigningKey(
+        string KeyId,
+        [property: JsonPropertyName("base64")] string KeyMaterial);
+
+    private static StoredSigningKey LoadSigningKey(string signingDataPath)
+    {
+        try
+        {
+            var path = Path.Combine(Path.GetFullPath(signingDataPath), "managed-signing-key-v1.json");
+            return JsonSerializer.Deserialize<StoredSigningKey>(File.ReadAllBytes(path), new JsonSerializerOptions(JsonSerializerDefaults.Web))
+                ?? throw Invalid("The managed connection-ticket signing key is invalid.");
+        }
+        catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
+        {
+            throw Invalid("The managed connection-ticket signing key could not be read.", exception);
+        }
+    }
     private sealed record TicketHeader(
         [property: JsonPropertyName("alg")] string Algorithm,
         [property: JsonPropertyName("kid")] string KeyId,
         [property: JsonPropertyName("typ")] string Type);
 
     private sealed record ManagedTicketClaims(
-        string TicketId,
-        string SubjectId,
+        [property: JsonPropertyName("jti")] string TicketId,
+        [property: JsonPropertyName("sub")] string SubjectId,
         string BoardId,
         string Role,
-        bool IsPro,
+        [property: JsonPropertyName("writer")] bool IsPro,
         string ClientInstanceId,
         string RuntimeInstanceId,
         long WriterLeaseEpoch,
