@@ -28,7 +28,7 @@ internal interface IBlobStore
 {
     bool Exists(string sha256);
     long? GetLength(string sha256);
-    string GetPath(string sha256);
+    string? GetPath(string sha256);
     /// <summary>
     /// Stores a blob under its SHA-256 key, rejecting input above maximumBytes; authorizeCommit
     /// decides whether the write is kept.
