@@ -27,6 +27,10 @@ public sealed class HostJobTests
         var operation = (await editor.ReceiveTypeAsync(CollaborationProtocol.Operation)).GetProperty("operation");
         Assert.Equal(("op-1", 4.0), (operation.GetProperty("operationId").GetString(), operation.GetProperty("payload").GetProperty("x").GetDouble()));
         Assert.Equal(owner.Welcome.Self.ParticipantId, operation.GetProperty("actorParticipantId").GetString());
+
+        await editor.SendAsync(new ClientPresenceMessage { Sequence = 1, CursorWorldX = 5, Zoom = 2 });
+        var presence = await owner.ReceiveTypeAsync(CollaborationProtocol.Presence);
+        Assert.Equal((editor.Welcome.Self.ParticipantId, 5.0), (presence.GetProperty("participantId").GetString(), presence.GetProperty("cursorWorldX").GetDouble()));
     }
 
     [Fact]
