@@ -14,8 +14,9 @@ using Microsoft.Extensions.Hosting.WindowsServices;
 
 namespace NorveDor.Collaboration.Server;
 
-internal sealed class BoardRoomRegistry : IHostedService
+internal sealed class BoardRoomRegistry : IHostedLifecycleService
 {
+    private Task? _stop;
     private readonly IBoardEventStore _store;
     private readonly CollaborationServerOptions _options;
     private readonly ILoggerFactory _loggerFactory;
@@ -82,7 +83,27 @@ internal sealed class BoardRoomRegistry : IHostedService
         }
     }
 
-    public async Task StopAsync(CancellationToken cancellationToken)
+    public Task StartingAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StartedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    /// <summary>
+    /// Rooms stop (closing their sockets) when the host begins stopping, before the web server
+    /// waits for open WebSocket requests to end; the later StopAsync reuses that one stop.
+    /// </summary>
+    public Task StoppingAsync(CancellationToken cancellationToken) => StopAsync(cancellationToken);
+
+    public Task StoppedAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StopAsync(CancellationToken cancellationToken)
+    {
+        lock (_gate)
+        {
+            return _stop ??= StopRoomsAsync(cancellationToken);
+        }
+    }
+
+    private async Task StopRoomsAsync(CancellationToken cancellationToken)
     {
         List<Lazy<Task<BoardRoom>>> rooms;
         lock (_gate)
