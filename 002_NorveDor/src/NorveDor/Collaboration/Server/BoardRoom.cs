@@ -494,7 +494,7 @@ internal sealed partial class BoardRoom
     {
         _stopping = true;
         // The snapshot is written before clients are disposed and the writer is completed;
-        // commands queued after Stop stay unread, and their callers wait until cancelled.
+        // commands queued behind Stop are failed then, so their callers do not wait.
         await CheckpointAndCompactAsync().ConfigureAwait(false);
         foreach (var client in _clients.Values.ToArray())
         {
@@ -504,6 +504,7 @@ internal sealed partial class BoardRoom
         _clients.Clear();
         // Once the writer is completed, new EnqueueAsync calls fail at WriteAsync and do not wait.
         _commands.Writer.TryComplete();
+        while (_commands.Reader.TryRead(out var pending)) pending.Fail(new InvalidOperationException("The board room is stopping."));
         command.Completion.SetResult(true);
     }
 
