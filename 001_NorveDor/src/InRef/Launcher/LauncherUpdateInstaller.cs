@@ -97,7 +97,7 @@ internal sealed class LauncherUpdateInstaller : IDisposable
 
             LauncherInstallLayout.Activate(_installationRoot, release.LatestVersion);
             progress?.Report(new("Ready", release.PackageSizeBytes, release.PackageSizeBytes));
-            return new(release.LatestVersion, finalDirectory, existingExecutable, ActivationSucceeded: true);
+            return new(release.LatestVersion, finalDirectory, existingExecutable, Activated: true);
         }
 
         // A fresh suffix per attempt keeps concurrent or leftover attempts from colliding with
@@ -133,7 +133,7 @@ internal sealed class LauncherUpdateInstaller : IDisposable
                 release.LatestVersion,
                 finalDirectory,
                 Path.Combine(finalDirectory, "InRef.exe"),
-                ActivationSucceeded: true);
+                Activated: true);
         }
         finally
         {

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text.Json;
 
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 internal static partial class LauncherAccountServerProfile
 {
@@ -13,7 +13,7 @@ internal static partial class LauncherAccountServerProfile
     internal static string LocalConfigurationPath => Path.Combine(
         Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData),
-        "NorveDor",
+        "InRef",
         "account-server.json");
 
     internal static bool TryReadLoopbackOrigin(

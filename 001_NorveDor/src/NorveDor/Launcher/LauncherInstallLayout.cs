@@ -1,4 +1,4 @@
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -45,7 +45,7 @@ internal static class LauncherInstallLayout
                 return false;
             }
 
-            installation = new LauncherInstallation(version, releaseDirectory, executable, IsPortable: true);
+            installation = new LauncherInstallation(version, releaseDirectory, executable, Activated: true);
             return true;
         }
         catch
@@ -55,19 +55,19 @@ internal static class LauncherInstallLayout
     }
 
     /// <summary>
-    /// Falls back to NorveDor.exe directly under the base directory when no valid pointer resolves.
+    /// Falls back to InRef.exe directly under the base directory when no valid pointer resolves.
     /// </summary>
     internal static string ResolveExecutablePath(string baseDirectory)
         => TryResolveCurrent(baseDirectory, out var installation)
             ? installation.ExecutablePath
-            : Path.Combine(Path.GetFullPath(baseDirectory), "NorveDor.exe");
+            : Path.Combine(Path.GetFullPath(baseDirectory), "InRef.exe");
 
     internal static bool TryValidateReleaseDirectory(
         string directory,
         ProductVersion expectedVersion,
         out string executable)
     {
-        executable = Path.Combine(directory, "NorveDor.exe");
+        executable = Path.Combine(directory, "InRef.exe");
         var release = Path.Combine(directory, ReleaseFileName);
         if (!File.Exists(release) || !File.Exists(executable) || new FileInfo(release).Length is <= 0 or > MaximumPointerBytes)
         {

@@ -1,4 +1,4 @@
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 /// <summary>
 /// Result of comparing the installed version with the latest published release, plus the optional

@@ -1,4 +1,4 @@
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 using System.Net;
 using System.Net.Http.Headers;

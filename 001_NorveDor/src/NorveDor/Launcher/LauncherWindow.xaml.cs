@@ -9,9 +9,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Controls;
-using NorveDor.UI;
+using InRef.UI;
 
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 public partial class LauncherWindow : Window
 {

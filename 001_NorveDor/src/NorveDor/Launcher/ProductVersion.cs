@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Reflection;
 
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 /// <summary>
 /// Version with semantic ordering; the numeric fields come from TryParse and are never negative.
