@@ -7,7 +7,7 @@ namespace InRef.Launcher;
 internal sealed record LauncherReleaseCheck(
     ProductVersion CurrentVersion,
     ProductVersion LatestVersion,
-    Uri DownloadPageUri,
+    Uri? DownloadPageUri,
     Uri? PackageUri = null,
     string? PackageSha256 = null,
     long PackageSizeBytes = 0,
