@@ -1,4 +1,4 @@
-namespace NorveDor.Launcher;
+namespace InRef.Launcher;
 
 /// <summary>
 /// Result of comparing the installed version with the latest published release, plus the optional
@@ -7,7 +7,7 @@ namespace NorveDor.Launcher;
 internal sealed record LauncherReleaseCheck(
     ProductVersion CurrentVersion,
     ProductVersion LatestVersion,
-    Uri DownloadPageUri,
+    Uri? DownloadPageUri,
     Uri? PackageUri = null,
     string? PackageSha256 = null,
     long PackageSizeBytes = 0,
