@@ -245,7 +245,7 @@ public sealed class CollaborationClientTransport
             // Cancelling stops the receive loop's pending ReceiveAsync; the close handshake below
             // is then driven from here.
             _connectionCancellation?.Cancel();
-            ChangeState(CollaborationTransportState.Disconnecting);
+            ChangeState(CollaborationTransportState.Closing);
         }
         finally
         {
@@ -367,9 +367,9 @@ public sealed class CollaborationClientTransport
         {
             return new CollaborationBlobHeadResult(
                 Exists: false,
-                ContentLength: null,
+                Length: null,
                 ContentType: null,
-                ETag: null);
+                EntityTag: null);
         }
 
         response.EnsureSuccessStatusCode();
@@ -562,7 +562,7 @@ public sealed class CollaborationClientTransport
     {
         ThrowIfDisposed();
         ClientWebSocket? socket = _socket;
-        // A socket that is still Connecting or already Disconnecting is refused, so messages are
+        // A socket that is still Connecting or already Closing is refused, so messages are
         // never sent before the hello or during a close.
         if (socket is null || State != CollaborationTransportState.Connected)
         {

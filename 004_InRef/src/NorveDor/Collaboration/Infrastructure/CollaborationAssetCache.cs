@@ -8,7 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using InRef.Collaboration.Protocol;
 
-namespace NorveDor.Collaboration.Infrastructure;
+namespace InRef.Collaboration.Infrastructure;
 
 /// <summary>
 /// Reads, validates, uploads, downloads, and locally materializes the self-contained asset
