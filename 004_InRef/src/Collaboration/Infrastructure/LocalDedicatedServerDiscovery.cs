@@ -209,6 +209,7 @@ public static class LocalDedicatedServerDiscovery
 
     private sealed class LocalDedicatedServerDescriptorDocument
     {
+        [System.Text.Json.Serialization.JsonPropertyName("schema")]
         public int SchemaVersion { get; set; }
 
         public string? DisplayName { get; set; }
@@ -221,6 +222,7 @@ public static class LocalDedicatedServerDiscovery
 
         public string? Invitation { get; set; }
 
+        [System.Text.Json.Serialization.JsonPropertyName("publishedAt")]
         public string? PublishedUtc { get; set; }
     }
 }
