@@ -49,6 +49,15 @@ public sealed class CollaborationSessionTests
     }
 
     [Fact]
+    public async Task HostStartFailsWithTheServersReasonWhenItRefusesToStart()
+    {
+        var root = Directory.CreateTempSubdirectory("inref-collab-").FullName;
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            CollaborationHostProcess.StartAsync("board_refused", "short", Claim, root).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains("invite token", error.Message);
+    }
+
+    [Fact]
     public void InviteLinkRejectsMalformedForms()
     {
         const string tail = "&board=board&token=0123456789abcdef";
