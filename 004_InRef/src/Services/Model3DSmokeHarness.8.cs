@@ -4,27 +4,15 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
-using HelixToolkit.Maths;
 using InRef.Models;
 using InRef.ViewModels;
 using InRef.Controls;
-using InRef.Views;
 using Point = System.Windows.Point;
 
 namespace InRef.Services;
 
 public static partial class Model3DSmokeHarness
 {
-	private readonly partial record struct PbrMaterialResponseProbe(
-		int DiffuseCenterLuminance,
-		int LowRoughnessCenterLuminance,
-		int BlackAmbientCenterLuminance,
-		int DarkRockMedianLuminance,
-		int DarkRockHighlightPixels,
-		int DarkRockMedianRed,
-		int DarkRockMedianGreen,
-		int DarkRockMedianBlue,
-		int NeutralMedianLuminance);
 	/// <summary>
 	/// RepeatRms and MaximumDelta only mean something next to ComparedChannels.
 	/// </summary>
@@ -65,6 +53,4 @@ public static partial class Model3DSmokeHarness
 		System.Numerics.Vector2 First,
 		System.Numerics.Vector2 Second,
 		System.Numerics.Vector2 Third);
-
-	private readonly partial record struct UvCheckerSample(int VisiblePixels, int RedPixels, int BluePixels);
 }

@@ -7,25 +7,14 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using InRef.Models;
-using InRef.Models.BoardDocument;
-using InRef.Models.Selection;
+using static InRef.Models.BoardDocument;
 using InRef.Foundation;
 using InRef.Services;
 using System.Security.Cryptography;
 using System.Linq.Expressions;
 using System.Runtime.ExceptionServices;
-using HelixToolkit.Wpf.SharpDX;
 using InRef.Collaboration.Application;
-using InRef.Collaboration.Domain;
-using InRef.Collaboration.Discovery;
 using InRef.Collaboration.Infrastructure;
-using InRef.Collaboration.Transport;
-using AccountSessionCoordinator = InRef.Collaboration.Application.ServerAccountSessionCoordinator;
-using AccountAuthenticationState = InRef.Collaboration.Application.AccountAuthenticationState;
-using AccountAuthenticationStateMachine = InRef.Collaboration.Application.AccountAuthenticationStateMachine;
-using AccountAuthenticationTransition = InRef.Collaboration.Application.AccountAuthenticationTransition;
-using AccountAuthenticationEvent = InRef.Collaboration.Application.AccountAuthenticationEvent;
-using AccountServerCatalogUpdate = InRef.Collaboration.Application.AccountServerCatalogUpdate;
 
 namespace InRef.ViewModels
 {

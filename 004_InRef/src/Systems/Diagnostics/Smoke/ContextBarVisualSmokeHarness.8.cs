@@ -2,10 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using InRef.Runtimes.Rendering.Application;
-using InRef.Runtimes.Rendering.Domain;
-using HelixToolkit.Wpf.SharpDX;
-using InRef.UI.Icons;
 using InRef.ViewModels;
 using System.Windows;
 using System.Windows.Media.Imaging;
@@ -59,7 +55,7 @@ public static partial class ContextBarVisualSmokeHarness
                     // Changing the scale only queues layout work. Waiting for the dispatcher and
                     // then running layout makes the Actual sizes below reflect the new scale
                     // rather than the previous one.
-                    InRef.Services.UiScaleService.Instance.SetUiScale(scale, triggerPreview: false);
+                    InRef.Services.UiScaleService.Instance.SetUiScale(scale, persist: false);
                     WaitForDispatcherIdle(window.Dispatcher);
                     Layout(root);
 
@@ -179,7 +175,7 @@ public static partial class ContextBarVisualSmokeHarness
             // have moved the window.
             window.Left = savedLeft;
             window.Top = savedTop;
-            InRef.Services.UiScaleService.Instance.SetUiScale(savedUiScale, triggerPreview: false);
+            InRef.Services.UiScaleService.Instance.SetUiScale(savedUiScale, persist: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
         }
