@@ -123,7 +123,7 @@ internal static class InRefPackageReadLimits
         long length,
         long maximumLength,
         string sectionName,
-        bool allowEmpty = false)
+        bool requireNonEmpty = true)
     {
         if (streamLength < 0)
         {
@@ -134,7 +134,7 @@ internal static class InRefPackageReadLimits
         {
             throw new InvalidDataException($"The {sectionName} section begins before the package header ends.");
         }
-        if (length < 0 || (!allowEmpty && length == 0))
+        if (length < 0 || (requireNonEmpty && length == 0))
         {
             throw new InvalidDataException($"The {sectionName} section length is invalid.");
         }

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using InRef.Collaboration.Protocol;
 using InRef.Models;
 using InRef.Models.Assets;
 

@@ -525,8 +525,8 @@ internal static class InRefPackageWriter
                 throw new InvalidOperationException("A password is required to write an encrypted package.");
 
             var header = InRefPackageKeyService.CreateHeader(options.Password);
-            var key = InRefPackageKeyService.DeriveEncryptionKey(header, options.Password);
-            return new PackageProtectionSettings(true, header, key, options.Password);
+            var newKey = InRefPackageKeyService.DeriveEncryptionKey(header, options.Password);
+            return new PackageProtectionSettings(true, header, newKey, options.Password);
         }
 
         if (options.EncryptPackage == false)
