@@ -142,11 +142,11 @@ internal static class OutlinerBatchRenameRegressionChecks
         item.Name = "Rear Wheel";
         // A plan whose source name has changed since preview must be rejected as a whole,
         // reporting zero changes and leaving the name alone.
-        Require(!board.TryApplyBatchRenamePlan(preview, selectionOnly: true, out var staleApplied) && staleApplied == 0
+        Require(!board.TryApplyBatchRenamePlan(preview, ensureUniqueNames: true, out var staleApplied) && staleApplied == 0
             && item.Name == "Rear Wheel",
             "Batch Rename applied a preview after its source name changed.");
         var refreshed = board.PreviewBatchRenameOutlinerItems([item], options);
-        Require(board.TryApplyBatchRenamePlan(refreshed, selectionOnly: true, out var applied) && applied == 1
+        Require(board.TryApplyBatchRenamePlan(refreshed, ensureUniqueNames: true, out var applied) && applied == 1
             && item.Name == "Rear_Wheel",
             "Batch Rename did not apply the accepted refreshed preview.");
     }

@@ -35,7 +35,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // A cancelled dialog or an empty selection ends quietly without a status message.
         if (!dialog.ShowDialog().GetValueOrDefault() || dialog.FileNames.Length == 0) return;
         string[] paths = dialog.FileNames.Where(IsSupportedAudioPath).ToArray();
-        if (paths.Length == 0) { ShowTransientStatus("No supported audio files were selected.", 2400, error: true); return; }
+        if (paths.Length == 0) { ShowTransientStatus("No supported audio files were selected.", 2400, isError: true); return; }
         // The capacity check uses the filtered count, so unsupported files do not count against
         // the limit.
         if (!EnsureCanCreateBoardItems(paths.Length, "import audio")) { return; }
@@ -51,7 +51,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         string message = imported > 0
             ? failures.Count == 0 ? $"Imported {imported} audio clip(s)." : $"Imported {imported} audio clip(s); {failures.Count} failed."
             : failures.Count > 0 ? "Audio import failed: " + failures[0] : "No audio clips were imported.";
-        StatusText = message; ShowTransientStatus(message, failures.Count > 0 ? 3600 : 2400, error: failures.Count > 0);
+        StatusText = message; ShowTransientStatus(message, failures.Count > 0 ? 3600 : 2400, isError: failures.Count > 0);
     }
 
     public ImageItemViewModel AddAudio(string path, Point dropWorld, AudioBoardRole? forcedRole = null)
@@ -86,7 +86,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (item == null || item.Kind != ImageItemViewModel.BoardObjectKind.Audio) return false;
         if (!TryResolveAudioPlaybackPath(item, out string playbackPath))
         {
-            if (announce) ShowTransientStatus("Could not open audio: " + item.AudioDisplayLabel, 2600, error: true);
+            if (announce) ShowTransientStatus("Could not open audio: " + item.AudioDisplayLabel, 2600, isError: true);
             return false;
         }
         // Read before toggling, because Toggle changes the playing state and the status text must
@@ -435,7 +435,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             AppLog.Warn("ModelPrimitive", "Could not prepare built-in " + displayName + " for placement.", ex);
             if (ReferenceEquals(BoardItemPlacementController.Pending?.ModelPlacement, payload))
-                ShowTransientStatus("Could not add " + displayName + ": " + ex.Message, 3600, error: true);
+                ShowTransientStatus("Could not add " + displayName + ": " + ex.Message, 3600, isError: true);
             return false;
         }
         finally

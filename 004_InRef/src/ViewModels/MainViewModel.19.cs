@@ -208,7 +208,7 @@ namespace InRef.ViewModels
             }
 
             ActiveModelItem = item;
-            ShowTransientStatus("Inspecting 3D model: " + item.ModelDisplayLabel, 1400, announce: false);
+            ShowTransientStatus("Inspecting 3D model: " + item.ModelDisplayLabel, 1400);
             return true;
         }
 
@@ -219,7 +219,7 @@ namespace InRef.ViewModels
             var label = ActiveModelItem.ModelDisplayLabel;
             ActiveModelItem = null;
             if (announce)
-                ShowTransientStatus("Closed 3D inspection: " + label, 1200, announce: false);
+                ShowTransientStatus("Closed 3D inspection: " + label, 1200);
         }
 
         public bool IsModelInspectorOpenFor(ImageItemViewModel item)
@@ -521,7 +521,7 @@ namespace InRef.ViewModels
                 ? VideoPlayback.PositionSeconds
                 : (item.VideoLastPlaybackPositionSeconds ?? 0d);
             var marker = item.AddVideoTimestamp(seconds);
-            ShowTransientStatus("Added timestamp " + marker.DisplayLabel, 1200, announce: false);
+            ShowTransientStatus("Added timestamp " + marker.DisplayLabel, 1200);
             return marker;
         }
 
@@ -530,7 +530,7 @@ namespace InRef.ViewModels
             if (item == null || item.Kind != ImageItemViewModel.BoardObjectKind.Video || !item.RemoveVideoTimestamp(marker))
                 return false;
 
-            ShowTransientStatus("Removed timestamp " + marker.DisplayLabel, 1200, announce: false);
+            ShowTransientStatus("Removed timestamp " + marker.DisplayLabel, 1200);
             return true;
         }
 
@@ -547,7 +547,7 @@ namespace InRef.ViewModels
             if (!VideoExternalLaunchService.TryLaunch(item, preferEmbed, out _))
                 return false;
 
-            ShowTransientStatus("Opened video link: " + (item?.VideoDisplayLabel ?? "Video"), 1200, announce: false);
+            ShowTransientStatus("Opened video link: " + (item?.VideoDisplayLabel ?? "Video"), 1200);
             return true;
         }
 
@@ -566,7 +566,7 @@ namespace InRef.ViewModels
             try
             {
                 Clipboard.SetText(target);
-                ShowTransientStatus("Copied video link: " + (item?.VideoDisplayLabel ?? "Video"), 1200, announce: false);
+                ShowTransientStatus("Copied video link: " + (item?.VideoDisplayLabel ?? "Video"), 1200);
                 return true;
             }
             catch
@@ -595,7 +595,7 @@ namespace InRef.ViewModels
                 return false;
 
             if (announce)
-                ShowTransientStatus("Refreshing poster: " + item!.VideoDisplayLabel, 1200, announce: false);
+                ShowTransientStatus("Refreshing poster: " + item!.VideoDisplayLabel, 1200);
             BoardCanvasInvalidateRequested?.Invoke(this, EventArgs.Empty);
             return true;
         }

@@ -42,7 +42,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Newlines are flattened so that the whole report fits in one log entry.
         AppLog.Error("Package", report.Replace(Environment.NewLine, " | "));
         StatusText = "Package validation failed. Your board remains unsaved and recovery data was retained.";
-        ShowTransientStatus(StatusText, 6000, required: true);
+        ShowTransientStatus(StatusText, 6000, showToast: true);
         MessageBox.Show(
             GetPackageDialogOwner(),
             report + Environment.NewLine + Environment.NewLine +

@@ -324,7 +324,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 string message = $"Audio playback failed: {_audioPlaybackCoordinator.LastError}";
                 StatusText = message;
-                ShowTransientStatus(message, 3600, markOperationalNotification: true);
+                ShowTransientStatus(message, 3600, showToast: true);
             }
         };
 

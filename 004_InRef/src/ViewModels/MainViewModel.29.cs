@@ -187,7 +187,9 @@ public sealed partial class MainViewModel
         string message,
         int durationMs = 2200,
         bool showToast = false,
-        int? toastDurationMs = null)
+        int? toastDurationMs = null,
+        bool isWarning = false,
+        bool isError = false)
     {
         string cleanMessage = (message ?? string.Empty).Trim();
 
@@ -199,7 +201,7 @@ public sealed partial class MainViewModel
             return;
         }
 
-        Shell.ShowTransientStatus(cleanMessage, InferTransientStatusTone(cleanMessage));
+        Shell.ShowTransientStatus(cleanMessage, isError ? EditorStatusMessageTone.Error : isWarning ? EditorStatusMessageTone.Warning : InferTransientStatusTone(cleanMessage));
 
         _statusTransientTimer ??= new DispatcherTimer();
         _statusTransientTimer.Stop();

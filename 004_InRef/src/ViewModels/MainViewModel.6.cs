@@ -202,7 +202,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (!ClipboardUtil.TrySetDataObject(CreateCodeBlockClipboardDataObject(source, item.CodeLanguage), copy: true))
         {
             StatusText = "Failed to copy code. The Windows clipboard is busy.";
-            ShowTransientStatus(StatusText, 3200, warn: true);
+            ShowTransientStatus(StatusText, 3200, isWarning: true);
             return false;
         }
 
@@ -274,7 +274,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (boardFiles.Length != 1 || files.Length != 1)
             {
                 StatusText = "Drop one InRef or PureRef board at a time. Board files cannot be mixed with media files in the same drop.";
-                ShowTransientStatus(StatusText, 3600, warn: true);
+                ShowTransientStatus(StatusText, 3600, isWarning: true);
                 return;
             }
 
@@ -462,7 +462,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             else
             {
                 StatusText = "Clipboard image is too large.";
-                ShowTransientStatus(StatusText, 2400, warn: true);
+                ShowTransientStatus(StatusText, 2400, isWarning: true);
                 return;
             }
         }
@@ -584,7 +584,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                         if (EmptyWorkspaceDropPolicy.HasSupportedImageFileDrop(data))
                         {
                             StatusText = "The clipboard image could not be loaded.";
-                            ShowTransientStatus(StatusText, 2400, warn: true);
+                            ShowTransientStatus(StatusText, 2400, isWarning: true);
                             return;
                         }
                     }
@@ -600,7 +600,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 if (BrowserImageClipboardParser.HasImageElement(htmlClipboard))
                 {
                     StatusText = "The browser image could not be downloaded. Try Copy image in your browser, then paste it here.";
-                    ShowTransientStatus(StatusText, 3600, warn: true);
+                    ShowTransientStatus(StatusText, 3600, isWarning: true);
                     return;
                 }
             }
@@ -735,6 +735,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         StatusText = "The dropped image could not be loaded. " +
             "Try Copy image in your browser, then paste it here.";
-        ShowTransientStatus(StatusText, 3600, warn: true);
+        ShowTransientStatus(StatusText, 3600, isWarning: true);
     }
 }

@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // path.
                 var openLimitDecision = LicensingFeatureGateService.EvaluateBoardItemCreation(0, exported.ImagePaths.Count);
                 StatusText = LicensingFeatureGateService.BuildBoardItemLimitMessage(openLimitDecision, "import a PureRef scene");
-                ShowTransientStatus(StatusText, persistent: true);
+                ShowTransientStatus(StatusText, 10000);
             }
             return new PureRefImportResult { Message = StatusText };
         }
