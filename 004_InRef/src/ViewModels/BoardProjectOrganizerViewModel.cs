@@ -363,7 +363,7 @@ public sealed class BoardProjectOrganizerViewModel : ObservableObject, IDisposab
             // All four checks must pass: the save reported success, the file exists, the active
             // board now points at this path, and the host status reports a save; any miss rolls
             // the new tab back.
-            return host.SaveToPath(path, selectSavedBoard: true)
+            return host.SaveToPath(path)
                 && File.Exists(path)
                 && string.Equals(host.Board.FilePath, path, StringComparison.OrdinalIgnoreCase)
                 && host.StatusText.StartsWith("Saved", StringComparison.OrdinalIgnoreCase);
@@ -1149,7 +1149,7 @@ public sealed class BoardProjectOrganizerViewModel : ObservableObject, IDisposab
         // first position of a project. Example: host order A(P), S, B(P) maps to P, S, so the
         // project sits where its first board is.
         var mappedBoardOrder = host.BoardTabs
-            .Select(tab => (object)(FindOwningProject(tab) ?? tab))
+            .Select(tab => (object?)FindOwningProject(tab) ?? tab)
             .Distinct()
             .ToArray();
         var mappedBoards = mappedBoardOrder.ToHashSet();

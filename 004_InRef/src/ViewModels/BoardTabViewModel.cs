@@ -22,11 +22,32 @@ public sealed class BoardTabViewModel : ObservableObject
     {
         Board = board ?? throw new ArgumentNullException(nameof(board));
         _title = string.IsNullOrWhiteSpace(title) ? "Untitled" : title.Trim();
+        BoardDetails = new BoardDetailsViewModel(this);
     }
 
     public BoardViewModel Board { get; }
 
     public BoardCollaborationViewModel Collaboration { get; } = new();
+
+    /// <summary>The details panel shown for the board itself when nothing is selected.</summary>
+    public BoardDetailsViewModel BoardDetails { get; }
+
+    /// <summary>The viewport colour treatment; it is saved with the board, so a change dirties it.</summary>
+    public BoardViewportOverride ViewportOverride
+    {
+        get => Board.Settings.ViewportOverride;
+        set
+        {
+            if (Board.Settings.ViewportOverride == value)
+                return;
+            Board.Settings.ViewportOverride = value;
+            Board.IsDirty = true;
+            Raise();
+        }
+    }
+
+    /// <summary>Re-reads ViewportOverride after the board's settings were replaced (a document load).</summary>
+    public void RefreshViewportOverrideBinding() => Raise(nameof(ViewportOverride));
 
     /// <summary>The id the browser bridge names this board by; it follows the board's document id.</summary>
     public string DocumentId => Board.LocalDocumentId.ToString("N");

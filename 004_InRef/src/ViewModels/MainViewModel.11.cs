@@ -777,7 +777,7 @@ namespace InRef.ViewModels
                     target.Hash,
                     hs.SavedHash,
                     StringComparison.Ordinal);
-            RefreshPerformanceState(forceVisibility: true);
+            RefreshPerformanceState(immediate: true);
             return true;
         }
 

@@ -393,7 +393,7 @@ namespace InRef.ViewModels
         private void RefreshInspectorWorkspaceCommands()
         {
             if (WorkspaceCommandGroups.Count > 0)
-                RefreshWorkspaceCommandSurface(immediateSelectionRefresh: false);
+                RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         }
 
         private void DisarmActiveInspectorTool()
@@ -580,7 +580,7 @@ namespace InRef.ViewModels
             Board.MarkDirtyAndEdited();
             RefreshBoardDependentCommands();
             RaiseDetailsInspectorBindings();
-            RefreshWorkspaceCommandSurface(immediateSelectionRefresh: false);
+            RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         }
 
         private void RebuildInspectorSectionsForBoard(BoardDetailsViewModel board)

@@ -340,7 +340,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         Raise(nameof(VideoPlayback));
         Raise(nameof(VideoOverlayState));
-        RefreshPerformanceState(clearBackdropCacheFirst: false);
+        RefreshPerformanceState();
         return opened;
     }
 
@@ -518,7 +518,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         Raise(nameof(VideoPlayback));
         Raise(nameof(VideoOverlayState));
-        RefreshPerformanceState(clearBackdropCacheFirst: false);
+        RefreshPerformanceState();
     }
 
     public bool IsVideoPlayerOpenFor(ImageItemViewModel? item)

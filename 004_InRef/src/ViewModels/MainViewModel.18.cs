@@ -479,9 +479,9 @@ namespace InRef.ViewModels
             ArgumentNullException.ThrowIfNull(item);
             // Inspection stops before removal so the 3D view does not hold an item that is leaving
             // the board.
-            if (ReferenceEquals(ActiveModelItem, item)) StopActiveModelInspection(restoreDirtyState: false);
+            if (ReferenceEquals(ActiveModelItem, item)) StopActiveModelInspection();
             var owner = BoardTabs.Select(tab => tab.Board).FirstOrDefault(board => board.Items.Contains(item));
-            owner?.Remove(item, reconcileAssets: false);
+            owner?.Remove(item);
             // Restores the caller's dirty flag, so removing a generated item can leave the board
             // looking unedited.
             if (owner is not null && restoreDirtyState is { } dirty) owner.IsDirty = dirty;

@@ -198,10 +198,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // Removal happens inside one bulk load that skips the per-item scene rebuild. Items are
         // removed in reverse board order, newest first.
-        using (board.BeginBulkLoad(restoreSelection: false, flushScenePartitions: true))
+        using (board.BeginBulkLoad())
         {
             foreach (ImageItemViewModel item in board.Items.Where(item => !originalItemIds.Contains(item.Id)).Reverse().ToArray())
-                board.Remove(item, rebuildScene: false);
+                board.Remove(item);
         }
         board.ClearSelection();
         // Previously selected items that no longer exist are skipped without error.
@@ -466,7 +466,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         item.SetPackedOriginalBytes(template.SphereSourceBytes);
         item.SetPackedPreviewBytes(template.PreviewBytes);
         _packedModelImportService.RememberValidatedMaterialTextureSources(item, material);
-        destinationBoard.Add(item, rebuild: true, selectImported: true);
+        destinationBoard.Add(item);
         destinationBoard.ReplaceSelectionWithSingleItem(item);
         PreferSelectionDetails();
         BoardCanvasInvalidateRequested?.Invoke(this, EventArgs.Empty);

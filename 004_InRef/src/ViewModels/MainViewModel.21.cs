@@ -296,18 +296,18 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             // Items go in first, then the hierarchy is rebuilt, then links and notes. Links attach
             // to item ids, so the items must already exist when links are added.
-            using (targetBoard.BeginBulkLoad(isRestore: false, beginContainmentPhase: appendedItems.Count > 8))
+            using (targetBoard.BeginBulkLoad())
             {
                 foreach (ImageItemViewModel item in appendedItems)
-                    targetBoard.Add(item, raiseItemChanged: false, applyHierarchyRules: true);
+                    targetBoard.Add(item);
 
                 targetBoard.RebuildHierarchyFromItems();
 
                 foreach (BoardLinkViewModel link in appendedLinks)
-                    targetBoard.AddLink(link, raiseItemChanged: false, markHierarchyDirty: true);
+                    targetBoard.AddLink(link);
 
                 foreach (BoardFeedbackNoteViewModel note in appendedNotes)
-                    targetBoard.AddFeedbackNote(note, markHierarchyDirty: false);
+                    targetBoard.AddFeedbackNote(note);
             }
 
             // This is the last cancellation point. Past it the append is committed to history and
@@ -361,7 +361,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 appendedNotes.Count);
             RefreshBoardDependentCommands();
             RaiseDetailsInspectorBindings();
-            RefreshPerformanceState(forceEstimate: true);
+            RefreshPerformanceState(immediate: true);
 
             BoardPackageAppendResult result = BoardPackageAppendResult.Completed(
                 message,

@@ -285,9 +285,7 @@ namespace InRef.ViewModels
             // Removal runs in a bulk load with selection events held back, so no handler sees a
             // half-removed state. The hierarchy is rebuilt once at the end instead of after each
             // remove.
-            using (board.BeginBulkLoad(
-                raiseSelectionChanged: false,
-                clearTransientInitializationState: true))
+            using (board.BeginBulkLoad())
             {
                 foreach (var note in stagedFeedbackNotes.Reverse())
                 {

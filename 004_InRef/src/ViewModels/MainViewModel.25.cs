@@ -421,7 +421,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         await session.DisposeAsync();
         // Local history is reset after the session ends, so local undo cannot step back into edits
         // made while the board was shared.
-        ResetHistoryToCurrentState(tab.Board);
+        ResetHistoryToCurrentState(tab.Board, markSaved: false);
         StatusText = "Left shared board.";
     }
 

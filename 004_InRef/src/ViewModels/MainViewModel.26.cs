@@ -262,21 +262,21 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 var item = board.Items.FirstOrDefault(item => item.Id == id);
                 if (item is not null)
                 {
-                    board.Remove(item, recordHistory: false);
+                    board.Remove(item);
                 }
                 break;
             case "link":
                 var link = board.Links.FirstOrDefault(link => link.Id == id);
                 if (link is not null)
                 {
-                    board.RemoveLink(link, recordHistory: false);
+                    board.RemoveLink(link);
                 }
                 break;
             case "feedbackNote":
                 var note = board.FeedbackNotes.FirstOrDefault(note => note.Id == id);
                 if (note is not null)
                 {
-                    board.RemoveFeedbackNote(note, recordHistory: false);
+                    board.RemoveFeedbackNote(note);
                 }
                 break;
         }
@@ -381,11 +381,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Children are captured before the existing item is removed and re-pointed after the
         // replacement is added. Removing a parent may clear ParentId and FolderId on its children,
         // so without this a synced edit of a group or folder would orphan its members.
-        using (board.BeginBulkLoad(notify: false, updateIdCounter: true))
+        using (board.BeginBulkLoad())
         {
             if (existing is not null)
             {
-                board.Remove(existing, recordHistory: false);
+                board.Remove(existing);
             }
             if (descriptor is not null)
             {
@@ -399,7 +399,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
 
             replacement.IsSelected = wasSelected;
-            board.Add(replacement, recordHistory: false, updateIdCounter: false);
+            board.Add(replacement);
             foreach (var child in directChildIds)
             {
                 child.ParentId = id;
@@ -538,10 +538,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         if (existing is not null)
         {
-            board.RemoveLink(existing, recordHistory: false);
+            board.RemoveLink(existing);
         }
         // An edit is applied as remove then add. Only selection is carried over from the old link.
-        board.AddLink(replacement, recordHistory: false, raiseChanged: true);
+        board.AddLink(replacement);
     }
 
     private static void ApplyCollaborationFeedbackNoteState(BoardViewModel board, string entityId, JsonElement state)
@@ -557,7 +557,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var existing = board.FeedbackNotes.FirstOrDefault(note => note.Id == id);
         if (existing is not null)
         {
-            board.RemoveFeedbackNote(existing, recordHistory: false);
+            board.RemoveFeedbackNote(existing);
         }
         board.AddFeedbackNote(new BoardFeedbackNoteViewModel
         {

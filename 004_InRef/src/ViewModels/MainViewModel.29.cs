@@ -100,7 +100,7 @@ public sealed partial class MainViewModel
             else if (e.PropertyName == nameof(EditorShellState.IsConsoleOpen))
                 Workspace.SetPanelOpen("Panel.Console", IsConsoleOpen);
 
-            RefreshWorkspaceCommandSurface(invalidateRibbon: false);
+            RefreshWorkspaceCommandSurface(autoSelectGroup: false);
             RaiseWorkspaceBindings();
             RefreshPerformanceState(false);
             return;
@@ -319,7 +319,7 @@ public sealed partial class MainViewModel
         Raise(nameof(CurrentBoardItemLimit));
         Raise(nameof(CurrentBoardItemUsageSummary));
         RefreshBoardDependentCommands();
-        RefreshWorkspaceCommandSurface(invalidateRibbon: true);
+        RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         RefreshStatusBarState();
         RefreshCollaborationBindings();
     }
@@ -669,7 +669,7 @@ public sealed partial class MainViewModel
         // The workspace command surface is refreshed only once command groups exist, which skips
         // the refresh before the ribbon is populated.
         if (WorkspaceCommandGroups.Count > 0)
-            RefreshWorkspaceCommandSurface(invalidateRibbon: false);
+            RefreshWorkspaceCommandSurface(autoSelectGroup: false);
     }
 
     /// <summary>

@@ -511,7 +511,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         RefreshEditorMenus();
         stopwatch.Stop();
         TrackWorkspaceRefreshMetric(stopwatch.Elapsed.TotalMilliseconds);
-        RefreshPerformanceState(interaction: false);
+        RefreshPerformanceState();
     }
 
     private void InitializeWorkspaceCommandSurface()

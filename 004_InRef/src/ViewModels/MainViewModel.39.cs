@@ -203,7 +203,7 @@ public sealed partial class MainViewModel
             var restoredItemCount = 0;
             // Bulk load defers scene rebuilding until it is disposed. The finally block disposes
             // it even when an item throws, so the board never stays in bulk mode.
-            var bulkLoad = Board.BeginBulkLoad(rebuildImmediately: false, preserveInteractiveSceneState: true);
+            var bulkLoad = Board.BeginBulkLoad();
             try
             {
             foreach (var dto in doc.Items)
@@ -606,7 +606,7 @@ public sealed partial class MainViewModel
                 
                 // History and autosave are suppressed per item. History is reset once after the
                 // whole restore.
-                Board.Add(item, recordHistory: false, autosaveNow: false);
+                Board.Add(item);
                 restoredItemCount++;
                 // Progress is reported every 1000 items and spans 0.2 to 0.8. For example, 2000 of
                 // 4000 items gives 0.2 + 0.6 × 0.5 = 0.5.
@@ -683,7 +683,7 @@ public sealed partial class MainViewModel
                         : BoardLinkViewModel.ArrowTipStyle.Standard;
                     if (l.ColorArgb is { } linkColorArgb)
                         link.ColorArgb = linkColorArgb;
-                    Board.AddLink(link, recordHistory: false, autosaveNow: true);
+                    Board.AddLink(link);
                 }
             }
 
@@ -716,14 +716,14 @@ public sealed partial class MainViewModel
             TraceOpenMilestone("history-reset-started", restoredItemCount);
             // History is reset after every restore step, so undo starts from the opened state.
             // Missing assets are kept in that baseline.
-            ResetHistoryToCurrentState(Board, preserveMissingAssets: true);
+            ResetHistoryToCurrentState(Board, markSaved: true);
             TraceOpenMilestone("history-reset-complete", restoredItemCount);
             // The board is marked dirty after the history reset, so refreshed stills remain an
             // unsaved edit.
             if (legacyModelPreviewsUpdated > 0)
                 Board.MarkDirtyAndEdited();
 
-            ActivateLinkedFolderMonitoring(persistSourcesAfterInitialSync: true);
+            ActivateLinkedFolderMonitoring();
 
             AddRecentFile(normalizedPath);
             // Only references the user chose to trust on this open are remembered.
@@ -762,7 +762,7 @@ public sealed partial class MainViewModel
             if (string.IsNullOrWhiteSpace(StatusText))
                 StatusText = openStatusMessage;
             ShowTransientStatus(StatusText, 1800);
-            RefreshPerformanceState(skipBoardTraversal: true);
+            RefreshPerformanceState();
             openActivity?.Report(1, openStatusMessage, $"{restoredItemCount} items ready");
             TraceOpenMilestone("open-complete", restoredItemCount);
         }

@@ -725,11 +725,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (!InRefProjectFormat.IsPackagePath(Board.FilePath))
             {
                 var inrefPath = Path.ChangeExtension(Board.FilePath, ".inref");
-                if (!SaveToPath(inrefPath, updateCurrentPath: true)) { return; }
+                if (!SaveToPath(inrefPath)) { return; }
             }
             else if (Board.IsDirty)
             {
-                if (!SaveToPath(Board.FilePath, updateCurrentPath: true)) { return; }
+                if (!SaveToPath(Board.FilePath)) { return; }
             }
 
             // Compaction rewrites the file at Board.FilePath, so it first has to be unlocked;
@@ -745,7 +745,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             var audit = RunRequiredPostWritePackageAudit(
                 Board.FilePath,
                 InRefPackageSaveKind.Compact,
-                Board.FilePath);
+                Board.FilePath,
+                null);
             // When the audit does not allow finalizing, the board keeps its recoverable state and
             // no "Compacted" status is shown.
             if (!PackageWriteCommitPolicy.CanFinalizeBoardState(audit))

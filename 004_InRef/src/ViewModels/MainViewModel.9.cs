@@ -274,9 +274,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             // History is deferred only for batches larger than 8 images. Each Add still raises its
             // mutation notification.
-            using (var _bulk = board.BeginBulkLoad(suppressRelayout: false, deferHistory: items.Count > 8))
+            using (var _bulk = board.BeginBulkLoad())
                 foreach (var image in items)
-                    board.Add(image, recordHistory: false, notifyMutation: true);
+                    board.Add(image);
             cancellationToken.ThrowIfCancellationRequested();
             using (var _selBatch = board.BeginSelectionUpdateBatch())
             {
@@ -305,7 +305,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             RefreshBoardDependentCommands();
             RaiseDetailsInspectorBindings();
-            RefreshPerformanceState(forceStatsRefresh: true);
+            RefreshPerformanceState(immediate: true);
 
             var sceneNote = string.IsNullOrWhiteSpace(exported.SceneVersion)
                 ? string.Empty

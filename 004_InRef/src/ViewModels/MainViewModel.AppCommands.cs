@@ -108,7 +108,7 @@ public sealed partial class MainViewModel
 
                 // Bulk load without selection updates; selection is refreshed once after links are
                 // added.
-                using (Board.BeginBulkLoad(updateSelection: false))
+                using (Board.BeginBulkLoad())
                 {
                     foreach (var it in doc.Items)
                     {
@@ -573,7 +573,7 @@ public sealed partial class MainViewModel
                                 obj.SetCropNormalized(it.CropU0.Value, it.CropV0.Value, it.CropU1.Value, it.CropV1.Value);
                             }
                         }
-                        Board.Add(obj, updateSelection: false, broadcast: false);
+                        Board.Add(obj);
                     }
 
                     // The hierarchy is rebuilt only after every item exists, so parent references
@@ -624,19 +624,19 @@ public sealed partial class MainViewModel
                         }
                         // Links broadcast on add, unlike items, which are added silently during
                         // bulk load.
-                        Board.AddLink(link, updateSelection: false, broadcast: true);
+                        Board.AddLink(link, updateSelection: false);
                     }
                 }
 
                 Board.UpdateSelection();
-                ActivateLinkedFolderMonitoring(quiet: false);
+                ActivateLinkedFolderMonitoring();
                 RefreshBoardDependentCommands();
                 RaiseDetailsInspectorBindings();
                 // The status text names the file when there is one; otherwise a generic restored
                 // message is shown.
                 ApplyVideoRestoreSummary(videoRestoreSummary,
                     string.IsNullOrWhiteSpace(targetPath) ? "Restored board" : $"Restored: {Path.GetFileName(targetPath)}");
-                RefreshPerformanceState(force: true);
+                RefreshPerformanceState(immediate: true);
                 return true;
             }
             catch (Exception ex)

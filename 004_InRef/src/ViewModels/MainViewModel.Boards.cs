@@ -265,7 +265,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             using (ColdStrokeTiming.Measure("BoardTabs.Commands"))
             {
                 RaiseBoardDocumentCommandsChanged();
-                RefreshWorkspaceCommandSurface(raiseBindings: true);
+                RefreshWorkspaceCommandSurface(autoSelectGroup: false);
                 RaiseWorkspaceCommandSurfaceBindings();
             }
         }
@@ -278,7 +278,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Raise(nameof(ActiveBoardTabIndex));
         Raise(nameof(ActiveBoardTabSummary));
         RaiseBoardDocumentCommandsChanged();
-        RefreshWorkspaceCommandSurface(raiseBindings: true);
+        RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         RaiseWorkspaceCommandSurfaceBindings();
     }
 
@@ -546,8 +546,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
                 doc = BuildDocumentForPath(
                     board,
-                    autosave,
-                    setAsCurrentPath: string.IsNullOrWhiteSpace(sourceBoardPath));
+                    autosave);
             }, DispatcherPriority.Background);
 
             // A deferred tick reschedules itself without bumping the ticket. The save is retried
@@ -718,7 +717,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 return;
 
             tab.Board.RestoreViewCamera(doc.ViewCamera);
-            ResetHistoryToCurrentState(tab.Board, resetDirtyFlag: false);
+            ResetHistoryToCurrentState(tab.Board, markSaved: false);
             var recoveryState = EnsureHistoryStateNoReset(tab.Board);
             // A unique fake saved hash means no later state can match it. The recovered board
             // stays dirty until it is saved explicitly.

@@ -206,7 +206,7 @@ namespace InRef.ViewModels
                 }
             }
             using (ColdStrokeTiming.Measure("NewBoard.History"))
-                ResetHistoryToCurrentState(tab.Board, suppressRestore: true);
+                ResetHistoryToCurrentState(tab.Board, markSaved: true);
             using (ColdStrokeTiming.Measure("NewBoard.Status"))
                 StatusText = "New board tab.";
         }
@@ -315,7 +315,7 @@ namespace InRef.ViewModels
             Board.ResetLocalDocumentId();
             Board.RestoreViewCamera(null);
             ClearCollaborationCheckpoint(Board);
-            ResetHistoryToCurrentState(Board, suppressRestore: true);
+            ResetHistoryToCurrentState(Board, markSaved: true);
             StatusText = "New board.";
             SaveCommand.RaiseCanExecuteChanged();
             PackProjectCommand.RaiseCanExecuteChanged();

@@ -65,7 +65,7 @@ public sealed partial class MainViewModel
         if (projectedItemCount > CurrentBoardItemLimit)
         {
             return LinkedFolderOperationResult.Rejected(
-                LinkedFolderFailureKind.BoardCapacityExceeded,
+                LinkedFolderFailureKind.BoardItemLimit,
                 $"Refreshing would exceed the {CurrentEditionName} board limit by {projectedItemCount - CurrentBoardItemLimit:N0} item{(projectedItemCount - CurrentBoardItemLimit == 1 ? string.Empty : "s")}. Every linked group was left unchanged.",
                 GetLinkedFolderGroups(targetBoard).Count);
         }
@@ -109,7 +109,7 @@ public sealed partial class MainViewModel
             // Bulk load suppresses per-item history and passes refreshLinkedFolders: false, so
             // adding generated items does not start another linked-folder refresh from inside this
             // one.
-            using (targetBoard.BeginBulkLoad(refreshLinkedFolders: false, suppressHistory: true))
+            using (targetBoard.BeginBulkLoad())
             {
                 foreach (var group in groups)
                 {
@@ -222,7 +222,7 @@ public sealed partial class MainViewModel
             try
             {
                 var result = await RefreshLinkedFoldersAsync(scopedRoot, CancellationToken.None, mergeIntoCurrentHistory).ConfigureAwait(true);
-                if (result.Status == LinkedFolderOperationStatus.Rejected)
+                if (!result.Success)
                 {
                     return;
                 }
@@ -302,13 +302,13 @@ public sealed partial class MainViewModel
             LinkedFolderIncludeSubdirectories = includeSubdirectories,
             OutlinerTagText = "LINKED",
         };
-        board.Add(group, refreshLinkedFolders: true, scheduleHistory: true);
+        board.Add(group);
 
         var members = new List<ImageItemViewModel>(scan.Files.Count);
         foreach (var file in scan.Files)
         {
             var image = CreateLinkedFolderImage(board, group, file, RequireLinkedFolderImageCapture(captures, file));
-            board.Add(image, refreshLinkedFolders: true, scheduleHistory: true);
+            board.Add(image);
             members.Add(image);
         }
         LayoutLinkedFolderGroup(group, members);
@@ -402,7 +402,7 @@ public sealed partial class MainViewModel
             }
 
             image = CreateLinkedFolderImage(board, group, file, RequireLinkedFolderImageCapture(captures, file));
-            board.Add(image, refreshLinkedFolders: true, scheduleHistory: true);
+            board.Add(image);
             retained.Add(image);
             added++;
         }

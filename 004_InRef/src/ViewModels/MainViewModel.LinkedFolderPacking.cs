@@ -107,7 +107,7 @@ public sealed partial class MainViewModel
             // record a partial state. A failure to stop it is ignored.
             try { history.CaptureTimer.Change(Timeout.Infinite, Timeout.Infinite); } catch { }
             history.Suppress = true;
-            using (board.BeginBulkLoad(requestThumbnailsForAddedItems: false, skipEnsureIndex: true))
+            using (board.BeginBulkLoad())
             {
                 foreach (var item in linked)
                 {
@@ -390,7 +390,7 @@ public sealed partial class MainViewModel
             // Folder access is granted before any item is created, so the new items can read their
             // files. On failure the grants are revoked before rollback.
             grantedRoots = GrantExplicitExternalRoots(board, normalizedRoots);
-            using (board.BeginBulkLoad(requestThumbnailsForAddedItems: false, skipEnsureIndex: true))
+            using (board.BeginBulkLoad())
             {
                 for (var scanIndex = 0; scanIndex < scans.Length; scanIndex++)
                 {

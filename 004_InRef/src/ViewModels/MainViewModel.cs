@@ -112,7 +112,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // derived state is recalculated.
             ImageItemViewModel rootGroup;
             // Bulk loading defers derived per-item state; it is recalculated once when the scope ends.
-            using (board.BeginBulkLoad(recalculateDerivedState: true))
+            using (board.BeginBulkLoad())
             {
                 // ConfigureAwait(true) keeps the continuation on the UI thread, because board and
                 // item view models are changed after the await.
@@ -230,7 +230,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         };
         // The group must be on the board before any SetParent call below can attach children to
         // it.
-        board.Add(group, registerHistory: true, captureHistory: true);
+        board.Add(group);
         created.Add(group);
 
         // The title spans the full content width at the top padded corner of the group.
@@ -244,7 +244,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             36.0,
             0xFFF4F7FBu,
             board.NextZ());
-        board.Add(title, registerHistory: true, captureHistory: true);
+        board.Add(title);
         board.SetParent(title, group);
         created.Add(title);
 
@@ -260,7 +260,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             18.0,
             0xFFB9C2CFu,
             board.NextZ());
-        board.Add(description, registerHistory: true, captureHistory: true);
+        board.Add(description);
         board.SetParent(description, group);
         created.Add(description);
 

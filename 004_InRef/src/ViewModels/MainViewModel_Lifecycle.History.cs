@@ -212,7 +212,7 @@ public sealed partial class MainViewModel
             if (TryApplyTransformOnlyHistorySnapshot(board, current, target))
                 return true;
 
-            if (!ApplyHistoryDocument(target.Doc, board.FilePath, null, markDirty: true, current.Doc))
+            if (!ApplyHistoryDocument(target.Doc, board.FilePath, null, rollbackDocument: current.Doc))
             {
                 StatusText = operation + " could not be completed. The board was restored and the history entry was kept.";
                 return false;
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel
             AppLog.Error("History", operation + " restore failed; restoring the current snapshot.", ex);
             // On an exception the current snapshot is applied again; if that also fails, history
             // is reset to whatever state the board is in now.
-            if (ApplyHistoryDocument(current.Doc, board.FilePath, null, markDirty: true, current.Doc))
+            if (ApplyHistoryDocument(current.Doc, board.FilePath, null, rollbackDocument: current.Doc))
             {
                 RefreshAppliedHistorySnapshot(board, history, current);
             }
