@@ -25,7 +25,7 @@ internal static class AiImageVariationWorkflow
         ArgumentNullException.ThrowIfNull(viewModel);
         ArgumentNullException.ThrowIfNull(source);
         // An item without an owner is looked up on the active board instead.
-        var sourceBoard = source.Owner ?? viewModel.ActiveBoard;
+        var sourceBoard = source.Owner ?? viewModel.Board;
         if (sourceBoard is null || !sourceBoard.Items.Contains(source)) return;
         if (!source.ParticipatesInCanvas)
         {

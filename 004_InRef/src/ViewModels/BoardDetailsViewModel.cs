@@ -907,9 +907,8 @@ public sealed class BoardDetailsViewModel : ObservableObject
 		var next = enabled
 			? current | scope
 			: current & ~scope;
-		// allowWhenCurrentlyLocked is passed because the SecuritySettings check above has already
-		// authorised this change.
-		Board.SetBoardProtectedScopes(next, allowWhenCurrentlyLocked: true);
+		// The board checks the SecuritySettings scope again before it writes.
+		Board.SetBoardProtectedScopes(next);
 		Raise(nameof(ProtectHeadingWarning));
 		Raise(nameof(ProtectWatermark));
 		Raise(nameof(ProtectionSummaryText));

@@ -143,7 +143,7 @@ namespace InRef.ViewModels
 
         public bool WatermarkShowsText => WatermarkMode == BoardWatermarkMode.Text || WatermarkMode == BoardWatermarkMode.TextAndLogo;
 
-        public bool WatermarkShowsLogo => WatermarkMode == BoardWatermarkMode.Image || WatermarkMode == BoardWatermarkMode.TextAndLogo;
+        public bool WatermarkShowsLogo => WatermarkMode == BoardWatermarkMode.Logo || WatermarkMode == BoardWatermarkMode.TextAndLogo;
 
         public bool HasWatermarkLogo => WatermarkLogoImageSource != null;
 

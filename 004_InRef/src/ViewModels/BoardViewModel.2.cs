@@ -34,7 +34,7 @@ public sealed partial class BoardViewModel : InRef.Foundation.ObservableObject, 
     private readonly Dictionary<Guid, ImageItemViewModel> _byId = new();
     private readonly Dictionary<Guid, Guid?> _parentById = new();
     private readonly Dictionary<Guid, List<ImageItemViewModel>> _childrenByParent = new();
-    private readonly Dictionary<Guid, (double X, double Y)> _lastPos = new();
+    private readonly Dictionary<Guid, (double x, double y)> _lastPos = new();
     private readonly HashSet<Guid> _activeTranslationPropagation = new();
     private readonly BoardHierarchyTransformPropagation _hierarchyTransformPropagation = new();
     private readonly ObservableCollection<BoardFeedbackNoteViewModel> _feedbackNotes = new();

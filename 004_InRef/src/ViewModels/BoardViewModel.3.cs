@@ -1011,9 +1011,9 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
     }
 
     // Phase 174B (V17): "magic effect" — the toolbar Arrange button serves as both a
-    // one-tap default trigger (Stack) and a reapply button: once the user picks a pattern,
+    // one-tap default trigger (CompactGrid) and a reapply button: once the user picks a pattern,
     // it is remembered (_lastArrangementPattern) and later calls can reapply the same pattern.
-    public void ArrangeSelected() => ArrangeSelected(BoardArrangementPattern.Stack, BoardArrangementSpacing.Normal);
+    public void ArrangeSelected() => ArrangeSelected(BoardArrangementPattern.CompactGrid, BoardArrangementSpacing.Balanced);
 
     public void ArrangeSelected(BoardArrangementPattern pattern) => ArrangeSelected(pattern, _lastArrangementSpacing);
 

@@ -45,7 +45,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         ArrangeLayoutRoots(
             roots,
             BoardArrangementPattern.UniformGrid,
-            BoardArrangementSpacing.Compact,
+            BoardArrangementSpacing.Tight,
             false,
             anchorCenter: anchorWorld);
     }
@@ -87,10 +87,10 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
             ? new Rect(0, 0, 1, 1)
             : anchorBounds ?? originalBounds;
 
-        // Masonry and MinimalArea always use the auto-layout order, even when spatial order is
+        // Masonry and CompactGrid always use the auto-layout order, even when spatial order is
         // requested.
         var useSpatialOrder = preserveSpatialOrder
-            && pattern is not (BoardArrangementPattern.Masonry or BoardArrangementPattern.MinimalArea);
+            && pattern is not (BoardArrangementPattern.Masonry or BoardArrangementPattern.CompactGrid);
 
         // Only HorizontalRow compares x first. Every other pattern, including columns and grids,
         // orders top-to-bottom first.

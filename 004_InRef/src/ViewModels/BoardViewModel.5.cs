@@ -600,7 +600,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
             var prefs = UserPreferencesService.Current;
             _outlinerSortMode = prefs.OutlinerSortAlphabetically
                 ? OutlinerSortMode.Alphabetical
-                : OutlinerSortMode.CreatedDescending;
+                : OutlinerSortMode.Manual;
             _outlinerShowImages = prefs.OutlinerShowImages;
             _outlinerShowAudio = prefs.OutlinerShowAudio;
             _outlinerShowText = prefs.OutlinerShowText;

@@ -631,6 +631,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
     private void RegisterItem(ImageItemViewModel it)
     {
         InvalidateOutlinerIssueNameCounts();
+        it.Owner = this;
         _byId[it.Id] = it;
         _parentById[it.Id] = it.ParentId;
         _lastPos[it.Id] = (it.X, it.Y);
@@ -660,6 +661,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         InvalidateOutlinerIssueNameCounts();
         // Folder members are rehomed first, while the folder is still in the lookups.
         if (OutlinerItemKinds.IsFolder(it.Kind)) RehomeFolderMembersOnDelete(it);
+        if (ReferenceEquals(it.Owner, this)) it.Owner = null;
         _byId.Remove(it.Id);
         _lastPos.Remove(it.Id);
         _selectedItems.Remove(it);
@@ -728,7 +730,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
             var rows = new List<OutlinerRowViewModel>();
             if (Items.Count > 0)
             {
-                var roots = GetOutlinerRootNodes().ToList();
+                var roots = GetOutlinerRootNodes(null).ToList();
                 var forceExpandFiltered = HasOutlinerRestrictiveFilter;
                 foreach (var root in roots)
                     BuildOutlinerRowsDepthFirst(root, 0, null, forceExpandFiltered, rows);

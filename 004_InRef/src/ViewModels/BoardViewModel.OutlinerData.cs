@@ -945,7 +945,7 @@ public sealed partial class BoardViewModel
             return;
         }
 
-        using (BeginOutlinerReactionBatch(populateChildFolderRows: false))
+        using (BeginOutlinerReactionBatch())
         {
             foreach (ImageItemViewModel item in distinctItems)
             {
@@ -965,7 +965,7 @@ public sealed partial class BoardViewModel
             return;
         }
 
-        using (BeginOutlinerReactionBatch(populateChildFolderRows: false))
+        using (BeginOutlinerReactionBatch())
         {
             foreach (ImageItemViewModel item in distinctItems)
             {
@@ -985,7 +985,7 @@ public sealed partial class BoardViewModel
             return;
         }
 
-        using (BeginOutlinerReactionBatch(populateChildFolderRows: false))
+        using (BeginOutlinerReactionBatch())
         {
             foreach (ImageItemViewModel item in distinctItems)
             {

@@ -147,10 +147,10 @@ public sealed partial class ImageItemViewModel : ObservableObject
     private double _textBoxCornerRadiusPx = 6.0;
     private double _textBoxPaddingPx = 12.0;
 
-    public ImageItemViewModel(string? path, FileStamp? stamp, int pixelW, int pixelH, bool useTiles, bool isMissing = false, bool isUnsupported = false, string? unsupportedReason = null)
+    public ImageItemViewModel(string? path, FileStamp? stamp, int pixelW, int pixelH, bool useTiles = false, bool isMissing = false, bool isUnsupported = false, string? unsupportedReason = null)
     {
         Path = path;
-        _sourceStamp = stamp;
+        _sourceStamp = stamp ?? default;
         PixelWidth = pixelW;
         PixelHeight = pixelH;
         UseTiles = useTiles;
@@ -722,7 +722,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         }
 
         _tableCells[index] = normalized;
-        RaiseTableContentChanged(schemaChanged: false, fillStylesChanged: false, textStylesChanged: false);
+        RaiseTableContentChanged(structureChanged: false, fillStylesChanged: false, textStylesChanged: false);
     }
 
     /// <summary>
@@ -771,7 +771,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         _tableCellFillStyles = normalizedFillStyles;
         _tableCellTextStyles = normalizedTextStyles;
         _tableHasHeaderRow = hasHeaderRow;
-        RaiseTableContentChanged(schemaChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
+        RaiseTableContentChanged(structureChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
     }
 
     /// <summary>Adds a blank row after <paramref name="afterRow"/> (or at the top when negative).</summary>
@@ -793,7 +793,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         bool fillStylesChanged = RemapTableCellFillStylesForInsertedRow(insertAt);
         bool textStylesChanged = RemapTableCellTextStylesForInsertedRow(insertAt);
         _tableRowCount++;
-        RaiseTableContentChanged(schemaChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
+        RaiseTableContentChanged(structureChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
         return insertAt;
     }
 
@@ -826,7 +826,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         _tableCells = next;
         bool fillStylesChanged = RemapTableCellFillStylesForInsertedColumn(insertAt);
         bool textStylesChanged = RemapTableCellTextStylesForInsertedColumn(insertAt);
-        RaiseTableContentChanged(schemaChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
+        RaiseTableContentChanged(structureChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
         return insertAt;
     }
 
@@ -844,7 +844,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         bool fillStylesChanged = RemapTableCellFillStylesForRemovedRow(row);
         bool textStylesChanged = RemapTableCellTextStylesForRemovedRow(row);
         _tableRowCount--;
-        RaiseTableContentChanged(schemaChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
+        RaiseTableContentChanged(structureChanged: true, fillStylesChanged: fillStylesChanged, textStylesChanged: textStylesChanged);
         return true;
     }
 }

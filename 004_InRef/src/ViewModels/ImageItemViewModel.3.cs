@@ -145,9 +145,9 @@ public sealed partial class ImageItemViewModel : ObservableObject
 
     private static TableCellFillStyle NormalizeTableCellFillStyle(TableCellFillStyle style)
     {
-        // Any fill kind above Checker, for example a cast from stored data, and None both collapse
+        // Any fill kind above Crosshatch, for example a cast from stored data, and None both collapse
         // to the default style, so the normalizer callers can discard them as unstyled.
-        if ((byte)style.FillKind > (byte)TableCellFillKind.Checker || style.FillKind == TableCellFillKind.None)
+        if ((byte)style.FillKind > (byte)TableCellFillKind.Crosshatch || style.FillKind == TableCellFillKind.Default)
         {
             return TableCellFillStyle.Default;
         }
@@ -207,9 +207,9 @@ public sealed partial class ImageItemViewModel : ObservableObject
         var fontSize = double.IsFinite(style.FontSize) && style.FontSize > 0
             ? Math.Clamp(style.FontSize, 6, 4096)
             : 0;
-        // Alignment values beyond Justify fall back to Inherit instead of being kept as an unknown
+        // Alignment values beyond Right fall back to Inherit instead of being kept as an unknown
         // enum value.
-        var alignment = (byte)style.Alignment <= (byte)TableCellTextAlignment.Justify
+        var alignment = (byte)style.Alignment <= (byte)TableCellTextAlignment.Right
             ? style.Alignment
             : TableCellTextAlignment.Inherit;
         var normalized = new TableCellTextStyle(

@@ -108,8 +108,8 @@ public sealed partial class ImageItemViewModel : ObservableObject
     public Model3DRenderMode ModelRenderMode
     {
         get => _modelRenderMode;
-        // Values outside the enum fall back to Shaded.
-        set => SetField(ref _modelRenderMode, Enum.IsDefined(typeof(Model3DRenderMode), value) ? value : Model3DRenderMode.Shaded);
+        // Values outside the enum fall back to Lit.
+        set => SetField(ref _modelRenderMode, Enum.IsDefined(typeof(Model3DRenderMode), value) ? value : Model3DRenderMode.Lit);
     }
 
     public ModelMaterialSettings ModelMaterial
@@ -285,7 +285,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         Raise(nameof(Manifest));
     }
 
-    public void UpdateSource(string newPath, FileStamp newStamp, int newW, int newH, bool useTiles, bool missing, bool unsupported = false, string? unsupportedReason = null)
+    public void UpdateSource(string newPath, FileStamp newStamp, int newW, int newH, bool useTiles = false, bool missing = false, bool unsupported = false, string? unsupportedReason = null)
     {
         Path = newPath;
         SourceStamp = newStamp;

@@ -30,7 +30,24 @@ public sealed partial class ImageItemViewModel : ObservableObject
         Table = 14,
         Audio = 15,
         Interactive = 16,
-        Gauge = 17
+        Gauge = 17,
+        // Kinds that renderers, checks and loaders test for but no creation path in this version
+        // makes; they take the next free numbers so no saved kind changes meaning.
+        BrushStroke = 18,
+        Camera = 19,
+        Chart = 20,
+        CodeBlock = 21,
+        Container = 22,
+        Drawing3D = 23,
+        EmbeddedFile = 24,
+        Emoji = 25,
+        FrameSet = 26,
+        MlFrame = 27,
+        Model3D = 28,
+        Pdf = 29,
+        TableCell = 30,
+        TableColumn = 31,
+        VectorPath = 32
     }
 
     public readonly record struct ResolvedOverviewPreviewSource(

@@ -81,11 +81,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             stamp: fileAvailable && !Services.Package.InRefPackageMediaSource.IsPackageMediaSource(storedPath) && (normalizedKind == ImageItemViewModel.BoardObjectKind.Model || normalizedKind == ImageItemViewModel.BoardObjectKind.Audio)
                 ? FileStamp.FromPath(storedPath)
                 : new FileStamp(0L, 0L),
-            initialWidth: width,
-            initialHeight: height,
-            isVideo: false,
-            isMissingFile: !fileAvailable,
-            isUnsupportedFormat: unsupported,
+            pixelW: width,
+            pixelH: height,
+            isMissing: !fileAvailable,
+            isUnsupported: unsupported,
             missingFileLabel: unsupported ? missingFileLabel : null)
         {
             Id = dto.Id == Guid.Empty ? Guid.NewGuid() : dto.Id,
@@ -139,7 +138,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 // Enum values from the file are clamped into the known range, so a value written
                 // by a newer or damaged file cannot produce an undefined enum.
-                item.GroupShape = (ImageItemViewModel.GroupShapeKind)(byte)Math.Clamp((int)restoredGroupShape, (int)ImageItemViewModel.GroupShapeKind.Square, (int)ImageItemViewModel.GroupShapeKind.Diamond);
+                item.GroupShape = (ImageItemViewModel.GroupShapeKind)(byte)Math.Clamp((int)restoredGroupShape, (int)ImageItemViewModel.GroupShapeKind.Square, (int)ImageItemViewModel.GroupShapeKind.Polygon);
             }
 
             if (dto.GroupTitleVisible is bool restoredGroupTitleVisible)
@@ -149,12 +148,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             if (dto.GroupArrangementPattern is { } restoredPattern)
             {
-                item.GroupArrangementPattern = (BoardArrangementPattern)(byte)Math.Clamp((int)restoredPattern, (int)BoardArrangementPattern.Manual, (int)BoardArrangementPattern.Orbit);
+                item.GroupArrangementPattern = (BoardArrangementPattern)(byte)Math.Clamp((int)restoredPattern, (int)BoardArrangementPattern.CompactGrid, (int)BoardArrangementPattern.Radial);
             }
 
             if (dto.GroupArrangementSpacing is { } restoredSpacing)
             {
-                item.GroupArrangementSpacing = (BoardArrangementSpacing)(byte)Math.Clamp((int)restoredSpacing, (int)BoardArrangementSpacing.Tight, (int)BoardArrangementSpacing.Loose);
+                item.GroupArrangementSpacing = (BoardArrangementSpacing)(byte)Math.Clamp((int)restoredSpacing, (int)BoardArrangementSpacing.Tight, (int)BoardArrangementSpacing.Airy);
             }
 
             if (dto.GroupAutoArrange is bool restoredAutoArrange)
@@ -174,16 +173,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             if (dto.GroupSegMode is { } restoredSegMode)
             {
-                item.GroupSegmentation.Mode = (GroupSegmentationSettings.SegmentationMode)(byte)Math.Clamp((int)restoredSegMode, (int)GroupSegmentationSettings.SegmentationMode.Rectangular, (int)GroupSegmentationSettings.SegmentationMode.Polar);
+                item.GroupSegmentation.Mode = (GroupSegmentationSettings.SegmentationMode)(byte)Math.Clamp((int)restoredSegMode, (int)GroupSegmentationSettings.SegmentationMode.RectGrid, (int)GroupSegmentationSettings.SegmentationMode.Polar);
             }
             else if (dto.GroupSegEnabled == true && item.GroupShape == ImageItemViewModel.GroupShapeKind.Circle)
             {
                 item.GroupSegmentation.Mode = GroupSegmentationSettings.SegmentationMode.Polar;
             }
-            if (dto.GroupSegRectX1 is double rx1) item.GroupSegmentation.RectDivX1 = rx1;
-            if (dto.GroupSegRectY1 is double ry1) item.GroupSegmentation.RectDivY1 = ry1;
-            if (dto.GroupSegRectX2 is double rx2) item.GroupSegmentation.RectDivX2 = rx2;
-            if (dto.GroupSegRectY2 is double ry2) item.GroupSegmentation.RectDivY2 = ry2;
+            if (dto.GroupSegRectX1 is bool rx1) item.GroupSegmentation.RectDivX1 = rx1;
+            if (dto.GroupSegRectY1 is bool ry1) item.GroupSegmentation.RectDivY1 = ry1;
+            if (dto.GroupSegRectX2 is bool rx2) item.GroupSegmentation.RectDivX2 = rx2;
+            if (dto.GroupSegRectY2 is bool ry2) item.GroupSegmentation.RectDivY2 = ry2;
             if (dto.GroupSegRings1 is int distRings1) item.GroupSegmentation.Rings1 = distRings1;
             if (dto.GroupSegRings2 is int distRings2) item.GroupSegmentation.Rings2 = distRings2;
             if (dto.GroupSegSectors1 is int distSectors1) item.GroupSegmentation.Sectors1 = distSectors1;

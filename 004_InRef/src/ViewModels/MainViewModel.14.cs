@@ -108,7 +108,7 @@ namespace InRef.ViewModels
                         Services.Package.InRefPackageMediaSource.CreateSourceStamp(packagePath, asset),
                         width,
                         height,
-                        isHuge: Math.Max(width, height) > board.Settings.HugeImageThreshold);
+                        useTiles: Math.Max(width, height) > board.Settings.HugeImageThreshold);
                     if (rasterById.TryGetValue(item.Id, out var savedRaster)) RebindRasterDocumentToSavedPackage(item, savedRaster, packagePath, packedAssets);
                 }
                 else if (item.Kind == ImageItemViewModel.BoardObjectKind.Video)
@@ -196,10 +196,10 @@ namespace InRef.ViewModels
             bool huge = fileExists && !unsupported && Math.Max(width, height) > Board.Settings.HugeImageThreshold;
 
             var item = new ImageItemViewModel(requestedPath, stamp, width, height,
-                isHuge: huge,
-                isFailed: !fileExists,
+                useTiles: huge,
+                isMissing: !fileExists,
                 isUnsupported: unsupported,
-                error: unsupported ? "Unsupported format" : string.Empty)
+                unsupportedReason: unsupported ? "Unsupported format" : string.Empty)
             {
                 Kind = ImageItemViewModel.BoardObjectKind.Image,
                 X = x,
@@ -248,10 +248,10 @@ namespace InRef.ViewModels
             bool exists = !string.IsNullOrWhiteSpace(modelPath) && File.Exists(modelPath);
             var size = GetDefaultItemSizeForKind(ImageItemViewModel.BoardObjectKind.Model);
             var item = new ImageItemViewModel(modelPath, exists ? FileStamp.FromPath(modelPath) : new FileStamp(0L, 0L), source.W > 0 ? source.W : size.Width, source.H > 0 ? source.H : size.Height,
-                isHuge: false,
-                isFailed: !exists,
+                useTiles: false,
+                isMissing: !exists,
                 isUnsupported: false,
-                error: null)
+                unsupportedReason: null)
             {
                 Kind = ImageItemViewModel.BoardObjectKind.Model,
                 X = x,

@@ -60,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (!File.Exists(path)) throw new FileNotFoundException("The audio file could not be found.", path);
         double? duration = AudioFileSupport.TryReadDurationSeconds(path);
         var role = forcedRole ?? GuessAudioRole(path, duration);
-        var item = new ImageItemViewModel(path, FileStamp.FromPath(path), width: 420, height: 112, placeholder: false, missing: false, unsupportedFormat: false, failureReason: null)
+        var item = new ImageItemViewModel(path, FileStamp.FromPath(path), pixelW: 420, pixelH: 112, isMissing: false, isUnsupported: false, unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Audio,
             Name = Path.GetFileNameWithoutExtension(path) ?? "Audio",
@@ -259,10 +259,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             !sourceIsPackedMedia && File.Exists(sourcePath) ? FileStamp.FromPath(sourcePath) : new FileStamp(0L, clipboardAsset?.BlobLength ?? 0L),
             width,
             height,
-            placeholder: false,
-            missing: !sourceAvailable,
-            unsupportedFormat: sourceAvailable && !sourceIsPackedMedia && !IsSupportedAudioPath(sourcePath),
-            failureReason: sourceAvailable && !sourceIsPackedMedia && !IsSupportedAudioPath(sourcePath) ? "Unsupported audio format" : null)
+            isMissing: !sourceAvailable,
+            isUnsupported: sourceAvailable && !sourceIsPackedMedia && !IsSupportedAudioPath(sourcePath),
+            unsupportedReason: sourceAvailable && !sourceIsPackedMedia && !IsSupportedAudioPath(sourcePath) ? "Unsupported audio format" : null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Audio,
             Name = source.Name ?? string.Empty,
@@ -369,12 +368,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var item = new ImageItemViewModel(
             sourcePath,
             new FileStamp(0L, 0L),
-            width: DefaultModelCardWidth,
-            height: DefaultModelCardHeight,
-            placeholder: false,
-            missing: false,
-            unsupportedFormat: false,
-            failureReason: null)
+            pixelW: DefaultModelCardWidth,
+            pixelH: DefaultModelCardHeight,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Model,
             Name = displayName

@@ -159,7 +159,7 @@ namespace InRef.ViewModels
             {
                 // ConfigureAwait(true) resumes on the UI thread, which the later checks against
                 // ActiveBoardTab and the writes to StatusText rely on.
-                sourceDocument = await Task.Run(() => LoadBoardDocument(fullPath), cancellationToken).ConfigureAwait(true);
+                sourceDocument = await Task.Run(() => InRefPackageDocumentStore.Load(fullPath), cancellationToken).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
             {

@@ -287,10 +287,9 @@ public sealed partial class MainViewModel
                             : new FileStamp(0, 0),
                         w,
                         h,
-                        isSupported: false,
                         isMissing: !hasFileAvailable,
-                        isUnsupported,
-                        stateText: isUnsupported
+                        isUnsupported: isUnsupported,
+                        unsupportedReason: isUnsupported
                             ? unsupportedText
                             : null)
                     {

@@ -457,7 +457,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // twice.
         if (TryResolveOpenTab(filePath, out var existingTab))
         {
-            SetActiveBoardTab(existingTab);
+            ActiveBoardTab = existingTab;
             return;
         }
         try
@@ -469,13 +469,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             if (await InRefPackageService.IsPackageAsync(filePath).ConfigureAwait(true))
             {
-                await OpenPackedBoardFromPathAsync(filePath).ConfigureAwait(true);
+                await OpenSpecificFileAsync(filePath).ConfigureAwait(true);
                 return;
             }
 
             // This branch handles plain JSON boards. Any previous package session is disposed
             // before the new content loads.
-            DisposePackageSession();
+            ReleasePackageResources(Board);
             var json = File.ReadAllText(filePath);
             var data = JsonSerializer.Deserialize<BoardSaveData>(json, App.BoardJsonReadOptions);
             if (data == null) return;

@@ -22,105 +22,39 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 {
     public void CopySelectionToClipboard()
     {
-        // Items are ordered by ZOrder so that paste rebuilds them in the same stacking order,
+        // Items are ordered by Z so that paste rebuilds them in the same stacking order,
         // whatever order they were selected in.
-        var selectedRaw = Board.SelectedItems.OrderBy(v => v.ZOrder).ToList();
+        var selectedRaw = Board.SelectedItems.OrderBy(v => v.Z).ToList();
         if (selectedRaw.Count == 0) return;
 
         var selectionIds = selectedRaw.Select(v => v.Id).ToHashSet();
 
         try
         {
-            var items = selectedRaw.Select(v => new ClipboardItem
-            {
-                Id = v.Id,
-                Kind = v.Kind,
-                Title = v.Title,
-                Path = v.Path,
-                WhiteKeyEnabled = v.WhiteKeyEnabled,
-                WhiteKeyThreshold = v.WhiteKeyThreshold,
-                WhiteKeyFeather = v.WhiteKeyFeather,
-                WhiteKeyColor = v.WhiteKeyColor,
-                WhiteKeyStrongestKey = v.WhiteKeyStrongestKey,
-                ModelMirrorHorizontal = v.ModelMirrorHorizontal,
-                ModelMirrorVertical = v.ModelMirrorVertical,
-                ModelRotateFreeform = v.ModelRotateFreeform,
-                ModelRotateLocked = v.ModelRotateLocked,
-                ModelRotationYaw = v.ModelRotationYaw,
-                ModelRotationPitch = v.ModelRotationPitch,
-                ModelRotationRoll = v.ModelRotationRoll,
-                ModelZoom = v.ModelZoom,
-                ModelShowGrid = v.ModelShowGrid,
-                ModelShowAxes = v.ModelShowAxes,
-                X = v.Left,
-                Y = v.Top,
-                W = v.Width,
-                H = v.Height,
-                Z = v.ZOrder,
-                Rotation = v.Rotation,
-                ViewType = v.ViewType,
-                ContainerSoftEnabled = v.ContainerSoftEnabled,
-                ContainerSoftTop = v.ContainerSoftTop,
-                ContainerSoftRight = v.ContainerSoftRight,
-                ContainerSoftBottom = v.ContainerSoftBottom,
-                ContainerSoftLeft = v.ContainerSoftLeft,
-                IsLarge = v.IsLargeImage,
-                ThumbPath = v.ThumbPath,
-                HasRuntimeImage = v.Image != null,
-                RuntimeImagePixelWidth = v.Image?.PixelWidth ?? 0,
-                RuntimeImagePixelHeight = v.Image?.PixelHeight ?? 0,
-                RuntimeImageCanFreeze = v.Image?.CanFreeze == true,
-                RuntimeImageIsFrozen = v.Image?.IsFrozen == true,
-                RuntimeImageDpiX = v.Image?.DpiX ?? 96d,
-                RuntimeImageDpiY = v.Image?.DpiY ?? 96d,
-                RuntimeImageFormat = v.Image?.Format.ToString() ?? PixelFormats.Bgra32.ToString(),
-                ImageFillEnabled = v.ImageFillEnabled,
-                ImageFillColor = v.ImageFillColor.ToString(),
-                TileImages = v.TileImages,
-                TileScale = v.TileScale,
-                TileOpacity = v.TileOpacity,
-                TileOffsetX = v.TileOffsetX,
-                TileOffsetY = v.TileOffsetY,
-                TurntableTopPixels = v.TurntableTopPixels,
-                TurntableRightPixels = v.TurntableRightPixels,
-                TurntableBottomPixels = v.TurntableBottomPixels,
-                TurntableLeftPixels = v.TurntableLeftPixels,
-                ImageFillWidth = v.ImageFillWidth,
-                ImageFillHeight = v.ImageFillHeight,
-                ImageFillOpacity = v.ImageFillOpacity,
-                ImageFillOffsetX = v.ImageFillOffsetX,
-                ImageFillOffsetY = v.ImageFillOffsetY,
-                CropEnabled = v.CropEnabled,
-                CropJson = v.Crop.ToJson(),
-                LockPreviewAspect = v.LockPreviewAspect,
-                PreviewAspectW = v.PreviewAspectW,
-                PreviewAspectH = v.PreviewAspectH,
-                NativeAspectW = v.NativeAspectW,
-                NativeAspectH = v.NativeAspectH,
-                TextPayload = v.Kind == ImageItemViewModel.BoardObjectKind.Text
-                    ? v.ExportTextPayload()
-                    : null,
-                NotePayload = v.Kind == ImageItemViewModel.BoardObjectKind.Note
-                    ? v.ExportNotePayload()
-                    : null,
-                VideoEmbedUrl = v.VideoEmbedUrl,
-                VideoUrl = v.VideoUrl,
-                VideoLocalMediaPath = v.VideoLocalMediaPath,
-                ModelNumberText = v.ModelNumberText,
-                HasPersonImageLayer = v.HasPersonImageLayer,
-                PersonImageFacingLeft = v.PersonImageFacingLeft,
-                PersonAnimationPlaying = v.PersonAnimationPlaying,
-                PersonAnimationSpeed = v.PersonAnimationSpeed
-            }).ToList();
+            var copy = new ClipboardCopyClosure { selectionIds = selectionIds };
+            var items = selectedRaw.Select(copy.CreateClipboardItem).ToList();
 
             // Only links with both ends inside the selection are copied. A link to an item left
             // out could not be reconnected on paste.
-            var links = Board.Links.Where(l => selectionIds.Contains(l.FromItemId) && selectionIds.Contains(l.ToItemId))
+            var links = Board.Links.Where(l => selectionIds.Contains(l.FromId) && selectionIds.Contains(l.ToId))
                 .Select(l => new ClipboardLink
                 {
                     Id = l.Id,
-                    FromItemId = l.FromItemId,
-                    ToItemId = l.ToItemId
+                    FromId = l.FromId,
+                    ToId = l.ToId,
+                    FromPort = (byte)l.FromPort,
+                    ToPort = (byte)l.ToPort,
+                    FromEndpointKind = (byte)l.FromEndpointKind,
+                    ToEndpointKind = (byte)l.ToEndpointKind,
+                    FromWorldX = l.FromWorldX,
+                    FromWorldY = l.FromWorldY,
+                    ToWorldX = l.ToWorldX,
+                    ToWorldY = l.ToWorldY,
+                    Style = (byte)l.Style,
+                    LinePattern = (byte)l.LinePattern,
+                    StrokeWidthPx = l.StrokeWidthPx,
+                    TipStyle = (byte)l.TipStyle,
+                    ColorArgb = l.ColorArgb
                 })
                 .ToList();
 

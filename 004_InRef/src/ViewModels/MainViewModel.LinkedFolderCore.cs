@@ -240,7 +240,7 @@ public sealed partial class MainViewModel
                     && shouldSaveMergedGeneratedItems
                     && !string.IsNullOrWhiteSpace(Board.FilePath))
                 {
-                    savedMerge = SaveBoardCore(Board.FilePath, setAsCurrentDocument: false, disposeExternalSession: false);
+                    savedMerge = SaveToPath(Board.FilePath);
                 }
                 // Without a save, the current snapshot is still rebuilt so the generated items do
                 // not register as a user change to undo.

@@ -134,8 +134,8 @@ public sealed partial class MainViewModel
                         capture.PixelWidth,
                         capture.PixelHeight,
                         !capture.IsUnsupported && Math.Max(capture.PixelWidth, capture.PixelHeight) > board.Settings.HugeImageThreshold,
-                        isMissing: false,
-                        isUnsupported: capture.IsUnsupported,
+                        missing: false,
+                        unsupported: capture.IsUnsupported,
                         unsupportedReason: capture.UnsupportedReason);
                     item.LinkedFolderGroupId = null;
                     item.LinkedFolderRelativePath = string.Empty;

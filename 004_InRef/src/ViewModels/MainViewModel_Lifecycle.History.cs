@@ -87,6 +87,50 @@ public sealed partial class MainViewModel
         }
 
         return retained;
+
+        void RetainReference(string? path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                return;
+            try
+            {
+                var fullPath = Path.GetFullPath(path);
+                if (candidates.Contains(fullPath))
+                    retained.Add(fullPath);
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+            {
+                // A malformed historic path names no session file.
+            }
+        }
+
+        void RetainSnapshot(BoardDocument? doc)
+        {
+            foreach (var dto in doc?.Items ?? [])
+            {
+                if (dto is null)
+                    continue;
+                RetainReference(dto.Path);
+                RetainReference(dto.VideoUrl);
+                RetainReference(dto.VideoPosterPath);
+                RetainReference(dto.ModelPreviewPath);
+                RetainReference(dto.TextFontSourcePath);
+            }
+        }
+
+        void RetainClipboardPaths(IEnumerable<ClipboardItem>? items)
+        {
+            foreach (var item in items ?? [])
+            {
+                if (item is null)
+                    continue;
+                RetainReference(item.Path);
+                RetainReference(item.VideoUrl);
+                RetainReference(item.VideoPosterPath);
+                RetainReference(item.ModelPreviewPath);
+                RetainReference(item.TextFontSourcePath);
+            }
+        }
     }
 
     private void StabilizeHistoryVideoReference(
