@@ -4,8 +4,8 @@ using System.Text.RegularExpressions;
 
 namespace InRef.Services;
 
-/// <summary>The images read out of a .pur scene: the folder they were written to and their paths, in scene order.</summary>
-internal sealed record PureRefSceneExportResult(string ExportDirectory, IReadOnlyList<string> ImagePaths);
+/// <summary>The images read out of a .pur scene: the folder they were written to, their paths in scene order, and the scene's version text when its header names one.</summary>
+internal sealed record PureRefSceneExportResult(string ExportDirectory, IReadOnlyList<string> ImagePaths, string? SceneVersion);
 
 /// <summary>
 /// Reads the images embedded in a PureRef scene (.pur) so they can be placed on a board. The scene
@@ -65,7 +65,7 @@ internal static class PureRefSceneImportService
 
                 if (paths.Count == 0)
                     throw new InvalidDataException($"{Path.GetFileName(scenePath)} holds no embedded PNG or JPEG images.");
-                return new PureRefSceneExportResult(directory, paths);
+                return new PureRefSceneExportResult(directory, paths, TryReadSceneVersion(scenePath));
             }
             catch
             {

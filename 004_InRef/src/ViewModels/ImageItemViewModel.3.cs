@@ -612,8 +612,8 @@ public sealed partial class ImageItemViewModel : ObservableObject
         string mimeType,
         string extension,
         string contentHash,
-        string sourcePathHint,
-        string audioMaterializedPath)
+        string? sourcePathHint = null,
+        string? audioMaterializedPath = null)
     {
         PackedAssetId = packedAssetId ?? string.Empty;
         PackedOriginalName = originalName ?? string.Empty;

@@ -871,8 +871,8 @@ public sealed partial class ImageItemViewModel : ObservableObject
     string mimeType,
     string extension,
     string contentHash,
-    string sourcePathHint,
-    string previewMaterializedPath)
+    string? sourcePathHint = null,
+    string? previewMaterializedPath = null)
   {
     PackedAssetId = packedAssetId ?? string.Empty;
     PackedPreviewAssetId = packedPreviewAssetId ?? string.Empty;
@@ -895,9 +895,9 @@ public sealed partial class ImageItemViewModel : ObservableObject
     string mimeType,
     string extension,
     string contentHash,
-    string sourcePathHint,
-    string? videoMaterializedPath,
-    string posterMaterializedPath)
+    string? sourcePathHint = null,
+    string? videoMaterializedPath = null,
+    string? posterMaterializedPath = null)
   {
     PackedAssetId = packedAssetId ?? string.Empty;
     PackedPosterAssetId = packedPosterAssetId ?? string.Empty;

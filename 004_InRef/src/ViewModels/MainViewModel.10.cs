@@ -57,8 +57,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         var defaultSize = GetDefaultItemSizeForKind(kind);
-        int width = dto.W > 0 ? dto.W : defaultSize.width;
-        int height = dto.H > 0 ? dto.H : defaultSize.height;
+        int width = dto.W > 0 ? dto.W : defaultSize.Width;
+        int height = dto.H > 0 ? dto.H : defaultSize.Height;
         string storedPath = normalizedKind switch
         {
             ImageItemViewModel.BoardObjectKind.Model => ResolveRestoredModelPath(dto, packageSourcePath, boardDirectory, packedAssetsById),

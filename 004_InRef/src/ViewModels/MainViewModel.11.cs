@@ -214,7 +214,7 @@ namespace InRef.ViewModels
                 MarkerStyle = Enum.IsDefined(typeof(FeedbackNoteMarkerStyle),
                     dto.MarkerStyle)
                     ? (FeedbackNoteMarkerStyle)dto.MarkerStyle
-                    : FeedbackNoteMarkerStyle.Sticky,
+                    : FeedbackNoteMarkerStyle.Circle,
                 MarkerScale = dto.MarkerScale <= 0 ? 1 : dto.MarkerScale,
                 MarkerRotationDegrees = dto.MarkerRotationDegrees,
                 ParentItemId = dto.ParentItemId,

@@ -287,7 +287,7 @@ namespace InRef.ViewModels
                     ? ActiveBoardTab.BoardDetails
                     : Board.SelectedFeedbackNote
                       ?? (object)Board.SelectedLink
-                      ?? Board.SelectedItem
+                      ?? (object?)Board.SelectedItem
                       ?? ActiveBoardTab.BoardDetails;
             }
         }

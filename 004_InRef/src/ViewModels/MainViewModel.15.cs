@@ -760,7 +760,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             videoAsset.MimeType,
             videoAsset.Extension,
             videoAsset.ContentHash,
-            transientMaterializedPath: materializedVideoPath);
+            videoMaterializedPath: materializedVideoPath);
 
         // A saved duration is kept; the asset duration is used only when the saved one is missing
         // or not positive.

@@ -672,13 +672,13 @@ namespace InRef.ViewModels
             // are never overwritten.
             if (VideoUrlParser.TryParseAny(out VideoSourceDescriptor descriptor, item.VideoUrl, item.VideoEmbedUrl))
             {
-                if (item.VideoSourceKind == VideoSourceKind.None)
+                if (item.VideoSourceKind == VideoSourceKind.Unknown)
                 {
                     item.VideoSourceKind = descriptor.SourceKind;
                     repaired++;
                 }
 
-                if (item.VideoProvider == VideoProviderKind.None)
+                if (item.VideoProvider == VideoProviderKind.Unknown)
                 {
                     item.VideoProvider = descriptor.Provider;
                     repaired++;

@@ -224,14 +224,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     ToWorldY = (sourceLink.ToWorldY ?? 0d) + worldTranslation.Y,
                     Style = Enum.IsDefined(typeof(BoardLinkViewModel.ArrowStyle), sourceLink.Style ?? 0)
                         ? (BoardLinkViewModel.ArrowStyle)(sourceLink.Style ?? 0)
-                        : BoardLinkViewModel.ArrowStyle.Simple,
+                        : BoardLinkViewModel.ArrowStyle.Curved,
                     LinePattern = Enum.IsDefined(typeof(BoardLinkViewModel.ArrowLinePattern), sourceLink.LinePattern ?? 0)
                         ? (BoardLinkViewModel.ArrowLinePattern)(sourceLink.LinePattern ?? 0)
                         : BoardLinkViewModel.ArrowLinePattern.Solid,
                     StrokeWidthPx = sourceLink.StrokeWidthPx ?? 2.0d,
                     TipStyle = Enum.IsDefined(typeof(BoardLinkViewModel.ArrowTipStyle), sourceLink.TipStyle ?? 0)
                         ? (BoardLinkViewModel.ArrowTipStyle)(sourceLink.TipStyle ?? 0)
-                        : BoardLinkViewModel.ArrowTipStyle.FilledArrow
+                        : BoardLinkViewModel.ArrowTipStyle.Arrow
                 };
                 if (sourceLink.ColorArgb.HasValue)
                     imported.ColorArgb = sourceLink.ColorArgb.Value;

@@ -555,7 +555,7 @@ namespace InRef.ViewModels
                 }
                 foreach (var layer in raster.Layers)
                 {
-                    AddProjection(item, layer.PixelAssetId, PackedAssetKind.Asset, null, GetOriginalName(item) + "_" + layer.Name + ".png", layer.PixelBytes);
+                    AddProjection(item, layer.PixelAssetId, PackedAssetKind.Image, null, GetOriginalName(item) + "_" + layer.Name + ".png", layer.PixelBytes);
                 }
                 AddProjection(item, item.PackedPreviewAssetId, PackedAssetKind.Preview, null, GetOriginalName(item) + "_Preview.jpg", item.GetPackedPreviewBytes());
             }

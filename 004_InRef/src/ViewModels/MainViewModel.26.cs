@@ -568,7 +568,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ColorArgb = dto.ColorArgb == 0 ? 0xFFFFC928u : dto.ColorArgb,
             MarkerStyle = Enum.IsDefined(typeof(FeedbackNoteMarkerStyle), dto.MarkerStyle)
                     ? (FeedbackNoteMarkerStyle)dto.MarkerStyle
-                    : FeedbackNoteMarkerStyle.StickyNote,
+                    : FeedbackNoteMarkerStyle.Circle,
             MarkerScale = dto.MarkerScale <= 0 ? 1d : dto.MarkerScale,
             MarkerRotationDegrees = dto.MarkerRotationDegrees,
             ParentItemId = dto.ParentItemId,

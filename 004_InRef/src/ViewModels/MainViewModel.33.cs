@@ -326,7 +326,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // floating or other mode.
             consolePanel.IsOpen = shell.ConsoleOpen;
             consolePanel.IsVisible = shell.ConsoleOpen;
-            consolePanel.PresentationMode = shell.ConsoleOpen ? WorkspacePresentationMode.Dock : WorkspacePresentationMode.Closed;
+            consolePanel.PresentationMode = shell.ConsoleOpen ? WorkspacePresentationMode.Docked : WorkspacePresentationMode.Hidden;
         }
 
         var sidebarPanel = Workspace.FindPanelState("Panel.Sidebar");
@@ -334,7 +334,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             sidebarPanel.IsOpen = shell.SidebarOpen;
             sidebarPanel.IsVisible = shell.SidebarOpen;
-            sidebarPanel.PresentationMode = shell.SidebarOpen ? WorkspacePresentationMode.Dock : WorkspacePresentationMode.Closed;
+            sidebarPanel.PresentationMode = shell.SidebarOpen ? WorkspacePresentationMode.Docked : WorkspacePresentationMode.Hidden;
         }
 
         var outlinerPanel = Workspace.FindPanelState("Panel.Outliner");
@@ -344,7 +344,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // panel outright.
             outlinerPanel.IsOpen = shell.OutlinerExpanded;
             outlinerPanel.IsVisible = shell.OutlinerExpanded;
-            outlinerPanel.PresentationMode = shell.OutlinerExpanded ? WorkspacePresentationMode.Dock : WorkspacePresentationMode.Closed;
+            outlinerPanel.PresentationMode = shell.OutlinerExpanded ? WorkspacePresentationMode.Docked : WorkspacePresentationMode.Hidden;
         }
     }
 

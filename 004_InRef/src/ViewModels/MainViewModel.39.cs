@@ -246,8 +246,8 @@ public sealed partial class MainViewModel
                     var defSize = GetDefaultItemSizeForKind(kind);
                     // A width or height of zero or less falls back to the per-kind default size,
                     // using the original kind rather than the runtime kind.
-                    int w = dto.W > 0 ? dto.W : defSize.w;
-                    int h = dto.H > 0 ? dto.H : defSize.h;
+                    int w = dto.W > 0 ? dto.W : defSize.Width;
+                    int h = dto.H > 0 ? dto.H : defSize.Height;
 
                     var resolvedPath = runtimeKind switch
                     {
@@ -668,18 +668,18 @@ public sealed partial class MainViewModel
                         typeof(BoardLinkViewModel.ArrowStyle),
                         l.Style ?? 0)
                         ? (BoardLinkViewModel.ArrowStyle)(l.Style ?? 0)
-                        : BoardLinkViewModel.ArrowStyle.Arrow;
+                        : BoardLinkViewModel.ArrowStyle.Curved;
                     link.LinePattern = Enum.IsDefined(
                         typeof(BoardLinkViewModel.ArrowLinePattern),
                         l.LinePattern ?? 0)
                         ? (BoardLinkViewModel.ArrowLinePattern)(l.LinePattern ?? 0)
-                        : BoardLinkViewModel.ArrowLinePattern.Line;
+                        : BoardLinkViewModel.ArrowLinePattern.Solid;
                     link.StrokeWidthPx = l.StrokeWidthPx ?? 2d;
                     link.TipStyle = Enum.IsDefined(
                         typeof(BoardLinkViewModel.ArrowTipStyle),
                         l.TipStyle ?? 0)
                         ? (BoardLinkViewModel.ArrowTipStyle)(l.TipStyle ?? 0)
-                        : BoardLinkViewModel.ArrowTipStyle.Standard;
+                        : BoardLinkViewModel.ArrowTipStyle.Arrow;
                     if (l.ColorArgb is { } linkColorArgb)
                         link.ColorArgb = linkColorArgb;
                     Board.AddLink(link);

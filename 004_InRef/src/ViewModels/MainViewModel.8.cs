@@ -53,7 +53,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Optional sections run before packing. Any assets they add to doc.PackedAssets are
         // indexed by the loop below, so item assets that share an id are not added twice.
         if (includeFeedbackNotes)
-            this.CaptureFeedbackNotes(board, doc);
+            CaptureFeedbackNotes(board, doc);
         this.CaptureCollaborationCheckpoint(board, doc);
         // flag1 is true when the target is a package. Every embedding branch below depends on it,
         // and so does clearing the external paths.
@@ -97,7 +97,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 PackedAssetRecord record = this._packedFontImportService.BuildAssetRecord(it, board.FilePath, out FontEmbeddingAssessment assessment);
                 if (record != null)
                 {
-                    this.AddPackedAssetIfMissing((ICollection<PackedAssetRecord>) doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, record, "font");
+                    AddPackedAssetIfMissing((ICollection<PackedAssetRecord>) doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, record, "font");
                     // The item refers to the font by the id of the asset it just built, not by any
                     // asset id it had before.
                     str2 = record.PackedAssetId;
@@ -115,7 +115,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 PackedAssetRecord packedAsset = this._packedImageImportService.BuildLinkedFolderPreviewRecord(it, board.Settings.PreviewDecodeWidth);
                 if (packedAsset != null)
                 {
-                    this.AddPackedAssetIfMissing((ICollection<PackedAssetRecord>) doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, packedAsset, "linked-folder preview");
+                    AddPackedAssetIfMissing((ICollection<PackedAssetRecord>) doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, packedAsset, "linked-folder preview");
                     // PackedAssetId is left empty on purpose. The check after this chain then
                     // treats the item as unpacked and keeps its absolute Path, while the preview
                     // is still embedded.
@@ -137,13 +137,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 {
                     if (it.RasterDocument != null)
                     {
-                        this.AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) collection, "editable raster media");
+                        AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) collection, "editable raster media");
                         // The raster document is only serialized alongside packed media. A
                         // non-package save does not write it from here.
                         rasterDocumentDto = BuildRasterDocumentDto(it.RasterDocument);
                     }
                     else
-                        this.AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) collection, "image media");
+                        AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) collection, "image media");
                     // The preview id is written only if this batch really holds a Preview record
                     // with that id (case-insensitive). This keeps a stale preview id on the item
                     // from being saved.
@@ -161,7 +161,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 System.Collections.Generic.List<PackedAssetRecord> records = this._packedVideoImportService.BuildAssetRecords(it, 640, DefaultMaterialAssetCardSize);
                 if (records.Count > 0)
                 {
-                    this.AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) records, "video media");
+                    AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) records, "video media");
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId,
@@ -174,7 +174,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 System.Collections.Generic.List<PackedAssetRecord> records = this._packedModelImportService.BuildAssetRecords(it);
                 if (records.Count > 0)
                 {
-                    this.AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) records, "3D model media");
+                    AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) records, "3D model media");
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId,
@@ -187,7 +187,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 System.Collections.Generic.List<PackedAssetRecord> records = this._packedAudioImportService.BuildAssetRecords(it);
                 if (records.Count > 0)
                 {
-                    this.AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) records, "audio media");
+                    AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) bestByName, (IEnumerable<PackedAssetRecord>) records, "audio media");
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId

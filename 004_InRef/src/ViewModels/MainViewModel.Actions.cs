@@ -295,8 +295,8 @@ public sealed partial class MainViewModel
                 else
                 {
                     var dims = GetDefaultItemSizeForKind(kind);
-                    int itemW = it.W > 0 ? it.W : dims.width;
-                    int itemH = it.H > 0 ? it.H : dims.height;
+                    int itemW = it.W > 0 ? it.W : dims.Width;
+                    int itemH = it.H > 0 ? it.H : dims.Height;
                     pasted = new ImageItemViewModel("", new Models.FileStamp(0, 0), itemW, itemH, false, false, false, null)
                     {
                         Kind = kind,

@@ -214,6 +214,30 @@ internal static class InRefPackageMediaSource
         }
     }
 
+    /// <summary>
+    /// Opens the package's asset index (its catalog), reading it once and keeping it until the
+    /// package is invalidated; false when the file is missing or its catalog cannot be read.
+    /// </summary>
+    public static bool TryGetOpenMediaSource(string? packagePath, out IReadOnlyDictionary<string, PackedAssetRecord> assetsById)
+    {
+        assetsById = new Dictionary<string, PackedAssetRecord>();
+        if (string.IsNullOrWhiteSpace(packagePath) || !File.Exists(packagePath))
+        {
+            return false;
+        }
+
+        try
+        {
+            var normalizedPath = System.IO.Path.GetFullPath(packagePath);
+            assetsById = CatalogCache.GetOrAdd(normalizedPath, path => new CatalogIndex(InRefPackageReader.ReadCatalog(path).Assets)).AssetsById;
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     public static bool TryReadBytes(string? source, out byte[] bytes, out PackedAssetRecord? asset)
     {
         bytes = Array.Empty<byte>();
