@@ -287,7 +287,7 @@ namespace InRef.ViewModels
                     ? ActiveBoardTab.BoardDetails
                     : Board.SelectedFeedbackNote
                       ?? (object)Board.SelectedLink
-                      ?? Board.SelectedItem
+                      ?? (object?)Board.SelectedItem
                       ?? ActiveBoardTab.BoardDetails;
             }
         }
@@ -393,7 +393,7 @@ namespace InRef.ViewModels
         private void RefreshInspectorWorkspaceCommands()
         {
             if (WorkspaceCommandGroups.Count > 0)
-                RefreshWorkspaceCommandSurface(immediateSelectionRefresh: false);
+                RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         }
 
         private void DisarmActiveInspectorTool()
@@ -580,7 +580,7 @@ namespace InRef.ViewModels
             Board.MarkDirtyAndEdited();
             RefreshBoardDependentCommands();
             RaiseDetailsInspectorBindings();
-            RefreshWorkspaceCommandSurface(immediateSelectionRefresh: false);
+            RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         }
 
         private void RebuildInspectorSectionsForBoard(BoardDetailsViewModel board)

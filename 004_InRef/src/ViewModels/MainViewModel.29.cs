@@ -100,7 +100,7 @@ public sealed partial class MainViewModel
             else if (e.PropertyName == nameof(EditorShellState.IsConsoleOpen))
                 Workspace.SetPanelOpen("Panel.Console", IsConsoleOpen);
 
-            RefreshWorkspaceCommandSurface(invalidateRibbon: false);
+            RefreshWorkspaceCommandSurface(autoSelectGroup: false);
             RaiseWorkspaceBindings();
             RefreshPerformanceState(false);
             return;
@@ -187,7 +187,9 @@ public sealed partial class MainViewModel
         string message,
         int durationMs = 2200,
         bool showToast = false,
-        int? toastDurationMs = null)
+        int? toastDurationMs = null,
+        bool isWarning = false,
+        bool isError = false)
     {
         string cleanMessage = (message ?? string.Empty).Trim();
 
@@ -199,7 +201,7 @@ public sealed partial class MainViewModel
             return;
         }
 
-        Shell.ShowTransientStatus(cleanMessage, InferTransientStatusTone(cleanMessage));
+        Shell.ShowTransientStatus(cleanMessage, isError ? EditorStatusMessageTone.Error : isWarning ? EditorStatusMessageTone.Warning : InferTransientStatusTone(cleanMessage));
 
         _statusTransientTimer ??= new DispatcherTimer();
         _statusTransientTimer.Stop();
@@ -317,7 +319,7 @@ public sealed partial class MainViewModel
         Raise(nameof(CurrentBoardItemLimit));
         Raise(nameof(CurrentBoardItemUsageSummary));
         RefreshBoardDependentCommands();
-        RefreshWorkspaceCommandSurface(invalidateRibbon: true);
+        RefreshWorkspaceCommandSurface(autoSelectGroup: false);
         RefreshStatusBarState();
         RefreshCollaborationBindings();
     }
@@ -667,7 +669,7 @@ public sealed partial class MainViewModel
         // The workspace command surface is refreshed only once command groups exist, which skips
         // the refresh before the ribbon is populated.
         if (WorkspaceCommandGroups.Count > 0)
-            RefreshWorkspaceCommandSurface(invalidateRibbon: false);
+            RefreshWorkspaceCommandSurface(autoSelectGroup: false);
     }
 
     /// <summary>

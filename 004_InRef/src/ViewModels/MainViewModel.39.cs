@@ -203,7 +203,7 @@ public sealed partial class MainViewModel
             var restoredItemCount = 0;
             // Bulk load defers scene rebuilding until it is disposed. The finally block disposes
             // it even when an item throws, so the board never stays in bulk mode.
-            var bulkLoad = Board.BeginBulkLoad(rebuildImmediately: false, preserveInteractiveSceneState: true);
+            var bulkLoad = Board.BeginBulkLoad();
             try
             {
             foreach (var dto in doc.Items)
@@ -246,8 +246,8 @@ public sealed partial class MainViewModel
                     var defSize = GetDefaultItemSizeForKind(kind);
                     // A width or height of zero or less falls back to the per-kind default size,
                     // using the original kind rather than the runtime kind.
-                    int w = dto.W > 0 ? dto.W : defSize.w;
-                    int h = dto.H > 0 ? dto.H : defSize.h;
+                    int w = dto.W > 0 ? dto.W : defSize.Width;
+                    int h = dto.H > 0 ? dto.H : defSize.Height;
 
                     var resolvedPath = runtimeKind switch
                     {
@@ -287,10 +287,9 @@ public sealed partial class MainViewModel
                             : new FileStamp(0, 0),
                         w,
                         h,
-                        isSupported: false,
                         isMissing: !hasFileAvailable,
-                        isUnsupported,
-                        stateText: isUnsupported
+                        isUnsupported: isUnsupported,
+                        unsupportedReason: isUnsupported
                             ? unsupportedText
                             : null)
                     {
@@ -606,7 +605,7 @@ public sealed partial class MainViewModel
                 
                 // History and autosave are suppressed per item. History is reset once after the
                 // whole restore.
-                Board.Add(item, recordHistory: false, autosaveNow: false);
+                Board.Add(item);
                 restoredItemCount++;
                 // Progress is reported every 1000 items and spans 0.2 to 0.8. For example, 2000 of
                 // 4000 items gives 0.2 + 0.6 × 0.5 = 0.5.
@@ -669,21 +668,21 @@ public sealed partial class MainViewModel
                         typeof(BoardLinkViewModel.ArrowStyle),
                         l.Style ?? 0)
                         ? (BoardLinkViewModel.ArrowStyle)(l.Style ?? 0)
-                        : BoardLinkViewModel.ArrowStyle.Arrow;
+                        : BoardLinkViewModel.ArrowStyle.Curved;
                     link.LinePattern = Enum.IsDefined(
                         typeof(BoardLinkViewModel.ArrowLinePattern),
                         l.LinePattern ?? 0)
                         ? (BoardLinkViewModel.ArrowLinePattern)(l.LinePattern ?? 0)
-                        : BoardLinkViewModel.ArrowLinePattern.Line;
+                        : BoardLinkViewModel.ArrowLinePattern.Solid;
                     link.StrokeWidthPx = l.StrokeWidthPx ?? 2d;
                     link.TipStyle = Enum.IsDefined(
                         typeof(BoardLinkViewModel.ArrowTipStyle),
                         l.TipStyle ?? 0)
                         ? (BoardLinkViewModel.ArrowTipStyle)(l.TipStyle ?? 0)
-                        : BoardLinkViewModel.ArrowTipStyle.Standard;
+                        : BoardLinkViewModel.ArrowTipStyle.Arrow;
                     if (l.ColorArgb is { } linkColorArgb)
                         link.ColorArgb = linkColorArgb;
-                    Board.AddLink(link, recordHistory: false, autosaveNow: true);
+                    Board.AddLink(link);
                 }
             }
 
@@ -716,14 +715,14 @@ public sealed partial class MainViewModel
             TraceOpenMilestone("history-reset-started", restoredItemCount);
             // History is reset after every restore step, so undo starts from the opened state.
             // Missing assets are kept in that baseline.
-            ResetHistoryToCurrentState(Board, preserveMissingAssets: true);
+            ResetHistoryToCurrentState(Board, markSaved: true);
             TraceOpenMilestone("history-reset-complete", restoredItemCount);
             // The board is marked dirty after the history reset, so refreshed stills remain an
             // unsaved edit.
             if (legacyModelPreviewsUpdated > 0)
                 Board.MarkDirtyAndEdited();
 
-            ActivateLinkedFolderMonitoring(persistSourcesAfterInitialSync: true);
+            ActivateLinkedFolderMonitoring();
 
             AddRecentFile(normalizedPath);
             // Only references the user chose to trust on this open are remembered.
@@ -762,7 +761,7 @@ public sealed partial class MainViewModel
             if (string.IsNullOrWhiteSpace(StatusText))
                 StatusText = openStatusMessage;
             ShowTransientStatus(StatusText, 1800);
-            RefreshPerformanceState(skipBoardTraversal: true);
+            RefreshPerformanceState();
             openActivity?.Report(1, openStatusMessage, $"{restoredItemCount} items ready");
             TraceOpenMilestone("open-complete", restoredItemCount);
         }

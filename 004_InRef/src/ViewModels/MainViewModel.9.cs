@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // path.
                 var openLimitDecision = LicensingFeatureGateService.EvaluateBoardItemCreation(0, exported.ImagePaths.Count);
                 StatusText = LicensingFeatureGateService.BuildBoardItemLimitMessage(openLimitDecision, "import a PureRef scene");
-                ShowTransientStatus(StatusText, persistent: true);
+                ShowTransientStatus(StatusText, 10000);
             }
             return new PureRefImportResult { Message = StatusText };
         }
@@ -274,9 +274,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             // History is deferred only for batches larger than 8 images. Each Add still raises its
             // mutation notification.
-            using (var _bulk = board.BeginBulkLoad(suppressRelayout: false, deferHistory: items.Count > 8))
+            using (var _bulk = board.BeginBulkLoad())
                 foreach (var image in items)
-                    board.Add(image, recordHistory: false, notifyMutation: true);
+                    board.Add(image);
             cancellationToken.ThrowIfCancellationRequested();
             using (var _selBatch = board.BeginSelectionUpdateBatch())
             {
@@ -305,7 +305,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             RefreshBoardDependentCommands();
             RaiseDetailsInspectorBindings();
-            RefreshPerformanceState(forceStatsRefresh: true);
+            RefreshPerformanceState(immediate: true);
 
             var sceneNote = string.IsNullOrWhiteSpace(exported.SceneVersion)
                 ? string.Empty
@@ -457,7 +457,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // twice.
         if (TryResolveOpenTab(filePath, out var existingTab))
         {
-            SetActiveBoardTab(existingTab);
+            ActiveBoardTab = existingTab;
             return;
         }
         try
@@ -469,13 +469,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             if (await InRefPackageService.IsPackageAsync(filePath).ConfigureAwait(true))
             {
-                await OpenPackedBoardFromPathAsync(filePath).ConfigureAwait(true);
+                await OpenSpecificFileAsync(filePath).ConfigureAwait(true);
                 return;
             }
 
             // This branch handles plain JSON boards. Any previous package session is disposed
             // before the new content loads.
-            DisposePackageSession();
+            ReleasePackageResources(Board);
             var json = File.ReadAllText(filePath);
             var data = JsonSerializer.Deserialize<BoardSaveData>(json, App.BoardJsonReadOptions);
             if (data == null) return;

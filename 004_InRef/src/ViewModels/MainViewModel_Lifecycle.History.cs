@@ -87,6 +87,50 @@ public sealed partial class MainViewModel
         }
 
         return retained;
+
+        void RetainReference(string? path)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                return;
+            try
+            {
+                var fullPath = Path.GetFullPath(path);
+                if (candidates.Contains(fullPath))
+                    retained.Add(fullPath);
+            }
+            catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+            {
+                // A malformed historic path names no session file.
+            }
+        }
+
+        void RetainSnapshot(BoardDocument? doc)
+        {
+            foreach (var dto in doc?.Items ?? [])
+            {
+                if (dto is null)
+                    continue;
+                RetainReference(dto.Path);
+                RetainReference(dto.VideoUrl);
+                RetainReference(dto.VideoPosterPath);
+                RetainReference(dto.ModelPreviewPath);
+                RetainReference(dto.TextFontSourcePath);
+            }
+        }
+
+        void RetainClipboardPaths(IEnumerable<ClipboardItem>? items)
+        {
+            foreach (var item in items ?? [])
+            {
+                if (item is null)
+                    continue;
+                RetainReference(item.Path);
+                RetainReference(item.VideoUrl);
+                RetainReference(item.VideoPosterPath);
+                RetainReference(item.ModelPreviewPath);
+                RetainReference(item.TextFontSourcePath);
+            }
+        }
     }
 
     private void StabilizeHistoryVideoReference(
@@ -212,7 +256,7 @@ public sealed partial class MainViewModel
             if (TryApplyTransformOnlyHistorySnapshot(board, current, target))
                 return true;
 
-            if (!ApplyHistoryDocument(target.Doc, board.FilePath, null, markDirty: true, current.Doc))
+            if (!ApplyHistoryDocument(target.Doc, board.FilePath, null, rollbackDocument: current.Doc))
             {
                 StatusText = operation + " could not be completed. The board was restored and the history entry was kept.";
                 return false;
@@ -226,7 +270,7 @@ public sealed partial class MainViewModel
             AppLog.Error("History", operation + " restore failed; restoring the current snapshot.", ex);
             // On an exception the current snapshot is applied again; if that also fails, history
             // is reset to whatever state the board is in now.
-            if (ApplyHistoryDocument(current.Doc, board.FilePath, null, markDirty: true, current.Doc))
+            if (ApplyHistoryDocument(current.Doc, board.FilePath, null, rollbackDocument: current.Doc))
             {
                 RefreshAppliedHistorySnapshot(board, history, current);
             }
