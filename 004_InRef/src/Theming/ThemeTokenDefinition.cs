@@ -6,7 +6,16 @@ namespace InRef.Theming;
 public sealed record ThemeTokenDefinition(
     string Key,
     string DisplayName,
-    string Group,
-    string Description,
-    ThemeTokenKind Kind,
-    string DefaultValue);
+    string category,
+    string description,
+    ThemeTokenKind kind,
+    string defaultValue)
+{
+    public string Category { get; } = category;
+
+    public string Description { get; } = description;
+
+    public ThemeTokenKind Kind { get; } = kind;
+
+    public string DefaultValue { get; } = defaultValue;
+}

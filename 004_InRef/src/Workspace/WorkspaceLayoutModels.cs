@@ -129,3 +129,84 @@ public sealed class WorkspaceShellLayoutState
     [JsonPropertyName("activeDocumentId")]
     public string? ActiveDocumentId { get; set; }
 }
+
+/// <summary>
+/// Saved state of one workspace panel: whether it is open and visible, where it is hosted, how it
+/// is presented and its order in the layout.
+/// </summary>
+public sealed class WorkspacePanelLayoutState
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("isOpen")]
+    public bool IsOpen { get; set; }
+
+    [JsonPropertyName("isVisible")]
+    public bool IsVisible { get; set; }
+
+    [JsonPropertyName("hostSurfaceId")]
+    public string? HostSurfaceId { get; set; }
+
+    /// <summary>
+    /// The name of a WorkspacePresentationMode member, read back by name.
+    /// </summary>
+    [JsonPropertyName("presentationMode")]
+    public string? PresentationMode { get; set; }
+
+    [JsonPropertyName("order")]
+    public int Order { get; set; }
+}
+
+/// <summary>
+/// Saved state of one workspace document: open, visible and active flags, its tab host, how it is
+/// presented, its tab order and whether it had unsaved changes.
+/// </summary>
+public sealed class WorkspaceDocumentLayoutState
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = string.Empty;
+
+    [JsonPropertyName("isOpen")]
+    public bool IsOpen { get; set; }
+
+    [JsonPropertyName("isVisible")]
+    public bool IsVisible { get; set; }
+
+    [JsonPropertyName("isActive")]
+    public bool IsActive { get; set; }
+
+    [JsonPropertyName("tabHostId")]
+    public string? TabHostId { get; set; }
+
+    [JsonPropertyName("presentationMode")]
+    public string? PresentationMode { get; set; }
+
+    [JsonPropertyName("sortIndex")]
+    public int SortIndex { get; set; }
+
+    [JsonPropertyName("isDirty")]
+    public bool IsDirty { get; set; }
+}
+
+/// <summary>
+/// Rules applied to a saved layout before it is restored at startup: the console always starts
+/// closed, whatever the layout saved. The layout is changed in place and returned.
+/// </summary>
+public static class WorkspaceStartupLayoutPolicy
+{
+    public static WorkspaceLayoutSnapshot PrepareForStartup(WorkspaceLayoutSnapshot layout)
+    {
+        layout.Shell.ConsoleOpen = false;
+        foreach (WorkspacePanelLayoutState panel in layout.Panels)
+        {
+            if (string.Equals(panel.Id, "Panel.Console", StringComparison.OrdinalIgnoreCase))
+            {
+                panel.IsOpen = false;
+                panel.IsVisible = false;
+            }
+        }
+
+        return layout;
+    }
+}

@@ -10,7 +10,8 @@ namespace InRef.Workspace;
 /// <param name="IconKey">Optional icon key.</param>
 /// <param name="MenuPath">Optional slash-delimited menu path.</param>
 /// <param name="SortOrder">Relative ordering within a category.</param>
-/// <param name="IsDefaultVisible">Whether a fresh layout may show this item.</param>
+/// <param name="IsPromoted">Whether menus show this item at the top level.</param>
+/// <param name="IsPartOfDefaultWorkspace">Whether a fresh layout may show this item.</param>
 /// <param name="IsToolPanel">True for dockable tools; false for central documents.</param>
 /// <param name="SupportsMultipleInstances">True when more than one instance may be open.</param>
 public sealed record WorkspacePanelExtensionDescriptor(
@@ -21,6 +22,7 @@ public sealed record WorkspacePanelExtensionDescriptor(
     string? IconKey,
     string? MenuPath,
     int SortOrder,
-    bool IsDefaultVisible,
-    bool IsToolPanel,
-    bool SupportsMultipleInstances);
+    bool IsPromoted = false,
+    bool IsPartOfDefaultWorkspace = false,
+    bool IsToolPanel = false,
+    bool SupportsMultipleInstances = false);

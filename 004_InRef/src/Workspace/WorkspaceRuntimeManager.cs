@@ -75,7 +75,7 @@ public sealed class WorkspaceRuntimeManager
             switch (descriptor.Kind)
             {
                 case WorkspaceItemKind.Panel:
-                case WorkspaceItemKind.Tool:
+                case WorkspaceItemKind.ToolPanel:
                     var panel = new WorkspacePanelState(descriptor);
                     _panels[panel.Id] = panel;
                     _all[panel.Id] = panel;
