@@ -862,7 +862,7 @@ namespace InRef
 
                 // A repeated key counts as handled without cycling again. Holding the gesture
                 // still swallows Tab but does not spin through the bookmarks.
-                return e.IsRepeat || controller.TryCycleViewBookmark(forward: false);
+                return e.IsRepeat || controller.TryCycleViewBookmark(reverse: true);
             }
 
             return Board.TryExecuteShortcutAction(actionId);

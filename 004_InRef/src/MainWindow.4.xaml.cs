@@ -44,7 +44,7 @@ namespace InRef
                     media.AddAction(
                         "outliner.video.toggle",
                         playerOpen ? "Close Player" : "Play",
-                        () => _vm.ToggleVideoPlayback(video, showUnsupported: true),
+                        () => _vm.ToggleVideoPlayback(video, announce: true),
                         video.CanPlayVideo,
                         playerOpen ? Icons.ToolbarClose : Icons.ToolbarPlay);
                     media.AddAction(
@@ -62,7 +62,7 @@ namespace InRef
                     media.AddAction(
                         "outliner.video.refresh",
                         "Refresh Poster",
-                        () => _vm.RefreshVideoPoster(video, forceRefresh: true),
+                        () => _vm.RefreshVideoPoster(video, announce: true),
                         _vm.CanRefreshVideoPoster(video),
                         Icons.ToolbarRestart);
                 }, Icons.ToolbarVideo);
@@ -116,7 +116,7 @@ namespace InRef
                     media.AddAction(
                         "outliner.audio.toggle",
                         label,
-                        () => _vm.ToggleAudioPlayback(audio, showUnsupported: true),
+                        () => _vm.ToggleAudioPlayback(audio, announce: true),
                         audio.CanPlayAudio,
                         audio.IsAudioPlaying ? Icons.ToolbarPause : Icons.ToolbarPlay);
                     media.AddAction(
@@ -353,9 +353,9 @@ namespace InRef
             var initial = ArgbToColor(targets[0].TintArgb);
             var selected = PickColorWithSuppressedStatusBar(
                 initial,
-                showsAlphaSlider: true,
-                preferredTitle: "Pick Folder Colour",
-                preview: CreateColorPreview(targets, (folder, argb) => folder.TintArgb = argb));
+                allowAlpha: true,
+                title: "Pick Folder Colour",
+                previewChanged: CreateColorPreview(targets, (folder, argb) => folder.TintArgb = argb));
             if (!selected.HasValue)
             {
                 return;

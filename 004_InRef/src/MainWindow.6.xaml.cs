@@ -324,7 +324,7 @@ namespace InRef
             e.Handled = true;
             // Any active parenting gesture is cancelled without restoring a moved item before the
             // parent is cleared.
-            _vm.ParentingMode.Cancel(_vm, restoreMove: false);
+            _vm.ParentingMode.Cancel(_vm, showStatus: false);
             if (_vm.ClearParentCommand.CanExecute(null))
             {
                 _vm.ClearParentCommand.Execute(null);

@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             case "board.context.edit-text":
                 // editText false here and true for rename: the same inline editor is opened in its
                 // two modes.
-                Board.BeginContextInlineEdit(imageItem, editText: false);
+                Board.BeginContextInlineEdit(imageItem, editName: false);
                 break;
             case "board.context.edit-table":
                 Board.BeginContextTableEdit(imageItem);
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
                 AiImageVariationWorkflow.RunAsync(this, _vm, imageItem);
                 break;
             case "board.context.rename":
-                Board.BeginContextInlineEdit(imageItem, editText: true);
+                Board.BeginContextInlineEdit(imageItem, editName: true);
                 break;
             case "board.mirror_horizontal":
                 Board.MirrorSelected(horizontal: true);
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
             case "board.context.refresh-video":
                 if (imageItem is { Kind: ImageItemViewModel.BoardObjectKind.Video })
                 {
-                    _vm.RefreshVideoPoster(imageItem, forceResolve: true);
+                    _vm.RefreshVideoPoster(imageItem, announce: true);
                 }
                 break;
             case "board.context.toggle-model":

@@ -104,9 +104,9 @@ public partial class MainWindow
             return;
 
         row.SetDropPreview(
-            indicatesBefore: placement == OutlinerDropPlacement.Before,
-            indicatesAfter: placement == OutlinerDropPlacement.After,
-            indicatesIntoContainer: placement == OutlinerDropPlacement.IntoFolder || placement == OutlinerDropPlacement.IntoParent);
+            before: placement == OutlinerDropPlacement.Before,
+            after: placement == OutlinerDropPlacement.After,
+            inside: placement == OutlinerDropPlacement.IntoFolder || placement == OutlinerDropPlacement.IntoParent);
         _outlinerDropPreviewRow = row;
         _outlinerDropPreviewPlacement = placement;
     }

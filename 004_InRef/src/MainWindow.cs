@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             case "file.recent":
                 // The list is rebuilt before the menu opens so it shows current entries rather
                 // than a cached list.
-                _vm.RefreshRecentFiles(forceRebuild: true);
+                _vm.RefreshRecentFiles(pruneMissing: true);
                 OpenRecentFilesMenu();
                 break;
             case "file.recoverautosaves":
@@ -236,8 +236,8 @@ public partial class MainWindow : Window
                 // visible area.
                 VideoFileImportWorkflow.Run(
                     owner: this,
-                    vm: _vm,
-                    worldPoint: Board.ScreenToWorld(new Point(Board.ActualWidth * 0.5, Board.ActualHeight * 0.5)));
+                    viewModel: _vm,
+                    anchor: Board.ScreenToWorld(new Point(Board.ActualWidth * 0.5, Board.ActualHeight * 0.5)));
                 break;
             case "insert.audio":
                 _vm.ImportAudioFiles();

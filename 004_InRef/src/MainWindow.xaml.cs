@@ -89,7 +89,7 @@ public partial class MainWindow : Window
         var it = (sender as FrameworkElement)?.DataContext as ImageItemViewModel ?? _vm.Board.SelectedItem;
         if (it?.Kind is not (ImageItemViewModel.BoardObjectKind.Text or ImageItemViewModel.BoardObjectKind.Shape))
             return;
-        Board.BeginContextInlineEdit(it);
+        Board.BeginContextInlineEdit(it, editName: false);
     }
 
     private void OnCopyCodeBlockClick(object sender, RoutedEventArgs e)

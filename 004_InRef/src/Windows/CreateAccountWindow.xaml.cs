@@ -25,14 +25,14 @@ public partial class CreateAccountWindow : Window
         DataContext = _viewModel;
         _passwordField = new PasswordFieldController(
             PasswordBox,
-            onPasswordChanged: null,
-            onRevealStateChanged: _viewModel.ClearError,
+            placeholder: null,
+            onChanged: _viewModel.ClearError,
             PasswordRevealBox,
             PasswordRevealButton);
         _confirmationField = new PasswordFieldController(
             ConfirmPasswordBox,
-            onPasswordChanged: null,
-            onRevealStateChanged: _viewModel.ClearError,
+            placeholder: null,
+            onChanged: _viewModel.ClearError,
             ConfirmPasswordRevealBox,
             ConfirmPasswordRevealButton);
         Loaded += OnLoaded;

@@ -393,13 +393,13 @@ public static class BuiltInEditorStatusActionProviders
         string providerId,
         int priority,
         params EditorStatusActionOffer[] actions) =>
-        new(providerId, priority, exclusive: true, actions);
+        new(providerId, priority, IsExclusive: true, actions);
 
     private static EditorStatusActionContribution Standard(
         string providerId,
         int priority,
         params EditorStatusActionOffer[] actions) =>
-        new(providerId, priority, exclusive: false, actions);
+        new(providerId, priority, IsExclusive: false, actions);
 
     /// <summary>
     /// List overload, so providers building offers in a list can pass it without first converting
@@ -409,5 +409,5 @@ public static class BuiltInEditorStatusActionProviders
         string providerId,
         int priority,
         IReadOnlyList<EditorStatusActionOffer> actions) =>
-        new(providerId, priority, exclusive: false, actions);
+        new(providerId, priority, IsExclusive: false, actions);
 }

@@ -101,7 +101,7 @@ public sealed class BoardPresenceOverlayHost : FrameworkElement
             // Draws the smoothed position when a motion exists. Otherwise it falls back to the raw
             // pointer, for example before UpdateCursorMotion has run.
             var animatedPointer = _cursorMotion.TryGetValue(participant.ParticipantId, out var motion)
-                ? motion.Sample(MotionNow).Position
+                ? motion.Sample(MotionNow).Center
                 : new Point(pointer.X, pointer.Y);
             var screen = board.ProjectCollaborationPoint(
                 new CollaborationPoint(animatedPointer.X, animatedPointer.Y));
@@ -432,7 +432,7 @@ public sealed class BoardPresenceOverlayHost : FrameworkElement
             VisualInvalidations: Volatile.Read(ref _diagnosticVisualInvalidations),
             RenderPasses: Volatile.Read(ref _diagnosticRenderPasses),
             CursorDraws: Volatile.Read(ref _diagnosticCursorDraws),
-            HasForegroundContent: _presenceVisualMayContainContent,
+            VisualMayContainContent: _presenceVisualMayContainContent,
             LastParticipantId: _diagnosticLastParticipantId,
             LastCursorScreen: _diagnosticLastCursorScreen);
     }
@@ -495,7 +495,7 @@ public sealed class BoardPresenceOverlayHost : FrameworkElement
                 if (!_cursorMotion.TryGetValue(participant.ParticipantId, out var motion))
                     _cursorMotion.Add(participant.ParticipantId, motion = new RemotePresenceMotion());
                 var target = new Point(pointer.X, pointer.Y);
-                var current = motion.Sample(now).Position;
+                var current = motion.Sample(now).Center;
                 var board = _hookedBoardCanvas;
                 // A move that projects farther than twice the larger overlay dimension snaps to
                 // the target instead of gliding. For example, on a 1200x800 overlay, any move
@@ -507,7 +507,7 @@ public sealed class BoardPresenceOverlayHost : FrameworkElement
                     > Math.Max(ActualWidth, ActualHeight) * 2;
                 // The motion is keyed by participant id and created on first sight, so a new
                 // participant starts with no value and is placed directly at the first target.
-                motion.SetTarget(target, confidence: 1, now, reset: jump);
+                motion.SetTarget(target, 1, now, snap: jump);
             }
         }
 
