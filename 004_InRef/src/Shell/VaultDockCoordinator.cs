@@ -442,12 +442,12 @@ internal sealed class VaultDockCoordinator
         if (e.PropertyName is nameof(MainViewModel.Workspace)
             or nameof(MainViewModel.IsSidebarOpen)
             or nameof(MainViewModel.HasOutlinerItems)
-            or nameof(MainViewModel.AutoHideToolRail)
-            or nameof(MainViewModel.AutoHideOutliner)
+            or nameof(EditorShellState.AutoHideToolRail)
+            or nameof(EditorShellState.AutoHideOutliner)
             or nameof(MainViewModel.IsAutoHideUiEnabled)
-            or nameof(MainViewModel.AutoHideStatusBar)
-            or nameof(MainViewModel.AutoHideTopBar)
-            or nameof(MainViewModel.AutoHideDocumentTabs)
+            or nameof(EditorShellState.AutoHideStatusBar)
+            or nameof(EditorShellState.AutoHideTopBar)
+            or nameof(EditorShellState.AutoHideDocumentTabs)
             or nameof(MainViewModel.IsRasterImageEditMode))
         {
             QueueRefresh();
