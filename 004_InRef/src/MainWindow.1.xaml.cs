@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using InRef.Controls;
 using InRef.Services;
 using InRef.Shell;
+using InRef.Systems.Boards.Application;
 using InRef.Systems.Shell.Presentation;
 using InRef.UI;
 using InRef.ViewModels;
@@ -238,6 +239,13 @@ public partial class MainWindow : Window
     }
 
     private void OnOpenVaultClick(object sender, RoutedEventArgs e) => OpenLocalAssetLibrary();
+
+    private void OnCodeBlockSubToolClick(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        _vm.BeginBoardItemPlacement(BoardItemPlacementKind.CodeBlock);
+        Board?.Focus();
+    }
 
     private void SyncWorkspaceFloatingWindows()
     {
