@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         Board?.Focus();
     }
 
-    private void SyncWorkspaceFloatingWindows()
+    internal void SyncWorkspaceFloatingWindows()
     {
         _floatingWindowController.SyncFromWorkspace();
         _vaultDockCoordinator.QueueRefresh();
