@@ -237,8 +237,7 @@ internal static class BoundedNativeImageCodec
         try
         {
             using var pixmap = new SKPixmap(info, handle.AddrOfPinnedObject(), stride);
-            using var data = SKWebpEncoder.Encode(
-                pixmap,
+            using var data = pixmap.Encode(
                 new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossy, quality));
             // An empty result is reported as an error so the destination never receives a
             // zero-length file.

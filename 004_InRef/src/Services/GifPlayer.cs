@@ -149,7 +149,7 @@ internal sealed class GifPlayer : IDisposable
                         // If this publish is refused, the animation decode is skipped because its
                         // frames would be refused as well.
                         if (_streamer.TryPublishGifBitmap(
-                                _key, _path, _sourceEpoch, this, stillSample, isAnimated: true))
+                                _key, _path, _sourceEpoch, this, stillSample, announceSource: true))
                         {
                             outcome = DecodeOutcome.Still;
                         }
@@ -222,7 +222,7 @@ internal sealed class GifPlayer : IDisposable
                         return;
                     }
                     if (!_streamer.TryPublishGifBitmap(
-                            _key, _path, _sourceEpoch, this, _anim.Frames[0], isAnimated: true))
+                            _key, _path, _sourceEpoch, this, _anim.Frames[0], announceSource: true))
                     {
                         return;
                     }
@@ -277,7 +277,7 @@ internal sealed class GifPlayer : IDisposable
         }
         // A refused publish stops the timer, which ends playback once the player no longer owns
         // the key.
-        if (!_streamer.TryPublishGifBitmap(_key, _path, _sourceEpoch, this, animation.Frames[_idx], isAnimated: false))
+        if (!_streamer.TryPublishGifBitmap(_key, _path, _sourceEpoch, this, animation.Frames[_idx], announceSource: false))
         {
             _timer.Stop();
             return;

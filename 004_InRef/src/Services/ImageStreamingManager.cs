@@ -675,7 +675,7 @@ public sealed class ImageStreamingManager : IDisposable
         },
         "preview_persist",
         0,
-        cancelled: () => _pendingPreviewPersistence.TryRemove(persistenceKey, out _)));
+        OnDiscarded: () => _pendingPreviewPersistence.TryRemove(persistenceKey, out _)));
     }
 
     private void TryQueueOnePreviewPersistenceRetry()
@@ -1145,7 +1145,7 @@ public sealed class ImageStreamingManager : IDisposable
                 Invalidated?.Invoke();
             }
         }, "pyramid",
-        cancelled: () =>
+        OnDiscarded: () =>
         {
             _pendingPyramids.TryRemove(pid, out _);
             Invalidated?.Invoke();
@@ -1238,7 +1238,7 @@ public sealed class ImageStreamingManager : IDisposable
                 Invalidated?.Invoke();
             }
         }, "build_level",
-        cancelled: () =>
+        OnDiscarded: () =>
         {
             _pendingLevels.TryRemove((pyramidId, downscale), out _);
             Invalidated?.Invoke();

@@ -184,7 +184,7 @@ namespace InRef.Services
 
         public enum Kind : byte { Preview = 1, Lod = 2, Tile = 3 }
 
-        public readonly record struct Key(Kind K, string A, int B, int C, int D);
+        public readonly record struct Key(Kind K, string A, int B, int C = 0, int D = 0);
 
         private readonly LruCache<Key, BitmapSource> _cache;
         private readonly LruCache<Key, BitmapSource> _canonicalPreviews;

@@ -282,7 +282,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         // The long cast comes first so the product is computed in 64 bits; 1024 GB as int
         // arithmetic would overflow, while as long it is 1,099,511,627,776 bytes.
-        _diskCache = new DiskCacheManager(cacheRoot, maxBytes: (long)cacheDiskGB * 1024 * 1024 * 1024);
+        _diskCache = new DiskCacheManager(cacheRoot, maxCacheSizeBytes: (long)cacheDiskGB * 1024 * 1024 * 1024);
         // Packed video, packed audio and the tile store all live under the tile cache root and
         // share one disk cache, so its byte budget covers all of them.
         _packedVideoPlaybackService = new InRefPackageVideoPlaybackService(
