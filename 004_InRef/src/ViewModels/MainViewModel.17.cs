@@ -104,11 +104,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return _audioPlaybackCoordinator.SeekFraction(item, fraction);
     }
 
-    public void StopActiveAudioPlayback(bool announce = false)
+    public void StopActiveAudioPlayback(bool announce = false, bool persistState = true)
     {
         if (!_audioPlaybackCoordinator.HasActiveItem) return;
         string? label = _audioPlaybackCoordinator.ActiveDisplayLabel;
-        _audioPlaybackCoordinator.Stop(true);
+        _audioPlaybackCoordinator.Stop(true, persistState);
         if (announce) ShowTransientStatus(string.IsNullOrWhiteSpace(label) ? "Stopped audio" : "Stopped audio: " + label, 1200);
     }
 
