@@ -818,7 +818,7 @@ public static class VideoPlaybackSmokeHarness
         void CheckSample(object? _, EventArgs __)
         {
             if (!boardCanvas.TryGetVideoOverlayPlacement(
-                    item, out Rect boardPlacement, out _))
+                    item, out Rect boardPlacement, out double _))
             {
                 // A frame with no placement is not counted as a sample, so it cannot raise the
                 // edge error.
