@@ -36,7 +36,7 @@ internal static class ExternalLaunchPolicy
     internal static bool TryResolve(
         string? candidate,
         ExternalLaunchPurpose purpose,
-        bool explicitlyTrustedLocalFile,
+        bool allowLocalFile,
         out ExternalLaunchTarget target,
         out string rejectionReason)
     {
@@ -63,7 +63,7 @@ internal static class ExternalLaunchPolicy
         {
             // Local files open only when the caller marks the file as explicitly chosen. Otherwise
             // a saved board could launch any path it names.
-            if (!explicitlyTrustedLocalFile)
+            if (!allowLocalFile)
             {
                 rejectionReason = "Opening this local file requires an explicit selection in the current session.";
                 return false;
@@ -101,7 +101,7 @@ internal static class ExternalLaunchPolicy
             return true;
         }
 
-        if (purpose == ExternalLaunchPurpose.Text
+        if (purpose == ExternalLaunchPurpose.TextHyperlink
             && string.Equals(uri.Scheme, Uri.UriSchemeMailto, StringComparison.OrdinalIgnoreCase)
             && TryValidateMailTarget(uri, trimmed, out var mailTarget))
         {

@@ -76,7 +76,7 @@ internal static class VideoExternalLaunchService
                     allowLocalFile: false,
                     out launchTarget,
                     out error) &&
-                launchTarget.Kind == ExternalLaunchTargetKind.RemoteHttps)
+                launchTarget.Kind == ExternalLaunchTargetKind.Web)
             {
                 target = launchTarget.Value;
                 return true;
