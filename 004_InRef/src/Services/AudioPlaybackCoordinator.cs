@@ -100,10 +100,11 @@ public sealed class AudioPlaybackCoordinator : ObservableObject, IDisposable
     public bool IsActiveItem(ImageItemViewModel? item) => item != null && ReferenceEquals(item, _activeItem);
 
     /// <summary>
-    /// Stops any other item and opens this one; it starts playing once the backend reports it open.
-    /// False when the source could not be opened.
+    /// Stops any other item and opens this one; it starts playing once the backend reports it open,
+    /// at the item's saved position unless fromStart is set. False when the source could not be
+    /// opened.
     /// </summary>
-    public bool OpenAndPlay(ImageItemViewModel item, string path)
+    public bool OpenAndPlay(ImageItemViewModel item, string path, bool fromStart = false)
     {
         if (_disposed || item == null || string.IsNullOrWhiteSpace(path)) return false;
         Stop(releaseSource: true);
@@ -115,7 +116,7 @@ public sealed class AudioPlaybackCoordinator : ObservableObject, IDisposable
         _durationSeconds = 0;
         _wantsPlay = true;
         // Playback resumes at the item's saved position.
-        _pendingSeekSeconds = item.AudioLastPlaybackPositionSeconds is > 0 and var saved ? saved : null;
+        _pendingSeekSeconds = !fromStart && item.AudioLastPlaybackPositionSeconds is > 0 and var saved ? saved : null;
         IsOpening = true;
         RaiseActiveItemChanged();
         try
@@ -132,11 +133,11 @@ public sealed class AudioPlaybackCoordinator : ObservableObject, IDisposable
         return IsActiveItem(item);
     }
 
-    /// <summary>Starts an inactive item, or pauses or resumes the active one.</summary>
-    public bool Toggle(ImageItemViewModel item, string path)
+    /// <summary>Starts an inactive item (from its beginning with fromStart), or pauses or resumes the active one.</summary>
+    public bool Toggle(ImageItemViewModel item, string path, bool fromStart = false)
     {
         if (_disposed || item == null) return false;
-        if (!IsActiveItem(item) || (!_opened && !IsOpening)) return OpenAndPlay(item, path);
+        if (!IsActiveItem(item) || (!_opened && !IsOpening)) return OpenAndPlay(item, path, fromStart);
         if (_wantsPlay)
         {
             Pause();

@@ -496,7 +496,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return VideoProviderRegistry.BuildNavigationUrl(item, autoplayRequested: true);
     }
 
-    public void StopActiveVideoPlayback(bool announce = false)
+    public void StopActiveVideoPlayback(bool announce = false, bool persistState = true)
     {
         CancelPendingVideoPlaybackRequest();
 
@@ -505,6 +505,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // The label is read before Stop, because stopping clears the active item.
         var label = _videoPlaybackCoordinator.ActiveDisplayLabel;
+        // The reached position is kept on the item, so the next play resumes there.
+        if (persistState && _videoPlaybackCoordinator.ActiveItem is { } video && _videoPlaybackCoordinator.PositionSeconds > 0)
+            video.VideoLastPlaybackPositionSeconds = _videoPlaybackCoordinator.PositionSeconds;
         _videoPlaybackCoordinator.Stop();
         _videoOverlayState.Clear();
 

@@ -81,7 +81,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         return item;
     }
 
-    public bool ToggleAudioPlayback(ImageItemViewModel item, bool announce = true)
+    public bool ToggleAudioPlayback(ImageItemViewModel item, bool announce = true, bool playFromStart = false)
     {
         if (item == null || item.Kind != ImageItemViewModel.BoardObjectKind.Audio) return false;
         if (!TryResolveAudioPlaybackPath(item, out string playbackPath))
@@ -92,7 +92,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Read before toggling, because Toggle changes the playing state and the status text must
         // tell pause from play.
         bool wasPlaying = _audioPlaybackCoordinator.IsActiveItem(item) && _audioPlaybackCoordinator.IsPlaying;
-        bool started = _audioPlaybackCoordinator.Toggle(item, playbackPath);
+        bool started = _audioPlaybackCoordinator.Toggle(item, playbackPath, playFromStart);
         if (started && announce) ShowTransientStatus(wasPlaying ? "Paused audio: " + item.AudioDisplayLabel : "Playing audio: " + item.AudioDisplayLabel, 1400);
         return started;
     }

@@ -20,5 +20,6 @@ public enum PackedAssetKind
     Model,
     Font,
     Audio,
-    ModelTexture
+    ModelTexture,
+    Document
 }
