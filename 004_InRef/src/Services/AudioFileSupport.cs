@@ -1,8 +1,12 @@
-using System.Buffers.Binary;
+using System.IO;
+using System.Text;
 
 namespace InRef.Services;
 
-/// <summary>Which audio files the board accepts, their MIME types, and their length where the header gives it.</summary>
+/// <summary>
+/// The audio formats board audio items accept (those the Windows media player plays), their MIME
+/// types, and the duration of PCM WAV files read from the file header.
+/// </summary>
 internal static class AudioFileSupport
 {
     private static readonly Dictionary<string, string> MimeTypes = new(StringComparer.OrdinalIgnoreCase)
@@ -13,57 +17,64 @@ internal static class AudioFileSupport
         [".m4a"] = "audio/mp4",
         [".aac"] = "audio/aac",
         [".flac"] = "audio/flac",
-        [".ogg"] = "audio/ogg",
-        [".opus"] = "audio/opus",
-        [".aif"] = "audio/aiff",
-        [".aiff"] = "audio/aiff",
     };
 
-    public static bool IsSupportedPath(string? path) =>
-        !string.IsNullOrWhiteSpace(path) && MimeTypes.ContainsKey(Path.GetExtension(path.Trim()));
+    /// <summary>True when the path names a supported audio extension; the file itself isn't checked.</summary>
+    public static bool IsSupportedPath(string? path)
+    {
+        if (string.IsNullOrWhiteSpace(path)) return false;
+        try
+        {
+            return MimeTypes.ContainsKey(Path.GetExtension(path.Trim()));
+        }
+        catch (ArgumentException)
+        {
+            return false;
+        }
+    }
 
     public static string GuessMimeType(string? path) =>
-        !string.IsNullOrWhiteSpace(path) && MimeTypes.TryGetValue(Path.GetExtension(path.Trim()), out var mimeType)
-            ? mimeType
-            : "application/octet-stream";
+        IsSupportedPath(path) ? MimeTypes[Path.GetExtension(path!.Trim())] : "application/octet-stream";
 
     /// <summary>
-    /// Seconds of audio in a PCM WAV file (data size divided by the byte rate of its fmt chunk);
-    /// null for other formats and for files whose header can't be read.
+    /// Seconds of audio in a WAV file (data bytes over the format's byte rate); null for other
+    /// formats and for files whose header can't be read.
     /// </summary>
     public static double? TryReadDurationSeconds(string? path)
     {
+        if (string.IsNullOrWhiteSpace(path) ||
+            !string.Equals(Path.GetExtension(path), ".wav", StringComparison.OrdinalIgnoreCase))
+            return null;
         try
         {
-            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
-                return null;
-            using var stream = File.OpenRead(path);
-            Span<byte> header = stackalloc byte[12];
-            if (stream.Read(header) != 12 || !header[..4].SequenceEqual("RIFF"u8) || !header[8..12].SequenceEqual("WAVE"u8))
-                return null;
-
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var reader = new BinaryReader(stream, Encoding.ASCII, leaveOpen: true);
+            if (stream.Length < 12 || new string(reader.ReadChars(4)) != "RIFF") return null;
+            reader.ReadUInt32();
+            if (new string(reader.ReadChars(4)) != "WAVE") return null;
             uint byteRate = 0;
-            Span<byte> chunk = stackalloc byte[8];
-            Span<byte> format = stackalloc byte[16];
-            while (stream.Read(chunk) == 8)
+            while (stream.Position + 8 <= stream.Length)
             {
-                var size = BinaryPrimitives.ReadUInt32LittleEndian(chunk[4..]);
-                if (chunk[..4].SequenceEqual("fmt "u8) && size >= 16)
+                var id = new string(reader.ReadChars(4));
+                long size = reader.ReadUInt32();
+                long body = stream.Position;
+                if (id == "fmt " && size >= 16)
                 {
-                    stream.ReadExactly(format);
-                    byteRate = BinaryPrimitives.ReadUInt32LittleEndian(format[8..12]);
-                    stream.Seek(size - 16 + (size & 1), SeekOrigin.Current);
-                    continue;
+                    reader.ReadBytes(8);
+                    byteRate = reader.ReadUInt32();
                 }
-
-                if (chunk[..4].SequenceEqual("data"u8))
-                    return byteRate > 0 ? (double)Math.Min(size, stream.Length - stream.Position) / byteRate : null;
-                stream.Seek(size + (size & 1), SeekOrigin.Current);
+                else if (id == "data")
+                {
+                    // A streamed file may leave the size unset; the rest of the file is the data.
+                    long dataBytes = size == uint.MaxValue || body + size > stream.Length ? stream.Length - body : size;
+                    return byteRate > 0 ? dataBytes / (double)byteRate : null;
+                }
+                // Chunks are padded to an even length.
+                stream.Position = body + size + (size & 1);
             }
-
             return null;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or EndOfStreamException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
             return null;
         }
