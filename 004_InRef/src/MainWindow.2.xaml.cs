@@ -443,7 +443,7 @@ namespace InRef
                         () => _vm.OpenRecentFileCommand.Execute(path),
                         _vm.OpenRecentFileCommand.CanExecute(path),
                         Icons.ToolbarRecent,
-                        shortcut: path);
+                        gesture: path);
                 }
 
                 EditorContextMenuDefinition definition = builder.Build();

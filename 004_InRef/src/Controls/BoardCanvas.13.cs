@@ -388,7 +388,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         AuthoredContentContext context = new(
             bounds,
             pixelsPerDip,
-            item.Kind == ImageItemViewModel.BoardObjectKind.Text && item.TextBoxEnabled && item.TextBoxFillKind is not (TableCellFillKind.None or TableCellFillKind.Transparent) ? WorldScale : 0,
+            item.Kind == ImageItemViewModel.BoardObjectKind.Text && item.TextBoxEnabled && item.TextBoxFillKind is not TableCellFillKind.Default ? WorldScale : 0,
             IsEditingTextInPlace(item),
             item.Kind == ImageItemViewModel.BoardObjectKind.Text && item.TextHyperlinks.Count > 0 ? GetThemeBrush("Brush.Accent", Brushes.DodgerBlue) : null,
             CultureInfo.CurrentUICulture);

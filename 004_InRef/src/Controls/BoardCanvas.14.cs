@@ -330,7 +330,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         var top = bounds.Y + 10.0;
 
         // Centre the group badge horizontally for non-rectangular shapes.
-        if (item.GroupShape != ImageItemViewModel.GroupShapeKind.Rectangle)
+        if (item.GroupShape != ImageItemViewModel.GroupShapeKind.Square)
         {
             // Rectangles keep the badge in the top-left corner. Other shapes centre it so it stays
             // inside the curved or polygonal outline near the top.

@@ -33,7 +33,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             // Selection handles are composited above the cached drawing,
             // so selection changes do not invalidate it; other content or
             // style edits bump the revision and rebuild normally.
-            if (args.PropertyName == nameof(BoardItem.IsSelected))
+            if (args.PropertyName == nameof(ImageItemViewModel.IsSelected))
             {
                 return;
             }
@@ -149,6 +149,10 @@ public sealed partial class BoardCanvas : FrameworkElement
         public int LastComposedReadyMediaCount { get; set; } = -1;
         public bool LastCompositionWasFinal { get; set; }
         public long LastAccessEpoch { get; set; }
+        /// <summary>
+        /// Environment.TickCount64 of the last frame that used this cell's bitmap.
+        /// </summary>
+        public long LastUsedTick { get; set; }
         public BitmapSource? FallbackBitmap { get; set; }
     }
 

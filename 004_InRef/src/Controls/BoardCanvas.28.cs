@@ -78,7 +78,8 @@ public sealed partial class BoardCanvas : FrameworkElement
         None,
         Attach,
         Linked,
-        Detach
+        Detach,
+        ArmedDetach
     }
 
     private enum PenInteractionState : byte

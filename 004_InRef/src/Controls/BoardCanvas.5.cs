@@ -170,6 +170,7 @@ namespace InRef.Controls
             _toolManager.Register(new InRef.Tools.Raster.RasterPaintTool());
             _toolManager.Register(new InRef.Tools.Raster.BoardBrushTool());
             _toolManager.Register(new InRef.Tools.Selection.ParentingTool());
+            _toolManager.Register(new InRef.Tools.Selection.SelectionTool());
 
             _hoverToolTip.Placement = PlacementMode.MousePoint;
             _hoverToolTip.PlacementTarget = this;

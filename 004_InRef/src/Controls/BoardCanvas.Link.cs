@@ -7,6 +7,7 @@ using System.Windows.Media.Imaging;
 using InRef.ViewModels;
 using InRef.Tools.Arrow;
 using Port = InRef.ViewModels.BoardLinkViewModel.Port;
+using TipStyle = InRef.ViewModels.BoardLinkViewModel.ArrowTipStyle;
 
 namespace InRef.Controls;
 

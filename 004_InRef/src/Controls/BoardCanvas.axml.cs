@@ -249,7 +249,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             {
                 DrawRotateHandle(dc, bounds, false);
             }
-            else if ((_transformMode == TransformMode.Perspective || _transformMode == TransformMode.MeshDeform) && item.IsImage)
+            else if ((_transformMode == TransformMode.Perspective || _transformMode == TransformMode.Skew) && item.IsImage)
             {
                 EnsureFrameResources();
                 ImageWarpHandleGeometry.Draw(dc, item, bounds, WorldScale,

@@ -98,7 +98,7 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
         menu.AddAction("project.share", "Share Project…", () => ShareProjectAsync(project), exists && project.AllBoards.Any(board => !board.IsMissing), Icons.ToolbarShare);
         menu.AddAction("project.open-location", "Open Project Location", () => Organizer?.OpenProjectLocationCommand.Execute(project), Organizer?.OpenProjectLocationCommand.CanExecute(project) == true, Icons.ToolbarFolderOpen);
         menu.AddSeparator();
-        menu.AddAction("project.remove", "Remove Project", () => Organizer?.DeleteProjectCommand.Execute(project), Organizer?.DeleteProjectCommand.CanExecute(project) == true, Icons.ToolbarRemove, destructive: true);
+        menu.AddAction("project.remove", "Remove Project", () => Organizer?.DeleteProjectCommand.Execute(project), Organizer?.DeleteProjectCommand.CanExecute(project) == true, Icons.ToolbarRemove, isDestructive: true);
         return menu.Build();
     }
 
@@ -120,7 +120,7 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
         menu.AddAction("project-board.icon", "Choose Icon…", () => QueueProjectActionAfterContextMenuClose(() => BeginProjectIconSelection(board.Project, board)), known, Icons.ToolbarPalette);
         AddMoveToFolderSubmenu(menu, board, known);
         menu.AddSeparator();
-        menu.AddAction("project-board.remove", "Remove from Project", () => Organizer?.RemoveBoardCommand.Execute(board), Organizer?.RemoveBoardCommand.CanExecute(board) == true, Icons.ToolbarRemove, destructive: true);
+        menu.AddAction("project-board.remove", "Remove from Project", () => Organizer?.RemoveBoardCommand.Execute(board), Organizer?.RemoveBoardCommand.CanExecute(board) == true, Icons.ToolbarRemove, isDestructive: true);
         return menu.Build();
     }
 
@@ -136,7 +136,7 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
         menu.AddAction("project-folder.add-active-board", "Add Active Board Here", () => Organizer?.AddActiveBoardCommand.Execute(folder), Organizer?.AddActiveBoardCommand.CanExecute(folder) == true, Icons.ToolbarBoard);
         menu.AddAction("project-folder.new-folder", "New Folder", () => QueueProjectActionAfterContextMenuClose(() => CreateFolderAndBeginRename(folder.Project, parentFolder: folder)), exists && Organizer?.CreateFolderCommand.CanExecute(folder.Project) == true, Icons.ToolbarFolderAdd);
         menu.AddSeparator();
-        menu.AddAction("project-folder.remove", "Remove Folder", () => Organizer?.DeleteFolderCommand.Execute(folder), Organizer?.DeleteFolderCommand.CanExecute(folder) == true, Icons.ToolbarFolderRemove, destructive: true);
+        menu.AddAction("project-folder.remove", "Remove Folder", () => Organizer?.DeleteFolderCommand.Execute(folder), Organizer?.DeleteFolderCommand.CanExecute(folder) == true, Icons.ToolbarFolderRemove, isDestructive: true);
         return menu.Build();
     }
 
@@ -156,8 +156,8 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
                 () => Organizer?.MoveProjectBoardToFolder(board),
                 isKnownBoard && !inRoot,
                 Icons.ToolbarFolderOpen,
-                selectionMarker: true,
-                isSelected: inRoot);
+                isCheckable: true,
+                isChecked: inRoot);
 
             foreach (BoardProjectFolderViewModel targetFolder in project.Folders)
             {
@@ -168,8 +168,8 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
                     () => Organizer?.MoveProjectBoardToFolder(board, targetFolder),
                     isKnownBoard && !inTarget,
                     Icons.ToolbarFolder,
-                    selectionMarker: true,
-                    isSelected: inTarget);
+                    isCheckable: true,
+                    isChecked: inTarget);
             }
 
             moveTo.AddSeparator();

@@ -70,7 +70,7 @@ static class BoardTableRenderer
             // than drawn past the table.
             if (cellStyle.Key.Row < 0 || cellStyle.Key.Row >= rows || cellStyle.Key.Column < 0 || cellStyle.Key.Column >= columns)
                 continue;
-            if (cellStyle.Value.FillKind == TableCellFillKind.Inherit)
+            if (cellStyle.Value.FillKind == TableCellFillKind.Default)
                 continue;
             var cellRect = new Rect(bounds.Left + cellStyle.Key.Column * columnWidth, bounds.Top + cellStyle.Key.Row * rowHeight, columnWidth, rowHeight);
             if (cellRect.IntersectsWith(localViewport))

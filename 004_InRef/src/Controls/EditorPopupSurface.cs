@@ -172,6 +172,7 @@ public class EditorPopupSurface : ContentControl
     {
         DefaultStyleKeyProperty.OverrideMetadata(typeof(EditorPopupSurface), new FrameworkPropertyMetadata(typeof(EditorPopupSurface)));
         FocusableProperty.OverrideMetadata(typeof(EditorPopupSurface), new FrameworkPropertyMetadata(false));
+        TemplateProperty.OverrideMetadata(typeof(EditorPopupSurface), new FrameworkPropertyMetadata(EditorPopupTemplates.CreateSurfaceTemplate()));
     }
 
     public bool IsOpen

@@ -554,7 +554,7 @@ public static class BoardContextMenuRegressionChecks
         var builder = new EditorContextMenuBuilder("test");
         builder.AddSeparator();
         builder.AddAction("test.copy", "Copy", () => invoked++,
-            iconGlyph: Icons.ToolbarCopy, gesture: "Ctrl+C",
+            icon: Icons.ToolbarCopy, gesture: "Ctrl+C",
             description: "Copy the selection.");
         builder.AddSeparator().AddSeparator();
         builder.AddSubmenu("test.empty", "Empty", _ => { });

@@ -44,7 +44,7 @@ internal static class BoardExternalReferencePolicy
             add(item.ModelPreviewPath);
             add(item.TextFontSourcePath);
             add(item.VideoPosterPath);
-            if (item.VideoSourceKind == (byte)InspectorVideoSourceKind.LocalFile)
+            if (item.VideoSourceKind == (byte)VideoSourceKind.LocalFile)
                 add(item.VideoUrl);
             AddModelMaterialReferences(item.ModelMaterial, add);
         }
@@ -85,7 +85,7 @@ internal static class BoardExternalReferencePolicy
             var preview = isDenied(item.ModelPreviewPath);
             var font = isDenied(item.TextFontSourcePath);
             var poster = isDenied(item.VideoPosterPath);
-            var videoFile = item.VideoSourceKind == (byte)InspectorVideoSourceKind.LocalFile && isDenied(item.VideoUrl);
+            var videoFile = item.VideoSourceKind == (byte)VideoSourceKind.LocalFile && isDenied(item.VideoUrl);
             var material = QuarantineModelMaterialReferences(item.ModelMaterial, isDenied);
 
             if (!path && !linked && !preview && !font && !poster && !videoFile && material is null)
@@ -145,7 +145,7 @@ internal static class BoardExternalReferencePolicy
         item.ModelPreviewPath = normalize(item.ModelPreviewPath);
         item.TextFontSourcePath = normalize(item.TextFontSourcePath);
         item.VideoPosterPath = normalize(item.VideoPosterPath);
-        if (item.VideoSourceKind == (byte)InspectorVideoSourceKind.LocalFile)
+        if (item.VideoSourceKind == (byte)VideoSourceKind.LocalFile)
             item.VideoUrl = normalize(item.VideoUrl);
         NormalizeModelMaterialReferences(item.ModelMaterial, normalize);
     }
@@ -176,7 +176,7 @@ internal static class BoardExternalReferencePolicy
             var preview = isDenied(item.ModelPreviewPath);
             var font = isDenied(item.TextFontSourcePath);
             var poster = isDenied(item.VideoPosterPath);
-            var videoFile = item.VideoSourceKind == (byte)InspectorVideoSourceKind.LocalFile && isDenied(item.VideoUrl);
+            var videoFile = item.VideoSourceKind == (byte)VideoSourceKind.LocalFile && isDenied(item.VideoUrl);
             var material = QuarantineModelMaterialReferences(item.ModelMaterial, isDenied);
 
             if (!path && !linked && !preview && !font && !poster && !videoFile && material is null)

@@ -135,7 +135,7 @@ internal static class BoardContextMenuDefinitionFactory
         foreach (var action in actions)
             builder.AddAction(action.Id, action.Label, () => invoke(action.Id),
                               icon:Icons.Get(action.IconKey), gesture:action.GestureText,
-                              tooltip:action.Description, isDestructive:action.IsDestructive,
+                              description:action.Description, isDestructive:action.IsDestructive,
                               iconRotation:action.IconRotation);
     }
 }

@@ -304,7 +304,7 @@ namespace InRef.Tools.Arrow
         public Point End { get; private set; }
 
         public bool IsActive => Mode != ArrowTransformMode.None;
-        public bool IsEndpointActive => Mode is ArrowTransformMode.MoveFromEndpoint or ArrowTransformMode.MoveToEndpoint;
+        public bool IsEndpointActive => Mode is ArrowTransformMode.FromEndpoint or ArrowTransformMode.ToEndpoint;
 
         public void Begin(
             BoardViewModel board,

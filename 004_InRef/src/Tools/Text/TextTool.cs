@@ -62,7 +62,7 @@ public sealed class TextTool : BoardToolBase
             drawingContext,
             new BoardItemPlacementRequest(
                 BoardItemPlacementKind.Text,
-                ImageItemViewModel.ShapePresetKind.Ellipse,
+                ImageItemViewModel.ShapePresetKind.Circle,
                 StickyNoteText: null,
                 StickyNoteNoteId: null,
                 StickyNoteStubCommentText: null,

@@ -24,5 +24,7 @@ public enum BoardItemPlacementKind
     Group,
     Model,
     Interactive,
-    Gauge
+    Gauge,
+    MathDisplayText,
+    MathInlineDisplayText
 }

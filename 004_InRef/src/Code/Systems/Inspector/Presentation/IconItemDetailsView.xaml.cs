@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 
+using InRef.Controls;
 
 namespace InRef.Code.Systems.Inspector.Presentation;
 
