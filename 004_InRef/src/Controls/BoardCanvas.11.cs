@@ -201,13 +201,47 @@ public sealed partial class BoardCanvas : FrameworkElement
         || _transformMode != TransformMode.None || _transformDragging || _arrowTransform.IsActive
         || _arrowTransform.ArmedMode != ArrowTransformMode.None || _liveCrop.Active;
 
-    private void RefreshViewportCursor(Point? screenPoint = null, bool refreshActiveToolVisual = true)
+    /// <summary>
+    /// Applies the viewport cursor for the pointer at <paramref name="screenPoint"/>. A call for the
+    /// same point and cursor state as the previous one does nothing unless <paramref name="force"/>
+    /// is set, for changes (a tool switch, a finished gesture) that alter the cursor without the
+    /// pointer moving. <paramref name="clearIfOutside"/> drops the global override cursor and the
+    /// cursor visuals when the pointer is unknown or outside the canvas. <paramref name="forceReset"/>
+    /// forgets the remembered state and rebuilds the tool cursor visual from scratch.
+    /// </summary>
+    private void RefreshViewportCursor(
+        Point? screenPoint = null,
+        bool refreshActiveToolVisual = true,
+        bool force = false,
+        bool clearIfOutside = false,
+        bool forceReset = false)
     {
         var vm = ViewModel;
+        if (clearIfOutside && (screenPoint is not { } inside || !IsScreenPointInsideCanvas(inside)))
+        {
+            Mouse.OverrideCursor = null;
+            ClearValue(CursorProperty);
+            ClearPenCursorVisual();
+            ClearActiveToolCursorVisual();
+            _lastViewportCursorState = null;
+            NotifyLocalToolCursorOverlayInvalidated();
+            return;
+        }
+
+        if (forceReset)
+        {
+            _lastViewportCursorState = null;
+            ClearActiveToolCursorVisual();
+        }
+
         var activeToolCursor = ActiveBoardToolOwnsCursor(vm) &&
             _transformMode == TransformMode.None && !_panning &&
             !_draggingItem && !_boxSelecting && !_draggingGroupPolyPoint && !_transformDragging &&
             !_draggingLink && !_liveCrop.Active && !_arrowTransform.IsActive;
+        var state = new ViewportCursorState(screenPoint, Mouse.OverrideCursor, _transformMode, _arrowTransform.ArmedMode, activeToolCursor);
+        if (!force && !forceReset && _lastViewportCursorState == state)
+            return;
+        _lastViewportCursorState = state;
         // An active tool removes any global override cursor, because the tool draws its own
         // cursor.
         if (activeToolCursor && Mouse.OverrideCursor is not null)

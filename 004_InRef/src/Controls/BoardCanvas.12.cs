@@ -542,7 +542,7 @@ namespace InRef.Controls
             var cursorPoint = WorldToScreen(cursorWorld);
             // The reticle is drawn straight into screen space, so a scale of 1 makes its pixel
             // sizes map one to one.
-            var view = new ViewportState(default, WorldScale: 1.0);
+            var view = new ViewportState(default, WorldToScreenScale: 1.0);
             var drawingContext = _penCursorVisual.RenderOpen();
             using (drawingContext)
             {

@@ -84,7 +84,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             && !_draggingLink
             && !_transformDragging)
         {
-            RefreshViewportCursor(pos, refreshHover: true);
+            RefreshViewportCursor(pos, force: true);
             RefreshPenHoverFeedback(vm, false);
             return false;
         }
@@ -106,7 +106,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // is committed at the last known point.
         if (e.LeftButton != MouseButtonState.Pressed)
         {
-            using (BeginRealMouseReleaseTracking(completingStroke: true, finalizedByInRef: true))
+            using (BeginRealMouseReleaseTracking(eligible: true, releasedMove: true))
             {
                 CommitPenStroke(vm, _lastMouseWorld);
                 e.Handled = true;
@@ -331,7 +331,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         }
         else if (_hasMousePos)
         {
-            RefreshPenHoverFeedback(vm, playSnapFeedback: true);
+            RefreshPenHoverFeedback(vm, forceInvalidate: true);
         }
 
         InvalidateBoardAndVideoForeground();

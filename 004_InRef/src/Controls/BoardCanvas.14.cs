@@ -365,7 +365,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             settings,
             groupBounds,
             GroupSegmentationGeometry.GeometrySpace.World,
-            insetForPen: true);
+            freeze: true);
         if (gridGeometry is null)
         {
             return;
@@ -383,8 +383,8 @@ public sealed partial class BoardCanvas : FrameworkElement
             group,
             groupBounds,
             nestedClips,
-            insetForPen: true,
-            useRoundedGroupClip: true);
+            freeze: true,
+            useCache: true);
         if (segmentationClip is null)
         {
             return;

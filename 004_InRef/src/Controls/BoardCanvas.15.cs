@@ -323,7 +323,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
             if (drawImageTitleBar && !drawCustomImageFrame)
             {
-                DrawImageTitleBar(dc, vm, item, cardBounds, drawBar: true, drawText: true);
+                DrawImageTitleBar(dc, vm, item, cardBounds, drawBackground: true, drawText: true);
             }
             else if (drawVideoCard)
             {
@@ -359,7 +359,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Both passes are outside the opacity layer.
         if (drawImageTitleBar && drawCustomImageFrame)
         {
-            DrawImageTitleBar(dc, vm, item, cardBounds, drawBar: true, drawText: false);
+            DrawImageTitleBar(dc, vm, item, cardBounds, drawBackground: true, drawText: false);
         }
 
         if ((item.Kind != ImageItemViewModel.BoardObjectKind.Frame
@@ -396,7 +396,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         if (drawImageTitleBar && drawCustomImageFrame)
         {
-            DrawImageTitleBar(dc, vm, item, cardBounds, drawBar: false, drawText: true);
+            DrawImageTitleBar(dc, vm, item, cardBounds, drawBackground: false, drawText: true);
         }
 
         if (!IsReferenceOverlayMode && !_suppressSelectionRendering && !_boxSelecting && item.IsSelected)

@@ -200,7 +200,7 @@ public sealed partial class BoardCanvas
             var viewBookmarks = new OutlinerViewBookmarkController(this);
             // A held key is marked handled without cycling again, so autorepeat cannot race
             // through the bookmarks.
-            if (viewBookmarks.CanCycleViewBookmarks && (e.IsRepeat || viewBookmarks.TryCycleViewBookmark(next: false)))
+            if (viewBookmarks.CanCycleViewBookmarks && (e.IsRepeat || viewBookmarks.TryCycleViewBookmark(reverse: true)))
             {
                 e.Handled = true;
                 return;
@@ -301,7 +301,7 @@ public sealed partial class BoardCanvas
             }
             else if (_hasMousePos)
             {
-                RefreshPenHoverFeedback(ViewModel, hasMousePos: true);
+                RefreshPenHoverFeedback(ViewModel, forceInvalidate: true);
             }
 
             InvalidateVisual();
@@ -319,7 +319,7 @@ public sealed partial class BoardCanvas
             }
             else if (_hasMousePos)
             {
-                RefreshPenHoverFeedback(ViewModel, hasMousePos: true);
+                RefreshPenHoverFeedback(ViewModel, forceInvalidate: true);
             }
 
             InvalidateVisual();
@@ -379,7 +379,7 @@ public sealed partial class BoardCanvas
             var selected = ViewModel.Board.SelectedItem;
             if (selected is not null && !ViewModel.Board.IsOutlinerEffectivelyLocked(selected))
             {
-                StartInlineEdit(selected, selected.RotatedWorldAabb, editNameOnly: true);
+                StartInlineEdit(selected, selected.RotatedWorldAabb, editName: true);
                 e.Handled = true;
                 return;
             }
@@ -453,14 +453,14 @@ public sealed partial class BoardCanvas
         {
             if (e.Key == Key.Back)
             {
-                StartInlineEditForKeyboard(selectedItem, null, editNameOnly: true);
+                StartInlineEditForKeyboard(selectedItem, null, backspace: true);
                 e.Handled = true;
                 return;
             }
 
             if (e.Key == Key.Enter)
             {
-                StartInlineEditForKeyboard(selectedItem, null, editNameOnly: false);
+                StartInlineEditForKeyboard(selectedItem, null, backspace: false);
                 e.Handled = true;
                 return;
             }
@@ -611,7 +611,7 @@ public sealed partial class BoardCanvas
             return;
         }
 
-        StartInlineEditForKeyboard(selected, e.Text, editNameOnly: false);
+        StartInlineEditForKeyboard(selected, e.Text, backspace: false);
         e.Handled = true;
     }
 
@@ -744,7 +744,7 @@ public sealed partial class BoardCanvas
             ClearItemDragRenderCache();
             // An interrupted item drag commits its position batch, so the items stay where they
             // were dropped.
-            EndItemDragPositionBatch(commit: true);
+            EndItemDragPositionBatch(publishFinalCoordinates: true);
             _dragStartPositions = null;
             _dragMovementRoots = null;
             _dragPrimaryItem = null;
@@ -790,7 +790,7 @@ public sealed partial class BoardCanvas
 
         if (_arrowTransform.IsActive)
         {
-            CancelSelectedLinkTransform(restore: true);
+            CancelSelectedLinkTransform(revert: true);
             stateChanged = true;
         }
 

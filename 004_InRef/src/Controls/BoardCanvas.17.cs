@@ -456,7 +456,7 @@ namespace InRef.Controls
                             // Rotated title bars are edited inside their axis-aligned bounding
                             // box.
                             var aabb = ComputeRotatedAabb(titleBarRect, pendingTitle.Rotation);
-                            StartInlineEdit(pendingTitle, aabb, editFileOnly: true);
+                            StartInlineEdit(pendingTitle, aabb, editName: true);
                             e.Handled = true;
                             return;
                         }
@@ -525,7 +525,7 @@ namespace InRef.Controls
             }
 
             var screenPoint = e.GetPosition(this);
-            RecordRealMouseInputEvent(position: screenPoint);
+            RecordRealMouseInputEvent(screenPosition: screenPoint);
             // This tracks a real release when a raster stroke is in progress but the left button
             // already reads as up. The try/finally ensures it is disposed on every early return.
             var realMouseReleaseTracking = BeginRealMouseReleaseTracking(

@@ -147,7 +147,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Cancelling a gradient drag ends only that gesture and keeps the eyedropper active.
         if (_eyedropperGradientDragging)
         {
-            CancelEyedropperGradientGesture(restoreMouseCapture: true);
+            CancelEyedropperGradientGesture(releaseCapture: true);
             vm.StatusText = "Gradient capture cancelled · Eyedropper remains active.";
             Focus();
             RefreshBoardInteractionStatus();
@@ -157,12 +157,12 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         if (_liveCrop.Active)
         {
-            CancelLiveCropEdit(discardStroke: true);
+            CancelLiveCropEdit(restoreOriginal: true);
         }
 
         if (_arrowTransform.IsActive)
         {
-            CancelSelectedLinkTransform(restoreOriginals: true);
+            CancelSelectedLinkTransform(revert: true);
         }
 
         // An armed arrow transform mode is cleared even when no transform is in progress.
@@ -170,11 +170,11 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         if (_transformDragging)
         {
-            CancelTransform(restoreOriginals: true);
+            CancelTransform(revert: true);
         }
         else if (_transformMode != TransformMode.None)
         {
-            DeactivateTransformTool(savePreference: true);
+            DeactivateTransformTool(clearInvokeKey: true);
         }
 
         if (_draggingLink)
@@ -189,7 +189,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         if (_snipDragging)
         {
-            CancelSnipGesture(rollbackSelection: false);
+            CancelSnipGesture(disarmTool: false);
         }
 
         if (IsPenDrawing || IsPenBusy)
@@ -227,7 +227,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         Focus();
         Mouse.OverrideCursor = null;
-        RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : (Point?)null, forceApply: true);
+        RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : (Point?)null, force: true);
         RefreshBoardInteractionStatus();
         InvalidateVisual();
         return true;

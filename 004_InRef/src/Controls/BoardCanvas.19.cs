@@ -121,7 +121,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             var world = ScreenToWorld(finalScreen);
             var nearbyItems = QuerySceneItemsNearPoint(ViewModel.Board, world, 64.0);
             UpdateSelectionDragPosition(finalScreen, nearbyItems);
-            UpdateAutoParentPreview(commitToSelectionDetails: true);
+            UpdateAutoParentPreview(force: true);
             CommitAutoParentPreview();
         }
 
@@ -131,7 +131,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         _draggingItem = false;
         ClearSmartAlignmentPreview();
         ClearItemDragRenderCache();
-        EndItemDragPositionBatch(commitChanges: true);
+        EndItemDragPositionBatch(publishFinalCoordinates: true);
         _dragStartPositions = null;
         _dragMovementRoots = null;
         _dragPrimaryItem = null;
@@ -184,9 +184,9 @@ public sealed partial class BoardCanvas : FrameworkElement
             CloseHoverTooltip();
 
             if (_transformDragging)
-                CancelTransform(restoreValues: true);
+                CancelTransform(revert: true);
             else if (_transformMode != TransformMode.None)
-                DeactivateTransformTool(restoreValues: true);
+                DeactivateTransformTool(clearInvokeKey: true);
         }
 
         RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : null, forceReset: true);
@@ -593,7 +593,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // An already open table editor is closed without committing before a new backup is taken,
         // so its edits don't leak into this session.
         if (_tableEditPopup?.IsOpen == true)
-            CloseTableEditor(commitChanges: false);
+            CloseTableEditor(cancel: true);
 
         vm.ActivateSelectionTool();
         if (vm.Board.SelectionCount != 1 || !ReferenceEquals(vm.Board.SelectedItem, item))

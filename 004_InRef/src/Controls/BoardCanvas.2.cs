@@ -22,7 +22,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         _hookedBoard.PropertyChanged -= OnBoardViewCameraPropertyChanged;
         _hookedBoard.Items.CollectionChanged -= OnItemsChanged;
         _hookedBoard.Links.CollectionChanged -= OnLinksChanged;
-        _hookedBoard.FeedbackNotes.CollectionChanged -= OnFeedbackNotesChanged;
+        ((INotifyCollectionChanged)_hookedBoard.FeedbackNotes).CollectionChanged -= OnFeedbackNotesChanged;
         foreach (var item in _observedItems)
         {
             item.PropertyChanged -= OnItemPropertyChanged;

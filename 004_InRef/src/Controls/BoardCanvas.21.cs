@@ -261,7 +261,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         RefreshActiveTableCellTextVisualStyle();
     }
 
-    private void CloseTableEditor(bool cancel)
+    private void CloseTableEditor(bool cancel = false)
     {
         // The flag is read by OnTableEditorClosed, which runs when IsOpen is set to false. So it
         // must be set before the popup closes.

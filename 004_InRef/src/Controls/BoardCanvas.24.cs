@@ -164,10 +164,10 @@ namespace InRef.Controls {
             var startHeight = Math.Max(0.0001d, startBounds.Height);
             var rotationRad = DegToRad(_transformStartRotation);
             // The && binds tighter than "is", so this is true for any Top/Right/Bottom/Left corner
-            // handle alone, or for a BottomLeft corner on an Image, Pdf or MlFrame item; corner
-            // drags of those kinds therefore always keep proportions.
+            // handle alone, or for a BottomLeft corner on an Image item; corner drags of images
+            // therefore always keep proportions.
             var boardBendText = _transformHandle is TransformHandle.TopLeft or TransformHandle.TopRight or TransformHandle.BottomRight or TransformHandle.BottomLeft &&
-                item.Kind is ImageItemViewModel.BoardObjectKind.Image or ImageItemViewModel.BoardObjectKind.Pdf or ImageItemViewModel.BoardObjectKind.MlFrame;
+                item.Kind is ImageItemViewModel.BoardObjectKind.Image;
             var preserveUniform = _transformHandle == TransformHandle.UniformScale
                 || boardBendText
                 || Keyboard.IsKeyDown(Key.LeftShift)
@@ -184,7 +184,7 @@ namespace InRef.Controls {
                 if (TryGetDeepestGroupAtPoint(scene, mouseWorld, childByParent, boundsById, out var hitGroup, out var hitBounds)
                     && hitGroup!.GroupSegmentation is not null
                     && hitGroup.GroupSegmentation.Enabled
-                    && hitGroup.GroupSegmentation.Mode == Models.ImageGroupSegmentationMode.Enclosed) {
+                    && hitGroup.GroupSegmentation.Mode == ViewModels.GroupSegmentationSettings.SegmentationMode.RectGrid) {
                     var snapHorizontal = _transformHandle is TransformHandle.TopLeft or TransformHandle.Left or TransformHandle.BottomLeft
                         or TransformHandle.TopRight or TransformHandle.Right or TransformHandle.BottomRight or TransformHandle.UniformScale;
                     var snapVertical = _transformHandle is TransformHandle.TopLeft or TransformHandle.Top or TransformHandle.TopRight
@@ -415,7 +415,7 @@ namespace InRef.Controls {
                 var haloSource = item.WorldBounds;
                 var preserveAspectModifier = Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt);
                 if (_transformMode == TransformMode.Scale
-                    && TryHitScaleHandle(item, frameBounds, world, preserveAspectModifier, allowUniformScale: true, out var handle)
+                    && TryHitScaleHandle(item, frameBounds, world, preserveAspectModifier, includeUniform: true, out var handle)
                     && handle != TransformHandle.None) {
                     BeginScaleTransform(item, haloSource, handle, world);
                     e.Handled = true;
@@ -451,7 +451,7 @@ namespace InRef.Controls {
             // A click that misses every handle ends the transform tool without restoring the
             // default tool.
             if (_transformMode != TransformMode.None) {
-                DeactivateTransformTool(restoreDefaultTool: false);
+                DeactivateTransformTool(clearInvokeKey: false);
                 RefreshViewportCursor(screen);
                 InvalidateVisual();
             }

@@ -87,7 +87,7 @@ public sealed partial class BoardCanvas
                         item.TextSize = backupSize;
                         item.TextAlignment = backupAlign;
                         item.TextAutoSize = backupAuto;
-                        backupStyle.Restore(item);
+                        backupStyle?.Restore(item);
                         // Restore backup raster dims so revert also
                         // un-grows text that the edit expanded.
                         item.SetVirtualPixelSize(backupW, backupH);

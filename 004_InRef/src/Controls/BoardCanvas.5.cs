@@ -29,7 +29,7 @@ using SkiaSharp;
 
 using MediaBrushes = System.Windows.Media.Brushes;
 using MediaPen = System.Windows.Media.Pen;
-using BoardSceneCellKey = (int, int);
+using BoardSceneCellKey = (int X, int Y);
 
 namespace InRef.Controls
 {

@@ -436,7 +436,7 @@ namespace InRef.Controls
                 AddToGrid(_sceneCells, item, membership, fineRange);
                 return;
             }
-            var coarseRange = SceneCellLayout.GetRange(bounds, useWorldTileCells: true);
+            var coarseRange = SceneCellLayout.GetRange(bounds, coarse: true);
             if (coarseRange.CellCount > 0 && coarseRange.CellCount <= MaxIndexedCellsPerItem)
             {
                 membership.UsesCoarseCells = true;
@@ -557,7 +557,7 @@ namespace InRef.Controls
                 _sceneCells, SceneCellLayout.GetRange(worldRect), found);
             var coarse = CollectGridCandidates(
                 _sceneCoarseCells,
-                SceneCellLayout.GetRange(worldRect, useWorldTileCells: true),
+                SceneCellLayout.GetRange(worldRect, coarse: true),
                 found);
             int candidateCount = found.Count;
             // Containment cell tests are conservative. Keep only items whose exact
@@ -677,7 +677,7 @@ namespace InRef.Controls
         internal IReadOnlyList<InRef.ViewModels.ImageItemViewModel> QuerySceneItemsNearPoint(
             InRef.ViewModels.BoardViewModel board,
             Point world,
-            double screenRadius)
+            double screenRadius = 64.0)
         {
             // The screen radius is converted to world units, with at least 1 world unit.
             double radiusWorld = Math.Max(1.0,
@@ -738,8 +738,8 @@ namespace InRef.Controls
                 // Missing media is not counted.
                 if (!item.IsMissing &&
                     item.Kind is InRef.ViewModels.ImageItemViewModel.BoardObjectKind.Image
-                        or InRef.ViewModels.ImageItemViewModel.BoardObjectKind.EmbeddedFile
-                        or InRef.ViewModels.ImageItemViewModel.BoardObjectKind.Video)
+                        or InRef.ViewModels.ImageItemViewModel.BoardObjectKind.Video
+                        or InRef.ViewModels.ImageItemViewModel.BoardObjectKind.Model)
                     count++;
             }
             return count;

@@ -393,8 +393,8 @@ public sealed partial class BoardCanvas : FrameworkElement
                     CanAdmitCellOverviewRequest(vm, overviewSource))
                 {
                     item.RequestContent(vm.Streamer, vm.VideoThumbnails, view, vm.Board.Settings,
-                        priority: 1, previewDecodeWidth: CellOverviewPreviewDecodeWidth,
-                        allowClearOnRejection: true, overviewPreviewSource: overviewSource);
+                        priority: 1, forcedPreviewWidth: CellOverviewPreviewDecodeWidth,
+                        previewOnly: true, resolvedOverviewPreviewSource: overviewSource);
                     bitmap = item.GetBestBitmap(vm.Streamer, vm.VideoThumbnails, vm.Board.Settings, view);
                 }
             }
@@ -523,9 +523,9 @@ public sealed partial class BoardCanvas : FrameworkElement
                     {
                         accepted = item.RequestContent(vm.Streamer, vm.VideoThumbnails,
                             view, vm.Board.Settings, priority: 1,
-                            previewDecodeWidth: CellOverviewPreviewDecodeWidth,
-                            allowClearOnRejection: true,
-                            overviewPreviewSource: overviewSource);
+                            forcedPreviewWidth: CellOverviewPreviewDecodeWidth,
+                            previewOnly: true,
+                            resolvedOverviewPreviewSource: overviewSource);
                         if (accepted)
                             admittedRequestCount++;
                         bitmap = item.GetBestBitmap(vm.Streamer, vm.VideoThumbnails,

@@ -401,7 +401,7 @@ public sealed partial class BoardCanvas
 
         var localPoint = GaugeLocalPoint(item, world);
         var (voterId, _) = ViewModel.CurrentGaugeVoter;
-        if (BoardGaugeRenderer.TryValue(item, localPoint, voterId, out var startValue, clamp: false) is false)
+        if (BoardGaugeRenderer.TryValue(item, localPoint, voterId, out var startValue, dragging: false) is false)
             return false;
 
         _gaugeDragVoterId = voterId;
@@ -447,7 +447,7 @@ public sealed partial class BoardCanvas
         // The start of the drag uses clamp: false, so a press outside the gauge's valid range does
         // not begin a drag. During the drag, clamp: true pins the value to the gauge's range. If
         // TryValue fails, the last good value is kept.
-        if (BoardGaugeRenderer.TryValue(_gaugeDragItem, GaugeLocalPoint(_gaugeDragItem, world), _gaugeDragVoterId, out var value, clamp: true))
+        if (BoardGaugeRenderer.TryValue(_gaugeDragItem, GaugeLocalPoint(_gaugeDragItem, world), _gaugeDragVoterId, out var value, dragging: true))
             _gaugeDragValue = value;
 
         MarkPanRenderContentDirty();

@@ -340,7 +340,7 @@ public sealed partial class BoardCanvas
         // already have been lost.
         if (IsMouseCaptured) ReleaseMouseCapture();
         System.Windows.Input.Mouse.OverrideCursor = null;
-        RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : null, forceRefresh: true);
+        RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : null, force: true);
         RefreshBoardInteractionStatus();
         RequestGestureCompletionInvalidate();
     }
@@ -367,7 +367,7 @@ public sealed partial class BoardCanvas
                 viewModel,
                 childrenByParent,
                 frameBoundsCache,
-                singleScreenStroke: true);
+                drawPins: true);
         }
 
         _arrowDragRetainedVisualVisible = true;
@@ -760,7 +760,7 @@ public sealed partial class BoardCanvas
         }
 
         System.Windows.Input.Mouse.OverrideCursor = null;
-        RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : null, forceRefresh: true);
+        RefreshViewportCursor(_hasMousePos ? _lastMouseScreen : null, force: true);
         RefreshBoardInteractionStatus();
         InvalidateVisual();
     }

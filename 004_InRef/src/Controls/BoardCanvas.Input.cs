@@ -201,7 +201,7 @@ public sealed partial class BoardCanvas
             // handle set follows the key without waiting for a key event.
             bool altForScale = Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt);
             if (_transformMode == TransformMode.Scale &&
-                TryHitScaleHandle(selected, selectionAabb, world, altForScale, forceAllowed: true, out TransformHandle h) &&
+                TryHitScaleHandle(selected, selectionAabb, world, altForScale, includeUniform: true, out TransformHandle h) &&
                 h != TransformHandle.None)
             {
                 _hoverTransformHandle = h;
@@ -271,7 +271,7 @@ public sealed partial class BoardCanvas
         {
             if (_arrowTransform.IsActive)
             {
-                CancelSelectedLinkTransform(applyOriginal: true);
+                CancelSelectedLinkTransform(revert: true);
                 _arrowTransform.ArmedMode = ArrowTransformMode.None;
                 e.Handled = true;
                 return true;
@@ -289,7 +289,7 @@ public sealed partial class BoardCanvas
             if (_transformDragging)
             {
                 // applyOriginal restores the pre-drag geometry before the tool is released.
-                CancelTransform(applyOriginal: true);
+                CancelTransform(revert: true);
                 _transformInvokeKey = Key.None;
                 DeactivateBoardTransformTool();
                 e.Handled = true;
@@ -455,7 +455,7 @@ public sealed partial class BoardCanvas
         _transformDragging = false;
         _feedbackTransformNote = null;
         if (IsMouseCaptured) ReleaseMouseCapture();
-        EndTransformEditBatch(commitRedo: false);
+        EndTransformEditBatch(restoreOriginalDirtyState: false);
         _transformMode = TransformMode.None;
         _transformInvokeKey = Key.None;
         Mouse.OverrideCursor = null;
@@ -554,13 +554,13 @@ public sealed partial class BoardCanvas
         // Each running gesture is cancelled with its original values restored before the modes are
         // cleared, so turning on another tool never leaves a half-applied edit.
         if (_liveCrop.Active)
-            CancelLiveCropEdit(applyOriginal: true);
+            CancelLiveCropEdit(restoreOriginal: true);
         if (_arrowTransform.IsActive)
-            CancelSelectedLinkTransform(applyOriginal: true);
+            CancelSelectedLinkTransform(revert: true);
         _arrowTransform.ArmedMode = ArrowTransformMode.None;
         if (_transformDragging)
         {
-            CancelTransform(applyOriginal: true);
+            CancelTransform(revert: true);
             _transformInvokeKey = Key.None;
             DeactivateBoardTransformTool();
         }

@@ -139,7 +139,7 @@ namespace InRef.Controls
                 }
             };
 
-            _inlineEditPopup.Closed += OnInlineEditPopupClosed;
+            _inlineEditPopup.Closed += FinishInlineEdit;
         }
 
         private bool PositionInlineEditorCaret(bool selectAll)

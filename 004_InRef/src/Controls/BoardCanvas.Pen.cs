@@ -25,7 +25,7 @@ namespace InRef.Controls
             UpdatePenPreviewPoint(endWorld);
 
             var straight = IsPenStraightGesture();
-            var pts = BuildPenPreviewPoints(vm, endWorld, includeAutoShapeOverride: false);
+            var pts = BuildPenPreviewPoints(vm, endWorld, applyPreviewSmoothing: false);
             // A straight gesture whose two points coincide would make a zero-length line. Moving
             // the end by one screen pixel in world units keeps it visible. At scale 2 the nudge is
             // 0.5 world units.
@@ -139,7 +139,7 @@ namespace InRef.Controls
             var candidate = new PenStrokeJoinCandidate(item, false, committedEnd, 0);
             using (ColdStrokeTiming.Measure("Pen.Commit.CursorAndCapture"))
             {
-                ResetPenStrokeState(resetCursor: true);
+                ResetPenStrokeState(releaseCapture: true, clearCursor: true);
                 // The pen returns to Ready only if the tool is still available. Otherwise it
                 // returns to Idle.
                 _penState = IsPenToolAvailable ? PenInteractionState.Ready : PenInteractionState.Idle;

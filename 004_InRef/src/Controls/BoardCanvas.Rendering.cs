@@ -453,7 +453,7 @@ public sealed partial class BoardCanvas
             VisibleMediaItems = useOverview
                 ? CountOverviewMediaItems(items)
                 : items.Count(item => !item.IsMissing
-                    && item.Kind is ImageItemViewModel.BoardObjectKind.Image or ImageItemViewModel.BoardObjectKind.Camera or ImageItemViewModel.BoardObjectKind.Drawing3D
+                    && item.Kind is ImageItemViewModel.BoardObjectKind.Image or ImageItemViewModel.BoardObjectKind.Video or ImageItemViewModel.BoardObjectKind.Model
                     && item.RotatedWorldAabb.IntersectsWith(liveView.VisibleWorldRect)),
             UseOverview = useOverview,
             ContentEpoch = Interlocked.Read(ref _panRenderContentEpoch)

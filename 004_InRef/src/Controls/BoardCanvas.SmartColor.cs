@@ -112,7 +112,7 @@ public sealed partial class BoardCanvas
         // A non-positive snap distance is raised to a tiny minimum, so an exact hit on a line
         // still snaps.
         snapDistWorld = Math.Max(0.0001, snapDistWorld);
-        if (seg.Mode == ViewModels.GroupSegmentationSettings.SegmentationMode.Rect)
+        if (seg.Mode == ViewModels.GroupSegmentationSettings.SegmentationMode.RectGrid)
         {
             var snapped = false;
             var xs = new List<double>(2);

@@ -53,7 +53,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // A running transform is reverted so only one interaction owns the pointer and the edit
         // batch.
         if (_transformDragging) CancelTransform(revert: true);
-        else if (_transformMode != TransformMode.None) DeactivateTransformTool(revert: true);
+        else if (_transformMode != TransformMode.None) DeactivateTransformTool(clearInvokeKey: true);
 
         _liveCrop.Begin(item, vm.Board);
         // The full source is shown while editing so the frame can be widened past the current
@@ -379,7 +379,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         _transformEditBatch = board.BeginInteractivePositionBatch();
     }
 
-    private void EndTransformEditBatch(bool restoreOriginalDirtyState)
+    private void EndTransformEditBatch(bool restoreOriginalDirtyState = false)
     {
         IDisposable? batch = _transformEditBatch;
         _transformEditBatch = null;

@@ -196,7 +196,7 @@ public sealed partial class BoardCanvas
         _hoverSegmentGroup = null;
         if (ViewModel != null)
         {
-            RefreshPenHoverFeedback(ViewModel, captureChanged: false);
+            RefreshPenHoverFeedback(ViewModel, forceInvalidate: false);
         }
 
         InvalidateVisual();

@@ -563,9 +563,9 @@ public sealed partial class BoardCanvas : FrameworkElement
         // The drag is cancelled with its preview reverted before the tool is deactivated, so the
         // finalized undo does not record a half-finished drag.
         if (_transformDragging)
-            CancelTransform(revertPreview: true);
+            CancelTransform(revert: true);
         if (_transformMode != TransformMode.None)
-            DeactivateTransformTool(finalizeUndo: true);
+            DeactivateTransformTool(clearInvokeKey: true);
         else
         {
             _transformInvokeKey = Key.None;
@@ -592,7 +592,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Crop and transform edits are closed first so the mirror applies to committed state.
         if (_liveCrop.Active) CancelLiveCropEdit(true);
         if (_transformDragging) CancelTransform(true);
-        DeactivateTransformTool(finalizeUndo: true);
+        DeactivateTransformTool(clearInvokeKey: true);
         // When nothing was mirrored, the status and redraw are skipped.
         if (BoardMirrorOperations.MirrorSelection(vm, horizontal) == 0)
             return;
@@ -633,7 +633,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         }
         if (_eyedropperGradientDragging)
         {
-            CancelEyedropperGradientGesture(restoreGradient: true);
+            CancelEyedropperGradientGesture(releaseCapture: true);
             return;
         }
 

@@ -150,7 +150,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 	private SceneQueryMetrics _lastSceneQueryMetrics;
 	private bool _boardSceneConnected;
 	private int _boardSceneLayoutRenderCount;
-	private (int, int, int, int) _boardSceneFrameCounters;
+	private (int DrawableObjects, int DrawnObjects, int FullResolutionItems, int LightweightItems) _boardSceneFrameCounters;
 	private DispatcherOperation? _boardSceneRedrawOperation;
 	private bool _boardViewCameraRestorePending;
 	private long _renderPerformanceSequence;
@@ -464,7 +464,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 		{
 			// The crop edit belongs to the old board; it is discarded rather than committed so no
 			// edit lands on a board that is no longer shown.
-			canvas.CancelLiveCropEdit(discard: true);
+			canvas.CancelLiveCropEdit(restoreOriginal: true);
 			// Detach streamer handlers before unhooking the board so no streaming callback reaches
 			// the canvas once the old board's state is released.
 			old.Streamer.Invalidated      -= canvas.OnStreamerInvalidated;

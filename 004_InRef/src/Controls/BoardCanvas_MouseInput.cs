@@ -507,7 +507,7 @@ public sealed partial class BoardCanvas
                 if (e.ClickCount == 2 ||
                     (e.ClickCount == 1 && BoardAudioRenderer.HitTestPlayButton(hit, world, WorldScale)))
                 {
-                    ViewModel?.ToggleAudioPlayback(hit, playFromStart: true);
+                    ViewModel?.ToggleAudioPlayback(hit, announce: true);
                     InvalidateVisual();
                     e.Handled = true;
                     return true;
@@ -520,7 +520,7 @@ public sealed partial class BoardCanvas
             {
                 if (ViewModel?.IsVideoPlayerOpenFor(hit) == true)
                 {
-                    ViewModel.StopActiveVideoPlayback(restoreStill: true);
+                    ViewModel.StopActiveVideoPlayback(announce: true);
                 }
                 else
                 {
@@ -781,7 +781,7 @@ public sealed partial class BoardCanvas
             }
 
             FlushTransformSceneGeometry();
-            UpdateAutoParentPreview(suppressForTextEdit: false);
+            UpdateAutoParentPreview(force: false);
             if (!UpdateItemDragRetainedVisual())
             {
                 InvalidateVisual();
@@ -859,7 +859,7 @@ public sealed partial class BoardCanvas
         FlushTransformSceneGeometry();
         UpdateSmartAlignmentPreviewAndSnap();
         FlushTransformSceneGeometry();
-        UpdateAutoParentPreview(suppressForTextEdit: false);
+        UpdateAutoParentPreview(force: false);
         if (!UpdateItemDragRetainedVisual())
         {
             InvalidateVisual();

@@ -76,13 +76,13 @@ public sealed class InteractiveStyleGlyph : Control
         BoardInteractiveRenderer.DrawBooleanStyle(
             drawingContext,
             InteractiveStyle,
-            checkedState: true,
+            isOn: true,
             new Rect(left, top, side, side),
-            zoom: 1d,
-            @unchecked: trackBrush,
-            checkedFill: liveBrush,
-            border: liveBrush,
-            inactiveRail: liveBrush,
+            worldScale: 1d,
+            surfaceBrush: trackBrush,
+            borderBrush: liveBrush,
+            foregroundBrush: liveBrush,
+            accentBrush: liveBrush,
             ResolveBrush);
     }
 

@@ -141,7 +141,7 @@ public partial class OutlinerViewBookmarksView : UserControl
         // then loses focus as it hides.
         if (sender is TextBox textBox && textBox.DataContext is BoardViewBookmarkViewModel bookmark && bookmark.IsRenaming)
         {
-            this.ViewModel?.Board.ViewBookmarks.CommitRename(bookmark.Id, textBox.Text, keepEmptyName: true);
+            this.ViewModel?.Board.ViewBookmarks.CommitRename(bookmark.Id, textBox.Text, markDirty: true);
         }
     }
 
@@ -154,7 +154,7 @@ public partial class OutlinerViewBookmarksView : UserControl
 
         if (e.Key == Key.Enter)
         {
-            ViewModel?.Board.ViewBookmarks.CommitRename(bookmark.Id, textBox.Text, keepEmptyName: true);
+            ViewModel?.Board.ViewBookmarks.CommitRename(bookmark.Id, textBox.Text, markDirty: true);
             e.Handled = true;
         }
         else if (e.Key == Key.Escape)

@@ -153,8 +153,8 @@ public sealed class BoardItemPlacementTool : BoardToolBase
         context.ViewModel.CommitBoardItemPlacement(
             placementPoint,
             null,
-            explicitWorldBounds: drawBounds,
-            draggedSize: true);
+            shapeBoundsWorld: drawBounds,
+            deferPresentationNotification: true);
         context.RefreshInteractionStatus();
         context.Canvas.RequestGestureCompletionInvalidate();
         e.Handled = true;

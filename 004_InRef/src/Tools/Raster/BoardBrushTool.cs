@@ -298,12 +298,12 @@ public sealed class BoardBrushTool : BoardToolBase
 
     private void CancelChangedMode(BoardToolContext context)
     {
-        // A stroke belongs to the sub-tool it started in: Paint for freehand and StampQuad for
+        // A stroke belongs to the sub-tool it started in: Brush for freehand and Stamp for
         // stamp. If the user switches sub-tools mid-stroke, the stroke is discarded without being
         // committed.
         if (_painting && context.ViewModel.RasterPaintSubTool != (_stampStroke
-            ? RasterPaintSubToolKind.StampQuad
-            : RasterPaintSubToolKind.Paint))
+            ? RasterPaintSubToolKind.Stamp
+            : RasterPaintSubToolKind.Brush))
             CancelStroke(context, showStatus: false);
     }
 

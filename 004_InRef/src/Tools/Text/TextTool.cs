@@ -63,18 +63,10 @@ public sealed class TextTool : BoardToolBase
             new BoardItemPlacementRequest(
                 BoardItemPlacementKind.Text,
                 ImageItemViewModel.ShapePresetKind.Circle,
-                StickyNoteText: null,
-                StickyNoteNoteId: null,
-                StickyNoteStubCommentText: null,
-                StickyNoteTitle: null,
-                StickyNoteDescription: null,
-                StickyNoteCategory: null,
-                StickyNoteStructuredPayload: null,
-                InteractiveStyle: ImageItemViewModel.InteractiveStyleKind.Taskbar,
                 GaugeStyle: ImageItemViewModel.GaugeStyleKind.Dial),
             _pointerWorld,
             context.Canvas.RasterToolWorldToScreenScale,
-            dimmedByToolAbort: false);
+            useParentingFeedback: false);
     }
 
     /// <inheritdoc />
