@@ -490,7 +490,7 @@ internal static class ToolDetailsCatalog
         // are excluded here.
         var entries = new ToolDetailsEntryViewModel[]
         {
-            new ToolDetailsBrushLibraryEntryViewModel(owner, "raster", "Details.Raster", allowBuiltIn: false),
+            new ToolDetailsBrushLibraryEntryViewModel(owner, "raster", "Details.Raster", isBoardBrush: false),
             new ToolDetailsChoiceEntryViewModel(
                 "raster.mode",
                 "Mode",
@@ -633,7 +633,7 @@ internal static class ToolDetailsCatalog
         // library entry here allows built-in brushes.
         var entries = new ToolDetailsEntryViewModel[]
         {
-            new ToolDetailsBrushLibraryEntryViewModel(owner, "brush", "Details.Brush", allowBuiltIn: true),
+            new ToolDetailsBrushLibraryEntryViewModel(owner, "brush", "Details.Brush", isBoardBrush: true),
             new ToolDetailsColorEntryViewModel(
                 "brush.colour",
                 "Colour",
