@@ -192,8 +192,9 @@ public sealed partial class BoardCanvas
             drawingContext.PushTransform(worldTransform);
             DrawPenOverlay(drawingContext, vm, view);
             DrawEraserOverlay(drawingContext, vm, view);
-            if (_toolManager.ActiveTool is BoardBrushTool or RasterPaintTool)
-                _toolManager.OnRender(CreateSyncedBoardToolContext(), drawingContext);
+            if (_toolManager.ActiveTool is BoardBrushTool or RasterPaintTool
+                && CreateSyncedBoardToolContext() is { } toolContext)
+                _toolManager.OnRender(toolContext, drawingContext);
             drawingContext.Pop();
             LastLiveVideoWorldToolOverlayPassCountForDiagnostics = 1;
 

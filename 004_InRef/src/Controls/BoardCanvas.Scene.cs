@@ -51,20 +51,23 @@ public sealed partial class BoardCanvas
 
             if (_panning)
             {
-                // A pan with no usable snapshot builds one complete snapshot now; while the
-                // retained snapshot shows the board, the scene under it is only the background.
-                if (_panGestureNeedsRenderCache)
+                // While the retained snapshot shows the board, the scene under it is only the
+                // background. A pan with no snapshot covering the view builds one complete
+                // snapshot now, reaching further in the direction the pan is heading.
+                if (!TryUpdatePanRenderTransform())
                 {
-                    _panGestureNeedsRenderCache = false;
                     BuildPanRenderCache(vm, view);
+                    _panGestureNeedsRenderCache = false;
                     _panGestureHasRetainedSnapshot = true;
                 }
 
-                if (TryUpdatePanRenderTransform())
+                if (_panRenderDrawing is not null && TryUpdatePanRenderTransform())
                 {
                     _lastRenderPerformanceError = null;
                     return;
                 }
+
+                HideRetainedNavigationVisual();
             }
 
             EnsureFrameResources();
@@ -114,7 +117,8 @@ public sealed partial class BoardCanvas
                 DrawSmartAlignmentGuides(dc);
                 DrawPenOverlay(dc, vm, view);
                 DrawEraserOverlay(dc, vm, view);
-                _toolManager.OnRender(CreateBoardToolContext(), dc);
+                if (CreateBoardToolContext() is { } toolContext)
+                    _toolManager.OnRender(toolContext, dc);
             }
 
             dc.Pop();

@@ -314,10 +314,10 @@ namespace InRef.ViewModels
         };
         public System.Windows.Media.ImageSource DrawingModeIcon => RasterPaintSubTool switch
         {
-            RasterPaintSubToolKind.Smudge => UI.DrawingToolIcons.Smudge,
-            RasterPaintSubToolKind.Stamp => UI.DrawingToolIcons.Stamp,
-            RasterPaintSubToolKind.Clone => UI.DrawingToolIcons.Clone,
-            RasterPaintSubToolKind.Laser => UI.DrawingToolIcons.Laser,
+            RasterPaintSubToolKind.Smudge => UI.Icons.ToolSmudge,
+            RasterPaintSubToolKind.Stamp => UI.Icons.ToolStamp,
+            RasterPaintSubToolKind.Clone => UI.Icons.ToolClone,
+            RasterPaintSubToolKind.Laser => UI.Icons.ToolLaser,
             RasterPaintSubToolKind.Eraser => UI.Icons.ToolEraser,
             _ => UI.Icons.ToolBrush
         };

@@ -517,9 +517,9 @@ internal static class ToolDetailsCatalog
                 new ToolDetailsChoiceOptionSpec("select", "Select", "Select or transform board items without painting.", UI.Icons.ToolSelect, "Details.Raster.Mode.Select"),
                 new ToolDetailsChoiceOptionSpec("brush", "Brush", "Paint colour onto the active layer.", UI.Icons.ToolBrush, "Details.Raster.Mode.Brush"),
                 new ToolDetailsChoiceOptionSpec("eraser", "Eraser", "Remove alpha from the active layer.", UI.Icons.ToolEraser, "Details.Raster.Mode.Eraser"),
-                new ToolDetailsChoiceOptionSpec("smudge", "Smudge", "Drag to blend pixels on the active layer.", UI.DrawingToolIcons.Smudge, "Details.Raster.Mode.Smudge"),
-                new ToolDetailsChoiceOptionSpec("stamp", "Stamp", "Place the selected tip once per click.", UI.DrawingToolIcons.Stamp, "Details.Raster.Mode.Stamp"),
-                new ToolDetailsChoiceOptionSpec("clone", "Clone", "Alt-click a source, then copy pixels by painting.", UI.DrawingToolIcons.Clone, "Details.Raster.Mode.Clone")),
+                new ToolDetailsChoiceOptionSpec("smudge", "Smudge", "Drag to blend pixels on the active layer.", UI.Icons.ToolSmudge, "Details.Raster.Mode.Smudge"),
+                new ToolDetailsChoiceOptionSpec("stamp", "Stamp", "Place the selected tip once per click.", UI.Icons.ToolStamp, "Details.Raster.Mode.Stamp"),
+                new ToolDetailsChoiceOptionSpec("clone", "Clone", "Alt-click a source, then copy pixels by painting.", UI.Icons.ToolClone, "Details.Raster.Mode.Clone")),
             new ToolDetailsColorEntryViewModel(
                 "raster.colour",
                 "Colour",
