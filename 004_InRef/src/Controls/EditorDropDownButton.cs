@@ -1,49 +1,54 @@
 using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Automation.Peers;
+using System.Windows.Automation.Provider;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Data;
+using System.Windows.Markup;
 
 namespace InRef.Controls;
 
 /// <summary>
-/// A button that opens an editor popup holding DropDownContent. Clicking the button toggles the
-/// popup and raises Click; IsDropDownOpen follows the popup both ways, so code can open or close
-/// it and the popup closing itself (Escape, clicking away) is seen here. The popup sits at
-/// Placement relative to the button and can show an anchor tail pointing at it.
+/// A trigger button that opens its DropDownContent in the shared editor popup. Content is what
+/// the trigger shows; an element written inside the tag in XAML is the drop-down content. Each
+/// click of the trigger toggles the drop-down and raises Click.
 /// </summary>
+[ContentProperty(nameof(DropDownContent))]
 public class EditorDropDownButton : ContentControl
 {
-    public static readonly RoutedEvent ClickEvent = EventManager.RegisterRoutedEvent(
-        nameof(Click), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(EditorDropDownButton));
+    public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
+        nameof(DropDownContent), typeof(object), typeof(EditorDropDownButton), new PropertyMetadata(null));
 
+    /// <summary>Two-way by default, so a light dismiss of the popup reaches a bound flag.</summary>
     public static readonly DependencyProperty IsDropDownOpenProperty = DependencyProperty.Register(
         nameof(IsDropDownOpen), typeof(bool), typeof(EditorDropDownButton),
         new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
 
-    public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
-        nameof(DropDownContent), typeof(object), typeof(EditorDropDownButton), new PropertyMetadata(null));
-
-    public static readonly DependencyProperty PlacementProperty = DependencyProperty.Register(
-        nameof(Placement), typeof(PlacementMode), typeof(EditorDropDownButton), new PropertyMetadata(PlacementMode.Bottom));
-
     public static readonly DependencyProperty DropDownStaysOpenProperty = DependencyProperty.Register(
         nameof(DropDownStaysOpen), typeof(bool), typeof(EditorDropDownButton), new PropertyMetadata(false));
+
+    public static readonly DependencyProperty DropDownMaxHeightProperty = DependencyProperty.Register(
+        nameof(DropDownMaxHeight), typeof(double), typeof(EditorDropDownButton), new PropertyMetadata(420.0));
 
     public static readonly DependencyProperty ShowDropDownTailProperty = DependencyProperty.Register(
         nameof(ShowDropDownTail), typeof(bool), typeof(EditorDropDownButton), new PropertyMetadata(false));
 
-    public static readonly DependencyProperty DropDownMaxHeightProperty = DependencyProperty.Register(
-        nameof(DropDownMaxHeight), typeof(double), typeof(EditorDropDownButton), new PropertyMetadata(double.PositiveInfinity));
+    public static readonly DependencyProperty PlacementProperty = DependencyProperty.Register(
+        nameof(Placement), typeof(PlacementMode), typeof(EditorDropDownButton), new PropertyMetadata(PlacementMode.Bottom));
 
-    /// <summary>Style of the button that opens the popup.</summary>
+    /// <summary>Style of the trigger button; null leaves the trigger with the default button look.</summary>
     public static readonly DependencyProperty TriggerStyleProperty = DependencyProperty.Register(
         nameof(TriggerStyle), typeof(Style), typeof(EditorDropDownButton), new PropertyMetadata(null));
+
+    public static readonly RoutedEvent ClickEvent = EventManager.RegisterRoutedEvent(
+        nameof(Click), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(EditorDropDownButton));
 
     private ButtonBase? _button;
 
     static EditorDropDownButton()
     {
-        TemplateProperty.OverrideMetadata(typeof(EditorDropDownButton), new FrameworkPropertyMetadata(CreateTemplate()));
+        TemplateProperty.OverrideMetadata(typeof(EditorDropDownButton),
+            new FrameworkPropertyMetadata(EditorPopupTemplates.CreateDropDownButtonTemplate()));
         FocusableProperty.OverrideMetadata(typeof(EditorDropDownButton), new FrameworkPropertyMetadata(false));
     }
 
@@ -53,11 +58,30 @@ public class EditorDropDownButton : ContentControl
         remove => RemoveHandler(ClickEvent, value);
     }
 
-    public bool IsDropDownOpen
+    public override void OnApplyTemplate()
     {
-        get => (bool)GetValue(IsDropDownOpenProperty);
-        set => SetValue(IsDropDownOpenProperty, value);
+        if (_button is not null)
+            _button.Click -= OnButtonClick;
+        base.OnApplyTemplate();
+        _button = GetTemplateChild("PART_Button") as ButtonBase;
+        if (_button is not null)
+            _button.Click += OnButtonClick;
     }
+
+    /// <summary>Toggles the drop-down and raises Click, as a click of the trigger does.</summary>
+    internal void PerformClick()
+    {
+        IsDropDownOpen = !IsDropDownOpen;
+        RaiseEvent(new RoutedEventArgs(ClickEvent, this));
+    }
+
+    private void OnButtonClick(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        PerformClick();
+    }
+
+    protected override AutomationPeer OnCreateAutomationPeer() => new EditorDropDownButtonAutomationPeer(this);
 
     public object? DropDownContent
     {
@@ -65,10 +89,10 @@ public class EditorDropDownButton : ContentControl
         set => SetValue(DropDownContentProperty, value);
     }
 
-    public PlacementMode Placement
+    public bool IsDropDownOpen
     {
-        get => (PlacementMode)GetValue(PlacementProperty);
-        set => SetValue(PlacementProperty, value);
+        get => (bool)GetValue(IsDropDownOpenProperty);
+        set => SetValue(IsDropDownOpenProperty, value);
     }
 
     public bool DropDownStaysOpen
@@ -77,16 +101,22 @@ public class EditorDropDownButton : ContentControl
         set => SetValue(DropDownStaysOpenProperty, value);
     }
 
+    public double DropDownMaxHeight
+    {
+        get => (double)GetValue(DropDownMaxHeightProperty);
+        set => SetValue(DropDownMaxHeightProperty, value);
+    }
+
     public bool ShowDropDownTail
     {
         get => (bool)GetValue(ShowDropDownTailProperty);
         set => SetValue(ShowDropDownTailProperty, value);
     }
 
-    public double DropDownMaxHeight
+    public PlacementMode Placement
     {
-        get => (double)GetValue(DropDownMaxHeightProperty);
-        set => SetValue(DropDownMaxHeightProperty, value);
+        get => (PlacementMode)GetValue(PlacementProperty);
+        set => SetValue(PlacementProperty, value);
     }
 
     public Style? TriggerStyle
@@ -94,65 +124,31 @@ public class EditorDropDownButton : ContentControl
         get => (Style?)GetValue(TriggerStyleProperty);
         set => SetValue(TriggerStyleProperty, value);
     }
+}
 
-    public override void OnApplyTemplate()
-    {
-        if (_button is not null)
-        {
-            _button.Click -= OnButtonClick;
-        }
+/// <summary>
+/// Exposes the drop-down to UI automation as an invokable, expandable button.
+/// </summary>
+internal sealed class EditorDropDownButtonAutomationPeer(EditorDropDownButton owner)
+    : FrameworkElementAutomationPeer(owner), IExpandCollapseProvider, IInvokeProvider
+{
+    private EditorDropDownButton Button => (EditorDropDownButton)Owner;
 
-        base.OnApplyTemplate();
-        _button = GetTemplateChild("PART_Button") as ButtonBase;
-        if (_button is not null)
-        {
-            _button.Click += OnButtonClick;
-        }
+    protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Button;
 
-        if (GetTemplateChild("PART_Popup") is EditorPopupSurface popup)
-        {
-            popup.PlacementTarget = _button ?? (UIElement)this;
-        }
-    }
+    protected override string GetClassNameCore() => nameof(EditorDropDownButton);
 
-    /// <summary>
-    /// The template button is a toggle bound to IsDropDownOpen, so the state has already flipped
-    /// when Click is raised here.
-    /// </summary>
-    private void OnButtonClick(object sender, RoutedEventArgs e)
-    {
-        e.Handled = true;
-        RaiseEvent(new RoutedEventArgs(ClickEvent, this));
-    }
+    public override object? GetPattern(PatternInterface patternInterface) =>
+        patternInterface is PatternInterface.ExpandCollapse or PatternInterface.Invoke
+            ? this
+            : base.GetPattern(patternInterface);
 
-    private static ControlTemplate CreateTemplate()
-    {
-        FrameworkElementFactory root = new(typeof(Grid));
+    public ExpandCollapseState ExpandCollapseState =>
+        Button.IsDropDownOpen ? ExpandCollapseState.Expanded : ExpandCollapseState.Collapsed;
 
-        FrameworkElementFactory button = new(typeof(ToggleButton), "PART_Button");
-        button.SetValue(ContentControl.ContentProperty, new TemplateBindingExtension(ContentProperty));
-        button.SetValue(Control.PaddingProperty, new TemplateBindingExtension(PaddingProperty));
-        button.SetValue(FrameworkElement.StyleProperty, new TemplateBindingExtension(TriggerStyleProperty));
-        button.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(IsDropDownOpen))
-        {
-            RelativeSource = RelativeSource.TemplatedParent,
-            Mode = BindingMode.TwoWay
-        });
-        root.AppendChild(button);
+    public void Expand() => Button.IsDropDownOpen = true;
 
-        FrameworkElementFactory popup = new(typeof(EditorPopupSurface), "PART_Popup");
-        popup.SetValue(ContentControl.ContentProperty, new TemplateBindingExtension(DropDownContentProperty));
-        popup.SetValue(EditorPopupSurface.PlacementProperty, new TemplateBindingExtension(PlacementProperty));
-        popup.SetValue(EditorPopupSurface.ShowAnchorTailProperty, new TemplateBindingExtension(ShowDropDownTailProperty));
-        popup.SetValue(EditorPopupSurface.StaysOpenProperty, new TemplateBindingExtension(DropDownStaysOpenProperty));
-        popup.SetValue(EditorPopupSurface.MaxOverlayHeightProperty, new TemplateBindingExtension(DropDownMaxHeightProperty));
-        popup.SetBinding(EditorPopupSurface.IsOpenProperty, new Binding(nameof(IsDropDownOpen))
-        {
-            RelativeSource = RelativeSource.TemplatedParent,
-            Mode = BindingMode.TwoWay
-        });
-        root.AppendChild(popup);
+    public void Collapse() => Button.IsDropDownOpen = false;
 
-        return new ControlTemplate(typeof(EditorDropDownButton)) { VisualTree = root };
-    }
+    public void Invoke() => Button.PerformClick();
 }

@@ -5,20 +5,18 @@ using System.Windows.Media;
 namespace InRef.UI;
 
 /// <summary>
-/// Collects the entries of one context menu and builds its immutable definition. Build tidies the
-/// structure: separators at either end or next to each other are dropped, and so are submenus left
-/// without entries. Callers name some arguments differently (icon or iconGlyph, gesture or
-/// shortcut, description or tooltip, isDestructive or destructive, isCheckable or selectionMarker,
-/// isChecked or isSelected); each pair sets the same value.
+/// Collects context-menu entries in order and builds an immutable definition. Build tidies the
+/// structure: separators never lead, trail or repeat, and a submenu left without entries is
+/// dropped together with the separators around it.
 /// </summary>
 internal sealed class EditorContextMenuBuilder
 {
     private readonly string _id;
-    private readonly List<EditorContextMenuItem> _items = new();
+    private readonly List<EditorContextMenuItem> _items = [];
 
     public EditorContextMenuBuilder(string id)
     {
-        _id = id;
+        _id = id ?? string.Empty;
     }
 
     public EditorContextMenuBuilder AddAction(
@@ -26,37 +24,44 @@ internal sealed class EditorContextMenuBuilder
         string label,
         Action? invoke,
         bool isEnabled = true,
-        ImageSource? iconGlyph = null,
+        ImageSource? icon = null,
         string gesture = "",
         string description = "",
         bool isCheckable = false,
         bool isChecked = false,
         bool isDestructive = false,
-        double iconRotation = 0,
-        ImageSource? icon = null,
-        string? shortcut = null,
-        string? tooltip = null,
-        bool destructive = false,
-        bool selectionMarker = false,
-        bool isSelected = false)
+        double iconRotation = 0)
     {
         _items.Add(new EditorContextMenuItem(
             EditorContextMenuItemKind.Action,
             id,
             label,
-            tooltip ?? description ?? string.Empty,
-            shortcut ?? gesture ?? string.Empty,
-            icon ?? iconGlyph,
+            description ?? string.Empty,
+            gesture ?? string.Empty,
+            icon,
             iconRotation,
-            isEnabled && invoke is not null,
-            isCheckable || selectionMarker,
-            isChecked || isSelected,
-            isDestructive || destructive,
+            isEnabled,
+            isCheckable,
+            isChecked,
+            isDestructive,
             invoke,
-            Array.Empty<EditorContextMenuItem>()));
+            []));
         return this;
     }
 
+    public EditorContextMenuBuilder AddSeparator()
+    {
+        _items.Add(new EditorContextMenuItem(
+            EditorContextMenuItemKind.Separator,
+            string.Empty, string.Empty, string.Empty, string.Empty,
+            null, 0, false, false, false, false, null, []));
+        return this;
+    }
+
+    /// <summary>
+    /// The children are collected by <paramref name="build"/> into a nested builder with the
+    /// submenu's id; an empty result leaves no submenu behind.
+    /// </summary>
     public EditorContextMenuBuilder AddSubmenu(
         string id,
         string label,
@@ -65,13 +70,11 @@ internal sealed class EditorContextMenuBuilder
         string description = "",
         bool isEnabled = true)
     {
-        EditorContextMenuBuilder submenu = new(id);
-        build(submenu);
-        IReadOnlyList<EditorContextMenuItem> children = submenu.Build().Items;
+        var nested = new EditorContextMenuBuilder(id);
+        build?.Invoke(nested);
+        var children = nested.BuildItems();
         if (children.Count == 0)
-        {
             return this;
-        }
 
         _items.Add(new EditorContextMenuItem(
             EditorContextMenuItemKind.Submenu,
@@ -90,44 +93,21 @@ internal sealed class EditorContextMenuBuilder
         return this;
     }
 
-    public EditorContextMenuBuilder AddSeparator()
-    {
-        _items.Add(new EditorContextMenuItem(
-            EditorContextMenuItemKind.Separator,
-            string.Empty,
-            string.Empty,
-            string.Empty,
-            string.Empty,
-            null,
-            0,
-            false,
-            false,
-            false,
-            false,
-            null,
-            Array.Empty<EditorContextMenuItem>()));
-        return this;
-    }
+    public EditorContextMenuDefinition Build() => new(_id, BuildItems());
 
-    public EditorContextMenuDefinition Build()
+    private IReadOnlyList<EditorContextMenuItem> BuildItems()
     {
-        List<EditorContextMenuItem> items = new();
-        foreach (EditorContextMenuItem item in _items)
+        var result = new List<EditorContextMenuItem>(_items.Count);
+        foreach (var item in _items)
         {
-            bool isSeparator = item.Kind == EditorContextMenuItemKind.Separator;
-            if (isSeparator && (items.Count == 0 || items[^1].Kind == EditorContextMenuItemKind.Separator))
-            {
+            if (item.Kind == EditorContextMenuItemKind.Separator &&
+                (result.Count == 0 || result[^1].Kind == EditorContextMenuItemKind.Separator))
                 continue;
-            }
-
-            items.Add(item);
+            result.Add(item);
         }
 
-        if (items.Count > 0 && items[^1].Kind == EditorContextMenuItemKind.Separator)
-        {
-            items.RemoveAt(items.Count - 1);
-        }
-
-        return new EditorContextMenuDefinition(_id, items);
+        if (result.Count > 0 && result[^1].Kind == EditorContextMenuItemKind.Separator)
+            result.RemoveAt(result.Count - 1);
+        return result.ToArray();
     }
 }

@@ -1,46 +1,52 @@
+using System;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 
 namespace InRef.UI;
 
 /// <summary>
-/// Turns a context-menu definition into a WPF ContextMenu placed at the pointer over the given
-/// element. Every entry carries its id as its automation id; a leaf runs its callback when clicked.
-/// The menu is drawn inside a chrome border with the shared popup corner radius and a soft shadow,
-/// with room around it so the shadow is not clipped.
+/// Turns a context-menu definition into a WPF ContextMenu placed at the mouse over its target,
+/// drawn in the shared popup chrome: a rounded border ("ContextMenuChrome") with a soft quality
+/// shadow and enough transparent margin around it for the blur.
 /// </summary>
 internal static class EditorContextMenuPresenter
 {
+    private static readonly ControlTemplate ChromeTemplate = CreateChromeTemplate();
+    private static readonly Brush DestructiveBrush = CreateFrozenBrush(Color.FromRgb(0xE5, 0x48, 0x4D));
+
+    private static Brush CreateFrozenBrush(Color color)
+    {
+        var brush = new SolidColorBrush(color);
+        brush.Freeze();
+        return brush;
+    }
+
     public static ContextMenu Create(EditorContextMenuDefinition definition, UIElement placementTarget)
     {
-        ContextMenu menu = new()
+        var menu = new ContextMenu
         {
             PlacementTarget = placementTarget,
             Placement = PlacementMode.MousePoint,
-            Template = CreateTemplate(),
-            HasDropShadow = false
+            HasDropShadow = false,
+            Template = ChromeTemplate
         };
         AutomationProperties.SetAutomationId(menu, definition.Id);
-        foreach (EditorContextMenuItem item in definition.Items)
-        {
+        foreach (var item in definition.Items)
             menu.Items.Add(CreateEntry(item));
-        }
-
         return menu;
     }
 
     private static object CreateEntry(EditorContextMenuItem item)
     {
         if (item.Kind == EditorContextMenuItemKind.Separator)
-        {
             return new Separator();
-        }
 
-        MenuItem menuItem = new()
+        var menuItem = new MenuItem
         {
             Header = item.Label,
             InputGestureText = item.GestureText,
@@ -50,39 +56,31 @@ internal static class EditorContextMenuPresenter
         };
         AutomationProperties.SetAutomationId(menuItem, item.Id);
         AutomationProperties.SetName(menuItem, item.Label);
-        if (!string.IsNullOrWhiteSpace(item.Description))
-        {
+        if (!string.IsNullOrEmpty(item.Description))
             menuItem.ToolTip = item.Description;
-            AutomationProperties.SetHelpText(menuItem, item.Description);
-        }
-
         if (item.Icon is not null)
         {
-            TintedIcon icon = new() { Source = item.Icon, Width = 16, Height = 16 };
+            var icon = new TintedIcon { Source = item.Icon, Width = 16, Height = 16 };
+            if (item.IsDestructive)
+                icon.Tint = DestructiveBrush;
+            else
+                icon.SetResourceReference(TintedIcon.TintProperty, "Brush.Icon");
             if (item.IconRotation != 0)
-            {
-                icon.RenderTransformOrigin = new Point(0.5, 0.5);
-                icon.RenderTransform = new RotateTransform(item.IconRotation);
-            }
-
+                icon.LayoutTransform = new RotateTransform(item.IconRotation);
             menuItem.Icon = icon;
         }
 
         if (item.IsDestructive)
-        {
-            menuItem.SetResourceReference(Control.ForegroundProperty, "Brush.Danger");
-        }
+            menuItem.Foreground = DestructiveBrush;
 
         if (item.Kind == EditorContextMenuItemKind.Submenu)
         {
-            foreach (EditorContextMenuItem child in item.Children)
-            {
+            foreach (var child in item.Children)
                 menuItem.Items.Add(CreateEntry(child));
-            }
         }
         else if (item.Invoke is { } invoke)
         {
-            // A checkable entry toggles itself on click; the callback decides the real state.
+            // A checkable entry flips IsChecked itself on click; the callback owns the state.
             menuItem.Click += (_, e) =>
             {
                 e.Handled = true;
@@ -93,25 +91,32 @@ internal static class EditorContextMenuPresenter
         return menuItem;
     }
 
-    private static ControlTemplate CreateTemplate()
+    private static ControlTemplate CreateChromeTemplate()
     {
-        FrameworkElementFactory chrome = new(typeof(Border), "ContextMenuChrome");
-        chrome.SetValue(FrameworkElement.MarginProperty, new Thickness(12));
+        var chrome = new FrameworkElementFactory(typeof(Border), "ContextMenuChrome");
+        chrome.SetValue(FrameworkElement.MarginProperty, new Thickness(14));
         chrome.SetValue(Border.PaddingProperty, new Thickness(4));
         chrome.SetValue(Border.BorderThicknessProperty, new Thickness(1));
-        chrome.SetResourceReference(Border.CornerRadiusProperty, "Token.CornerRadius.Popup");
-        chrome.SetResourceReference(Border.BackgroundProperty, "Brush.PanelBg2");
+        chrome.SetResourceReference(Border.BackgroundProperty, "Brush.PanelBg");
         chrome.SetResourceReference(Border.BorderBrushProperty, "Brush.Border");
-        chrome.SetValue(UIElement.EffectProperty, new DropShadowEffect
+        chrome.SetResourceReference(Border.CornerRadiusProperty, "Token.CornerRadius.Popup");
+        var shadow = new DropShadowEffect
         {
-            BlurRadius = 24,
-            ShadowDepth = 4,
-            Opacity = 0.45,
             Color = Colors.Black,
+            Direction = 270,
+            BlurRadius = 22,
+            ShadowDepth = 6,
+            Opacity = 0.42,
             RenderingBias = RenderingBias.Quality
-        });
-        FrameworkElementFactory items = new(typeof(ItemsPresenter));
+        };
+        shadow.Freeze();
+        chrome.SetValue(UIElement.EffectProperty, shadow);
+
+        var items = new FrameworkElementFactory(typeof(ItemsPresenter));
         chrome.AppendChild(items);
-        return new ControlTemplate(typeof(ContextMenu)) { VisualTree = chrome };
+
+        var template = new ControlTemplate(typeof(ContextMenu)) { VisualTree = chrome };
+        template.Seal();
+        return template;
     }
 }

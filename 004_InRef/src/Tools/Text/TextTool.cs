@@ -62,19 +62,11 @@ public sealed class TextTool : BoardToolBase
             drawingContext,
             new BoardItemPlacementRequest(
                 BoardItemPlacementKind.Text,
-                ImageItemViewModel.ShapePresetKind.Ellipse,
-                StickyNoteText: null,
-                StickyNoteNoteId: null,
-                StickyNoteStubCommentText: null,
-                StickyNoteTitle: null,
-                StickyNoteDescription: null,
-                StickyNoteCategory: null,
-                StickyNoteStructuredPayload: null,
-                InteractiveStyle: ImageItemViewModel.InteractiveStyleKind.Taskbar,
+                ImageItemViewModel.ShapePresetKind.Circle,
                 GaugeStyle: ImageItemViewModel.GaugeStyleKind.Dial),
             _pointerWorld,
             context.Canvas.RasterToolWorldToScreenScale,
-            dimmedByToolAbort: false);
+            useParentingFeedback: false);
     }
 
     /// <inheritdoc />
