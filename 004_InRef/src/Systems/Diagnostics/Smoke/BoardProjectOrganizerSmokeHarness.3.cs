@@ -43,7 +43,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
         // change, so the following lookups and hit tests see the new tree.
         PumpFor(control.Dispatcher, 50);
         control.UpdateLayout();
-        VerifyProjectHierarchy(projectContainer, project, expectFolders: true);
+        VerifyProjectHierarchy(projectContainer, project, requireEveryBoardVisible: true);
         // A sorted snapshot of every board id. Later checks compare against it to prove a move
         // neither lost nor duplicated a board.
         Guid[] originalBoardIds = project.AllBoards
@@ -87,7 +87,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
                 && emptyFolderDropTarget.Tag == null
                 && project.AllBoards.Select(board => board.Id).OrderBy(id => id).SequenceEqual(originalBoardIds),
             "Dragging a root board onto a folder did not move it exactly once through the routed drop handlers.");
-        VerifyProjectHierarchy(projectContainer, project, expectFolders: true);
+        VerifyProjectHierarchy(projectContainer, project, requireEveryBoardVisible: true);
 
         BoardProjectFolderViewModel vehicles = project.Folders.Single(folder => folder.Id == vehiclesId);
         Require(vehicles.Boards.Count >= 2, "The board reorder fixture needs at least two boards in Vehicles.");
@@ -119,7 +119,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
                 && ReferenceEquals(vehicles.Boards[0], lastVehicleBoard)
                 && ReferenceEquals(vehicles.Boards[1], firstVehicleBoard),
             "Dragging a project board above a sibling did not reorder the folder UI.");
-        VerifyProjectHierarchy(projectContainer, project, expectFolders: true);
+        VerifyProjectHierarchy(projectContainer, project, requireEveryBoardVisible: true);
 
         // The header is looked up again because each drop can regenerate the row containers, which
         // leaves the earlier reference stale.
@@ -157,7 +157,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
                 && folderDropArgs.Effects == DragDropEffects.Move
                 && ReferenceEquals(project.Folders[0], createdFolder),
             "Dragging a folder above a sibling did not reorder the project UI.");
-        VerifyProjectHierarchy(projectContainer, project, expectFolders: true);
+        VerifyProjectHierarchy(projectContainer, project, requireEveryBoardVisible: true);
 
         // The DataContext filter is needed from here on. createdFolder is about to be nested under
         // Vehicles, so this row's subtree will hold more than one folder header.
@@ -376,7 +376,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
                 && environments.Boards.Count(board => ReferenceEquals(board, rootBoard)) == 1
                 && project.AllBoards.Select(board => board.Id).OrderBy(id => id).SequenceEqual(originalBoardIds),
             "Dragging a board into a collapsed nested folder did not move it exactly once and reveal the result.");
-        VerifyProjectHierarchy(projectContainer, project, expectFolders: true);
+        VerifyProjectHierarchy(projectContainer, project, requireEveryBoardVisible: true);
 
         // createdFolder now holds only a child folder. HasContents must still be true, and
         // collapsing it must hide its descendants.
@@ -413,7 +413,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
                 && environments.IsExpanded
                 && environments.Boards.Contains(rootBoard),
             "Moving a board through its context menu did not reveal the full destination folder path.");
-        VerifyProjectHierarchy(projectContainer, project, expectFolders: true);
+        VerifyProjectHierarchy(projectContainer, project, requireEveryBoardVisible: true);
 
         // Persistence is checked three ways: through a fresh store over the catalog, by parsing
         // the catalog JSON, and by parsing the project file. All three must agree on parent links.

@@ -37,6 +37,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
         {
             await AssertDownloadedImageCatalogueIdentityAsync(root).ConfigureAwait(false);
             await AssertUnifiedFileSetDeliveryAsync(root).ConfigureAwait(false);
+            await AssertAuthoredPackageIfConfiguredAsync(root).ConfigureAwait(false);
             await AssertResumableFileDeliveryAsync(root).ConfigureAwait(false);
             await AssertRetainedOwnershipAsync(root).ConfigureAwait(false);
             await AssertLiveRetainedOwnershipIfConfiguredAsync(root).ConfigureAwait(false);
@@ -291,7 +292,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             // callback, so any cash checkout during a token purchase shows up in the check after
             // the purchase.
             var deliveryHandler = new DeliveryFixtureHandler(
-                requireGrant: false,
+                activateCashEntitlementAfterCheckout: false,
                 openCheckout: () =>
                 {
                     checkoutOpened = true;
@@ -453,7 +454,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             var mismatchedCaseAccountHandler = new AccountVaultFixtureHandler(
                 true,
                 true,
-                purchasedAssetIdOverride: tokenOfferEntry.AssetId.ToUpperInvariant());
+                offerTargetId: tokenOfferEntry.AssetId.ToUpperInvariant());
             using var mismatchedCaseAccountClient = new InRefAccountVaultClient(
                 AccountOrigin,
                 () => (true, "fixture-account-token-123", string.Empty),

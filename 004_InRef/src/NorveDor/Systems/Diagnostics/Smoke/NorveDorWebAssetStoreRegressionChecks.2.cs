@@ -67,9 +67,36 @@ public static partial class InRefWebAssetStoreRegressionChecks
         private static readonly string Digest = Convert.ToHexString(SHA256.HashData(Png)).ToLowerInvariant();
     }
 
-    private sealed class RecordingBoardBridge : ILocalAssetLibraryBoardBridge
+    /// <summary>Also the Asset Library visual smoke's board bridge, which counts its calls.</summary>
+    internal class RecordingBoardBridge : ILocalAssetLibraryBoardBridge, ILinkedFolderBoardBridge
     {
         public LocalAssetLibraryInsertRequest? InsertedRequest { get; private set; }
+        public int InsertCount { get; private set; }
+        public int LinkFolderCount { get; private set; }
+        public int RefreshLinkedFolderCount { get; private set; }
+        public int PackLinkedFolderCount { get; private set; }
+        public IReadOnlyList<string> LastLinkedFolderPaths { get; private set; } = [];
+        public bool CanLinkFolders => true;
+        public bool HasLinkedFolders => LinkFolderCount > 0;
+
+        public Task<LinkedFolderOperationResult> LinkFoldersAsync(LinkedFolderRequest request, CancellationToken cancellationToken = default)
+        {
+            LinkFolderCount++;
+            LastLinkedFolderPaths = request.FolderPaths.ToArray();
+            return Task.FromResult(new LinkedFolderOperationResult { Success = true, LinkedFolderCount = LastLinkedFolderPaths.Count });
+        }
+
+        public Task<LinkedFolderOperationResult> RefreshLinkedFoldersAsync(CancellationToken cancellationToken = default)
+        {
+            RefreshLinkedFolderCount++;
+            return Task.FromResult(new LinkedFolderOperationResult { Success = true, LinkedFolderCount = LastLinkedFolderPaths.Count });
+        }
+
+        public Task<LinkedFolderOperationResult> PackLinkedFoldersAsync(CancellationToken cancellationToken = default)
+        {
+            PackLinkedFolderCount++;
+            return Task.FromResult(new LinkedFolderOperationResult { Success = true, LinkedFolderCount = LastLinkedFolderPaths.Count });
+        }
 
         /// <summary>
         /// Only add-to-board image requests whose source file really exists on disk are accepted,
@@ -88,6 +115,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             // InsertedRequest unchanged.
             cancellationToken.ThrowIfCancellationRequested();
             InsertedRequest = request;
+            InsertCount++;
             return Task.FromResult(LocalAssetLibraryInsertResult.Completed("Added to the current board."));
         }
     }

@@ -489,14 +489,17 @@ public static partial class InRefWebAssetStoreRegressionChecks
         public const string AssetId = "asset-delivery";
         private readonly bool _activateCashEntitlementAfterCheckout;
         private readonly Func<bool>? _accountOwnershipActive;
+        private readonly Func<bool>? _openCheckout;
 
         public DeliveryFixtureHandler(
             bool activateCashEntitlementAfterCheckout = false,
-            Func<bool>? accountOwnershipActive = null)
+            Func<bool>? accountOwnershipActive = null,
+            Func<bool>? openCheckout = null)
         {
             _activateCashEntitlementAfterCheckout =
                 activateCashEntitlementAfterCheckout;
             _accountOwnershipActive = accountOwnershipActive;
+            _openCheckout = openCheckout;
         }
 
         public bool SawAuthenticatedRequest { get; private set; }
@@ -560,6 +563,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             if (uri.AbsolutePath == "/api/v1/checkout")
             {
                 CheckoutCreated = true;
+                _openCheckout?.Invoke();
                 return Task.FromResult(Json(JsonSerializer.Serialize(
                     new
                     {
