@@ -666,12 +666,16 @@ public partial class MainWindow : Window
     private static bool TryGetTagDouble(object sender, out double value)
     {
         value = 0;
-        return (sender as FrameworkElement)?.Tag switch
+        switch ((sender as FrameworkElement)?.Tag)
         {
-            double number => (value = number) == number,
-            string text => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value),
-            _ => false
-        };
+            case double number:
+                value = number;
+                return true;
+            case string text:
+                return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            default:
+                return false;
+        }
     }
 
     private static uint ColorToArgb(MediaColor color)
