@@ -70,8 +70,8 @@ public sealed partial class MainViewModel
     private ImageItemViewModel CreateClipboardVideoItem(ClipboardItem source, double x, double y)
     {
         var defaultSize = GetDefaultItemSizeForKind(ImageItemViewModel.BoardObjectKind.Video);
-        var width = source.W > 0 ? source.W : defaultSize.width;
-        var height = source.H > 0 ? source.H : defaultSize.height;
+        var width = source.W > 0 ? source.W : defaultSize.Width;
+        var height = source.H > 0 ? source.H : defaultSize.Height;
         var path = source.Path ?? string.Empty;
         var packagePath = string.Empty;
         PackedAssetRecord packedAsset = null;
