@@ -382,7 +382,9 @@ public sealed class BoardVideoOverlayHost : FrameworkElement
 
         if (!live)
         {
-            if (playback.Suspend(reason))
+            // A new reason for an existing suspension keeps the play state saved at its start.
+            var wasSuspended = playback.IsSuspended;
+            if (playback.Suspend(reason) && !wasSuspended)
             {
                 _resumeAfterSuspend = IsPlayerPlaying;
                 PausePlayer();
