@@ -548,7 +548,7 @@ namespace InRef.ViewModels
                 assetsById[assetId] = projection;
             }
 
-            void AddRasterRecords(ImageItemViewModel item, ImageItemViewModel.RasterDocumentModel raster)
+            void AddRasterRecords(ImageItemViewModel item, RasterDocumentViewModel raster)
             {
                 AddProjection(item, item.PackedAssetId, PackedAssetKind.Image, item.PackedContentHash, GetOriginalName(item), item.GetPackedOriginalBytes());
                 if (!string.IsNullOrWhiteSpace(raster.OriginalSourceAssetId) && raster.HasExternalOriginalDraw)

@@ -101,7 +101,7 @@ public sealed partial class MainViewModel
         };
         // Restoring saved adjustments must not add an undo step, hence addHistory: false.
         decoded.SetImageAdjustments(
-            Enum.IsDefined(typeof(RasterImageFilterPreset), dto.FilterPreset) ? (RasterImageFilterPreset)dto.FilterPreset : RasterImageFilterPreset.None,
+            Enum.IsDefined(typeof(RasterImageFilterPreset), dto.FilterPreset) ? (RasterImageFilterPreset)dto.FilterPreset : RasterImageFilterPreset.Original,
             dto.HueDegrees,
             dto.Saturation,
             dto.Lightness,
@@ -333,7 +333,7 @@ public sealed partial class MainViewModel
             null,
             dto.ImportWarning);
         document.SetImageAdjustments(
-            Enum.IsDefined(typeof(RasterImageFilterPreset), dto.FilterPreset) ? (RasterImageFilterPreset)dto.FilterPreset : RasterImageFilterPreset.None,
+            Enum.IsDefined(typeof(RasterImageFilterPreset), dto.FilterPreset) ? (RasterImageFilterPreset)dto.FilterPreset : RasterImageFilterPreset.Original,
             dto.HueDegrees,
             dto.Saturation,
             dto.Lightness,

@@ -228,7 +228,7 @@ public sealed class RasterBrushOptionsBarContext : ObservableObject, IDisposable
         // they are.
         if (SelectedBrush?.BrushPreset is { } saved)
             _owner.ApplyRasterBrushPreset(saved, SelectedBrush.ProviderId, SelectedBrush.AssetId,
-                SelectedBrush.FilePath, resetSettings: true);
+                SelectedBrush.FilePath, persistSelection: true);
     }
 
     public Task RefreshAsync() => _owner.RefreshRasterBrushLibraryAsync();

@@ -12,7 +12,7 @@ namespace InRef.ViewModels;
 /// An editable layered BGRA32 image: the layers are composited bottom to top, then the
 /// document-wide filter preset and hue/saturation/lightness adjustments apply to the result.
 /// </summary>
-public sealed class RasterDocumentViewModel : ObservableObject
+public sealed partial class RasterDocumentViewModel : ObservableObject
 {
     private RasterLayerViewModel? _activeLayer;
     private RasterImageFilterPreset _filterPreset;

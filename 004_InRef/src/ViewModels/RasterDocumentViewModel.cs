@@ -499,6 +499,9 @@ public sealed class RasterLayerViewModel : ObservableObject
 
     public byte[] CopyPixels() => (byte[])Pixels.Clone();
 
+    /// <summary>The layer as PNG bytes, the form its packed asset holds.</summary>
+    internal byte[] PixelBytes => RasterDocumentViewModel.EncodeLayerPng(this);
+
     internal void RestorePixels(byte[] pixels)
     {
         if (pixels == null || pixels.Length != Pixels.Length)

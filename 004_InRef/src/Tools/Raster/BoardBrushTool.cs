@@ -215,7 +215,7 @@ public sealed class BoardBrushTool : BoardToolBase
         if ((modifiers & (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Windows)) == 0 &&
             key is Key.Add or Key.OemPlus or Key.OemCloseBrackets)
         {
-            context.ViewModel.AdjustRasterBrushSize(enlarge: true);
+            context.ViewModel.AdjustRasterBrushSize(larger: true);
             context.RequestInvalidate();
             context.Canvas.NotifyVideoForegroundInvalidated();
             return HandleBoardBrushKey(e);
@@ -223,7 +223,7 @@ public sealed class BoardBrushTool : BoardToolBase
         if ((modifiers & (ModifierKeys.Alt | ModifierKeys.Control | ModifierKeys.Windows)) == 0 &&
             key is Key.Subtract or Key.OemMinus or Key.OemOpenBrackets)
         {
-            context.ViewModel.AdjustRasterBrushSize(enlarge: false);
+            context.ViewModel.AdjustRasterBrushSize(larger: false);
             context.RequestInvalidate();
             context.Canvas.NotifyVideoForegroundInvalidated();
             return HandleBoardBrushKey(e);
@@ -302,8 +302,8 @@ public sealed class BoardBrushTool : BoardToolBase
         // stamp. If the user switches sub-tools mid-stroke, the stroke is discarded without being
         // committed.
         if (_painting && context.ViewModel.RasterPaintSubTool != (_stampStroke
-            ? RasterPaintSubToolKind.StampQuad
-            : RasterPaintSubToolKind.Paint))
+            ? RasterPaintSubToolKind.Stamp
+            : RasterPaintSubToolKind.Brush))
             CancelStroke(context, showStatus: false);
     }
 

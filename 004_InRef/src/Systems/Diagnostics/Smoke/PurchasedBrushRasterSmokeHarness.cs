@@ -977,7 +977,7 @@ public static class PurchasedBrushRasterSmokeHarness
             new Point(80, 20),
             viewModel.RasterBrushSizePx,
             paintArgb,
-            erase: false,
+            eraser: false,
             viewModel.RasterBrushHardness,
             viewModel.RasterBrushFlow,
             null,
@@ -1231,11 +1231,11 @@ public static class PurchasedBrushRasterSmokeHarness
         var a = new RasterBrushDynamics(.5, 80, .4, true, false, true, 123);
         var b = new RasterBrushDynamics(.5, 80, .4, true, false, true, 123);
         var one = NewDocument();
-        one.PaintSegment(new Point(60, 130), new Point(260, 130), 20, 0xb0000000, false, .8, 1, null, .5, brushDynamics: a);
+        one.PaintSegment(new Point(60, 130), new Point(260, 130), 20, 0xb0000000, false, .8, 1, null, .5, dynamics: a);
         var many = NewDocument();
         // firstDab is set only on the first piece, so the later pieces continue the stroke and do
         // not restart spacing.
-        for (var x = 60; x < 260; x += 5) many.PaintSegment(new Point(x, 130), new Point(x + 5, 130), 20, 0xb0000000, false, .8, 1, null, .5, firstDab: x == 60, brushDynamics: b);
+        for (var x = 60; x < 260; x += 5) many.PaintSegment(new Point(x, 130), new Point(x + 5, 130), 20, 0xb0000000, false, .8, 1, null, .5, includeStart: x == 60, dynamics: b);
         Require(one.ActiveLayer.Pixels.AsSpan().SequenceEqual(many.ActiveLayer.Pixels), "Dynamic brush pixels depend on pointer packet density.");
         Require(CountAlpha(one.ActiveLayer.Pixels) > 500, "Scatter dynamics painted no substantial stroke.");
         checks.Add("Scatter/size/rotation random sequence and spacing are independent of input packet density.");
@@ -1269,7 +1269,7 @@ public static class PurchasedBrushRasterSmokeHarness
             var p = info.Preset;
             var dynamics = new RasterBrushDynamics(p.Scatter, p.AngleJitterDegrees, p.SizeJitter, p.FollowStroke, p.PressureSize, p.PressureOpacity, 99);
             document.PaintSegment(new Point(60, 130), new Point(260, 130), p.WidthPx,
-                unchecked((uint)Math.Round(p.Opacity * 255) << 24), false, p.Hardness, p.Flow, tip, p.Spacing, p.AngleDegrees, brushDynamics: dynamics);
+                unchecked((uint)Math.Round(p.Opacity * 255) << 24), false, p.Hardness, p.Flow, tip, p.Spacing, p.AngleDegrees, dynamics: dynamics);
             Require(CountAlpha(document.ActiveLayer.Pixels) > 50, p.Name + " produced an empty stroke.");
             SavePng(document.CompositeBitmap, Path.Combine(output, "stroke-" + p.PresetId + ".png"));
             loaded.Add((preset, p));
@@ -1306,7 +1306,7 @@ public static class PurchasedBrushRasterSmokeHarness
         using (var vm = new MainViewModel(true, true))
         {
             vm.InitializeRasterBrushSettingsForEdit();
-            vm.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, useCustomSettings: true);
+            vm.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, persistSelection: true);
             vm.RasterBrushScatter = 1.2;
             vm.RasterBrushAngle = 72;
             vm.RasterBrushAngleJitter = 91;
@@ -1316,9 +1316,9 @@ public static class PurchasedBrushRasterSmokeHarness
             vm.RasterBrushPressureOpacity = false;
             vm.RasterBrushSpacing = .37;
             vm.RasterBrushFlow = .43;
-            vm.ApplyRasterBrushPreset(second.Preset, "smoke", "second", second.Path, useCustomSettings: true);
+            vm.ApplyRasterBrushPreset(second.Preset, "smoke", "second", second.Path, persistSelection: true);
             Require(NearlyEqual(vm.RasterBrushScatter, second.Preset.Scatter), "Settings leaked to another brush.");
-            vm.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, useCustomSettings: true);
+            vm.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, persistSelection: true);
             RequireCustomizedDynamics(vm);
         }
         // Reload preferences to prove the stable key scopes values on disk.
@@ -1326,7 +1326,7 @@ public static class PurchasedBrushRasterSmokeHarness
         using (var reopened = new MainViewModel(true, true))
         {
             reopened.InitializeRasterBrushSettingsForEdit();
-            reopened.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, useCustomSettings: true);
+            reopened.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, persistSelection: true);
             RequireCustomizedDynamics(reopened);
             reopened.ResetRasterBrushSettings();
             Require(NearlyEqual(reopened.RasterBrushScatter, first.Preset.Scatter) &&
@@ -1481,7 +1481,7 @@ public static class PurchasedBrushRasterSmokeHarness
     {
         using var vm = new MainViewModel(true, true);
         vm.InitializeRasterBrushSettingsForEdit();
-        vm.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, useCustomSettings: false);
+        vm.ApplyRasterBrushPreset(first.Preset, "smoke", "first", first.Path, persistSelection: false);
         vm.RasterBrushSizePx = 100;
         vm.RasterBrushOpacity = 1;
         vm.RasterBrushFlow = 1;
