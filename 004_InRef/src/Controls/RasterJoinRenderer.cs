@@ -19,7 +19,7 @@ internal static class RasterJoinRenderer
     private const double MaximumDensity = 100d;
     private const double MaximumAggregatePixels = 36_000_000d;
 
-    internal static RasterJoinResult Compose(IReadOnlyList<(ImageItemViewModel Item, BitmapSource Pixels)> sources)
+    internal static RasterJoinResult Compose(params IReadOnlyList<(ImageItemViewModel Item, BitmapSource Pixels)> sources)
     {
         ArgumentNullException.ThrowIfNull(sources);
 
