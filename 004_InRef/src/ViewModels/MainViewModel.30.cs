@@ -531,6 +531,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _rasterJoinInProgress = true;
         JoinSelectedStrokesCommand.RaiseCanExecuteChanged();
         StatusText = $"Joining {board.SelectionCount} images and raster strokes…";
+        bool IsCurrentRasterJoin() => new RasterJoinClosure { cancellation = cancellation, owner = this, tab = tab, board = board, selectionRevision = selectionRevision, sources = sources }.IsStillValid();
+        bool CancelRasterJoinIfCurrent() => new RasterJoinClosure { cancellation = cancellation, owner = this }.ReportCancelled();
         try
         {
             sources = board.Items

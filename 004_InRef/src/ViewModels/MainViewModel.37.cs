@@ -241,7 +241,7 @@ namespace InRef.ViewModels
         }
         private sealed class RasterJoinCommitClosure
         {
-            public RasterJoinResult result = null!;
+            public RasterJoinResult result;
             public HashSet<Guid> sourceIds = null!;
             public MainViewModel.RasterJoinClosure join = null!;
 
