@@ -131,7 +131,7 @@ namespace InRef.ViewModels
             {
                 string message = LicensingFeatureGateService.BuildBoardItemLimitMessage(decision, actionName);
                 StatusText = message;
-                ShowTransientStatus(message, 3600, toast: true);
+                ShowTransientStatus(message, 3600, showToast: true);
                 return false;
             }
 
