@@ -296,9 +296,11 @@ public sealed partial class RasterDocumentViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Paints dabs along a segment onto the active layer without a stroke capture. directUpdate
-    /// refreshes the composite at once and raises no change event (private documents such as the
-    /// live board-brush bitmap).
+    /// Paints dabs along a segment onto the active layer without a stroke capture. customTip holds
+    /// gradient stops (ARGB) that replace the colour, scale the opacity applied to those stops, and
+    /// referenceWidth the unpressured diameter that sets the dab spacing. directUpdate refreshes
+    /// the composite at once and raises no change event (private documents such as the live
+    /// board-brush bitmap).
     /// </summary>
     public bool PaintSegment(
         Point from,
