@@ -103,9 +103,9 @@ namespace InRef.Controls
                     item.ParentId = null;
                 // Children, feedback notes and attached links are moved to the new item before the
                 // source items are removed, all within one bulk load.
-                using (vm.Board.BeginBulkLoad(selectLast: false, fromUserEdit: true))
+                using (vm.Board.BeginBulkLoad(deferOutlinerRebuild: false, deferItemNotifications: true))
                 {
-                    vm.Board.Add(item, selectAdded: false);
+                    vm.Board.Add(item, markDirty: false);
                     // The sources themselves are excluded, since one joined item may be the child
                     // of the other.
                     foreach (var child in vm.Board.Items.Where(item => !sourceIds.Contains(item.Id) && item.ParentId.HasValue && sourceIds.Contains(item.ParentId!.Value)).ToArray())
@@ -120,7 +120,7 @@ namespace InRef.Controls
                             link.ToId = item.Id;
                     }
                     foreach (var old in joinedItems)
-                        vm.Board.Remove(old, selectParent: false);
+                        vm.Board.Remove(old, markDirty: false);
                     vm.Board.ClearSelection();
                     item.IsSelected = true;
                 }
@@ -356,12 +356,12 @@ namespace InRef.Controls
             var item = new ImageItemViewModel(
                 "",
                 new FileStamp(0, 0),
-                pixelWidth: (int)Math.Max(1, Math.Ceiling(maxX - minX)),
-                pixelHeight: (int)Math.Max(1, Math.Ceiling(maxY - minY)),
-                onlyShowToActor: false,
-                hasAlpha: false,
-                rotate90: false,
-                cachePath: null)
+                pixelW: (int)Math.Max(1, Math.Ceiling(maxX - minX)),
+                pixelH: (int)Math.Max(1, Math.Ceiling(maxY - minY)),
+                useTiles: false,
+                isMissing: false,
+                isUnsupported: false,
+                unsupportedReason: null)
             {
                 Kind = ImageItemViewModel.BoardObjectKind.Stroke,
                 Name = "Stroke",

@@ -341,7 +341,7 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
 
         if (projectBoard is not null && projectBoard.Project == project)
         {
-            CompleteDrop(e, Organizer?.MoveProjectBoardToFolder(projectBoard) == true);
+            CompleteDrop(e, Organizer?.MoveProjectBoardToFolder(projectBoard, null) == true);
             ClearProjectBoardDragState();
             return;
         }

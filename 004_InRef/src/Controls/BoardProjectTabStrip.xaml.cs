@@ -153,7 +153,7 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
             moveTo.AddAction(
                 "project-board.move-to.root",
                 "Project Root",
-                () => Organizer?.MoveProjectBoardToFolder(board),
+                () => Organizer?.MoveProjectBoardToFolder(board, null),
                 isKnownBoard && !inRoot,
                 Icons.ToolbarFolderOpen,
                 isCheckable: true,
@@ -759,7 +759,7 @@ public partial class BoardProjectTabStrip : System.Windows.Controls.UserControl
             {
                 ProjectFolderDropPlacement.Inside => Organizer?.MoveProjectFolderToFolder(folder, targetFolder) == true,
                 ProjectFolderDropPlacement.After => Organizer?.ReorderProjectFolder(folder, targetFolder, true) == true,
-                _ => Organizer?.ReorderProjectFolder(folder, targetFolder) == true
+                _ => Organizer?.ReorderProjectFolder(folder, targetFolder, false) == true
             };
             CompleteDrop(e, changed);
             ClearProjectFolderDragState();

@@ -443,7 +443,7 @@ namespace InRef.Tools.Raster
                 1.0,
                 directUpdate: true,
                 dynamics: _dynamics,
-                radialDistancePixelsOverride: _diameterWorld * _density);
+                referenceWidth: _diameterWorld * _density);
         }
 
         private Point ToPixel(Point world)
