@@ -2,13 +2,14 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
+using InRef.Services;
 using InRef.ViewModels;
 
 namespace InRef.Controls;
 
 /// <summary>
 /// Draws a code-block text item as a card: a header strip with the language name and a copy
-/// button, and a monospace body. Layout is in the item's content space (its unrotated world
+/// button, and a monospace body coloured by the syntax highlighter. Layout is in the item's content space (its unrotated world
 /// bounds) and scales with the item, so hit tests map world points through the item's
 /// rotation and mirroring first and then test the same rectangles that are drawn.
 /// </summary>
@@ -76,6 +77,13 @@ internal static class CodeBlockRenderer
                 MaxTextHeight = Math.Max(1.0, body.Height),
                 Trimming = TextTrimming.CharacterEllipsis
             };
+            bool darkCard = background is not SolidColorBrush { Color: var card } || Luminance(card) < 0.5;
+            foreach (var span in CodeSyntaxHighlighter.Highlight(item.TextContent, item.CodeLanguage))
+            {
+                if (span.Length > 0 && span.Start + span.Length <= item.TextContent.Length)
+                    code.SetForegroundBrush(TokenBrush(span.Kind, darkCard), span.Start, span.Length);
+            }
+
             dc.PushClip(new RectangleGeometry(body));
             dc.DrawText(code, body.TopLeft);
             dc.Pop();
@@ -128,6 +136,34 @@ internal static class CodeBlockRenderer
             Math.Max(0, bounds.Width - pad * 2),
             Math.Max(0, bounds.Bottom - header.Bottom - pad * 2));
     }
+
+    private static double Luminance(Color color) => (0.2126 * color.R + 0.7152 * color.G + 0.0722 * color.B) / 255.0;
+
+    /// <summary>
+    /// Token colours: the editor's dark palette (the one clipboard code HTML uses) on a dark card,
+    /// and a matching light palette on a light card.
+    /// </summary>
+    private static Brush TokenBrush(CodeSyntaxTokenKind kind, bool darkCard)
+    {
+        uint argb = kind switch
+        {
+            CodeSyntaxTokenKind.Keyword or CodeSyntaxTokenKind.Preprocessor => darkCard ? 0xFFC586C0u : 0xFFCF222Eu,
+            CodeSyntaxTokenKind.Type => darkCard ? 0xFF4EC9B0u : 0xFF116329u,
+            CodeSyntaxTokenKind.String => darkCard ? 0xFFCE9178u : 0xFF0A3069u,
+            CodeSyntaxTokenKind.Number => darkCard ? 0xFFB5CEA8u : 0xFF0550AEu,
+            CodeSyntaxTokenKind.Comment => darkCard ? 0xFF6A9955u : 0xFF6E7781u,
+            CodeSyntaxTokenKind.Function => darkCard ? 0xFFDCDCAAu : 0xFF8250DFu,
+            _ => darkCard ? 0xFF9CDCFEu : 0xFF953800u,
+        };
+        return TokenBrushes.GetOrAdd(argb, static value =>
+        {
+            var brush = new SolidColorBrush(Color.FromArgb((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value));
+            brush.Freeze();
+            return brush;
+        });
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<uint, Brush> TokenBrushes = new();
 
     /// <summary>Two overlapping page outlines, the usual copy symbol.</summary>
     private static void DrawCopyGlyph(DrawingContext dc, Rect button, Brush brush, double scale)
