@@ -76,6 +76,10 @@ public static class SelectionPerformanceHarness
             File.WriteAllText(report.ReportPath, JsonSerializer.Serialize(report,
                 new JsonSerializerOptions { WriteIndented = true }));
             Console.WriteLine($"Selection performance report: {report.ReportPath}");
+            // The outliner and selection query timings for a board of the same size go beside it.
+            string queryReport = Path.ChangeExtension(report.ReportPath, ".queries.json");
+            File.WriteAllText(queryReport, BoardSelectionQueryPerformanceProbe.Run(report.ItemCount));
+            Console.WriteLine($"Selection query report: {queryReport}");
             Console.WriteLine(
                 $"Items {report.ItemCount:N0} | selection p95 {report.SelectionP95Ms:0.00} ms | " +
                 $"render p95 {report.RenderP95Ms:0.00} ms");

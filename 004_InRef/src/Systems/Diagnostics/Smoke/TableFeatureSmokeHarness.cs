@@ -48,6 +48,10 @@ public static class TableFeatureSmokeHarness
         try
         {
             RunChecks(outputDirectory);
+            // Times the table renderer on a plain, a rotated and a rotated styled table.
+            File.WriteAllText(
+                Path.Combine(outputDirectory, "table-rendering-performance.json"),
+                BoardTableRenderingPerformanceProbe.Run(typeof(App).Assembly));
             File.WriteAllText(
                 Path.Combine(outputDirectory, "table-smoke-report.json"),
                 JsonSerializer.Serialize(new
@@ -84,7 +88,8 @@ public static class TableFeatureSmokeHarness
                         "table-editor-theme-light.png",
                         "table-editor-theme-dark.png",
                         "table-document.json",
-                        "table-smoke.inref"
+                        "table-smoke.inref",
+                        "table-rendering-performance.json"
                     }
                 },
                 new JsonSerializerOptions { WriteIndented = true }));
