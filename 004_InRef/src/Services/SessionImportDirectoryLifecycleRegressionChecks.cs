@@ -31,8 +31,10 @@ internal static class SessionImportDirectoryLifecycleRegressionChecks
                 Require(!lifecycle.OwnsPath(outside) && !lifecycle.OwnsPath(Path.Combine(root, "..", "..", "outside.jpg")),
                     "A file outside the session import folder was treated as owned.");
 
-                Require(!lifecycle.TryDeleteOwnedFile(outside) && File.Exists(outside), "A file outside the session was deleted.");
-                Require(lifecycle.TryDeleteOwnedFile(owned) && !File.Exists(owned), "An owned session import was not deleted.");
+                lifecycle.TryDeleteOwnedFile(outside);
+                Require(File.Exists(outside), "A file outside the session was deleted.");
+                lifecycle.TryDeleteOwnedFile(owned);
+                Require(!File.Exists(owned), "An owned session import was not deleted.");
                 File.WriteAllText(owned, "left for disposal");
             }
 

@@ -120,11 +120,10 @@ public static class BlenderBridgeSmokeHarness
             for (int index = 0; index < 64; index++) File.WriteAllText(Path.Combine(bundle, $"module{index}.py"), "pass");
             bool fileCountLimitEnforced = Fingerprint(bundle) is null;
 
-            bool cancelledProcessTreeStopped = CancelledInstallLeavesNoBlender(root, skipped);
-            skipped.Add("timeout process-tree stop: the two-minute install deadline cannot be shortened from outside");
+            var (cancelledProcessTreeStopped, timeoutProcessTreeStopped) = InstallStopsBlender(root, skipped);
 
             var result = new BlenderBridgeLifecycleRegressionResult(
-                kept.Length, keptBytes, activeJobPreserved, reparseSentinelPreserved, cancelledProcessTreeStopped, false,
+                kept.Length, keptBytes, activeJobPreserved, reparseSentinelPreserved, cancelledProcessTreeStopped, timeoutProcessTreeStopped,
                 lateWritesPrevented, hostileReceiptRejected, oversizedBundleRejected, fileCountLimitEnforced,
                 aggregateLimitEnforced, fingerprintReparseSentinelPreserved);
             foreach (string skip in skipped) Console.WriteLine("SKIP: " + skip);
@@ -139,7 +138,9 @@ public static class BlenderBridgeSmokeHarness
             Check(oversizedBundleRejected, "oversized add-on file refused");
             Check(aggregateLimitEnforced, "add-on total size bound");
             Check(fileCountLimitEnforced, "add-on file count bound");
-            Check(cancelledProcessTreeStopped, "cancelled install stopped Blender", skipped.Any(static s => s.StartsWith("cancelled", StringComparison.Ordinal)));
+            bool noBlender = skipped.Any(static s => s.StartsWith("process-tree", StringComparison.Ordinal));
+            Check(cancelledProcessTreeStopped, "cancelled install stopped Blender", noBlender);
+            Check(timeoutProcessTreeStopped, "timed-out install stopped Blender", noBlender);
             DiagnosticSmokeRun.Require(failures.Count == 0, "Blender bridge lifecycle checks failed: " + string.Join("; ", failures));
             return new { result, skipped };
         }
@@ -150,30 +151,40 @@ public static class BlenderBridgeSmokeHarness
     }
 
     /// <summary>
-    /// With Blender and the bundled add-on present, an install cancelled at once must throw and
-    /// leave no Blender it started running.
+    /// With Blender and the bundled add-on present, an install that is cancelled, or that runs
+    /// past its deadline, must stop the Blender it started.
     /// </summary>
-    private static bool CancelledInstallLeavesNoBlender(string root, List<string> skipped)
+    private static (bool Cancelled, bool TimedOut) InstallStopsBlender(string root, List<string> skipped)
     {
         string? blender = BlenderAddonInstaller.FindBlenderExecutable(null);
         if (blender is null || BlenderAddonInstaller.BundledAddonFingerprint.Length == 0)
         {
-            skipped.Add("cancelled process-tree stop: Blender or the bundled add-on is not installed");
-            return false;
+            skipped.Add("process-tree stop: Blender or the bundled add-on is not installed");
+            return (false, false);
         }
-        var before = Process.GetProcessesByName("blender").Select(static process => process.Id).ToHashSet();
-        using var cancelled = new CancellationTokenSource();
-        cancelled.Cancel();
-        try
+        static bool Stopped(int processId)
         {
-            BlenderAddonInstaller.InstallAsync(Path.Combine(root, "install"), blender, cancelled.Token).GetAwaiter().GetResult();
-            return false;
+            try
+            {
+                using var process = Process.GetProcessById(processId);
+                return process.WaitForExit(5000);
+            }
+            catch (ArgumentException) { return true; }
         }
-        catch (OperationCanceledException)
+
+        int cancelledId = 0;
+        bool threw = false;
+        using (var cancellation = new CancellationTokenSource())
         {
-            Thread.Sleep(500);
-            return Process.GetProcessesByName("blender").All(process => before.Contains(process.Id));
+            var cancelOnStart = new BlenderAddonInstallExecutionOptions { ProcessStarted = id => { cancelledId = id; cancellation.Cancel(); } };
+            try { BlenderAddonInstaller.InstallAsync(Path.Combine(root, "install"), blender, cancellation.Token, cancelOnStart).GetAwaiter().GetResult(); }
+            catch (OperationCanceledException) { threw = true; }
         }
+
+        int timedOutId = 0;
+        var shortDeadline = new BlenderAddonInstallExecutionOptions { Timeout = TimeSpan.FromMilliseconds(200), ProcessStarted = id => timedOutId = id };
+        var timedOut = BlenderAddonInstaller.InstallAsync(Path.Combine(root, "install"), blender, CancellationToken.None, shortDeadline).GetAwaiter().GetResult();
+        return (threw && cancelledId != 0 && Stopped(cancelledId), !timedOut.Succeeded && timedOutId != 0 && Stopped(timedOutId));
     }
 
     /// <summary>The installer's private bundle hash, or null when the folder is refused.</summary>

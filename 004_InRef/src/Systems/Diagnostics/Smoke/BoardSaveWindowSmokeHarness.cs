@@ -32,7 +32,10 @@ public static class BoardSaveWindowSmokeHarness
                 "Cancelling the unsaved-board prompt did not keep the window, its tabs and the changes.");
 
             string path = Path.Combine(outputDirectory, "board-save-window.inref");
-            Require(viewModel.SaveToPath(path, true) && !viewModel.Board.IsDirty && File.Exists(path), "The board could not be saved to start with.");
+            // The board must be bound to its file here: an untitled board would open the Save As dialog.
+            Require(viewModel.SaveToPath(path, true) && !viewModel.Board.IsDirty && File.Exists(path)
+                    && string.Equals(Path.GetFullPath(viewModel.Board.FilePath ?? string.Empty), path, StringComparison.OrdinalIgnoreCase),
+                "The board could not be saved to its file to start with.");
             DateTime firstSave = File.GetLastWriteTimeUtc(path);
             viewModel.AddNoteAtWorld(new Point(200, 0));
             Environment.SetEnvironmentVariable(BoardCloseGuard.CloseDirtyResponseEnvironmentVariable, "save");
