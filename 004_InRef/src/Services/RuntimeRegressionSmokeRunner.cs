@@ -540,7 +540,7 @@ namespace InRef.Services
 
                 // Validation rereads the package and checks the blob hashes, so a blob changed
                 // while streaming is reported as an error.
-                InRefPackageValidationReport validation = InRefPackageValidator.Validate(packagePath, validateBlobHashes: true);
+                InRefPackageValidationReport validation = InRefPackageValidator.Validate(packagePath, verifyBlobHashes: true);
                 if (validation.HasErrors)
                     throw new InvalidDataException("The streamed high-resolution package failed blob-hash validation: " + validation.BuildSummaryText(40));
 
@@ -614,10 +614,10 @@ namespace InRef.Services
             };
 
             using var streamer = new ImageStreamingManager(
-                new UnifiedBitmapCache(byteLimit: 128L * 1024L * 1024L),
+                new UnifiedBitmapCache(budgetBytes: 128L * 1024L * 1024L),
                 store,
                 diskCache,
-                maxConcurrency: 1,
+                workerCount: 1,
                 uiDispatcher);
 
             // The tile size of 256 here must match the 256 used for the tile geometry checks
