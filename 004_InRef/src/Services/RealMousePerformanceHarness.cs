@@ -202,7 +202,9 @@ public static partial class RealMousePerformanceHarness
         using var navigationTrace = NavigationAutomationTrace.Start(
             host, options.ReportPath, navigationSamplingEnabled: isZoomGesture);
 
-        failures = [];
+        List<string> failures = [];
+        Rect inputScreenBounds = default;
+        var senderOptions = options;
         BoardCanvas.RealMousePerformanceTrace trace = default;
         var trackPresentedInput = IsStrokeDrawGesture(options.Gesture)
                                   && _drawingBenchmarkMode != RasterPaintSubToolKind.Laser;
@@ -355,6 +357,55 @@ public static partial class RealMousePerformanceHarness
             PumpFor(options.SettleMilliseconds);
             uiTrace?.Mark("settled");
             var hostHandle = new WindowInteropHelper(host).Handle;
+
+            // One wheel range is one sender run: it passes only if the sender completes its events
+            // and the navigation activity epoch then moves on from the value read before sending.
+            bool SendWheelRange(int firstEvent, int lastEvent, string phaseName)
+            {
+                if (firstEvent > lastEvent)
+                {
+                    return true;
+                }
+
+                var initialActivityEpoch = canvas.PerformanceNavigationActivityEpoch;
+                using var wheelCancellation = new CancellationTokenSource();
+                var wheelSender = RunInputSender(() => SendWheel(
+                    options, hostHandle, inputScreenBounds, firstEvent, lastEvent, wheelCancellation.Token));
+                return SendDirect(wheelSender, lastEvent - firstEvent + 1, phaseName, wheelCancellation)
+                    && ExpectNavigationActivity(initialActivityEpoch, canvas.PerformanceNavigationActivityEpoch, phaseName);
+            }
+
+            // The dispatcher is pumped while the sender streams, so each input is processed as it
+            // arrives; a sender that overruns is cancelled and recorded as a failure.
+            bool SendDirect(Task inputSender, int expectedEvents, string phaseName, CancellationTokenSource cancellation)
+            {
+                if (!PumpUntil(() => inputSender.IsCompleted, options.TimeoutMs + expectedEvents * options.InputIntervalMs))
+                {
+                    cancellation.Cancel();
+                    PumpUntil(() => inputSender.IsCompleted, 1_000);
+                    failures.Add($"The {phaseName} input sender did not finish its {expectedEvents:N0} events before the timeout.");
+                    return false;
+                }
+
+                if (inputSender.Exception?.GetBaseException() is { } senderError)
+                {
+                    failures.Add($"The {phaseName} input sender failed: {senderError.Message}");
+                    return false;
+                }
+
+                return true;
+            }
+
+            bool ExpectNavigationActivity(long before, long after, string phaseName)
+            {
+                if (after != before)
+                {
+                    return true;
+                }
+
+                failures.Add($"The {phaseName} did not register board navigation activity.");
+                return false;
+            }
             if (GetForegroundWindow() != hostHandle)
             {
                 host.Activate();
@@ -558,9 +609,9 @@ public static partial class RealMousePerformanceHarness
                 // zoom-in inputs (51–150). The zoom-in pass runs only if the zoom-out pass
                 // succeeded.
                 var splitInput = Math.Max(1, options.MoveCount / 3);
-                if (SendDirect(1, splitInput, "zoom-out"))
+                if (SendWheelRange(1, splitInput, "zoom-out"))
                 {
-                    SendDirect(splitInput + 1, options.MoveCount, "zoom-in");
+                    SendWheelRange(splitInput + 1, options.MoveCount, "zoom-in");
                 }
             }
             else
@@ -571,6 +622,13 @@ public static partial class RealMousePerformanceHarness
                 // An external process streams the fixture while this one owns
                 // WPF and the canvas.
                 var senderCancellation = new CancellationTokenSource();
+                void SendWheelNative() => SendWheel(
+                    options, hostHandle, inputScreenBounds, 1, options.MoveCount, senderCancellation.Token);
+                void SendPenHoverNative() => SendHover(center, senderOptions, senderCancellation.Token);
+                // Pan drags release the middle button and every other gesture the left one.
+                void SendCursorPathNative() => SendDrag(center, senderOptions, hostHandle,
+                    options.Gesture == RealMouseGesture.Pan ? MouseEventMiddleUp : MouseEventLeftUp,
+                    senderCancellation.Token);
                 try
                 {
                     var sender = RunInputSender(isZoomGesture
