@@ -228,7 +228,7 @@ public static partial class ContextBarVisualSmokeHarness
         Require(viewModel.BeginBoardItemPlacement(InRef.Systems.Boards.Application.BoardItemPlacementKind.CodeBlock),
             "Code block placement did not arm.");
         SelectionOptionsBarContext? context = RequirePlacementContext(window, root, viewModel, "Code block",
-            ToolDetailsId.Selection, ToolIconKind.CodeBlock, stale, before, beforeLinks);
+            ToolDetailsId.Selection, InRef.UI.Icons.ToolCodeBlock, stale, before, beforeLinks);
         // A code block draft must offer only the font-size control. The language box must be
         // absent from the tree entirely, while Copy and Edit may exist but must not be visible.
         bool hasOnlySizeControl = context is { IsCode: true, CanExpand: false, ShowExpandButton: false }
@@ -267,7 +267,7 @@ public static partial class ContextBarVisualSmokeHarness
         // canvas placement, while the expanded target must exist without entering drag-drop.
         viewModel.AddNoteCommand.Execute(null);
         SelectionOptionsBarContext? context = RequirePlacementContext(window, root, viewModel, "Note",
-            ToolDetailsId.Selection, ToolIconKind.Note, stale, before, beforeLinks);
+            ToolDetailsId.Selection, InRef.UI.Icons.ToolNote, stale, before, beforeLinks);
         Require(context is { IsNote: true, CanExpand: true },
             "Note placement did not expose the Note compact and expanded editors.");
         // Compact-bar fields (size, auto-fit, colour) and expanded-bar fields (opacity, rotation)
@@ -304,7 +304,7 @@ public static partial class ContextBarVisualSmokeHarness
         // See Note: use the real command so a successfully armed placement has an editor.
         viewModel.AddTableCommand.Execute(null);
         SelectionOptionsBarContext? context = RequirePlacementContext(window, root, viewModel, "Table",
-            ToolDetailsId.Selection, ToolIconKind.Table, stale, before, beforeLinks);
+            ToolDetailsId.Selection, InRef.UI.Icons.ToolTable, stale, before, beforeLinks);
         Require(context is { IsTable: true, CanExpand: true },
             "Table placement did not expose the Table compact and expanded editors.");
         // The Table-specific Edit must be absent from the tree and the generic Edit must not be
@@ -346,7 +346,7 @@ public static partial class ContextBarVisualSmokeHarness
         Require(viewModel.BeginShapePlacement(ImageItemViewModel.ShapePresetKind.Rectangle),
             "Shape placement did not arm.");
         SelectionOptionsBarContext? context = RequirePlacementContext(window, root, viewModel, "Shape",
-            ToolDetailsId.Selection, ToolIconKind.Shapes, stale, before, beforeLinks);
+            ToolDetailsId.Selection, InRef.UI.Icons.ToolShapes, stale, before, beforeLinks);
         Require(context is { IsShape: true, CanExpand: true },
             "Shape placement did not expose the Shape compact and expanded editors.");
         ImageItemViewModel item = context!.Item;
@@ -386,7 +386,7 @@ public static partial class ContextBarVisualSmokeHarness
         Require(viewModel.BeginBoardItemPlacement(InRef.Systems.Boards.Application.BoardItemPlacementKind.Group),
             "Group placement did not arm against a stale selected Group.");
         SelectionOptionsBarContext? context = RequirePlacementContext(window, root, viewModel, "Group",
-            ToolDetailsId.Selection, ToolIconKind.Group, stale, before, beforeLinks);
+            ToolDetailsId.Selection, InRef.UI.Icons.ToolGroup, stale, before, beforeLinks);
         Require(context is { IsGroup: true, CanExpand: true },
             "Group placement did not expose the Group compact and expanded editors.");
         ImageItemViewModel item = context!.Item;

@@ -49,7 +49,7 @@ namespace InRef.Systems.Diagnostics.Smoke
                 WriteReport(reportPath, new
                 {
                     Passed = true,
-                    ExpectedProductionDocumentVersion = BoardProjectSerializer.CurrentVersion,
+                    ExpectedProductionDocumentVersion = BoardDocument.CurrentVersion,
                     Assertions = new[]
                     {
                         "identity defaults and mutually exclusive board selection",
@@ -96,7 +96,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             UserPreferencesService.Current.RedoSteps = 64;
             // The condition is the literal true, so this check never fails; the message text is
             // not reached.
-            Require(true, $"Authorization-scoped collaboration checkpoints require document v30 or newer, but production reports v{BoardProjectSerializer.CurrentVersion}.");
+            Require(true, $"Authorization-scoped collaboration checkpoints require document v30 or newer, but production reports v{BoardDocument.CurrentVersion}.");
             RunLocalDocumentIdentityLifecycle();
             RunModelPersistenceAndHistory(outputDirectory);
             RunAutosave(outputDirectory);
@@ -169,7 +169,7 @@ namespace InRef.Systems.Diagnostics.Smoke
 
             // Current serializer + explicit v26 clear assertions.
             var current = CaptureDocument(vm, savePath);
-            Require(current.Version == BoardProjectSerializer.CurrentVersion && current.FeedbackNotes.Count == 1, "The current document did not capture feedback.");
+            Require(current.Version == BoardDocument.CurrentVersion && current.FeedbackNotes.Count == 1, "The current document did not capture feedback.");
             Require(current.LocalDocumentId == vm.Board.LocalDocumentId && current.LocalDocumentId != Guid.Empty, "The saved document did not preserve its stable local identity.");
             Require(current.FeedbackNotes[0].Id == note.Id && current.FeedbackNotes[0].Body == note.Body && current.FeedbackNotes[0].X == note.X && current.FeedbackNotes[0].Y == note.Y && current.FeedbackNotes[0].ColorArgb == note.ColorArgb && current.FeedbackNotes[0].MarkerStyle == (int)note.MarkerStyle && Math.Abs(current.FeedbackNotes[0].MarkerScale - note.MarkerScale) < 0.001 && Math.Abs(current.FeedbackNotes[0].MarkerRotationDegrees - note.MarkerRotationDegrees) < 0.001 && current.FeedbackNotes[0].ParentItemId == sentinelItem.Id && current.FeedbackNotes[0].IsResolved && current.FeedbackNotes[0].ResolvedUtc is not null, "The serialized feedback fields were incomplete.");
             InRefProjectFormat.Save(savePath, current);
@@ -248,7 +248,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             InvokeAutosaveTick(vm);
             Require(File.Exists(path), "The production autosave tick did not write a checkpoint.");
             var loaded = InRefProjectFormat.Load(path);
-            Require(loaded.Version == BoardProjectSerializer.CurrentVersion && loaded.LocalDocumentId == vm.Board.LocalDocumentId && loaded.FeedbackNotes.Single().Body == "Autosave captured feedback", "The autosave checkpoint did not contain current feedback state.");
+            Require(loaded.Version == BoardDocument.CurrentVersion && loaded.LocalDocumentId == vm.Board.LocalDocumentId && loaded.FeedbackNotes.Single().Body == "Autosave captured feedback", "The autosave checkpoint did not contain current feedback state.");
         }
 
         static void RunLocalDocumentIdentityLifecycle()
@@ -273,7 +273,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             Guid sourceFeedback = Guid.NewGuid();
             InRefProjectFormat.Save(mixedPath, new BoardDocument
             {
-                Version = BoardProjectSerializer.CurrentVersion,
+                Version = BoardDocument.CurrentVersion,
                 Items = new() { new BoardDocument.BoardItemDto { Id = sourceItem, Name = "Feedback append item", Kind = (int)ImageItemViewModel.BoardObjectKind.Text, Text = "Feedback append item", X = 100, Y = 120, W = 160, H = 80, Scale = 1, Opacity = 1 } },
                 FeedbackNotes = new() { FixtureNote(sourceFeedback, 330, 210, "Mixed package feedback") }
             });
@@ -302,11 +302,11 @@ namespace InRef.Systems.Diagnostics.Smoke
 
             // Proves the production append path is not primitive-only.
             Guid feedbackOnly = Guid.NewGuid();
-            InRefProjectFormat.Save(onlyPath, new BoardDocument { Version = BoardProjectSerializer.CurrentVersion, FeedbackNotes = new() { FixtureNote(feedbackOnly, 10, 20, "Feedback-only package") } });
+            InRefProjectFormat.Save(onlyPath, new BoardDocument { Version = BoardDocument.CurrentVersion, FeedbackNotes = new() { FixtureNote(feedbackOnly, 10, 20, "Feedback-only package") } });
             Guid duplicate = Guid.NewGuid();
             // Both notes share one id; the append must reject the document as InvalidDocument
             // rather than importing either note.
-            InRefProjectFormat.Save(malformedPath, new BoardDocument { Version = BoardProjectSerializer.CurrentVersion, FeedbackNotes = new() { FixtureNote(duplicate, 1, 2, "Duplicate A"), FixtureNote(duplicate, 3, 4, "Duplicate B") } });
+            InRefProjectFormat.Save(malformedPath, new BoardDocument { Version = BoardDocument.CurrentVersion, FeedbackNotes = new() { FixtureNote(duplicate, 1, 2, "Duplicate A"), FixtureNote(duplicate, 3, 4, "Duplicate B") } });
 
             using var rollbackOwner = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
             rollbackOwner.Board.Clear();

@@ -76,6 +76,8 @@ internal static partial class MaterialStoreSmokeHarness
             var startingKeyRed = ((LightNode)previewScene.KeyLight.SceneNode).Color.Red;
             var panel = preview.LightingButton.DropDownContent as FrameworkElement
                 ?? throw new InvalidDataException("The material lighting controls are missing.");
+            // Sets one visible lighting control, found by its automation id, as a user drag would.
+            void prop(string name, double value) => Element<RangeBase>(panel, "AssetLibrary.Material." + name).Value = value;
             var actionBar = preview.LightingToolbar as Grid;
             Require(actionBar?.Children is { Count: 3 } &&
                 !actionBar.Children.Contains(preview.OrbitButton) &&

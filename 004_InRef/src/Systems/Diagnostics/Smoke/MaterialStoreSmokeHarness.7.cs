@@ -128,6 +128,21 @@ internal static partial class MaterialStoreSmokeHarness
         var scene = Model3DPbrMaterialPipeline.CreateMaterialShowcaseScene(
             MaterialPreviewGeometry.CreateRoundedCube(), material.Settings.Clone(),
             -32, 22, 960, 720, 1, appearance);
+        // The captures of the current view stay held until DisposeLiveCapture releases them.
+        var liveCaptures = new List<System.Windows.Media.Imaging.BitmapSource>();
+        byte[] Capture(string label, int width, int height, out string path)
+        {
+            var source = Model3DPbrMaterialPipeline.CaptureTransparentPreview(scene, width, height);
+            liveCaptures.Add(source);
+            path = Path.Combine(output, $"{prefix}-{label}.png");
+            SaveBitmap(source, path);
+            var converted = new System.Windows.Media.Imaging.FormatConvertedBitmap(
+                source, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+            var pixels = new byte[width * height * 4];
+            converted.CopyPixels(pixels, width * 4, 0);
+            return pixels;
+        }
+        void DisposeLiveCapture() => liveCaptures.Clear();
         try
         {
             // Four yaws 90 degrees apart at the landscape size, plus one portrait size at the

@@ -25,7 +25,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
     {
         // The harness stops at once if Pen cannot be activated, because every later lookup assumes
         // the Pen options bar is showing.
-        if (!viewModel.SetActiveTool(ToolMode.Pen))
+        if (!viewModel.SetActiveTool(InRef.Tools.BoardToolId.Pen))
         {
             throw new InvalidOperationException("The Pen smoke harness could not activate Pen.");
         }

@@ -260,12 +260,12 @@ public static class YouTubeTitleSmokeHarness
                 new BoardDocument.BoardItemDto
                 {
                     Id = restoredItemId,
-                    Kind = (byte)BoardItemKind.VideoEmbed,
+                    Kind = (byte)ImageItemViewModel.BoardObjectKind.Video,
                     W = 560,
                     H = 315,
                     VideoSourceKind = (byte)VideoSourceKind.ExternalUrl,
-                    VideoProvider = (byte)VideoProvider.YouTube,
-                    VideoPlaybackHostKind = (byte)PlaybackHostKind.WebHtmlEmbed,
+                    VideoProvider = (byte)VideoProviderKind.YouTube,
+                    VideoPlaybackHostKind = (byte)VideoPlaybackHostKind.WebViewEmbed,
                     VideoUrl = "https://www.youtube.com/watch?v=dQw4w9WgXcQ",
                     VideoEmbedUrl = "https://www.youtube-nocookie.com/embed/dQw4w9WgXcQ",
                     VideoId = PrimaryVideoId,
