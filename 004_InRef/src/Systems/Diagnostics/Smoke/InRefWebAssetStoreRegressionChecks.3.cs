@@ -50,6 +50,40 @@ public static partial class InRefWebAssetStoreRegressionChecks
     }
 
     /// <summary>
+    /// A sale shows only on a purchasable store item: owned and Dev-access items never advertise
+    /// it, and a discount outside 1-95% or without a regular price is not a sale.
+    /// </summary>
+    private static void AssertSaleContract()
+    {
+        LocalAssetLibraryEntry Entry(bool owned = false, bool developer = false, int discount = 25, long regular = 400) => new()
+        {
+            AssetId = "asset-sale",
+            Origin = LocalAssetLibraryOrigin.Store,
+            Availability = owned ? LocalAssetLibraryAvailability.OwnedNotInstalled : LocalAssetLibraryAvailability.Purchasable,
+            IsOwned = owned,
+            IsDeveloperAccessible = developer,
+            OfferLabel = "£3",
+            Sale = new AssetStoreSale
+            {
+                CampaignId = "fixture-sale", CampaignLabel = "Fixture Sale", RegularAmountMinor = regular,
+                Currency = "GBP", FormattedRegularPrice = "£4", DiscountPercent = discount
+            }
+        };
+        var onSale = Entry();
+        Require(onSale.IsOnSale && onSale.SaleDiscountLabel == "-25%" && onSale.SaleSummary == "Fixture Sale · 25% off"
+                && onSale.SaleAccessibilityLabel == "Fixture Sale, 25% off, now £3, normally £4.",
+            "A purchasable store sale did not expose its server-authored discount labels.");
+        Require(!Entry(owned: true).IsOnSale && Entry(owned: true).TileAccessibilityStatus == "Owned.",
+            "An owned asset still advertised a sale.");
+        Require(!Entry(developer: true).IsOnSale && Entry(developer: true).TileAccessibilityStatus == "Dev access. No purchase required.",
+            "A Dev-access asset advertised a sale instead of its free access.");
+        Require(!Entry(discount: 0).IsOnSale && !Entry(discount: 96).IsOnSale && !Entry(regular: 0).IsOnSale
+                && Entry(discount: 0).SaleSummary.Length == 0,
+            "A discount outside 1-95% or without a regular price was shown as a sale.");
+        Console.WriteLine("PASS: sale contract: purchasable-only, owned and Dev access exempt, discount bounds");
+    }
+
+    /// <summary>
     /// Replays an authored customer ZIP, or a saved legacy Material map ZIP, through the native
     /// delivery paths and verifies every original file. An unset or blank
     /// INREF_VAULT_PACKAGE_SMOKE_FILE skips the whole check.

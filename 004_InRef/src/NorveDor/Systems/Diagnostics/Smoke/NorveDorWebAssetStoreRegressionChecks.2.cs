@@ -243,7 +243,10 @@ public static partial class InRefWebAssetStoreRegressionChecks
             }
             // The ETag is the lowercase SHA-256 of the full file on every response, so it stays
             // the same across a truncated first reply and a later resume.
-            response.Headers.ETag = new EntityTagHeaderValue("\"" + Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() + "\"");
+            var digest = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+            response.Headers.ETag = new EntityTagHeaderValue("\"" + digest + "\"");
+            // The resumable delivery requires the digest header beside the ETag.
+            response.Headers.TryAddWithoutValidation("x-inref-sha256", digest);
             if (partial)
             {
                 // Invalid-range mode advertises a start one byte past the offset that was asked

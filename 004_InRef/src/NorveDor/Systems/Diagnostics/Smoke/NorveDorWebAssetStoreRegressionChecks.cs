@@ -628,7 +628,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
                 // The digest is also sent as a response header, so verification can use either the
                 // grant or the download response.
                 response.Headers.TryAddWithoutValidation(
-                    "x-norvedor-sha256", Digest);
+                    "x-inref-sha256", Digest);
                 return Task.FromResult(response);
             }
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
