@@ -9,6 +9,7 @@ using InRef.Shell;
 using InRef.Systems.Boards.Application;
 using InRef.UI;
 using InRef.ViewModels;
+using InRef.Code.Systems.Inspector.Presentation;
 
 namespace InRef.Services;
 

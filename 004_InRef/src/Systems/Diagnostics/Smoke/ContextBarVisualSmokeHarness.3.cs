@@ -10,6 +10,7 @@ using InRef.Controls;
 using InRef.Windows;
 using InRef.Services;
 using InRef.ViewModels;
+using InRef.Code.Systems.Inspector.Presentation;
 
 namespace InRef.Systems.Diagnostics.Smoke;
 

@@ -7,6 +7,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using InRef.Controls;
 using InRef.ViewModels;
+using InRef.Code.Systems.Inspector.Presentation;
 
 namespace InRef.Systems.Diagnostics.Smoke;
 

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Imaging;
+using InRef.Code.Systems.Inspector.Presentation;
 
 namespace InRef.Systems.Diagnostics.Smoke;
 
@@ -391,7 +392,7 @@ public static partial class ContextBarVisualSmokeHarness
             Math.Abs(actionBarCenterOffset) <= 1.5 &&
             // The chrome must stay within the 90 DIU action-bar ceiling.
             contextChrome.ActualHeight <= 90 &&
-            FindVisualDescendants<Controls.FolderAndNoteDetailsView>(window.ToolOptionsBarHost)
+            FindVisualDescendants<FolderAndNoteDetailsView>(window.ToolOptionsBarHost)
                 .All(view => !view.IsVisible) &&
             FindVisualDescendants<Controls.TransformAndGroupDetailsView>(window.ToolOptionsBarHost)
                 .All(view => !view.IsVisible) &&

@@ -14,6 +14,7 @@ using InRef.Models;
 using InRef.Services;
 using InRef.Shell;
 using InRef.ViewModels;
+using InRef.Code.Systems.Inspector.Presentation;
 
 namespace InRef.Systems.Diagnostics.Smoke
 {
