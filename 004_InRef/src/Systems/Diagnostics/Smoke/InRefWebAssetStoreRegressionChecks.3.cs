@@ -201,7 +201,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
     /// original download matches the catalogue hash, against a live store.
     /// </summary>
     private static async Task VerifyOwnedOriginalAsync(
-        HttpClient http, Uri webOrigin, string token, string assetId, InRefWebAssetStoreProvider provider, string label)
+        HttpClient http, Uri webOrigin, string token, string assetId, IAssetLibraryStoreProvider provider, string label)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, new Uri(webOrigin, "/api/v1/me/catalog?limit=100"));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
