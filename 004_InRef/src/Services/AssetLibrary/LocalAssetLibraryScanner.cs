@@ -560,14 +560,14 @@ public sealed partial class LocalAssetLibraryScanner
 
             LocalAssetLibraryAudioRole audioRole = kind == LocalAssetLibraryContentKind.Audio
                 ? InferAudioRole(info.FullName)
-                : LocalAssetLibraryAudioRole.None;
+                : LocalAssetLibraryAudioRole.Unspecified;
             return new LocalAssetLibraryEntry
             {
                 AssetId = CreatePathAssetId(info.FullName),
                 ProviderId = IsManagedLibraryPath(info.FullName) ? "inref-managed" : "local-files",
                 ProviderDisplayName = IsManagedLibraryPath(info.FullName) ? "InRef library" : "Local files",
                 Origin = IsManagedLibraryPath(info.FullName)
-                    ? LocalAssetLibraryOrigin.InRefManaged
+                    ? LocalAssetLibraryOrigin.ManagedLibrary
                     : LocalAssetLibraryOrigin.LocalFile,
                 Availability = LocalAssetLibraryAvailability.Installed,
                 UseMode = LocalAssetLibraryUseMode.InsertOnBoard,
@@ -776,8 +776,8 @@ public sealed partial class LocalAssetLibraryScanner
             AssetId = CreatePathAssetId(info.FullName),
             ProviderId = managed ? "inref-managed" : "local-files",
             ProviderDisplayName = managed ? "InRef font library" : "Local files",
-            Origin = managed ? LocalAssetLibraryOrigin.InRefManaged : LocalAssetLibraryOrigin.LocalFile,
-            Availability = isReadable ? LocalAssetLibraryAvailability.Installed : LocalAssetLibraryAvailability.Degraded,
+            Origin = managed ? LocalAssetLibraryOrigin.ManagedLibrary : LocalAssetLibraryOrigin.LocalFile,
+            Availability = isReadable ? LocalAssetLibraryAvailability.Installed : LocalAssetLibraryAvailability.Unavailable,
             UseMode = LocalAssetLibraryUseMode.ApplyFont,
             Tags = ["font", "typography", managed ? "managed" : "local"],
             FilePath = info.FullName,
@@ -811,7 +811,7 @@ public sealed partial class LocalAssetLibraryScanner
                 : "brush:" + brush.Preset.PresetId.Trim().ToLowerInvariant(),
             ProviderId = managed ? "inref-managed" : "local-files",
             ProviderDisplayName = managed ? "InRef brush library" : "Local files",
-            Origin = managed ? LocalAssetLibraryOrigin.InRefManaged : LocalAssetLibraryOrigin.LocalFile,
+            Origin = managed ? LocalAssetLibraryOrigin.ManagedLibrary : LocalAssetLibraryOrigin.LocalFile,
             Availability = LocalAssetLibraryAvailability.Installed,
             UseMode = LocalAssetLibraryUseMode.ApplyBrush,
             Tags = [.. brush.Tags.Concat(["brush", managed ? "managed" : "local"])
@@ -841,7 +841,7 @@ public sealed partial class LocalAssetLibraryScanner
             AssetId = CreatePathAssetId(info.FullName),
             ProviderId = managed ? "inref-managed" : "local-files",
             ProviderDisplayName = managed ? "InRef library" : "Local files",
-            Origin = managed ? LocalAssetLibraryOrigin.InRefManaged : LocalAssetLibraryOrigin.LocalFile,
+            Origin = managed ? LocalAssetLibraryOrigin.ManagedLibrary : LocalAssetLibraryOrigin.LocalFile,
             Availability = LocalAssetLibraryAvailability.Unavailable,
             UseMode = LocalAssetLibraryUseMode.Unavailable,
             Tags = ["asset-pack", "signed-delivery", "resolver-unavailable"],
@@ -1361,7 +1361,7 @@ public sealed partial class LocalAssetLibraryScanner
             ProviderDisplayName = isBoardPackage ? "Board packages" : isManagedDirectory ? "InRef library" : "Local files",
             Origin = isBoardPackage
                 ? LocalAssetLibraryOrigin.BoardPackage
-                : (isManagedDirectory ? LocalAssetLibraryOrigin.InRefManaged
+                : (isManagedDirectory ? LocalAssetLibraryOrigin.ManagedLibrary
                                       : LocalAssetLibraryOrigin.LocalFile),
             Availability = LocalAssetLibraryAvailability.Unavailable,
             UseMode = (nominalKind ?? LocalAssetLibraryContentKind.UnreadablePackage) switch
@@ -1870,7 +1870,7 @@ public sealed partial class LocalAssetLibraryScanner
                 AssetId = CreatePathAssetId(info.FullName),
                 ProviderId = managed ? "inref-managed" : "local-files",
                 ProviderDisplayName = managed ? "InRef material library" : "Local files",
-                Origin = managed ? LocalAssetLibraryOrigin.InRefManaged : LocalAssetLibraryOrigin.LocalFile,
+                Origin = managed ? LocalAssetLibraryOrigin.ManagedLibrary : LocalAssetLibraryOrigin.LocalFile,
                 Availability = LocalAssetLibraryAvailability.Installed,
                 UseMode = LocalAssetLibraryUseMode.ApplyMaterial,
                 Kind = LocalAssetLibraryContentKind.Material,

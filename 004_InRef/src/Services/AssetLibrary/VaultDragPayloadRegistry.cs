@@ -86,5 +86,5 @@ internal sealed record VaultAssetPreparation(LocalAssetLibraryInsertRequest Requ
         && entry.Origin == LocalAssetLibraryOrigin.Store
         && entry.UseMode == LocalAssetLibraryUseMode.Acquire
         && (entry.IsDeveloperAccessible || entry.IsOwned || entry.IsSubscriberIncluded)
-        && entry.Kind is LocalAssetLibraryContentKind.Equipment or LocalAssetLibraryContentKind.Compute or LocalAssetLibraryContentKind.Cable or LocalAssetLibraryContentKind.SocSystem or LocalAssetLibraryContentKind.AssemblyPackage;
+        && entry.Kind is LocalAssetLibraryContentKind.Image or LocalAssetLibraryContentKind.Video or LocalAssetLibraryContentKind.Audio or LocalAssetLibraryContentKind.Model or LocalAssetLibraryContentKind.Material;
 }

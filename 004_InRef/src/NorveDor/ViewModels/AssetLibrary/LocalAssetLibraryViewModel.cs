@@ -109,7 +109,7 @@ public sealed class LocalAssetLibraryViewModel : ObservableObject, IDisposable
     private static bool IsCartCandidate(LocalAssetLibraryEntry? entry) =>
         entry is { Origin: LocalAssetLibraryOrigin.Store, IsDeveloperAccessible: false } and not { Availability:
             LocalAssetLibraryAvailability.OwnedNotInstalled or
-            LocalAssetLibraryAvailability.ReadyToDownload or
+            LocalAssetLibraryAvailability.Available or
             LocalAssetLibraryAvailability.UpdateAvailable }
         && !string.IsNullOrWhiteSpace(entry.AssetId);
 
@@ -222,7 +222,7 @@ public sealed class LocalAssetLibraryViewModel : ObservableObject, IDisposable
         // leaves it in the cart.
         if (!_disposed && ResolveCartItem(item)?.Availability is
             LocalAssetLibraryAvailability.OwnedNotInstalled
-            or LocalAssetLibraryAvailability.ReadyToDownload)
+            or LocalAssetLibraryAvailability.Available)
         {
             RemoveCartItem(item);
         }
@@ -616,7 +616,7 @@ public sealed class LocalAssetLibraryViewModel : ObservableObject, IDisposable
                     ? $"The account server will atomically charge {entry.TokenPrice:N0} tokens and record ownership before delivery."
                     : "Secure checkout opens in your browser; the NorveDor account server confirms ownership before delivery.";
             }
-            if (entry is { Origin: LocalAssetLibraryOrigin.Store, UseMode: LocalAssetLibraryUseMode.Preview })
+            if (entry is { Origin: LocalAssetLibraryOrigin.Store, UseMode: LocalAssetLibraryUseMode.InsertOnBoard })
             {
                 return entry.IsDeveloperAccessible
                     ? "Adds the catalogue preview to your board with Dev access."
@@ -1362,7 +1362,7 @@ public sealed class LocalAssetLibraryViewModel : ObservableObject, IDisposable
                             ? "Download " + entry.Title
                             : "Buy " + entry.Title
                         : entry.Origin == LocalAssetLibraryOrigin.Store
-                            && entry.UseMode == LocalAssetLibraryUseMode.Preview
+                            && entry.UseMode == LocalAssetLibraryUseMode.InsertOnBoard
                             ? "Preview " + entry.Title
                             : entry.CanRequestInsertion
                                 ? "Use " + entry.Title
