@@ -207,7 +207,7 @@ internal static class BrowserImageImportRegressionChecks
             baseUri,
             offlineCache,
             unusedHandler,
-            communityLibraryRootOverride: libraryRoot))
+            managedLibraryRoot: libraryRoot))
         {
             // Browsing must still return bundled entries, and the message must state the
             // unavailable and private reason.
@@ -224,7 +224,7 @@ internal static class BrowserImageImportRegressionChecks
             Uri liveUri = new("https://www.norvedor.example/");
             string liveCache = Path.Combine(root, "live-cache");
             libraryRoot = Path.Combine(root, "live-library");
-            using InRefWebAssetStoreProvider live = new(liveUri, liveCache, communityLibraryRootOverride: libraryRoot);
+            using InRefWebAssetStoreProvider live = new(liveUri, liveCache, managedLibraryRoot: libraryRoot);
             AssetLibraryStoreBrowsePage firstPage = await live.BrowseLibraryEntriesPageAsync(
                 new InRef.Models.AssetLibrary.AssetStoreCatalogQuery { SearchText = "cat", Limit = 3 },
                 CancellationToken.None).ConfigureAwait(false);
