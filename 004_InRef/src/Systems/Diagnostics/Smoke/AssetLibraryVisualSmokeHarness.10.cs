@@ -448,10 +448,10 @@ public static partial class AssetLibraryVisualSmokeHarness
             window = new LocalAssetLibraryWindow(
                 rootPath,
                 new RecordingBoardBridge(),
-                cartStorePath: Path.Combine(
+                cartStoragePath: Path.Combine(
                     outputDirectory,
                     $"product-run-cart-{Guid.NewGuid():N}.json"),
-                storeProvider: catalogueStoreProvider)
+                assetStoreProvider: catalogueStoreProvider)
             {
                 ShowActivated = false,
                 ShowInTaskbar = false

@@ -41,7 +41,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // The window is never shown itself; its content is rendered through a separate off-screen
         // host so the test reaches the real view model and templates without taking focus or a
         // taskbar slot.
-        LocalAssetLibraryWindow window = new(rootPath, new RecordingBoardBridge(), storeProvider: storeProvider) { ShowActivated = false, ShowInTaskbar = false };
+        LocalAssetLibraryWindow window = new(rootPath, new RecordingBoardBridge(), assetStoreProvider: storeProvider) { ShowActivated = false, ShowInTaskbar = false };
         LocalAssetLibraryViewModel viewModel = window.DataContext as LocalAssetLibraryViewModel ?? throw new InvalidOperationException("The isolated pack window lost its real view model.");
         FrameworkElement content = window.Content as FrameworkElement ?? throw new InvalidOperationException("The isolated pack window lost its renderable workspace.");
         Grid productHost = CreateRenderHost(window, content, viewModel);

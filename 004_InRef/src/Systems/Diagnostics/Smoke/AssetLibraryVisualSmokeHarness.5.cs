@@ -33,7 +33,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // ownership of the view model it creates.
         var window = new LocalAssetLibraryWindow(
             outputDirectory,
-            cartPersistencePath: Path.Combine(outputDirectory, "ownership-render-cart.json"));
+            cartStoragePath: Path.Combine(outputDirectory, "ownership-render-cart.json"));
         // The harness owns this view model and disposes it when the method exits. The tiles are
         // disposed separately in the finally block.
         using var viewModel = (LocalAssetLibraryViewModel)window.DataContext;
