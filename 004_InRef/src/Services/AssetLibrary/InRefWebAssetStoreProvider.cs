@@ -166,6 +166,8 @@ public sealed class InRefWebAssetStoreProvider :
             CataloguePage page = await FetchCatalogueAsync(query, cancellationToken).ConfigureAwait(false);
             InRefAccountVaultSnapshot? snapshot = await TryGetVaultSnapshotAsync(cancellationToken).ConfigureAwait(false);
             List<LocalAssetLibraryEntry> entries = [.. page.Assets.Select(record => ToEntry(record, snapshot))];
+            if (query.Kind is null or LocalAssetLibraryContentKind.AssetPack)
+                entries.AddRange(page.Packs.Select(ToPackEntry));
             string message = $"Vault is connected: {page.Total:N0} store asset{(page.Total == 1 ? string.Empty : "s")}.";
             return new AssetLibraryStoreBrowsePage(entries, page.NextCursor, page.Total, message);
         }
@@ -215,20 +217,32 @@ public sealed class InRefWebAssetStoreProvider :
         CancellationToken cancellationToken = default) =>
         _delivery.StartCheckoutAsync(targetKind, targetId, cancellationToken);
 
-    /// <summary>The ids the signed-in account owns, as the store's own catalogue reports them.</summary>
+    /// <summary>
+    /// The asset and pack ids the signed-in account is entitled to, read from the store
+    /// (GET /api/v1/me/entitlements); only active entitlements count.
+    /// </summary>
     public async Task<IReadOnlySet<string>> GetEntitlementIdsAsync(CancellationToken cancellationToken = default)
     {
+        using HttpRequestMessage request = new(HttpMethod.Get, new Uri(_storeOrigin, "/api/v1/me/entitlements"));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", RequireAccessToken());
+        using HttpResponseMessage response = await _http.SendAsync(
+            request, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
+        byte[] body = await InRefWebAssetStoreProtocol.ReadBoundedAsync(response, MaximumCatalogueBytes, cancellationToken).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode)
+            throw InRefWebAssetStoreProtocol.CreateApiException(response.StatusCode, body, "Your Vault purchases could not be read.");
+        using JsonDocument document = InRefWebAssetStoreProtocol.ParseJson(body, "entitlements");
+        JsonElement root = InRefWebAssetStoreProtocol.RequireObject(document.RootElement, "entitlements");
         HashSet<string> owned = new(StringComparer.Ordinal);
-        string cursor = string.Empty;
-        do
+        foreach (string name in new[] { "entitlements", "items" })
         {
-            CataloguePage page = await FetchCatalogueAsync(
-                new AssetStoreCatalogQuery { Cursor = cursor, Limit = 100 }, cancellationToken, requireAccount: true).ConfigureAwait(false);
-            foreach (CatalogAssetRecord record in page.Assets.Where(record => record.IsOwned)) owned.Add(record.Id);
-            foreach (AssetStorePack pack in page.Packs.Where(pack => pack.IsOwned)) owned.Add(pack.Id);
-            cursor = page.NextCursor;
+            if (!root.TryGetProperty(name, out JsonElement list) || list.ValueKind != JsonValueKind.Array) continue;
+            foreach (JsonElement item in list.EnumerateArray())
+            {
+                JsonElement entitlement = InRefWebAssetStoreProtocol.RequireObject(item, "entitlement");
+                if (InRefWebAssetStoreProtocol.ReadOptionalString(entitlement, "state", 32) is "active")
+                    owned.Add(InRefWebAssetStoreProtocol.ReadSafeId(entitlement, "targetId"));
+            }
         }
-        while (!string.IsNullOrEmpty(cursor));
         return owned;
     }
 
@@ -304,6 +318,14 @@ public sealed class InRefWebAssetStoreProvider :
 
             // A token ownership without the original asks the store for its standard rendition.
             bool original = ownership?.IncludesOriginal ?? true;
+            // Token ownership is rechecked by the account server before anything is delivered.
+            if (ownership is not null && _accountVault is not null)
+            {
+                InRefAccountVaultAuthorization authorization = await _accountVault.AuthorizeAsync(
+                    "asset", record.Id, record.Revision, original, cancellationToken).ConfigureAwait(false);
+                if (!authorization.Allowed)
+                    return Failed(assetId, "Your account does not authorise this download. Nothing was downloaded.");
+            }
             await _transferGate.WaitAsync(cancellationToken).ConfigureAwait(false);
             try
             {
@@ -422,12 +444,9 @@ public sealed class InRefWebAssetStoreProvider :
 
     private async Task<CataloguePage> FetchCatalogueAsync(
         AssetStoreCatalogQuery query,
-        CancellationToken cancellationToken,
-        bool requireAccount = false)
+        CancellationToken cancellationToken)
     {
-        (bool signedIn, string token, string tokenMessage) = _accessToken();
-        if (requireAccount && (!signedIn || string.IsNullOrWhiteSpace(token)))
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(tokenMessage) ? "Sign in to see your Vault purchases." : tokenMessage);
+        (bool signedIn, string token, _) = _accessToken();
         bool useAccount = signedIn && !string.IsNullOrWhiteSpace(token);
         StringBuilder path = new(useAccount ? "/api/v1/me/catalog" : "/api/v1/catalog");
         path.Append("?limit=").Append(Math.Clamp(query.Limit, 1, 100).ToString(CultureInfo.InvariantCulture));
@@ -560,6 +579,27 @@ public sealed class InRefWebAssetStoreProvider :
             Kind = record.Kind
         };
     }
+
+    /// <summary>A catalogue pack as one Store product; its members carry its id as PackId.</summary>
+    private LocalAssetLibraryEntry ToPackEntry(AssetStorePack pack) => new()
+    {
+        AssetId = pack.Id,
+        StoreAssetId = pack.Id,
+        StoreProviderId = ProviderId,
+        Origin = LocalAssetLibraryOrigin.Store,
+        Availability = pack.IsOwned
+            ? LocalAssetLibraryAvailability.OwnedNotInstalled
+            : pack.OfferId.Length > 0 ? LocalAssetLibraryAvailability.Purchasable : LocalAssetLibraryAvailability.Unavailable,
+        ProviderId = ProviderId,
+        ProviderDisplayName = ProviderDisplayName,
+        Title = pack.Title,
+        Description = pack.Description,
+        OfferLabel = pack.FormattedPrice,
+        IsOwned = pack.IsOwned,
+        IsDeveloperAccessible = _contentDevelopmentEnabled(),
+        UseMode = LocalAssetLibraryUseMode.Acquire,
+        Kind = LocalAssetLibraryContentKind.AssetPack
+    };
 
     private static IReadOnlyList<LocalAssetLibraryEntry> BuildBundledMaterialEntries()
     {
