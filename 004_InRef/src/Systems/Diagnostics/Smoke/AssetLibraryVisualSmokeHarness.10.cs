@@ -46,7 +46,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         using (var viewModel = new LocalAssetLibraryViewModel(
                    previewDirectory,
                    bridge,
-                   cartStorePath: cartPath))
+                   cartStoragePath: cartPath))
         {
             // Opening a view model on a missing cart file must not create the file, so reading
             // alone leaves no storage behind.
@@ -84,7 +84,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         using (var viewModel = new LocalAssetLibraryViewModel(
                    previewDirectory,
                    bridge,
-                   cartStorePath: cartPath))
+                   cartStoragePath: cartPath))
         {
             // The raw file is checked for the asset id with an ordinal match so restoration is
             // tied to the persisted content.
@@ -112,7 +112,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         using (var viewModel = new LocalAssetLibraryViewModel(
                    previewDirectory,
                    bridge,
-                   cartStorePath: cartPath))
+                   cartStoragePath: cartPath))
         {
             Require(viewModel.CartCount == 0 && bridge.InsertCount == 0,
                     "A removed cart item returned after reopening.");
@@ -125,7 +125,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         using (var viewModel = new LocalAssetLibraryViewModel(
                    previewDirectory,
                    bridge,
-                   cartStorePath: invalidCartPath))
+                   cartStoragePath: invalidCartPath))
         {
             Require(viewModel.CartError.Length > 0 && viewModel.CartCount == 0,
                     "An unsupported cart did not fail closed with an error.");
@@ -229,8 +229,8 @@ public static partial class AssetLibraryVisualSmokeHarness
         using var viewModel = new LocalAssetLibraryViewModel(
             provider.ManagedLibraryRoot,
             bridge,
-            storeProvider: provider,
-            cartStorePath: cartPath);
+            assetStoreProvider: provider,
+            cartStoragePath: cartPath);
         WaitForTask(
             viewModel.RefreshAsync(),
             TimeSpan.FromSeconds(30),
@@ -284,8 +284,8 @@ public static partial class AssetLibraryVisualSmokeHarness
         using var viewModel = new LocalAssetLibraryViewModel(
             provider.ManagedLibraryRoot,
             bridge,
-            storeProvider: provider,
-            cartStorePath: cartPath);
+            assetStoreProvider: provider,
+            cartStoragePath: cartPath);
         WaitForTask(
             viewModel.RefreshAsync(),
             TimeSpan.FromSeconds(30),

@@ -27,11 +27,8 @@ public static partial class AssetLibraryVisualSmokeHarness
         var provider = new RelatedPreviewProvider(localFixture.PreviewFilePath);
         using var cart = new LocalAssetLibraryViewModel(
             outputDirectory,
-            sourceFilePath: null,
-            categorySidecarFilePath: null,
-            openAfterDownload: null,
-            storeProvider: provider,
-            storeCartDocumentPath: Path.Combine(outputDirectory, "remote-related-cart.json"));
+            assetStoreProvider: provider,
+            cartStoragePath: Path.Combine(outputDirectory, "remote-related-cart.json"));
         try
         {
             var selected = LocalTestEntry(

@@ -393,7 +393,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         var databasePath = Path.Combine(outputDirectory, $"asset-library-pack-cart-{Guid.NewGuid():N}.json");
         var boardBridge = new RecordingBoardBridge();
         using (var first = new LocalAssetLibraryViewModel(
-            Path.GetDirectoryName(pack.PreviewFilePath)!, boardBridge, cartDatabasePath: databasePath))
+            Path.GetDirectoryName(pack.PreviewFilePath)!, boardBridge, cartStoragePath: databasePath))
         {
             first.SelectedEntry = pack;
             Require(first.CartCount == 0 && first.ProductPrimaryActionLabel == "Add to Cart"
@@ -410,7 +410,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // The bridge's zero insert count shows that adding to the cart never placed artwork on the
         // board.
         using var reloaded = new LocalAssetLibraryViewModel(
-            Path.GetDirectoryName(pack.PreviewFilePath)!, boardBridge, cartDatabasePath: databasePath);
+            Path.GetDirectoryName(pack.PreviewFilePath)!, boardBridge, cartStoragePath: databasePath);
         Require(reloaded.CartCount == 1 && File.ReadAllText(databasePath).Contains(pack.AssetId, StringComparison.Ordinal)
                 && boardBridge.InsertCount == 0,
             "The pack cart item did not persist independently of board insertion.");

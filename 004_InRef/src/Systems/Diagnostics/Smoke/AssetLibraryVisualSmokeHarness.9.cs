@@ -42,10 +42,10 @@ public static partial class AssetLibraryVisualSmokeHarness
         var purchaseViewModel = new LocalAssetLibraryViewModel(
             previewDirectory,
             boardBridge,
-            storeProvider: new PurchasableSmokeStoreProvider(
+            assetStoreProvider: new PurchasableSmokeStoreProvider(
                 "store:purchasable-product-smoke",
                 previewDirectory),
-            cartStatePath: Path.Combine(
+            cartStoragePath: Path.Combine(
                 outputDirectory,
                 $"purchase-cart-{Guid.NewGuid():N}.json"));
         try

@@ -101,8 +101,8 @@ public static partial class AssetLibraryVisualSmokeHarness
             using var viewModel = new LocalAssetLibraryViewModel(
                 provider.ManagedLibraryRoot,
                 board,
-                storeProvider: provider,
-                cartPath: Path.Combine(output, "cart.json"));
+                assetStoreProvider: provider,
+                cartStoragePath: Path.Combine(output, "cart.json"));
 
             // The provider's fixture entry must be insertable with no file path, so the drag
             // cannot rely on an installed file.

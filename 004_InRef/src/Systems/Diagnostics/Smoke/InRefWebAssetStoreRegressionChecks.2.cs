@@ -229,7 +229,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             var previewLibrary = new LocalAssetLibraryViewModel(
                 provider.ManagedLibraryRoot,
                 previewBoardBridge,
-                initialKindFilter: LocalAssetLibraryContentKind.Image,
+                initialKind: LocalAssetLibraryContentKind.Image,
                 assetStoreProvider: provider);
             try
             {
@@ -378,7 +378,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             previewLibrary = new LocalAssetLibraryViewModel(
                 deliveryProvider.ManagedLibraryRoot,
                 boardBridge,
-                initialKindFilter: LocalAssetLibraryContentKind.Image,
+                initialKind: LocalAssetLibraryContentKind.Image,
                 assetStoreProvider: deliveryProvider);
             try
             {
