@@ -230,7 +230,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             var previewLibrary = new LocalAssetLibraryViewModel(
                 provider.ManagedLibraryRoot,
                 previewBoardBridge,
-                initialKindFilter: LocalAssetLibraryContentKind.Image,
+                initialKind: LocalAssetLibraryContentKind.Image,
                 assetStoreProvider: provider);
             try
             {
@@ -379,7 +379,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             previewLibrary = new LocalAssetLibraryViewModel(
                 deliveryProvider.ManagedLibraryRoot,
                 boardBridge,
-                initialKindFilter: LocalAssetLibraryContentKind.Image,
+                initialKind: LocalAssetLibraryContentKind.Image,
                 assetStoreProvider: deliveryProvider);
             try
             {
