@@ -85,7 +85,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             pixelH: height,
             isMissing: !fileAvailable,
             isUnsupported: unsupported,
-            missingFileLabel: unsupported ? missingFileLabel : null)
+            unsupportedReason: unsupported ? missingFileLabel : null)
         {
             Id = dto.Id == Guid.Empty ? Guid.NewGuid() : dto.Id,
             ParentId = dto.ParentId,

@@ -987,8 +987,7 @@ namespace InRef.ViewModels
             {
                 var records = _packedImageImportService.BuildAssetRecords(
                     item,
-                    board.Settings.PreviewDecodeWidth,
-                    promoteFallbackToPng: true);
+                    board.Settings.PreviewDecodeWidth);
                 // Embedded bytes are used only if the main asset record actually carries encoded
                 // data. Otherwise the snapshot falls back to the path so it does not point at an
                 // asset it cannot hold.

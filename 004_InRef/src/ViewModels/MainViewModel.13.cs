@@ -723,9 +723,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             selected = targetBoard.AddAndSelect(
                 item,
-                switchToSelect: true,
-                focusIfAlreadyOpen: true,
-                expectedSelectionRevision);
+                expectedSelectionRevision: expectedSelectionRevision);
         }
 
         // A watcher failure is only logged; the item is already on the board.

@@ -526,7 +526,7 @@ namespace InRef.ViewModels
                 // Items inside the visible rect get priority 1. Items only in the inflated margin
                 // get 3.
                 bool admitted = item.RequestContent(_streamer, _videoThumbnailService, view,
-                    Board.Settings, viewportPriority: intersectsView ? 1 : 3,
+                    Board.Settings, priority: intersectsView ? 1 : 3,
                     overviewRequestBudget: remainingOverviewCapacity,
                     allowOverviewPreviewWork: overviewModeActive || visualisationResizeInteraction,
                     prefetchedOverviewSource: overviewSource);

@@ -493,7 +493,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (VideoProviderRegistry.TryGetLocalDirectVideoPath(item, out var direct))
             return direct;
 
-        return VideoProviderRegistry.BuildNavigationUrl(item, autoplay: true);
+        return VideoProviderRegistry.BuildNavigationUrl(item, autoplayRequested: true);
     }
 
     public void StopActiveVideoPlayback(bool announce = false)

@@ -368,14 +368,14 @@ namespace InRef.ViewModels
                         // being cancelled yet. The prepared item is discarded rather than placed.
                         if (!IsCurrentModelPlacementIntent(placementIntent))
                         {
-                            DiscardPreparedModelItem(item);
+                            DiscardPreparedModelItem(item, deleteSourceOnCancel: false);
                             cancelled = true;
                             break;
                         }
                         // Continuations run asynchronously so that the placement callback does not
                         // resume this loop inline on the caller's stack.
                         var placementCompletion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                        if (!BeginPreparedModelPlacement(item, destinationBoard, completed: placed => placementCompletion.TrySetResult(placed)))
+                        if (!BeginPreparedModelPlacement(item, destinationBoard, deleteSourceOnCancel: false, completion: placed => placementCompletion.TrySetResult(placed)))
                         {
                             cancelled = true;
                             break;
@@ -544,7 +544,7 @@ namespace InRef.ViewModels
 
             if (!string.IsNullOrWhiteSpace(itemName))
                 item.Name = itemName.Trim();
-            PositionPreparedModel(item, dropWorld);
+            PositionPreparedModel(item, dropWorld, 1);
             item.Z = destinationBoard.NextZ();
             AddPreparedModelToBoard(destinationBoard, item);
             return item;

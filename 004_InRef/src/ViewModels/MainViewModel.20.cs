@@ -241,7 +241,7 @@ namespace InRef.ViewModels
             {
                 // Only packed packages get structural validation here. Missing restorable assets
                 // are tolerated at this step.
-                InRefPackageValidationReport report = InRefPackageValidator.Validate(fullPath, requireRestorableAssets: false);
+                InRefPackageValidationReport report = InRefPackageValidator.Validate(fullPath);
                 if (report.HasErrors)
                 {
                     InRefPackageValidationIssue issue = report.Issues.First(issue => issue.Severity == InRefPackageValidationSeverity.Error);

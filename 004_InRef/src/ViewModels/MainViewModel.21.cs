@@ -48,7 +48,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (InRefPackageReader.IsPackedPackage(sourcePath))
         {
             InRefPackageValidationReport packageValidation =
-                InRefPackageValidator.Validate(sourcePath, allowLegacyMigration: false);
+                InRefPackageValidator.Validate(sourcePath);
             if (packageValidation.HasErrors)
             {
                 InRefPackageValidationIssue firstIssue = packageValidation.Issues.First(static issue =>
@@ -246,8 +246,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 BoardFeedbackNoteViewModel imported = CreateRestoredFeedbackNote(
                     sourceNote,
                     worldTranslation.X,
-                    worldTranslation.Y,
-                    preserveSafetyHold: true);
+                    worldTranslation.Y);
                 // A note whose parent is absent from the source map is kept but left unattached,
                 // not rejected, unlike items with a missing parent.
                 imported.ParentItemId = sourceNote.ParentItemId.HasValue &&

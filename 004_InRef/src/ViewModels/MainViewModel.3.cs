@@ -63,11 +63,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _ = Application.Current?.Dispatcher?.InvokeAsync(async () =>
         {
-            var current = SourceFilePath;
+            var current = Board.FilePath;
             if (!string.Equals(current, path, StringComparison.OrdinalIgnoreCase))
                 return;
 
-            LoadBoardFile(current);
+            await OpenSpecificFileAsync(current);
         });
     }
 

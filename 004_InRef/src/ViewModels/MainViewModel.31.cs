@@ -264,12 +264,12 @@ namespace InRef.ViewModels
             // A full refresh also rebuilds the summaries, so any pending summary-only refresh is
             // cleared here too.
             _statusBarSummaryRefreshPending = false;
-            using (ColdStrokeTiming.Measure("StatusBar.Summaries", thresholdMs: 0))
+            using (ColdStrokeTiming.Measure("StatusBar.Summaries", minimumMilliseconds: 0))
             {
                 RefreshStatusBarSummaries();
             }
 
-            using (ColdStrokeTiming.Measure("StatusBar.Hints", thresholdMs: 0))
+            using (ColdStrokeTiming.Measure("StatusBar.Hints", minimumMilliseconds: 0))
             {
                 Shell.SetStatusHints(BuildStatusHintSpecs());
             }

@@ -222,8 +222,7 @@ public sealed partial class MainViewModel
                         dto,
                         chosenLocal,
                         baseDir,
-                        packedAssetMap,
-                        showMissingOnFailure: true);
+                        packedAssetMap);
 
                     if (dto.ImageTitleVisible is { } imageTitleVisible)
                         item.ImageTitleVisible = imageTitleVisible;
@@ -487,7 +486,7 @@ public sealed partial class MainViewModel
                             // language was stored.
                             item.IsCodeBlock = dto.IsCodeBlock ?? !string.IsNullOrWhiteSpace(dto.CodeLanguage);
                             item.TextAutoSize = dto.TextAutoSize ?? true;
-                            item.TextHyperlinks = dto.TextHyperlinks ?? Array.Empty<TextHyperlinkSpan>();
+                            item.TextHyperlinks = dto.TextHyperlinks ?? [];
                             item.TextBold = dto.TextBold ?? false;
                             item.TextItalic = dto.TextItalic ?? false;
                             item.TextUnderline = dto.TextUnderline ?? false;

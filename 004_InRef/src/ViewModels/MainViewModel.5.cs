@@ -689,7 +689,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 .ToList();
             // Reparenting runs inside one hierarchy batch so the board reconciles once after all
             // children move, not after each SetParent.
-            using (Board.BeginHierarchyMutationBatch(suppressSelectionReconciling: false))
+            using (Board.BeginHierarchyMutationBatch())
             {
                 foreach (var child in roots)
                 {

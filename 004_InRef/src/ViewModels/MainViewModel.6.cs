@@ -131,7 +131,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // A native payload decides the answer by itself: only Image or Photoshop items count.
         // Other clipboards are judged by the empty-workspace image policy.
         if (TryReadNativeClipboardPayload(data, out var items, out _))
-            return items.Any(item => item.Kind is ClipboardItemKind.Image or ClipboardItemKind.Photoshop);
+            return items.Any(item => item.Kind == (byte)ImageItemViewModel.BoardObjectKind.Image);
 
         return EmptyWorkspaceDropPolicy.CanCreateBoardFromImagePaste(data);
     }
@@ -638,7 +638,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                                 txt,
                                 ClipboardExternalInputPolicy.ClipboardJsonOptions),
                             null,
-                            allowLegacyPayload: false,
+                            allowInternalPaths: false,
                             out var textPayload,
                             out _))
                     {

@@ -135,7 +135,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var destinationTab = openInNewTab || !HasOpenBoards ? null : ActiveBoardTab;
         using var activity = BeginForegroundStatusActivity(
             $"Importing {Path.GetFileName(fullPath)}",
-            detailText: "Reading embedded images directly from the PureRef scene");
+            detail: "Reading embedded images directly from the PureRef scene");
         StatusText = $"Importing {Path.GetFileName(fullPath)}...";
 
         PureRefSceneExportResult exported;
@@ -317,7 +317,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 1 => $"{action} 1 editable image from PureRef{sceneNote} scene '{Path.GetFileNameWithoutExtension(fullPath)}'.",
                 _ => $"{action} {items.Count:N0} editable images from PureRef{sceneNote} scene '{Path.GetFileNameWithoutExtension(fullPath)}' in a compact grid."
             };
-            activity.Report(1, summary, detailText: items.Count == 1 ? "1 image ready" : $"{items.Count:N0} images ready");
+            activity.Report(1, summary, detail: items.Count == 1 ? "1 image ready" : $"{items.Count:N0} images ready");
             return new PureRefImportResult
             {
                 Success = true,
@@ -450,7 +450,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var ext = Path.GetExtension(filePath).ToLowerInvariant();
         if (ext is not ".inref" and not ".pur")
         {
-            ShowUnsupportedBoardTypeToast();
+            ShowTransientStatus($"Unsupported board type: {Path.GetFileName(filePath)}. Open an .inref package or a .pur scene.", 3200, showToast: true, isWarning: true);
             return;
         }
         // A file that is already open only activates its tab, so the same board is never loaded
@@ -467,71 +467,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 await OpenPureRefSceneFromPathAsync(filePath).ConfigureAwait(true);
                 return;
             }
-            if (await InRefPackageService.IsPackageAsync(filePath).ConfigureAwait(true))
-            {
-                await OpenSpecificFileAsync(filePath).ConfigureAwait(true);
-                return;
-            }
-
-            // This branch handles plain JSON boards. Any previous package session is disposed
-            // before the new content loads.
-            ReleasePackageResources(Board);
-            var json = File.ReadAllText(filePath);
-            var data = JsonSerializer.Deserialize<BoardSaveData>(json, App.BoardJsonReadOptions);
-            if (data == null) return;
-
-            var boardDir = Path.GetDirectoryName(filePath) ?? "";
-            EnsureFreshTabForPackageOpen();
-            var activeTab = ActiveBoardTab!;
-            var board = activeTab.Board;
-            var history = EnsureHistoryState(board);
-            // History stays suppressed while the board is populated, so loading creates no undo
-            // entries.
-            history.Suppress = true;
-
-            board.CameraX = data.CameraX;
-            board.CameraY = data.CameraY;
-            board.CameraZoom = data.CameraZoom;
-
-            // Stored paths are resolved against the board file's folder before LoadFromBoardData
-            // sees them.
-            foreach (var loadedImg in data.Images ?? [])
-            {
-                loadedImg.Path = ResolvePath(loadedImg.Path, boardDir);
-            }
-            if (data.Links != null)
-            {
-                foreach (var loadedLink in data.Links)
-                    loadedLink.UrlPath = ResolvePath(loadedLink.UrlPath, boardDir);
-            }
-            board.LoadFromBoardData(data, hugeTh: board.Settings.HugeImageThreshold, previewW: board.Settings.PreviewDecodeWidth);
-            activeTab.AssociateWithBoardPath(filePath);
-            activeTab.Title = Path.GetFileNameWithoutExtension(filePath);
-            AddRecentFile(filePath);
-            SyncViewportPlateStates();
-            ApplyWorkspacePlateState(data.WorkspacePlate);
-            var drawingSettings = new DrawingCanvasSettings();
-            drawingSettings.CopyFrom(data.SketchSettings);
-            board.DrawingSettings = drawingSettings;
-            activeTab.AttachImportedLayerState(
-                data.SketchDocument?.CreateRuntimeDocument(),
-                data.TextLayers,
-                drawingSettings);
-            RequestSketchThumbnailPrimeAfterBoardRestore();
-            RequestImageThumbnailPrimeAfterBoardRestore();
-            history.Suppress = false;
-
-            // The board is marked dirty first, and RefreshCurrentBoardSavedState then settles the
-            // saved state against the loaded content.
-            board.IsDirty = true;
-            RefreshCurrentBoardSavedState();
-            board.ClearSelection();
-            CloseFlyoutOwnedByBoardTransition(resetViewportState: true);
-            RefreshBoardDependentCommands();
-            RefreshSketchState();
-            RefreshDetailsInspector();
-            ReportRenderPathUsage();
-            StatusText = $"Loaded '{Path.GetFileNameWithoutExtension(filePath)}'";
+            // Packed packages and legacy zip packages both open through the package open path,
+            // which reads either form.
+            await OpenSpecificFileAsync(filePath).ConfigureAwait(true);
         }
         catch (Exception ex)
         {

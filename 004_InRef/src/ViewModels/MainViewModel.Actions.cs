@@ -124,7 +124,7 @@ public sealed partial class MainViewModel
                     {
                         // The clamp to 0..2 limits the value to Top, Center or Bottom, and a
                         // missing value means Top.
-                        pasted.NoteVerticalAlignment = (VerticalAlignment)Math.Clamp(it.NoteVerticalAlign ?? 0, 0, 2);
+                        pasted.NoteVerticalAlignment = (VerticalAlignment)Math.Clamp((int)(it.NoteVerticalAlign ?? 0), 0, 2);
                     }
                     if (kind == ImageItemViewModel.BoardObjectKind.Shape)
                     {

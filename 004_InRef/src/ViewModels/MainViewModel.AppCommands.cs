@@ -542,7 +542,7 @@ public sealed partial class MainViewModel
                         {
                             // Images go through the shared image restore path; the outliner and
                             // frame fields are applied here afterwards.
-                            obj = CreateRestoredImageItem(it, packageSourcePath, baseDir, packedAssets, attachMotionCatalog: true);
+                            obj = CreateRestoredImageItem(it, packageSourcePath, baseDir, packedAssets);
                             obj.OutlinerSortIndex = it.OutlinerSortIndex;
                             obj.OutlinerVisible = it.OutlinerVisible ?? true;
                             obj.OutlinerSelectable = it.OutlinerSelectable ?? true;

@@ -507,7 +507,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     sourceBoardPath,
                     InRefPackageSaveKind.AutosaveCheckpoint,
                     basePackagePath,
-                    includeSelectedPages: false,
+                    allowInteractiveUnlock: false,
                     out var packageOptions))
             {
                 return;

@@ -257,7 +257,6 @@ internal sealed class EditorPerformanceCoordinator : IDisposable
             _mediaLoadingStatusActivity = _owner.BeginStatusActivity(
                 "Loading media",
                 EditorStatusActivityPriority.Background,
-                showProgress: false,
                 detail: FormatMediaLoadingDetail(pendingMedia));
             return;
         }

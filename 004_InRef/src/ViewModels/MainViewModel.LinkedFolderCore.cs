@@ -193,7 +193,7 @@ public sealed partial class MainViewModel
         // The work is queued on the dispatcher, so the board and history identity are captured now
         // and checked again when it runs. If the board was switched or history moved in between,
         // the queued reconcile does nothing.
-        _ = Dispatcher.BeginInvoke(new Func<Task>(async () =>
+        _ = _uiDispatcher.BeginInvoke(new Func<Task>(async () =>
         {
             if (!ReferenceEquals(targetBoard, Board)
                 || (mergeHistory != null

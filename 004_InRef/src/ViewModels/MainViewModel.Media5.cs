@@ -308,7 +308,7 @@ public sealed partial class MainViewModel
 	private bool CanCreateIcon(InRef.Services.EmojiCatalog.IconEntry? entry)
     {
         _ = entry;
-        return CanStartBoardItemCreation(1) || (SelectedItem?.Kind == ImageItemViewModel.BoardObjectKind.Icon);
+        return CanStartBoardItemCreation(1) || (Board.SelectedItem?.Kind == ImageItemViewModel.BoardObjectKind.Icon);
     }
 
 }

@@ -39,4 +39,21 @@ public sealed partial class MainViewModel
 
         return false;
     }
+
+    /// <summary>
+    /// True when the board saved at documentPath already holds this linked-folder group; an
+    /// unreadable document counts as not holding it, so the merge is saved.
+    /// </summary>
+    private static bool ContainsLinkedGroupInSavedDocument(string documentPath, ImageItemViewModel group)
+    {
+        try
+        {
+            var document = Services.Package.InRefPackageDocumentStore.Load(documentPath);
+            return document.Items?.Any(item => item?.Id == group.Id) == true;
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            return false;
+        }
+    }
 }

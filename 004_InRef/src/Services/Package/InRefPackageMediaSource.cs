@@ -32,7 +32,7 @@ internal static class InRefPackageMediaSource
     private static readonly ConcurrentDictionary<string, CatalogIndex> CatalogCache = new(StringComparer.OrdinalIgnoreCase);
     private static readonly ConcurrentDictionary<string, FileStamp> PackageStampCache = new(StringComparer.OrdinalIgnoreCase);
 
-    internal static (int CatalogCount, int StampCount) CacheCountsForDiagnostics => (CatalogCache.Count, PackageStampCache.Count);
+    internal static (int Catalogs, int RecordSets) CacheCountsForDiagnostics => (CatalogCache.Count, PackageStampCache.Count);
 
     public static void RegisterCatalog(string? packagePath, IEnumerable<PackedAssetRecord>? assets)
     {
