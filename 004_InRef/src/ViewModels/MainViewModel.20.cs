@@ -265,9 +265,8 @@ namespace InRef.ViewModels
             DetachedBoardAssets detachedAssets;
             try
             {
-                // requireAllReferences makes any unresolved media reference fail the append
-                // through detachedAssets.Success.
-                detachedAssets = await Task.Run(() => CopyAssetsToPackageOwnedStore(sourceDocument, fullPath, requireAllReferences: true), cancellationToken).ConfigureAwait(true);
+                // Any unresolved media reference fails the append through detachedAssets.Success.
+                detachedAssets = await Task.Run(() => DetachReferencedBoardAssets(sourceDocument, fullPath, cancellationToken), cancellationToken).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
             {

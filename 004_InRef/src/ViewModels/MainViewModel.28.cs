@@ -381,7 +381,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         PickEmojiCommand = new RelayCommand<EmojiCatalog.IconEntry>(icon =>
         {
             if (icon != null) InsertOrUpdateIcon(icon);
-        }, CanPickEmoji);
+        }, CanCreateIcon);
         // With a selection the group is built from it at once; with nothing selected the user
         // places a new empty group instead.
         CreateGroupCommand = new RelayCommand(() =>
@@ -572,7 +572,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 ? GroupSegmentationSettings.SegmentationMode.Polar
                 : GroupSegmentationSettings.SegmentationMode.RectGrid;
             Board.MarkDirtyAndEdited();
-        }, CanResetSelectedGroupSegmentation);
+        }, () => Board.SelectedItem?.Kind == ImageItemViewModel.BoardObjectKind.Group);
 
         // The active tab is set before the collection hook and initializers so they start with a
         // tab to read.

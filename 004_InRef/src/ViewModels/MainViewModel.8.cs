@@ -247,7 +247,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             boardItemDto1.OutlinerTagText = string.IsNullOrWhiteSpace(it.OutlinerTagText) ? (string) null : it.OutlinerTagText;
             boardItemDto1.Kind = (byte) it.Kind;
             boardItemDto1.GaugeStyle = it.IsGauge ? new byte?((byte) it.GaugeStyle) : new byte?();
-            boardItemDto1.GaugeVoteFields = it.IsGauge ? it.ExportGaugeVoteFields() : (System.Collections.Generic.List<string>) null;
+            boardItemDto1.GaugeVoteFields = it.IsGauge ? it.ExportGaugeVoteFields() : null;
             boardItemDto1.InteractiveStyle = it.Kind == ImageItemViewModel.BoardObjectKind.Interactive ? new byte?((byte) it.InteractiveStyle) : new byte?();
             boardItemDto1.InteractiveGaugeValue = it.Kind == ImageItemViewModel.BoardObjectKind.Interactive ? new double?(it.InteractiveGaugeValue) : new double?();
             boardItemDto1.InteractiveIsOn = it.Kind == ImageItemViewModel.BoardObjectKind.Interactive ? new bool?(it.InteractiveIsOn) : new bool?();
@@ -291,8 +291,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             boardItemDto1.TableColumns = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? new int?(it.TableColumnCount) : new int?();
             boardItemDto1.TableCells = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCells() : (System.Collections.Generic.List<string>) null;
             boardItemDto1.TableHasHeaderRow = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? new bool?(it.TableHasHeaderRow) : new bool?();
-            boardItemDto1.TableCellFillStyles = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCellFillStyles() : (System.Collections.Generic.List<string>) null;
-            boardItemDto1.TableCellTextStyles = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCellTextStyles() : (System.Collections.Generic.List<string>) null;
+            boardItemDto1.TableCellFillStyles = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCellFillStyles() : null;
+            boardItemDto1.TableCellTextStyles = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCellTextStyles() : null;
             boardItemDto1.FlowFillArgb = it.Kind == ImageItemViewModel.BoardObjectKind.FlowBox ? new uint?(it.FlowFillArgb) : new uint?();
             boardItemDto1.FlowBorderArgb = it.Kind == ImageItemViewModel.BoardObjectKind.FlowBox ? new uint?(it.FlowBorderArgb) : new uint?();
             boardItemDto1.FlowTextArgb = it.Kind == ImageItemViewModel.BoardObjectKind.FlowBox ? new uint?(it.FlowTextArgb) : new uint?();

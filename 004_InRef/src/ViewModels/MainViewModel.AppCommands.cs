@@ -185,7 +185,7 @@ public sealed partial class MainViewModel
                             obj.Locked = it.Locked;
                             obj.Opacity = it.Opacity;
                             obj.ImageWarp.CopyFrom(it.ImageWarp);
-                            if (InteractiveBoardObjectCatalog.IsInteractive(displayKind))
+                            if (displayKind == ImageItemViewModel.BoardObjectKind.Interactive)
                             {
                                 ApplyInteractiveDtoToItem(it, obj);
                             }
