@@ -149,11 +149,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             await _packedImagePreparationGate.WaitAsync(token).ConfigureAwait(false);
             enteredGate = true;
 
-            var initialization = await Task.Run(() => InRefPackedImageInitialization.Prepare(
+            var initialization = await Task.Run(() => _packedImageImportService.PreparePackedImageInitialization(
                 key.SourcePath,
                 packedAssetId,
                 packedPreviewAssetId,
-                previewDecodeWidth), token).ConfigureAwait(false);
+                previewDecodeWidth,
+                token,
+                GetImportsDir()), token).ConfigureAwait(false);
 
             // Prepare may finish after cancellation; this check keeps a late result from being
             // applied.
@@ -166,7 +168,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 return;
 
             await dispatcher.InvokeAsync(
-                () => initialization.ApplyIfCurrent(targetBoard, item),
+                () => ApplyPreparedPackedImage(targetBoard, item, key, initialization),
                 DispatcherPriority.Background,
                 token);
         }

@@ -473,7 +473,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     savedMaterialBoard.PackedAssets.Count(asset => asset.Kind == PackedAssetKind.Preview) == 2 &&
                     distinctPreviewAssetIds.Length == 2 &&
                     distinctMaterialAssetIds.Length > 0 &&
-                    distinctMaterialAssetIds.All(id => savedMaterialBoard.PackedAssets.Count(asset => string.Equals(asset.Id, id, StringComparison.OrdinalIgnoreCase)) == 1),
+                    distinctMaterialAssetIds.All(id => savedMaterialBoard.PackedAssets.Count(asset => string.Equals(asset.PackedAssetId, id, StringComparison.OrdinalIgnoreCase)) == 1),
                 "The saved material assets did not retain one deduplicated sphere, two non-colliding thumbnails, provenance, and map records.");
             var reopenedMaterialAssets = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true);
             try
