@@ -385,13 +385,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (!BoardItemPlacementController.Begin(new BoardItemPlacementRequest(
                 BoardItemPlacementKind.Model,
                 ImageItemViewModel.ShapePresetKind.Triangle,
-                text: null,
-                imagePath: null,
-                videoPath: null,
-                mediaPackagePath: null,
-                mediaAssetId: null,
-                mediaMimeType: null,
-                modelPlacement: payload)))
+                ModelPlacement: payload)))
                 return false;
             StatusText = "Preparing " + displayName + "… Click or drag to place · Esc cancels";
             // The placement gesture is already active before the model file exists; a click made

@@ -58,7 +58,7 @@ namespace InRef.ViewModels
             var started = BoardItemPlacementController.Begin(new BoardItemPlacementRequest(
                 BoardItemPlacementKind.Model,
                 ImageItemViewModel.ShapePresetKind.Custom,
-                Payload: payload));
+                ModelPlacement: payload));
             if (!started)
             {
                 DiscardPreparedModelPlacement(payload);

@@ -448,7 +448,7 @@ namespace InRef.ViewModels
                     // When in-memory resolution fails, the owner is looked up in the durable
                     // package on disk if one can be read. Without a package, the item's own
                     // verified fallback is used instead.
-                    string destinationPath = Board.Source?.PackagePath;
+                    string destinationPath = Board.FilePath;
                     bool fallbackValid = !string.IsNullOrWhiteSpace(destinationPath) &&
                                          PackageWriteCoordinator.TryReadDurableDocumentForProjection(
                                              destinationPath,

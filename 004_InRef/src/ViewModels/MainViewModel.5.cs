@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             null,
             null,
             null,
-            Style: style));
+            InteractiveStyle: style));
     }
 
     internal ImageItemViewModel AddInteractiveAtWorld(
