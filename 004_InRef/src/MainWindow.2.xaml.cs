@@ -443,7 +443,7 @@ namespace InRef
                         () => _vm.OpenRecentFileCommand.Execute(path),
                         _vm.OpenRecentFileCommand.CanExecute(path),
                         Icons.ToolbarRecent,
-                        shortcut: path);
+                        gesture: path);
                 }
 
                 EditorContextMenuDefinition definition = builder.Build();
@@ -862,7 +862,7 @@ namespace InRef
 
                 // A repeated key counts as handled without cycling again. Holding the gesture
                 // still swallows Tab but does not spin through the bookmarks.
-                return e.IsRepeat || controller.TryCycleViewBookmark(forward: false);
+                return e.IsRepeat || controller.TryCycleViewBookmark(reverse: true);
             }
 
             return Board.TryExecuteShortcutAction(actionId);

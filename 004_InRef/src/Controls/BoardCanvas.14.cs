@@ -330,7 +330,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         var top = bounds.Y + 10.0;
 
         // Centre the group badge horizontally for non-rectangular shapes.
-        if (item.GroupShape != ImageItemViewModel.GroupShapeKind.Rectangle)
+        if (item.GroupShape != ImageItemViewModel.GroupShapeKind.Square)
         {
             // Rectangles keep the badge in the top-left corner. Other shapes centre it so it stays
             // inside the curved or polygonal outline near the top.
@@ -365,7 +365,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             settings,
             groupBounds,
             GroupSegmentationGeometry.GeometrySpace.World,
-            insetForPen: true);
+            freeze: true);
         if (gridGeometry is null)
         {
             return;
@@ -383,8 +383,8 @@ public sealed partial class BoardCanvas : FrameworkElement
             group,
             groupBounds,
             nestedClips,
-            insetForPen: true,
-            useRoundedGroupClip: true);
+            freeze: true,
+            useCache: true);
         if (segmentationClip is null)
         {
             return;

@@ -490,7 +490,7 @@ internal static class ToolDetailsCatalog
         // are excluded here.
         var entries = new ToolDetailsEntryViewModel[]
         {
-            new ToolDetailsBrushLibraryEntryViewModel(owner, "raster", "Details.Raster", allowBuiltIn: false),
+            new ToolDetailsBrushLibraryEntryViewModel(owner, "raster", "Details.Raster", isBoardBrush: false),
             new ToolDetailsChoiceEntryViewModel(
                 "raster.mode",
                 "Mode",
@@ -517,9 +517,9 @@ internal static class ToolDetailsCatalog
                 new ToolDetailsChoiceOptionSpec("select", "Select", "Select or transform board items without painting.", UI.Icons.ToolSelect, "Details.Raster.Mode.Select"),
                 new ToolDetailsChoiceOptionSpec("brush", "Brush", "Paint colour onto the active layer.", UI.Icons.ToolBrush, "Details.Raster.Mode.Brush"),
                 new ToolDetailsChoiceOptionSpec("eraser", "Eraser", "Remove alpha from the active layer.", UI.Icons.ToolEraser, "Details.Raster.Mode.Eraser"),
-                new ToolDetailsChoiceOptionSpec("smudge", "Smudge", "Drag to blend pixels on the active layer.", UI.DrawingToolIcons.Smudge, "Details.Raster.Mode.Smudge"),
-                new ToolDetailsChoiceOptionSpec("stamp", "Stamp", "Place the selected tip once per click.", UI.DrawingToolIcons.Stamp, "Details.Raster.Mode.Stamp"),
-                new ToolDetailsChoiceOptionSpec("clone", "Clone", "Alt-click a source, then copy pixels by painting.", UI.DrawingToolIcons.Clone, "Details.Raster.Mode.Clone")),
+                new ToolDetailsChoiceOptionSpec("smudge", "Smudge", "Drag to blend pixels on the active layer.", UI.Icons.ToolSmudge, "Details.Raster.Mode.Smudge"),
+                new ToolDetailsChoiceOptionSpec("stamp", "Stamp", "Place the selected tip once per click.", UI.Icons.ToolStamp, "Details.Raster.Mode.Stamp"),
+                new ToolDetailsChoiceOptionSpec("clone", "Clone", "Alt-click a source, then copy pixels by painting.", UI.Icons.ToolClone, "Details.Raster.Mode.Clone")),
             new ToolDetailsColorEntryViewModel(
                 "raster.colour",
                 "Colour",
@@ -633,7 +633,7 @@ internal static class ToolDetailsCatalog
         // library entry here allows built-in brushes.
         var entries = new ToolDetailsEntryViewModel[]
         {
-            new ToolDetailsBrushLibraryEntryViewModel(owner, "brush", "Details.Brush", allowBuiltIn: true),
+            new ToolDetailsBrushLibraryEntryViewModel(owner, "brush", "Details.Brush", isBoardBrush: true),
             new ToolDetailsColorEntryViewModel(
                 "brush.colour",
                 "Colour",
