@@ -207,9 +207,9 @@ public sealed partial class ImageItemViewModel : ObservableObject
         var fontSize = double.IsFinite(style.FontSize) && style.FontSize > 0
             ? Math.Clamp(style.FontSize, 6, 4096)
             : 0;
-        // Alignment values beyond Justify fall back to Inherit instead of being kept as an unknown
+        // Alignment values beyond Right fall back to Inherit instead of being kept as an unknown
         // enum value.
-        var alignment = (byte)style.Alignment <= (byte)TableCellTextAlignment.Justify
+        var alignment = (byte)style.Alignment <= (byte)TableCellTextAlignment.Right
             ? style.Alignment
             : TableCellTextAlignment.Inherit;
         var normalized = new TableCellTextStyle(
@@ -612,8 +612,8 @@ public sealed partial class ImageItemViewModel : ObservableObject
         string mimeType,
         string extension,
         string contentHash,
-        string sourcePathHint,
-        string audioMaterializedPath)
+        string? sourcePathHint = null,
+        string? audioMaterializedPath = null)
     {
         PackedAssetId = packedAssetId ?? string.Empty;
         PackedOriginalName = originalName ?? string.Empty;

@@ -357,8 +357,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             57,
             string.Empty,
             boardDirectory,
-            new Dictionary<string, PackedAssetRecord>(StringComparer.OrdinalIgnoreCase),
-            updateIdCounter: false);
+            new Dictionary<string, PackedAssetRecord>(StringComparer.OrdinalIgnoreCase));
         // Material is only attached to models. For a new model a null restore result keeps the
         // defaults from CreateRestoredBoardItem.
         if (replacement.Kind == ImageItemViewModel.BoardObjectKind.Model && restoredModelMaterial is not null)
@@ -584,6 +583,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ResolvedByUserId = dto.ResolvedByUserId ?? string.Empty,
             ResolvedByEmail = dto.ResolvedByEmail ?? string.Empty,
             ResolvedByDisplayName = dto.ResolvedByDisplayName ?? string.Empty,
-        }, recordHistory: false);
+        });
     }
 }

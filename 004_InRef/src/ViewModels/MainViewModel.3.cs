@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Matching is by Id, not by reference, so a re-created item with the same Id keeps
         // playback running.
         if (activeAudio is not null && !Board.Items.Any(item => item.Id == activeAudio.Id))
-            StopActiveAudioPlayback();
+            StopActiveAudioPlayback(persistState: false);
 
         InvalidateViewportMediaRequestOrder();
         RefreshPerformanceState();
@@ -164,8 +164,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (newTab is not null)
             HookBoardVm(newTab.Board);
 
-        StopActiveVideoPlayback();
-        StopActiveAudioPlayback();
+        StopActiveVideoPlayback(persistState: false);
+        StopActiveAudioPlayback(persistState: false);
         StopActiveModelInspection();
         _preferBoardDetails = true;
 

@@ -41,10 +41,10 @@ namespace InRef.ViewModels
             item.ModelOrbitLightAngleDegrees = dto.ModelOrbitLightAngleDegrees ?? 0d;
             item.ModelKeepInFrameEnabled = dto.ModelKeepInFrameEnabled ?? true;
             // Only render-mode values 0 to 3 map to an enum member; anything else, including a
-            // missing value, becomes Smooth.
+            // missing value, becomes Lit.
             item.ModelRenderMode = (dto.ModelRenderMode is >= 0 and <= 3)
                 ? (Model3DRenderMode)dto.ModelRenderMode.Value
-                : Model3DRenderMode.Smooth;
+                : Model3DRenderMode.Lit;
 
             // The DTO material is cloned, so later texture-path rewriting never changes the DTO's
             // own settings.
