@@ -63,11 +63,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _ = Application.Current?.Dispatcher?.InvokeAsync(async () =>
         {
-            var current = SourceFilePath;
+            var current = Board.FilePath;
             if (!string.Equals(current, path, StringComparison.OrdinalIgnoreCase))
                 return;
 
-            LoadBoardFile(current);
+            await OpenSpecificFileAsync(current);
         });
     }
 
@@ -127,7 +127,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Matching is by Id, not by reference, so a re-created item with the same Id keeps
         // playback running.
         if (activeAudio is not null && !Board.Items.Any(item => item.Id == activeAudio.Id))
-            StopActiveAudioPlayback();
+            StopActiveAudioPlayback(persistState: false);
 
         InvalidateViewportMediaRequestOrder();
         RefreshPerformanceState();
@@ -164,8 +164,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (newTab is not null)
             HookBoardVm(newTab.Board);
 
-        StopActiveVideoPlayback();
-        StopActiveAudioPlayback();
+        StopActiveVideoPlayback(persistState: false);
+        StopActiveAudioPlayback(persistState: false);
         StopActiveModelInspection();
         _preferBoardDetails = true;
 

@@ -185,7 +185,7 @@ public sealed partial class MainViewModel
                             obj.Locked = it.Locked;
                             obj.Opacity = it.Opacity;
                             obj.ImageWarp.CopyFrom(it.ImageWarp);
-                            if (InteractiveBoardObjectCatalog.IsInteractive(displayKind))
+                            if (displayKind == ImageItemViewModel.BoardObjectKind.Interactive)
                             {
                                 ApplyInteractiveDtoToItem(it, obj);
                             }
@@ -542,7 +542,7 @@ public sealed partial class MainViewModel
                         {
                             // Images go through the shared image restore path; the outliner and
                             // frame fields are applied here afterwards.
-                            obj = CreateRestoredImageItem(it, packageSourcePath, baseDir, packedAssets, attachMotionCatalog: true);
+                            obj = CreateRestoredImageItem(it, packageSourcePath, baseDir, packedAssets);
                             obj.OutlinerSortIndex = it.OutlinerSortIndex;
                             obj.OutlinerVisible = it.OutlinerVisible ?? true;
                             obj.OutlinerSelectable = it.OutlinerSelectable ?? true;
