@@ -43,30 +43,29 @@ internal static class AiImageVariationWorkflow
         try
         {
             var keyStore = new OpenAiApiKeyStore();
-            string? apiKey;
-            try { apiKey = keyStore.LoadApiKey(); }
+            OpenAiApiKeyResolution keyResolution;
+            try { keyResolution = keyStore.Resolve(); }
             catch (CryptographicException ex)
             {
                 MessageBox.Show(owner, ex.Message, "OpenAI API Key Unavailable",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            if (string.IsNullOrWhiteSpace(apiKey))
-            {
-                var dialog = new OpenAiApiKeyDialog(keyStore) { Owner = owner };
-                // apiKey is assigned from the dialog inside this condition. The transparency
-                // choice made here becomes the default for the prompt dialog.
-                if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(apiKey = dialog.ApiKey)) return;
-                viewModel.AiVariationReferenceTransparent = dialog.RemoveWhiteBackground;
-            }
 
-            var prompt = new AiImageVariationPrompt(source.GetExportSizeLabel())
+            // The reference is prepared first so the dialog can preview exactly what is sent.
+            BitmapSource referenceSource;
+            try { referenceSource = await PrepareReferenceBitmapAsync(source, CancellationToken.None).ConfigureAwait(true); }
+            catch (Exception ex)
             {
-                Owner = owner,
-                RemoveWhiteBackground = viewModel.AiVariationReferenceTransparent
-            };
-            if (prompt.ShowDialog() != true) return;
-            viewModel.AiVariationReferenceTransparent = prompt.RemoveWhiteBackground;
+                MessageBox.Show(owner, $"AI Variation failed: {ex.Message}", "AI Variation",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            // The dialog takes the prompt, the quality and the key (a stored or environment key is
+            // filled in); it returns null when cancelled.
+            var prompt = AiImageVariationWindow.Prompt(owner, referenceSource,
+                $"{source.DisplayName} ({source.GetExportSizeLabel()})", keyResolution);
+            if (prompt is null) return;
 
             cancellation = new CancellationTokenSource();
             var waitingWindow = new AiImageVariationNotice { Owner = owner };
@@ -76,30 +75,28 @@ internal static class AiImageVariationWorkflow
             waitingWindow.Show();
             try
             {
-                var referenceSource = await PrepareReferenceBitmapAsync(source, cancellation.Token).ConfigureAwait(true);
+                if (prompt.RememberKey) keyStore.Save(prompt.ApiKey);
                 var referenceBytes = await Task.Run(() => WicDecode.EncodeJpeg(referenceSource, 88, cancellation.Token),
                     cancellation.Token).ConfigureAwait(true);
-                var editService = new OpenAiImageEditService();
-                var result = await editService.EditAsync(apiKey, referenceBytes, prompt.GetPrompt(),
-                    ChooseOutputSize(source.PixelWidth, source.PixelHeight), cancellation.Token,
-                    prompt.RemoveWhiteBackground).ConfigureAwait(true);
-                var generatedBitmap = await Task.Run(() => DecodeOutput(result.ImageBytes),
+                var editService = new OpenAiImageEditor();
+                var result = await editService.EditAsync(prompt.ApiKey, referenceBytes, prompt.Prompt,
+                    ChooseOutputSize(source.PixelWidth, source.PixelHeight), prompt.Quality,
+                    cancellation.Token).ConfigureAwait(true);
+                var generatedBitmap = await Task.Run(() => DecodeOutput(result.PngBytes),
                     cancellation.Token).ConfigureAwait(true);
                 // The board may have changed during the awaits. If the source was removed
                 // meanwhile, the result is dropped and nothing is saved or added.
                 if (!sourceBoard.Items.Contains(source)) return;
-                AddGeneratedImage(sourceBoard, source, generatedBitmap, prompt.GetPrompt());
+                AddGeneratedImage(sourceBoard, source, generatedBitmap, prompt.Prompt);
             }
             catch (OperationCanceledException)
             {
                 // Closing the notice is the cancel action.
             }
-            catch (OpenAiRequestException ex)
+            catch (OpenAiImageEditException ex)
             {
-                MessageBox.Show(owner, ex.Message,
-                    ex.IsCancellation ? "AI Variation Cancelled" : "AI Variation Failed",
-                    MessageBoxButton.OK,
-                    ex.IsCancellation ? MessageBoxImage.Information : MessageBoxImage.Warning);
+                MessageBox.Show(owner, ex.Message, "AI Variation Failed",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             catch (Exception ex)
             {
@@ -108,7 +105,6 @@ internal static class AiImageVariationWorkflow
             }
             finally
             {
-                waitingWindow.AllowClose();
                 waitingWindow.Close();
             }
         }
@@ -204,7 +200,7 @@ internal static class AiImageVariationWorkflow
             // Undoes the partial work if adding the item or link threw. The item comes off the
             // board and the saved file is deleted, so a failure leaves neither a stray item nor an
             // orphan file. The original exception is then rethrown.
-            if (variation is not null && board.Items.Contains(variation)) board.Remove(variation, isUndoRedo: true);
+            if (variation is not null && board.Items.Contains(variation)) board.Remove(variation);
             try { File.Delete(savedPath); } catch { /* best effort cleanup */ }
             throw;
         }

@@ -32,12 +32,12 @@ internal static class TextPlacementStyle
         var item = new ImageItemViewModel(
             string.Empty,
             new FileStamp(0, 0),
-            width: DefaultWidth,
-            height: DefaultHeight,
-            confidenceScout: false,
-            autoClassify: false,
-            queueAutopilot: false,
-            onSegmentOutputsRequested: null)
+            (int)DefaultWidth,
+            (int)DefaultHeight,
+            false,
+            false,
+            false,
+            null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Text,
             X = centerWorld.X - DefaultWidth * placementScale * 0.5,
@@ -56,12 +56,12 @@ internal static class TextPlacementStyle
         var item = new ImageItemViewModel(
             string.Empty,
             new FileStamp(0, 0),
-            width: DefaultWidth,
-            height: DefaultHeight,
-            confidenceScout: false,
-            autoClassify: false,
-            queueAutopilot: false,
-            onSegmentOutputsRequested: null)
+            (int)DefaultWidth,
+            (int)DefaultHeight,
+            false,
+            false,
+            false,
+            null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Text,
             TextSize = 28,

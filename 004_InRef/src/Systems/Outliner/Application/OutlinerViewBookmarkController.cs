@@ -48,7 +48,7 @@ public sealed class OutlinerViewBookmarkController
         var logicalDiameter = System.Math.Clamp(1.0 / bookmark.ZoomScale, 0.05, 20.0);
         // The marker shares the bookmark's Id; focusing and TryFocusBookmarkObject find one from
         // the other through it.
-        var marker = new ImageItemViewModel(string.Empty, default, 64, 64, locked: false, collaborationSynchronizable: false, collapsed: false)
+        var marker = new ImageItemViewModel(string.Empty, default, 64, 64, false, false, false)
         {
             Id = bookmark.Id,
             Kind = ImageItemViewModel.BoardObjectKind.Icon,
@@ -107,7 +107,7 @@ public sealed class OutlinerViewBookmarkController
         // Following a collaborator would pull the camera straight back, so following stops before
         // the jump.
         if (viewModel.ActiveBoardTab.Collaboration.IsFollowing) viewModel.StopFollowingCollaboration(CollaborationFollowChangeReason.LocalInput);
-        _canvas.ApplyCollaborationCamera(camera, publish: true);
+        _canvas.ApplyCollaborationCamera(camera, true);
         viewModel.Board.ViewBookmarks.SetActive(bookmark.Id);
         var itemName = marker?.DisplayName ?? bookmark.Name;
         viewModel.StatusText = $"Bookmark: {itemName} · {bookmark.ZoomText} zoom · Tab for next";
