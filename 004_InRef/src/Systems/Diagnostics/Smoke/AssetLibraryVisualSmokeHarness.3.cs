@@ -48,7 +48,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 Title = pack.Title
             };
             var previewTask = new LocalAssetLibraryPreviewService().LoadDetailAsync(
-                packWithDamagedCover, CancellationToken.None);
+                packWithDamagedCover, remotePath: null, CancellationToken.None);
             WaitForTask(previewTask, TimeSpan.FromSeconds(10),
                 "bounded missing/corrupt pack cover placeholder");
             // The service alone may return a placeholder, but never one larger than 720 pixels on

@@ -65,7 +65,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // The tile payload has two parts. One is a trusted token that resolves only in this
         // process. The other is a FileDrop list with exactly one absolute path, for other drop
         // targets. Both must name the same full path, compared without regard to case.
-        Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(tile.Entry, out DataObject imageDragData) &&
+        Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(tile.Entry, out DataObject imageDragData, RefuseDragAcquisition) &&
                 imageDragData is not null,
             "An available board asset tile did not produce a Vault board-drag payload.");
         Require(VaultDragPayloadRegistry.TryResolve(imageDragData, out LocalAssetLibraryInsertRequest? imageDragRequest),
@@ -79,7 +79,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 string.Equals(fileDropData[0], Path.GetFullPath(tile.Entry.FilePath), StringComparison.OrdinalIgnoreCase),
             "The asset drag did not expose matching trusted and FileDrop payloads.");
 
-        using (var boardDropViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var boardDropViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             var initialBoardCount = boardDropViewModel.Board.Items.Count;
             var boardDropPoint = new Point(420.0d, 310.0d);
@@ -111,7 +111,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             SourcePath = missingPath,
             DisplayName = "Missing hover fixture",
         }, missingPath);
-        using (var hoverViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var hoverViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             var hoverEvaluation = VaultBoardDropRouter.EvaluateDrop(liveMissingImageDrag, hoverViewModel, new Point(300.0d, 220.0d));
             // Hovering reports the drop as acceptable even though the source file does not exist.
@@ -165,7 +165,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             PreviewFilePath = woodPreviewPath,
             Title = woodMaterial.Title,
         };
-        Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(materialEntry, out DataObject materialDragData) &&
+        Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(materialEntry, out DataObject materialDragData, RefuseDragAcquisition) &&
                 materialDragData is not null &&
                 VaultDragPayloadRegistry.TryResolve(materialDragData, out LocalAssetLibraryInsertRequest? materialDragRequest) &&
                 materialDragRequest is
@@ -248,7 +248,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             "The Web Store material identity did not resolve through the bundled allowlist.");
 
         const int EvaluationIterations = 10_000;
-        using (var dragEvaluationViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var dragEvaluationViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             var noExistingImages = Array.Empty<ImageItemViewModel>();
             var evaluateAllocationBefore = GC.GetAllocatedBytesForCurrentThread();
@@ -275,7 +275,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         Require(VaultBoardDropRouter.HasVaultIntent(malformedWebData) &&
                 !VaultBoardDropRouter.HasSupportedAsset(malformedWebData),
             "A malformed InRef material payload was not isolated from generic text-drop handling.");
-        using (var malformedDropViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var malformedDropViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             var malformedDropTask = VaultBoardDropRouter.TryInsertAsync(
                 malformedWebData,
@@ -309,7 +309,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 "The native MemoryStream form of the browser URI-list material identity was not accepted.");
         }
 
-        using (var materialDropViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var materialDropViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             var dropPoint = new Point(420.0d, 310.0d);
             var initialBoardCount = materialDropViewModel.Board.Items.Count;
@@ -412,7 +412,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             var materialPackagePath = Path.Combine(outputDirectory, "material-assets-portable.inref");
             var diagnosticsBeforeSave = materialDropViewModel.GetModelImportDiagnostics();
             var materialSaveTimer = Stopwatch.StartNew();
-            Require(materialDropViewModel.SaveToPath(materialPackagePath, filterEmptyDocuments: true),
+            Require(materialDropViewModel.SaveToPath(materialPackagePath, clearDirty: true),
                 "The repeated material assets could not be saved as a portable board package.");
             materialSaveTimer.Stop();
             var diagnosticsAfterFirstSave = materialDropViewModel.GetModelImportDiagnostics();
@@ -426,7 +426,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     diagnosticsAfterFirstSave.HeavyUiThreadOperations == diagnosticsBeforeSave.HeavyUiThreadOperations &&
                     diagnosticsAfterFirstSave.RetainedTextureHits - diagnosticsBeforeSave.RetainedTextureHits >= woodMaterial.ValidatedMapAssets.Count * 2,
                 "Saving two material assets repeated map reads, hashes, or WIC validation on the dispatcher.");
-            Require(materialDropViewModel.SaveToPath(materialPackagePath, filterEmptyDocuments: true),
+            Require(materialDropViewModel.SaveToPath(materialPackagePath, clearDirty: true),
                 "The package-backed material assets could not be saved a second time.");
             var diagnosticsAfterPackageSave = materialDropViewModel.GetModelImportDiagnostics();
             // The second save goes to the same path, so the items are now backed by a package. It
@@ -445,7 +445,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             // portable package must not depend on paths next to its original save location.
             // overwrite allows the harness to run again into the same output directory.
             File.Move(materialPackagePath, materialAssetPackagePath, overwrite: true);
-            var materialValidation = InRefPackageValidator.Validate(materialAssetPackagePath, includeMediaPayloads: true);
+            var materialValidation = InRefPackageValidator.Validate(materialAssetPackagePath, verifyBlobHashes: true);
             Require(!materialValidation.HasErrors, $"The portable material-asset package failed full blob validation: {materialValidation.BuildSummaryText()}");
             var savedMaterialBoard = InRefProjectFormat.Load(materialAssetPackagePath);
             var savedMaterialItems = savedMaterialBoard.Items.Where(item => item.ModelMaterial is { SourceAssetId: WoodMaterialFixtureId }).ToArray();
@@ -475,7 +475,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     distinctMaterialAssetIds.Length > 0 &&
                     distinctMaterialAssetIds.All(id => savedMaterialBoard.PackedAssets.Count(asset => string.Equals(asset.PackedAssetId, id, StringComparison.OrdinalIgnoreCase)) == 1),
                 "The saved material assets did not retain one deduplicated sphere, two non-colliding thumbnails, provenance, and map records.");
-            var reopenedMaterialAssets = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true);
+            var reopenedMaterialAssets = new MainViewModel(suppressStartupRecovery: true);
             try
             {
                 reopenedMaterialAssets.OpenBoardFromPath(materialAssetPackagePath);
@@ -545,7 +545,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     materialDropModel.WorldBounds.Left + materialDropModel.WorldBounds.Width * 0.5d,
                     materialDropModel.WorldBounds.Top + materialDropModel.WorldBounds.Height * 0.5d);
                 var materialCountBeforeModelDrop = materialDropViewModel.Board.Items.Count;
-                Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(materialEntry, out DataObject materialModelDrag) &&
+                Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(materialEntry, out DataObject materialModelDrag, RefuseDragAcquisition) &&
                         materialModelDrag is not null &&
                         VaultBoardDropRouter.CanDrop(materialModelDrag, materialDropViewModel, modelCursorPoint),
                     "The Vault material tile did not advertise application to the model under the pointer.");
@@ -563,7 +563,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 // create a material ball in the empty space behind the model. The lock is cleared
                 // afterwards so the model is left as it was found.
                 materialDropModel.Locked = true;
-                Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(materialEntry, out DataObject lockedMaterialModelDrag) &&
+                Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(materialEntry, out DataObject lockedMaterialModelDrag, RefuseDragAcquisition) &&
                         lockedMaterialModelDrag is not null &&
                         !VaultBoardDropRouter.CanDrop(lockedMaterialModelDrag, materialDropViewModel, modelCursorPoint),
                     "The Vault material drag accepted a locked model target.");
@@ -602,9 +602,9 @@ public static partial class AssetLibraryVisualSmokeHarness
             PreviewFilePath = woodPreviewPath,
             Title = "Invalid Vault drag material",
         };
-        using (var materialRollbackViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var materialRollbackViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
-            Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(missingMaterialEntry, out DataObject invalidMaterialDragData) && invalidMaterialDragData is not null,
+            Require(LocalAssetLibraryWindow.TryCreateBoardAssetDragData(missingMaterialEntry, out DataObject invalidMaterialDragData, RefuseDragAcquisition) && invalidMaterialDragData is not null,
                 "The invalid-manifest rollback fixture did not create its bounded drag payload.");
             var boardCountBeforeInvalidDrop = materialRollbackViewModel.Board.Items.Count;
             var invalidMaterialDropTask = VaultBoardDropRouter.TryInsertAsync(invalidMaterialDragData, materialRollbackViewModel, new Point(640.0d, 400.0d));
@@ -614,7 +614,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 "An invalid material drag left an unmaterialed sphere on the board.");
         }
 
-        using (var builtInMaterialRollbackViewModel = new MainViewModel(initializeCloudSession: true, initializeProjectCloudAccess: true))
+        using (var builtInMaterialRollbackViewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             // The dirty flag is captured before the sphere is added. Discarding the generated
             // sphere must delete its source and preview files. It must also restore the flag, so a
@@ -649,7 +649,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     FilePath = tile.Entry.FilePath,
                     PreviewFilePath = tile.Entry.FilePath,
                     Title = "Unacquired image",
-                }, out _),
+                }, out _, RefuseDragAcquisition),
             "An unacquired store original bypassed checkout through the Vault drag payload.");
         // The entry is marked Available but has the Store origin and no acquired state. It must
         // still be refused.
@@ -664,7 +664,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     FilePath = tile.Entry.FilePath,
                     PreviewFilePath = tile.Entry.FilePath,
                     Title = "Unowned legacy preview",
-                }, out _),
+                }, out _, RefuseDragAcquisition),
             "A legacy unowned store preview bypassed ownership through the Vault drag payload.");
 
         // These video and audio entries point at files that do not exist. Building their payload
@@ -691,7 +691,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             };
             DataObject? ownedDragData = null;
             var createdOwnedDrag = !File.Exists(localPath) &&
-                                   LocalAssetLibraryWindow.TryCreateBoardAssetDragData(localEntry, out ownedDragData) &&
+                                   LocalAssetLibraryWindow.TryCreateBoardAssetDragData(localEntry, out ownedDragData, RefuseDragAcquisition) &&
                                    ownedDragData is not null &&
                                    VaultDragPayloadRegistry.TryResolve(ownedDragData, out LocalAssetLibraryInsertRequest? ownedDragRequest) &&
                                    ownedDragRequest?.ContentKind == kind &&
@@ -709,7 +709,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                     UseMode = LocalAssetLibraryUseMode.InsertOnBoard,
                     FilePath = tile.Entry.FilePath,
                     Title = "Unsupported board asset",
-                }, out _),
+                }, out _, RefuseDragAcquisition),
             "An unsupported Vault asset produced a board-drag payload.");
 
         var tileButton = Descendants(renderHost).OfType<AssetLibrarySquareTileButton>()

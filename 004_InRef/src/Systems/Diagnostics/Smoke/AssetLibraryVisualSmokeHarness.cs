@@ -89,9 +89,7 @@ public static partial class AssetLibraryVisualSmokeHarness
 
         try
         {
-            using var model = new MainViewModel(
-                deferDemoLoad: true,
-                autoSave: true);
+            using var model = new MainViewModel(suppressStartupRecovery: true);
             using var provider = new BoardDragAccessProvider(
                 Path.Combine(output, "managed"));
             var anchor = new Point(530, 360);

@@ -133,7 +133,7 @@ public static class AudioSmokeHarness
         // Created outside the coordinator scope so its call counts stay readable for the report.
         FakeAudioPlaybackBackend fakeBackend = new(durationSeconds: 2.0);
 
-        using (var viewModel = new MainViewModel(enableBackgroundWork: true, enableTimerBasedServices: true))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             viewModel.Board.Clear();
             ImageItemViewModel music = viewModel.AddAudio(musicPath, new Point(-240, 0), AudioBoardRole.Music);
@@ -410,10 +410,10 @@ public static class AudioSmokeHarness
             "The original loose audio paths remained available during portability validation.");
 
         BoardDocument movedDocument = InRefProjectFormat.Load(movedBoardPath);
-        using (var restored = new MainViewModel(enableBackgroundWork: true, enableTimerBasedServices: true))
+        using (var restored = new MainViewModel(suppressStartupRecovery: true))
         {
             restored.Board.Clear();
-            restored.ApplyHistoryDocument(movedDocument, movedBoardPath, movedBoardPath, dirty: false);
+            restored.ApplyHistoryDocument(movedDocument, movedBoardPath, movedBoardPath, preserveActiveSecurityBoundary: false);
             var restoredAudio = restored.Board.Items
                 .Where(item => item.Kind == ImageItemViewModel.BoardObjectKind.Audio)
                 .ToList();

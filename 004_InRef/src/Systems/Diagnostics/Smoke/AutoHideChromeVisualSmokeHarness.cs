@@ -154,7 +154,7 @@ namespace InRef.Systems.Diagnostics.Smoke
                 // The window is placed far off-screen and hidden from the taskbar, but it still
                 // gets a real HWND and rendering. Layout below always measures at this same
                 // 1500×920 size.
-                window = new MainWindow(allowStartupEntitlementPresentation: true)
+                window = new MainWindow(suppressUserWorkspaceState: true)
                 {
                     Width = 1500d,
                     Height = 920d,
@@ -2359,7 +2359,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             {
                 new Point(0, 20), new Point(80, 0), new Point(160, 20)
             });
-            viewModel.Board.Add(visibilityProbeStroke, selectNew: false, newKinds: false);
+            viewModel.Board.Add(visibilityProbeStroke, markDirty: false, autoAssignName: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
             // The sidebar column stays at 0 while the outliner is open, because the outliner
@@ -2380,7 +2380,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             Console.WriteLine("OUTLINER TRANSPARENCY LAYOUT PASSED: pinned outliner overlays the board without reserving viewport width.");
             Render(root, Path.Combine(outputDirectory, "workspace-first-item-outliner.png"));
 
-            viewModel.Board.Remove(visibilityProbeStroke, select: false);
+            viewModel.Board.Remove(visibilityProbeStroke, markDirty: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
             Require(!viewModel.HasOutlinerItems && window.SidebarOpen.Visibility == Visibility.Collapsed
@@ -2393,7 +2393,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             ValidateDrawingOutlinerReveal(window, viewModel, root, visibilityProbeStroke, useRasterBrush: false);
             ValidateDrawingOutlinerReveal(window, viewModel, root, visibilityProbeStroke, useRasterBrush: true);
 
-            viewModel.Board.Add(visibilityProbeStroke, selectNew: false, newKinds: false);
+            viewModel.Board.Add(visibilityProbeStroke, markDirty: false, autoAssignName: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
             Require(viewModel.HasOutlinerItems && window.SidebarOpen.Visibility == Visibility.Visible
@@ -2425,7 +2425,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             // stay deferred until capture is released.
             Require(window.Board.CaptureMouse() && window.Board.IsMouseCaptureWithin,
                 "The drawing reveal fixture could not establish real board pointer capture.");
-            viewModel.Board.Add(stroke, selectNew: false, newKinds: false);
+            viewModel.Board.Add(stroke, markDirty: false, autoAssignName: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
             Require(window.IsSidebarContentRevealDeferred
@@ -2446,10 +2446,10 @@ namespace InRef.Systems.Diagnostics.Smoke
                     && window.SidebarOpen.Visibility == Visibility.Visible && window.SidebarColumn.Width.Value == 0d
                     && window.SidebarOpen.ActualWidth >= 279d,
                 "The first drawing item did not reveal the Outliner after drawing became idle.");
-            viewModel.Board.Remove(stroke, select: false);
+            viewModel.Board.Remove(stroke, markDirty: false);
             // The stroke is removed and added back without waiting for the dispatcher, so the
             // deferral is checked synchronously on the empty-to-content transition.
-            viewModel.Board.Add(stroke, selectNew: false, newKinds: false);
+            viewModel.Board.Add(stroke, markDirty: false, autoAssignName: false);
 
             Require(window.IsSidebarContentRevealDeferred,
                 "An empty board did not defer its next drawing reveal.");
@@ -2462,7 +2462,7 @@ namespace InRef.Systems.Diagnostics.Smoke
                     && window.SidebarOpen.Visibility == Visibility.Visible && window.SidebarColumn.Width.Value == 0d
                     && window.SidebarOpen.ActualWidth >= 279d,
                 "Switching to Select did not cancel the pending drawing reveal.");
-            viewModel.Board.Remove(stroke, select: false);
+            viewModel.Board.Remove(stroke, markDirty: false);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);
         }

@@ -87,7 +87,7 @@ public static class BoardItemPlacementSmokeHarness
     /// </summary>
     private static IReadOnlyList<string> RunChecks(string outputDirectory)
     {
-        using var vm = new MainViewModel(headless: true, deferWork: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true);
         vm.Board.Clear();
         int textEditRequests = 0;
         int tableEditRequests = 0;
@@ -276,7 +276,7 @@ public static class BoardItemPlacementSmokeHarness
         vm.AddNoteCommand.Execute(null);
         Require(vm.HasPendingBoardItemPlacement, "Note placement was not pending before cancellation.");
         Require(
-            vm.CancelBoardItemPlacement(commitQueuedEditFirst: true),
+            vm.CancelBoardItemPlacement(showStatus: true),
             "Escape-equivalent placement cancellation failed.");
         Require(
             !vm.HasPendingBoardItemPlacement &&
@@ -303,7 +303,7 @@ public static class BoardItemPlacementSmokeHarness
         Require(
             vm.HasPendingBoardItemPlacement && !vm.BoardBrushToolEnabled,
             "Starting placement did not disarm the board Brush.");
-        vm.CancelBoardItemPlacement(commitQueuedEditFirst: true);
+        vm.CancelBoardItemPlacement(showStatus: true);
         checks.Add("Pen and Brush cancel placement cleanly and placement disarms Brush");
 
         Require(
@@ -329,7 +329,7 @@ public static class BoardItemPlacementSmokeHarness
     /// </summary>
     private static void ValidateIncrementalSceneIndexPlacement()
     {
-        using var vm = new MainViewModel(headless: true, deferWork: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true);
         vm.Board.Clear();
         ImageItemViewModel? target = null;
         // Bulk load adds the fixture without per-item work. The index is only warmed afterwards by
@@ -352,7 +352,7 @@ public static class BoardItemPlacementSmokeHarness
                     Y = (index / 16) * 160,
                     Z = index,
                 };
-                vm.Board.Add(denseImage, focus: false, startImageLoad: false);
+                vm.Board.Add(denseImage, markDirty: false, autoAssignName: false);
                 target ??= denseImage;
             }
         }
@@ -580,7 +580,7 @@ public static class BoardItemPlacementSmokeHarness
         // The commit point is the centre of the drawn rectangle. The drawnBounds argument must
         // then set the item's bounds exactly.
         var commitPoint = new Point(bounds.Left + bounds.Width * .5, bounds.Top + bounds.Height * .5);
-        ImageItemViewModel? drawnShape = vm.CommitBoardItemPlacement(commitPoint, drawnBounds: bounds);
+        ImageItemViewModel? drawnShape = vm.CommitBoardItemPlacement(commitPoint, shapeBoundsWorld: bounds);
         Require(
             drawnShape is not null && drawnShape.WorldBounds == bounds,
             $"Drawn Shape bounds were {drawnShape?.WorldBounds}; expected {bounds}.");
@@ -758,7 +758,7 @@ public static class BoardItemPlacementSmokeHarness
             Y = 200,
             Z = vm.Board.NextZ(),
         };
-        vm.Board.Add(target, focus: true, startImageLoad: false);
+        vm.Board.Add(target, markDirty: true, autoAssignName: false);
 
         var canvas = new BoardCanvas { ViewModel = vm };
         // Empty callbacks are enough here because only target lookup uses this context.
@@ -827,7 +827,7 @@ public static class BoardItemPlacementSmokeHarness
             canvas.Cursor == Cursors.None,
             "The system arrow remained visible behind the Note placement icon.");
         Require(
-            vm.CancelBoardItemPlacement(commitQueuedEditFirst: false),
+            vm.CancelBoardItemPlacement(showStatus: false),
             "Note placement did not cancel after the cursor replacement check.");
         Require(
             canvas.Cursor != Cursors.None,
@@ -868,7 +868,7 @@ public static class BoardItemPlacementSmokeHarness
         canvas.RefreshToolCursorForDiagnostics(probe);
         RequireSelectionCursorBaseline(canvas, "initial Selection state");
         Require(
-            BoardCanvas.IsTemporaryArrowCursorActiveForDiagnostics(vm, delete: true),
+            BoardCanvas.IsTemporaryArrowCursorActiveForDiagnostics(vm, modifierActive: true),
             "Selection did not expose the temporary Alt+Arrow cursor contract.");
 
         VerifyDirectToolCursor(
@@ -906,7 +906,7 @@ public static class BoardItemPlacementSmokeHarness
             () => vm.TextToolEnabled = true,
             expectedIcon: InRef.UI.Icons.ToolText);
         Require(
-            !BoardCanvas.IsTemporaryArrowCursorActiveForDiagnostics(vm, delete: true),
+            !BoardCanvas.IsTemporaryArrowCursorActiveForDiagnostics(vm, modifierActive: true),
             "Alt incorrectly replaced an already-active Text tool cursor.");
         VerifyDirectToolCursor(
             "Note placement",
@@ -955,7 +955,7 @@ public static class BoardItemPlacementSmokeHarness
         Require(
             !vm.EyedropperToolEnabled,
             "Starting placement left Eyedropper armed with a competing cursor.");
-        vm.CancelBoardItemPlacement(commitQueuedEditFirst: false);
+        vm.CancelBoardItemPlacement(showStatus: false);
 
         vm.ActivateSelectionTool();
         vm.ParentingMode.Begin(vm);
@@ -966,7 +966,7 @@ public static class BoardItemPlacementSmokeHarness
         Require(
             !vm.ParentingMode.IsActive,
             "Starting placement left Parenting armed with a competing cursor.");
-        vm.CancelBoardItemPlacement(commitQueuedEditFirst: false);
+        vm.CancelBoardItemPlacement(showStatus: false);
 
         // Each transient tool must handle Escape and fall back to the Selection baseline.
         var transientResets = new (string Label, Action Activate)[]
@@ -1012,7 +1012,7 @@ public static class BoardItemPlacementSmokeHarness
             Y = 74,
             Z = vm.Board.NextZ(),
         };
-        vm.Board.Add(mediaFixture, focus: true, startImageLoad: false);
+        vm.Board.Add(mediaFixture, markDirty: true, autoAssignName: false);
 
         vm.EyedropperToolEnabled = true;
         canvas.RefreshToolCursorForDiagnostics(probe);
@@ -1096,7 +1096,7 @@ public static class BoardItemPlacementSmokeHarness
             Z = vm.Board.NextZ(),
             IsInlineVideoPlaying = true,
         };
-        vm.Board.Add(overlappingMediaFixture, focus: true, startImageLoad: false);
+        vm.Board.Add(overlappingMediaFixture, markDirty: true, autoAssignName: false);
         mediaFixture.IsInlineVideoPlaying = true;
         vm.EraserToolEnabled = true;
         canvas.RefreshToolCursorForDiagnostics(probe);
@@ -1127,7 +1127,7 @@ public static class BoardItemPlacementSmokeHarness
             Y = 74,
             Z = vm.Board.NextZ(),
         };
-        vm.Board.Add(modelFixture, focus: true, startImageLoad: false);
+        vm.Board.Add(modelFixture, markDirty: true, autoAssignName: false);
         Require(
             vm.RequestInspectModel(modelFixture),
             "The model fixture did not enter live inspection.");
@@ -1196,7 +1196,7 @@ public static class BoardItemPlacementSmokeHarness
         mediaFixture.IsInlineVideoPlaying = false;
 
         vm.ActivateSelectionTool();
-        vm.StopActiveModelInspection(restartObjectDetection: false);
+        vm.StopActiveModelInspection(announce: false);
         // The raster fixture starts at (2000,2000), away from the probe, so the Brush and Eraser
         // checks below run outside the editable image. Each pixel takes 4 bytes, so a 32x32 layer
         // needs 32*32*4 bytes.
@@ -1224,7 +1224,7 @@ public static class BoardItemPlacementSmokeHarness
             Z = vm.Board.NextZ(),
             RasterDocument = rasterDocument,
         };
-        vm.Board.Add(rasterFixture, focus: true, startImageLoad: false);
+        vm.Board.Add(rasterFixture, markDirty: true, autoAssignName: false);
         vm.EyedropperToolEnabled = true;
         vm.EnterRasterImageEditCore(rasterFixture);
         Require(

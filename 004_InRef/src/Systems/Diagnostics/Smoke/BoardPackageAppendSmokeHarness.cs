@@ -110,7 +110,7 @@ public static class BoardPackageAppendSmokeHarness
 
         // Recent-board restoration is enabled, as in a normal start, so the board is cleared below
         // to begin from a known empty destination.
-        using var viewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true);
         viewModel.Board.Clear();
         var originalTab = viewModel.ActiveBoardTab;
         var originalTabCount = viewModel.BoardTabs.Count;
@@ -143,7 +143,7 @@ public static class BoardPackageAppendSmokeHarness
             TintArgb = 0xFF243447u,
             OutlinerSortIndex = 4
         };
-        viewModel.Board.Add(destinationSentinel, undoable: true, select: false);
+        viewModel.Board.Add(destinationSentinel, markDirty: true, autoAssignName: false);
 
         var destinationImage = new ImageItemViewModel(imagePath, FileStamp.FromPath(imagePath), 64, 48, false, false, false, null)
         {
@@ -167,7 +167,7 @@ public static class BoardPackageAppendSmokeHarness
         var imageBytes = File.ReadAllBytes(imagePath);
         var imageHash = Hash(imageBytes);
         destinationImage.PackedContentHash = imageHash;
-        viewModel.Board.Add(destinationImage, undoable: true, select: false);
+        viewModel.Board.Add(destinationImage, markDirty: true, autoAssignName: false);
 
         // A deterministic raster document lets the complete destination-mutation state include its
         // layer/document fingerprints, not merely object positions and paths.
@@ -199,7 +199,7 @@ public static class BoardPackageAppendSmokeHarness
         // are non-null and would change if a rejected append touched them.
         destinationRasterItem.SetPackedPreviewBytes([1, 3, 5, 7, 9]);
         destinationRasterItem.SetPackedPosterBytes([2, 4, 6, 8, 10]);
-        viewModel.Board.Add(destinationRasterItem, undoable: true, select: false);
+        viewModel.Board.Add(destinationRasterItem, markDirty: true, autoAssignName: false);
 
         var destinationLink = new BoardLinkViewModel
         {
@@ -209,7 +209,7 @@ public static class BoardPackageAppendSmokeHarness
             ToPort = BoardLinkViewModel.Port.Left,
             ColorArgb = 0xFF789ABCu
         };
-        viewModel.Board.AddLink(destinationLink, undoable: true, select: true);
+        viewModel.Board.AddLink(destinationLink, markDirty: true, updateSelection: true);
 
         // A single selected item is part of the captured state. A rejected append must therefore
         // also leave the selection exactly as it was.
@@ -235,7 +235,7 @@ public static class BoardPackageAppendSmokeHarness
         // name should cause it to be refused.
         File.Copy(sourcePackagePath, recoveryCheckpointPath, overwrite: true);
 
-        var sourceValidation = InRefPackageValidator.Validate(sourcePackagePath, parseBoardItems: true);
+        var sourceValidation = InRefPackageValidator.Validate(sourcePackagePath, verifyBlobHashes: true);
         Require(!sourceValidation.HasErrors, "The authored source fixture package failed validation: " + IssueSummary(sourceValidation));
 
         var conflictingDocument = CreateConflictDocument(sharedAssetId, File.ReadAllBytes(conflictingImagePath));
@@ -446,7 +446,7 @@ public static class BoardPackageAppendSmokeHarness
         Require(!viewModel.StatusText.StartsWith("Save failed", StringComparison.OrdinalIgnoreCase), viewModel.StatusText);
 
         var savedDocument = InRefProjectFormat.Load(destinationPath);
-        var savedValidation = InRefPackageValidator.Validate(destinationPath, parseBoardItems: true);
+        var savedValidation = InRefPackageValidator.Validate(destinationPath, verifyBlobHashes: true);
         Require(!savedValidation.HasErrors, "The saved appended package failed validation: " + IssueSummary(savedValidation));
         // The two boards share one asset id, which must be written to the package only once.
         Require(savedValidation.DuplicateAssetIdGroups == 0, "The saved appended package contains duplicate packed asset ids.");
@@ -477,9 +477,9 @@ public static class BoardPackageAppendSmokeHarness
             "The portable reopen directory contains more than the moved .inref package.");
 
         var movedDocument = InRefProjectFormat.Load(movedDestinationPath);
-        var movedValidation = InRefPackageValidator.Validate(movedDestinationPath, parseBoardItems: true);
+        var movedValidation = InRefPackageValidator.Validate(movedDestinationPath, verifyBlobHashes: true);
         Require(!movedValidation.HasErrors && movedValidation.DuplicateAssetIdGroups == 0, "The moved package failed validation: " + IssueSummary(movedValidation));
-        using var reopened = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var reopened = new MainViewModel(suppressStartupRecovery: true);
         // A fresh view model opens the moved document, so nothing from the first session's memory
         // can supply the media.
         reopened.ApplyHistoryDocument(movedDocument, movedDestinationPath, movedDestinationPath);
@@ -1349,7 +1349,7 @@ public static class BoardPackageAppendSmokeHarness
     // workspace with no board tab/session. A valid append immediately creates exactly one ready board.
     private static void AssertZeroBoardAppendLifecycle(string outputDirectory, string validPackagePath, string invalidPackagePath)
     {
-        using (var viewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: false))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true))
         {
             // An empty path must be refused as an invalid request. It must leave no board tab and
             // no open board behind.
@@ -1436,7 +1436,7 @@ public static class BoardPackageAppendSmokeHarness
                 }
             ]
         });
-        using var feedbackViewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: false);
+        using var feedbackViewModel = new MainViewModel(suppressStartupRecovery: true);
         var feedbackAppend = WaitForTask(
             feedbackViewModel.AppendBoardFromPackageAsync(feedbackOnlyPath, new Point(500, 320)),
             OperationTimeout,
@@ -1573,7 +1573,7 @@ public static class BoardPackageAppendSmokeHarness
             "The append security fixture did not classify the exact source-authored external reference set.");
 
         var declinedDestinationPath = Path.Combine(root, "declined-destination.inref");
-        using var viewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true);
         viewModel.Board.Clear();
         viewModel.Board.FilePath = declinedDestinationPath;
         // Forcing the decision to false stands in for the user declining the prompt. It is reset
@@ -1662,7 +1662,7 @@ public static class BoardPackageAppendSmokeHarness
         Require(!BoardExternalReferencePolicy.IsTrusted(approvedAssessment),
             "The approval fixture unexpectedly inherited a prior trust decision.");
 
-        using var approvedViewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var approvedViewModel = new MainViewModel(suppressStartupRecovery: true);
         approvedViewModel.Board.Clear();
         approvedViewModel.BoardPackageAppendExternalReferenceDecisionForDiagnostics = true;
         var approved = WaitForTask(
@@ -1699,7 +1699,7 @@ public static class BoardPackageAppendSmokeHarness
 
         // A fresh view model is used so that no in-memory approval state from the approving
         // instance can mask a failed invalidation.
-        using var distrustedViewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var distrustedViewModel = new MainViewModel(suppressStartupRecovery: true);
         distrustedViewModel.Board.Clear();
         distrustedViewModel.BoardPackageAppendExternalReferenceDecisionForDiagnostics = false;
         var changedAppend = WaitForTask(
@@ -1838,7 +1838,7 @@ public static class BoardPackageAppendSmokeHarness
         string linkedMemberPath,
         string linkedMemberDirectory)
     {
-        using var viewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true);
         viewModel.Board.Clear();
         var appended = WaitForTask(
             viewModel.AppendBoardFromPackageAsync(sourcePackagePath, new Point(900, 640)),
@@ -2088,7 +2088,7 @@ public static class BoardPackageAppendSmokeHarness
         // source document's own items, all of which are appended together.
         const int importedCount = 2;
         var expectedItemCount = sourceItemCount + importedCount;
-        using var viewModel = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true);
         viewModel.Board.Clear();
         // Approval is forced, so the linked-folder reference in the reused source document is
         // activated and its reconcile can complete. The decision is reset to null straight after,
@@ -2159,7 +2159,7 @@ public static class BoardPackageAppendSmokeHarness
         viewModel.SaveBoard();
         Require(File.Exists(destination) && !viewModel.Board.IsDirty && !viewModel.StatusText.StartsWith("Save failed", StringComparison.OrdinalIgnoreCase),
             "The first destination save failed after the source package moved: " + viewModel.StatusText);
-        var validation = InRefPackageValidator.Validate(destination, parseBoardItems: true);
+        var validation = InRefPackageValidator.Validate(destination, verifyBlobHashes: true);
         Require(!validation.HasErrors && validation.DuplicateAssetIdGroups == 0,
             "The source-retirement destination failed validation: " + IssueSummary(validation));
         var modelAfterSave = viewModel.Board.Items.Single(item => string.Equals(item.Name, RetirementModelName, StringComparison.Ordinal));
@@ -2198,7 +2198,7 @@ public static class BoardPackageAppendSmokeHarness
                                       item.PackedMedia.PreviewAssetId == RetirementModelPreviewAssetId) == 1;
         Require(modelRetained, "The first destination save did not retain one stable traversal-id model/preview asset pair.");
 
-        using var reopened = new MainViewModel(startSandbox: true, restoreRecentBoards: true);
+        using var reopened = new MainViewModel(suppressStartupRecovery: true);
         // Both the path and the history path are the destination, so nothing in the reopened view
         // model refers to the retired source.
         reopened.ApplyHistoryDocument(saved, destination, destination);

@@ -50,7 +50,7 @@ public static partial class BoardProjectOrganizerSmokeHarness
             Guid vehiclesId = SeedProjectIndex(outputDirectory, indexPath);
             // The window reads the index during startup, so the variable is set before it exists.
             Environment.SetEnvironmentVariable("INREF_PROJECT_INDEX_PATH", indexPath);
-            window = new MainWindow(diagnosticMode: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1440,
                 Height = 900,

@@ -232,8 +232,8 @@ public static class BoardTabLifecycleVisualSmokeHarness
                 "First context stroke", width: 7, color: 0xFF123456);
             ImageItemViewModel secondStroke = Stroke(
                 "Second context stroke", width: 19, color: 0xFF789ABC);
-            host.Board.Add(firstStroke, setAsSelected: false, markDirty: true);
-            host.Board.Add(secondStroke, setAsSelected: false, markDirty: true);
+            host.Board.Add(firstStroke, markDirty: true, autoAssignName: false);
+            host.Board.Add(secondStroke, markDirty: true, autoAssignName: false);
 
             host.Board.ReplaceSelectionWithSingleItem(firstStroke);
             host.PreferSelectionDetails();
@@ -542,7 +542,7 @@ public static class BoardTabLifecycleVisualSmokeHarness
 
             // The window is opened 10000 pixels off-screen and kept out of the taskbar, so it
             // renders for real without showing to the user.
-            window = new MainWindow(openEmptyBoard: true, disableStartupThemeFade: false)
+            window = new MainWindow(suppressUserWorkspaceState: true, createInitialBoard: true)
             {
                 Width = 1440,
                 Height = 900,
@@ -876,7 +876,7 @@ public static class BoardTabLifecycleVisualSmokeHarness
                 "Starting an Add command from the welcome did not create a board and preserve placement.");
             WaitForWelcomeDismissal(root, welcome, "the first Add-command welcome fade");
             ImageItemViewModel? placedByAdd = host.CommitBoardItemPlacement(
-                new Point(120, 90), snapToGrid: false);
+                new Point(120, 90), deferPresentationNotification: false);
             Require(placedByAdd is { Kind: ImageItemViewModel.BoardObjectKind.Note } &&
                     host.Board.Items.Count == 1,
                 "The first Add command did not place its item on the board it created.");

@@ -19,18 +19,18 @@ internal static class ClipboardHierarchyRegressionChecks
 
     public static void Run(string outputDirectory)
     {
-        using var viewModel = new MainViewModel(initializeData: true, enablePersistence: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true);
         viewModel.Board.Clear();
         var folder = CreateItem(ImageItemViewModel.BoardObjectKind.Folder, "Clipboard folder", 40, 40);
         var parent = CreateItem(ImageItemViewModel.BoardObjectKind.Image, "Clipboard parent", 120, 120);
         parent.ImageTitleVisible = true;
         var child = CreateItem(ImageItemViewModel.BoardObjectKind.Icon, "Clipboard child", 160, 150);
         var foreign = CreateItem(ImageItemViewModel.BoardObjectKind.Image, "Outside selection", 620, 180);
-        viewModel.Board.Add(folder, ensureVisible: true, persist: false);
-        viewModel.Board.Add(parent, ensureVisible: true, persist: false);
-        viewModel.Board.Add(child, ensureVisible: true, persist: false);
-        viewModel.Board.Add(foreign, ensureVisible: true, persist: false);
-        using (viewModel.Board.BeginHierarchyMutationBatch(persist: false))
+        viewModel.Board.Add(folder, markDirty: true, autoAssignName: false);
+        viewModel.Board.Add(parent, markDirty: true, autoAssignName: false);
+        viewModel.Board.Add(child, markDirty: true, autoAssignName: false);
+        viewModel.Board.Add(foreign, markDirty: true, autoAssignName: false);
+        using (viewModel.Board.BeginHierarchyMutationBatch(deferOutlinerRebuild: false))
         {
             viewModel.Board.SetFolder(parent, folder);
             viewModel.Board.SetFolder(child, folder);
@@ -67,9 +67,9 @@ internal static class ClipboardHierarchyRegressionChecks
             ToId = foreign.Id,
             ColorArgb = 0xFFFFAA00
         };
-        viewModel.Board.AddLink(attachedLink, persist: false, select: true);
-        viewModel.Board.AddLink(freeLink, persist: false, select: true);
-        viewModel.Board.AddLink(outsideLink, persist: false, select: true);
+        viewModel.Board.AddLink(attachedLink, markDirty: false, updateSelection: true);
+        viewModel.Board.AddLink(freeLink, markDirty: false, updateSelection: true);
+        viewModel.Board.AddLink(outsideLink, markDirty: false, updateSelection: true);
 
         Select(viewModel.Board, folder, parent, child);
         viewModel.CopySelectionToClipboard();
@@ -77,7 +77,7 @@ internal static class ClipboardHierarchyRegressionChecks
         Require(nativeData.GetDataPresent(NativeSelectionFormat),
             "Native copy did not publish the relationship-preserving V2 payload.");
 
-        using (var target = new MainViewModel(initializeData: true, enablePersistence: true))
+        using (var target = new MainViewModel(suppressStartupRecovery: true))
         {
             target.Board.Clear();
             // Pasting into a separate, cleared board means every item and link counted afterwards
@@ -100,7 +100,7 @@ internal static class ClipboardHierarchyRegressionChecks
         // payload, so every relationship must be dropped on paste.
         Select(viewModel.Board, child);
         viewModel.CopySelectionToClipboard();
-        using (var target = new MainViewModel(initializeData: true, enablePersistence: true))
+        using (var target = new MainViewModel(suppressStartupRecovery: true))
         {
             target.Board.Clear();
             target.PasteFromDataObjectAsync(GetInternalClipboardData(viewModel), new Point(300, 260)).GetAwaiter().GetResult();
@@ -172,7 +172,7 @@ internal static class ClipboardHierarchyRegressionChecks
             ParallaxDepth = 0.19,
             ParallaxSteps = 52
         };
-        viewModel.Board.Add(model, ensureVisible: true, persist: false);
+        viewModel.Board.Add(model, markDirty: true, autoAssignName: false);
         Select(viewModel.Board, model);
         viewModel.CopySelectionToClipboard();
         // Pasting into the same board leaves the source model in place, so the pasted one is found
@@ -260,7 +260,7 @@ internal static class ClipboardHierarchyRegressionChecks
         var legacyData = new DataObject();
         // Only the v1 format is set, so the paste cannot fall back to the v2 selection payload.
         legacyData.SetData(NativeClipboardFormat, legacyJson);
-        using var legacyTarget = new MainViewModel(initializeData: true, enablePersistence: true);
+        using var legacyTarget = new MainViewModel(suppressStartupRecovery: true);
         legacyTarget.Board.Clear();
         legacyTarget.PasteFromDataObjectAsync(legacyData, new Point(240, 180)).GetAwaiter().GetResult();
         Require(legacyTarget.Board.Items.Count == 2,

@@ -48,7 +48,7 @@ public static class CollaborationVisualSmokeHarness
             // Closing the session dialog or editor window must not end the application before the
             // report is written, so shutdown is left to the caller.
             Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            window = new MainWindow(loadState: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1180,
                 Height = 760,

@@ -89,7 +89,7 @@ public static class ConsoleSmokeHarness {
             Pump(console.Dispatcher);
             // After the window is first shown, a forced refresh makes the 5,000 flood rows
             // available for the virtualization check.
-            console.RefreshNow(forceScrollToEnd: true);
+            console.RefreshNow(force: true);
             console.UpdateLayout();
 
             VerifyVirtualization(console, report);
@@ -124,7 +124,7 @@ public static class ConsoleSmokeHarness {
             console.ConsoleFollow.IsChecked = true;
             ApplyPackagedTheme("light");
             console.ConsoleCommandInput.Text = "help";
-            console.RefreshNow(forceScrollToEnd: true);
+            console.RefreshNow(force: true);
             Pump(console.Dispatcher);
             console.UpdateLayout();
             SavePng(console, Path.Combine(outputDirectory, "console-wide.png"));
@@ -244,7 +244,7 @@ public static class ConsoleSmokeHarness {
     }
 
     private static void VerifyStartup(Dictionary<string, object?> report, string outputDirectory) {
-        var window = new MainWindow(initializeDefaultWorkspace: true, restorePersistedLayout: false) {
+        var window = new MainWindow(suppressUserWorkspaceState: true, createInitialBoard: false) {
             ShowInTaskbar = false,
             ShowActivated = false,
             Width = 1200,
@@ -496,8 +496,8 @@ public static class ConsoleSmokeHarness {
         // Both flags are false, so the window has to go through the persisted-preferences restore
         // path and not through the policy call tested in VerifyStartup.
         var window = new MainWindow(
-            initializeDefaultWorkspace: false,
-            restorePersistedLayout: false) {
+            suppressUserWorkspaceState: false,
+            createInitialBoard: false) {
             ShowInTaskbar = false,
             ShowActivated = false,
             Width = 1200,
@@ -640,7 +640,7 @@ public static class ConsoleSmokeHarness {
             lastSequence = AppLog.GetSnapshot(0).LastSequence;
 
             var stopwatch = Stopwatch.StartNew();
-            console.RefreshNow(forceScrollToEnd: false);
+            console.RefreshNow(force: false);
             Pump(console.Dispatcher);
             console.UpdateLayout();
             stopwatch.Stop();
@@ -670,7 +670,7 @@ public static class ConsoleSmokeHarness {
         for (int i = 0; i < 50; i++) {
             AppLog.Info(ProbeSource, $"Retention scroll fixture {i:D3}");
         }
-        console.RefreshNow(forceScrollToEnd: false);
+        console.RefreshNow(force: false);
         Pump(console.Dispatcher);
         console.UpdateLayout();
         // After eviction the offset must shift with the removed rows, so the same message stays at
@@ -682,7 +682,7 @@ public static class ConsoleSmokeHarness {
         for (int i = 0; i < 50; i++) {
             AppLog.Info(ProbeSource, $"Retention follow fixture {i:D3}");
         }
-        console.RefreshNow(forceScrollToEnd: false);
+        console.RefreshNow(force: false);
         Pump(console.Dispatcher);
         console.UpdateLayout();
         Require(console.ConsoleFollow.IsChecked == true
@@ -698,7 +698,7 @@ public static class ConsoleSmokeHarness {
         AppLog.Error(ProbeSource, "Error fixture", new InvalidOperationException("needle-exception: reference file unavailable"));
 
         console.ConsoleSearch.Text = "needle-exception";
-        console.RefreshNow(forceScrollToEnd: true);
+        console.RefreshNow(force: true);
         Require(console.DisplayedEntries.Count == 1 && console.DisplayedEntries[0].Severity == AppLog.Level.Error,
             "Console search must find exception details as well as row messages.");
         console.ConsoleEntries.SelectedIndex = 0;
@@ -709,11 +709,11 @@ public static class ConsoleSmokeHarness {
         // Index 3 is expected to be the Warn entry of the level list. The check then requires an
         // exact match and not a minimum severity.
         console.ConsoleLevel.SelectedIndex = 3;
-        console.RefreshNow(forceScrollToEnd: true);
+        console.RefreshNow(force: true);
         Require(console.DisplayedEntries.Count == 1 && console.DisplayedEntries[0].Severity == AppLog.Level.Warn,
             "The Warn severity filter must show only warning entries.");
         console.ConsoleLevel.SelectedIndex = 0;
-        console.RefreshNow(forceScrollToEnd: true);
+        console.RefreshNow(force: true);
         Require(console.DisplayedEntries.Count == 4, "Clearing filters must restore all fixture entries.");
         Require(AppLog.GetSnapshotText(2000).Contains("needle-exception", StringComparison.Ordinal),
             "A diagnostic text snapshot must retain exception details.");
@@ -725,19 +725,19 @@ public static class ConsoleSmokeHarness {
         // paused would be caught.
         long[] pausedSequences = console.DisplayedEntries.Select(entry => entry.Sequence).ToArray();
         AppLog.Info(ProbeSource, "Arrived while paused");
-        console.RefreshNow(forceScrollToEnd: false);
+        console.RefreshNow(force: false);
         Require(console.DisplayedEntries.Select(entry => entry.Sequence).SequenceEqual(pausedSequences),
             "Paused output must remain stable while new messages are still captured.");
         Require(!console.IsRefreshing, "Pausing must stop the console timer.");
         console.ConsolePause.IsChecked = false;
-        console.RefreshNow(forceScrollToEnd: false);
+        console.RefreshNow(force: false);
         Require(console.DisplayedEntries.Any(entry => entry.Message == "Arrived while paused"),
             "Resuming must display messages captured during pause.");
 
         for (int i = 0; i < 240; i++) {
             AppLog.Info(ProbeSource, $"Scroll stability fixture {i:D3}");
         }
-        console.RefreshNow(forceScrollToEnd: true);
+        console.RefreshNow(force: true);
         Pump(console.Dispatcher);
         console.UpdateLayout();
         var scrollViewer = Descendants<ScrollViewer>(console.ConsoleEntries).FirstOrDefault()
@@ -747,14 +747,14 @@ public static class ConsoleSmokeHarness {
         Pump(console.Dispatcher);
         double topOffset = scrollViewer.VerticalOffset;
         AppLog.Info(ProbeSource, "Follow disabled fixture");
-        console.RefreshNow(forceScrollToEnd: false);
+        console.RefreshNow(force: false);
         Pump(console.Dispatcher);
         Require(Math.Abs(scrollViewer.VerticalOffset - topOffset) < 1,
             "Appending output while Follow is disabled must preserve the reading position.");
 
         console.ConsoleFollow.IsChecked = true;
         AppLog.Info(ProbeSource, "Follow enabled fixture");
-        console.RefreshNow(forceScrollToEnd: false);
+        console.RefreshNow(force: false);
         Pump(console.Dispatcher);
         Require(scrollViewer.ScrollableHeight - scrollViewer.VerticalOffset <= 1,
             "Follow must bring the most recent output into view.");
@@ -794,14 +794,14 @@ public static class ConsoleSmokeHarness {
         // parsing.
         input.Text = "filter \"needle-event\"";
         RaiseKey(input, window, Key.Enter);
-        console.RefreshNow(forceScrollToEnd: true);
+        console.RefreshNow(force: true);
         Require(console.ConsoleSearch.Text == "needle-event",
             "The filter command must apply its quoted argument after an earlier command failure.");
         Require(console.DisplayedEntries.Any(entry => entry.Message.Contains("needle-event", StringComparison.Ordinal)),
             "The recovered command must produce usable filtered output.");
         input.Text = "filter \"\"";
         RaiseKey(input, window, Key.Enter);
-        console.RefreshNow(forceScrollToEnd: true);
+        console.RefreshNow(force: true);
         Require(console.ConsoleSearch.Text.Length == 0, "An empty quoted filter must clear the search.");
     }
 

@@ -385,7 +385,7 @@ public static partial class ContextBarVisualSmokeHarness
         var unrelated = Item(
             ImageItemViewModel.BoardObjectKind.Note,
             "Lifecycle selection target");
-        viewModel.Board.Add(unrelated, replaceSelection: false, select: true);
+        viewModel.Board.Add(unrelated, markDirty: false, autoAssignName: true);
         viewModel.Board.ReplaceSelectionWithSingleItem(item);
         Require(window.Board.BeginContextTableEdit(item), "The Table editor did not reopen for selection lifecycle coverage.");
         var selectionPopup = GetOpenTableEditorPopup(window.Board);

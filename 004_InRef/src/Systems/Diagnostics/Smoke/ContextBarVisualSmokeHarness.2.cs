@@ -25,7 +25,7 @@ public static partial class ContextBarVisualSmokeHarness
         var table = Item(
             ImageItemViewModel.BoardObjectKind.Table,
             "Schedule");
-        vm.Board.Add(table, suppressHistory: false, makeSelection: true);
+        vm.Board.Add(table, markDirty: false, autoAssignName: true);
         SelectItem(vm, table);
         WaitForDispatcherIdle(window.Dispatcher);
         Layout(root);

@@ -28,7 +28,7 @@ public static partial class ContextBarVisualSmokeHarness
         };
         // Passing changeDocument: false keeps these fixture links out of the document change
         // state, so the cleanup below can remove them without leaving edits behind.
-        viewModel.Board.AddLink(staleArrow, changeDocument: false, forceSelection: true);
+        viewModel.Board.AddLink(staleArrow, markDirty: false, updateSelection: true);
         SelectLink(viewModel, staleArrow);
         WaitForDispatcherIdle(window.Dispatcher);
         Layout(root);
@@ -80,7 +80,7 @@ public static partial class ContextBarVisualSmokeHarness
         // The committed link takes its style from the placement drafts, so the equality check
         // below only holds if edits to the draft were written back to the shared draft style.
         viewModel.PlacementDrafts.ApplyArrowStyleTo(committedArrow);
-        viewModel.Board.AddLink(committedArrow, changeDocument: false, forceSelection: true);
+        viewModel.Board.AddLink(committedArrow, markDirty: false, updateSelection: true);
         viewModel.Board.SetPrimaryLinkSelection(committedArrow);
         viewModel.Board.UpdateSelection();
         viewModel.ArrowToolEnabled = false;
@@ -108,8 +108,8 @@ public static partial class ContextBarVisualSmokeHarness
 
         // Both links are removed before the fixture reset so that later checks start from the item
         // and link sets they had before this method ran.
-        viewModel.Board.RemoveLink(staleArrow, changeDocument: false);
-        viewModel.Board.RemoveLink(committedArrow, changeDocument: false);
+        viewModel.Board.RemoveLink(staleArrow, markDirty: false);
+        viewModel.Board.RemoveLink(committedArrow, markDirty: false);
         ResetPlacementFixture(window, root, viewModel);
         return arrowPlacement;
     }
@@ -259,7 +259,7 @@ public static partial class ContextBarVisualSmokeHarness
         ImageItemViewModel stale)
     {
         ResetPlacementFixture(window, root, viewModel);
-        viewModel.Board.Add(stale, changeLayout: false, forceSelection: false);
+        viewModel.Board.Add(stale, markDirty: false, autoAssignName: false);
         SelectItem(viewModel, stale);
         WaitForDispatcherIdle(window.Dispatcher);
         Layout(root);
@@ -275,7 +275,7 @@ public static partial class ContextBarVisualSmokeHarness
             // removed.
             if (viewModel.Board.Items.Contains(item))
             {
-                viewModel.Board.Remove(item, changeLayout: false);
+                viewModel.Board.Remove(item, markDirty: false);
             }
         }
         viewModel.Board.ClearSelection();
@@ -305,14 +305,14 @@ public static partial class ContextBarVisualSmokeHarness
             "Create Group did not arm non-destructive placement for an empty selection.");
         // The armed group placement is cancelled without a history entry so the second half starts
         // with no pending placement.
-        viewModel.CancelBoardItemPlacement(historyAction: false);
+        viewModel.CancelBoardItemPlacement(showStatus: false);
 
         var memberA = Item(InRef.ViewModels.ImageItemViewModel.BoardObjectKind.Shape, "Group member A");
         var memberB = Item(InRef.ViewModels.ImageItemViewModel.BoardObjectKind.Shape, "Group member B");
         // The second member is moved sideways so the two members do not share a position.
         memberB.X = 560;
-        viewModel.Board.Add(memberA, changeLayout: false, forceSelection: false);
-        viewModel.Board.Add(memberB, changeLayout: false, forceSelection: false);
+        viewModel.Board.Add(memberA, markDirty: false, autoAssignName: false);
+        viewModel.Board.Add(memberB, markDirty: false, autoAssignName: false);
         viewModel.Board.ClearSelection();
         memberA.IsSelected = true;
         memberB.IsSelected = true;
@@ -338,15 +338,15 @@ public static partial class ContextBarVisualSmokeHarness
         // board, since removing the group may or may not take its children with it.
         if (group is not null)
         {
-            viewModel.Board.Remove(group, changeLayout: false);
+            viewModel.Board.Remove(group, markDirty: false);
         }
         if (viewModel.Board.Items.Contains(memberA))
         {
-            viewModel.Board.Remove(memberA, changeLayout: false);
+            viewModel.Board.Remove(memberA, markDirty: false);
         }
         if (viewModel.Board.Items.Contains(memberB))
         {
-            viewModel.Board.Remove(memberB, changeLayout: false);
+            viewModel.Board.Remove(memberB, markDirty: false);
         }
     }
 
@@ -359,7 +359,7 @@ public static partial class ContextBarVisualSmokeHarness
         FrameworkElement root,
         MainViewModel viewModel)
     {
-        viewModel.CancelBoardItemPlacement(historyAction: false);
+        viewModel.CancelBoardItemPlacement(showStatus: false);
         viewModel.ActivateSelectionTool();
         viewModel.Board.ClearSelection();
         viewModel.Board.UpdateSelection();

@@ -81,7 +81,7 @@ public static partial class ContextBarVisualSmokeHarness
             UiScaleService.Instance.SetUiScale(1.0, persist: false);
             // The fixed 1540x940 size and the offset inside the work area keep the rendered frames
             // and width checks comparable from one run to the next.
-            window = new MainWindow(isSmokeTestHost: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1540,
                 Height = 940,
@@ -911,7 +911,7 @@ public static partial class ContextBarVisualSmokeHarness
                 FromPort = BoardLinkViewModel.Port.Right,
                 ToPort = BoardLinkViewModel.Port.Left
             };
-            editor.Board.AddLink(link, recordHistory: false, selectLink: true);
+            editor.Board.AddLink(link, markDirty: false, updateSelection: true);
             SelectLink(editor, link);
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root);

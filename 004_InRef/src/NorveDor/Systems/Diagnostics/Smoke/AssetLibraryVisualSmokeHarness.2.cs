@@ -287,14 +287,14 @@ var keyboardSelection=viewModel.SelectedTile;
 // A TextBox whose DataContext is the view model, not a tile, stands in for an unrelated focused
 // editor. Enter there must not activate or change the selection. GetResult blocks on the
 // activation call so the asserts run after it.
-var editorKeyHandled=window.TryActivateTileFromFocusedElementAsync(
+var editorKeyHandled=ActivateFromFocus(window,
 new System.Windows.Controls.TextBox{DataContext=viewModel}).GetAwaiter().GetResult();
 Require(!editorKeyHandled,"Enter on an unrelated control was treated as tile activation.");
 Require(ReferenceEquals(viewModel.SelectedTile,keyboardSelection),
 "Enter on an unrelated control changed the selected asset.");
 // A Button carrying a visible tile as its DataContext simulates keyboard focus on that tile.
 var focusedTileProbe=new System.Windows.Controls.Button{DataContext=imageTile};
-var tileKeyHandled=window.TryActivateTileFromFocusedElementAsync(focusedTileProbe).GetAwaiter().GetResult();
+var tileKeyHandled=ActivateFromFocus(window, focusedTileProbe).GetAwaiter().GetResult();
 Require(tileKeyHandled,"Enter activation did not recognize the currently focused visible tile.");
 Require(ReferenceEquals(viewModel.SelectedTile,imageTile),
 "Focused-tile activation did not update selection.");
@@ -303,7 +303,7 @@ Require(ReferenceEquals(viewModel.SelectedTile,imageTile),
 // rather than reselecting a filtered-out asset.
 SelectFilter(viewModel,"images");
 var staleKeyboardProbe=new System.Windows.Controls.Button{DataContext=brushTile};
-var staleKeyHandled=window.TryActivateTileFromFocusedElementAsync(staleKeyboardProbe).GetAwaiter().GetResult();
+var staleKeyHandled=ActivateFromFocus(window, staleKeyboardProbe).GetAwaiter().GetResult();
 Require(!staleKeyHandled,
 "Keyboard activation accepted a stale tile that was no longer visible after filtering.");
 // This is still zero because the asset-pack request above was required to leave the count

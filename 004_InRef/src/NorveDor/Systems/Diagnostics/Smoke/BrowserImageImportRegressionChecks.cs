@@ -340,7 +340,7 @@ internal static class BrowserImageImportRegressionChecks
                 vm.ExitRasterImageEditMode();
             }
             Require(vm.SaveToPath(savedPath, true), name + ": saving after original deletion failed: " + vm.StatusText);
-            Require(!InRefPackageValidator.Validate(savedPath, verifyFiles: true).HasErrors,
+            Require(!InRefPackageValidator.Validate(savedPath, verifyBlobHashes: true).HasErrors,
                 name + ": the saved board contains a missing or invalid packed image.");
         }
 
