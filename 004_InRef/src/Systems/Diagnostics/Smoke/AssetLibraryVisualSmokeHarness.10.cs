@@ -518,7 +518,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             viewModel.SelectedEntry = entry;
             InvokeProductViewportMethod(window, "ShowProductPage");
             WaitForCondition(
-                () => viewModel.IsProductViewportLoaded && viewModel.HasProductViewport,
+                () => viewModel.SelectedPreview is not null,
                 TimeSpan.FromSeconds(15),
                 "focused high-detail image");
 
@@ -569,7 +569,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             viewModel.SelectedEntry = entry;
             InvokeProductViewportMethod(window, "ShowProductPage");
             WaitForCondition(
-                () => viewModel.IsProductViewportLoaded && viewModel.HasProductViewport,
+                () => viewModel.SelectedPreview is not null,
                 TimeSpan.FromSeconds(10),
                 "restored final product preview");
             Layout(renderHost, NarrowHeight, 1100);

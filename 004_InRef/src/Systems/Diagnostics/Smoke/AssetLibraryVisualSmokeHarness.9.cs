@@ -175,9 +175,9 @@ public static partial class AssetLibraryVisualSmokeHarness
                         Render(renderHost, Path.Combine(
                             outputDirectory,
                             themeOutput),
-                            renderHeight,
                             width: 1100,
-                            12000);
+                            height: renderHeight,
+                            minimumBytes: 12000);
                     }
                 }
             }
@@ -599,8 +599,8 @@ public static partial class AssetLibraryVisualSmokeHarness
                 Origin = origin,
                 Kind = kind,
                 IsOwned = isOwned,
-                HasSubscriptionEntitlement = hasSubscriptionEntitlement,
-                HasDeveloperRights = hasDeveloperRights,
+                IsSubscriberIncluded = hasSubscriptionEntitlement,
+                IsDeveloperAccessible = hasDeveloperRights,
                 Title = "Deterministic preview watermark fixture",
             };
 

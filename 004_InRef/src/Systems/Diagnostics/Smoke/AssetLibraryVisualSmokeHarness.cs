@@ -323,7 +323,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             IsSubscriberIncluded = included,
             Availability = developer || owned || included
                 ? LocalAssetLibraryAvailability.Available
-                : LocalAssetLibraryAvailability.NotInstalled,
+                : LocalAssetLibraryAvailability.Purchasable,
             UseMode = LocalAssetLibraryUseMode.Acquire
         };
     }

@@ -19,6 +19,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using InRef.Controls;
+using InRef.Models;
 using InRef.Models.Licensing;
 using InRef.Services;
 using InRef.Services.Auth;

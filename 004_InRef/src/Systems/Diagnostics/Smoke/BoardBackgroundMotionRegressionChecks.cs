@@ -11,8 +11,8 @@ internal static class BoardBackgroundMotionRegressionChecks
 {
     public static void Run()
     {
-        var paper = new BoardBackgroundMotionProfile(minimumScale: 0.12, maximumScale: 0.14, panFactor: 0.82, zoomFactor: 1.22);
-        var space = new BoardBackgroundMotionProfile(minimumScale: 0.08, maximumScale: 0.09, panFactor: 0.86, zoomFactor: 1.16);
+        var paper = new BoardBackgroundMotionProfile(MinimumScale: 0.12, MaximumScale: 0.14, PanFactor: 0.82, ZoomExponent: 1.22);
+        var space = new BoardBackgroundMotionProfile(MinimumScale: 0.08, MaximumScale: 0.09, PanFactor: 0.86, ZoomExponent: 1.16);
         var viewport = new Size(1400, 800);
         var paperTile = new Rect(0, 0, 640, 640);
 

@@ -686,8 +686,8 @@ public static class BoardItemPlacementSmokeHarness
     private static void ValidateCursorIconContract()
     {
         Require(
-            Math.Abs(BoardItemPlacementCursorRenderer.IconCanvasSize - 24) < .001,
-            $"Placement cursors use a {BoardItemPlacementCursorRenderer.IconCanvasSize:0.###} px canvas instead of 24 px.");
+            Math.Abs(BoardItemPlacementCursorRenderer.IconSizePixels - 24) < .001,
+            $"Placement cursors use a {BoardItemPlacementCursorRenderer.IconSizePixels:0.###} px canvas instead of 24 px.");
         var samples = new[]
         {
             (new BoardItemPlacementRequest(BoardItemPlacementKind.Text), InRef.UI.Icons.ToolText),

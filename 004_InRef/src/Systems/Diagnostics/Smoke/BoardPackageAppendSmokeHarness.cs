@@ -162,7 +162,7 @@ public static class BoardPackageAppendSmokeHarness
         var importFormat = new InRefImageImportService();
         // The import service fills in the packed preview. The source document later reuses that
         // exact preview id and those exact bytes, so both boards describe a compatible asset.
-        importFormat.InitializePackedImage(destinationImage, imagePath, maxSide: 128, posterTimeSeconds: null);
+        importFormat.InitializePackedImage(destinationImage, imagePath, previewDecodeWidth: 128);
         destinationImage.PackedAssetId = sharedAssetId;
         var imageBytes = File.ReadAllBytes(imagePath);
         var imageHash = Hash(imageBytes);
@@ -880,7 +880,7 @@ public static class BoardPackageAppendSmokeHarness
                     FromEndpointKind = (byte)BoardLinkViewModel.EndpointKind.Free,
                     FromWorldX = 820,
                     FromWorldY = 620,
-                    FromPort = (byte)BoardLinkViewModel.Port.Auto,
+                    FromPort = (byte)BoardLinkViewModel.Port.Right,
                     ToId = collidingImageId,
                     ToPort = (byte)BoardLinkViewModel.Port.Top,
                     ColorArgb = FreeLinkColor
@@ -1782,7 +1782,7 @@ public static class BoardPackageAppendSmokeHarness
             LinkedFolderPath = linkedFolderPath,
             ModelPreviewPath = modelPreviewPath,
             TextFontSourcePath = textFontSourcePath,
-            VideoSourceKind = kind == ImageItemViewModel.BoardObjectKind.Video ? (byte)ImageItemViewModel.VideoSourceKind.Url : null,
+            VideoSourceKind = kind == ImageItemViewModel.BoardObjectKind.Video ? (byte)VideoSourceKind.DirectUrl : null,
             VideoUrl = videoUrl,
             VideoPosterPath = videoPosterPath
         };
@@ -2057,7 +2057,7 @@ public static class BoardPackageAppendSmokeHarness
             Scale = 1,
             Opacity = 1,
             PackedMedia = new() { PackedAssetId = RetirementAudioAssetId },
-            AudioRole = (byte)ImageItemViewModel.AudioRole.SoundEffect,
+            AudioRole = (byte)AudioBoardRole.SoundEffect,
             AudioDurationSeconds = 0.00025,
             AudioVolume = 0.65,
             AudioLoop = false

@@ -136,8 +136,8 @@ internal static class ClipboardHierarchyRegressionChecks
             viewModel.Board.Links.Where(link =>
                 (link.FromEndpointKind == BoardLinkViewModel.EndpointKind.Free || duplicateIds.Contains(link.FromId)) &&
                 (link.ToEndpointKind == BoardLinkViewModel.EndpointKind.Free || duplicateIds.Contains(link.ToId)) &&
-                ((link.FromEndpointKind == BoardLinkViewModel.EndpointKind.Item && duplicateIds.Contains(link.FromId)) ||
-                 (link.ToEndpointKind == BoardLinkViewModel.EndpointKind.Item && duplicateIds.Contains(link.ToId)))),
+                ((link.FromEndpointKind == BoardLinkViewModel.EndpointKind.Attached && duplicateIds.Contains(link.FromId)) ||
+                 (link.ToEndpointKind == BoardLinkViewModel.EndpointKind.Attached && duplicateIds.Contains(link.ToId)))),
             duplicateIds,
             new HashSet<Guid> { folder.Id, parent.Id, child.Id, foreign.Id },
             new HashSet<Guid> { attachedLink.Id, freeLink.Id, outsideLink.Id },
@@ -303,10 +303,10 @@ internal static class ClipboardHierarchyRegressionChecks
             new FileStamp(0, 0),
             96,
             72,
-            generateOnStartup: false,
-            createdBrushOnOpen: false,
-            loadThumbnailNow: false,
-            fileWatcher: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = kind,
             Name = name,
@@ -413,8 +413,8 @@ internal static class ClipboardHierarchyRegressionChecks
             operation + " retained a source item id on a pasted link.");
         var attached = pasted.SingleOrDefault(link => link.ColorArgb == AttachedLinkColor);
         Require(attached is not null &&
-            attached.FromEndpointKind == BoardLinkViewModel.EndpointKind.Item &&
-            attached.ToEndpointKind == BoardLinkViewModel.EndpointKind.Item &&
+            attached.FromEndpointKind == BoardLinkViewModel.EndpointKind.Attached &&
+            attached.ToEndpointKind == BoardLinkViewModel.EndpointKind.Attached &&
             attached.FromPort == BoardLinkViewModel.Port.Right &&
             attached.ToPort == BoardLinkViewModel.Port.Left &&
             attached.Style == BoardLinkViewModel.ArrowStyle.Straight &&
@@ -425,7 +425,7 @@ internal static class ClipboardHierarchyRegressionChecks
         var free = pasted.SingleOrDefault(link => link.ColorArgb == FreeLinkColor);
         Require(free is not null &&
             free.FromEndpointKind == BoardLinkViewModel.EndpointKind.Free &&
-            free.ToEndpointKind == BoardLinkViewModel.EndpointKind.Item &&
+            free.ToEndpointKind == BoardLinkViewModel.EndpointKind.Attached &&
             double.IsFinite(free.FromWorldX) &&
             double.IsFinite(free.FromWorldY) &&
             free.Style == BoardLinkViewModel.ArrowStyle.Elbow &&

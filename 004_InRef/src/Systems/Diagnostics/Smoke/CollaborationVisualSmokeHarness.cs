@@ -103,8 +103,8 @@ public static class CollaborationVisualSmokeHarness
             collaboration.IsConnected = true;
             collaboration.ConnectionStatusText = "Connected";
             collaboration.UpsertParticipant("local-smoke", "Robin", 0xff5ea4ffu, isLocal: true, isConnected: true);
-            var alex = collaboration.UpsertParticipant("remote-alex", "Alex", 0xffff7a90u, isConnected: true);
-            var sam = collaboration.UpsertParticipant("remote-sam", "Sam", 0xff55cfa1u, isConnected: true);
+            var alex = collaboration.UpsertParticipant("remote-alex", "Alex", 0xffff7a90u, isLocal: false, isConnected: true);
+            var sam = collaboration.UpsertParticipant("remote-sam", "Sam", 0xff55cfa1u, isLocal: false, isConnected: true);
             alex.SetPointer(new CollaborationPoint(-120, -70));
             alex.SetCamera(new BoardCameraPresence(90, 45, 1.2));
             sam.SetPointer(new CollaborationPoint(180, 95));
@@ -268,7 +268,7 @@ public static class CollaborationVisualSmokeHarness
             }
 
             var participant = collaboration.UpsertParticipant(
-                ZoomParticipantId, "Zoom smoke", 0xff55cfa1u, isConnected: true);
+                ZoomParticipantId, "Zoom smoke", 0xff55cfa1u, isLocal: false, isConnected: true);
             participant.SetPointer(new CollaborationPoint(0, 0), DateTime.UtcNow);
             FlushRender();
             AssertFreshCursorRendered(

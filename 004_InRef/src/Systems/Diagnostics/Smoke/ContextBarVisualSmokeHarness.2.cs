@@ -88,10 +88,10 @@ public static partial class ContextBarVisualSmokeHarness
             new FileStamp(0, 0),
             420,
             240,
-            isSvg: false,
-            isTif: false,
-            isPsd: false,
-            image: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = kind,
             Name = name,

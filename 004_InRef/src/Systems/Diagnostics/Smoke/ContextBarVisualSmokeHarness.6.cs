@@ -14,6 +14,7 @@ using InRef.Models.Assets;
 using InRef.Services;
 using InRef.Services.Package;
 using InRef.ViewModels;
+using Path = System.IO.Path;
 
 namespace InRef.Systems.Diagnostics.Smoke;
 
@@ -319,8 +320,8 @@ public static partial class ContextBarVisualSmokeHarness
             Require(
                 thumbnail is { PixelWidth: > 0 and <= 64, PixelHeight: > 0 and <= 64 } &&
                 WicDecode.TryReadPixelSize(imported, out var decodedWidth, out var decodedHeight, out _) &&
-                decodedWidth == fixture.ExpectedWidth &&
-                decodedHeight == fixture.ExpectedHeight,
+                decodedWidth == fixture.Width &&
+                decodedHeight == fixture.Height,
                 $"The {fixture.Extension} slot texture did not produce a bounded thumbnail from managed storage.");
 
             // The second argument is passed as null. The call must still return an ImageBrush with
@@ -359,12 +360,12 @@ public static partial class ContextBarVisualSmokeHarness
                 File.Exists(materializedPath) &&
                 string.Equals(Path.GetExtension(materializedPath), fixture.Extension, StringComparison.OrdinalIgnoreCase) &&
                 WicDecode.TryReadPixelSize(materializedPath, out var packagedWidth, out var packagedHeight, out _) &&
-                packagedWidth == fixture.ExpectedWidth &&
-                packagedHeight == fixture.ExpectedHeight,
+                packagedWidth == fixture.Width &&
+                packagedHeight == fixture.Height,
                 $"The packaged {fixture.Extension} slot texture did not restore through the shared decoder.");
             // Decoding at the native width must not give the decoder's failure placeholder, which
             // a pixel-size read alone would not catch.
-            var renderTask = WicDecode.DecodeToWidthAsync(materializedPath, fixture.ExpectedWidth, CancellationToken.None);
+            var renderTask = WicDecode.DecodeToWidthAsync(materializedPath, fixture.Width, CancellationToken.None);
             WaitForMeshTextureTask(renderTask, dispatcher, TimeSpan.FromSeconds(8));
             Require(
                 !WicDecode.IsFailurePlaceholder(renderTask.GetAwaiter().GetResult()),
@@ -377,7 +378,7 @@ public static partial class ContextBarVisualSmokeHarness
         // The TGA fixture is the 8-bit RLE grayscale case. Reading pixel (0,0) after conversion to
         // Bgra32 checks that gray expands to equal B, G and R with opaque alpha.
         var alpha = fixtures.Single(fixture => fixture.Extension == ".targa");
-        var showTask = WicDecode.DecodeToWidthAsync(alpha.Path, alpha.ExpectedWidth, CancellationToken.None);
+        var showTask = WicDecode.DecodeToWidthAsync(alpha.Path, alpha.Width, CancellationToken.None);
         WaitForMeshTextureTask(showTask, dispatcher, TimeSpan.FromSeconds(8));
         var normalized = new FormatConvertedBitmap(
             showTask.GetAwaiter().GetResult(),

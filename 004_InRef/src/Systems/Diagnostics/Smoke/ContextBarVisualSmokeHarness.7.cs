@@ -235,7 +235,7 @@ public static partial class ContextBarVisualSmokeHarness
                 ToolOptionsBarContext = "Model3DOptionsBarContext",
                 MeshTextureFieldsValidated = true,
                 MeshTextureFieldCount = MeshTextureSlots.Length,
-                MeshTextureFields = MeshTextureSlots.Select(slot => slot.PropertyName).ToArray(),
+                MeshTextureFields = MeshTextureSlots.Select(slot => slot.Role).ToArray(),
                 MeshTextureSavedWidth = 40,
                 MeshTextureSavedHeight = 238,
                 MeshTextureHotReloadValidated = validated,

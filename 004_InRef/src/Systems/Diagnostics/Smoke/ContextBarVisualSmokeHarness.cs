@@ -133,7 +133,7 @@ public static partial class ContextBarVisualSmokeHarness
                 // real selection and not on a detached item.
                 editor.Board.Add(emojiOnlyItem, false, true);
                 var emojiOnlyValidation = ValidateEmojiPopup(window, root, editor, emojiOnlyItem, null, null, outputDirectory);
-                frames.Add(emojiOnlyValidation.Frame);
+                frames.Add(emojiOnlyValidation.RenderedPopup);
                 File.WriteAllText(
                     Path.Combine(outputDirectory, "context-bar-visual-smoke-report.json"),
                     JsonSerializer.Serialize(new
@@ -821,7 +821,7 @@ public static partial class ContextBarVisualSmokeHarness
                 justificationGeometry,
                 outputDirectory);
             var emojiGeometry = emojiValidation.Geometry;
-            frames.Add(emojiValidation.Frame);
+            frames.Add(emojiValidation.RenderedPopup);
 
             // Here the swatch is at Y 980 in a 1040-high work area, which leaves no room below.
             // The 420 px picker must open above: 980 - 420 = 560, and Y + 420 must stay within

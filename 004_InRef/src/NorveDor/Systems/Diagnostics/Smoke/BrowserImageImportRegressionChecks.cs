@@ -149,7 +149,7 @@ internal static class BrowserImageImportRegressionChecks
         using HttpClient client = new(handler);
         // RejectingHandler answers 401 and counts calls. A count of zero proves the data URI was
         // decoded locally.
-        string? downloaded = await ClipboardImageDownloadService.TryDownloadAsync(client, inline, root).ConfigureAwait(false);
+        string? downloaded = await ClipboardImageDownloadService.TryDownloadAsync(client, inline, root, CancellationToken.None).ConfigureAwait(false);
         Require(downloaded is not null && File.Exists(downloaded) && handler.RequestCount == 0,
             "Inline browser raster bytes must stage and decode without a network request.");
         // The staged file is removed so the next assertion can require an empty root.
@@ -159,7 +159,8 @@ internal static class BrowserImageImportRegressionChecks
         Require(await ClipboardImageDownloadService.TryDownloadAsync(
                 client,
                 "data:image/png;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<html>Not an image</html>")),
-                root).ConfigureAwait(false) is null
+                root,
+                CancellationToken.None).ConfigureAwait(false) is null
             && !Directory.EnumerateFiles(root).Any(),
             "An inline MIME claim must not admit invalid raster data or leave staged files.");
         Console.WriteLine("PASS: bounded inline raster staging, decode validation, and rejected-file cleanup");
@@ -167,7 +168,7 @@ internal static class BrowserImageImportRegressionChecks
 
     private static void CheckBoardPaste(string inline)
     {
-        using MainViewModel vm = new(restorePersistedWorkspace: true);
+        using MainViewModel vm = new(suppressStartupRecovery: false);
         // A restored workspace may have no open board, so one is created to have a baseline.
         if (!vm.HasOpenBoards)
         {
@@ -304,7 +305,7 @@ internal static class BrowserImageImportRegressionChecks
         byte[] expectedHash = SHA256.HashData(File.ReadAllBytes(originalPath));
         string savedPath = Path.Combine(output, Path.GetFileNameWithoutExtension(name) + ".norvedor");
         Guid itemId;
-        using (MainViewModel vm = new(restorePersistedWorkspace: true))
+        using (MainViewModel vm = new(suppressStartupRecovery: false))
         {
             DataObject data = new(DataFormats.FileDrop, new[] { originalPath });
             if (browserMetadata)
@@ -344,7 +345,7 @@ internal static class BrowserImageImportRegressionChecks
                 name + ": the saved board contains a missing or invalid packed image.");
         }
 
-        using MainViewModel reopened = new(restorePersistedWorkspace: true);
+        using MainViewModel reopened = new(suppressStartupRecovery: false);
         reopened.OpenBoardFromPath(savedPath);
         PumpFileDropWatcher();
         // The item is matched by Id because its path may change when the package is reopened.
@@ -371,7 +372,7 @@ internal static class BrowserImageImportRegressionChecks
     {
         string path = Path.Combine(output, "explorer-linked-original.jpg");
         WriteDropJpeg(path);
-        using MainViewModel vm = new(restorePersistedWorkspace: true);
+        using MainViewModel vm = new(suppressStartupRecovery: false);
         int before = vm.Board.Items.Count;
         Pump(vm.PasteFromDataObjectAsync(new DataObject(DataFormats.FileDrop, new[] { path }), new Point(20, 30)));
         // A file outside temp is linked in place rather than copied, so its path must equal the
@@ -395,7 +396,7 @@ internal static class BrowserImageImportRegressionChecks
         byte[][] expected = paths.Select(path => SHA256.HashData(File.ReadAllBytes(path))).ToArray();
         Require(!expected[0].SequenceEqual(expected[1]), "The filename-collision fixture must contain two different original images.");
 
-        using MainViewModel vm = new(restorePersistedWorkspace: true);
+        using MainViewModel vm = new(suppressStartupRecovery: false);
         int baseline = vm.Board.Items.Count;
         Pump(vm.PasteFromDataObjectAsync(new DataObject(DataFormats.FileDrop, paths), new Point(20, 30)));
         // The new items are the ones after the baseline, in drop order, which matches the expected
@@ -432,7 +433,7 @@ internal static class BrowserImageImportRegressionChecks
         WriteDropJpeg(lockedPath);
         using FileStream lockStream = new(lockedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 
-        using (MainViewModel vm = new(restorePersistedWorkspace: true))
+        using (MainViewModel vm = new(suppressStartupRecovery: false))
         {
             DataObject data = new(DataFormats.FileDrop, new[] { lockedPath });
             data.SetData(DataFormats.Html, "<img src='" + inline + "'>");
@@ -445,7 +446,7 @@ internal static class BrowserImageImportRegressionChecks
                 "A failed browser-file snapshot must use its inline image fallback without adding a broken card.");
         }
 
-        using MainViewModel fallbackOnly = new(restorePersistedWorkspace: true);
+        using MainViewModel fallbackOnly = new(suppressStartupRecovery: false);
         int beforeFailure = fallbackOnly.Board.Items.Count;
         Pump(fallbackOnly.PasteFromDataObjectAsync(new DataObject(DataFormats.FileDrop, new[] { lockedPath }), new Point(50, 60)));
         // With no fallback the item count is unchanged, but a status message must still be set.
@@ -577,10 +578,10 @@ internal static class BrowserImageImportRegressionChecks
             foreach (int width in new[] { 360, 900 })
             {
                 var window = new InRef.Windows.LocalAssetLibraryWindow(
+                    rootPath: output,
                     boardBridge: null,
-                    vaultFolderPath: output,
-                    contentKindFilter: null,
-                    cartPath: Path.Combine(output, "fixture-cart.json"))
+                    initialKind: null,
+                    cartStoragePath: Path.Combine(output, "fixture-cart.json"))
                 {
                     Width = width,
                     MinWidth = 200,
