@@ -175,9 +175,9 @@ public static partial class AssetLibraryVisualSmokeHarness
                         Render(renderHost, Path.Combine(
                             outputDirectory,
                             themeOutput),
-                            width: 1100,
-                            height: renderHeight,
-                            minimumBytes: 12000);
+                            renderHeight,
+                            1100,
+                            12000);
                     }
                 }
             }

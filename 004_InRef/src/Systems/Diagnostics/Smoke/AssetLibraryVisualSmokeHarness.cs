@@ -224,7 +224,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 "Revoked Dev access inserted cached content or fell " +
                 "through to a purchase.");
 
-            // With no developer, owned or included flag, the entry is NotInstalled with Acquire
+            // With no developer, owned or included flag, the entry is Purchasable with Acquire
             // mode, so creating drag data must fail and leave the item to purchase.
             Require(
                 !LocalAssetLibraryWindow.TryCreateBoardAssetDragData(

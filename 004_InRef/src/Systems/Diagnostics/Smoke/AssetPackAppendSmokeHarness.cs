@@ -135,9 +135,9 @@ public static class AssetPackAppendSmokeHarness
     /// </summary>
     private static void VerifyAuthoredBoardAppend(AssetPackAppendRequest request)
     {
-        // skipStartupCleanBoardBootstrap is false, yet the next check expects zero board tabs. The
-        // append itself must be what creates the first board.
-        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
+        // No initial board is created, so the next check expects zero board tabs. The append itself
+        // must be what creates the first board.
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false);
         IAssetPackBoardBridge bridge = new CurrentBoardAssetLibraryBridge(vm, () => new Point(960, 640));
         var placement = new AssetPackPlacementRequest { CenterWorldX = 960, CenterWorldY = 640 };
         Require(vm.BoardTabs.Count == 0 && !vm.HasOpenBoards, "The asset-pack zero-board fixture started with a visible board.");
@@ -206,7 +206,7 @@ public static class AssetPackAppendSmokeHarness
 
     private static void VerifyNonBoardRouting(AssetPackAppendRequest request)
     {
-        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false);
         IAssetPackBoardBridge bridge = new CurrentBoardAssetLibraryBridge(vm, () => new Point(400, 300));
         Require(request.Payloads.Count == 0 && request.NonBoardPayloads.Count == 2, "The non-board fixture was not split from board media.");
         Require(!bridge.CanAppendPack(request), "A font/brush-only pack was advertised as board-appendable.");
@@ -226,7 +226,7 @@ public static class AssetPackAppendSmokeHarness
         string wide = WritePng(legacyRoot, "wide.png", 160, 80, 0xFF3274B8);
         string square = WritePng(legacyRoot, "square.png", 96, 96, 0xFF6F4BAA);
         string tall = WritePng(legacyRoot, "tall.png", 80, 160, 0xFF2E8F72);
-        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         vm.Board.Clear();
         IAssetPackBoardBridge bridge = new CurrentBoardAssetLibraryBridge(vm, () => new Point(960, 640));
         // No authored rectangles are given, so the fallback tile layout is used. Payloads are

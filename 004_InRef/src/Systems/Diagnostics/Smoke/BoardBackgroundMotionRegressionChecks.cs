@@ -11,8 +11,8 @@ internal static class BoardBackgroundMotionRegressionChecks
 {
     public static void Run()
     {
-        var paper = new BoardBackgroundMotionProfile(MinimumScale: 0.12, MaximumScale: 0.14, PanFactor: 0.82, ZoomExponent: 1.22);
-        var space = new BoardBackgroundMotionProfile(MinimumScale: 0.08, MaximumScale: 0.09, PanFactor: 0.86, ZoomExponent: 1.16);
+        var paper = new BoardBackgroundMotionProfile(PanFactor: 0.12, ZoomExponent: 0.14, MinimumScale: 0.82, MaximumScale: 1.22);
+        var space = new BoardBackgroundMotionProfile(PanFactor: 0.08, ZoomExponent: 0.09, MinimumScale: 0.86, MaximumScale: 1.16);
         var viewport = new Size(1400, 800);
         var paperTile = new Rect(0, 0, 640, 640);
 
@@ -21,8 +21,8 @@ internal static class BoardBackgroundMotionRegressionChecks
         var panned = new Matrix(1, 0, 0, 1, 100, 50);
         var paperPan = BoardBackgroundPresenter.CalculateTransform(panned, viewport, paperTile, paper);
         var spacePan = BoardBackgroundPresenter.CalculateTransform(panned, viewport, paperTile, space);
-        // A (100, 50) pan yields (12, 6) for paper and (8, 4) for space, so the expected pan
-        // response is 12% and 8% respectively, not the profile's PanFactor.
+        // A (100, 50) pan yields (12, 6) for paper and (8, 4) for space: the profiles' 12% and 8%
+        // PanFactor.
         Require(Near(paperPan.OffsetX, 12) && Near(paperPan.OffsetY, 6), "Paper parallax did not retain its 12% pan response.");
         Require(Near(spacePan.OffsetX, 8) && Near(spacePan.OffsetY, 4), "Space parallax did not retain its 8% pan response.");
 

@@ -1349,7 +1349,7 @@ public static class BoardPackageAppendSmokeHarness
     // workspace with no board tab/session. A valid append immediately creates exactly one ready board.
     private static void AssertZeroBoardAppendLifecycle(string outputDirectory, string validPackagePath, string invalidPackagePath)
     {
-        using (var viewModel = new MainViewModel(suppressStartupRecovery: true))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false))
         {
             // An empty path must be refused as an invalid request. It must leave no board tab and
             // no open board behind.
@@ -1436,7 +1436,7 @@ public static class BoardPackageAppendSmokeHarness
                 }
             ]
         });
-        using var feedbackViewModel = new MainViewModel(suppressStartupRecovery: true);
+        using var feedbackViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false);
         var feedbackAppend = WaitForTask(
             feedbackViewModel.AppendBoardFromPackageAsync(feedbackOnlyPath, new Point(500, 320)),
             OperationTimeout,

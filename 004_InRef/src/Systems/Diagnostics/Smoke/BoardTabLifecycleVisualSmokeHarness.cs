@@ -232,8 +232,8 @@ public static class BoardTabLifecycleVisualSmokeHarness
                 "First context stroke", width: 7, color: 0xFF123456);
             ImageItemViewModel secondStroke = Stroke(
                 "Second context stroke", width: 19, color: 0xFF789ABC);
-            host.Board.Add(firstStroke, markDirty: true, autoAssignName: false);
-            host.Board.Add(secondStroke, markDirty: true, autoAssignName: false);
+            host.Board.Add(firstStroke, markDirty: false, autoAssignName: true);
+            host.Board.Add(secondStroke, markDirty: false, autoAssignName: true);
 
             host.Board.ReplaceSelectionWithSingleItem(firstStroke);
             host.PreferSelectionDetails();
@@ -542,7 +542,7 @@ public static class BoardTabLifecycleVisualSmokeHarness
 
             // The window is opened 10000 pixels off-screen and kept out of the taskbar, so it
             // renders for real without showing to the user.
-            window = new MainWindow(suppressUserWorkspaceState: true, createInitialBoard: true)
+            window = new MainWindow(suppressUserWorkspaceState: true, createInitialBoard: false)
             {
                 Width = 1440,
                 Height = 900,

@@ -26,7 +26,7 @@ public static partial class ContextBarVisualSmokeHarness
             FromWorldPoint = new Point(-80, 120),
             ToWorldPoint = new Point(80, 120)
         };
-        // Passing changeDocument: false keeps these fixture links out of the document change
+        // Passing markDirty: false keeps these fixture links out of the document change
         // state, so the cleanup below can remove them without leaving edits behind.
         viewModel.Board.AddLink(staleArrow, markDirty: false, updateSelection: true);
         SelectLink(viewModel, staleArrow);

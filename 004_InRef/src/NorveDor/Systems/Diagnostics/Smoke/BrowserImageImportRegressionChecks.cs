@@ -168,7 +168,7 @@ internal static class BrowserImageImportRegressionChecks
 
     private static void CheckBoardPaste(string inline)
     {
-        using MainViewModel vm = new(suppressStartupRecovery: false);
+        using MainViewModel vm = new(suppressStartupRecovery: true);
         // A restored workspace may have no open board, so one is created to have a baseline.
         if (!vm.HasOpenBoards)
         {
@@ -305,7 +305,7 @@ internal static class BrowserImageImportRegressionChecks
         byte[] expectedHash = SHA256.HashData(File.ReadAllBytes(originalPath));
         string savedPath = Path.Combine(output, Path.GetFileNameWithoutExtension(name) + ".norvedor");
         Guid itemId;
-        using (MainViewModel vm = new(suppressStartupRecovery: false))
+        using (MainViewModel vm = new(suppressStartupRecovery: true))
         {
             DataObject data = new(DataFormats.FileDrop, new[] { originalPath });
             if (browserMetadata)
@@ -345,7 +345,7 @@ internal static class BrowserImageImportRegressionChecks
                 name + ": the saved board contains a missing or invalid packed image.");
         }
 
-        using MainViewModel reopened = new(suppressStartupRecovery: false);
+        using MainViewModel reopened = new(suppressStartupRecovery: true);
         reopened.OpenBoardFromPath(savedPath);
         PumpFileDropWatcher();
         // The item is matched by Id because its path may change when the package is reopened.
@@ -372,7 +372,7 @@ internal static class BrowserImageImportRegressionChecks
     {
         string path = Path.Combine(output, "explorer-linked-original.jpg");
         WriteDropJpeg(path);
-        using MainViewModel vm = new(suppressStartupRecovery: false);
+        using MainViewModel vm = new(suppressStartupRecovery: true);
         int before = vm.Board.Items.Count;
         Pump(vm.PasteFromDataObjectAsync(new DataObject(DataFormats.FileDrop, new[] { path }), new Point(20, 30)));
         // A file outside temp is linked in place rather than copied, so its path must equal the
@@ -396,7 +396,7 @@ internal static class BrowserImageImportRegressionChecks
         byte[][] expected = paths.Select(path => SHA256.HashData(File.ReadAllBytes(path))).ToArray();
         Require(!expected[0].SequenceEqual(expected[1]), "The filename-collision fixture must contain two different original images.");
 
-        using MainViewModel vm = new(suppressStartupRecovery: false);
+        using MainViewModel vm = new(suppressStartupRecovery: true);
         int baseline = vm.Board.Items.Count;
         Pump(vm.PasteFromDataObjectAsync(new DataObject(DataFormats.FileDrop, paths), new Point(20, 30)));
         // The new items are the ones after the baseline, in drop order, which matches the expected
@@ -433,7 +433,7 @@ internal static class BrowserImageImportRegressionChecks
         WriteDropJpeg(lockedPath);
         using FileStream lockStream = new(lockedPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
 
-        using (MainViewModel vm = new(suppressStartupRecovery: false))
+        using (MainViewModel vm = new(suppressStartupRecovery: true))
         {
             DataObject data = new(DataFormats.FileDrop, new[] { lockedPath });
             data.SetData(DataFormats.Html, "<img src='" + inline + "'>");
@@ -446,7 +446,7 @@ internal static class BrowserImageImportRegressionChecks
                 "A failed browser-file snapshot must use its inline image fallback without adding a broken card.");
         }
 
-        using MainViewModel fallbackOnly = new(suppressStartupRecovery: false);
+        using MainViewModel fallbackOnly = new(suppressStartupRecovery: true);
         int beforeFailure = fallbackOnly.Board.Items.Count;
         Pump(fallbackOnly.PasteFromDataObjectAsync(new DataObject(DataFormats.FileDrop, new[] { lockedPath }), new Point(50, 60)));
         // With no fallback the item count is unchanged, but a status message must still be set.
