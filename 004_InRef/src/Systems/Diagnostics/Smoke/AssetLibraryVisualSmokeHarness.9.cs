@@ -176,7 +176,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                             outputDirectory,
                             themeOutput),
                             renderHeight,
-                            width: 1100,
+                            1100,
                             12000);
                     }
                 }
@@ -599,8 +599,8 @@ public static partial class AssetLibraryVisualSmokeHarness
                 Origin = origin,
                 Kind = kind,
                 IsOwned = isOwned,
-                HasSubscriptionEntitlement = hasSubscriptionEntitlement,
-                HasDeveloperRights = hasDeveloperRights,
+                IsSubscriberIncluded = hasSubscriptionEntitlement,
+                IsDeveloperAccessible = hasDeveloperRights,
                 Title = "Deterministic preview watermark fixture",
             };
 

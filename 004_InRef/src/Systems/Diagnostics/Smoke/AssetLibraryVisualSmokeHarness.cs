@@ -89,9 +89,7 @@ public static partial class AssetLibraryVisualSmokeHarness
 
         try
         {
-            using var model = new MainViewModel(
-                deferDemoLoad: true,
-                autoSave: true);
+            using var model = new MainViewModel(suppressStartupRecovery: true);
             using var provider = new BoardDragAccessProvider(
                 Path.Combine(output, "managed"));
             var anchor = new Point(530, 360);
@@ -226,7 +224,7 @@ public static partial class AssetLibraryVisualSmokeHarness
                 "Revoked Dev access inserted cached content or fell " +
                 "through to a purchase.");
 
-            // With no developer, owned or included flag, the entry is NotInstalled with Acquire
+            // With no developer, owned or included flag, the entry is Purchasable with Acquire
             // mode, so creating drag data must fail and leave the item to purchase.
             Require(
                 !LocalAssetLibraryWindow.TryCreateBoardAssetDragData(
@@ -325,7 +323,7 @@ public static partial class AssetLibraryVisualSmokeHarness
             IsSubscriberIncluded = included,
             Availability = developer || owned || included
                 ? LocalAssetLibraryAvailability.Available
-                : LocalAssetLibraryAvailability.NotInstalled,
+                : LocalAssetLibraryAvailability.Purchasable,
             UseMode = LocalAssetLibraryUseMode.Acquire
         };
     }

@@ -25,7 +25,7 @@ public static partial class ContextBarVisualSmokeHarness
         var table = Item(
             ImageItemViewModel.BoardObjectKind.Table,
             "Schedule");
-        vm.Board.Add(table, suppressHistory: false, makeSelection: true);
+        vm.Board.Add(table, markDirty: false, autoAssignName: true);
         SelectItem(vm, table);
         WaitForDispatcherIdle(window.Dispatcher);
         Layout(root);
@@ -88,10 +88,10 @@ public static partial class ContextBarVisualSmokeHarness
             new FileStamp(0, 0),
             420,
             240,
-            isSvg: false,
-            isTif: false,
-            isPsd: false,
-            image: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = kind,
             Name = name,
