@@ -318,7 +318,7 @@ public static class BoardAutoParentRegressionChecks
     /// </summary>
     private static void TestCanvasReleaseIntegration()
     {
-        using var vm = new MainViewModel(loadRecentBoard: true, savePreferences: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var board = vm.Board;
         var target = Add(board, NewItem(ImageItemViewModel.BoardObjectKind.Image, "Canvas target", 0, 0, 200, 200));
         var child = Add(board, NewItem(ImageItemViewModel.BoardObjectKind.Icon, "Canvas child", 300, 50, 24, 24));
@@ -370,7 +370,7 @@ public static class BoardAutoParentRegressionChecks
     /// </summary>
     private static void TestCanvasBreakAwayReleaseIntegration()
     {
-        using var vm = new MainViewModel(loadRecentBoard: true, savePreferences: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var board = vm.Board;
         var oldParent = Add(board, NewItem(ImageItemViewModel.BoardObjectKind.Image, "Break-away parent", 0, 0, 200, 200));
         var child = Add(board, NewItem(ImageItemViewModel.BoardObjectKind.Icon, "Break-away child", 215, 50, 24, 24));
@@ -785,7 +785,7 @@ public static class BoardAutoParentRegressionChecks
         var second = NewItem(ImageItemViewModel.BoardObjectKind.Icon, "Malformed second", 30, 20, 20, 20);
         first.ParentId = second.Id;
         second.ParentId = first.Id;
-        using (board.BeginBulkLoad(replaceExisting: false, suppressStateNotifications: true))
+        using (board.BeginBulkLoad(deferOutlinerRebuild: false, deferItemNotifications: true))
         {
             Add(board, first);
             Add(board, second);
@@ -892,7 +892,7 @@ public static class BoardAutoParentRegressionChecks
     private static void TestSettingDocumentJsonRoundTrip()
     {
         Require(new BoardSettings().AutoParentOnDrop, "Auto-parent should default on for a newly-created board setting set.");
-        using var source = new MainViewModel(loadRecentBoard: true, savePreferences: true);
+        using var source = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         source.Board.Settings.AutoParentOnDrop = false;
         // Private builder found by reflection. It needs (BoardViewModel, string) first; any extra
         // parameters get their declared default, or null.
@@ -918,7 +918,7 @@ public static class BoardAutoParentRegressionChecks
         var roundTrip = System.Text.Json.JsonSerializer.Deserialize<BoardDocument>(json) ??
             throw new InvalidOperationException("The auto-parent board document did not deserialize.");
         Require(!roundTrip.AutoParentOnDrop, "BoardDocument JSON lost the disabled setting.");
-        using var restored = new MainViewModel(loadRecentBoard: true, savePreferences: true);
+        using var restored = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         restored.ApplyHistoryDocument(roundTrip, string.Empty, null, false, null);
         Require(!restored.Board.Settings.AutoParentOnDrop, "History/document restoration did not apply the persisted setting.");
 

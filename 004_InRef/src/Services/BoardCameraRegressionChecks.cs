@@ -89,7 +89,7 @@ public static class BoardCameraRegressionChecks
 
     private static void VerifySwitchingAndPersistence(string outputDirectory)
     {
-        using var host = new MainViewModel(openStartupProjects: true, loadRecentFiles: false);
+        using var host = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false);
         host.NewBoardTabCommand.Execute(null);
         var canvas = new BoardCanvas();
         // The canvas is given a real size before binding so captured cameras reflect a non-zero
@@ -150,7 +150,7 @@ public static class BoardCameraRegressionChecks
                 "Camera navigation or board switching became an authored edit.");
 
             string savedPath = Path.Combine(outputDirectory, "first-board.inref");
-            Require(host.SaveToPath(savedPath, addToRecent: true),
+            Require(host.SaveToPath(savedPath, clearDirty: true),
                 "The real save path failed: " + host.StatusText);
             BoardDocument savedDocument = InRefProjectFormat.Load(savedPath);
             RequireCamera(firstCamera, CameraFromDto(savedDocument.ViewCamera),
@@ -218,7 +218,7 @@ public static class BoardCameraRegressionChecks
 
     private static void VerifyDeferredLayoutAndNormalization()
     {
-        using var host = new MainViewModel(openStartupProjects: true, loadRecentFiles: false);
+        using var host = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false);
         host.NewBoardTabCommand.Execute(null);
         BoardTabViewModel tab = host.ActiveBoardTab;
         var cameraA = new BoardCameraPresence(-8888.875d, 4321.125d, 0.125d);

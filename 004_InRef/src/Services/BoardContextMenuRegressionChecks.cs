@@ -81,7 +81,7 @@ public static class BoardContextMenuRegressionChecks
 
             // The codeModeRouted flag and the fixed 1440x900 size give a repeatable shell for
             // visual comparison.
-            window = new MainWindow(codeModeRouted: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Title = "InRef — Context menu visual smoke",
                 Width = 1440,
@@ -165,16 +165,16 @@ public static class BoardContextMenuRegressionChecks
         ]);
         // raiseFrame and autoSelect are off, so selection is set explicitly below and framing
         // waits for window load.
-        board.Add(container, raiseFrame: false, autoSelect: false);
-        board.Add(strokeA, raiseFrame: false, autoSelect: false);
-        board.Add(strokeB, raiseFrame: false, autoSelect: false);
+        board.Add(container, markDirty: false, autoAssignName: false);
+        board.Add(strokeA, markDirty: false, autoAssignName: false);
+        board.Add(strokeB, markDirty: false, autoAssignName: false);
         board.AddFeedbackNote(new BoardFeedbackNoteViewModel
         {
             X = 760,
             Y = 110,
             Body = "Review this area from the feedback menu.",
             AuthorDisplayName = "Visual smoke"
-        }, selectCreatedNote: false);
+        }, markDirty: false);
         // Both strokes are selected with A as the primary, so the opening menu shows a two-item
         // multiselection rather than a single item.
         strokeA.IsSelected = true;
@@ -189,8 +189,8 @@ public static class BoardContextMenuRegressionChecks
     private static ImageItemViewModel NewVisualItem(
         ImageItemViewModel.BoardObjectKind kind,
         string name, double x, double y, int width, int height) => new("",
-            new FileStamp(), width, height, hasAlpha: false, isMissing: false,
-            isUnsupported: false, parentId: null)
+            new FileStamp(), width, height, useTiles: false, isMissing: false,
+            isUnsupported: false, unsupportedReason: null)
         {
             Id = Guid.NewGuid(),
             Kind = kind,
@@ -247,7 +247,7 @@ public static class BoardContextMenuRegressionChecks
     {
         // The headless board and the skipped session keep this check independent of any saved user
         // state.
-        using var viewModel = new MainViewModel(headlessBoardForTests: true, skipPersistedSession: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var canvas = new BoardCanvas { ViewModel = viewModel };
         try
         {
@@ -311,14 +311,14 @@ public static class BoardContextMenuRegressionChecks
     /// </summary>
     private static void TestContextTargetSelection()
     {
-        using (var viewModel = new MainViewModel(headlessBoardForTests: true, skipPersistedSession: true))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             // Clearing leaves only the two items added here on the headless board.
             viewModel.Board.Clear();
             var stale = NewVisualItem(ImageItemViewModel.BoardObjectKind.Image, "Stale", 220, 30, 100, 80);
             var target = NewVisualItem(ImageItemViewModel.BoardObjectKind.Image, "Target", 40, 30, 120, 80);
-            viewModel.Board.Add(stale, raiseFrame: false, autoSelect: false);
-            viewModel.Board.Add(target, raiseFrame: false, autoSelect: false);
+            viewModel.Board.Add(stale, markDirty: false, autoAssignName: false);
+            viewModel.Board.Add(target, markDirty: false, autoAssignName: false);
             // Start with the other item selected, so the check proves that the right-click
             // replaces the selection rather than finding it already correct.
             viewModel.Board.ReplaceSelectionWithSingleItem(stale);
@@ -354,7 +354,7 @@ public static class BoardContextMenuRegressionChecks
                 // The targeting API takes desktop coordinates, so the point goes through the same
                 // screen transform a real right-click would use.
                 var desktopPoint = canvas.PointToScreen(targetPoint);
-                var kind = canvas.SelectUnderPointForContextMenu(desktopPoint, extend: false);
+                var kind = canvas.SelectUnderPointForContextMenu(desktopPoint, ctrlToggle: false);
                 // The kind, both IsSelected flags and the board's SelectedItem must all agree.
                 // Otherwise the menu could be built for a different item than the highlighted one.
                 Require(kind == BoardContextTargetKind.Item &&
@@ -384,27 +384,27 @@ public static class BoardContextMenuRegressionChecks
             Kind = ImageItemViewModel.BoardObjectKind.Stroke,
             Name = "Third"
         };
-        board.Add(third, raiseFrame: false, autoSelect: false);
+        board.Add(third, markDirty: false, autoAssignName: false);
         // IsSelected was set directly on the items, so the board's selection state is rebuilt
         // before the checks read SelectionCount.
         board.UpdateSelection();
 
         // Right-clicking an item that is already selected keeps the whole selection. Without this,
         // a menu for several items could never be opened.
-        BoardCanvas.PrepareItemSelectionForContextMenu(board, first, extend: false);
+        BoardCanvas.PrepareItemSelectionForContextMenu(board, first, additive: false);
         Require(first.IsSelected && second.IsSelected && board.SelectionCount == 2,
             "Right-clicking a selected item did not preserve the multiselection.");
 
         // With extend, an unselected target is added to the selection, taking the count from 2 to
         // 3.
-        BoardCanvas.PrepareItemSelectionForContextMenu(board, third, extend: true);
+        BoardCanvas.PrepareItemSelectionForContextMenu(board, third, additive: true);
         Require(first.IsSelected && second.IsSelected && third.IsSelected &&
                 board.SelectionCount == 3,
             "Ctrl+right-click did not extend the selection.");
 
         // With extend, an already selected target stays selected. The context target is never
         // toggled out of the selection.
-        BoardCanvas.PrepareItemSelectionForContextMenu(board, second, extend: true);
+        BoardCanvas.PrepareItemSelectionForContextMenu(board, second, additive: true);
         Require(first.IsSelected && second.IsSelected && third.IsSelected &&
                 board.SelectionCount == 3,
             "Ctrl+right-click toggled the context target out of the selection.");
@@ -414,14 +414,14 @@ public static class BoardContextMenuRegressionChecks
         board.UpdateSelection();
         // A plain right-click on an unselected item replaces the selection, taking the count from
         // 3 to 1.
-        BoardCanvas.PrepareItemSelectionForContextMenu(board, first, extend: false);
+        BoardCanvas.PrepareItemSelectionForContextMenu(board, first, additive: false);
         Require(first.IsSelected && !second.IsSelected && !third.IsSelected && board.SelectionCount == 1,
             "Right-clicking an unselected item did not replace the selection.");
     }
 
     private static void TestInspectorFrameBridge()
     {
-        using var viewModel = new MainViewModel(headlessBoardForTests: true, skipPersistedSession: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
         AddSelectedItem(viewModel.Board, ImageItemViewModel.BoardObjectKind.Image, "Frame target");
         // This stays null until the event fires, so a command that never raises FrameRequested can
@@ -934,7 +934,7 @@ public static class BoardContextMenuRegressionChecks
             ToPort = BoardLinkViewModel.Port.Left
         };
         // The endpoint IDs match no board item, so the menu depends only on the link itself.
-        board.AddLink(link, raiseFrame: false, select: true);
+        board.AddLink(link, markDirty: false, updateSelection: true);
         board.SetPrimaryLinkSelection(link);
 
         var menu = Resolve(board, BoardContextTargetKind.Link, NewRuntime(canPopOut: true));
@@ -1089,7 +1089,7 @@ public static class BoardContextMenuRegressionChecks
             X = x,
             Y = y
         };
-        board.Add(item, raiseFrame: false, autoSelect: false);
+        board.Add(item, markDirty: false, autoAssignName: false);
         item.IsSelected = true;
         return item;
     }

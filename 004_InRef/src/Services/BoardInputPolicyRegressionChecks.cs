@@ -23,7 +23,7 @@ internal static class BoardInputPolicyRegressionChecks
 
     private static void VerifyInheritedLocksGuardOutlinerMutations()
     {
-        var board = new BoardViewModel(isInternalTestOnly: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var lockedFolder = NewItem(ImageItemViewModel.BoardObjectKind.Folder, "Locked folder");
         lockedFolder.Locked = true;
         var inheritedLocked = NewItem(ImageItemViewModel.BoardObjectKind.Text, "Inherited locked");
@@ -92,7 +92,7 @@ internal static class BoardInputPolicyRegressionChecks
 
     private static void VerifySelectAllReplacesSelectionAndHonorsPolicy()
     {
-        var board = new BoardViewModel(isInternalTestOnly: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var visible = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Visible");
         var locked = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Not selectable");
         locked.OutlinerSelectable = false;
@@ -139,7 +139,7 @@ internal static class BoardInputPolicyRegressionChecks
 
     private static void VerifySelectionQueriesFollowProjectionAndRemoval()
     {
-        var board = new BoardViewModel(isInternalTestOnly: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var folder = NewItem(ImageItemViewModel.BoardObjectKind.Folder, "Folder");
         var childStroke = NewItem(ImageItemViewModel.BoardObjectKind.Stroke, "Child stroke");
         childStroke.FolderId = folder.Id;
@@ -213,7 +213,7 @@ internal static class BoardInputPolicyRegressionChecks
 
     private static void VerifyDuplicateWarningsFollowNameAndMembershipChanges()
     {
-        var board = new BoardViewModel(isInternalTestOnly: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         // The leading and trailing spaces and the different letter case must still count as
         // duplicates, which gives a count of 2.
         var first = NewItem(ImageItemViewModel.BoardObjectKind.Text, " Shared name ");
@@ -263,7 +263,7 @@ internal static class BoardInputPolicyRegressionChecks
 
     private static void VerifySmallHierarchyEditsPreserveOutlinerRows()
     {
-        var board = new BoardViewModel(isInternalTestOnly: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         // A list of 128 items makes a full rebuild easy to tell apart from an incremental update.
         using (board.BeginBulkLoad())
             for (int index = 0; index < 128; index++)

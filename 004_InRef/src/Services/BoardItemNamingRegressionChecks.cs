@@ -113,7 +113,7 @@ internal static class BoardItemNamingRegressionChecks
         Require(next.Name == "Text_010", "A restored cross-kind name did not reserve its sequence number.");
         // Removing without undo leaves no undo entry that could restore the item, yet the next
         // Text must still be 011. The counter only grows and never reclaims a freed number.
-        board.Remove(next, pushUndo: false);
+        board.Remove(next, markDirty: false);
         Require(Add(board, ImageItemViewModel.BoardObjectKind.Text).Name == "Text_011",
             "Deleting the newest item reused its name in the same live board.");
 
@@ -203,7 +203,7 @@ internal static class BoardItemNamingRegressionChecks
     private static void VerifyNoteContentSearch()
     {
         // loadParts: false gives a bare board, so the Outliner contains only the note added here.
-        BoardViewModel board = new(loadParts: false);
+        BoardViewModel board = new(loadOutlinerUiPreferences: false);
         ImageItemViewModel note = Add(board, ImageItemViewModel.BoardObjectKind.Note);
 
         board.OutlinerSearchText = "cobalt orchard";
@@ -316,7 +316,7 @@ internal static class BoardItemNamingRegressionChecks
         {
             // vm is never cleared or modified after capture, so restored must match the names and
             // content recorded at save time.
-            restored.ApplyHistoryDocument(exportedDocument, string.Empty, null, resetMetadata: false, role: null);
+            restored.ApplyHistoryDocument(exportedDocument, string.Empty, null, preserveActiveSecurityBoundary: false, rollbackDocument: null);
             VerifyRestoredContent(restored, note.Id, text.Id);
             Require(restored.AddNoteAtWorld(new Point(0, 400)).Name == "Note_002"
                 && restored.AddTextAtWorld(new Point(500, 400)).Name == "Text_002",
@@ -326,7 +326,7 @@ internal static class BoardItemNamingRegressionChecks
             // against the same source state as the document path.
             BoardDocument exportedHistory = CaptureDocument(vm, "BuildHistoryDocument", typeof(BoardViewModel), vm.Board);
             using MainViewModel historyRestored = new(true, true);
-            historyRestored.ApplyHistoryDocument(exportedHistory, string.Empty, null, resetMetadata: false, role: null);
+            historyRestored.ApplyHistoryDocument(exportedHistory, string.Empty, null, preserveActiveSecurityBoundary: false, rollbackDocument: null);
             VerifyRestoredContent(historyRestored, note.Id, text.Id);
 
             // This edits the deserialized copy in place to simulate an older file that stored the
@@ -336,7 +336,7 @@ internal static class BoardItemNamingRegressionChecks
             legacy.Name = "Legacy visible heading";
             legacy.NoteText = null;
             using MainViewModel legacyRestored = new(true, true);
-            legacyRestored.ApplyHistoryDocument(exportedDocument, string.Empty, null, resetMetadata: false, role: null);
+            legacyRestored.ApplyHistoryDocument(exportedDocument, string.Empty, null, preserveActiveSecurityBoundary: false, rollbackDocument: null);
             ImageItemViewModel restoredLegacy = legacyRestored.Board.Items.Single(item => item.Id == note.Id);
             Require(restoredLegacy.Name == "Legacy visible heading" && restoredLegacy.NoteTitleText == "Legacy visible heading",
                 "A legacy note lost its authored name or visible heading during restore.");
@@ -383,16 +383,16 @@ internal static class BoardItemNamingRegressionChecks
             new FileStamp(0, 0),
             320,
             220,
-            isGrayscale: false,
-            isAnimated: false,
-            isSvg: false)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false)
         {
             Kind = kind,
             Name = name
         };
         // restore mirrors document loading: the given name is kept without allocation, but it
         // still counts toward later sequences.
-        board.Add(item, recalc: false, assignName: !restore);
+        board.Add(item, markDirty: false, autoAssignName: !restore);
         return item;
     }
 

@@ -105,13 +105,13 @@ public static class BoardLayoutRegressionChecks
         // locked folder.
         var lockedFolder = NewItem(ImageItemViewModel.BoardObjectKind.Folder, "Locked folder", 0, 0, 1, 1, false);
         lockedFolder.Locked = true;
-        board.Add(lockedFolder, recordHistory: false);
+        board.Add(lockedFolder, markDirty: false);
         var lockedImage = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Locked A", 0, 0, 40, 40);
         var lockedImage2 = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Locked B", 100, 0, 40, 40);
         lockedImage.FolderId = lockedFolder.Id;
         lockedImage2.FolderId = lockedFolder.Id;
-        board.Add(lockedImage, recordHistory: false);
-        board.Add(lockedImage2, recordHistory: false);
+        board.Add(lockedImage, markDirty: false);
+        board.Add(lockedImage2, markDirty: false);
         Require(!board.CanArrangeSelectedImages(), "Effectively locked images must not be arrange targets.");
         Require(!board.CanNormalizeSelectedImages(), "Effectively locked images must not be normalize targets.");
         Require(!board.CanAlignSelectedCanvasItems(), "Effectively locked images must not be align targets.");
@@ -119,14 +119,14 @@ public static class BoardLayoutRegressionChecks
         var board2 = new BoardViewModel();
         var parent = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Parent", 0, 0, 50, 50);
         var child = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Child", 10, 10, 20, 20);
-        board2.Add(parent, recordHistory: false); board2.Add(child, recordHistory: false);
+        board2.Add(parent, markDirty: false); board2.Add(child, markDirty: false);
         board2.SetParent(child, parent);
         // Parent and child are both selected (NewItem selects by default), yet they form a single
         // root, so two-item commands stay disabled.
         Require(!board2.CanArrangeSelectedImages(), "A selected parent and descendant represent one layout root.");
         Require(!board2.CanAlignSelectedCanvasItems(), "Alignment must use selected roots, not raw selection count.");
         var independent = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Independent", 120, 0, 30, 30);
-        board2.Add(independent, recordHistory: false);
+        board2.Add(independent, markDirty: false);
         Require(board2.CanArrangeSelectedImages(), "Two independent eligible image roots should be arrangeable.");
         Require(board2.CanNormalizeSelectedImages(), "Two independent eligible image roots should be normalizable.");
         Require(board2.CanAlignSelectedCanvasItems(), "Two independent eligible roots should be alignable.");
@@ -146,7 +146,7 @@ public static class BoardLayoutRegressionChecks
         var first = NewItem(ImageItemViewModel.BoardObjectKind.Image, "First", 0, 0, 40, 40);
         var second = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Second", 60, 0, 40, 40);
         var independent = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Independent", 120, 0, 40, 40);
-        board.Add(first, recordHistory: false); board.Add(second, recordHistory: false); board.Add(independent, recordHistory: false);
+        board.Add(first, markDirty: false); board.Add(second, markDirty: false); board.Add(independent, markDirty: false);
         var parentField = typeof(ImageItemViewModel).GetField("_parentId", BindingFlags.Instance | BindingFlags.NonPublic)!;
         try
         {
@@ -193,7 +193,7 @@ public static class BoardLayoutRegressionChecks
         var firstFolder = NewItem(ImageItemViewModel.BoardObjectKind.Folder, "First folder", 0, 0, 1, 1, false);
         var secondFolder = NewItem(ImageItemViewModel.BoardObjectKind.Folder, "Second folder", 0, 0, 1, 1, false);
         var child = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Folder child", 0, 0, 40, 40);
-        board.Add(firstFolder, recordHistory: false); board.Add(secondFolder, recordHistory: false); board.Add(child, recordHistory: false);
+        board.Add(firstFolder, markDirty: false); board.Add(secondFolder, markDirty: false); board.Add(child, markDirty: false);
         var folderField = typeof(ImageItemViewModel).GetField("_folderId", BindingFlags.Instance | BindingFlags.NonPublic)!;
         try
         {
@@ -223,9 +223,9 @@ public static class BoardLayoutRegressionChecks
         var board = new BoardViewModel();
         var parenting = new BoardParentingModeController();
         // Bulk load keeps structure-change handling to the scope end instead of once per Add.
-        using (board.BeginBulkLoad(raiseStructureChanged: true))
+        using (board.BeginBulkLoad(deferOutlinerRebuild: true))
             for (int i = 0; i < 10000; i++)
-                board.Add(NewItem(ImageItemViewModel.BoardObjectKind.Image, "Dense " + i, i * 40, 0, 32, 32), recordHistory: false);
+                board.Add(NewItem(ImageItemViewModel.BoardObjectKind.Image, "Dense " + i, i * 40, 0, 32, 32), markDirty: false);
         void Verify()
         {
             Require(board.CanArrangeSelectedImages() && board.CanArrangeSelectedCanvasItems() && board.CanNormalizeSelectedImages()
@@ -265,12 +265,12 @@ public static class BoardLayoutRegressionChecks
                 WriteSolidPng(directory, "banner.png", 200, 100, 0xFFEC4899)
             ];
             var ingress = new Point(640, 420);
-            using var vm = new MainViewModel(startThumbnailWorker: true, uiDispatchEnabled: true);
+            using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             vm.Board.Clear();
             // Far from the drop point and unselected, so any movement of it can only come from the
             // auto arrange reaching beyond the new batch.
             var existing = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Existing", -900, -700, 64, 64, false);
-            vm.Board.Add(existing, recordHistory: false);
+            vm.Board.Add(existing, markDirty: false);
             var previousExistingPosition = new Point(existing.X, existing.Y);
             // Ids taken before the paste, so the items the drop added can be told apart
             // afterwards.
@@ -319,7 +319,7 @@ public static class BoardLayoutRegressionChecks
         var parent = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Parent", 40, 20, 100, 50);
         var child = NewItem(ImageItemViewModel.BoardObjectKind.Text, "Child", 55, 35, 10, 10);
         var other = NewItem(ImageItemViewModel.BoardObjectKind.Text, "Other", 200, 10, 20, 30);
-        board.Add(parent, recordHistory: false); board.Add(child, recordHistory: false); board.Add(other, recordHistory: false);
+        board.Add(parent, markDirty: false); board.Add(child, markDirty: false); board.Add(other, markDirty: false);
         board.SetParent(child, parent);
         double relativeX = child.X - parent.X, relativeY = child.Y - parent.Y;
         board.AlignSelected(BoardSelectionAlignment.Right);
@@ -338,7 +338,7 @@ public static class BoardLayoutRegressionChecks
         var left = NewItem(ImageItemViewModel.BoardObjectKind.Shape, "Left", 0, 0, 20, 20);
         var middle = NewItem(ImageItemViewModel.BoardObjectKind.Shape, "Middle", 70, 0, 20, 20);
         var right = NewItem(ImageItemViewModel.BoardObjectKind.Shape, "Right", 200, 0, 20, 20);
-        horizontal.Add(left, recordHistory: false); horizontal.Add(middle, recordHistory: false); horizontal.Add(right, recordHistory: false);
+        horizontal.Add(left, markDirty: false); horizontal.Add(middle, markDirty: false); horizontal.Add(right, markDirty: false);
         horizontal.DistributeSelected(BoardSelectionDistribution.Horizontal);
         RequireClose(left.X, 0, "Horizontal distribution should preserve the left endpoint.");
         RequireClose(middle.X, 100, "Horizontal distribution should create equal visual gaps.");
@@ -352,7 +352,7 @@ public static class BoardLayoutRegressionChecks
         var top = NewItem(ImageItemViewModel.BoardObjectKind.Note, "Top", 0, 0, 20, 20);
         var centre = NewItem(ImageItemViewModel.BoardObjectKind.Note, "Centre", 0, 80, 20, 20);
         var bottom = NewItem(ImageItemViewModel.BoardObjectKind.Note, "Bottom", 0, 220, 20, 20);
-        vertical.Add(top, recordHistory: false); vertical.Add(centre, recordHistory: false); vertical.Add(bottom, recordHistory: false);
+        vertical.Add(top, markDirty: false); vertical.Add(centre, markDirty: false); vertical.Add(bottom, markDirty: false);
         vertical.DistributeSelected(BoardSelectionDistribution.Vertical);
         RequireClose(top.Y, 0, "Vertical distribution should preserve the top endpoint.");
         RequireClose(centre.Y, 110, "Vertical distribution should create equal visual gaps.");
@@ -371,7 +371,7 @@ public static class BoardLayoutRegressionChecks
         var first = NewItem(ImageItemViewModel.BoardObjectKind.Image, "First", 0, 0, 100, 100);
         var parent = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Parent", 500, 500, 100, 100);
         var child = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Child", 515, 525, 20, 20);
-        board.Add(first, recordHistory: false); board.Add(parent, recordHistory: false); board.Add(child, recordHistory: false);
+        board.Add(first, markDirty: false); board.Add(parent, markDirty: false); board.Add(child, markDirty: false);
         board.SetParent(child, parent);
         double relativeX = child.X - parent.X, relativeY = child.Y - parent.Y;
         board.ArrangeSelected();
@@ -398,7 +398,7 @@ public static class BoardLayoutRegressionChecks
         // Rotation and scale change the axis-aligned footprint, so the layout must use rotated
         // bounds, not raw width and height.
         items[1].Rotation = 12; items[2].Scale = 1.25;
-        foreach (var item in items) board.Add(item, recordHistory: false);
+        foreach (var item in items) board.Add(item, markDirty: false);
         Require(board.CanArrangeSelectedCanvasItems(), $"{pattern} should accept mixed canvas roots.");
         // Scale and rotation are compared exactly: arranging may only move items, never rewrite
         // their transforms.
@@ -447,7 +447,7 @@ public static class BoardLayoutRegressionChecks
                 NewItem(ImageItemViewModel.BoardObjectKind.Note, "B", 200, 0, 80, 60),
                 NewItem(ImageItemViewModel.BoardObjectKind.Shape, "C", 400, 0, 80, 60)
             };
-            foreach (var item in items) board.Add(item, recordHistory: false);
+            foreach (var item in items) board.Add(item, markDirty: false);
             board.ArrangeSelected(BoardArrangementPattern.HorizontalRow, spacing);
             var ordered = items.OrderBy(item => item.RotatedWorldAabb.Left).ToList();
             return ordered[1].RotatedWorldAabb.Left - ordered[0].RotatedWorldAabb.Right;
@@ -475,7 +475,7 @@ public static class BoardLayoutRegressionChecks
             NewItem(ImageItemViewModel.BoardObjectKind.Icon, "Small 3", 1400, 200, 10, 10),
             NewItem(ImageItemViewModel.BoardObjectKind.Icon, "Small 4", 1500, 300, 10, 10)
         };
-        foreach (var item in items) board.Add(item, recordHistory: false);
+        foreach (var item in items) board.Add(item, markDirty: false);
         board.ArrangeSelected(BoardArrangementPattern.Radial, BoardArrangementSpacing.Balanced);
         RequireNoOverlap(items, "Extreme radial layout");
     }
@@ -494,7 +494,7 @@ public static class BoardLayoutRegressionChecks
             if (shape == ImageItemViewModel.GroupShapeKind.Polygon)
                 group.SetGroupPolygonPoints([new Point(0.25, 0.2), new Point(0.75, 0.2), new Point(0.75, 0.8), new Point(0.25, 0.8)]);
             var sibling = NewItem(ImageItemViewModel.BoardObjectKind.Shape, "Sibling", 300, 0, 80, 80);
-            board.Add(group, recordHistory: false); board.Add(sibling, recordHistory: false);
+            board.Add(group, markDirty: false); board.Add(sibling, markDirty: false);
             board.ArrangeSelected(BoardArrangementPattern.HorizontalRow, BoardArrangementSpacing.Balanced);
             Require(!TestGroupShapeBounds(group).IntersectsWith(TestLayoutBounds(sibling)),
                 $"{shape} group presentation bounds overlapped its arranged sibling.");
@@ -512,9 +512,9 @@ public static class BoardLayoutRegressionChecks
         var group = NewItem(ImageItemViewModel.BoardObjectKind.Group, "Auto group", 100, 80, 520, 320, false);
         group.GroupArrangementPattern = BoardArrangementPattern.HorizontalRow;
         group.GroupArrangementSpacing = BoardArrangementSpacing.Balanced;
-        board.Add(group, recordHistory: false);
+        board.Add(group, markDirty: false);
         var first = NewItem(ImageItemViewModel.BoardObjectKind.Image, "First", 900, 800, 90, 60, false);
-        board.Add(first, recordHistory: false);
+        board.Add(first, markDirty: false);
         board.SetParent(first, group);
         RequireClose(first.X, 900, "Auto arrange must default off.");
         RequireClose(first.Y, 800, "Auto arrange must default off.");
@@ -527,8 +527,8 @@ public static class BoardLayoutRegressionChecks
 
         var second = NewItem(ImageItemViewModel.BoardObjectKind.Shape, "Second", -500, -400, 70, 100, false);
         var nested = NewItem(ImageItemViewModel.BoardObjectKind.Text, "Nested", -480, -380, 20, 20, false);
-        board.Add(second, recordHistory: false);
-        board.Add(nested, recordHistory: false);
+        board.Add(second, markDirty: false);
+        board.Add(nested, markDirty: false);
         board.SetParent(nested, second);
         var nestedOffset = (nested.X - second.X, nested.Y - second.Y);
         // Reparenting second into the enabled group arranges it as one root; nested must keep its
@@ -550,7 +550,7 @@ public static class BoardLayoutRegressionChecks
         group.GroupAutoArrange = false;
         var before = (first.X, first.Y, second.X, second.Y);
         var third = NewItem(ImageItemViewModel.BoardObjectKind.Note, "Third", 1500, 1400, 60, 60, false);
-        board.Add(third, recordHistory: false);
+        board.Add(third, markDirty: false);
         board.SetParent(third, group);
         RequireClose(first.X, before.Item1, "Disabling auto arrange should leave existing child X positions untouched.");
         RequireClose(first.Y, before.Item2, "Disabling auto arrange should leave existing child Y positions untouched.");
@@ -566,13 +566,13 @@ public static class BoardLayoutRegressionChecks
     /// </summary>
     private static void TestGroupTitleCreationDefaultsAndLegacyRestore()
     {
-        using (var freshVm = new MainViewModel(startThumbnailWorker: true, uiDispatchEnabled: true))
+        using (var freshVm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             freshVm.Board.Clear();
             var empty = freshVm.CreateGroupAtWorld(new Point(100, 100));
             Require(!empty.GroupTitleVisible, "A newly placed group should hide its title until the user opts in.");
         }
-        using (var selectionVm = new MainViewModel(startThumbnailWorker: true, uiDispatchEnabled: true))
+        using (var selectionVm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             selectionVm.Board.Clear();
             var selectedGroup = selectionVm.CreateGroupFromSelection()
@@ -611,9 +611,9 @@ public static class BoardLayoutRegressionChecks
             ]
         };
 
-        using var vm = new MainViewModel(startThumbnailWorker: true, uiDispatchEnabled: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         vm.Board.Clear();
-        Require(vm.ApplyHistoryDocument(document, null, null, recordHistory: false),
+        Require(vm.ApplyHistoryDocument(document, null, null, preserveActiveSecurityBoundary: false),
             "The legacy group-title fixture did not restore through the production history loader.");
         var restoredFrame = vm.Board.FindItem(legacyFrame)
             ?? throw new InvalidOperationException("The legacy Frame did not restore as a Group.");
@@ -662,11 +662,11 @@ public static class BoardLayoutRegressionChecks
         var group = NewItem(ImageItemViewModel.BoardObjectKind.Group, "Locked layout group", 100, 100, 500, 300, false);
         group.GroupAutoArrange = true;
         group.GroupArrangementPattern = BoardArrangementPattern.HorizontalRow;
-        board.Add(group, recordHistory: false);
+        board.Add(group, markDirty: false);
         var locked = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Locked child", 900, 800, 80, 60, false);
         locked.Locked = true;
         var sibling = NewItem(ImageItemViewModel.BoardObjectKind.Note, "Sibling", 1200, 900, 70, 90, false);
-        board.Add(locked, recordHistory: false); board.Add(sibling, recordHistory: false);
+        board.Add(locked, markDirty: false); board.Add(sibling, markDirty: false);
         board.SetParent(locked, group); board.SetParent(sibling, group);
         // While a locked child is present, nothing in the group is repacked, including the movable
         // sibling.
@@ -678,7 +678,7 @@ public static class BoardLayoutRegressionChecks
 
         group.Locked = true;
         var added = NewItem(ImageItemViewModel.BoardObjectKind.Shape, "Added while group locked", 1500, 1300, 60, 60, false);
-        board.Add(added, recordHistory: false);
+        board.Add(added, markDirty: false);
         board.SetParent(added, group);
         RequireClose(added.X, 1500, "A locked group should defer membership reflow.");
         group.Locked = false;
@@ -697,13 +697,13 @@ public static class BoardLayoutRegressionChecks
         Directory.CreateDirectory(directory);
         try
         {
-            using var vm = new MainViewModel(startThumbnailWorker: true, uiDispatchEnabled: true);
+            using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             var group = NewItem(ImageItemViewModel.BoardObjectKind.Group, "Persisted auto group", 100, 80, 520, 320, false);
             group.GroupTitleVisible = false; group.GroupAutoArrange = true;
             group.GroupArrangementPattern = BoardArrangementPattern.Masonry;
             group.GroupArrangementSpacing = BoardArrangementSpacing.Airy;
             group.OutlinerSortIndex = 42;
-            vm.Board.Add(group, recordHistory: false);
+            vm.Board.Add(group, markDirty: false);
             // The private builder is located by name and first two parameter types. Single throws
             // if none or more than one overload matches.
             var builder = typeof(MainViewModel).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
@@ -728,8 +728,8 @@ public static class BoardLayoutRegressionChecks
 
             InRefProjectFormat.Save(packagePath, document);
             var roundTrip = InRefProjectFormat.Load(packagePath);
-            using var restoredVm = new MainViewModel(startThumbnailWorker: true, uiDispatchEnabled: true);
-            restoredVm.ApplyHistoryDocument(roundTrip, null, packagePath, recordHistory: false);
+            using var restoredVm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
+            restoredVm.ApplyHistoryDocument(roundTrip, null, packagePath, preserveActiveSecurityBoundary: false);
             var restored = restoredVm.Board.Items.Single(item => item.Id == group.Id);
             Require(!restored.GroupTitleVisible, "History restore lost hidden group-title state.");
             Require(restored.GroupAutoArrange, "History restore lost group auto arrange.");
@@ -752,7 +752,7 @@ public static class BoardLayoutRegressionChecks
         var parent = NewItem(ImageItemViewModel.BoardObjectKind.Group, "Parent", 0, 0, 40, 40);
         var child = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Child", 5, 5, 10, 10);
         folder.Z = 3; locked.Z = 5; locked.Locked = true; parent.Z = 10; child.Z = 20;
-        board.Add(folder, recordHistory: false); board.Add(locked, recordHistory: false); board.Add(parent, recordHistory: false); board.Add(child, recordHistory: false);
+        board.Add(folder, markDirty: false); board.Add(locked, markDirty: false); board.Add(parent, markDirty: false); board.Add(child, markDirty: false);
         board.SetParent(child, parent);
 
         board.BringForwardSelected();

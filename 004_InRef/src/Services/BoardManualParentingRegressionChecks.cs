@@ -132,7 +132,7 @@ internal static class BoardManualParentingRegressionChecks
     {
         // Undo and history are skipped so setup items stay out of the undo stack and raise no
         // history notifications.
-        board.Add(item, recordUndo: false, notifyHistoryChanged: false);
+        board.Add(item, markDirty: false, autoAssignName: false);
         return item;
     }
 
@@ -152,9 +152,9 @@ internal static class BoardManualParentingRegressionChecks
             stamp: default,
             width,
             height,
-            isRoughSketch: false,
-            isVector: false,
-            isGif: false)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false)
         {
             Id = Guid.NewGuid(),
             Kind = kind,

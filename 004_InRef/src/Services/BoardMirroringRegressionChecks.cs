@@ -75,7 +75,7 @@ internal static class BoardMirroringRegressionChecks
             Y = 35,
             MarkerRotationDegrees = 12
         };
-        vm.Board.AddFeedbackNote(note, notify: true);
+        vm.Board.AddFeedbackNote(note, markDirty: true);
         var before = vm.Board.Items.ToDictionary(item => item.Id, item => (item.X, item.Y, item.Rotation));
         vm.Board.UpdateSelection();
         BoardMirrorOperations.MirrorSelection(vm, true);

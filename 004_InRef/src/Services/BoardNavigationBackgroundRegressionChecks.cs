@@ -17,11 +17,11 @@ internal static class BoardNavigationBackgroundRegressionChecks
     {
         // The tooltip checks run first, before the view model and canvas below are created.
         BoardHoverTooltipRegressionChecks.Run();
-        using var vm = new MainViewModel(createNew: true, restoreSession: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var video = NewItem(ImageItemViewModel.BoardObjectKind.Video);
         // 512 shapes come before the one video, so the video query must filter by kind and not
         // take the first item.
-        using (vm.Board.BeginBulkLoad(playLoadedMedia: false, selectFirst: true))
+        using (vm.Board.BeginBulkLoad(deferOutlinerRebuild: false, deferItemNotifications: true))
         {
             for (int i = 0; i < 512; i++)
                 vm.Board.Add(NewItem(ImageItemViewModel.BoardObjectKind.Shape));

@@ -20,7 +20,7 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
     internal static void Run() {
         // Save requests are suppressed so that board edits made by these checks never trigger
         // writes to disk.
-        using var vm = new MainViewModel(enableMemoryCompaction: true, suppressFileSaveRequests: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var canvas = new BoardCanvas { ViewModel = vm, Width = 640, Height = 480 };
         canvas.Measure(new Size(640, 480));
         canvas.Arrange(new Rect(0, 0, 640, 480));
@@ -126,7 +126,7 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
         var item = new ImageItemViewModel(path, default, 128, 80) { X = 40, Y = 60, Name = "Retained image", ImageTitleVisible = true };
         var key = new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Preview, path, 128, 0, 0);
         vm.Streamer.Cache.Add(key, Bitmap(180));
-        vm.Board.Add(item, selectOnlyThis: false, registerUndo: true);
+        vm.Board.Add(item, markDirty: false, autoAssignName: true);
         // Global image settings are captured so the finally block can restore them for later
         // checks.
         bool rounded = vm.ImageRoundedCorners, frames = vm.ImageFramesEnabled;
@@ -134,7 +134,7 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
         var previousCache = typeof(BoardCanvas).GetField("_imageItemDrawingCache", imageDrawingField)!.GetValue(canvas);
         // A cache with only two entries lets the eviction steps below force LRU behaviour with
         // three items.
-        var cache = new ImageItemDrawingCache(maxRetainedEntries: 2, maxRetainedBytes: 1_000_000);
+        var cache = new ImageItemDrawingCache(maximumEntries: 2, maximumBytes: 1_000_000);
         typeof(BoardCanvas).GetField("_imageItemDrawingCache", imageDrawingField)!.SetValue(canvas, cache);
         var children = new Dictionary<Guid, List<ImageItemViewModel>>();
         var bounds = new Dictionary<Guid, Rect>();
@@ -212,7 +212,7 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
             Require(Draw(false).AsSpan().SequenceEqual(warmBytes) && Builds() == builds + 2,
                 "Returning to an evicted image failed to rebuild its exact visible pixels.");
             Exact("rebuilt after drawing eviction");
-            var byteBudgetCache = new ImageItemDrawingCache(maxRetainedEntries: 10, maxRetainedBytes: 90_000);
+            var byteBudgetCache = new ImageItemDrawingCache(maximumEntries: 10, maximumBytes: 90_000);
             var byteEntries = Enumerable.Range(0, 2).Select(index => byteBudgetCache.GetOrCreate(items[index])).ToArray();
             byteBudgetCache.Store(byteEntries[0], oldContext, oldDrawing);
             byteBudgetCache.Store(byteEntries[1], oldContext, oldDrawing);
@@ -223,7 +223,7 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
                 "Image drawing retention exceeded its bitmap byte budget.");
             // The test bitmap alone holds 128*80*4 = 40,960 pixel bytes, which is over this 10,000
             // budget. Storing it must retain nothing at all, not even the entry being stored.
-            var singleOversizedCache = new ImageItemDrawingCache(maxRetainedEntries: 2048, maxRetainedBytes: 10_000);
+            var singleOversizedCache = new ImageItemDrawingCache(maximumEntries: 2048, maximumBytes: 10_000);
             var oversizedEntry = singleOversizedCache.GetOrCreate(item);
             singleOversizedCache.Store(oversizedEntry, oldContext, oldDrawing);
             Require(singleOversizedCache.RetainedBytes == 0 && singleOversizedCache.RetainedEntries == 0 &&
@@ -251,7 +251,7 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
             typeof(BoardCanvas).GetField("_panning", Private)!.SetValue(canvas, false);
             vm.ImageRoundedCorners = rounded; vm.ImageFramesEnabled = frames;
             typeof(BoardCanvas).GetField("_imageItemDrawingCache", imageDrawingField)!.SetValue(canvas, previousCache);
-            vm.Board.Remove(item, registerUndo: false);
+            vm.Board.Remove(item, markDirty: false);
         }
     }
     private static void VerifySelectionBracketRetention() {

@@ -34,9 +34,9 @@ internal static class BoardScenePresentationRegressionChecks {
         var item = new ViewModels.ImageItemViewModel(
             path: "",
             stamp: default,
-            pixelWidth: 80,
-            pixelHeight: 50,
-            isPlaceholder: false)
+            pixelW: 80,
+            pixelH: 50,
+            useTiles: false)
         {
             Kind = ViewModels.ImageItemViewModel.BoardObjectKind.Shape,
             Name = "Scene presentation fixture",
@@ -47,7 +47,7 @@ internal static class BoardScenePresentationRegressionChecks {
         };
         // bumpRevision is true so the board treats the shape as a real content change before the
         // first render.
-        viewModel.Board.Add(item, clearSelection: false, bumpRevision: true);
+        viewModel.Board.Add(item, markDirty: false, autoAssignName: true);
 
         var canvas = new Controls.BoardCanvas {
             ViewModel = viewModel,

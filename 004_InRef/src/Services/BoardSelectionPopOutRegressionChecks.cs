@@ -35,9 +35,9 @@ internal static class BoardSelectionPopOutRegressionChecks {
             hiddenFolderChild.OutlinerVisible = false;
             var text = NewItem(ImageItemViewModel.BoardObjectKind.Text, parent: group);
 
-            using (board.BeginBulkLoad(clearExisting: true, bumpRevision: true)) {
+            using (board.BeginBulkLoad(deferOutlinerRebuild: true, deferItemNotifications: true)) {
                 foreach (var item in new[] { group, frame, folder, hidden, nested, hiddenFolderChild, text })
-                    board.Add(item, clearSelection: false, bumpRevision: false);
+                    board.Add(item, markDirty: false, autoAssignName: false);
             }
 
             Require(
@@ -68,7 +68,7 @@ internal static class BoardSelectionPopOutRegressionChecks {
                 BoardSelectionPopOutResolver.HasVisibleImage(board, FirstSelectionOnly(group)),
                 "An explicit group context must stop at its first eligible descendant.");
 
-            board.Remove(hidden, bumpRevision: false);
+            board.Remove(hidden, markDirty: false);
             Require(
                 BoardSelectionPopOutResolver.Resolve(board, new[] { hidden }).Count == 0,
                 "A removed image must not survive a subsequent pop-out resolution.");
@@ -111,14 +111,14 @@ internal static class BoardSelectionPopOutRegressionChecks {
         var board = new BoardViewModel(false);
         try {
             ImageItemViewModel[] expected;
-            using (board.BeginBulkLoad(clearExisting: true, bumpRevision: true)) {
+            using (board.BeginBulkLoad(deferOutlinerRebuild: true, deferItemNotifications: true)) {
                 // Deliberately descending Z, with every image selected.
                 for (int i = 0; i < 10_000; i++) {
                     // Z runs from 10,000 down to 1 so insertion order is the reverse of the
                     // expected Z order.
                     var image = NewItem(z: 10_000 - i);
                     image.IsSelected = true;
-                    board.Add(image, clearSelection: false, bumpRevision: false);
+                    board.Add(image, markDirty: false, autoAssignName: false);
                 }
             }
 

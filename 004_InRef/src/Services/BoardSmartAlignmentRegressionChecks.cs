@@ -66,7 +66,7 @@ public static class BoardSmartAlignmentRegressionChecks
         var neighbourId = Guid.NewGuid();
         BoardSmartAlignmentProposal? edgeResult = BoardSmartAlignmentPlanner.ChooseAlignment(
             new Rect(98, 20, 50, 50),
-            [new BoardSmartAlignmentCandidate(neighbourId, new Rect(100, 200, 80, 80), objectOrder: 1)],
+            [new BoardSmartAlignmentCandidate(neighbourId, new Rect(100, 200, 80, 80), Z: 1)],
             tolerance: 7);
 
         Require(edgeResult.HasValue, "A nearby left edge did not create an alignment proposal.");
@@ -81,7 +81,7 @@ public static class BoardSmartAlignmentRegressionChecks
         var centredNeighbourId = Guid.NewGuid();
         BoardSmartAlignmentProposal? centreResult = BoardSmartAlignmentPlanner.ChooseAlignment(
             new Rect(81, 10, 40, 40),
-            [new BoardSmartAlignmentCandidate(centredNeighbourId, new Rect(50, 200, 100, 60), objectOrder: 2)],
+            [new BoardSmartAlignmentCandidate(centredNeighbourId, new Rect(50, 200, 100, 60), Z: 2)],
             tolerance: 7);
 
         Require(centreResult.HasValue, "A nearby centre line did not create an alignment proposal.");
@@ -100,8 +100,8 @@ public static class BoardSmartAlignmentRegressionChecks
         BoardSmartAlignmentProposal? result = BoardSmartAlignmentPlanner.ChooseAlignment(
             new Rect(97, 98, 40, 40),
             [
-                new BoardSmartAlignmentCandidate(verticalNeighbour, new Rect(100, 300, 40, 40), objectOrder: 1),
-                new BoardSmartAlignmentCandidate(horizontalNeighbour, new Rect(300, 100, 40, 40), objectOrder: 1),
+                new BoardSmartAlignmentCandidate(verticalNeighbour, new Rect(100, 300, 40, 40), Z: 1),
+                new BoardSmartAlignmentCandidate(horizontalNeighbour, new Rect(300, 100, 40, 40), Z: 1),
             ],
             tolerance: 7);
 
@@ -124,8 +124,8 @@ public static class BoardSmartAlignmentRegressionChecks
         BoardSmartAlignmentProposal? result = BoardSmartAlignmentPlanner.ChooseAlignment(
             new Rect(98, 100, 40, 40),
             [
-                new BoardSmartAlignmentCandidate(distantHighZ, new Rect(100, 600, 40, 40), objectOrder: 100),
-                new BoardSmartAlignmentCandidate(closeLowZ, new Rect(100, 160, 40, 40), objectOrder: 1),
+                new BoardSmartAlignmentCandidate(distantHighZ, new Rect(100, 600, 40, 40), Z: 100),
+                new BoardSmartAlignmentCandidate(closeLowZ, new Rect(100, 160, 40, 40), Z: 1),
             ],
             tolerance: 7);
         // Both candidates share left edge 100, so the X offset is the same; the one nearer on Y
@@ -138,7 +138,7 @@ public static class BoardSmartAlignmentRegressionChecks
     {
         BoardSmartAlignmentProposal? result = BoardSmartAlignmentPlanner.ChooseAlignment(
             new Rect(90, 90, 40, 40),
-            [new BoardSmartAlignmentCandidate(Guid.NewGuid(), new Rect(100, 300, 40, 40), objectOrder: 1)],
+            [new BoardSmartAlignmentCandidate(Guid.NewGuid(), new Rect(100, 300, 40, 40), Z: 1)],
             tolerance: 7);
         // Left 90 vs 100 is 10 apart and centre 110 vs 120 is also 10 apart, both beyond tolerance
         // 7; Y is far off, so no proposal is expected at all.
@@ -149,7 +149,7 @@ public static class BoardSmartAlignmentRegressionChecks
     {
         // Offline mode and skipping the local library keep the view model from loading any
         // existing content, so the board holds only the items added here.
-        using var vm = new MainViewModel(offlineMode: true, skipLocalLibraryLoad: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         BoardViewModel board = vm.Board;
         var moving = new ImageItemViewModel(string.Empty, default, 50, 50)
         {
@@ -225,11 +225,11 @@ public static class BoardSmartAlignmentRegressionChecks
 
     private static void TestDenseTenThousandItemQueryBudget()
     {
-        using var vm = new MainViewModel(offlineMode: true, skipLocalLibraryLoad: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         BoardViewModel board = vm.Board;
         // Adding 10,000 items inside one bulk load keeps per-item work out of the setup; the scope
         // ends before the canvas is built and queried.
-        using (board.BeginBulkLoad(preserveUndo: true, fromServer: true))
+        using (board.BeginBulkLoad(deferOutlinerRebuild: true, deferItemNotifications: true))
         {
             for (int i = 0; i < 10_000; i++)
             {

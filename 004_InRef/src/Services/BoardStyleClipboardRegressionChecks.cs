@@ -26,7 +26,7 @@ internal static class BoardStyleClipboardRegressionChecks
 
     private static void VerifyMenuAvailability()
     {
-        using var viewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
         var image = AddItem(viewModel.Board, ImageItemViewModel.BoardObjectKind.Image, "Source image", width: 160, height: 100);
         viewModel.Board.ReplaceSelectionWithSingleItem(image);
@@ -80,7 +80,7 @@ internal static class BoardStyleClipboardRegressionChecks
         };
         // The link is added without rebuilding connectors because only its selection matters for
         // menu resolution.
-        viewModel.Board.AddLink(link, rebuildConnectors: false);
+        viewModel.Board.AddLink(link, markDirty: false);
         viewModel.Board.SetPrimaryLinkSelection(link);
         RequireAbsent(
             BoardContextMenuResolver.Resolve(
@@ -96,7 +96,7 @@ internal static class BoardStyleClipboardRegressionChecks
         // dropped by a low user setting. Existing higher values are kept.
         UserPreferencesService.Current.UndoSteps = Math.Max(UserPreferencesService.Current.UndoSteps, 8);
         UserPreferencesService.Current.RedoSteps = Math.Max(UserPreferencesService.Current.RedoSteps, 8);
-        using var viewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
 
         var source = AddItem(
@@ -264,7 +264,7 @@ internal static class BoardStyleClipboardRegressionChecks
 
     private static void VerifyCompatibleCrossKindTransfer()
     {
-        using var viewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
 
         var source = AddItem(viewModel.Board, ImageItemViewModel.BoardObjectKind.Text, "Text source");
@@ -336,7 +336,7 @@ internal static class BoardStyleClipboardRegressionChecks
 
     private static void VerifyStructuredStyleTransfer()
     {
-        using var viewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
 
         var group = AddItem(viewModel.Board, ImageItemViewModel.BoardObjectKind.Group, "Group source");
@@ -470,14 +470,14 @@ internal static class BoardStyleClipboardRegressionChecks
         tableSource.SetTableData(
             rowCount: 3,
             columnCount: 3,
-            cellsInRowMajorOrder:
+            cells:
             [
                 "S00", "S01", "S02",
                 "S10", "S11", "S12",
                 "S20", "S21", "S22",
             ],
             hasHeaderRow: true,
-            fillStyles:
+            cellFillStyles:
             [
                 new TableCellFillStyleEntry
                 {
@@ -495,7 +495,7 @@ internal static class BoardStyleClipboardRegressionChecks
                     PrimaryArgb = 0xFF778899u,
                 },
             ],
-            textStyles:
+            cellTextStyles:
             [
                 new TableCellTextStyleEntry
                 {
@@ -514,9 +514,9 @@ internal static class BoardStyleClipboardRegressionChecks
         tableTarget.SetTableData(
             rowCount: 2,
             columnCount: 2,
-            cellsInRowMajorOrder: ["Keep A", "Keep B", "Keep C", "Keep D"],
+            cells: ["Keep A", "Keep B", "Keep C", "Keep D"],
             hasHeaderRow: false,
-            fillStyles:
+            cellFillStyles:
             [
                 new TableCellFillStyleEntry
                 {
@@ -526,7 +526,7 @@ internal static class BoardStyleClipboardRegressionChecks
                     PrimaryArgb = 0xFF010203u,
                 },
             ],
-            textStyles: null);
+            cellTextStyles: null);
 
         Require(BoardItemStyleClipboardCommands.CopyBoardItemStyle(viewModel, tableSource), "Table Copy Style failed.");
         var tableResult = BoardItemStyleClipboardCommands.PasteBoardItemStyle(
@@ -601,7 +601,7 @@ internal static class BoardStyleClipboardRegressionChecks
         uint[] iconSecondaryGradient = [0xFF009688u, 0xFF00C853u];
         uint[] iconTertiaryGradient = [0xFFFFB300u, 0xFFE91E63u];
 
-        using var viewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
         var group = AddItem(
             viewModel.Board,
@@ -642,7 +642,7 @@ internal static class BoardStyleClipboardRegressionChecks
         var serialized = JsonSerializer.Serialize(document);
         var restoredDocument = JsonSerializer.Deserialize<BoardDocument>(serialized)
             ?? throw new InvalidOperationException("The Group gradient BoardDocument JSON deserialized to null.");
-        using var restoredViewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var restoredViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         // The restore goes into a fresh view model, so nothing can be carried over from the board
         // that produced the document.
         restoredViewModel.ApplyHistoryDocument(restoredDocument);
@@ -664,7 +664,7 @@ internal static class BoardStyleClipboardRegressionChecks
         legacyIcon.IconPrimaryGradientArgb = null;
         legacyIcon.IconSecondaryGradientArgb = null;
         legacyIcon.IconTertiaryGradientArgb = null;
-        using var legacyViewModel = new MainViewModel(startTimer: true, runStartupTasks: true);
+        using var legacyViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         legacyViewModel.ApplyHistoryDocument(restoredDocument);
         var legacyGroup = legacyViewModel.Board.Items.Single(item => item.Id == group.Id);
         var legacyRestoredIcon = legacyViewModel.Board.Items.Single(item => item.Id == icon.Id);
@@ -711,15 +711,15 @@ internal static class BoardStyleClipboardRegressionChecks
             default,
             width,
             height,
-            initiallySelected: false,
-            hasExplicitLogicalPlacement: false,
-            hasExplicitLogicalSize: false)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false)
         {
             Id = Guid.NewGuid(),
             Kind = kind,
             Name = name,
         };
-        board.Add(item, rebuildConnectors: false, recordHistory: false);
+        board.Add(item, markDirty: false, autoAssignName: false);
         return item;
     }
 

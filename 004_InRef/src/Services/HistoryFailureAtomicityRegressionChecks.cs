@@ -63,7 +63,7 @@ internal static class HistoryFailureAtomicityRegressionChecks
             Name = "Rollback sentinel",
             TextContent = "Keep me"
         };
-        viewModel.Board.Add(sentinel, invalidateConnectionRouting: false, suspendPlacement: false);
+        viewModel.Board.Add(sentinel, markDirty: false, autoAssignName: false);
 
         // A null item entry makes the restore fail partway, after the board may already have been
         // cleared.

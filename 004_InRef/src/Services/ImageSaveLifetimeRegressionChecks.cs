@@ -108,9 +108,9 @@ internal static class ImageSaveLifetimeRegressionChecks
 
     private static void UpdateSavesEveryDirtyBoard(string root)
     {
-        using MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         vm.AddBitmapAsImage(Fixture(), new Point(), "First reference");
-        Require(vm.SaveToPath(Path.Combine(root, "first.inref"), forceSaveAs: true), vm.StatusText);
+        Require(vm.SaveToPath(Path.Combine(root, "first.inref"), clearDirty: true), vm.StatusText);
         BoardTabViewModel firstTab = vm.ActiveBoardTab;
 
         // Marks the saved first board dirty again, so the save-all step has two dirty boards to
@@ -122,7 +122,7 @@ internal static class ImageSaveLifetimeRegressionChecks
 
         // The callback stands in for the Save As prompt; here it is only needed for the untitled
         // second board.
-        Require(BoardCloseGuard.SaveAllBeforeUpdate(vm, _ => vm.SaveToPath(Path.Combine(root, "second.inref"), forceSaveAs: true)), vm.StatusText);
+        Require(BoardCloseGuard.SaveAllBeforeUpdate(vm, _ => vm.SaveToPath(Path.Combine(root, "second.inref"), clearDirty: true)), vm.StatusText);
         Require(vm.BoardTabs.All(tab => !tab.Board.IsDirty), "A board was left dirty before updating.");
         // Saving every tab must leave the user on the tab they were working in.
         Require(ReferenceEquals(vm.ActiveBoardTab, secondTab), "Saving changed the active board.");
@@ -132,7 +132,7 @@ internal static class ImageSaveLifetimeRegressionChecks
 
     private static void UpdateStopsWhenUntitledSaveCancelled(string root)
     {
-        using MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         vm.AddBitmapAsImage(Fixture(), new Point(), "Unsaved reference");
         // A Save As callback that returns false acts as a cancelled dialog, which must block the
         // update.
@@ -142,7 +142,7 @@ internal static class ImageSaveLifetimeRegressionChecks
 
     private static void UpdateStopsWhenSaveFails(string root)
     {
-        using MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         // The original file is never created, so the save fails even though the board already has
         // a path.
         vm.AddImage(Path.Combine(root, "missing.jpg"), new Point());
@@ -159,19 +159,19 @@ internal static class ImageSaveLifetimeRegressionChecks
         Guid itemId;
         string originalPath;
 
-        using (MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true))
+        using (MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true))
         {
             ImageItemViewModel item = vm.AddBitmapAsImage(Fixture(), new Point(), "Browser image");
             itemId = item.Id;
             originalPath = item.Path;
-            Require(vm.SaveToPath(originalPackage, forceSaveAs: true), vm.StatusText);
+            Require(vm.SaveToPath(originalPackage, clearDirty: true), vm.StatusText);
             // Waits past the file-watcher debounce, so any late missing-file detection has run
             // before IsMissing is checked.
             PumpFor(750);
             Require(!item.IsMissing, "Saved image was marked missing after watcher debounce.");
             Require(Await(vm.EnterRasterImageEditAsync(item)), vm.StatusText);
             vm.ExitRasterImageEditMode();
-            Require(vm.SaveToPath(originalPackage, forceSaveAs: true), vm.StatusText);
+            Require(vm.SaveToPath(originalPackage, clearDirty: true), vm.StatusText);
             // The copy is made while the first view model is still open; disposing it afterwards
             // ends the import session.
             File.Copy(originalPackage, movedPackage, overwrite: true);
@@ -182,7 +182,7 @@ internal static class ImageSaveLifetimeRegressionChecks
         // board can only draw on the package contents.
         Require(!File.Exists(originalPath), "The completed import session did not release its temporary original.");
         BoardDocument? loaded = InRefProjectFormat.Load(movedPackage);
-        using MainViewModel opened = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel opened = new(suppressStartupRecovery: true, createInitialBoard: true);
         // Loads into a fresh board so the restore cannot reuse state left over from the first view
         // model.
         opened.NewBoard();
@@ -193,14 +193,14 @@ internal static class ImageSaveLifetimeRegressionChecks
 
     private static void UndoAfterSaveRetainsImage(string root)
     {
-        using MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         ImageItemViewModel image = vm.AddBitmapAsImage(Fixture(), new Point(), "Clipboard history");
         // Each add is committed as its own history step, so the single Undo below removes only the
         // shape.
         vm.CommitBoardGestureHistory();
         vm.AddShapeAtWorld(new Point(100, 100), ImageItemViewModel.ShapePresetKind.Rectangle);
         vm.CommitBoardGestureHistory();
-        Require(vm.SaveToPath(Path.Combine(root, "history.inref"), forceSaveAs: true), vm.StatusText);
+        Require(vm.SaveToPath(Path.Combine(root, "history.inref"), clearDirty: true), vm.StatusText);
         PumpFor(750);
 
         // Undoing after a save must bring back an image whose path is still valid and not pointing
@@ -216,7 +216,7 @@ internal static class ImageSaveLifetimeRegressionChecks
 
     private static void OtherBoardRetainsSharedImport(string root)
     {
-        using MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         ImageItemViewModel image = vm.AddBitmapAsImage(Fixture(), new Point(), "Shared clipboard image");
         BoardTabViewModel firstTab = vm.ActiveBoardTab;
         string originalPath = image.Path;
@@ -225,7 +225,7 @@ internal static class ImageSaveLifetimeRegressionChecks
         vm.NewBoardTabCommand.Execute(null);
         Require(vm.BoardTabs.Count == 2 && firstTab.Board.Items.Contains(image), "The fixture did not retain its first board.");
         vm.AddImage(originalPath, new Point());
-        Require(vm.SaveToPath(Path.Combine(root, "second.inref"), forceSaveAs: true), vm.StatusText);
+        Require(vm.SaveToPath(Path.Combine(root, "second.inref"), clearDirty: true), vm.StatusText);
         vm.ActiveBoardTab = firstTab;
         PumpFor(750);
         // The first board is still unsaved, so its import must outlive the second board's save.
@@ -235,11 +235,11 @@ internal static class ImageSaveLifetimeRegressionChecks
 
     private static void MissingOriginalCannotSilentlySave(string root)
     {
-        using MainViewModel vm = new(exitWhenLastTabCloses: true, skipInRefSettingsFile: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         vm.AddImage(Path.Combine(root, "missing-original.png"), new Point());
         string package = Path.Combine(root, "must-not-save.inref");
         // Save must fail rather than write a package that lacks the image data.
-        Require(!vm.SaveToPath(package, forceSaveAs: true), "Save reported success with a missing, unpacked image original.");
+        Require(!vm.SaveToPath(package, clearDirty: true), "Save reported success with a missing, unpacked image original.");
         Require(!File.Exists(package), "A failed image save wrote an incomplete package.");
     }
 

@@ -27,7 +27,7 @@ internal static class ImageViewportDecodeBudgetRegressionChecks
         try
         {
             using var diskCache = new DiskCacheManager(fixtureRoot, 64L * 1024 * 1024);
-            var cache = new UnifiedBitmapCache(maxBytes: 64L * 1024 * 1024);
+            var cache = new UnifiedBitmapCache(budgetBytes: 64L * 1024 * 1024);
             var pyramids = new TilePyramidStore(fixtureRoot, diskCache);
             using var streamer = new ImageStreamingManager(cache, pyramids, diskCache, workerCount: 1);
             using var videoThumbnails = new VideoThumbnailService(Path.Combine(fixtureRoot, "posters"));
@@ -38,13 +38,13 @@ internal static class ImageViewportDecodeBudgetRegressionChecks
             BitmapSource readyPreview = CreateBitmap(512);
             BitmapSource oversizedLod = CreateBitmap(8192);
             cache.Add(new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Preview, sourcePath,
-                DecodeWidth: 512, DecodeHeight: 0, Param1: 0), readyPreview);
+                B: 512, C: 0, D: 0), readyPreview);
             cache.Add(new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Lod, sourcePath,
-                DecodeWidth: 8192, DecodeHeight: 0, Param1: 0), oversizedLod);
+                B: 8192, C: 0, D: 0), oversizedLod);
             // An 8192px source at scale 0.125 projects to 1024 screen pixels, so the ready 512
             // preview must win over the retained 8192 LOD.
-            var item = new ImageItemViewModel(sourcePath, default, PixelWidth: 8192,
-                PixelHeight: 4096, Hidden: false, Locked: false)
+            var item = new ImageItemViewModel(sourcePath, default, pixelW: 8192,
+                pixelH: 4096, useTiles: false, isMissing: false)
             { Scale = 0.125 };
 
             Require(item.GetBestBitmap(streamer, videoThumbnails, settings, viewport)
@@ -54,20 +54,20 @@ internal static class ImageViewportDecodeBudgetRegressionChecks
             // the 512 preview.
             BitmapSource replacementLod = CreateBitmap(2048);
             cache.Add(new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Lod, sourcePath,
-                DecodeWidth: 2048, DecodeHeight: 0, Param1: 0), replacementLod);
+                B: 2048, C: 0, D: 0), replacementLod);
             Require(item.GetBestBitmap(streamer, videoThumbnails, settings, viewport)
                 == replacementLod, "A nearby sharper fallback was discarded while the requested tier was loading.");
 
             BitmapSource exactLod = CreateBitmap(1024);
             cache.Add(new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Lod, sourcePath,
-                DecodeWidth: 1024, DecodeHeight: 0, Param1: 0), exactLod);
+                B: 1024, C: 0, D: 0), exactLod);
             Require(item.GetBestBitmap(streamer, videoThumbnails, settings, viewport) == exactLod,
                 "The requested screen-sized tier did not replace its fallback.");
 
             // A 2048x8192 portrait at 0.25 is 512 wide on screen; basing density on its 2048px
             // projected height would pick 2048 and decode 16 times the pixels.
-            var portrait = new ImageItemViewModel(sourcePath, default, PixelWidth: 2048,
-                PixelHeight: 8192, Hidden: false, Locked: false)
+            var portrait = new ImageItemViewModel(sourcePath, default, pixelW: 2048,
+                pixelH: 8192, useTiles: false, isMissing: false)
             { Scale = 0.25 };
             double uncroppedDecodeWidth = CropStreamingMetrics.GetDesiredDecodeWidth(portrait, viewport);
             Require(uncroppedDecodeWidth == 512,
@@ -128,8 +128,8 @@ internal static class ImageViewportDecodeBudgetRegressionChecks
         }
 
         FileStamp stamp = FileStamp.FromPath(path);
-        var item = new ImageItemViewModel(path, stamp, PixelWidth: 96,
-            PixelHeight: 1024, Hidden: false, Locked: false);
+        var item = new ImageItemViewModel(path, stamp, pixelW: 96,
+            pixelH: 1024, useTiles: false, isMissing: false);
         var viewport = new ViewportState(new Rect(0, 0, 1920, 1080), 1.0);
 
         int compactWidth = item.GetOverviewPreviewDecodeWidth(64);
@@ -139,7 +139,7 @@ internal static class ImageViewportDecodeBudgetRegressionChecks
         Require(item.RequestContent(streamer, videoThumbnails, viewport, settings, 1, 64, true, null),
             "The compact portrait preview was not admitted.");
         var compactKey = new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Preview, path,
-            DecodeWidth: compactWidth, DecodeHeight: 0, Param1: 0);
+            B: compactWidth, C: 0, D: 0);
         // Decoding runs on the streamer worker, so the result is polled with a five-second limit.
         Require(SpinWait.SpinUntil(() => cache.TryGet(compactKey, out _), TimeSpan.FromSeconds(5)),
             "The compact portrait preview did not complete.");
@@ -155,7 +155,7 @@ internal static class ImageViewportDecodeBudgetRegressionChecks
         Require(item.RequestContent(streamer, videoThumbnails, viewport, settings, 1, null, false, null),
             "A compact overview suppressed normal zoomed-in detail refinement.");
         var detailKey = new UnifiedBitmapCache.Key(UnifiedBitmapCache.Kind.Preview, path,
-            DecodeWidth: 64, DecodeHeight: 0, Param1: 0);
+            B: 64, C: 0, D: 0);
         Require(SpinWait.SpinUntil(() => cache.TryGet(detailKey, out _), TimeSpan.FromSeconds(5)),
             "Normal portrait detail did not replace its overview fallback.");
         cache.TryGet(detailKey, out var detail);

@@ -20,7 +20,7 @@ internal static class LocalIdleRegressionChecks
     /// </summary>
     internal static void RunPanSnapshot()
     {
-        using var vm = new MainViewModel(allowMediaViews: true, deferInitialRemoteMetadata: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var canvas = new BoardCanvas { ViewModel = vm, Width = 640, Height = 480 };
         try
         {
@@ -38,7 +38,7 @@ internal static class LocalIdleRegressionChecks
 
     internal static void Run()
     {
-        using var vm = new MainViewModel(allowMediaViews: true, deferInitialRemoteMetadata: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var canvas = new BoardCanvas { ViewModel = vm };
         var videoLayer = new BoardVideoOverlayHost { ViewModel = vm, BoardCanvas = canvas };
         var modelLayer = new BoardModelOverlayHost { ViewModel = vm, BoardCanvas = canvas };
@@ -77,7 +77,7 @@ internal static class LocalIdleRegressionChecks
 
             // Passing federate: false keeps the stop local, and it must put the video timer back
             // to sleep even while the window is hidden.
-            vm.StopActiveVideoPlayback(federate: false);
+            vm.StopActiveVideoPlayback(announce: false);
             AssertStopped(videoLayer, "_syncTimer");
 
             window.Show();

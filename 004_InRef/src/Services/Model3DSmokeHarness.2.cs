@@ -262,7 +262,7 @@ public static partial class Model3DSmokeHarness
                 throw new InvalidDataException("The model package records were incomplete.");
 
             // Persisted settings are not loaded, so the check starts from default state.
-            using var main = new MainViewModel(loadPersistedSettings: false, allowBoardPersistence: true);
+            using var main = new MainViewModel(suppressStartupRecovery: false, createInitialBoard: true);
             var productionDrop = new DataObject();
             productionDrop.SetData(DataFormats.FileDrop, new string[] { modelPath });
             var productionDropPoint = new Point(920, 640);

@@ -49,7 +49,7 @@ public static class OutlinerSearchRegressionChecks
     public static void Run()
     {
         // The state is not persisted, so the smoke run leaves no saved board behind.
-        var board = new BoardViewModel(persistBoardState: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var vehicles = NewItem(ImageItemViewModel.BoardObjectKind.Folder, "Vehicles");
         // Collapsed, so the unfiltered view shows only top-level rows. Steam and the train stay
         // hidden until a search reveals them.
@@ -62,7 +62,7 @@ public static class OutlinerSearchRegressionChecks
         var note = NewItem(ImageItemViewModel.BoardObjectKind.Note, "Café notes");
         var icon = NewItem(ImageItemViewModel.BoardObjectKind.Icon, "Client Logo");
         foreach (ImageItemViewModel item in new[] { vehicles, steam, train, note, icon })
-            board.Add(item, keepViewportFacing: false, nudge: false);
+            board.Add(item, markDirty: false, autoAssignName: false);
 
         RequireNames(board, "Vehicles", "Café notes", "Client Logo");
 
@@ -132,7 +132,7 @@ public static class OutlinerSearchRegressionChecks
         var soundEffect = NewItem(ImageItemViewModel.BoardObjectKind.Audio, "Door Slam");
         soundEffect.AudioRole = AudioBoardRole.SoundEffect;
         foreach (ImageItemViewModel item in new[] { video, model, music, soundEffect })
-            board.Add(item, keepViewportFacing: false, nudge: false);
+            board.Add(item, markDirty: false, autoAssignName: false);
         board.OutlinerSearchText = "type:videos";
         RequireNames(board, "Launch Reel");
         board.OutlinerSearchText = "type:models";

@@ -48,9 +48,9 @@ internal static class PenManualJoinRegressionChecks
             [[new System.Windows.Point(1, 2), new System.Windows.Point(15, 19), new System.Windows.Point(30, 25)]]);
         var third = CreateStroke("Unselected stroke", -60, 200, .75, -22, 30,
             [[new System.Windows.Point(3, 4), new System.Windows.Point(17, 24)]]);
-        vm.Board.Add(first, raiseChanged:true, raiseZOrderChanged:false);
-        vm.Board.Add(second, raiseChanged:true, raiseZOrderChanged:false);
-        vm.Board.Add(third, raiseChanged:true, raiseZOrderChanged:false);
+        vm.Board.Add(first, markDirty:true, autoAssignName:false);
+        vm.Board.Add(second, markDirty:true, autoAssignName:false);
+        vm.Board.Add(third, markDirty:true, autoAssignName:false);
         Select(vm, first, second);
 
         // The expected result is the first source's paths followed by the second's, each path kept
@@ -141,10 +141,10 @@ internal static class PenManualJoinRegressionChecks
             [[new System.Windows.Point(0, 0), new System.Windows.Point(20, 10)]]);
         var second = CreateStroke("Second child", 70, 35, 1, 0, 20,
             [[new System.Windows.Point(0, 0), new System.Windows.Point(20, 10)]]);
-        vm.Board.Add(parent, raiseChanged:true, raiseZOrderChanged:false);
-        vm.Board.Add(folder, raiseChanged:true, raiseZOrderChanged:false);
-        vm.Board.Add(first, raiseChanged:true, raiseZOrderChanged:false);
-        vm.Board.Add(second, raiseChanged:true, raiseZOrderChanged:false);
+        vm.Board.Add(parent, markDirty:true, autoAssignName:false);
+        vm.Board.Add(folder, markDirty:true, autoAssignName:false);
+        vm.Board.Add(first, markDirty:true, autoAssignName:false);
+        vm.Board.Add(second, markDirty:true, autoAssignName:false);
         // Parent and folder are set after the strokes are added, so they take their ids from the
         // items already on the board.
         first.ParentId = second.ParentId = parent.Id;
@@ -155,13 +155,13 @@ internal static class PenManualJoinRegressionChecks
             Name = "Stroke child",
             ParentId = first.Id
         };
-        vm.Board.Add(child, raiseChanged:true, raiseZOrderChanged:false);
+        vm.Board.Add(child, markDirty:true, autoAssignName:false);
         // The link leaves from the second source and the child and feedback note hang from the
         // first, so the join must re-point attachments from both sources.
         var link = new BoardLinkViewModel { FromId = second.Id, ToId = child.Id };
-        vm.Board.AddLink(link, raiseChanged:true, raiseZOrderChanged:true);
+        vm.Board.AddLink(link, markDirty:true, updateSelection:true);
         var feedback = new BoardFeedbackNoteViewModel { Body = "Pen feedback", ParentItemId = first.Id };
-        vm.Board.AddFeedbackNote(feedback, raiseChangedAfterCapacityCheck:true);
+        vm.Board.AddFeedbackNote(feedback, markDirty:true);
 
         Select(vm, first, second);
         vm.CommitBoardGestureHistory();

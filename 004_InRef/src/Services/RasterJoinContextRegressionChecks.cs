@@ -14,7 +14,7 @@ internal static class RasterJoinContextRegressionChecks
 {
     internal static void Run()
     {
-        var board = new BoardViewModel(suppressDirtyPrompts: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
 
         // Every rejected case must resolve to no join mode at all, not to some other merge.
         static void RequireRejected(BoardViewModel current, string reason) =>
@@ -78,8 +78,8 @@ internal static class RasterJoinContextRegressionChecks
         var folder = new ImageItemViewModel(
             path: string.Empty,
             stamp: default,
-            pixelWidth: 32,
-            pixelHeight: 32,
+            pixelW: 32,
+            pixelH: 32,
             isMissing: false,
             isUnsupported: false,
             isFallbackPreview: false,
@@ -122,7 +122,7 @@ internal static class RasterJoinContextRegressionChecks
         // raster document supplies the content.
         foreach (var loadedWithoutDocument in new[] { false, true })
         {
-            var unreadableBoard = new BoardViewModel(suppressDirtyPrompts: false);
+            var unreadableBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
             AddSelectedItem(unreadableBoard, ImageItemViewModel.BoardObjectKind.Image, "Available");
             var unavailable = AddSelectedItem(
                 unreadableBoard,
@@ -155,12 +155,12 @@ internal static class RasterJoinContextRegressionChecks
     {
         var snapshot = BoardContextSelectionSnapshot.Capture(board, BoardContextTargetKind.Item);
         var runtime = new BoardContextRuntime(
-            hasDocument: false,
-            canPaste: false,
-            canArrange: canArrange,
-            canCreateStroke: false,
-            isStrokeToolActive: false,
-            canShowHidden: false);
+            CanPaste: false,
+            CanCreateItems: false,
+            CanArrangeItems: canArrange,
+            CanNormalizeImages: false,
+            CanAlign: false,
+            CanDistribute: false);
         return BoardContextMenuResolver.Resolve(snapshot, runtime);
     }
 
@@ -179,8 +179,8 @@ internal static class RasterJoinContextRegressionChecks
         var item = new ImageItemViewModel(
             path: string.Empty,
             stamp: default,
-            pixelWidth: 100,
-            pixelHeight: 80,
+            pixelW: 100,
+            pixelH: 80,
             isMissing: isMissing,
             isUnsupported: isUnsupported,
             isFallbackPreview: false,

@@ -374,7 +374,7 @@ namespace InRef.Services
             try
             {
                 UserPreferencesService.Current.AutoSaveEnabled = false;
-                viewModel = new MainViewModel(startFresh: true, activatePdfMaintenance: true);
+                viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
 
                 var immediateImportItems = new List<ImageItemViewModel>();
                 var immediateImportInitializationMs = new List<double>();
@@ -410,9 +410,9 @@ namespace InRef.Services
                         viewModel.VideoThumbnails,
                         new ViewportState(item.WorldBounds, 0.05),
                         viewModel.Board.Settings,
-                        screenThumbSize: 1,
-                        previewBudgetMaxWidth: 64,
-                        retainPreviewWhenVisible: true);
+                        priority: 1,
+                        forcedPreviewWidth: 64,
+                        previewOnly: true);
                 }
 
                 if (viewModel.Board.Items.Count != 3
@@ -602,7 +602,7 @@ namespace InRef.Services
                 fileStamp,
                 size.Width,
                 size.Height,
-                initializeMetadata: true);
+                useTiles: true);
             // This records whether the Manifest notification arrived on the UI dispatcher. Only a
             // notification carrying a non-null manifest counts.
             bool manifestPublishedOnUi = false;

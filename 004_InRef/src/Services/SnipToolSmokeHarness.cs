@@ -131,7 +131,7 @@ bool warmImagePassed = false, copiedFilePassed = false, snipPassed = false, fixe
 double copiedRenderMs = 0, snipRenderMs = 0;
 // Loads persistent state and turns on document watchers, so the save and watcher behaviour is the
 // same as in the app.
-var vm = new MainViewModel(loadPersistentState: true, enableDocumentWatchers: true);
+var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
 try
 {
 // The canvas and window sizes match the viewport size passed to SetPerformanceTestViewport, so
@@ -162,7 +162,7 @@ vm.ShowGrid = true;
 vm.GridStep = 32;
 window.Show();
 // The camera is centred on the fixture shape, so the snip rectangle covers it.
-canvas.SetPerformanceTestViewport(1.35, dimensionCenter, new Size(720, 520), isInteracting: false);
+canvas.SetPerformanceTestViewport(1.35, dimensionCenter, new Size(720, 520), navigationActive: false);
 Check(PumpUntil(() => canvas.LastRenderPerformance.Sequence > 0, 5000), "Initial board render timed out.", failures);
 
 // This capture is taken while the fixture may still be selected. Comparing it with a capture after

@@ -65,9 +65,9 @@ public static class ViewBookmarkRegressionChecks
         var editPulses = 0;
         var collection = new BoardViewBookmarksViewModel(() => editPulses++);
 
-        var first = RequireBookmark(collection.Add(new BoardCameraPresence(10, 20, 0.5), "Overview", saveAllowed: true));
-        var second = RequireBookmark(collection.Add(new BoardCameraPresence(-30, 40, 1.25), "Details", saveAllowed: true));
-        var third = RequireBookmark(collection.Add(new BoardCameraPresence(50, -60, 2.5), "Review", saveAllowed: true));
+        var first = RequireBookmark(collection.Add(new BoardCameraPresence(10, 20, 0.5), "Overview", markDirty: true));
+        var second = RequireBookmark(collection.Add(new BoardCameraPresence(-30, 40, 1.25), "Details", markDirty: true));
+        var third = RequireBookmark(collection.Add(new BoardCameraPresence(50, -60, 2.5), "Review", markDirty: true));
         Require(editPulses == 3, "Adding three bookmarks did not emit exactly three authored edit pulses.");
         Require(collection.CaptureDtos().Select(dto => dto.Id)
             .SequenceEqual(new[] { first.Id, second.Id, third.Id }),
@@ -95,12 +95,12 @@ public static class ViewBookmarkRegressionChecks
         Require(editPulses == editPulsesBeforeCycling,
             "Activating or cycling bookmarks emitted an authored edit pulse.");
 
-        Require(collection.Update(second.Id, new BoardCameraPresence(75, 85, 3), saveAllowed: true),
+        Require(collection.Update(second.Id, new BoardCameraPresence(75, 85, 3), markDirty: true),
             "Updating an existing bookmark camera was rejected.");
         Require(editPulses == 4 && NearlyEqual(second.CenterX, 75) && NearlyEqual(second.ZoomScale, 3),
             "Updating a bookmark did not persist the new camera or emit one edit pulse.");
         // Passing the bookmark's current camera back in must be recognised as unchanged.
-        Require(!collection.Update(second.Id, second.Camera, saveAllowed: true),
+        Require(!collection.Update(second.Id, second.Camera, markDirty: true),
             "A no-op camera update was reported as authored work.");
         Require(editPulses == 4, "A no-op camera update emitted an edit pulse.");
 
@@ -108,7 +108,7 @@ public static class ViewBookmarkRegressionChecks
         Require(second.IsRenaming, "Beginning a bookmark rename did not enter rename mode.");
         // The bell character is dropped and the outer spaces are trimmed, so the expected name is
         // "Renamed View".
-        Require(collection.CommitRename(second.Id, "  Renamed\u0007 View  ", saveAllowed: true),
+        Require(collection.CommitRename(second.Id, "  Renamed\u0007 View  ", markDirty: true),
             "A changed bookmark name was rejected.");
         Require(second.Name == "Renamed View" && editPulses == 5,
             "Bookmark rename normalization or authored edit accounting was incorrect.");
@@ -120,17 +120,17 @@ public static class ViewBookmarkRegressionChecks
         collection.CancelRename(second.Id);
         Require(!second.IsRenaming && second.RenameText == second.Name && editPulses == 5,
             "Cancelling rename changed persisted state or emitted an edit pulse.");
-        Require(!collection.CommitRename(second.Id, second.Name, saveAllowed: true),
+        Require(!collection.CommitRename(second.Id, second.Name, markDirty: true),
             "A no-op rename was reported as authored work.");
 
-        Require(collection.Remove(second.Id, saveAllowed: true), "Removing an existing bookmark was rejected.");
+        Require(collection.Remove(second.Id, markDirty: true), "Removing an existing bookmark was rejected.");
         Require(editPulses == 6 && collection.Find(second.Id) is null,
             "Bookmark removal did not remove the stable ID or emit one edit pulse.");
         Require(collection.CaptureDtos().Select(dto => dto.Id)
             .SequenceEqual(new[] { first.Id, third.Id }),
             "Removing a bookmark disturbed the order of the remaining IDs.");
 
-        collection.Clear(saveAllowed: true);
+        collection.Clear(markDirty: true);
         Require(collection.Count == 0 && editPulses == 7,
             "Authored clear did not empty the collection and emit one edit pulse.");
     }
@@ -141,12 +141,12 @@ public static class ViewBookmarkRegressionChecks
     /// </summary>
     private static void VerifyBoardDirtyBoundary()
     {
-        var board = new BoardViewModel(isPreview: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var editPulses = 0;
         board.Edited += () => editPulses++;
 
         var bookmark = RequireBookmark(board.ViewBookmarks.Add(
-            new BoardCameraPresence(125, -225, 1.75), "Board state", saveAllowed: true));
+            new BoardCameraPresence(125, -225, 1.75), "Board state", markDirty: true));
         Require(board.IsDirty && editPulses == 1,
             "An authored bookmark did not dirty the board exactly once.");
 
@@ -173,8 +173,8 @@ public static class ViewBookmarkRegressionChecks
     private static void VerifyDtoRoundTripAndLoadNormalization()
     {
         var source = new BoardViewBookmarksViewModel(() => { });
-        var first = RequireBookmark(source.Add(new BoardCameraPresence(12.5, -4.25, 0.75), "Wide", saveAllowed: false));
-        var second = RequireBookmark(source.Add(new BoardCameraPresence(-88, 144, 4), "Close", saveAllowed: false));
+        var first = RequireBookmark(source.Add(new BoardCameraPresence(12.5, -4.25, 0.75), "Wide", markDirty: false));
+        var second = RequireBookmark(source.Add(new BoardCameraPresence(-88, 144, 4), "Close", markDirty: false));
         var document = new BoardDocument { ViewBookmarks = source.CaptureDtos() };
 
         var json = JsonSerializer.Serialize(document);
@@ -302,7 +302,7 @@ public static class ViewBookmarkRegressionChecks
         Require(loaded.Items[0].Name == "Entry 0" && loaded.Items[^1].Name == "Entry 63",
             "Maximum-count normalization did not retain deterministic source order.");
         // At the 64-item limit, Add returns null instead of adding an item.
-        Require(loaded.Add(new BoardCameraPresence(0, 0, 1), null, saveAllowed: false) is null,
+        Require(loaded.Add(new BoardCameraPresence(0, 0, 1), null, markDirty: false) is null,
             "The authored collection accepted a bookmark beyond its maximum count.");
     }
 

@@ -309,7 +309,7 @@ public static class CollaborationDesktopSmokeHarness
         static JsonElement SerializeBoard() =>
             JsonSerializer.SerializeToElement(new { loaded = false }, (JsonSerializerOptions?)null);
 
-        var board = new BoardViewModel(persistChanges: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         // Items added under bulk load should not produce mutations; the tracker is only created
         // afterwards, so only the later edits are expected.
         using (var bulk = board.BeginBulkLoad())
@@ -376,7 +376,7 @@ public static class CollaborationDesktopSmokeHarness
             "A move must stay independent of total board size.");
 
         batches.Clear();
-        board.Remove(moved, recordHistory: true);
+        board.Remove(moved, markDirty: true);
         tracker.FlushNow();
         var delete = batches.SelectMany(batch => batch).Single();
         Require(
@@ -710,8 +710,8 @@ public static class CollaborationDesktopSmokeHarness
         var viewerInviteToken = "desktop-smoke-viewer-" + runId;
         var hostClientId = "desktop-smoke-host-" + runId;
         var dispatcher = Dispatcher.CurrentDispatcher;
-        var firstBoard = new BoardViewModel(persistChanges: false);
-        var secondBoard = new BoardViewModel(persistChanges: false);
+        var firstBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
+        var secondBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
         var firstTab = new BoardTabViewModel(firstBoard, "Host smoke board");
         var secondTab = new BoardTabViewModel(secondBoard, "Joining smoke board");
         CollaborationHostProcess? host = null;
@@ -882,7 +882,7 @@ public static class CollaborationDesktopSmokeHarness
             // editor-scoped patch. Being a viewer, it must drop that projection, show server X =
             // 125, and never send the queued patch.
             var viewerClientId = "desktop-smoke-viewer-" + runId;
-            var viewerBoard = new BoardViewModel(persistChanges: false);
+            var viewerBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
             viewerBoard.Add(new ImageItemViewModel(
                 string.Empty,
                 new FileStamp(0, 0),
@@ -1103,7 +1103,7 @@ public static class CollaborationDesktopSmokeHarness
             Path.GetTempPath(),
             "InRefCollaborationDesktopSmoke",
             runId);
-        var board = new BoardViewModel(persistChanges: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var tab = new BoardTabViewModel(board, "Failing seed smoke board");
         var entered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -1328,7 +1328,7 @@ public static class CollaborationDesktopSmokeHarness
 
         var item = board.Items.SingleOrDefault(candidate => candidate.Id == itemId);
         if (item is not null)
-            board.Remove(item, recordHistory: true);
+            board.Remove(item, markDirty: true);
     }
 
     /// <summary>

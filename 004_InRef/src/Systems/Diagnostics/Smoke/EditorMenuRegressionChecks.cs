@@ -36,7 +36,7 @@ public static class EditorMenuRegressionChecks {
     public static void Run() {
         // Headless recent-file storage and skipped window restore keep the check from depending on
         // the user's saved files or window layout.
-        using var viewModel = new MainViewModel(headlessRecentFileStorageForTests: true, skipWindowRestore: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var failures = new List<string>();
         // Recent-file checks feed the same failure list, so their mismatches are reported together
         // with the menu ones.

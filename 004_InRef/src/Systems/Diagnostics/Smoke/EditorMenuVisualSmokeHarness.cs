@@ -33,7 +33,7 @@ public static class EditorMenuVisualSmokeHarness
 
             // Placing the window far off-screen with no taskbar entry keeps the run hidden. It
             // still gets a real HWND, so focus and rendering behave as in normal use.
-            var window = new MainWindow(exerciseAutomaticIdleWork: true)
+            var window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1500,
                 Height = 920,

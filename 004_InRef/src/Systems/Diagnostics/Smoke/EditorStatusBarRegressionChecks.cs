@@ -762,7 +762,7 @@ public static class EditorStatusBarRegressionChecks
     private static EditorStatusActionContribution Standard(
         string providerId,
         params EditorStatusActionOffer[] actions) =>
-        new(providerId, StandardPriority: 600, KeepLiteralHints: false, Actions: actions);
+        new(providerId, Priority: 600, IsExclusive: false, Actions: actions);
 
     private static EditorStatusActivitySnapshot RequireCurrent(EditorStatusActivityTracker tracker, string message) =>
         tracker.Current ?? throw new InvalidOperationException(message);

@@ -195,7 +195,7 @@ internal static class ExternalLaunchPolicyRegressionChecks {
             Require(
                 VideoExternalLaunchService.TryLaunch(
                     RestoreVideo(restored.Items[videoIndex + attempt]),
-                    userOwnedVideoFile: false,
+                    preferEmbed: false,
                     CountLaunch,
                     out _),
                 "A safe video embed was not selected after rejecting an unsafe primary target.");
@@ -215,7 +215,7 @@ internal static class ExternalLaunchPolicyRegressionChecks {
         Require(
             !VideoExternalLaunchService.TryLaunch(
                 RestoreVideo(restored.Items[videoIndex + 3]),
-                userOwnedVideoFile: false,
+                preferEmbed: false,
                 CountLaunch,
                 out _)
             && launchedTargets.Count == launchesBeforeUnsafeVideo,
@@ -229,13 +229,13 @@ internal static class ExternalLaunchPolicyRegressionChecks {
         // A local path read from a board grants no trust on its own. Only TrustExplicitLocalFile,
         // called at runtime for this item, allows it to launch.
         Require(
-            !VideoExternalLaunchService.TryLaunch(restoredLocalVideo, userOwnedVideoFile: false, CountLaunch, out _),
+            !VideoExternalLaunchService.TryLaunch(restoredLocalVideo, preferEmbed: false, CountLaunch, out _),
             "A restored local video launched without runtime trust.");
         VideoExternalLaunchService.TrustExplicitLocalFile(restoredLocalVideo, localVideoPath);
         // The launcher receives the full path, compared case-insensitively to match Windows
         // file-system semantics.
         Require(
-            VideoExternalLaunchService.TryLaunch(restoredLocalVideo, userOwnedVideoFile: false, CountLaunch, out _)
+            VideoExternalLaunchService.TryLaunch(restoredLocalVideo, preferEmbed: false, CountLaunch, out _)
             && string.Equals(
                 launchedTargets[^1],
                 Path.GetFullPath(localVideoPath),
@@ -322,12 +322,12 @@ internal static class ExternalLaunchPolicyRegressionChecks {
     /// </summary>
     private static ImageItemViewModel RestoreVideo(BoardDocument.BoardItemDto dto) =>
         new(
-            RelativePath: string.Empty,
-            Stamp: new FileStamp(0, 0),
-            PixelWidth: 560,
-            PixelHeight: 315,
-            IsMissing: false,
-            IsLowResolutionEdited: false,
+            path: string.Empty,
+            stamp: new FileStamp(0, 0),
+            pixelW: 560,
+            pixelH: 315,
+            useTiles: false,
+            isMissing: false,
             IsResolutionBadgeHidden: false,
             SourceApplication: null) {
             Kind = ImageItemViewModel.BoardObjectKind.Video,

@@ -108,7 +108,7 @@ namespace InRef.Systems.Diagnostics.Smoke
         static void RunModelPersistenceAndHistory(string outputDirectory)
         {
             string savePath = Path.Combine(outputDirectory, "feedback-smoke.inref");
-            using var vm = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
+            using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             vm.Board.Clear();
             int editPulses = 0;
             vm.Board.Edited += () => editPulses++;
@@ -175,9 +175,9 @@ namespace InRef.Systems.Diagnostics.Smoke
             Require(current.FeedbackNotes[0].Id == note.Id && current.FeedbackNotes[0].Body == note.Body && current.FeedbackNotes[0].X == note.X && current.FeedbackNotes[0].Y == note.Y && current.FeedbackNotes[0].ColorArgb == note.ColorArgb && current.FeedbackNotes[0].MarkerStyle == (int)note.MarkerStyle && Math.Abs(current.FeedbackNotes[0].MarkerScale - note.MarkerScale) < 0.001 && Math.Abs(current.FeedbackNotes[0].MarkerRotationDegrees - note.MarkerRotationDegrees) < 0.001 && current.FeedbackNotes[0].ParentItemId == sentinelItem.Id && current.FeedbackNotes[0].IsResolved && current.FeedbackNotes[0].ResolvedUtc is not null, "The serialized feedback fields were incomplete.");
             InRefProjectFormat.Save(savePath, current);
             var restored = InRefProjectFormat.Load(savePath);
-            using (var restoredViewModel = new MainViewModel(forceHeadless: true, suppressAutoRestore: true))
+            using (var restoredViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
             {
-                restoredViewModel.ApplyHistoryDocument(restored, savePath, savePath, dirty: false, header: null);
+                restoredViewModel.ApplyHistoryDocument(restored, savePath, savePath, preserveActiveSecurityBoundary: false, rollbackDocument: null);
                 Require(restoredViewModel.Board.LocalDocumentId == restored.LocalDocumentId, "Package restore did not preserve the local document identity.");
                 var reopened = restoredViewModel.Board.FeedbackNotes.Single();
                 Require(reopened.Id == note.Id && reopened.Body == note.Body && reopened.IsResolved && reopened.X == note.X && reopened.Y == note.Y && reopened.ColorArgb == note.ColorArgb && reopened.MarkerStyle == note.MarkerStyle && Math.Abs(reopened.MarkerScale - note.MarkerScale) < 0.001 && Math.Abs(reopened.MarkerRotationDegrees - note.MarkerRotationDegrees) < 0.001 && reopened.ParentItemId == sentinelItem.Id, "Package open did not restore feedback exactly.");
@@ -193,19 +193,19 @@ namespace InRef.Systems.Diagnostics.Smoke
             // FeedbackNotes is deliberately null and the id empty to mimic a pre-v27 file; restore
             // must treat the missing list as empty and assign a fresh identity.
             var v26 = new BoardDocument { Version = 26, LocalDocumentId = Guid.Empty, Items = new(), Links = new(), FeedbackNotes = null! };
-            using (var clearedViewModel = new MainViewModel(forceHeadless: true, suppressAutoRestore: true))
+            using (var clearedViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
             {
                 // Seeds a note first so the check proves restore clears existing state rather than
                 // just starting empty.
                 clearedViewModel.CreateFeedbackNoteAt(new(1, 1), "Must clear");
-                clearedViewModel.ApplyHistoryDocument(v26, string.Empty, null, dirty: false, header: null);
+                clearedViewModel.ApplyHistoryDocument(v26, string.Empty, null, preserveActiveSecurityBoundary: false, rollbackDocument: null);
                 Require(clearedViewModel.Board.FeedbackNoteCount == 0, "Opening a pre-v27 document did not clear existing feedback state.");
                 Require(clearedViewModel.Board.LocalDocumentId != Guid.Empty, "A legacy document with no local identity was not assigned one during restore.");
             }
 
             // Undo/redo exercise the same execute/inverse scope that production
             // create/edit/resolve/delete use.
-            using var historyVm = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
+            using var historyVm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             historyVm.Board.Clear();
             historyVm.CreateFeedbackNoteAt(new(40, 50), "History original");
             historyVm.Undo();
@@ -242,7 +242,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             // it.
             if (File.Exists(path))
                 File.Delete(path);
-            using var vm = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
+            using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             vm.Board.Clear();
             vm.Board.FilePath = path;
             vm.CreateFeedbackNoteAt(new(90, 70), "Autosave base").Body = "Autosave captured feedback";
@@ -254,7 +254,7 @@ namespace InRef.Systems.Diagnostics.Smoke
 
         static void RunLocalDocumentIdentityLifecycle()
         {
-            using var owner = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
+            using var owner = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             var initialId = owner.Board.LocalDocumentId;
             Require(initialId != Guid.Empty, "A new board did not receive a local document identity.");
             owner.NewBoard();
@@ -279,7 +279,7 @@ namespace InRef.Systems.Diagnostics.Smoke
                 FeedbackNotes = new() { FixtureNote(sourceFeedback, 330, 210, "Mixed package feedback") }
             });
 
-            using (var owner = new MainViewModel(forceHeadless: true, suppressAutoRestore: true))
+            using (var owner = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
             {
                 owner.Board.Clear();
                 var original = owner.CreateFeedbackNoteAt(new(-50, -40), "Destination sentinel")!;
@@ -309,7 +309,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             // rather than importing either note.
             InRefProjectFormat.Save(malformedPath, new BoardDocument { Version = BoardDocument.CurrentVersion, FeedbackNotes = new() { FixtureNote(duplicate, 1, 2, "Duplicate A"), FixtureNote(duplicate, 3, 4, "Duplicate B") } });
 
-            using var rollbackOwner = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
+            using var rollbackOwner = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             rollbackOwner.Board.Clear();
             var rollbackSentinel = rollbackOwner.CreateFeedbackNoteAt(new(-100, -100), "Rollback sentinel")!;
             var onlyResult = WaitForTask(rollbackOwner.AppendBoardFromPackageAsync(onlyPath, new Point(500, 300), CancellationToken.None), OperationTimeout, "feedback-only package append");
@@ -361,7 +361,7 @@ namespace InRef.Systems.Diagnostics.Smoke
 
         static void RunPresentation(string outputDirectory)
         {
-            using var vm = new MainViewModel(forceHeadless: true, suppressAutoRestore: true);
+            using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             vm.Board.Clear();
             var canvasBinding = BoardContextMenuResolver.Resolve(vm, BoardContextTargetKind.Canvas);
             Require(canvasBinding.ActionIds.Contains("board.context.add-feedback"), "The empty-canvas context menu did not expose feedback creation.");
@@ -392,14 +392,14 @@ namespace InRef.Systems.Diagnostics.Smoke
             Require(ReferenceEquals(HitTestFeedback(canvas, new(note.X + 17, note.Y)), note), "Marker hit testing did not expand with the feedback marker scale.");
             Require(HitTestFeedback(canvas, new(note.X + 1000, note.Y + 1000)) is null, "Marker hit testing accepted a distant point.");
 
-            canvas.SetPerformanceTestViewport(0.5, new(note.X, note.Y), new(640, 360), animate: false);
+            canvas.SetPerformanceTestViewport(0.5, new(note.X, note.Y), new(640, 360), navigationActive: false);
             Layout(canvas, 640, 360);
             var zoom50 = CapturePixels(canvas, 640, 360, out var zoom50Bitmap);
             SaveBitmap(zoom50Bitmap, Path.Combine(outputDirectory, "feedback-zoom-50.png"));
             // At 0.5x and 2x the same world offsets must give the same result (hit at +15, miss at
             // +30), so the hit area is sized in world space, not screen pixels.
             Require(ReferenceEquals(HitTestFeedback(canvas, new(note.X, note.Y + 15)), note) && HitTestFeedback(canvas, new(note.X, note.Y + 30)) is null, "Feedback world-space picking was incorrect at 0.5x zoom.");
-            canvas.SetPerformanceTestViewport(2.0, new(note.X, note.Y), new(640, 360), animate: false);
+            canvas.SetPerformanceTestViewport(2.0, new(note.X, note.Y), new(640, 360), navigationActive: false);
             Layout(canvas, 640, 360);
             var zoom200 = CapturePixels(canvas, 640, 360, out var zoom200Bitmap);
             SaveBitmap(zoom200Bitmap, Path.Combine(outputDirectory, "feedback-zoom-200.png"));
@@ -407,12 +407,12 @@ namespace InRef.Systems.Diagnostics.Smoke
 
             // Restore identity scale, then drag using the exact marker rectangle to
             // world-space mapping and commit the same drag-end edit pulse as canvas.
-            canvas.SetPerformanceTestViewport(1.0, new(note.X, note.Y), new(640, 360), animate: false);
+            canvas.SetPerformanceTestViewport(1.0, new(note.X, note.Y), new(640, 360), navigationActive: false);
             Layout(canvas, 640, 360);
             var dragOrigin = new Point(note.X, note.Y);
             canvas.BeginFeedbackNoteDragForDiagnostics(note, dragOrigin);
             Require(canvas.UpdateFeedbackNoteDragPosition(new Point(dragOrigin.X + 34, dragOrigin.Y + 27)), "The feedback drag route did not accept an active drag update.");
-            canvas.EndFeedbackNoteDrag(cancel: false);
+            canvas.EndFeedbackNoteDrag(releaseCapture: false);
             // The old origin must no longer hit, proving the hit target moved with the note.
             Require(Math.Abs(note.X - dragOrigin.X - 34) < 0.001 && Math.Abs(note.Y - dragOrigin.Y - 27) < 0.001 && ReferenceEquals(HitTestFeedback(canvas, new(note.X, note.Y)), note) && HitTestFeedback(canvas, dragOrigin) is null, "Dragging feedback did not move its persistent hit target with the pointer delta.");
 

@@ -79,7 +79,7 @@ internal static class GaugeRegressionChecks
         try
         {
             User("alice", "Alice");
-            using MainViewModel vm = new(runPersistenceWatchers: true);
+            using MainViewModel vm = new(suppressStartupRecovery: true);
             vm.Board.Clear();
             ImageItemViewModel item = vm.AddGaugeAtWorld(new Point(200, 120), ImageItemViewModel.GaugeStyleKind.Scale)!;
             // A new gauge must start with zero votes; an implicit default vote would count as a
@@ -192,8 +192,8 @@ internal static class GaugeRegressionChecks
                 };
                 remote.ImportGaugeVoteFields(item.ExportGaugeVoteFields());
                 remote.SetGaugeVote("user:bob", "Bob", 0.35);
-                vm.Board.Remove(item, recordHistory: true);
-                vm.Board.Add(remote, recordHistory: true, silent: true);
+                vm.Board.Remove(item, markDirty: true);
+                vm.Board.Add(remote, markDirty: true, autoAssignName: true);
                 item = remote;
                 Call(canvas, "EndGaugeDrag", true);
                 // Compares with a tolerance because 0.90 comes from mapping a pointer position,
@@ -246,8 +246,8 @@ internal static class GaugeRegressionChecks
             Require(item.GaugeVotes.Count == 2, "Restyling discarded votes.");
 
             string package = Path.GetFullPath(Path.Combine(output, "gauge-voting.inref"));
-            Require(vm.SaveToPath(package, isAutoSave: true), "Gauge package save failed.");
-            using MainViewModel reopened = new(runPersistenceWatchers: true);
+            Require(vm.SaveToPath(package, clearDirty: true), "Gauge package save failed.");
+            using MainViewModel reopened = new(suppressStartupRecovery: true);
             reopened.OpenBoardFromPath(package);
             // Opening finishes asynchronously, so the test waits for both the path and the single
             // item to appear.
@@ -265,7 +265,7 @@ internal static class GaugeRegressionChecks
                 reopened.CopySelectionToClipboard();
             IDataObject data = (IDataObject)typeof(MainViewModel).GetField("_internalClipboardData",
                 BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(reopened)!;
-            using MainViewModel pasted = new(runPersistenceWatchers: true);
+            using MainViewModel pasted = new(suppressStartupRecovery: true);
             pasted.Board.Clear();
             Task pasteTask = pasted.PasteFromDataObjectAsync(data, new Point(100, 100));
             PumpUntil(() => pasteTask.IsCompleted);

@@ -44,7 +44,7 @@ public static class GridVisualSmokeHarness
             // The smoke window closes on its own, so shutdown must be explicit to keep the
             // application alive through the run.
             Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            using var viewModel = new MainViewModel(isTestEnvironment: true, loadThumbnails: true);
+            using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             var canvas = new BoardCanvas { ViewModel = viewModel, Width = 720, Height = 520 };
             window = new Window
             {

@@ -26,7 +26,7 @@ internal static class IconDrawPlacementRegressionChecks
 {
     internal static void Run()
     {
-        using var viewModel = new MainViewModel(isTestEnvironment: true, loadThumbnails: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var icon = Services.EmojiCatalog.AllIcons.First();
         foreach (var zoom in new[] { .25, 1, 4 })
         {
@@ -42,7 +42,7 @@ internal static class IconDrawPlacementRegressionChecks
                 // The drag is 120 by 80 screen pixels in the given direction, converted to world
                 // units by dividing by zoom.
                 var current = anchor + new Vector(direction.X * 120 / zoom, direction.Y * 80 / zoom);
-                var preview = BoardItemPlacementTool.ResolveSizedItemDrawBounds(request, anchor, current, zoom, minimumDistanceWorld: 5)
+                var preview = BoardItemPlacementTool.ResolveSizedItemDrawBounds(request, anchor, current, zoom, minimumDragPixels: 5)
                     ?? throw new InvalidOperationException("Emoji drag failed to resolve bounds.");
                 // The expected box is square with the smaller drag side, 80/zoom, and is anchored
                 // at the drag start on the side the drag went. At zoom 4 it is 20 units.
@@ -59,11 +59,11 @@ internal static class IconDrawPlacementRegressionChecks
                         anchor,
                         anchor + new Vector(2 / zoom, 2 / zoom),
                         zoom,
-                        minimumDistanceWorld: 5) is null,
+                        minimumDragPixels: 5) is null,
                     "Click jitter became a drag.");
                 // With the threshold at zero, the same pointer positions must still give the
                 // preview bounds, so the preview and the commit agree.
-                Require(BoardItemPlacementTool.ResolveSizedItemDrawBounds(request, anchor, current, zoom, minimumDistanceWorld: 0) == preview,
+                Require(BoardItemPlacementTool.ResolveSizedItemDrawBounds(request, anchor, current, zoom, minimumDragPixels: 0) == preview,
                     "Emoji preview and commit bounds diverged.");
                 var commitBounds = preview;
                 var item = viewModel.CommitBoardItemPlacement(anchor, precomputedDrawBounds: commitBounds);

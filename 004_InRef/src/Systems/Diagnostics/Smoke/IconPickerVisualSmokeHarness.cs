@@ -299,9 +299,9 @@ public static class IconPickerVisualSmokeHarness
             default,
             96,
             96,
-            isTransparentOnly: false,
-            isTransparentWithShapes: false,
-            isAnimatedGif: false)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Icon,
             TextContent = heart.Glyph,

@@ -133,8 +133,8 @@ public static class InteractiveBooleanSmokeHarness
         var interactiveCategoryChecks = InteractiveCategoryRegressionChecks.Run(outputDirectory);
 
         using var viewModel = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true);
+            suppressStartupRecovery: true,
+            createInitialBoard: true);
         // The board is cleared first, so item counts and lookups below see only the specimens this
         // run creates.
         viewModel.Board.Clear();
@@ -200,10 +200,10 @@ public static class InteractiveBooleanSmokeHarness
             new FileStamp(0, 0),
             40,
             40,
-            hasAlpha: false,
-            isLoading: false,
-            isLoaded: false,
-            thumbnail: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Interactive
         };
@@ -362,15 +362,15 @@ public static class InteractiveBooleanSmokeHarness
             new FileStamp(0, 0),
             1,
             1,
-            hasAlpha: false,
-            isLoading: false,
-            isLoaded: false,
-            thumbnail: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Folder,
             Name = "Interactive locked folder",
         };
-        viewModel.Board.Add(lockedFolder, select: false);
+        viewModel.Board.Add(lockedFolder, markDirty: false);
         viewModel.Board.SetFolder(checkbox, lockedFolder);
         lockedFolder.Locked = true;
         RequireRejectedToggleWithoutEdit(viewModel, checkbox, "inside a locked Outliner folder");
@@ -428,8 +428,8 @@ public static class InteractiveBooleanSmokeHarness
         try
         {
             using var viewModel = new MainViewModel(
-                enableDocumentHistoryForTesting: true,
-                enableHistoryCoalescingForTesting: true);
+                suppressStartupRecovery: true,
+                createInitialBoard: true);
             viewModel.Board.Clear();
             var item = viewModel.AddInteractiveAtWorld(
                 new WpfPoint(120, 90),
@@ -503,8 +503,8 @@ public static class InteractiveBooleanSmokeHarness
     private static void ValidateSelectionClickLifecycle()
     {
         using var viewModel = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true);
+            suppressStartupRecovery: true,
+            createInitialBoard: true);
         viewModel.Board.Clear();
         viewModel.Board.Settings.AutoParentOnDrop = false;
         var world = new WpfPoint(120, 80);
@@ -640,8 +640,8 @@ public static class InteractiveBooleanSmokeHarness
     private static void ValidateKeyboardActivation()
     {
         using var viewModel = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true);
+            suppressStartupRecovery: true,
+            createInitialBoard: true);
         viewModel.Board.Clear();
         var item = viewModel.AddInteractiveAtWorld(
             new WpfPoint(120, 80),
@@ -711,8 +711,8 @@ public static class InteractiveBooleanSmokeHarness
     private static IReadOnlyList<string> ValidateCanvasInvalidation(string outputDirectory)
     {
         using var viewModel = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true);
+            suppressStartupRecovery: true,
+            createInitialBoard: true);
         viewModel.Board.Clear();
         viewModel.Board.Settings.ShowGrid = false;
         var item = CreateInteractiveSpecimen(
@@ -723,7 +723,7 @@ public static class InteractiveBooleanSmokeHarness
         item.X = 60;
         item.Y = 50;
         item.Scale = 2;
-        viewModel.Board.Add(item, select: false);
+        viewModel.Board.Add(item, markDirty: false);
         viewModel.Board.IsDirty = true;
         // The remembered camera at (120, 100) with zoom 1 keeps the specimen inside the 240x200
         // canvas.
@@ -854,8 +854,8 @@ public static class InteractiveBooleanSmokeHarness
         var decoded = JsonSerializer.Deserialize<BoardDocument>(json)
             ?? throw new InvalidDataException("Interactive document JSON deserialized to null.");
         using (var restored = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true))
+            suppressStartupRecovery: true,
+            createInitialBoard: true))
         {
             restored.ApplyHistoryDocument(decoded, string.Empty);
             foreach (var (id, state) in expected)
@@ -893,8 +893,8 @@ public static class InteractiveBooleanSmokeHarness
             ],
         };
         using (var restored = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true))
+            suppressStartupRecovery: true,
+            createInitialBoard: true))
         {
             restored.ApplyHistoryDocument(legacyDocument, string.Empty);
             var item = restored.Board.Items.Single(candidate => candidate.Id == legacyId);
@@ -909,8 +909,8 @@ public static class InteractiveBooleanSmokeHarness
         legacyDocument.Items[0].InteractiveStyle = 255;
         legacyDocument.Items[0].InteractiveIsOn = true;
         using (var restored = new MainViewModel(
-            enableDocumentHistoryForTesting: true,
-            enableHistoryCoalescingForTesting: true))
+            suppressStartupRecovery: true,
+            createInitialBoard: true))
         {
             restored.ApplyHistoryDocument(legacyDocument, string.Empty);
             var item = restored.Board.Items.Single(candidate => candidate.Id == legacyId);
@@ -1012,12 +1012,12 @@ public static class InteractiveBooleanSmokeHarness
                 context,
                 model,
                 bounds,
-                opacityMultiplier: 1,
-                highlightBrush: highlight,
-                highlightOutlineBrush: outline,
-                textBrush: text,
+                worldScale: 1,
+                surfaceBrush: highlight,
+                borderBrush: outline,
+                foregroundBrush: text,
                 accentBrush: accent,
-                brushForArgb: FrozenBrush);
+                getBrush: FrozenBrush);
         }
 
         var rendered = new RenderTargetBitmap(120, 96, 96, 96, PixelFormats.Pbgra32);
@@ -1129,10 +1129,10 @@ public static class InteractiveBooleanSmokeHarness
             new FileStamp(0, 0),
             280,
             180,
-            hasAlpha: false,
-            isLoading: false,
-            isLoaded: false,
-            thumbnail: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Image,
             Name = "Interactive attachment target",
@@ -1140,7 +1140,7 @@ public static class InteractiveBooleanSmokeHarness
             Y = 180,
             Scale = 1,
         };
-        board.Add(parent, select: false);
+        board.Add(parent, markDirty: false);
         return parent;
     }
 
@@ -1154,10 +1154,10 @@ public static class InteractiveBooleanSmokeHarness
             new FileStamp(0, 0),
             size.Width,
             size.Height,
-            hasAlpha: false,
-            isLoading: false,
-            isLoaded: false,
-            thumbnail: null)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Interactive,
             InteractiveStyle = style,

@@ -49,7 +49,7 @@ internal static class InteractiveCategoryRegressionChecks
             if (application is not null)
                 application.ShutdownMode =
                     System.Windows.ShutdownMode.OnExplicitShutdown;
-            window = new MainWindow(openWelcomeOnStartup: true);
+            window = new MainWindow(suppressUserWorkspaceState: true);
             var viewModel = window.DataContext as MainViewModel
                 ?? throw new InvalidOperationException(
                     "The Interactives shell fixture has no editor view model.");
@@ -151,7 +151,7 @@ internal static class InteractiveCategoryRegressionChecks
                 new Point(180, 240),
                 target,
                 default,
-                awaitInitialDecode: false)
+                deferPresentationNotification: false)
             ?? throw new InvalidOperationException(
                 "Checkbox placement did not produce a specimen.");
         // Non-default name, scale and rotation make any lost field show up in the identity
@@ -241,7 +241,7 @@ internal static class InteractiveCategoryRegressionChecks
         var path = Path.GetFullPath(Path.Combine(
             outputDirectory,
             "checkbox-restyle-roundtrip.inref"));
-        Require(viewModel.SaveToPath(path, force: true),
+        Require(viewModel.SaveToPath(path, clearDirty: true),
             "Restyled Checkbox save failed: " + viewModel.StatusText);
         using var reopened = new MainViewModel(
             true,
@@ -500,7 +500,7 @@ internal static class InteractiveCategoryRegressionChecks
             new FileStamp(0, 0),
             280,
             180,
-            stackable: false)
+            useTiles: false)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Image,
             Name = "Interactive attachment target",
@@ -508,7 +508,7 @@ internal static class InteractiveCategoryRegressionChecks
             Y = 180,
             Scale = 1,
         };
-        board.Add(target, recordHistory: false, select: false);
+        board.Add(target, markDirty: false, autoAssignName: false);
         return target;
     }
 

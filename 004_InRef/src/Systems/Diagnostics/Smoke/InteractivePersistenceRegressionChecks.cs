@@ -33,7 +33,7 @@ internal static class InteractivePersistenceRegressionChecks
 
         try
         {
-            using var viewModel = new MainViewModel(includeAgentTools: true, restorePersistedBoard: true);
+            using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             viewModel.Board.Clear();
             viewModel.Board.Settings.AutoParentOnDrop = true;
             var parent = CreateParent(viewModel.Board);
@@ -41,7 +41,7 @@ internal static class InteractivePersistenceRegressionChecks
 
             // Saving with saveAs true makes the board take on the report folder path, which
             // OpenPackage then compares against.
-            Require(viewModel.SaveToPath(packagePath, saveAs: true), $"Interactive package save failed: {viewModel.StatusText}");
+            Require(viewModel.SaveToPath(packagePath, clearDirty: true), $"Interactive package save failed: {viewModel.StatusText}");
             Require(File.Exists(packagePath) && new FileInfo(packagePath).Length > 0, "SaveToPath did not produce a nonempty Interactive package.");
             ValidateSavedDocument(packagePath, parent.Id, specimens);
 
@@ -62,7 +62,7 @@ internal static class InteractivePersistenceRegressionChecks
 
             // A second, separate view model receives the paste, so the source board cannot satisfy
             // the checks by accident.
-            using var target = new MainViewModel(includeAgentTools: true, restorePersistedBoard: true);
+            using var target = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             target.Board.Clear();
             WaitForTask(
                 target.PasteFromDataObjectAsync(data, new Point(2100, 1300)),
@@ -104,7 +104,7 @@ internal static class InteractivePersistenceRegressionChecks
                 .Select(Capture)
                 .ToArray();
 
-            Require(target.SaveToPath(pastePackagePath, saveAs: true),
+            Require(target.SaveToPath(pastePackagePath, clearDirty: true),
                 $"Pasted Interactive package save failed: {target.StatusText}");
             // The expected count is all pasted specimens plus the one parent.
             using var pastedOpen = OpenPackage(pastePackagePath, pastedSpecimens.Length + 1);
@@ -234,7 +234,7 @@ internal static class InteractivePersistenceRegressionChecks
 
     private static MainViewModel OpenPackage(string packagePath, int expectedCount)
     {
-        var viewModel = new MainViewModel(includeAgentTools: true, restorePersistedBoard: true);
+        var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         try
         {
             viewModel.OpenBoardFromPath(packagePath);
@@ -312,7 +312,7 @@ internal static class InteractivePersistenceRegressionChecks
 
     private static void ValidateLocalCollaborationBatching(string outputDirectory)
     {
-        using var viewModel = new MainViewModel(includeAgentTools: true, restorePersistedBoard: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
         var item = viewModel.AddInteractiveAtWorld(new Point(200, 160), ImageItemViewModel.InteractiveStyleKind.Checkbox);
         // The board is marked clean after setup so the tracked edits start from a clean board.

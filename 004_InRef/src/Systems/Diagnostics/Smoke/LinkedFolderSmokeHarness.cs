@@ -135,7 +135,7 @@ public static class LinkedFolderSmokeHarness
 
         // This instance does not own the shared save gate. It only checks history and never saves,
         // while later instances that save do own the gate.
-        using (var viewModel = new MainViewModel(initializeMonitoring: true, ownsSharedSaveGate: false))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: false))
         {
             AssertZeroBoardLinkedFolderFailures(viewModel, runDirectory, sourceRoot);
 
@@ -180,7 +180,7 @@ public static class LinkedFolderSmokeHarness
                 Kind = ImageItemViewModel.BoardObjectKind.Shape,
                 Name = "Linked-member deletion guard"
             };
-            viewModel.Board.Add(unrelated, registerHistory: true);
+            viewModel.Board.Add(unrelated, markDirty: true);
             restoredImages[0].IsSelected = true;
             unrelated.IsSelected = true;
             viewModel.Board.UpdateSelection();
@@ -198,7 +198,7 @@ public static class LinkedFolderSmokeHarness
             viewModel.DisposeLinkedFolderMonitoring();
         }
 
-        using (var viewModel = new MainViewModel(initializeMonitoring: true, ownsSharedSaveGate: true))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             // Starting from an empty board keeps the expected item counts exact: one group plus
             // three images.
@@ -639,7 +639,7 @@ public static class LinkedFolderSmokeHarness
     /// </summary>
     private static MainViewModel OpenBoard(string path, int expectedItemCount)
     {
-        var viewModel = new MainViewModel(initializeMonitoring: true, ownsSharedSaveGate: true);
+        var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.OpenBoardFromPath(path);
         try
         {

@@ -297,7 +297,7 @@ internal static partial class MaterialStoreSmokeHarness
 
             // This drag moves 32 px horizontally. It must still turn the model by more than 1 even
             // while automatic orbit is off.
-            preview.BeginOrbitDrag(new Point(100, 100), isRightButton: false);
+            preview.BeginOrbitDrag(new Point(100, 100), capturePointer: false);
             preview.MoveOrbitDrag(new Point(132, 108));
             preview.EndOrbitDrag();
             Require(!preview.IsAutoOrbitEnabled && preview.OrbitButton.IsChecked == false
@@ -350,7 +350,7 @@ internal static partial class MaterialStoreSmokeHarness
             Require(preview.IsOrbitRunning && ReferenceEquals(preview.PreviewScene, scene) && preview.SceneGeneration == generation,
                 "Completing a Vault drag did not resume its existing material preview.");
 
-            preview.BeginOrbitDrag(new Point(100, 100), isRightButton: false);
+            preview.BeginOrbitDrag(new Point(100, 100), capturePointer: false);
             Require(preview.IsDragging && preview.IsAutoOrbitEnabled && preview.OrbitButton.IsChecked == true,
                 "Starting a material drag changed the enabled automatic-orbit mode.");
             var beforeDrag = preview.CurrentYaw;
@@ -390,14 +390,14 @@ internal static partial class MaterialStoreSmokeHarness
             // A disabled surface makes pointer capture fail. BeginOrbitDrag must then return false
             // and leave no drag or capture behind, with orbit mode unchanged.
             surface.IsEnabled = false;
-            Require(!preview.BeginOrbitDrag(new Point(120, 120), isRightButton: true)
+            Require(!preview.BeginOrbitDrag(new Point(120, 120), capturePointer: true)
                 && !preview.IsDragging && !surface.IsMouseCaptured
                 && preview.IsAutoOrbitEnabled && preview.OrbitButton.IsChecked == true,
                 "Failed pointer capture left viewport navigation active or disabled orbit.");
             // Re-enabled so the capture-loss step can start a real drag.
             surface.IsEnabled = true;
 
-            Require(preview.BeginOrbitDrag(new Point(120, 120), isRightButton: false), "The capture-loss fixture did not start its deterministic drag.");
+            Require(preview.BeginOrbitDrag(new Point(120, 120), capturePointer: false), "The capture-loss fixture did not start its deterministic drag.");
             Require(preview.IsDragging, "The capture-loss fixture did not enter a drag.");
             // A raised LostMouseCapture stands in for capture being taken away mid-drag. It must
             // end the drag.

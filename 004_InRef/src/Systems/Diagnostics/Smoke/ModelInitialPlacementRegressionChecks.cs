@@ -52,7 +52,7 @@ internal static class ModelInitialPlacementRegressionChecks
             560,
             368,
             5,
-            allowSubThresholdToDefaultScale: false)
+            fitWithinDragBounds: false)
             ?? throw new InvalidOperationException("A visible 3D model scale drag did not produce placement bounds.");
         Require(Math.Abs((bounds.Width / bounds.Height) - (560.0 / 368.0)) < 0.000001, $"3D model placement changed the card aspect ratio: {bounds}.");
         // Dragging up-left from (300,190) to (-500,-400) must keep the first point as the

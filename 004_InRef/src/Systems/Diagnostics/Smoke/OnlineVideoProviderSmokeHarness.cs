@@ -125,9 +125,9 @@ public static class OnlineVideoProviderSmokeHarness
                 new FileStamp(0, 0),
                 560,
                 315,
-                autoFit: false,
-                inCamera: false,
-                markedForFit: false)
+                useTiles: false,
+                isMissing: false,
+                isUnsupported: false)
             {
                 Kind = ImageItemViewModel.BoardObjectKind.Video,
                 VideoProvider = VideoProviderKind.YouTube,
@@ -137,7 +137,7 @@ public static class OnlineVideoProviderSmokeHarness
                 VideoUrl = "https://www.youtube.com/watch?v=dQw4w9WgXcQ",
                 VideoEmbedUrl = "https://www.youtube.com/embed/dQw4w9WgXcQ"
             };
-            string embedUrl = VideoProviderRegistry.BuildNavigationUrl(descriptorForEmbedUrl, muted: false);
+            string embedUrl = VideoProviderRegistry.BuildNavigationUrl(descriptorForEmbedUrl, autoplayRequested: false);
             // The navigation URL must carry the app's origin and referrer in percent-encoded form.
             // The match is ordinal, so a change in encoding or letter case fails this check.
             bool clientIdentity = embedUrl.Contains("origin=https%3A%2F%2Finref.app", StringComparison.Ordinal) &&
@@ -149,7 +149,7 @@ public static class OnlineVideoProviderSmokeHarness
 
             // This throwaway model is disposed at the end of the block, so the pasted cards and
             // any watchers it started do not outlive the paste checks.
-            using (var pasteModel = new MainViewModel(startWatchers: true, configureTelemetry: true))
+            using (var pasteModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
             {
                 var plainTextData = new DataObject();
                 plainTextData.SetData(DataFormats.UnicodeText, acceptedUrls[0]);
@@ -247,7 +247,7 @@ public static class OnlineVideoProviderSmokeHarness
                 dialog.Close();
                 dialog = null;
 
-                mainWindow = new MainWindow(smokeMode: true)
+                mainWindow = new MainWindow(suppressUserWorkspaceState: true)
                 {
                     Width = 1180,
                     Height = 720,
@@ -454,9 +454,9 @@ public static class OnlineVideoProviderSmokeHarness
                     new FileStamp(0, 0),
                     Math.Max(1, (int)Math.Ceiling(strokeEnd.X - strokeStart.X)),
                     1,
-                    autoFit: false,
-                    inCamera: false,
-                    markedForFit: false)
+                    useTiles: false,
+                    isMissing: false,
+                    isUnsupported: false)
                 {
                     Kind = ImageItemViewModel.BoardObjectKind.Stroke,
                     Name = "Live video foreground smoke probe",
@@ -689,7 +689,7 @@ public static class OnlineVideoProviderSmokeHarness
 
                 // The suspended item is kept. The board is then marked clean so closing the window
                 // raises no unsaved-changes prompt that would block the run.
-                liveViewModel.StopActiveVideoPlayback(forgetSuspendedItem: false);
+                liveViewModel.StopActiveVideoPlayback(announce: false);
                 liveViewModel.Board.IsDirty = false;
                 mainWindow.Close();
                 mainWindow = null;

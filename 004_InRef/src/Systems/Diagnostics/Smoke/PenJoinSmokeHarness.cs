@@ -254,7 +254,7 @@ public static class PenJoinSmokeHarness
             // settings see auto join enabled with a 14 px tolerance.
             UserPreferencesService.Current.PenAutoJoinOnEndpointRelease = true;
             UserPreferencesService.Current.PenJoinTolerancePx = 14;
-            Vm = new MainViewModel(loadSession: true, loadSettings: true);
+            Vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             // The loaded session may contain items, and every check assumes an empty board.
             Vm.Board.Clear();
             Vm.PenToolEnabled = true; Vm.PenSmoothing = 0; Vm.SnapEnabled = false;

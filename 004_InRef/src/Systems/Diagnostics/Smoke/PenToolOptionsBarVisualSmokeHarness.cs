@@ -69,7 +69,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             }
 
-            window = new MainWindow(diagnosticMode: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1500,
                 Height = 920,

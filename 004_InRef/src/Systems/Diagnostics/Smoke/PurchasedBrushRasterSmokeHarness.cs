@@ -344,7 +344,7 @@ public static class PurchasedBrushRasterSmokeHarness
                 // Each braced block uses its own view model and disposes it before the next one
                 // starts. That simulates separate application sessions sharing one profile on
                 // disk.
-                using var firstProcess = new MainViewModel(requireStartupImage: true, autosaveEnabled: true);
+                using var firstProcess = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
                 firstProcess.Board.Clear();
                 var discovered = RefreshAndRequireFixture(firstProcess, report);
                 var editable = AddEditableFixture(firstProcess, report.EditorImagePath);
@@ -391,7 +391,7 @@ public static class PurchasedBrushRasterSmokeHarness
             }
 
             {
-                using var secondProcess = new MainViewModel(requireStartupImage: true, autosaveEnabled: true);
+                using var secondProcess = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
                 secondProcess.Board.Clear();
                 var restored = RefreshAndRequireFixture(secondProcess, report, recordDiscovery: false);
                 Require(ReferenceEquals(secondProcess.SelectedRasterBrushLibraryEntry, restored),
@@ -414,7 +414,7 @@ public static class PurchasedBrushRasterSmokeHarness
             // A manual size edit must survive a data refresh, then
             // disposing it during edit mode must persist those same scalars.
             {
-                using var customProcess = new MainViewModel(requireStartupImage: true, autosaveEnabled: true);
+                using var customProcess = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
                 customProcess.Board.Clear();
                 var discovered = RefreshAndRequireFixture(customProcess, report, recordDiscovery: false);
                 var editable = AddEditableFixture(customProcess, report.EditorImagePath);
@@ -440,7 +440,7 @@ public static class PurchasedBrushRasterSmokeHarness
             report.ManualCustomizationDisposePersisted = true;
 
             {
-                using var customProcess = new MainViewModel(requireStartupImage: true, autosaveEnabled: true);
+                using var customProcess = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
                 customProcess.Board.Clear();
                 RefreshAndRequireFixture(customProcess, report, recordDiscovery: false);
                 RequireCustomBrushSettings(customProcess, report.ManualCustomizedSizePx,
@@ -655,7 +655,7 @@ public static class PurchasedBrushRasterSmokeHarness
 
         // The fresh view model reads the profile that was just persisted. It must resolve the
         // collision file and not the first file with the same id.
-        using (var freshProcess = new MainViewModel(requireStartupImage: true, autosaveEnabled: true))
+        using (var freshProcess = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             freshProcess.Board.Clear();
             RefreshAndRequireFixture(freshProcess, report, recordDiscovery: false);

@@ -157,7 +157,7 @@ public static class RasterJoinRegressionChecks
 
     private static void CheckJoinHistoryAndPackage(string directory)
     {
-        using MainViewModel vm = new(initializeInference: true, enableDiagnostics: true);
+        using MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         vm.Board.Clear();
         string imagePath = Path.Combine(directory, "source-image.png");
         WritePng(imagePath, SolidBitmap(24, 16, Colors.Red));
@@ -170,7 +170,7 @@ public static class RasterJoinRegressionChecks
             ImageTitleVisible = false,
             ImageFrameArgb = 0
         };
-        vm.Board.Add(imageItem, addToHistory: true, select: false);
+        vm.Board.Add(imageItem, markDirty: true, autoAssignName: false);
         // Add the actual single-stroke paint path, not only a lower-level
         // raster fixture: this verifies the selected transform/opacity and
         // its restored committed world are joined together.
@@ -258,7 +258,7 @@ public static class RasterJoinRegressionChecks
             "One Redo did not restore the complete joined raster and its pixels.");
 
         string savedPath = Path.Combine(directory, "joined-board.inref");
-        Require(vm.SaveToPath(savedPath, saveAs: true), "The joined board failed to save: " + vm.StatusText);
+        Require(vm.SaveToPath(savedPath, clearDirty: true), "The joined board failed to save: " + vm.StatusText);
         Require(!InRefPackageValidator.Validate(savedPath, true).HasErrors, "The joined package contains invalid or missing packed assets.");
         string portableDirectory = Path.Combine(directory, "portable");
         Directory.CreateDirectory(portableDirectory);
@@ -274,7 +274,7 @@ public static class RasterJoinRegressionChecks
         // The destination path is also invalidated, because an earlier run may have left an
         // extracted cache keyed to the same portable path.
         InRefPackageMediaSource.InvalidatePackage(portablePath);
-        using MainViewModel reopened = new(initializeInference: true, enableDiagnostics: true);
+        using MainViewModel reopened = new(suppressStartupRecovery: true, createInitialBoard: true);
         reopened.ApplyHistoryDocument(InRefProjectFormat.Load(portablePath), portablePath, portablePath, false, null);
         ImageItemViewModel reopenedItem = reopened.Board.Items.Single(item => item.Id == joinedId);
         Require(reopenedItem.ParentId == group.Id && reopenedItem.FolderId == folder.Id &&
@@ -301,8 +301,8 @@ public static class RasterJoinRegressionChecks
         RequirePixel(reopenedItem.RasterCompositeBitmap, 18, 8, Colors.Yellow, "The reopened joined layer could not be painted.");
         reopened.ExitRasterImageEditMode();
         string reusedPath = Path.Combine(portableDirectory, "edited-joined-board.inref");
-        Require(reopened.SaveToPath(reusedPath, saveAs: true), "The edited joined raster failed to save.");
-        using MainViewModel reused = new(initializeInference: true, enableDiagnostics: true);
+        Require(reopened.SaveToPath(reusedPath, clearDirty: true), "The edited joined raster failed to save.");
+        using MainViewModel reused = new(suppressStartupRecovery: true, createInitialBoard: true);
         reused.ApplyHistoryDocument(InRefProjectFormat.Load(reusedPath), reusedPath, reusedPath, false, null);
         RequirePixel(reused.Board.Items.Single(item => item.Id == joinedId).RasterCompositeBitmap,
             18, 8, Colors.Yellow, "The edited joined layer did not survive another package save/reload.");
@@ -412,7 +412,7 @@ public static class RasterJoinRegressionChecks
 
     private static MainViewModel NewPair(out ImageItemViewModel first, out ImageItemViewModel second)
     {
-        MainViewModel vm = new(initializeInference: true, enableDiagnostics: true);
+        MainViewModel vm = new(suppressStartupRecovery: true, createInitialBoard: true);
         vm.Board.Clear();
         first = MakeRaster("First raster", 16, 16, Colors.Red, 0, 0, 1);
         second = MakeRaster("Second raster", 16, 16, Colors.Blue, 8, 0, 2);

@@ -27,8 +27,8 @@ internal static class RecentFileStoreRegressionChecks
                 "\0",
                 secondPath
             ],
-            pruneDeletedFiles: false,
-            fileExists: _ => true);
+            pruneMissing: false,
+            pathExists: _ => true);
         Require(normalised.Count == 2,
             "Recent files must discard invalid and case-insensitive duplicate paths.",
             failures);
@@ -48,7 +48,7 @@ internal static class RecentFileStoreRegressionChecks
                 Path.Combine("recent-store-smoke", $"Board-{index:00}.inref")));
         }
         Require(RecentFileStore.NormalizeCandidates(
-                        overflow, pruneDeletedFiles: false,
+                        overflow, pruneMissing: false,
                         _ => true).Count == 20,
             "Recent files must retain the 20-entry cap.",
             failures);
@@ -56,8 +56,8 @@ internal static class RecentFileStoreRegressionChecks
         // Only secondPath passes the existence check, so pruning must leave that single entry.
         var pruned = RecentFileStore.NormalizeCandidates(
             [firstPath, secondPath],
-            pruneDeletedFiles: true,
-            fileExists: candidate => string.Equals(
+            pruneMissing: true,
+            pathExists: candidate => string.Equals(
                 candidate, secondPath, StringComparison.OrdinalIgnoreCase));
         Require(pruned.Count == 1 &&
                 string.Equals(pruned[0], secondPath,

@@ -160,11 +160,11 @@ public static class RobinFeedbackUiSmokeHarness
             main.UpdateViewport(
                 new ViewportState(
                     new Rect(-4000, -3000, 8000, 6000), zoom),
-                replacementBoard: null,
-                requestFrame: false,
-                preserveItemStates: false,
-                resetItemStates: false,
-                resetSceneId: null);
+                candidateItems: null,
+                requestMedia: false,
+                overviewMediaOnly: false,
+                interactionActive: false,
+                hasCompleteOverview: null);
             var point = new Point(123, 456);
             var note = main.AddNoteAtWorld(point);
             Require(Math.Abs(note.WorldBounds.Width * zoom - 320) < 0.01,

@@ -426,7 +426,7 @@ public static class SearchPaletteSmokeHarness
             // Full window construction initializes the same editors and
             // Search gateway wiring as the shipped shell, but keeps the
             // hidden probe off the user's work area.
-            shortcutWindow = new MainWindow(keepSplashVisible: true, animateSplash: false)
+            shortcutWindow = new MainWindow(suppressUserWorkspaceState: true, createInitialBoard: false)
             {
                 ShowInTaskbar = false,
                 WindowStartupLocation = WindowStartupLocation.Manual,

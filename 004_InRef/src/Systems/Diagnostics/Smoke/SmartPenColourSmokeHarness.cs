@@ -211,7 +211,7 @@ public static class SmartPenColourSmokeHarness
             Kind = ImageItemViewModel.BoardObjectKind.Stroke, StrokeColorArgb = 0xFF1244AA, Z = fixture.Vm.Board.NextZ(), Scale = 1
         };
         source.SetStrokeLocalPaths(new[] { new[] { new Point(50, 100), new Point(150, 100) } });
-        fixture.Vm.Board.Add(source, snapshot: true, select: false);
+        fixture.Vm.Board.Add(source, markDirty: true, autoAssignName: false);
         // Warm runs before auto-join is enabled; the fixture constructor turns auto-join off, so
         // it is switched on here for the candidate search.
         fixture.Warm(); UserPreferencesService.Current.PenAutoJoinOnEndpointRelease = true;
@@ -267,7 +267,7 @@ public static class SmartPenColourSmokeHarness
             Scale = 1,
         };
         source.SetStrokeLocalPaths(new[] { new[] { new Point(50, 100), new Point(150, 100) } });
-        fixture.Vm.Board.Add(source, snapshot: true, select: false);
+        fixture.Vm.Board.Add(source, markDirty: true, autoAssignName: false);
         fixture.Warm();
         object? joinCandidate = fixture.Invoke("FindPenJoinCandidate", new Point(150, 100), null);
         Require(joinCandidate != null,
@@ -277,7 +277,7 @@ public static class SmartPenColourSmokeHarness
             "The connected-line anchor lost its joined source paint.");
         // Removing the source with the candidate still held checks that a stale candidate falls
         // back to sampling the surface, which is black here, giving light ink.
-        fixture.Vm.Board.Remove(source, snapshot: true);
+        fixture.Vm.Board.Remove(source, markDirty: true);
         fixture.Warm();
         fixture.Begin(new Point(150, 100), joinCandidate);
         Require(IsLight(fixture.CapturedColour) && fixture.CapturedColour != source.StrokeColorArgb,
@@ -369,7 +369,7 @@ public static class SmartPenColourSmokeHarness
         }
         public ImageItemViewModel Shape(uint fill, Rect bounds)
         {
-            var item = Item(bounds); item.Kind = ImageItemViewModel.BoardObjectKind.Shape; item.ShapePreset = ImageItemViewModel.ShapePresetKind.Rectangle; item.ShapeFillArgb = fill; item.ShapeBorderWidthPx = 0; Vm.Board.Add(item, snapshot: true, select: false); return item;
+            var item = Item(bounds); item.Kind = ImageItemViewModel.BoardObjectKind.Shape; item.ShapePreset = ImageItemViewModel.ShapePresetKind.Rectangle; item.ShapeFillArgb = fill; item.ShapeBorderWidthPx = 0; Vm.Board.Add(item, markDirty: true, autoAssignName: false); return item;
         }
         public ImageItemViewModel Image(Rect bounds, Func<int, int, uint> colour)
         {
@@ -378,7 +378,7 @@ public static class SmartPenColourSmokeHarness
             // times 4 bytes.
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++) { uint c = colour(x, y); int o = (y * 64 + x) * 4; pixels[o] = (byte)c; pixels[o + 1] = (byte)(c >> 8); pixels[o + 2] = (byte)(c >> 16); pixels[o + 3] = (byte)(c >> 24); }
             var bitmap = BitmapSource.Create(64, 64, 96, 96, PixelFormats.Bgra32, null, pixels, 256); bitmap.Freeze();
-            var item = Item(bounds); item.RasterDocument = RasterDocumentViewModel.FromBitmap(bitmap, "Background", "smart-colour-fixture.png"); Vm.Board.Add(item, snapshot: true, select: false); return item;
+            var item = Item(bounds); item.RasterDocument = RasterDocumentViewModel.FromBitmap(bitmap, "Background", "smart-colour-fixture.png"); Vm.Board.Add(item, markDirty: true, autoAssignName: false); return item;
         }
         private ImageItemViewModel Item(Rect bounds) => new(string.Empty, new FileStamp(0, 0), (int)bounds.Width, (int)bounds.Height, false, false, false) { X = bounds.X, Y = bounds.Y, Z = Vm.Board.NextZ(), Scale = 1 };
         public void Warm() => Invoke("EnsureSceneIndex", new object[] { Vm.Board });

@@ -171,7 +171,7 @@ public static class TableFeatureSmokeHarness
 
     private static void RunExternalPastePrecedence(string html)
     {
-        using var viewModel = new MainViewModel(createSamples: true, headlessDiagnostics: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
         var data = new DataObject();
         // Offering HTML, tab-separated text and a bitmap together checks precedence: the paste
@@ -191,7 +191,7 @@ public static class TableFeatureSmokeHarness
 
     private static void RunNativeClipboardRoundTrip(ImageItemViewModel specimen)
     {
-        using var source = new MainViewModel(createSamples: true, headlessDiagnostics: true);
+        using var source = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         source.Board.Clear();
         var copied = source.AddTableAtWorld(
             new Point(300, 220),
@@ -211,7 +211,7 @@ public static class TableFeatureSmokeHarness
         var nativeData = field.GetValue(source) as IDataObject
             ?? throw new InvalidDataException("Native InRef copy did not retain its internal clipboard payload.");
 
-        using var target = new MainViewModel(createSamples: true, headlessDiagnostics: true);
+        using var target = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         target.Board.Clear();
         target.PasteFromDataObjectAsync(nativeData, new Point(400, 300)).GetAwaiter().GetResult();
         var pasted = target.Board.Items.Single();
@@ -228,8 +228,8 @@ public static class TableFeatureSmokeHarness
             Name = "Release table"
         };
         item.SetTableData(
-            rows: 3,
-            columns: 3,
+            rowCount: 3,
+            columnCount: 3,
             cells: ["Feature", "Owner", "Status", "Tables", "Ash", "Ready", "Clipboard", "Jo", "In review"],
             hasHeaderRow: true);
         item.SetTableCell(2, 2, "Ready\nfor QA");
@@ -237,8 +237,8 @@ public static class TableFeatureSmokeHarness
         // Inserting at row 2 and column 2 of a 3x3 table gives 4x4. Cell (2, 2) is set before
         // that, so the check at (2, 2) expects it to stay where it is; the new row and column are
         // the ones that land at index 3.
-        var newRow = item.AddTableRow(rowIndex: 2);
-        var newColumn = item.AddTableColumn(columnIndex: 2);
+        var newRow = item.AddTableRow(afterRow: 2);
+        var newColumn = item.AddTableColumn(afterColumn: 2);
         item.SetTableCell(newRow, newColumn, "Notes");
         Require(item.TableRowCount == 4 && item.TableColumnCount == 4, "Table growth failed.");
         Require(item.GetTableCell(2, 2) == "Ready\nfor QA" && item.GetTableCell(3, 3) == "Notes", "Table growth moved or lost cell data.");
@@ -301,8 +301,8 @@ public static class TableFeatureSmokeHarness
         // Inserting at index 0 shifts every stored style down and right by one, so (0,0), (1,1)
         // and (2,2) move to (1,1), (2,2) and (3,3). The new (0,0) is expected to inherit the solid
         // fill, which the check below relies on.
-        item.AddTableRow(rowIndex: 0);
-        item.AddTableColumn(columnIndex: 0);
+        item.AddTableRow(afterRow: 0);
+        item.AddTableColumn(afterColumn: 0);
         Require(
             item.GetTableCellFillStyle(0, 0).FillKind == TableCellFillKind.Solid
             && item.GetTableCellFillStyle(2, 2).FillKind == TableCellFillKind.LinearGradient
@@ -377,9 +377,9 @@ public static class TableFeatureSmokeHarness
         item.SetTableCellTextStyle(0, 0, new TableCellTextStyle(
             "Consolas",
             18,
-            bold: true,
-            italic: false,
-            underline: false,
+            Bold: true,
+            Italic: false,
+            Underline: false,
             TableCellTextAlignment.Left,
             0xFFF8D66D));
         item.SetTableCellTextStyle(1, 1, "Georgia", 17, bold: false, italic: true, underline: false,
@@ -387,9 +387,9 @@ public static class TableFeatureSmokeHarness
         item.SetTableCellTextStyle(2, 2, new TableCellTextStyle(
             "Segoe UI",
             16,
-            bold: false,
-            italic: false,
-            underline: true,
+            Bold: false,
+            Italic: false,
+            Underline: true,
             TableCellTextAlignment.Right,
             0xFF8CC8FF));
         item.SetTableCellTextStyle(0, 2, TableCellTextStyle.Default);
@@ -397,8 +397,8 @@ public static class TableFeatureSmokeHarness
             item.TableCellTextStyles.Count == 3 && item.GetTableCellTextStyle(0, 2).IsDefault,
             "Default text styles were stored instead of remaining sparse.");
 
-        item.AddTableRow(rowIndex: 0);
-        item.AddTableColumn(columnIndex: 0);
+        item.AddTableRow(afterRow: 0);
+        item.AddTableColumn(afterColumn: 0);
         Require(
             item.GetTableCellTextStyle(0, 0).Alignment == TableCellTextAlignment.Left
             && item.GetTableCellTextStyle(2, 2).Alignment == TableCellTextAlignment.Center
@@ -437,25 +437,25 @@ public static class TableFeatureSmokeHarness
         item.SetTableCellTextStyle(0, 0, new TableCellTextStyle(
             "Consolas",
             19,
-            bold: true,
-            italic: false,
-            underline: false,
+            Bold: true,
+            Italic: false,
+            Underline: false,
             TableCellTextAlignment.Left,
             0xFFFFE082));
         item.SetTableCellTextStyle(0, 1, new TableCellTextStyle(
             "Georgia",
             18,
-            bold: false,
-            italic: true,
-            underline: false,
+            Bold: false,
+            Italic: true,
+            Underline: false,
             TableCellTextAlignment.Center,
             0xFFB9F6CA));
         item.SetTableCellTextStyle(1, 0, new TableCellTextStyle(
             "Segoe UI",
             17,
-            bold: false,
-            italic: false,
-            underline: true,
+            Bold: false,
+            Italic: false,
+            Underline: true,
             TableCellTextAlignment.Right,
             0xFF90CAF9));
         // This cell uses Inherit so the specimen covers every alignment value, including the one
@@ -463,16 +463,16 @@ public static class TableFeatureSmokeHarness
         item.SetTableCellTextStyle(1, 1, new TableCellTextStyle(
             "Cambria",
             16,
-            bold: true,
-            italic: true,
-            underline: true,
+            Bold: true,
+            Italic: true,
+            Underline: true,
             TableCellTextAlignment.Inherit,
             0xFFF8BBD0));
     }
 
     private static void RunCommandSurfaceChecks()
     {
-        using var viewModel = new MainViewModel(createSamples: true, headlessDiagnostics: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
 
         var insertMenu = viewModel.EditorMenuGroups.Single(group => group.Id == "Add");
@@ -501,7 +501,7 @@ public static class TableFeatureSmokeHarness
     {
         ImageItemViewModel sourceItem;
         BoardLinkViewModel sourceLink;
-        using (var viewModel = new MainViewModel(createSamples: true, headlessDiagnostics: true))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             viewModel.Board.Clear();
             sourceItem = viewModel.AddTableAtWorld(
@@ -521,7 +521,7 @@ public static class TableFeatureSmokeHarness
                 X = 980,
                 Y = 340
             };
-            viewModel.Board.Add(targetItem, selectNewItem: false, switchToSelectTool: false);
+            viewModel.Board.Add(targetItem, markDirty: false, autoAssignName: false);
 
             sourceLink = new BoardLinkViewModel
             {
@@ -579,8 +579,8 @@ public static class TableFeatureSmokeHarness
 
             InRefProjectFormat.Save(savePath, document);
             var loaded = InRefProjectFormat.Load(savePath);
-            using var openedViewModel = new MainViewModel(createSamples: true, headlessDiagnostics: true);
-            openedViewModel.ApplyHistoryDocument(loaded, savePath, savePath, markDirty: false);
+            using var openedViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
+            openedViewModel.ApplyHistoryDocument(loaded, savePath, savePath, preserveActiveSecurityBoundary: false);
             var opened = ValidateRestoredTableAndLink(
                 openedViewModel,
                 sourceItem,
@@ -604,8 +604,8 @@ public static class TableFeatureSmokeHarness
             // The history snapshot is taken from the original view model, which still holds the
             // unmoved table, and is restored with no file path.
             var memoryDocument = CaptureHistoryDocument(viewModel);
-            using var restoredViewModel = new MainViewModel(createSamples: true, headlessDiagnostics: true);
-            restoredViewModel.ApplyHistoryDocument(memoryDocument, string.Empty, null, markDirty: false);
+            using var restoredViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
+            restoredViewModel.ApplyHistoryDocument(memoryDocument, string.Empty, null, preserveActiveSecurityBoundary: false);
             ValidateRestoredTableAndLink(
                 restoredViewModel,
                 sourceItem,
@@ -853,7 +853,7 @@ public static class TableFeatureSmokeHarness
 
     private static void RenderBoard(string outputDirectory)
     {
-        using var viewModel = new MainViewModel(createSamples: true, headlessDiagnostics: true);
+        using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         viewModel.Board.Clear();
         var item = viewModel.AddTableAtWorld(
             new Point(380, 220),

@@ -37,7 +37,7 @@ internal static class TableRenderingRegressionChecks
             new FileStamp(0, 0),
             1600,
             1000,
-            isDarkTheme: false)
+            useTiles: false)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Table,
             Scale = 1
@@ -225,7 +225,7 @@ internal static class TableRenderingRegressionChecks
             50,
             Enumerable.Repeat(string.Empty, 10_000),
             false,
-            fillEntries: Enumerable.Range(0, 10_000).Select(index =>
+            cellFillStyles: Enumerable.Range(0, 10_000).Select(index =>
                 new TableCellFillStyleEntry
                 {
                     Row = index / 50,

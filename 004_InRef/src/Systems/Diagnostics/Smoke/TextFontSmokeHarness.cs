@@ -135,13 +135,13 @@ public static class TextFontSmokeHarness
 			"Sphinx of black quartz, judge my vow.\n" +
 			"0123456789 — inline board text";
 		var item = new ImageItemViewModel(
-			filePath: string.Empty,
+			path: string.Empty,
 			stamp: new FileStamp(0L, 0L),
-			pixelWidth: SpecimenWidth,
-			pixelHeight: 220,
-			isVector: false,
-			isDrawing: false,
-			isGif: false,
+			pixelW: SpecimenWidth,
+			pixelH: 220,
+			useTiles: false,
+			isMissing: false,
+			isUnsupported: false,
 			widthMeters: null)
 		{
 			Kind = ImageItemViewModel.BoardObjectKind.Text,
@@ -322,13 +322,13 @@ public static class TextFontSmokeHarness
 		BoardDocument.BoardItemDto dto)
 	{
 		return new ImageItemViewModel(
-			filePath: string.Empty,
+			path: string.Empty,
 			stamp: new FileStamp(0L, 0L),
-			pixelWidth: Math.Max(24, dto.W),
-			pixelHeight: Math.Max(20, dto.H),
-			isVector: false,
-			isDrawing: false,
-			isGif: false,
+			pixelW: Math.Max(24, dto.W),
+			pixelH: Math.Max(20, dto.H),
+			useTiles: false,
+			isMissing: false,
+			isUnsupported: false,
 			widthMeters: null)
 		{
 			Kind = ImageItemViewModel.BoardObjectKind.Text,
@@ -445,17 +445,17 @@ public static class TextFontSmokeHarness
 				"The recovery probe no longer exercises the serialized-document path gap.");
 
 			using var recovered = new MainViewModel(
-				blankBoardOnStartup: true,
-				autoSaveEnabled: true);
+				suppressStartupRecovery: true,
+				createInitialBoard: true);
 			// filePath is null and sourcePackagePath is the autosave, matching an untitled board
 			// recovered from a checkpoint. The font blob can then be found only through the
 			// package, never through a saved board path.
 			recovered.ApplyHistoryDocument(
 				recoveryDocument,
-				filePath: null,
+				preserveFilePath: null,
 				sourcePackagePath: recoveryPackagePath,
-				pruneNativeHistory: false,
-				inMemoryRecordCount: null);
+				preserveActiveSecurityBoundary: false,
+				rollbackDocument: null);
 			var recoveredText = recovered.Board.Items
 				.SingleOrDefault(item => item.Id == textItemId) ??
 				throw new InvalidDataException(
@@ -485,13 +485,13 @@ public static class TextFontSmokeHarness
 			// library id with no packed asset. Save is expected to drop both its path and its id
 			// rather than embed or reference them.
 			recovered.Board.Items.Add(new ImageItemViewModel(
-				filePath: string.Empty,
+				path: string.Empty,
 				stamp: new FileStamp(0L, 0L),
-				pixelWidth: 420,
-				pixelHeight: 100,
-				isVector: false,
-				isDrawing: false,
-				isGif: false,
+				pixelW: 420,
+				pixelH: 100,
+				useTiles: false,
+				isMissing: false,
+				isUnsupported: false,
 				widthMeters: null)
 			{
 				Id = fallbackItemId,

@@ -153,7 +153,7 @@ public static class ToolDetailsVisualSmokeHarness
         using var preferenceGuard = UserPreferencesService.PreserveCurrentForDiagnostics();
         // Production view model uses the app's real WebView2 host, but headless
         // diagnostics must never spawn that native browser subprocess.
-        using var vm = new MainViewModel(testMode: true, skipWebViewInit: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         // Captured before any spec is activated so the finally block returns to the pre-run value.
         var originalPenHighlighter = vm.PenHighlighter;
         try

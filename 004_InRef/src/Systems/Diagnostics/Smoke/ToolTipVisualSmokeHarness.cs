@@ -64,7 +64,7 @@ public static class ToolTipVisualSmokeHarness
             // An off-screen owner provides the complete WPF visual tree for the
             // toolbar tooltips without taking focus or pointer input from the
             // developer's desktop.
-            window = new MainWindow(runHeadless: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1500,
                 Height = 920,

@@ -151,7 +151,7 @@ public static class TransformCropVisualSmokeHarness
             WriteFixtureImage(report.FixturePath);
             // The isolated-persistence flag is passed so that the board saved later goes to
             // PackedBoardPath.
-            viewModel = new MainViewModel(startDeferredWork: true, isolateBoardPersistence: true);
+            viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
             var canvas = new BoardCanvas
             {
                 ViewModel = viewModel,
@@ -476,18 +476,18 @@ public static class TransformCropVisualSmokeHarness
             var gestureCenter = CenterOf(item.WorldBounds);
             // Dragging the Bottom edge handle 60 units sideways in skew mode must change skew X.
             // Cancel must then restore both skew values.
-            warpInteraction.Begin(item, item.WorldBounds, gestureCenter, perspective: false,
+            warpInteraction.Begin(item, item.WorldBounds, gestureCenter, perspectiveMode: false,
                 InRef.Tools.Transform.ImageWarpHandle.Bottom);
-            warpInteraction.Update(gestureCenter + new Vector(60, 0), preserveAspect: false);
+            warpInteraction.Update(gestureCenter + new Vector(60, 0), precision: false);
             var skewGestureTouchedOnlySkew = !NearlyEqual(item.ImageWarp.SkewXDegrees, 18, 0.000001);
             warpInteraction.Cancel();
             var skewRestored = NearlyEqual(item.ImageWarp.SkewXDegrees, 18, 0.000001) &&
                                NearlyEqual(item.ImageWarp.SkewYDegrees, -11, 0.000001);
-            warpInteraction.Begin(item, item.WorldBounds, gestureCenter, perspective: true,
+            warpInteraction.Begin(item, item.WorldBounds, gestureCenter, perspectiveMode: true,
                 InRef.Tools.Transform.ImageWarpHandle.BottomRight);
             // Dragging the BottomRight corner in perspective mode must change both perspective
             // axes. After Cancel, the original 36 and -24 must be back.
-            warpInteraction.Update(gestureCenter + new Vector(-45, -35), preserveAspect: false);
+            warpInteraction.Update(gestureCenter + new Vector(-45, -35), precision: false);
             var perspectiveGestureTouchedOnlyPerspective = !NearlyEqual(item.ImageWarp.PerspectiveXPercent, 36, 0.000001) &&
                                                            !NearlyEqual(item.ImageWarp.PerspectiveYPercent, -24, 0.000001);
             warpInteraction.Cancel();

@@ -63,7 +63,7 @@ public static class VaultDockingSmokeHarness
             // The window opens without a default canvas, so the Vault starts with no restored
             // state. Its fixed 1600x900 size is the base for the default dock-width range of 500
             // to 661 DIP.
-            window = new MainWindow(openHomeStart: true, createDefaultCanvas: false)
+            window = new MainWindow(suppressUserWorkspaceState: true, createInitialBoard: false)
             {
                 Width = 1600,
                 Height = 900,
@@ -389,15 +389,15 @@ public static class VaultDockingSmokeHarness
                 new Models.FileStamp(0, 0),
                 32,
                 32,
-                preserveAspectRatio: false,
-                glowEnabled: false)
+                useTiles: false,
+                isMissing: false)
             {
                 Name = "Vault dock sizing fixture",
                 X = -50_000,
                 Y = -50_000,
                 Z = viewModel.Board.NextZ()
             };
-            viewModel.Board.Add(fixtureImage, mutate: false, canUndo: false);
+            viewModel.Board.Add(fixtureImage, markDirty: false, autoAssignName: false);
             WaitForDispatcherIdle(window.Dispatcher);
             window.UpdateLayout();
             Require(
@@ -567,7 +567,7 @@ public static class VaultDockingSmokeHarness
             // The scale is reset and the fixture removed before the window widens, so the
             // full-width check that follows uses the default ranges.
             global::InRef.Services.UiScaleService.Instance.SetUiScale(1.0, persist: false);
-            viewModel.Board.Remove(fixtureImage, mutate: false);
+            viewModel.Board.Remove(fixtureImage, markDirty: false);
             WaitForDispatcherIdle(window.Dispatcher);
             window.UpdateLayout();
             window.Width = 1600;

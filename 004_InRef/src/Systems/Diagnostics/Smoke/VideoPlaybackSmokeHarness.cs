@@ -75,7 +75,7 @@ public static class VideoPlaybackSmokeHarness
                 throw new FileNotFoundException("The video smoke fixture was not found.", fullInput);
             }
             Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            window = new MainWindow(isSmokeTest: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1180,
                 Height = 720,
@@ -194,7 +194,7 @@ public static class VideoPlaybackSmokeHarness
 
             // The second window repeats the first window's geometry. This keeps the zoom pivots
             // and overlay placement comparable with the first session.
-            window = new MainWindow(isSmokeTest: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1180,
                 Height = 720,
@@ -620,7 +620,7 @@ public static class VideoPlaybackSmokeHarness
 
         // A separate view model reopens the package cold. This proves that the defaults and
         // package references come from the file and not from state held in memory.
-        using var reopenedViewModel = new MainViewModel(isSmokeTest: true, includeStartupPluginSurfaces: true);
+        using var reopenedViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         reopenedViewModel.OpenBoardFromPath(packagePath);
         WaitUntil(
             () => string.Equals(reopenedViewModel.Board.FilePath, packagePath, StringComparison.OrdinalIgnoreCase)
@@ -1057,7 +1057,7 @@ public static class VideoPlaybackSmokeHarness
 
         Guid pastedId;
         string sourcePackageId;
-        using (var viewModel = new MainViewModel(isSmokeTest: true, includeStartupPluginSurfaces: true))
+        using (var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             viewModel.OpenBoardFromPath(sourcePackagePath);
             WaitUntil(
@@ -1102,7 +1102,7 @@ public static class VideoPlaybackSmokeHarness
         // Prove the saved duplicate is self-contained by playing it after the
         // package has been moved to a new location.
         File.Move(pasteSavePath, movedPackagePath, overwrite: true);
-        using (var reopened = new MainViewModel(isSmokeTest: true, includeStartupPluginSurfaces: true))
+        using (var reopened = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true))
         {
             reopened.OpenBoardFromPath(movedPackagePath);
             WaitUntil(
@@ -1404,11 +1404,11 @@ public static class VideoPlaybackSmokeHarness
         var transientItem = new ImageItemViewModel(
             string.Empty,
             new FileStamp(0, new FileInfo(transientPath).Length),
-            width: 560,
-            height: 315,
-            startVisible: false,
-            lockAspect: false,
-            longEdgeWorld: false)
+            pixelW: 560,
+            pixelH: 315,
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Video,
             VideoProvider = VideoProviderKind.DirectVideo,

@@ -59,7 +59,7 @@ public static class YouTubeTitleSmokeHarness
             Report report = RunDeterministicChecks();
             if (live)
             {
-                using var viewModel = new MainViewModel(persistWorkspace: true, suppressAutoSave: true);
+                using var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
                 ImageItemViewModel liveItem = viewModel.AddVideo("https://www.youtube.com/watch?v=dQw4w9WgXcQ", new Point(0, 0));
                 // A timeout here throws TimeoutException, which lands in the error file like any
                 // failed check.
@@ -140,7 +140,7 @@ public static class YouTubeTitleSmokeHarness
             throw new InvalidOperationException("A provider error unexpectedly produced title metadata.");
         }
 
-        var viewModel = new MainViewModel(persistWorkspace: true, suppressAutoSave: true);
+        var viewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         ImageItemViewModel? item = null;
         try
         {
@@ -246,7 +246,7 @@ public static class YouTubeTitleSmokeHarness
     {
         // A separate view model so the restore check starts with an empty queue, where exactly one
         // pending lookup is expected.
-        using var restored = new MainViewModel(persistWorkspace: true, suppressAutoSave: true);
+        using var restored = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         var completion = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The resolver must be injected before ApplyHistoryDocument, because applying the document
         // queues the lookup right away.

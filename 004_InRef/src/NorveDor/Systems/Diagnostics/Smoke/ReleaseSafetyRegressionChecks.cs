@@ -221,32 +221,32 @@ public static class ReleaseSafetyRegressionChecks
 
     private static void VerifyStartupLoginPolicy()
     {
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.SignedOutFree, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.SignedOutFree, isAuthenticated: false))
         {
             throw new InvalidOperationException("Signed-out Free mode unexpectedly bypassed its explicit startup account frame.");
         }
 
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.DevelopmentStub, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.DevelopmentStub, isAuthenticated: false))
         {
             throw new InvalidOperationException("Development mode unexpectedly bypassed its explicit login flow.");
         }
 
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, isAuthenticated: false))
         {
             throw new InvalidOperationException("Configured external identity unexpectedly bypassed login.");
         }
 
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, isAuthenticated: false))
         {
             throw new InvalidOperationException("Configured NorveDor account server unexpectedly bypassed login.");
         }
 
-        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, authenticated: true))
+        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, isAuthenticated: true))
         {
             throw new InvalidOperationException("An authenticated external session was prompted to sign in again.");
         }
 
-        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, authenticated: true))
+        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, isAuthenticated: true))
         {
             throw new InvalidOperationException("An authenticated NorveDor account-server session was prompted to sign in again.");
         }
