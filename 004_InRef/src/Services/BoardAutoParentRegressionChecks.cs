@@ -161,7 +161,7 @@ public static class BoardAutoParentRegressionChecks
         var miss = NewItem(ImageItemViewModel.BoardObjectKind.Image, "Anchor miss", 0, 0, 100, 100);
         var selected = BoardAutoParentingPlanner.ChooseTarget(child, new[]
         {
-            new BoardAutoParentCandidate(miss, miss.WorldBounds, false)
+            new BoardAutoParentCandidate(miss, miss.WorldBounds, false, 0)
         });
         Require(!selected.HasValue, "A candidate which misses the interaction anchor should be rejected.");
     }

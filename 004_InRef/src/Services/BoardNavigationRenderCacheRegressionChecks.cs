@@ -187,21 +187,18 @@ internal static class BoardNavigationRenderCacheRegressionChecks {
             var otherEntry = cache.GetOrCreate(items[1]);
             // Each store restarts from oldContext and changes only Bitmap, so every entry differs
             // from the warm one just in its bitmap.
-            var context = oldContext;
-            context.Bitmap = Bitmap(90);
+            var context = oldContext with { Bitmap = Bitmap(90) };
             cache.Store(bitmapEntry, context, oldDrawing);
             // This TryGet also marks oldEntry as most recently used. That makes bitmapEntry the
             // LRU victim at the next store. Removing the lookup changes which entry gets evicted.
             Require(cache.TryGet(oldEntry, oldContext, out _), "A warm image unexpectedly missed before eviction.");
-            context = oldContext;
-            context.Bitmap = Bitmap(110);
+            context = oldContext with { Bitmap = Bitmap(110) };
             cache.Store(otherEntry, context, oldDrawing);
             // Eviction must drop both the drawing and the bitmap reference, so an evicted entry
             // pins no pixels.
             Require(bitmapEntry.Drawing is null && bitmapEntry.Context.Bitmap is null && oldEntry.Drawing is not null,
                 "Image retention did not evict the least recently used drawing and bitmap reference.");
-            context = oldContext;
-            context.Bitmap = Bitmap(130);
+            context = oldContext with { Bitmap = Bitmap(130) };
             // Re-storing bitmapEntry pushes out oldEntry, which is now the least recent after
             // otherEntry's store. The count stays at the limit of 2.
             cache.Store(bitmapEntry, context, oldDrawing);

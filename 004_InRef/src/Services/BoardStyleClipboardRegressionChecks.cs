@@ -645,7 +645,7 @@ internal static class BoardStyleClipboardRegressionChecks
         using var restoredViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
         // The restore goes into a fresh view model, so nothing can be carried over from the board
         // that produced the document.
-        restoredViewModel.ApplyHistoryDocument(restoredDocument);
+        restoredViewModel.ApplyHistoryDocument(restoredDocument, string.Empty);
         var restoredGroup = restoredViewModel.Board.Items.Single(item => item.Id == group.Id);
         var restoredIcon = restoredViewModel.Board.Items.Single(item => item.Id == icon.Id);
         Require(
@@ -665,7 +665,7 @@ internal static class BoardStyleClipboardRegressionChecks
         legacyIcon.IconSecondaryGradientArgb = null;
         legacyIcon.IconTertiaryGradientArgb = null;
         using var legacyViewModel = new MainViewModel(suppressStartupRecovery: true, createInitialBoard: true);
-        legacyViewModel.ApplyHistoryDocument(restoredDocument);
+        legacyViewModel.ApplyHistoryDocument(restoredDocument, string.Empty);
         var legacyGroup = legacyViewModel.Board.Items.Single(item => item.Id == group.Id);
         var legacyRestoredIcon = legacyViewModel.Board.Items.Single(item => item.Id == icon.Id);
         Require(

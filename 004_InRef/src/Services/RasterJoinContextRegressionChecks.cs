@@ -82,13 +82,13 @@ internal static class RasterJoinContextRegressionChecks
             pixelH: 32,
             isMissing: false,
             isUnsupported: false,
-            isFallbackPreview: false,
-            cachedPreview: null)
+            useTiles: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Folder,
             Name = "Image folder",
         };
-        board.Add(folder, reindexZFrom: false, markDirty: false);
+        board.Add(folder, autoAssignName: false, markDirty: false);
         // Here the folder's own lock and visibility must block its member image, not only the
         // image's own flags.
         firstImage.FolderId = folder.Id;
@@ -183,14 +183,14 @@ internal static class RasterJoinContextRegressionChecks
             pixelH: 80,
             isMissing: isMissing,
             isUnsupported: isUnsupported,
-            isFallbackPreview: false,
-            cachedPreview: null)
+            useTiles: false,
+            unsupportedReason: null)
         {
             Kind = kind,
             Name = name,
             X = x,
         };
-        board.Add(item, reindexZFrom: false, markDirty: false);
+        board.Add(item, autoAssignName: false, markDirty: false);
         item.IsSelected = true;
         return item;
     }

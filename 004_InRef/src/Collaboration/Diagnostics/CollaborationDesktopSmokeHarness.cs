@@ -329,7 +329,7 @@ public static class CollaborationDesktopSmokeHarness
                     TextContent = $"Item {index}",
                     X = index,
                     Y = index * 2
-                }, recordHistory: false, markDirty: true);
+                }, autoAssignName: false, markDirty: true);
             }
         }
 
@@ -385,7 +385,7 @@ public static class CollaborationDesktopSmokeHarness
             "Deletion must target the current entity version.");
 
         batches.Clear();
-        board.Add(moved, recordHistory: true, markDirty: true);
+        board.Add(moved, autoAssignName: true, markDirty: true);
         tracker.FlushNow();
         var recreate = batches.SelectMany(batch => batch).Single();
         Require(
@@ -743,7 +743,7 @@ public static class CollaborationDesktopSmokeHarness
                 X = 12,
                 Y = 34
             };
-            firstBoard.Add(sourceItem, recordHistory: false, markDirty: true);
+            firstBoard.Add(sourceItem, autoAssignName: false, markDirty: true);
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             host = await CollaborationHostProcess.StartAsync(
@@ -897,7 +897,7 @@ public static class CollaborationDesktopSmokeHarness
                 TextContent = sourceItem.TextContent,
                 X = 999,
                 Y = 240
-            }, recordHistory: false, markDirty: true);
+            }, autoAssignName: false, markDirty: true);
             var viewerTab = new BoardTabViewModel(viewerBoard, "Viewer smoke board");
             var viewerInvitation = new CollaborationInviteLink(
                 localEndpoint,
@@ -1123,7 +1123,7 @@ public static class CollaborationDesktopSmokeHarness
             {
                 Kind = ImageItemViewModel.BoardObjectKind.Text,
                 TextContent = "Failure smoke note"
-            }, recordHistory: false, markDirty: true);
+            }, autoAssignName: false, markDirty: true);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             var boardId = "desktop-seed-failure-" + runId;
             var token = "desktop-seed-failure-invite-" + runId;
@@ -1246,8 +1246,8 @@ public static class CollaborationDesktopSmokeHarness
             (_, _) => { },
             assetCacheRoot,
             seedFreshHost,
-            initialCheckpoint: initialCheckpoint,
-            onCheckpointChanged: checkpointChanged,
+            checkpoint: initialCheckpoint,
+            checkpointChanged: checkpointChanged,
             expectedRole: expectedRole);
     }
 
@@ -1297,7 +1297,7 @@ public static class CollaborationDesktopSmokeHarness
                 Id = itemId,
                 Kind = ImageItemViewModel.BoardObjectKind.Text
             };
-            board.Add(item, recordHistory: false, markDirty: true);
+            board.Add(item, autoAssignName: false, markDirty: true);
         }
 
         item.X = state.GetProperty("x").GetDouble();

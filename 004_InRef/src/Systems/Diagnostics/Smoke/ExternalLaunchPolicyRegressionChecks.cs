@@ -328,8 +328,8 @@ internal static class ExternalLaunchPolicyRegressionChecks {
             pixelH: 315,
             useTiles: false,
             isMissing: false,
-            IsResolutionBadgeHidden: false,
-            SourceApplication: null) {
+            isUnsupported: false,
+            unsupportedReason: null) {
             Kind = ImageItemViewModel.BoardObjectKind.Video,
             VideoSourceKind = (VideoSourceKind)(dto.VideoSourceKind ?? 0),
             VideoProvider = (VideoProviderKind)(dto.VideoProvider ?? 0),

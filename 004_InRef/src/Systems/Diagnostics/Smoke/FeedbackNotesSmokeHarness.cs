@@ -339,7 +339,7 @@ namespace InRef.Systems.Diagnostics.Smoke
                 if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
                     cancellation.Cancel();
             }
-            rollbackOwner.Board.FeedbackNotes.CollectionChanged += CancelAtCommit;
+            ((System.Collections.Specialized.INotifyCollectionChanged)rollbackOwner.Board.FeedbackNotes).CollectionChanged += CancelAtCommit;
             BoardPackageAppendResult cancelled;
             try
             {
@@ -352,7 +352,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             {
                 // Detached in finally so a timeout or exception cannot leave the handler
                 // cancelling later Adds on this board.
-                rollbackOwner.Board.FeedbackNotes.CollectionChanged -= CancelAtCommit;
+                ((System.Collections.Specialized.INotifyCollectionChanged)rollbackOwner.Board.FeedbackNotes).CollectionChanged -= CancelAtCommit;
             }
             // Dirty flag, note count and selected sentinel must all match their pre-append values;
             // a partial rollback that only removes the note fails here.

@@ -66,7 +66,7 @@ internal static class IconDrawPlacementRegressionChecks
                 Require(BoardItemPlacementTool.ResolveSizedItemDrawBounds(request, anchor, current, zoom, minimumDragPixels: 0) == preview,
                     "Emoji preview and commit bounds diverged.");
                 var commitBounds = preview;
-                var item = viewModel.CommitBoardItemPlacement(anchor, precomputedDrawBounds: commitBounds);
+                var item = viewModel.CommitBoardItemPlacement(anchor, shapeBoundsWorld: commitBounds);
                 Require(item is { WorldBounds: var bounds }
                         && bounds == expectedPreview
                         && item.IconCatalogId == icon.Id

@@ -438,7 +438,7 @@ public static class IconPickerVisualSmokeHarness
             ["placeholder.arrows.arrow-up-right"] = 9,
             ["placeholder.arrows.arrow-up-left"] = 2
         };
-        var searchResults = EmojiCatalog.GetPickerIcons(MultiTermQuery, searchWeight);
+        var searchResults = EmojiCatalog.GetPickerIcons(MultiTermQuery, searchWeight, null);
         Require(string.Equals(
                 searchResults.FirstOrDefault()?.Id,
                 "placeholder.arrows.arrow-up-right",

@@ -325,8 +325,8 @@ public static class InteractiveBooleanSmokeHarness
             RequireCentered(item, requestedCenter, style.ToString());
             var defaultSize = ImageItemViewModel.GetInteractiveDefaultSize(style);
             Require(
-                item.PixelWidth == defaultSize.Width && item.PixelHeight == defaultSize.Height,
-                $"{style} used {item.PixelWidth}x{item.PixelHeight}; expected {defaultSize.Width}x{defaultSize.Height}.");
+                item.PixelWidth == defaultSize.Item1 && item.PixelHeight == defaultSize.Item2,
+                $"{style} used {item.PixelWidth}x{item.PixelHeight}; expected {defaultSize.Item1}x{defaultSize.Item2}.");
             Require(
                 index != 0 || item.ParentId == parent.Id,
                 "Targeted Checkbox placement did not attach to the hovered board item.");
@@ -1085,10 +1085,10 @@ public static class InteractiveBooleanSmokeHarness
         // Uniform scale keeps the aspect ratio and centres the result. For example, a 40x20
         // natural size in 100x80 scales by 2.5 to 100x50, offset 15 px down.
         var scale = Math.Min(
-            available.Width / natural.Width,
-            available.Height / natural.Height);
-        var width = natural.Width * scale;
-        var height = natural.Height * scale;
+            available.Width / natural.Item1,
+            available.Height / natural.Item2);
+        var width = natural.Item1 * scale;
+        var height = natural.Item2 * scale;
         return new WpfRect(
             available.X + (available.Width - width) * 0.5,
             available.Y + (available.Height - height) * 0.5,
@@ -1152,8 +1152,8 @@ public static class InteractiveBooleanSmokeHarness
         return new ImageItemViewModel(
             string.Empty,
             new FileStamp(0, 0),
-            size.Width,
-            size.Height,
+            size.Item1,
+            size.Item2,
             useTiles: false,
             isMissing: false,
             isUnsupported: false,

@@ -328,7 +328,7 @@ internal static partial class MaterialStoreSmokeHarness
                 // A black albedo with zero metallic removes the diffuse term and leaves dielectric
                 // specular alone.
                 material.AlbedoColor = new Color4(0, 0, 0, 1);
-                material.ReflectanceFactor = .5;
+                material.ReflectanceFactor = .5f;
                 material.RoughnessFactor = roughness;
                 material.MetallicFactor = 0;
                 material.ClearCoatStrength = 0;

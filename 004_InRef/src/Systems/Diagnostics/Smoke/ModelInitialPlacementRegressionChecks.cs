@@ -80,7 +80,7 @@ internal static class ModelInitialPlacementRegressionChecks
 
         vm.UpdateViewport(new ViewportState(new Rect(-4000, -3000, 8000, 6000), 0.25), null, false, false);
         var drawn = CreatePreparedModel("Drawn model");
-        Require(vm.BeginPreparedModelPlacement(drawn, vm.Board, false), "Drawn 3D model placement did not arm.");
+        Require(vm.BeginPreparedModelPlacement(drawn, vm.Board, false, null), "Drawn 3D model placement did not arm.");
         var center = new Point(bounds.Left + (bounds.Width * 0.5), bounds.Top + (bounds.Height * 0.5));
         Require(ReferenceEquals(vm.CommitBoardItemPlacement(center, null, bounds), drawn), "Drawn 3D model placement did not commit its prepared model.");
         RequireBoundsNear(drawn.WorldBounds, bounds, "Drawn 3D model");

@@ -535,7 +535,7 @@ public static class TableFeatureSmokeHarness
                 ToWorldPoint = new Point(-8000, -8000),
                 ColorArgb = 0xFF66C7BE
             };
-            viewModel.Board.AddLink(sourceLink, selectNewLink: false, markDirty: true);
+            viewModel.Board.AddLink(sourceLink, updateSelection: false, markDirty: true);
 
             var savePath = Path.Combine(outputDirectory, "table-smoke.inref");
             // The document is built through the private save path builder, so what is checked is

@@ -45,7 +45,8 @@ internal static class TableRenderingRegressionChecks
         item.SetTableData(
             40,
             20,
-            Enumerable.Range(0, 800).Select(index => $"Cell {index}"));
+            Enumerable.Range(0, 800).Select(index => $"Cell {index}"),
+            false);
         var bounds = new SysRect(0, 0, 1600, 1000);
         var palette = new BoardTableThemePalette(
             0xFF20242C,

@@ -142,7 +142,7 @@ public static class TextFontSmokeHarness
 			useTiles: false,
 			isMissing: false,
 			isUnsupported: false,
-			widthMeters: null)
+			unsupportedReason: null)
 		{
 			Kind = ImageItemViewModel.BoardObjectKind.Text,
 			Name = "Font smoke specimen",
@@ -329,7 +329,7 @@ public static class TextFontSmokeHarness
 			useTiles: false,
 			isMissing: false,
 			isUnsupported: false,
-			widthMeters: null)
+			unsupportedReason: null)
 		{
 			Kind = ImageItemViewModel.BoardObjectKind.Text,
 			Name = dto.Name ?? string.Empty,
@@ -492,7 +492,7 @@ public static class TextFontSmokeHarness
 				useTiles: false,
 				isMissing: false,
 				isUnsupported: false,
-				widthMeters: null)
+				unsupportedReason: null)
 			{
 				Id = fallbackItemId,
 				Kind = ImageItemViewModel.BoardObjectKind.Text,

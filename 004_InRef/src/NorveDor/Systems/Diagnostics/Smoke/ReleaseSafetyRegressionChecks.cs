@@ -274,7 +274,7 @@ internal static class RemoteCollaborationRegressionChecks
             // interval. Sampling at 1/120 s steps gives X = 10 per step, so step 6 (t=0.10) lands
             // exactly on X=60 after one full interval.
             var sampled = camera.Sample(0.05 + step / 120.0);
-            Require(Math.Abs(sampled.World.X - step * 10) < 0.001,
+            Require(Math.Abs(sampled.Center.X - step * 10) < 0.001,
                 "20 Hz remote samples must produce bounded intermediate positions at 120 Hz.");
         }
 
