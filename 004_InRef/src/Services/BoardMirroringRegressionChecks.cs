@@ -178,7 +178,7 @@ internal static class BoardMirroringRegressionChecks
         var file = Path.Combine(folder, "mirrored.inref");
         using var vm = new MainViewModel();
         vm.Board.Clear();
-        var item = Add(vm.Board, ImageItemViewModel.BoardObjectKind.Sticky, 20, 40);
+        var item = Add(vm.Board, ImageItemViewModel.BoardObjectKind.Note, 20, 40);
         item.FlipHorizontal = true;
         item.FlipVertical = true;
         item.NoteText = "Mirror me";

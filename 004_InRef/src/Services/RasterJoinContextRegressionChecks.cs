@@ -160,7 +160,24 @@ internal static class RasterJoinContextRegressionChecks
             CanArrangeItems: canArrange,
             CanNormalizeImages: false,
             CanAlign: false,
-            CanDistribute: false);
+            CanDistribute: false,
+            CanJoin: false,
+            CanRasterize: false,
+            CanLock: false,
+            CanUnlock: false,
+            CanParent: false,
+            CanClearParent: false,
+            CanPopOut: false,
+            IsVideoOpen: false,
+            CanPlayVideo: false,
+            CanOpenVideo: false,
+            CanCopyVideoLink: false,
+            CanRefreshVideo: false,
+            IsModelOpen: false,
+            CanInspectModel: false,
+            IsAudioActive: false,
+            IsAudioPlaying: false,
+            CanPlayAudio: false);
         return BoardContextMenuResolver.Resolve(snapshot, runtime);
     }
 

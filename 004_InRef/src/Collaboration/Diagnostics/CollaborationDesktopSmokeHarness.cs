@@ -250,7 +250,7 @@ public static class CollaborationDesktopSmokeHarness
             ModelOrbitLightEnabled = true,
             ModelKeepInFrameEnabled = false
         };
-        var viewDto = new BoardDocument.BoardItemDto { Kind = (int)BoardDocument.BoardObjectKind.Model };
+        var viewDto = new BoardDocument.BoardItemDto { Kind = (int)ImageItemViewModel.BoardObjectKind.Model };
         // The DTO carries no viewport flags, as from an older peer; the item's current values
         // (false, true, false) must be copied in rather than left at defaults.
         MainViewModel.PreserveMissingCollaborationModelViewSettings(viewDto, viewItem);
@@ -774,7 +774,7 @@ public static class CollaborationDesktopSmokeHarness
                     // pass straight through because TrySetResult then returns false.
                     if (seedPreparationEntered.TrySetResult(true))
                         await releaseSeedPreparation.Task.WaitAsync(cancellationToken);
-                    return new CollaborationPreparedAssetPayload(payload.Clone());
+                    return new CollaborationPreparedAssetPayload(payload.Clone(), null);
                 },
                 onTrackerCreated: tracker => firstTracker = tracker,
                 checkpointChanged: checkpoint => hostCheckpoint = checkpoint);
@@ -933,7 +933,7 @@ public static class CollaborationDesktopSmokeHarness
                 prepareOutgoingAsset: (_, _, _, payload, _) =>
                 {
                     viewerPreparationCount++;
-                    return Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone()));
+                    return Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone(), null));
                 },
                 onTrackerCreated: tracker => viewerTracker = tracker,
                 initialCheckpoint: hostCheckpoint,
@@ -1240,7 +1240,7 @@ public static class CollaborationDesktopSmokeHarness
                 state),
             (entityKind, entityId) => DeleteRoundtripEntity(tab.Board, entityKind, entityId),
             prepareOutgoingAsset is null
-                ? (_, _, _, payload, _) => Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone()))
+                ? (_, _, _, payload, _) => Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone(), null))
                 : (entityKind, entityId, action, payload, cancellationToken) =>
                     prepareOutgoingAsset(entityKind, entityId, action, payload, cancellationToken),
             (_, _) => { },

@@ -227,7 +227,7 @@ public static class EditorMenuVisualSmokeHarness
             var hasVisibleMask = Enumerable.Range(0, bitmap.PixelWidth * bitmap.PixelHeight)
                 .Any(index => pixels[index * 4 + 3] > 0);
             Require(hasVisibleMask, $"The {menuTitle} menu contains an empty raster action mask.");
-            Require((icon.Tint ?? icon.Foreground) is not null,
+            Require((icon.Tint ?? icon.GetValue(System.Windows.Documents.TextElement.ForegroundProperty)) is not null,
                 $"The {menuTitle} menu contains an action icon without a live theme tint.");
         }
     }

@@ -61,10 +61,12 @@ public static class EditorStatusBarVisualSmokeHarness
             StatusText = "Ready",
             StatusPassiveSummary = "Board 1 of 1",
         };
-        shell.SetStatusHints(
+        shell.SetStatusHints(new[]
+        {
             Hint("action:app.command_search", "app.command_search", "Space", "Search", 100),
             Hint("action:file.save", "file.save", "Ctrl+S", "Save", 90),
-            Hint("action:file.open", "file.open", "Ctrl+O", "Open", 80));
+            Hint("action:file.open", "file.open", "Ctrl+O", "Open", 80)
+        });
         return new ProbeViewModel(shell);
     }
 
@@ -76,7 +78,8 @@ public static class EditorStatusBarVisualSmokeHarness
             StatusContextSummary = "Selection active",
             StatusSelectionSummary = "Image: mountain-reference.png · 1920×1080 · 100%",
         };
-        shell.SetStatusHints(
+        shell.SetStatusHints(new[]
+        {
             Hint("action:board.transform_move_mode", "board.transform_move_mode", "G", "Move", 120),
             Hint("action:board.crop_selection", "board.crop_selection", "C", "Crop", 118),
             Hint("action:board.transform_scale_mode", "board.transform_scale_mode", "S", "Scale", 115),
@@ -85,7 +88,8 @@ public static class EditorStatusBarVisualSmokeHarness
             Hint("action:board.transform_rotate_mode", "board.transform_rotate_mode", "R", "Rotate", 110),
             Hint("action:board.reset_rotation", "board.reset_rotation", "Alt+R", "Reset Rotation", 105),
             Hint("action:board.frame_selection", "board.frame_selection", "F", "Frame", 70),
-            Hint("action:board.delete_selected", "board.delete_selected", "Del", "Delete", 60));
+            Hint("action:board.delete_selected", "board.delete_selected", "Del", "Delete", 60)
+        });
         return new ProbeViewModel(shell);
     }
 
@@ -97,7 +101,8 @@ public static class EditorStatusBarVisualSmokeHarness
             StatusContextSummary = "Rotate mode — drag the round handle; Shift snaps to 15°",
             StatusSelectionSummary = "Image: mountain-reference.png · Rot 27°",
         };
-        shell.SetStatusHints(
+        shell.SetStatusHints(new[]
+        {
             Hint("action:board.transform_move_mode", "board.transform_move_mode", "G", "Move", 110),
             Hint("action:board.transform_scale_mode", "board.transform_scale_mode", "S", "Scale", 100),
             Hint("action:board.transform_skew_mode", "board.transform_skew_mode", "K", "Skew", 99),
@@ -106,7 +111,8 @@ public static class EditorStatusBarVisualSmokeHarness
             Hint("literal:Shift:Snap 15°", string.Empty, "Shift", "Snap 15°", 89),
             Hint("action:board.reset_rotation", "board.reset_rotation", "Alt+R", "Reset Rotation", 88),
             Hint("literal:LMB:Apply", string.Empty, "LMB", "Apply", 80),
-            Hint("action:board.transform_cancel", "board.transform_cancel", "Esc", "Cancel", 70));
+            Hint("action:board.transform_cancel", "board.transform_cancel", "Esc", "Cancel", 70)
+        });
         return new ProbeViewModel(shell);
     }
 
@@ -118,12 +124,14 @@ public static class EditorStatusBarVisualSmokeHarness
             StatusContextSummary = "Drag the crop frame or drag inside it to reposition",
             StatusSelectionSummary = "Image: mountain-reference.png · 1920×1080 · 100%",
         };
-        shell.SetStatusHints(
+        shell.SetStatusHints(new[]
+        {
             Hint("interaction.crop:lmb", string.Empty, "LMB", "Adjust crop", 110),
             Hint("interaction.crop:shift", string.Empty, "Shift", "Keep aspect", 100),
             Hint("interaction.crop:enter", string.Empty, "Enter", "Apply", 90),
             Hint("interaction.crop:escape", string.Empty, "Esc", "Cancel", 80),
-            Hint("interaction.crop:reset", string.Empty, "R", "Reset", 70));
+            Hint("interaction.crop:reset", string.Empty, "R", "Reset", 70)
+        });
         return new ProbeViewModel(shell);
     }
 

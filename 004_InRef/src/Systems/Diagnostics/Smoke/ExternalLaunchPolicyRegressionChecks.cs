@@ -287,7 +287,7 @@ internal static class ExternalLaunchPolicyRegressionChecks {
         Require(
             !ExternalLaunchPolicy.TryLaunch(
                 "javascript:alert(1)",
-                ExternalLaunchPurpose.HttpsReference,
+                ExternalLaunchPurpose.TextHyperlink,
                 requireConfirmation: true,
                 CountLaunch,
                 out _),
@@ -309,9 +309,9 @@ internal static class ExternalLaunchPolicyRegressionChecks {
         new() {
             Id = Guid.NewGuid(),
             Kind = (byte)ImageItemViewModel.BoardObjectKind.Video,
-            VideoSourceKind = (byte)VideoSourceKind.Url,
+            VideoSourceKind = (byte)VideoSourceKind.WebEmbed,
             VideoProvider = (byte?)VideoProviderKind.YouTube,
-            VideoPlaybackHostKind = (byte)VideoPlaybackHostKind.External,
+            VideoPlaybackHostKind = (byte)VideoPlaybackHostKind.WebViewEmbed,
             VideoUrl = videoUrl,
             VideoEmbedUrl = embedUrl
         };

@@ -57,7 +57,7 @@ public static class TableFeatureSmokeHarness
                 JsonSerializer.Serialize(new
                 {
                     succeeded = true,
-                    documentVersion = InRefProjectFormat.CurrentVersion,
+                    documentVersion = BoardDocument.CurrentVersion,
                     checks = new[]
                     {
                         "HTML table import with header, entities, line breaks, and colspan",
@@ -122,8 +122,8 @@ public static class TableFeatureSmokeHarness
         // The checks below read per-cell text styles, which need document format version 25 or
         // later, so an older format fails here with a clear message.
         Require(
-            InRefProjectFormat.CurrentVersion >= 25,
-            $"The table text-style smoke requires document v25 or newer, but production reports v{InRefProjectFormat.CurrentVersion}.");
+            BoardDocument.CurrentVersion >= 25,
+            $"The table text-style smoke requires document v25 or newer, but production reports v{BoardDocument.CurrentVersion}.");
         Require(
             ClipboardTableParser.TryParseHtml(
                 "<table><tr><th>Name</th><th colspan='2'>Plan</th></tr><tr><td>A &amp; B</td><td>Ready<br>Today</td><td>£3</td></tr></table>",
@@ -548,7 +548,7 @@ public static class TableFeatureSmokeHarness
             // package Save and Load done afterwards.
             var roundTrip = JsonSerializer.Deserialize<BoardDocument>(documentJson)
                 ?? throw new InvalidDataException("Table document JSON deserialized to null.");
-            Require(roundTrip.Version == InRefProjectFormat.CurrentVersion, $"Table document version was {roundTrip.Version}, expected {InRefProjectFormat.CurrentVersion}.");
+            Require(roundTrip.Version == BoardDocument.CurrentVersion, $"Table document version was {roundTrip.Version}, expected {BoardDocument.CurrentVersion}.");
             var savedItem = roundTrip.Items.Single(candidate => candidate.Id == sourceItem.Id);
             // The 4x4 expectation comes from RunModelChecks, where one row and one column were
             // added to the 3x3 specimen (4 x 4 = 16 cells).

@@ -263,7 +263,7 @@ public static class YouTubeTitleSmokeHarness
                     Kind = (byte)ImageItemViewModel.BoardObjectKind.Video,
                     W = 560,
                     H = 315,
-                    VideoSourceKind = (byte)VideoSourceKind.ExternalUrl,
+                    VideoSourceKind = (byte)VideoSourceKind.WebEmbed,
                     VideoProvider = (byte)VideoProviderKind.YouTube,
                     VideoPlaybackHostKind = (byte)VideoPlaybackHostKind.WebViewEmbed,
                     VideoUrl = "https://www.youtube.com/watch?v=dQw4w9WgXcQ",

@@ -103,7 +103,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
         /// so inserting a download that was never written fails.
         /// </summary>
         public bool CanHandle(LocalAssetLibraryInsertRequest request)
-            => request.Operation == LocalAssetLibraryInsertOperation.AddToBoard
+            => request.Operation == LocalAssetLibraryInsertOperation.AddMediaFile
                 && request.ContentKind == LocalAssetLibraryContentKind.Image
                 && File.Exists(request.SourcePath);
 

@@ -150,7 +150,7 @@ public static class ReleaseSafetyRegressionChecks
     private static void VerifySignedOutServicesFailClosed()
     {
         var auth = new SignedOutFreeAuthService();
-        if (auth.TryRestoreSession() is not null)
+        if (auth.RefreshSession(new InRef.Models.Auth.AuthSessionState()) is not null)
         {
             throw new InvalidOperationException("Signed-out auth unexpectedly restored a session.");
         }
@@ -287,7 +287,7 @@ internal static class RemoteCollaborationRegressionChecks
         // world position and scale must match it exactly.
         camera.SetTarget(new(90, 0), 2, 0.075, false);
         var after = camera.Sample(0.075);
-        Require(after.World == before.World && after.Scale == before.Scale,
+        Require(after.Center == before.Center && after.Scale == before.Scale,
             "Retargeting must not jump the displayed position.");
         // The same target is resent. Motion has to be settled by t=0.126 rather than restarting a
         // fresh interval from t=0.100.
@@ -297,7 +297,7 @@ internal static class RemoteCollaborationRegressionChecks
         // After a gap of about 0.9 s with no samples, the new target must be reached right away at
         // t=1.0 instead of being swept to over a long interval.
         camera.SetTarget(new(400, 0), 1, 1.0, false);
-        Require(camera.Sample(1.0).World.X == 400 && !camera.IsMoving(1.0),
+        Require(camera.Sample(1.0).Center.X == 400 && !camera.IsMoving(1.0),
             "A stale stream must restart without a long sweep.");
         // The final argument marks a teleport, so the position must not be in motion even across a
         // 8600-unit jump.
@@ -305,7 +305,7 @@ internal static class RemoteCollaborationRegressionChecks
         Require(!camera.IsMoving(1.010), "Teleports must snap.");
         // A NaN coordinate is dropped, and the last valid X of 9000 must still be shown.
         camera.SetTarget(new(double.NaN, 0), 1, 1.020, false);
-        Require(camera.Sample(1.020).World.X == 9000,
+        Require(camera.Sample(1.020).Center.X == 9000,
             "Invalid presence must not poison interpolation.");
 
         var overlay = (BoardPresenceOverlayHost)window.FindName("BoardPresenceOverlay");
