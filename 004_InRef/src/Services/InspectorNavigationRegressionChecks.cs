@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Media;
+using InRef.Code.Systems.Inspector.Presentation;
 using InRef.Controls;
 using InRef.Models;
 using InRef.ViewModels;

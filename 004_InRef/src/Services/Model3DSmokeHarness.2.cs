@@ -442,7 +442,7 @@ public static partial class Model3DSmokeHarness
             // Quarantine changes externalMaterial in place. That is why the checks read the same
             // object, both before and after restore.
             Dictionary<Guid, QuarantinedBoardItemReferences> quarantined =
-                BoardExternalReferencePolicy.QuarantineDocumentReferences(externalDocument, Path.GetDirectoryName(externalDocumentPath)!);
+                BoardExternalReferencePolicy.QuarantineDocumentReferences(externalDocument, Path.GetDirectoryName(externalDocumentPath)!, false, null);
             if (externalMaterial.HasAnyMap || !externalMaterial.HasAnyPackedMap ||
                 !externalMaterial.ParallaxOcclusionEnabled ||
                 Math.Abs(externalMaterial.ParallaxDepth - 0.2) > 0.0001 ||

@@ -288,7 +288,7 @@ internal static class ExternalLaunchPolicyRegressionChecks {
             !ExternalLaunchPolicy.TryLaunch(
                 "javascript:alert(1)",
                 ExternalLaunchPurpose.TextHyperlink,
-                requireConfirmation: true,
+                explicitlyTrustedLocalFile: true,
                 CountLaunch,
                 out _),
             "A custom script scheme was accepted by the central launch policy.");

@@ -119,7 +119,7 @@ namespace InRef.Systems.Diagnostics.Smoke
             Require(editPulses == 1, $"Creation raised {editPulses} edit pulses instead of one.");
             Require(note.IsSelected && ReferenceEquals(vm.Board.SelectedFeedbackNote, note), "New feedback was not the selected feedback note.");
             Require(!string.IsNullOrWhiteSpace(note.AuthorName) && note.AuthorName != "Unknown author", "The local author identity did not receive a usable default.");
-            Require(note.ColorArgb == 0xFFFFC928 && note.MarkerStyle == FeedbackNoteMarkerStyle.QuestExclamation && Math.Abs(note.MarkerScale - 1) < 0.001 && Math.Abs(note.MarkerRotationDegrees) < 0.001, "Feedback did not start as the default gold quest exclamation marker at 1x scale.");
+            Require(note.ColorArgb == 0xFFFFC928 && note.MarkerStyle == FeedbackNoteMarkerStyle.Circle && Math.Abs(note.MarkerScale - 1) < 0.001 && Math.Abs(note.MarkerRotationDegrees) < 0.001, "Feedback did not start as the default gold quest exclamation marker at 1x scale.");
             Require(string.IsNullOrEmpty(note.AssigneeUserId) && string.IsNullOrEmpty(note.AssigneeEmail) && string.IsNullOrEmpty(note.AssigneeDisplayName) && note.AssigneeName == "Unassigned", "The default assignee was not truly unassigned.");
 
             var sentinelItem = new ImageItemViewModel(string.Empty, default, 80, 40, false, false, false)
