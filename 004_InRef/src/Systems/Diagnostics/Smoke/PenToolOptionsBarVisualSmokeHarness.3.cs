@@ -70,7 +70,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
         var context = viewModel.PenBrushDetails;
         // The board's gradient count is read before the picker opens. The gradient tab must show
         // exactly this many tiles.
-        var originalBoardGradientCount = context.GradientPaletteArgb.Count;
+        var originalBoardGradientCount = viewModel.Board.ColorGradientPaletteArgb.Count;
 
         var pickerSolidPaletteHasThreeRows = false;
         var pickerMatchesActionBarChrome = false;

@@ -554,7 +554,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 // Add saves to the Custom tab; Default swatches cannot be removed. The
                 // editor's original hex value is restored afterwards.
                 string originalPickerHex = hex.Text;
-                int swatchCountBeforeChanges = picker.UserSwatchesArgb.Count;
+                int swatchCountBeforeChanges = UserColorSwatchStore.Snapshot().Count;
                 hex.Text = "#010203";
                 addButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 picker.UpdateLayout();
@@ -567,12 +567,12 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 bool defaultPaletteRejectsRemove =
                     swatchPanel.Children.Count == solidChildCount &&
                     !removeButton.IsEnabled &&
-                    picker.UserSwatchesArgb.Contains(0xff010203u);
+                    UserColorSwatchStore.Snapshot().Contains(0xff010203u);
                 removeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 picker.UpdateLayout();
                 defaultPaletteRejectsRemove &=
                     swatchPanel.Children.Count == solidChildCount &&
-                    picker.UserSwatchesArgb.Contains(0xff010203u);
+                    UserColorSwatchStore.Snapshot().Contains(0xff010203u);
                 customTabButton.IsChecked = true;
                 picker.UpdateLayout();
                 var customPanelSize = new Size(picker.ActualWidth, picker.ActualHeight);

@@ -210,7 +210,7 @@ public static class VaultDockingSmokeHarness
                 "Refreshing the workspace snapped the floating Vault back after a move or resize.");
             SavePng(vaultFloatingWindow, Path.Combine(outputDirectory, "vault-floating.png"));
 
-            WorkspaceLayoutSnapshot floatingLayout = viewModel.CaptureWorkspaceLayout();
+            WorkspaceLayoutSnapshot floatingLayout = viewModel.CaptureWorkspaceLayout(WorkspaceLayoutService.CaptureWindowPlacement(window));
             // A floating Vault must appear in exactly one floating tree and never in the root
             // tree. Otherwise restoring the layout would create it twice.
             Require(
@@ -328,7 +328,7 @@ public static class VaultDockingSmokeHarness
 
             // Captured here and restored twice later, so it must hold the left surface id for the
             // Vault.
-            WorkspaceLayoutSnapshot leftDockedLayout = viewModel.CaptureWorkspaceLayout();
+            WorkspaceLayoutSnapshot leftDockedLayout = viewModel.CaptureWorkspaceLayout(WorkspaceLayoutService.CaptureWindowPlacement(window));
             Require(
                 string.Equals(
                     leftDockedLayout.Panels.Single(panel => string.Equals(panel.Id, "Panel.Vault", StringComparison.OrdinalIgnoreCase)).HostSurfaceId,
@@ -617,7 +617,7 @@ public static class VaultDockingSmokeHarness
             // right-side hint would bring the Vault back on the wrong side.
             Require(
                 string.Equals(
-                    FindDockSurfaceHint(viewModel.CaptureWorkspaceLayout().Docking.Root, "Panel.Vault"),
+                    FindDockSurfaceHint(viewModel.CaptureWorkspaceLayout(WorkspaceLayoutService.CaptureWindowPlacement(window)).Docking.Root, "Panel.Vault"),
                     "Shell.Vault.Left",
                     StringComparison.OrdinalIgnoreCase),
                 "Closing and reopening a left-docked Vault persisted a right-side dock tree.");
