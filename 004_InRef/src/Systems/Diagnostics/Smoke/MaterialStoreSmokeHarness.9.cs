@@ -387,19 +387,24 @@ internal static partial class MaterialStoreSmokeHarness
         };
     }
 
-    private static void WriteLightingReport(ref Comparison comparison)
+    private static void WriteLightingReport(
+        string reportPath,
+        LocalAssetMaterial material,
+        List<object> shadowEvidence,
+        List<object> environmentEvidence,
+        List<string> failures)
     {
         // A new MaterialShowcaseSettings is written alongside the evidence to record the default
         // transform the comparison was measured against.
         File.WriteAllText(
-            comparison.reportPath,
+            reportPath,
             JsonSerializer.Serialize(new
             {
-                material = comparison.material.Title,
+                material = material.Title,
                 defaultTransform = new MaterialShowcaseSettings(),
-                shadowEvidence = comparison.shadowEvidence,
-                environmentEvidence = comparison.environmentEvidence,
-                failures = comparison.failures
+                shadowEvidence,
+                environmentEvidence,
+                failures
             }, new JsonSerializerOptions { WriteIndented = true }));
     }
 
@@ -408,15 +413,17 @@ internal static partial class MaterialStoreSmokeHarness
         int width,
         int height,
         out string path,
-        ref Comparison comparison)
+        Model3DPbrScene scene,
+        string output,
+        string prefix)
     {
         // The transparent capture keeps alpha so grid variants can be compared per pixel from the
         // returned Bgra32 bytes.
         var bitmap = Model3DPbrMaterialPipeline.CaptureTransparentPreview(
-            comparison.scene,
+            scene,
             width,
             height);
-        path = Path.Combine(comparison.output, comparison.prefix + "-" + label + ".png");
+        path = Path.Combine(output, prefix + "-" + label + ".png");
         SaveBitmap(bitmap, path);
         // checked makes an overflowing pixel count throw rather than allocate a wrong-sized
         // buffer.

@@ -94,7 +94,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
             var pickerChrome = (EditorPopupChrome)picker.FindName("PickerChrome");
             var shadowHost = pickerChrome.ShadowHost;
             var surface = ((EditorPopupChrome)picker.FindName("PickerChrome")).Surface;
-            var tail = (Grid)pickerChrome.AnchorTail;
+            var tail = pickerChrome.AnchorTail!;
             var pickerHeader = (Grid)picker.FindName("PickerHeader");
             var smartColour = FindSingle<CheckBox>(picker, "ColorPicker.SmartColour");
             var valueRow = (Grid)picker.FindName("ValueRow");
@@ -151,7 +151,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
             pickerHasTail = tail.IsVisible &&
                 tail.HorizontalAlignment == HorizontalAlignment.Center &&
                 tail.ActualWidth >= 19 && tail.ActualHeight >= 9 &&
-                tail.Children.OfType<Polygon>().Count() == 2;
+                tail.Data is not null;
             // Opacity must sit in the same grid as the hex box, in the same row and the next
             // column.
             pickerOpacityIsInline =
@@ -250,7 +250,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 swatchPanel.IsVisible && !gradientPanel.IsVisible;
 
             var originalHex = hexBox.Text;
-            var customSwatchCount = picker.UserSwatchesArgb.Count;
+            var customSwatchCount = UserColorSwatchStore.Snapshot().Count;
             hexBox.Text = "#010203";
             addButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             picker.UpdateLayout();
@@ -264,12 +264,12 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
             // the new swatch is still in the user list.
             var customSwatchPersisted = swatchPanel.Children.Count == solidSwatchCount &&
                 !removeButton.IsEnabled &&
-                picker.UserSwatchesArgb.Contains(0xFF010203u);
+                UserColorSwatchStore.Snapshot().Contains(0xFF010203u);
             // Remove is clicked while it is disabled. The custom swatch must survive it.
             removeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             picker.UpdateLayout();
             customSwatchPersisted &= swatchPanel.Children.Count == solidSwatchCount &&
-                picker.UserSwatchesArgb.Contains(0xFF010203u);
+                UserColorSwatchStore.Snapshot().Contains(0xFF010203u);
             customTab.IsChecked = true;
             picker.UpdateLayout();
             var sizeAfterCustomEdit = new Size(picker.ActualWidth, picker.ActualHeight);

@@ -388,7 +388,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 var pickerChrome = (EditorPopupChrome)picker.FindName("PickerChrome");
                 FrameworkElement surface = pickerChrome.ShadowHost;
                 var backgroundSurface = pickerChrome.Surface;
-                var tail = (Grid)pickerChrome.AnchorTail;
+                var tail = pickerChrome.AnchorTail!;
                 var pickerHeader = (Grid)picker.FindName("PickerHeader");
                 var smartColour = FindSingle<CheckBox>(picker, "ColorPicker.SmartColour");
                 var valueRow = (Grid)picker.FindName("ValueRow");
@@ -447,7 +447,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                     tail.HorizontalAlignment == HorizontalAlignment.Center &&
                     tail.ActualWidth >= 19 &&
                     tail.ActualHeight >= 9 &&
-                    tail.Children.OfType<System.Windows.Shapes.Polygon>().Count() == 2;
+                    tail.Data is not null;
                 pickerOpacityIsInline =
                     alphaGroup.IsVisible &&
                     alphaGroup.ActualWidth > 0 &&
