@@ -262,7 +262,7 @@ public static partial class Model3DSmokeHarness
                 throw new InvalidDataException("The model package records were incomplete.");
 
             // Persisted settings are not loaded, so the check starts from default state.
-            using var main = new MainViewModel(loadPersistedSettings: false, allowBoardPersistence: true);
+            using var main = new MainViewModel(suppressStartupRecovery: false, createInitialBoard: true);
             var productionDrop = new DataObject();
             productionDrop.SetData(DataFormats.FileDrop, new string[] { modelPath });
             var productionDropPoint = new Point(920, 640);
@@ -442,7 +442,7 @@ public static partial class Model3DSmokeHarness
             // Quarantine changes externalMaterial in place. That is why the checks read the same
             // object, both before and after restore.
             Dictionary<Guid, QuarantinedBoardItemReferences> quarantined =
-                BoardExternalReferencePolicy.QuarantineDocumentReferences(externalDocument, Path.GetDirectoryName(externalDocumentPath)!);
+                BoardExternalReferencePolicy.QuarantineDocumentReferences(externalDocument, Path.GetDirectoryName(externalDocumentPath)!, false, null);
             if (externalMaterial.HasAnyMap || !externalMaterial.HasAnyPackedMap ||
                 !externalMaterial.ParallaxOcclusionEnabled ||
                 Math.Abs(externalMaterial.ParallaxDepth - 0.2) > 0.0001 ||

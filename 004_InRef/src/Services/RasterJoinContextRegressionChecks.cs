@@ -14,7 +14,7 @@ internal static class RasterJoinContextRegressionChecks
 {
     internal static void Run()
     {
-        var board = new BoardViewModel(suppressDirtyPrompts: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
 
         // Every rejected case must resolve to no join mode at all, not to some other merge.
         static void RequireRejected(BoardViewModel current, string reason) =>
@@ -78,17 +78,17 @@ internal static class RasterJoinContextRegressionChecks
         var folder = new ImageItemViewModel(
             path: string.Empty,
             stamp: default,
-            pixelWidth: 32,
-            pixelHeight: 32,
+            pixelW: 32,
+            pixelH: 32,
             isMissing: false,
             isUnsupported: false,
-            isFallbackPreview: false,
-            cachedPreview: null)
+            useTiles: false,
+            unsupportedReason: null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Folder,
             Name = "Image folder",
         };
-        board.Add(folder, reindexZFrom: false, markDirty: false);
+        board.Add(folder, autoAssignName: false, markDirty: false);
         // Here the folder's own lock and visibility must block its member image, not only the
         // image's own flags.
         firstImage.FolderId = folder.Id;
@@ -122,7 +122,7 @@ internal static class RasterJoinContextRegressionChecks
         // raster document supplies the content.
         foreach (var loadedWithoutDocument in new[] { false, true })
         {
-            var unreadableBoard = new BoardViewModel(suppressDirtyPrompts: false);
+            var unreadableBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
             AddSelectedItem(unreadableBoard, ImageItemViewModel.BoardObjectKind.Image, "Available");
             var unavailable = AddSelectedItem(
                 unreadableBoard,
@@ -155,12 +155,29 @@ internal static class RasterJoinContextRegressionChecks
     {
         var snapshot = BoardContextSelectionSnapshot.Capture(board, BoardContextTargetKind.Item);
         var runtime = new BoardContextRuntime(
-            hasDocument: false,
-            canPaste: false,
-            canArrange: canArrange,
-            canCreateStroke: false,
-            isStrokeToolActive: false,
-            canShowHidden: false);
+            CanPaste: false,
+            CanCreateItems: false,
+            CanArrangeItems: canArrange,
+            CanNormalizeImages: false,
+            CanAlign: false,
+            CanDistribute: false,
+            CanJoin: false,
+            CanRasterize: false,
+            CanLock: false,
+            CanUnlock: false,
+            CanParent: false,
+            CanClearParent: false,
+            CanPopOut: false,
+            IsVideoOpen: false,
+            CanPlayVideo: false,
+            CanOpenVideo: false,
+            CanCopyVideoLink: false,
+            CanRefreshVideo: false,
+            IsModelOpen: false,
+            CanInspectModel: false,
+            IsAudioActive: false,
+            IsAudioPlaying: false,
+            CanPlayAudio: false);
         return BoardContextMenuResolver.Resolve(snapshot, runtime);
     }
 
@@ -179,18 +196,18 @@ internal static class RasterJoinContextRegressionChecks
         var item = new ImageItemViewModel(
             path: string.Empty,
             stamp: default,
-            pixelWidth: 100,
-            pixelHeight: 80,
+            pixelW: 100,
+            pixelH: 80,
             isMissing: isMissing,
             isUnsupported: isUnsupported,
-            isFallbackPreview: false,
-            cachedPreview: null)
+            useTiles: false,
+            unsupportedReason: null)
         {
             Kind = kind,
             Name = name,
             X = x,
         };
-        board.Add(item, reindexZFrom: false, markDirty: false);
+        board.Add(item, autoAssignName: false, markDirty: false);
         item.IsSelected = true;
         return item;
     }

@@ -250,7 +250,7 @@ public static class CollaborationDesktopSmokeHarness
             ModelOrbitLightEnabled = true,
             ModelKeepInFrameEnabled = false
         };
-        var viewDto = new BoardDocument.BoardItemDto { Kind = (int)BoardDocument.BoardObjectKind.Model };
+        var viewDto = new BoardDocument.BoardItemDto { Kind = (int)ImageItemViewModel.BoardObjectKind.Model };
         // The DTO carries no viewport flags, as from an older peer; the item's current values
         // (false, true, false) must be copied in rather than left at defaults.
         MainViewModel.PreserveMissingCollaborationModelViewSettings(viewDto, viewItem);
@@ -309,7 +309,7 @@ public static class CollaborationDesktopSmokeHarness
         static JsonElement SerializeBoard() =>
             JsonSerializer.SerializeToElement(new { loaded = false }, (JsonSerializerOptions?)null);
 
-        var board = new BoardViewModel(persistChanges: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         // Items added under bulk load should not produce mutations; the tracker is only created
         // afterwards, so only the later edits are expected.
         using (var bulk = board.BeginBulkLoad())
@@ -329,7 +329,7 @@ public static class CollaborationDesktopSmokeHarness
                     TextContent = $"Item {index}",
                     X = index,
                     Y = index * 2
-                }, recordHistory: false, markDirty: true);
+                }, autoAssignName: false, markDirty: true);
             }
         }
 
@@ -376,7 +376,7 @@ public static class CollaborationDesktopSmokeHarness
             "A move must stay independent of total board size.");
 
         batches.Clear();
-        board.Remove(moved, recordHistory: true);
+        board.Remove(moved, markDirty: true);
         tracker.FlushNow();
         var delete = batches.SelectMany(batch => batch).Single();
         Require(
@@ -385,7 +385,7 @@ public static class CollaborationDesktopSmokeHarness
             "Deletion must target the current entity version.");
 
         batches.Clear();
-        board.Add(moved, recordHistory: true, markDirty: true);
+        board.Add(moved, autoAssignName: true, markDirty: true);
         tracker.FlushNow();
         var recreate = batches.SelectMany(batch => batch).Single();
         Require(
@@ -710,8 +710,8 @@ public static class CollaborationDesktopSmokeHarness
         var viewerInviteToken = "desktop-smoke-viewer-" + runId;
         var hostClientId = "desktop-smoke-host-" + runId;
         var dispatcher = Dispatcher.CurrentDispatcher;
-        var firstBoard = new BoardViewModel(persistChanges: false);
-        var secondBoard = new BoardViewModel(persistChanges: false);
+        var firstBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
+        var secondBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
         var firstTab = new BoardTabViewModel(firstBoard, "Host smoke board");
         var secondTab = new BoardTabViewModel(secondBoard, "Joining smoke board");
         CollaborationHostProcess? host = null;
@@ -743,7 +743,7 @@ public static class CollaborationDesktopSmokeHarness
                 X = 12,
                 Y = 34
             };
-            firstBoard.Add(sourceItem, recordHistory: false, markDirty: true);
+            firstBoard.Add(sourceItem, autoAssignName: false, markDirty: true);
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             host = await CollaborationHostProcess.StartAsync(
@@ -774,7 +774,7 @@ public static class CollaborationDesktopSmokeHarness
                     // pass straight through because TrySetResult then returns false.
                     if (seedPreparationEntered.TrySetResult(true))
                         await releaseSeedPreparation.Task.WaitAsync(cancellationToken);
-                    return new CollaborationPreparedAssetPayload(payload.Clone());
+                    return new CollaborationPreparedAssetPayload(payload.Clone(), null);
                 },
                 onTrackerCreated: tracker => firstTracker = tracker,
                 checkpointChanged: checkpoint => hostCheckpoint = checkpoint);
@@ -882,7 +882,7 @@ public static class CollaborationDesktopSmokeHarness
             // editor-scoped patch. Being a viewer, it must drop that projection, show server X =
             // 125, and never send the queued patch.
             var viewerClientId = "desktop-smoke-viewer-" + runId;
-            var viewerBoard = new BoardViewModel(persistChanges: false);
+            var viewerBoard = new BoardViewModel(loadOutlinerUiPreferences: false);
             viewerBoard.Add(new ImageItemViewModel(
                 string.Empty,
                 new FileStamp(0, 0),
@@ -897,7 +897,7 @@ public static class CollaborationDesktopSmokeHarness
                 TextContent = sourceItem.TextContent,
                 X = 999,
                 Y = 240
-            }, recordHistory: false, markDirty: true);
+            }, autoAssignName: false, markDirty: true);
             var viewerTab = new BoardTabViewModel(viewerBoard, "Viewer smoke board");
             var viewerInvitation = new CollaborationInviteLink(
                 localEndpoint,
@@ -933,7 +933,7 @@ public static class CollaborationDesktopSmokeHarness
                 prepareOutgoingAsset: (_, _, _, payload, _) =>
                 {
                     viewerPreparationCount++;
-                    return Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone()));
+                    return Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone(), null));
                 },
                 onTrackerCreated: tracker => viewerTracker = tracker,
                 initialCheckpoint: hostCheckpoint,
@@ -1103,7 +1103,7 @@ public static class CollaborationDesktopSmokeHarness
             Path.GetTempPath(),
             "InRefCollaborationDesktopSmoke",
             runId);
-        var board = new BoardViewModel(persistChanges: false);
+        var board = new BoardViewModel(loadOutlinerUiPreferences: false);
         var tab = new BoardTabViewModel(board, "Failing seed smoke board");
         var entered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -1123,7 +1123,7 @@ public static class CollaborationDesktopSmokeHarness
             {
                 Kind = ImageItemViewModel.BoardObjectKind.Text,
                 TextContent = "Failure smoke note"
-            }, recordHistory: false, markDirty: true);
+            }, autoAssignName: false, markDirty: true);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             var boardId = "desktop-seed-failure-" + runId;
             var token = "desktop-seed-failure-invite-" + runId;
@@ -1240,14 +1240,14 @@ public static class CollaborationDesktopSmokeHarness
                 state),
             (entityKind, entityId) => DeleteRoundtripEntity(tab.Board, entityKind, entityId),
             prepareOutgoingAsset is null
-                ? (_, _, _, payload, _) => Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone()))
+                ? (_, _, _, payload, _) => Task.FromResult(new CollaborationPreparedAssetPayload(payload.Clone(), null))
                 : (entityKind, entityId, action, payload, cancellationToken) =>
                     prepareOutgoingAsset(entityKind, entityId, action, payload, cancellationToken),
             (_, _) => { },
             assetCacheRoot,
             seedFreshHost,
-            initialCheckpoint: initialCheckpoint,
-            onCheckpointChanged: checkpointChanged,
+            checkpoint: initialCheckpoint,
+            checkpointChanged: checkpointChanged,
             expectedRole: expectedRole);
     }
 
@@ -1297,7 +1297,7 @@ public static class CollaborationDesktopSmokeHarness
                 Id = itemId,
                 Kind = ImageItemViewModel.BoardObjectKind.Text
             };
-            board.Add(item, recordHistory: false, markDirty: true);
+            board.Add(item, autoAssignName: false, markDirty: true);
         }
 
         item.X = state.GetProperty("x").GetDouble();
@@ -1328,7 +1328,7 @@ public static class CollaborationDesktopSmokeHarness
 
         var item = board.Items.SingleOrDefault(candidate => candidate.Id == itemId);
         if (item is not null)
-            board.Remove(item, recordHistory: true);
+            board.Remove(item, markDirty: true);
     }
 
     /// <summary>

@@ -299,9 +299,9 @@ public static class IconPickerVisualSmokeHarness
             default,
             96,
             96,
-            isTransparentOnly: false,
-            isTransparentWithShapes: false,
-            isAnimatedGif: false)
+            useTiles: false,
+            isMissing: false,
+            isUnsupported: false)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Icon,
             TextContent = heart.Glyph,
@@ -438,7 +438,7 @@ public static class IconPickerVisualSmokeHarness
             ["placeholder.arrows.arrow-up-right"] = 9,
             ["placeholder.arrows.arrow-up-left"] = 2
         };
-        var searchResults = EmojiCatalog.GetPickerIcons(MultiTermQuery, searchWeight);
+        var searchResults = EmojiCatalog.GetPickerIcons(MultiTermQuery, searchWeight, null);
         Require(string.Equals(
                 searchResults.FirstOrDefault()?.Id,
                 "placeholder.arrows.arrow-up-right",

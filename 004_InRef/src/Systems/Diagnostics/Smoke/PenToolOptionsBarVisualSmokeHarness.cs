@@ -69,7 +69,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 application.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             }
 
-            window = new MainWindow(diagnosticMode: true)
+            window = new MainWindow(suppressUserWorkspaceState: true)
             {
                 Width = 1500,
                 Height = 920,
@@ -388,7 +388,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 var pickerChrome = (EditorPopupChrome)picker.FindName("PickerChrome");
                 FrameworkElement surface = pickerChrome.ShadowHost;
                 var backgroundSurface = pickerChrome.Surface;
-                var tail = (Grid)pickerChrome.AnchorTail;
+                var tail = pickerChrome.AnchorTail!;
                 var pickerHeader = (Grid)picker.FindName("PickerHeader");
                 var smartColour = FindSingle<CheckBox>(picker, "ColorPicker.SmartColour");
                 var valueRow = (Grid)picker.FindName("ValueRow");
@@ -447,7 +447,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                     tail.HorizontalAlignment == HorizontalAlignment.Center &&
                     tail.ActualWidth >= 19 &&
                     tail.ActualHeight >= 9 &&
-                    tail.Children.OfType<System.Windows.Shapes.Polygon>().Count() == 2;
+                    tail.Data is not null;
                 pickerOpacityIsInline =
                     alphaGroup.IsVisible &&
                     alphaGroup.ActualWidth > 0 &&
@@ -554,7 +554,7 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 // Add saves to the Custom tab; Default swatches cannot be removed. The
                 // editor's original hex value is restored afterwards.
                 string originalPickerHex = hex.Text;
-                int swatchCountBeforeChanges = picker.UserSwatchesArgb.Count;
+                int swatchCountBeforeChanges = UserColorSwatchStore.Snapshot().Count;
                 hex.Text = "#010203";
                 addButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 picker.UpdateLayout();
@@ -567,12 +567,12 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                 bool defaultPaletteRejectsRemove =
                     swatchPanel.Children.Count == solidChildCount &&
                     !removeButton.IsEnabled &&
-                    picker.UserSwatchesArgb.Contains(0xff010203u);
+                    UserColorSwatchStore.Snapshot().Contains(0xff010203u);
                 removeButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 picker.UpdateLayout();
                 defaultPaletteRejectsRemove &=
                     swatchPanel.Children.Count == solidChildCount &&
-                    picker.UserSwatchesArgb.Contains(0xff010203u);
+                    UserColorSwatchStore.Snapshot().Contains(0xff010203u);
                 customTabButton.IsChecked = true;
                 picker.UpdateLayout();
                 var customPanelSize = new Size(picker.ActualWidth, picker.ActualHeight);

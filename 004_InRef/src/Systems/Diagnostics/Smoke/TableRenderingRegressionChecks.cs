@@ -37,7 +37,7 @@ internal static class TableRenderingRegressionChecks
             new FileStamp(0, 0),
             1600,
             1000,
-            isDarkTheme: false)
+            useTiles: false)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Table,
             Scale = 1
@@ -45,7 +45,8 @@ internal static class TableRenderingRegressionChecks
         item.SetTableData(
             40,
             20,
-            Enumerable.Range(0, 800).Select(index => $"Cell {index}"));
+            Enumerable.Range(0, 800).Select(index => $"Cell {index}"),
+            false);
         var bounds = new SysRect(0, 0, 1600, 1000);
         var palette = new BoardTableThemePalette(
             0xFF20242C,
@@ -225,7 +226,7 @@ internal static class TableRenderingRegressionChecks
             50,
             Enumerable.Repeat(string.Empty, 10_000),
             false,
-            fillEntries: Enumerable.Range(0, 10_000).Select(index =>
+            cellFillStyles: Enumerable.Range(0, 10_000).Select(index =>
                 new TableCellFillStyleEntry
                 {
                     Row = index / 50,

@@ -150,7 +150,7 @@ public static class ReleaseSafetyRegressionChecks
     private static void VerifySignedOutServicesFailClosed()
     {
         var auth = new SignedOutFreeAuthService();
-        if (auth.TryRestoreSession() is not null)
+        if (auth.RefreshSession(new InRef.Models.Auth.AuthSessionState()) is not null)
         {
             throw new InvalidOperationException("Signed-out auth unexpectedly restored a session.");
         }
@@ -221,32 +221,32 @@ public static class ReleaseSafetyRegressionChecks
 
     private static void VerifyStartupLoginPolicy()
     {
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.SignedOutFree, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.SignedOutFree, isAuthenticated: false))
         {
             throw new InvalidOperationException("Signed-out Free mode unexpectedly bypassed its explicit startup account frame.");
         }
 
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.DevelopmentStub, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.DevelopmentStub, isAuthenticated: false))
         {
             throw new InvalidOperationException("Development mode unexpectedly bypassed its explicit login flow.");
         }
 
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, isAuthenticated: false))
         {
             throw new InvalidOperationException("Configured external identity unexpectedly bypassed login.");
         }
 
-        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, authenticated: false))
+        if (!AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, isAuthenticated: false))
         {
             throw new InvalidOperationException("Configured NorveDor account server unexpectedly bypassed login.");
         }
 
-        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, authenticated: true))
+        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.ExternalIdentity, isAuthenticated: true))
         {
             throw new InvalidOperationException("An authenticated external session was prompted to sign in again.");
         }
 
-        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, authenticated: true))
+        if (AuthenticationSystem.RequiresStartupLogin(AuthServiceMode.AccountServer, isAuthenticated: true))
         {
             throw new InvalidOperationException("An authenticated NorveDor account-server session was prompted to sign in again.");
         }
@@ -274,7 +274,7 @@ internal static class RemoteCollaborationRegressionChecks
             // interval. Sampling at 1/120 s steps gives X = 10 per step, so step 6 (t=0.10) lands
             // exactly on X=60 after one full interval.
             var sampled = camera.Sample(0.05 + step / 120.0);
-            Require(Math.Abs(sampled.World.X - step * 10) < 0.001,
+            Require(Math.Abs(sampled.Center.X - step * 10) < 0.001,
                 "20 Hz remote samples must produce bounded intermediate positions at 120 Hz.");
         }
 
@@ -287,7 +287,7 @@ internal static class RemoteCollaborationRegressionChecks
         // world position and scale must match it exactly.
         camera.SetTarget(new(90, 0), 2, 0.075, false);
         var after = camera.Sample(0.075);
-        Require(after.World == before.World && after.Scale == before.Scale,
+        Require(after.Center == before.Center && after.Scale == before.Scale,
             "Retargeting must not jump the displayed position.");
         // The same target is resent. Motion has to be settled by t=0.126 rather than restarting a
         // fresh interval from t=0.100.
@@ -297,7 +297,7 @@ internal static class RemoteCollaborationRegressionChecks
         // After a gap of about 0.9 s with no samples, the new target must be reached right away at
         // t=1.0 instead of being swept to over a long interval.
         camera.SetTarget(new(400, 0), 1, 1.0, false);
-        Require(camera.Sample(1.0).World.X == 400 && !camera.IsMoving(1.0),
+        Require(camera.Sample(1.0).Center.X == 400 && !camera.IsMoving(1.0),
             "A stale stream must restart without a long sweep.");
         // The final argument marks a teleport, so the position must not be in motion even across a
         // 8600-unit jump.
@@ -305,7 +305,7 @@ internal static class RemoteCollaborationRegressionChecks
         Require(!camera.IsMoving(1.010), "Teleports must snap.");
         // A NaN coordinate is dropped, and the last valid X of 9000 must still be shown.
         camera.SetTarget(new(double.NaN, 0), 1, 1.020, false);
-        Require(camera.Sample(1.020).World.X == 9000,
+        Require(camera.Sample(1.020).Center.X == 9000,
             "Invalid presence must not poison interpolation.");
 
         var overlay = (BoardPresenceOverlayHost)window.FindName("BoardPresenceOverlay");
