@@ -123,7 +123,7 @@ internal static class BrowserImageClipboardParser
             {
                 // In uri-list data, lines starting with '#' are comments. The first non-comment
                 // line is used.
-                raw = raw.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(line => !line.StartsWith('#')) ?? string.Empty;
+                raw = raw.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(line => !line.StartsWith('#')) ?? string.Empty;
             }
             if (string.IsNullOrWhiteSpace(raw)) continue;
             // Native string payloads can carry a trailing NUL terminator.

@@ -191,9 +191,9 @@ namespace InRef.Services
                     !IsFiniteCoordinate(link.FromWorldY) ||
                     !IsFiniteCoordinate(link.ToWorldX) ||
                     !IsFiniteCoordinate(link.ToWorldY) ||
-                    (link.LinePattern is { } linePattern && !Enum.IsDefined(linePattern)) ||
+                    (link.LinePattern is { } linePattern && !Enum.IsDefined((ArrowLinePattern)linePattern)) ||
                     (link.StrokeWidthPx is { } strokeWidth && !IsFinite(strokeWidth, 0.5, 16d)) ||
-                    (link.TipStyle is { } tipStyle && !Enum.IsDefined(tipStyle)))
+                    (link.TipStyle is { } tipStyle && !Enum.IsDefined((ArrowTipStyle)tipStyle)))
                 {
                     return false;
                 }
@@ -269,9 +269,7 @@ namespace InRef.Services
                 !ValidatePoints(item.GroupPolygon, MaximumPathChars, ref geometryPointCount) ||
                 !ValidatePoints(item.StrokePoints, MaximumClipboardGeometryPoints, ref geometryPointCount) ||
                 item.StrokePaths is { Count: > MaximumFileDropCount } ||
-                item.StrokePaths?.Any(path =>
-                    path is null || !ValidatePoints(path.Points, MaximumClipboardGeometryPoints, ref geometryPointCount))
-                    == true ||
+                !ValidateStrokePaths(item.StrokePaths, ref geometryPointCount) ||
                 item.TableRows is not null and not (>= 0 and <= 1000) ||
                 item.TableColumns is not null and not (>= 0 and <= 1000) ||
                 (item.TableRows.HasValue && item.TableColumns.HasValue &&
@@ -381,6 +379,20 @@ namespace InRef.Services
                  material.ParallaxDepth is >= 0 and <= 0.25 &&
                  material.ParallaxSteps is >= 4 and <= 64 &&
                  material.HasValidSurfaceResponse());
+        }
+
+        private static bool ValidateStrokePaths(
+            IEnumerable<InRef.ViewModels.MainViewModel.ClipboardStrokePathDto?>? paths,
+            ref int totalPointCount)
+        {
+            if (paths is null)
+                return true;
+            foreach (var path in paths)
+            {
+                if (path is null || !ValidatePoints(path.Points, MaximumClipboardGeometryPoints, ref totalPointCount))
+                    return false;
+            }
+            return true;
         }
 
         private static bool ValidatePoints(
@@ -590,6 +602,48 @@ namespace InRef.Services
                     {
                         // A file that cannot be removed is left behind.
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the pixels of an inline data image to the destination and keeps the file only when
+        /// the bounded decoder accepts it, the same check a downloaded image passes.
+        /// </summary>
+        private static async Task<string?> TryStageInlineImageAsync(
+            string mediaType,
+            string base64,
+            string destinationDirectory,
+            CancellationToken cancellationToken)
+        {
+            byte[] bytes;
+            try
+            {
+                bytes = Convert.FromBase64String(base64.Trim());
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+            if (bytes.Length == 0 || bytes.Length > ClipboardExternalInputPolicy.MaximumDownloadedImageBytes)
+                return null;
+
+            var path = Path.Combine(
+                destinationDirectory,
+                $"WebDrop_{DateTime.UtcNow:yyyyMMdd_HHmmss}_{Guid.NewGuid():N}{MapImageExtension(mediaType)}");
+            var accepted = false;
+            try
+            {
+                Directory.CreateDirectory(destinationDirectory);
+                await File.WriteAllBytesAsync(path, bytes, cancellationToken).ConfigureAwait(false);
+                accepted = await IsSafeDownloadedImageAsync(path, cancellationToken).ConfigureAwait(false);
+                return accepted ? path : null;
+            }
+            finally
+            {
+                if (!accepted)
+                {
+                    try { File.Delete(path); } catch { }
                 }
             }
         }

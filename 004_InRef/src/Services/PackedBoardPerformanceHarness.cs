@@ -199,7 +199,7 @@ namespace InRef.Services;
 
         var expectedItems = InRefProjectFormat.Load(packagePath).Items.Count;
         // The background startup is deferred and the persistent store disabled.
-        using var vm = new MainViewModel(deferBackgroundStartup: true, disablePersistentStore: true);
+        using var vm = new MainViewModel(suppressStartupRecovery: true);
         var canvas = new BoardCanvas
         {
             ViewModel = vm,
@@ -265,7 +265,7 @@ namespace InRef.Services;
                 fitScale,
                 center,
                 new Size(1920, 1080),
-                immediateLod: false);
+                navigationActive: false);
             if (!PumpUntil(() =>
                     canvas.LastRenderPerformance.Sequence > prewarmSequence &&
                     canvas.LastRenderPerformance.ViewportGeneration == prewarmGeneration, 10_000))
@@ -282,9 +282,7 @@ namespace InRef.Services;
                 Math.Max(1_500, durationMs / 2));
             var navigationTimer = Stopwatch.StartNew();
             var navigationTickTimes = new List<double>();
-            canvas.BeginRealMousePerformanceTracking(
-                measureOverlayElements: false,
-                captureCompositionEvents: false);
+            canvas.BeginRealMousePerformanceTracking();
             var navigationDispatcher = Dispatcher.CurrentDispatcher;
             var navigationDispatchPending = 0;
             var navigationProducerComplete = 0;
@@ -332,7 +330,7 @@ namespace InRef.Services;
                                 navigationScale,
                                 new Point(center.X + navigationX, center.Y + navigationY),
                                 new Size(1920, 1080),
-                                immediateLod: true);
+                                navigationActive: true);
                         }));
                     }
                 }
@@ -403,7 +401,7 @@ namespace InRef.Services;
                     scale,
                     new Point(center.X + x, center.Y + y),
                     new Size(1920, 1080),
-                    immediateLod: false);
+                    navigationActive: false);
                 // Each sample waits for a render of its own viewport generation, so
                 // RenderMilliseconds belongs to that viewport and not to an earlier one.
                 if (!PumpUntil(() =>

@@ -107,7 +107,7 @@ public static partial class RealMousePerformanceHarness
             var columns = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(paths.Count * 16.0 / 9.0)));
             // Adding items in bulk keeps selection caching and the performance reset out of the
             // load.
-            using (board.BeginBulkLoad(refreshSelectionCache: false, suppressPerformanceReset: true))
+            using (board.BeginBulkLoad())
             {
                 for (var i = 0; i < paths.Count; i++)
                 {
@@ -117,15 +117,14 @@ public static partial class RealMousePerformanceHarness
                     // 900) = 0.1. Each item then fills a 120 x 90 world cell inside the 150 x 120
                     // grid pitch, which leaves a 30 x 30 gap between items.
                     var scale = Math.Min(120.0 / Math.Max(1, 1200), 90.0 / Math.Max(1, 900));
-                    board.Add(new ImageItemViewModel(path, stamp, 1200, 900,
-                        isGif: false, isVideo: false, isRaster: false)
+                    board.Add(new ImageItemViewModel(path, stamp, 1200, 900)
                     {
                         X = (i % columns) * 150.0,
                         Y = (i / columns) * 120.0,
                         Scale = scale,
                         Z = i,
                         Name = $"Mouse perf {i + 1:00000}"
-                    }, selectAfterAdd: false, refreshSelectionCache: false);
+                    });
                 }
             }
             // The middle item in insertion order is the target, so the drag or pan starts inside
@@ -554,7 +553,7 @@ public static partial class RealMousePerformanceHarness
                     // Press preparation time runs until the raster editor reports staging
                     // diagnostics, which shows that the stroke actually started. A timeout is
                     // recorded as a failure, not thrown.
-                    if (!PumpUntil(() => brushRaster?.Editor.LastStagingDiagnostics.HasValue == true,
+                    if (!PumpUntil(() => brushRaster is not null && vm.IsRasterStrokeInProgress,
                             options.TimeoutMs))
                     {
                         failures.Add("The image brush MouseDown did not start a raster stroke.");

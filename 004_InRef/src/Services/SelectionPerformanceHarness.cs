@@ -129,7 +129,7 @@ public static class SelectionPerformanceHarness
         var fixture = Stopwatch.StartNew();
         // All adds happen inside one bulk-load scope, so the fixture time measures building the
         // board rather than refreshing it after every add.
-        using (board.BeginBulkLoad(refreshTemplateOverlay: false))
+        using (board.BeginBulkLoad())
         {
             for (int index = 0; index < uniqueSourceCount; index++)
             {
@@ -159,7 +159,7 @@ public static class SelectionPerformanceHarness
                 double scale = Math.Min(80d / Math.Max(1, pixelWidth), 60d / Math.Max(1, pixelHeight));
                 board.Add(
                     new ImageItemViewModel(path, stamp, pixelWidth, pixelHeight,
-                        pinned: false, locked: false, showTemplateError: known)
+                        isUnsupported: known)
                     {
                         Kind = sources.Count == 0
                             ? ImageItemViewModel.BoardObjectKind.Empty
@@ -171,7 +171,7 @@ public static class SelectionPerformanceHarness
                         Name = sources.Count == 0
                             ? $"Selection perf {index + 1}"
                             : $"Selection perf {index + 1:00000} - {Path.GetFileName(path)}",
-                    }, selectAfterAdd: false, showStatus: false);
+                    });
             }
         }
         fixture.Stop();

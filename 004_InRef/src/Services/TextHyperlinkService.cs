@@ -290,7 +290,7 @@ public static class TextHyperlinkService
             if (ExternalLaunchPolicy.IsSupportedLocalFile(
                     normalizedTarget,
                     ExternalLaunchPurpose.TextHyperlink,
-                    isExplicitInteraction: true))
+                    requireExistingFile: true))
             {
                 TrustLocalLaunch(replacement);
             }

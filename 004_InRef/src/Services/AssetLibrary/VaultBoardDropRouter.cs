@@ -293,7 +293,7 @@ internal static class VaultBoardDropRouter
                 createdMaterialBall = await viewModel.AddBuiltInModelAsync(
                     BuiltInModelPrimitive.Sphere,
                     worldPoint,
-                    customName: string.IsNullOrWhiteSpace(request.DisplayName)
+                    itemName: string.IsNullOrWhiteSpace(request.DisplayName)
                         ? "Material Ball"
                         : $"{request.DisplayName} Material Ball").ConfigureAwait(true);
                 if (createdMaterialBall is null)
@@ -315,7 +315,7 @@ internal static class VaultBoardDropRouter
         {
             viewModel.DiscardGeneratedBuiltInModel(
                 createdMaterialBall,
-                dirtyBeforeRestore: dirtyBeforeMaterialDrop);
+                restoreDirtyState: dirtyBeforeMaterialDrop);
         }
         viewModel.StatusText = createdMaterialBall is not null && result.Success
             ? $"Added {request.DisplayName} material ball with all validated maps and POM settings."
