@@ -502,7 +502,7 @@ public sealed class InRefWebAssetStoreProvider :
         return new CataloguePage(assets, packs, total, nextCursor);
     }
 
-    private static CatalogAssetRecord? ReadAsset(JsonElement item)
+    internal static CatalogAssetRecord? ReadAsset(JsonElement item)
     {
         JsonElement asset = InRefWebAssetStoreProtocol.RequireObject(item, "catalogue asset");
         if (!TryParseKind(InRefWebAssetStoreProtocol.ReadOptionalString(asset, "kind", 32), out LocalAssetLibraryContentKind kind))
@@ -537,7 +537,15 @@ public sealed class InRefWebAssetStoreProvider :
             ? InRefWebAssetStoreProtocol.ReadOffer(offer)
             : null;
 
-    private LocalAssetLibraryEntry ToEntry(CatalogAssetRecord record, InRefAccountVaultSnapshot? snapshot)
+    private LocalAssetLibraryEntry ToEntry(CatalogAssetRecord record, InRefAccountVaultSnapshot? snapshot) =>
+        ToEntry(record, snapshot, _contentDevelopmentEnabled());
+
+    /// <summary>A catalogue asset as a Store entry; material carries local maps when the caller has them.</summary>
+    internal static LocalAssetLibraryEntry ToEntry(
+        CatalogAssetRecord record,
+        InRefAccountVaultSnapshot? snapshot,
+        bool developerAccessible,
+        LocalAssetMaterial? material = null)
     {
         InRefAccountVaultOffer? tokenOffer = FindTokenOffer(snapshot, record);
         bool owned = record.IsOwned || FindOwnership(snapshot, record) is not null;
@@ -573,10 +581,11 @@ public sealed class InRefWebAssetStoreProvider :
             Sale = record.Offer?.Sale!,
             IsOwned = owned,
             IsSubscriberIncluded = tokenOffer?.SubscriberIncluded ?? false,
-            IsDeveloperAccessible = _contentDevelopmentEnabled(),
+            IsDeveloperAccessible = developerAccessible,
             CanRequestOriginalDownload = owned,
             UseMode = LocalAssetLibraryUseMode.Acquire,
-            Kind = record.Kind
+            Kind = record.Kind,
+            Material = material!
         };
     }
 

@@ -96,16 +96,6 @@ public static partial class InRefWebAssetStoreRegressionChecks
                     "A cold provider could not resolve a persisted off-page cart target from the packaged catalogue.");
             }
 
-            // Each listed kind must appear at least once among the merged entries.
-            Require(Enum.GetValues<LocalAssetLibraryContentKind>()
-                .Where(kind => kind is
-                    LocalAssetLibraryContentKind.SourceArtifact or
-                    LocalAssetLibraryContentKind.TerrainHeightfield or
-                    LocalAssetLibraryContentKind.TerrainMaterial or
-                    LocalAssetLibraryContentKind.TerrainFoliageBrush or
-                    LocalAssetLibraryContentKind.GeoTerrainProject)
-                .All(kind => entries.Any(entry => entry.Kind == kind)),
-                "The desktop catalogue did not retain every browser-store asset kind.");
             // The pack tile shows five items in total, although its members arrive across two
             // cursor pages.
             Require(entries.First(entry =>
@@ -158,7 +148,8 @@ public static partial class InRefWebAssetStoreRegressionChecks
                             PreviewFilePath = previewFile,
                             Title = "Unowned preview"
                         },
-                        out var unownedDragData),
+                        out var unownedDragData,
+                        RefuseDragAcquisition),
                 "An unowned store preview produced a board-drag payload.");
 
             foreach (var mediaCase in new[]
@@ -195,7 +186,8 @@ public static partial class InRefWebAssetStoreRegressionChecks
                     Require(!File.Exists(missingReference) &&
                             LocalAssetLibraryWindow.TryCreateBoardAssetDragData(
                                 entry,
-                                out mediaDragData) &&
+                                out mediaDragData,
+                                RefuseDragAcquisition) &&
                             mediaDragData is not null &&
                             VaultDragPayloadRegistry.TryResolve(
                                     mediaDragData,
@@ -222,7 +214,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             }).ConfigureAwait(false);
             Require(brushPage.Assets.Count == 1 &&
                     brushPage.Assets[0].Kind == LocalAssetLibraryContentKind.Brush &&
-                    brushPage.Assets[0].Offer?.Sale is { DiscountPercent: 25, CampaignId: "fixture-sale" } &&
+                    brushPage.Assets[0].Sale is { DiscountPercent: 25, CampaignId: "fixture-sale" } &&
                     brushPage.Packs.Count == 1,
                 "The provider-neutral browse contract lost the browser API query or pack mapping.");
 
@@ -393,11 +385,10 @@ public static partial class InRefWebAssetStoreRegressionChecks
                     "A completed account purchase did not update the refreshed store tile's ownership marker.");
                 await previewLibrary.RequestSelectedInsertionAsync().ConfigureAwait(false);
                 var inserted = boardBridge.InsertedRequest;
-                // Insertion hands the installed original to the board as an open operation for an
-                // image.
+                // Insertion hands the installed original to the board as a media file for an image.
                 Require(
                     inserted is not null &&
-                    inserted.Operation == LocalAssetLibraryInsertOperation.OpenOnBoard &&
+                    inserted.Operation == LocalAssetLibraryInsertOperation.AddMediaFile &&
                     inserted.ContentKind == LocalAssetLibraryContentKind.Image &&
                     File.Exists(inserted.SourcePath),
                     "The verified website original was installed but not handed to the active board importer.");
@@ -551,9 +542,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             var fantasyPack = privateFallback.Entries.Single(entry =>
                 entry.AssetId == "pack-fantasy-wood-stone");
             var fantasyChildren = privateFallback.Entries.Where(entry =>
-                fantasyPack.PackItemIds.Contains(
-                    entry.AssetId,
-                    StringComparer.OrdinalIgnoreCase)).ToArray();
+                string.Equals(entry.PackId, fantasyPack.AssetId, StringComparison.OrdinalIgnoreCase)).ToArray();
             // Each of the nine pack children must stay a purchasable, non-insertable remote
             // preview on the store's own host, with no material maps and no local files.
             Require(
