@@ -145,9 +145,9 @@ public sealed partial class ImageItemViewModel : ObservableObject
 
     private static TableCellFillStyle NormalizeTableCellFillStyle(TableCellFillStyle style)
     {
-        // Any fill kind above Checker, for example a cast from stored data, and None both collapse
-        // to the default style, so the normalizer callers can discard them as unstyled.
-        if ((byte)style.FillKind > (byte)TableCellFillKind.Checker || style.FillKind == TableCellFillKind.None)
+        // Any fill kind above Crosshatch, for example a cast from stored data, and Default both
+        // collapse to the default style, so the normalizer callers can discard them as unstyled.
+        if ((byte)style.FillKind > (byte)TableCellFillKind.Crosshatch || style.FillKind == TableCellFillKind.Default)
         {
             return TableCellFillStyle.Default;
         }

@@ -295,6 +295,35 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    /// <summary>
+    /// Adds a Photoshop document as an image: its flattened composite goes on the board as a PNG,
+    /// and the decoded layers stay on the item as its raster document, whose source path keeps the
+    /// original for packing. Null when the document could not be decoded or the add was cancelled.
+    /// </summary>
+    private async Task<ImageItemViewModel?> AddPhotoshopImageAsync(string path, Point dropWorld, CancellationToken cancellationToken)
+    {
+        RasterDocumentViewModel document;
+        try
+        {
+            document = await PhotoshopDocumentDecoder.DecodeAsync(path, cancellationToken).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            return null;
+        }
+        catch (Exception ex)
+        {
+            StatusText = $"Could not open {Path.GetFileName(path)}: {ex.Message}";
+            AppLog.Warn("AddPhotoshopImage", "Could not decode the Photoshop document " + path + ".", ex);
+            return null;
+        }
+
+        var item = AddBitmapAsImage(document.CompositeBitmap, dropWorld, Path.GetFileNameWithoutExtension(path));
+        if (item is not null)
+            item.RasterDocument = document;
+        return item;
+    }
+
     internal ImageItemViewModel AddBoardBrushBitmap(
         BitmapSource bitmap,
         Rect worldBounds,

@@ -464,9 +464,6 @@ namespace InRef.ViewModels
 
             int requestCount = 0, packedRequestCount = 0, expensiveRequestCount = 0;
             bool visualisationResizeInteraction = interactionActive && !overviewModeActive;
-            // Overview work and resize-interaction work share a budget of 64 per update. Normal
-            // views pass null, meaning no such budget.
-            int? remainingOverviewCapacity = overviewModeActive || visualisationResizeInteraction ? 64 : null;
             int attempts = overviewModeActive
                 ? (interactionActive ? 44 : MaxNewOverviewMediaRequestsPerUpdate)
                 : (visualisationResizeInteraction ? 4 : MaxNewMediaRequestsPerUpdate);
@@ -527,9 +524,8 @@ namespace InRef.ViewModels
                 // get 3.
                 bool admitted = item.RequestContent(_streamer, _videoThumbnailService, view,
                     Board.Settings, priority: intersectsView ? 1 : 3,
-                    overviewRequestBudget: remainingOverviewCapacity,
-                    allowOverviewPreviewWork: overviewModeActive || visualisationResizeInteraction,
-                    prefetchedOverviewSource: overviewSource);
+                    previewOnly: overviewModeActive || visualisationResizeInteraction,
+                    resolvedOverviewPreviewSource: overviewSource);
                 if (admitted)
                 {
                     requestCount++;

@@ -336,7 +336,7 @@ namespace InRef.ViewModels
         private async Task<bool> RefreshModelPreviewCoreAsync(
             ImageItemViewModel item,
             string previewStem,
-            Func<string, Task<string>> renderPreviewAsync,
+            Func<string, Task> renderPreviewAsync,
             CancellationToken cancellationToken,
             Func<bool>? canPublish = null,
             Action? commitContent = null)

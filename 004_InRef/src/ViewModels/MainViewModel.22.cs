@@ -427,7 +427,7 @@ namespace InRef.ViewModels
                 // already verified while being resolved.
                 if (importedAssetIds.Contains(assetId))
                 {
-                    if (!TryResolveVerifiedMaterialization(assetId, kind, contentHash, bytes, out bytes, out _))
+                    if (!TryResolveVerifiedMaterialization(assetId, kind, contentHash, bytes, out bytes))
                         throw new InvalidDataException("The destination owner's colliding packed media is unavailable for comparison.");
                     contentHash = null;
                 }
@@ -442,8 +442,7 @@ namespace InRef.ViewModels
                         kind,
                         contentHash,
                         bytes,
-                        out bytes,
-                        out byte[] _))
+                        out bytes))
                 {
                     // When in-memory resolution fails, the owner is looked up in the durable
                     // package on disk if one can be read. Without a package, the item's own
@@ -460,8 +459,7 @@ namespace InRef.ViewModels
                                                assetId,
                                                kind,
                                                contentHash,
-                                               out bytes,
-                                               out _)
+                                               out bytes)
                                          : ItemHasVerifiedAssetFallback(assetId, kind, contentHash, out bytes);
                     if (!fallbackValid)
                         throw new InvalidDataException("The current board's colliding packed media is unavailable for comparison.");
@@ -473,7 +471,7 @@ namespace InRef.ViewModels
                 PackedAssetRecord descriptor = hadRecordDescriptor ? existing : null;
                 if (!hadRecordDescriptor)
                 {
-                    descriptor = BuildRecordDescriptorForVerifiedTransientAsset(item, assetId, out _);
+                    descriptor = BuildRecordDescriptorForVerifiedTransientAsset(item, assetId);
                 }
 
                 var projection = descriptor == null
@@ -558,6 +556,31 @@ namespace InRef.ViewModels
                     AddProjection(item, layer.PixelAssetId, PackedAssetKind.Image, null, GetOriginalName(item) + "_" + layer.Name + ".png", layer.PixelBytes);
                 }
                 AddProjection(item, item.PackedPreviewAssetId, PackedAssetKind.Preview, null, GetOriginalName(item) + "_Preview.jpg", item.GetPackedPreviewBytes());
+            }
+
+            // Fonts are the packed links a text-bearing item holds outside the media branches.
+            void AddEffectivePackedLinks(ImageItemViewModel item)
+            {
+                if (string.IsNullOrWhiteSpace(item.TextFontAssetId)) return;
+                string fontName = string.IsNullOrWhiteSpace(item.TextFontSourcePath)
+                    ? (item.TextFontFamilyName ?? "font")
+                    : Path.GetFileName(item.TextFontSourcePath);
+                AddProjection(item, item.TextFontAssetId, PackedAssetKind.Font, null, fontName, null);
+            }
+
+            // The board's watermark logo is the one packed asset no item owns.
+            void AddBoardLevelPackedLinks()
+            {
+                var security = Board.Security;
+                if (string.IsNullOrWhiteSpace(security.WatermarkPackedAssetId)) return;
+                TryReadBytes(new[] { security.WatermarkRuntimeSourcePath }, out var logoBytes);
+                AddProjection(
+                    null,
+                    security.WatermarkPackedAssetId,
+                    PackedAssetKind.Image,
+                    null,
+                    string.IsNullOrWhiteSpace(security.WatermarkOriginalFileName) ? "watermark.png" : security.WatermarkOriginalFileName,
+                    logoBytes);
             }
 
             string GetOriginalName(ImageItemViewModel item)
@@ -777,6 +800,215 @@ namespace InRef.ViewModels
                 AddPending(asset.PosterAssetId);
             }
             return assetIds;
+        }
+
+
+        /// <summary>
+        /// The catalog row of a packed asset in a durable package, when an item or the board of that
+        /// package still references it.
+        /// </summary>
+        private sealed record DestinationAssetOwner(PackedAssetRecord Record)
+        {
+            /// <summary>The row points at stored bytes that can be read back from the package.</summary>
+            public bool HasRenderableHighResSource => Record.BlobLength > 0;
+        }
+
+        static bool TryFindOwner(BoardDocument document, string assetId, out DestinationAssetOwner owner)
+        {
+            owner = null;
+            if (document == null || string.IsNullOrWhiteSpace(assetId)) return false;
+            var referenced = CollectReferencedPackedAssetIds(document);
+            if (!string.IsNullOrWhiteSpace(document.Security?.WatermarkPackedAssetId))
+                referenced.Add(document.Security.WatermarkPackedAssetId.Trim());
+            if (!referenced.Contains(assetId.Trim())) return false;
+            var record = (document.PackedAssets ?? new List<PackedAssetRecord>())
+                .FirstOrDefault(asset => asset != null &&
+                                         string.Equals(asset.PackedAssetId, assetId.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (record == null) return false;
+            owner = new DestinationAssetOwner(record);
+            return true;
+        }
+
+        static bool PackedAssetHashesMatch(string first, string second)
+            => !string.IsNullOrWhiteSpace(first) && !string.IsNullOrWhiteSpace(second) &&
+               string.Equals(first.Trim(), second.Trim(), StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>A blank expected hash accepts any non-empty bytes; otherwise the bytes must hash to it.</summary>
+        static bool BytesMatchHash(string contentHash, byte[] bytes)
+            => bytes is { Length: > 0 } &&
+               (string.IsNullOrWhiteSpace(contentHash) || PackedAssetHashesMatch(contentHash, ComputePackedAssetHash(bytes)));
+
+        /// <summary>
+        /// The file stem of a title or path, with characters a file name cannot hold replaced by
+        /// underscores. Blank input gives an empty string.
+        /// </summary>
+        static string SanitizePackageStem(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value)) return string.Empty;
+            string stem = Path.GetFileNameWithoutExtension(value.Trim());
+            var invalid = Path.GetInvalidFileNameChars();
+            return new string(stem.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
+        }
+
+        /// <summary>
+        /// Where an item keeps the bytes of one of its packed assets on this machine: in memory,
+        /// a materialized file, or its original source.
+        /// </summary>
+        static IEnumerable<string> GetMaterializedCandidates(ImageItemViewModel item, string assetId, PackedAssetKind kind, out byte[] retained)
+        {
+            retained = null;
+            var candidates = new List<string>();
+            bool Is(string id) => !string.IsNullOrWhiteSpace(id) && string.Equals(id.Trim(), assetId.Trim(), StringComparison.OrdinalIgnoreCase);
+            if (Is(item.PackedAssetId))
+            {
+                retained = item.GetPackedOriginalBytes();
+                candidates.Add(item.PackedVideoMaterializedPath);
+                candidates.Add(item.PackedModelMaterializedPath);
+                candidates.Add(item.PackedAudioMaterializedPath);
+                candidates.Add(item.CollaborationMaterializedPath);
+                candidates.Add(item.Path);
+            }
+            else if (Is(item.PackedPreviewAssetId))
+            {
+                retained = item.GetPackedPreviewBytes();
+                candidates.Add(item.PackedPreviewMaterializedPath);
+            }
+            else if (Is(item.PackedPosterAssetId))
+            {
+                retained = item.GetPackedPosterBytes();
+                candidates.Add(item.PackedPosterMaterializedPath);
+            }
+            else if (kind == PackedAssetKind.Font && Is(item.TextFontAssetId))
+            {
+                candidates.Add(item.TextFontSourcePath);
+            }
+            return candidates;
+        }
+
+        /// <summary>
+        /// Looks through the current board's items for bytes of the asset that match its recorded
+        /// hash, when one is recorded.
+        /// </summary>
+        bool TryFindCurrentProjectionBytes(string assetId, PackedAssetKind kind, string contentHash, out byte[] bytes)
+        {
+            foreach (var item in Board.Items)
+            {
+                var candidates = GetMaterializedCandidates(item, assetId, kind, out var retained);
+                if (BytesMatchHash(contentHash, retained)) { bytes = retained; return true; }
+                if (TryReadBytes(candidates, out var read) && BytesMatchHash(contentHash, read)) { bytes = read; return true; }
+            }
+            bytes = Array.Empty<byte>();
+            return false;
+        }
+
+        /// <summary>
+        /// The bytes given, when they match the recorded hash, else the verified bytes the current
+        /// board holds for the asset.
+        /// </summary>
+        bool TryResolveVerifiedMaterialization(string assetId, PackedAssetKind kind, string contentHash, byte[] bytes, out byte[] verifiedBytes)
+        {
+            if (BytesMatchHash(contentHash, bytes)) { verifiedBytes = bytes; return true; }
+            return TryFindCurrentProjectionBytes(assetId, kind, contentHash, out verifiedBytes);
+        }
+
+        /// <summary>
+        /// Reads the owner's blob from the current board's durable package and checks it against
+        /// both the catalog row's hash and the expected one.
+        /// </summary>
+        bool TryResolveVerifiedMaterialization(DestinationAssetOwner owner, string assetId, PackedAssetKind kind, string contentHash, out byte[] verifiedBytes)
+        {
+            verifiedBytes = Array.Empty<byte>();
+            if (owner == null || !owner.HasRenderableHighResSource || string.IsNullOrWhiteSpace(Board.FilePath)) return false;
+            if (owner.Record.Kind != PackedAssetKind.Unknown && kind != PackedAssetKind.Unknown && owner.Record.Kind != kind) return false;
+            byte[] bytes;
+            try { bytes = InRefBlobStore.ReadBlob(Board.FilePath, owner.Record); }
+            catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException) { return false; }
+            if (!BytesMatchHash(owner.Record.ContentHash, bytes) || !BytesMatchHash(contentHash, bytes)) return false;
+            verifiedBytes = bytes;
+            return true;
+        }
+
+        /// <summary>
+        /// Without a durable package, the item that owns the asset as its primary media may still
+        /// hold its original source; its bytes count only when they match the recorded hash.
+        /// </summary>
+        bool ItemHasVerifiedAssetFallback(string assetId, PackedAssetKind kind, string contentHash, out byte[] bytes)
+        {
+            foreach (var item in Board.Items)
+            {
+                if (!string.Equals(item.PackedAssetId?.Trim(), assetId?.Trim(), StringComparison.OrdinalIgnoreCase)) continue;
+                if (kind != PackedAssetKind.Unknown && GetPrimaryKind(item.Kind) != kind) continue;
+                if (TryReadBytes(new[] { item.PackedSourcePathHint, item.SourcePath }, out var read) && BytesMatchHash(contentHash, read))
+                {
+                    bytes = read;
+                    return true;
+                }
+            }
+            bytes = Array.Empty<byte>();
+            return false;
+        }
+
+        /// <summary>
+        /// The catalog descriptor the item's own packed state gives for its primary asset; null for
+        /// any other id (previews, posters, fonts, board-level assets).
+        /// </summary>
+        static PackedAssetRecord BuildRecordDescriptorForVerifiedTransientAsset(ImageItemViewModel item, string assetId)
+        {
+            if (item == null || string.IsNullOrWhiteSpace(item.PackedAssetId) ||
+                !string.Equals(item.PackedAssetId.Trim(), assetId?.Trim(), StringComparison.OrdinalIgnoreCase))
+                return null;
+            return new PackedAssetRecord
+            {
+                PackedAssetId = item.PackedAssetId,
+                ContentHash = item.PackedContentHash,
+                Kind = GetPrimaryKind(item.Kind),
+                OriginalName = item.PackedOriginalName,
+                MimeType = item.PackedMimeType,
+                Extension = item.PackedExtension,
+                Width = item.PixelWidth,
+                Height = item.PixelHeight,
+                Duration = item.Kind == ImageItemViewModel.BoardObjectKind.Video ? item.VideoDurationSeconds : null,
+                PreviewAssetId = item.PackedPreviewAssetId,
+                PosterAssetId = item.PackedPosterAssetId
+            };
+        }
+
+        /// <summary>
+        /// When the current board's durable package already stores the same content under this id,
+        /// its stored catalog row is adopted, so a transient copy never replaces a stored record.
+        /// </summary>
+        bool TryAdoptAuthoritativeRecordFromComparableTransient(ImageItemViewModel item, string assetId, out PackedAssetRecord adopted)
+        {
+            adopted = null;
+            string packagePath = Board.FilePath;
+            if (string.IsNullOrWhiteSpace(packagePath) ||
+                !PackageWriteCoordinator.TryReadDurableDocumentForProjection(packagePath, out var document) ||
+                !TryFindOwner(document, assetId, out var owner) ||
+                !owner.HasRenderableHighResSource)
+                return false;
+            var transient = BuildRecordDescriptorForVerifiedTransientAsset(item, assetId);
+            if (transient != null && !PackedAssetIdentityMatches(transient, owner.Record))
+                return false;
+            if (!TryResolveVerifiedMaterialization(owner, assetId, owner.Record.Kind, owner.Record.ContentHash, out _))
+                return false;
+            var stored = owner.Record;
+            adopted = new PackedAssetRecord
+            {
+                PackedAssetId = assetId,
+                ContentHash = stored.ContentHash,
+                Kind = stored.Kind,
+                OriginalName = stored.OriginalName,
+                MimeType = stored.MimeType,
+                Extension = stored.Extension,
+                Width = stored.Width,
+                Height = stored.Height,
+                Duration = stored.Duration,
+                PreviewAssetId = stored.PreviewAssetId,
+                PosterAssetId = stored.PosterAssetId,
+                BlobOffset = stored.BlobOffset,
+                BlobLength = stored.BlobLength
+            };
+            return true;
         }
 
         /// <summary>

@@ -367,9 +367,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     tab, kind, id, action, payload, cancellationToken),
             (id, state) => ApplyCollaborationMaterializedAsset(tab, id, state),
             _collaborationAssetCacheRoot, seedFreshHost, ownedHost,
-            initialCheckpoint: loadedCheckpoint,
-            saveCheckpoint: updated => UpdateCollaborationCheckpoint(tab, updated),
-            checkpointConnectorOrigin: checkpointOrigin,
+            checkpoint: loadedCheckpoint,
+            checkpointChanged: updated => UpdateCollaborationCheckpoint(tab, updated),
+            checkpointOrigin: checkpointOrigin,
             refreshCredentials: refreshCredentials,
             expectedRole: expectedRole,
             clearMaterializedAsset: (id, path) => ClearCollaborationMaterializedAsset(tab, id, path));
@@ -632,7 +632,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 "Account-backed collaboration is no longer configured.");
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new CollaborationSessionCredentials(
-            invitation, access.AccessToken, authorizationIdentity: access.AuthorizationIdentity));
+            invitation, access.AccessToken, AuthorizationIdentity: access.AuthorizationIdentity));
     }
 
     /// <summary>

@@ -69,11 +69,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     invitation,
                     registration.WasCreated,
                     null,
-                    remoteControlClient: control.Origin,
-                    managedShareInvitation: shareInvitation,
-                    refreshManagedCredentialsAsync: cancellationToken => RefreshManagedCredentialsAsync(boardId, cancellationToken),
-                    credentialRole: activation.Role,
-                    credentialAuthorizationIdentity: accessContext.AuthorizationIdentity).ConfigureAwait(true);
+                    proClaim: string.Empty,
+                    checkpointInvitation: shareInvitation,
+                    checkpointOrigin: control.Origin,
+                    refreshCredentials: cancellationToken => RefreshManagedCredentialsAsync(boardId, cancellationToken),
+                    expectedRole: activation.Role,
+                    authorizationIdentity: accessContext.AuthorizationIdentity).ConfigureAwait(true);
                 StatusText = registration.WasCreated
                     ? "Board is hosted by InRef. Copy the invite to add collaborators."
                     : "Reconnected to the InRef-hosted board.";
@@ -128,12 +129,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 await StartCollaborationSessionAsync(
                     tab,
                     invitation,
-                    createdByMe: false,
-                    credentialRole: access.Role,
-                    credentialAuthorizationIdentity: accessContext.AuthorizationIdentity,
-                    managedShareInvitation: shareInvitation,
-                    remoteControlClient: control.Origin,
-                    refreshManagedCredentialsAsync: cancellationToken => RefreshManagedCredentialsAsync(shareInvitation.BoardId, cancellationToken)).ConfigureAwait(true);
+                    seedFreshHost: false,
+                    ownedHost: null,
+                    proClaim: string.Empty,
+                    expectedRole: access.Role,
+                    authorizationIdentity: accessContext.AuthorizationIdentity,
+                    checkpointInvitation: shareInvitation,
+                    checkpointOrigin: control.Origin,
+                    refreshCredentials: cancellationToken => RefreshManagedCredentialsAsync(shareInvitation.BoardId, cancellationToken)).ConfigureAwait(true);
             }
             catch
             {

@@ -595,21 +595,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // crossing threads.
             if (!composed.Bitmap.IsFrozen) composed.Bitmap.Freeze();
 
-            // The PNG is written on WicDecode's own STA.
-            stagedPath = await WicDecode.RunStaWorkAsync(() =>
-            {
-                var publish = Services.EditorMediaStore.BeginWrite("map");
-                try
-                {
-                    Services.ImageWriter.WritePng(composed.Bitmap, publish.Path);
-                    return publish.Publish();
-                }
-                catch
-                {
-                    publish.Dispose();
-                    throw;
-                }
-            }, CancellationToken.None);
+            // The PNG is written into the session import folder on WicDecode's own STA; a failed
+            // write leaves no partial file.
+            stagedPath = await WicDecode.RunStaWorkAsync(
+                () => SaveBitmapToPng(composed.Bitmap, "Joined Image"),
+                CancellationToken.None);
             if (!IsCurrentRasterJoin()) return CancelRasterJoinIfCurrent();
             var sourceIds = sources.Select(source => source.Item.Id).ToHashSet();
             var distinctParents = sources.Select(source => source.ParentId).Distinct().ToArray();

@@ -38,7 +38,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     private sealed class PreparedAssetPackPayload
     {
-        public required AssetLibrary.ResolvedAssetPackPayload Source { get; init; }
+        public required Models.AssetLibrary.ResolvedAssetPackPayload Source { get; init; }
         public required string FullPath { get; init; }
         public required int InputIndex { get; init; }
         /// <summary>
@@ -59,7 +59,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         /// <summary>
         /// Null when the pack carries no authored frame.
         /// </summary>
-        public AssetLibrary.AssetPackAuthoredFrame? AuthoredFrame { get; init; }
+        public Models.AssetLibrary.AssetPackAuthoredFrame? AuthoredFrame { get; init; }
         /// <summary>
         /// How many board items this append will add, kept so capacity can be checked before
         /// anything is created.

@@ -102,7 +102,7 @@ public sealed class OutlinerRowViewModel : ObservableObject, IDisposable
 
     public Visibility WarningVisibility => HasWarning ? Visibility.Visible : Visibility.Collapsed;
 
-    public ImageSource WarningIconData => OutlinerIcons.Warning;
+    public ImageSource WarningIconData => Icons.Warning;
 
     public string WarningToolTip => _board.GetOutlinerWarningToolTip(Item);
 
@@ -110,19 +110,19 @@ public sealed class OutlinerRowViewModel : ObservableObject, IDisposable
 
     public Visibility LockedBadgeVisibility => HasLockedBadge ? Visibility.Visible : Visibility.Collapsed;
 
-    public ImageSource LockedBadgeIconData => OutlinerIcons.LockClosed;
+    public ImageSource LockedBadgeIconData => Icons.LockClosed;
 
     public bool HasPinnedBadge => Item.OutlinerPinned;
 
     public Visibility PinnedBadgeVisibility => HasPinnedBadge ? Visibility.Visible : Visibility.Collapsed;
 
-    public ImageSource PinnedBadgeIconData => OutlinerIcons.Pin;
+    public ImageSource PinnedBadgeIconData => Icons.ToolbarPin;
 
     public bool HasTagBadge => Item.HasOutlinerTags;
 
     public Visibility TagBadgeVisibility => HasTagBadge ? Visibility.Visible : Visibility.Collapsed;
 
-    public ImageSource TagBadgeIconData => OutlinerIcons.Tag;
+    public ImageSource TagBadgeIconData => Icons.Tag;
 
     public string? TagToolTip => Item.OutlinerTagText;
 
@@ -410,23 +410,23 @@ public sealed class OutlinerRowViewModel : ObservableObject, IDisposable
     /// </summary>
     private static ImageSource? IconFor(ImageItemViewModel.BoardObjectKind kind, bool isExpanded) => kind switch
     {
-        ImageItemViewModel.BoardObjectKind.Text => OutlinerIcons.Text,
-        ImageItemViewModel.BoardObjectKind.Note => OutlinerIcons.Note,
-        ImageItemViewModel.BoardObjectKind.Shape => OutlinerIcons.Shape,
-        ImageItemViewModel.BoardObjectKind.Video => OutlinerIcons.Video,
-        ImageItemViewModel.BoardObjectKind.Model => OutlinerIcons.Model,
-        ImageItemViewModel.BoardObjectKind.Audio => OutlinerIcons.Audio,
-        ImageItemViewModel.BoardObjectKind.Icon => OutlinerIcons.Icon,
-        ImageItemViewModel.BoardObjectKind.Empty => OutlinerIcons.Empty,
-        ImageItemViewModel.BoardObjectKind.Stroke => OutlinerIcons.Stroke,
-        ImageItemViewModel.BoardObjectKind.Frame => OutlinerIcons.Group,
-        ImageItemViewModel.BoardObjectKind.FlowBox => OutlinerIcons.FlowBox,
-        ImageItemViewModel.BoardObjectKind.Table => OutlinerIcons.Table,
-        ImageItemViewModel.BoardObjectKind.Interactive => OutlinerIcons.Interactive,
-        ImageItemViewModel.BoardObjectKind.Gauge => OutlinerIcons.Interactive,
-        _ when OutlinerItemKinds.IsFolder(kind) => isExpanded ? OutlinerIcons.FolderOpen : OutlinerIcons.Folder,
-        ImageItemViewModel.BoardObjectKind.Group => OutlinerIcons.Group,
-        _ => OutlinerIcons.Image
+        ImageItemViewModel.BoardObjectKind.Text => Icons.Text,
+        ImageItemViewModel.BoardObjectKind.Note => Icons.Note,
+        ImageItemViewModel.BoardObjectKind.Shape => Icons.Shape,
+        ImageItemViewModel.BoardObjectKind.Video => Icons.ToolbarVideo,
+        ImageItemViewModel.BoardObjectKind.Model => Icons.ToolMesh,
+        ImageItemViewModel.BoardObjectKind.Audio => Icons.Audio,
+        ImageItemViewModel.BoardObjectKind.Icon => Icons.ToolLibrary,
+        ImageItemViewModel.BoardObjectKind.Empty => Icons.Empty,
+        ImageItemViewModel.BoardObjectKind.Stroke => Icons.ToolbarStroke,
+        ImageItemViewModel.BoardObjectKind.Frame => Icons.Group,
+        ImageItemViewModel.BoardObjectKind.FlowBox => Icons.ToolShapes,
+        ImageItemViewModel.BoardObjectKind.Table => Icons.Table,
+        ImageItemViewModel.BoardObjectKind.Interactive => Icons.ToolbarCheck,
+        ImageItemViewModel.BoardObjectKind.Gauge => Icons.ToolbarCheck,
+        _ when OutlinerItemKinds.IsFolder(kind) => isExpanded ? Icons.FolderOpen : Icons.Folder,
+        ImageItemViewModel.BoardObjectKind.Group => Icons.Group,
+        _ => Icons.Image
     };
 
     private static string GetColumnToolTip(string label, bool? state, bool inheritedState)
