@@ -242,7 +242,7 @@ internal sealed class CollaborationBoardChangeTracker : IDisposable
     {
         _board.Items.CollectionChanged += OnItemsCollectionChanged;
         _board.Links.CollectionChanged += OnLinksCollectionChanged;
-        _board.FeedbackNotes.CollectionChanged += OnFeedbackNotesCollectionChanged;
+        ((INotifyCollectionChanged)_board.FeedbackNotes).CollectionChanged += OnFeedbackNotesCollectionChanged;
 
         foreach (var item in _board.Items)
             AttachItem(item);
@@ -258,7 +258,7 @@ internal sealed class CollaborationBoardChangeTracker : IDisposable
     {
         _board.Items.CollectionChanged -= OnItemsCollectionChanged;
         _board.Links.CollectionChanged -= OnLinksCollectionChanged;
-        _board.FeedbackNotes.CollectionChanged -= OnFeedbackNotesCollectionChanged;
+        ((INotifyCollectionChanged)_board.FeedbackNotes).CollectionChanged -= OnFeedbackNotesCollectionChanged;
 
         foreach (var item in _attachedItems.ToArray())
             DetachItem(item);
@@ -558,7 +558,8 @@ internal sealed class CollaborationBoardChangeTracker : IDisposable
                         "delete",
                         previous.Version,
                         CollaborationJsonPatch.EmptyObject(),
-                        previous.State.Clone()));
+                        previous.State.Clone(),
+                        CurrentState: null));
                     committedBaselines[key] = new Baseline(
                         IncrementVersion(previous.Version),
                         previous.State.Clone(),
@@ -579,7 +580,8 @@ internal sealed class CollaborationBoardChangeTracker : IDisposable
                     "upsert",
                     version,
                     currentState.Value.Clone(),
-                    NewState: currentState.Value.Clone()));
+                    PreviousState: null,
+                    CurrentState: currentState.Value.Clone()));
                 committedBaselines[key] = new Baseline(
                     IncrementVersion(version),
                     currentState.Value.Clone(),

@@ -1143,6 +1143,29 @@ internal sealed partial class CollaborationTabSession : IAsyncDisposable
         }
     }
 
+    /// <summary>
+    /// Replay runs fire-and-forget; a failure that is not the session ending is logged and
+    /// answered with a forced reconnect, which replays again once connected.
+    /// </summary>
+    private async Task ReplayOutboxSafelyAsync()
+    {
+        try
+        {
+            await ReplayOutboxAsync().ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (_lifetimeCancellation.IsCancellationRequested)
+        {
+        }
+        catch (Exception exception) when (!IsDisposed)
+        {
+            InRef.Services.AppLog.Warn("Collaboration", "Replaying the collaboration outbox failed.", exception);
+            StartReconnectLoop(forceReconnect: true);
+        }
+        catch (Exception)
+        {
+        }
+    }
+
     private async Task ReplayOutboxAsync()
     {
         await _replayGate.WaitAsync().ConfigureAwait(false);
@@ -2139,6 +2162,103 @@ internal sealed partial class CollaborationTabSession : IAsyncDisposable
                     _detachedLocalEntities.Remove(key);
                 }
             }
+        }
+    }
+
+    /// <summary>
+    /// Merges the edits made offline against the saved checkpoint with the server board that
+    /// hydration just projected. NotApplicable when no checkpoint merge is pending; Conflict when
+    /// the merge failed (the detached local board is restored); Completed when nothing needs
+    /// sending; Uploading when rebased operations are being queued for the server.
+    /// </summary>
+    private async Task<CheckpointHydrationResult> ReconcileCheckpointAsync(
+        IReadOnlyList<CollaborationOutboxEntry> entries,
+        bool serverWasFresh)
+    {
+        IReadOnlyList<CollaborationTrackedEntityState> baseline;
+        lock (_gate)
+        {
+            if (!_offlineReconciliationPending || _offlineReconciliationFailure is not null || _disposed)
+            {
+                return CheckpointHydrationResult.NotApplicable;
+            }
+            _offlineReconciliationPending = false;
+            _offlineReconciliationInProgress = true;
+            baseline = _checkpointBaseline.Select(CloneTrackedState).ToArray();
+        }
+        // A fresh server no longer holds the board the checkpoint was taken from; merging against
+        // it would read every untouched entity as deleted on the server.
+        if (serverWasFresh)
+        {
+            await FailOfflineReconciliationAsync(
+                    "The server board was reset since the saved baseline, so offline changes cannot be merged.")
+                .ConfigureAwait(false);
+            return CheckpointHydrationResult.Conflict;
+        }
+        try
+        {
+            // The server projection, the detached local board and the local mutation sequence are
+            // read together on the UI thread, so later local batches are neither lost nor merged
+            // twice.
+            var (server, local) = await RunOnUiAsync(() =>
+            {
+                var serverEntities = _tracker.CaptureSnapshot();
+                IReadOnlyList<CollaborationTrackedEntityState> localEntities;
+                lock (_gate)
+                {
+                    localEntities = _detachedLocalEntities.Values.Select(CloneTrackedState).ToArray();
+                }
+                Volatile.Write(ref _offlineMutationCutoff, Interlocked.Read(ref _localMutationSequence));
+                return (serverEntities, localEntities);
+            }).ConfigureAwait(false);
+
+            var result = CollaborationOfflineReconciler.Reconcile(baseline, local, server);
+            if (result.Conflicts.Count > 0)
+            {
+                await FailOfflineReconciliationAsync(FormatOfflineConflicts(result.Conflicts)).ConfigureAwait(false);
+                return CheckpointHydrationResult.Conflict;
+            }
+
+            // The queued entries were written against the checkpoint; the merge supersedes them.
+            var rebased = CreateRebasedQueuedOperations(result.Operations, entries);
+            await ReplaceOutboxDurablyAsync(
+                    Array.Empty<ClientSubmitOperationMessage>(),
+                    _lifetimeCancellation.Token)
+                .ConfigureAwait(false);
+            if (rebased.Count == 0)
+            {
+                await RunOnUiAsync(() => ProjectTrackedSnapshotOnUi(server, local)).ConfigureAwait(false);
+                lock (_gate)
+                {
+                    _offlineReconciliationInProgress = false;
+                }
+                _offlineReconciliationReady.TrySetResult(true);
+                return CheckpointHydrationResult.Completed;
+            }
+
+            RegisterRebasedQueuedOperations(rebased, result.Operations);
+            await RunOnUiAsync(() =>
+            {
+                ProjectTrackedSnapshotOnUi(server, local);
+                ApplyOfflineOperationsOnUi(rebased);
+            }).ConfigureAwait(false);
+            var queueTask = QueueOfflineOperationsAsync(rebased);
+            lock (_gate)
+            {
+                _offlineReconciliationTask = queueTask;
+            }
+            return CheckpointHydrationResult.Uploading;
+        }
+        catch (OperationCanceledException) when (_lifetimeCancellation.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception exception)
+        {
+            await FailOfflineReconciliationAsync(
+                    "Offline changes could not be merged: " + exception.Message)
+                .ConfigureAwait(false);
+            return CheckpointHydrationResult.Conflict;
         }
     }
 
