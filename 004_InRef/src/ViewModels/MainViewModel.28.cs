@@ -117,6 +117,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public EditorDocumentState DocumentsState { get; } = new();
     public EditorLayoutCoordinator LayoutCoordinator { get; } = new();
     public EditorThemeController ThemeController { get; } = new();
+    /// <summary>
+    /// The last "remove white background" choice of the AI variation dialogs, offered as the
+    /// default the next time during this session.
+    /// </summary>
+    public bool AiVariationReferenceTransparent { get; set; }
     public EditorStartupState Startup { get; } = new();
     public BoardProjectOrganizerViewModel ProjectOrganizer { get; } = new();
     public ObservableCollection<RecentFileEntry> RecentFiles { get; } = [];
