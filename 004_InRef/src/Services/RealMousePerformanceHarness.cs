@@ -199,7 +199,7 @@ public static partial class RealMousePerformanceHarness
 
         var isZoomGesture = IsZoomGesture(options.Gesture);
         using var navigationTrace = NavigationAutomationTrace.Start(
-            host, options.ReportPath, navigationSamplingEnabled: isZoomGesture);
+            host, options.ReportPath, wheelOnly: isZoomGesture);
 
         List<string> failures = [];
         Rect inputScreenBounds = default;
@@ -343,7 +343,7 @@ public static partial class RealMousePerformanceHarness
             {
                 var performance = canvas.LastRenderPerformance;
                 return performance.Sequence > renderBeforeInitialView
-                       && Math.Abs(performance.Scale - options.WorldScale) < 0.0005;
+                       && Math.Abs(canvas.WorldScaleForTools - options.WorldScale) < 0.0005;
             }, options.TimeoutMs))
             {
                 throw new InvalidOperationException("The requested initial board viewport was not rendered before the navigation timeout.");
@@ -651,7 +651,7 @@ public static partial class RealMousePerformanceHarness
             {
                 // Drawing gestures wait for a retained presented frame after release, not just a
                 // new render sequence.
-                if (!PumpUntil(() => canvas.PerformanceHasRetainedPresentedDrawingFrame(out _, out _, out _),
+                if (!PumpUntil(() => canvas.PerformanceReleaseFrameObserved,
                         options.TimeoutMs))
                 {
                     failures.Add("No board frame was presented after the drawing MouseUp handler completed.");
@@ -694,7 +694,7 @@ public static partial class RealMousePerformanceHarness
             {
                 postReleaseHeartbeat = MeasureCompositionHeartbeat(
                     ReleaseTrackedPostReleaseObservationMilliseconds,
-                    denseVectorFixture ? () => canvas.IsNavigationAnimating : null);
+                    denseVectorFixture ? () => canvas.IsNavigationInteractionActiveForMedia : (Func<bool>?)null);
             }
             else
             {
