@@ -75,7 +75,7 @@ internal static class LocalIdleRegressionChecks
             if (!Timer(videoLayer, "_syncTimer").IsEnabled)
                 throw new InvalidOperationException("Activating suspended video did not wake policy polling.");
 
-            // Passing federate: false keeps the stop local, and it must put the video timer back
+            // Stopping without an announcement must put the video timer back
             // to sleep even while the window is hidden.
             vm.StopActiveVideoPlayback(announce: false);
             AssertStopped(videoLayer, "_syncTimer");
