@@ -7,8 +7,10 @@ using Microsoft.Win32;
 using InRef.Controls;
 using InRef.Models;
 using InRef.Models.AssetLibrary;
+using InRef.Overlays;
 using InRef.Services;
 using InRef.Services.Bridges;
+using InRef.Services.AssetLibrary;
 using InRef.Systems.Boards.Application;
 using InRef.ViewModels;
 using InRef.Windows;
@@ -387,6 +389,71 @@ public partial class MainWindow : Window
         // the command surface stays in step after the action changed panels, layout or selection.
         _vm.SelectWorkspaceCommandGroup(_vm.ActiveWorkspaceCommandGroupId);
         return true;
+    }
+
+    /// <summary>
+    /// A menu bar item: one with children opens or closes its submenu; any other runs its id through
+    /// the route command search uses, with its parameter (the path of an Open Recent entry), after
+    /// the menus are closed.
+    /// </summary>
+    private void OnEditorMenuItemClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not EditorMenuItemViewModel item) return;
+        if (item.HasChildren)
+        {
+            item.IsSubmenuOpen = !item.IsSubmenuOpen;
+            return;
+        }
+
+        EditorOverlayCoordinator.CloseAll(this);
+        if (!TryExecuteActionId(item.Id))
+            ExecuteWorkspaceCommandSurfaceAction(item.Id, item.CommandParameter);
+    }
+
+    /// <summary>
+    /// A Vault drag is judged by its router; any other drag by the board drop preview, the same
+    /// I/O-free check the welcome screen highlights with.
+    /// </summary>
+    private void OnBoardHostDragOver(object sender, DragEventArgs e)
+    {
+        VaultBoardDropEvaluation vault = VaultBoardDropRouter.EvaluateDrop(e.Data, _vm, Board.ScreenToWorld(e.GetPosition(Board)));
+        bool canDrop = vault.HasVaultIntent
+            ? vault.CanDrop || !_vm.HasOpenBoards && vault.CanCreateBoard
+            : EmptyWorkspaceDropPolicy.HasSupportedDropPreview(e.Data);
+        e.Effects = canDrop ? DragDropEffects.Copy : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Drops land at the drop point in board space. With no board open, a drop that can start one
+    /// opens a new board first, as the paste path does. Async void because WPF does not await drop
+    /// handlers, so every failure is caught here.
+    /// </summary>
+    private async void OnBoardHostDrop(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        IDataObject data = e.Data;
+        try
+        {
+            VaultBoardDropEvaluation vault = VaultBoardDropRouter.EvaluateDrop(data, _vm, Board.ScreenToWorld(e.GetPosition(Board)));
+            if (!vault.HasVaultIntent && !EmptyWorkspaceDropPolicy.HasSupportedDropPreview(data)) return;
+            if (!_vm.HasOpenBoards && (vault.HasVaultIntent ? vault.CanCreateBoard : EmptyWorkspaceDropPolicy.CanCreateBoardFromDrop(data)))
+                _vm.NewBoardTabCommand.Execute(null);
+
+            Point world = Board.ScreenToWorld(e.GetPosition(Board));
+            if (vault.HasVaultIntent)
+            {
+                if (_vm.HasOpenBoards) await VaultBoardDropRouter.TryInsertAsync(data, _vm, world);
+                return;
+            }
+
+            await _vm.PasteFromDataObjectAsync(data, world);
+        }
+        catch (Exception ex)
+        {
+            _vm.StatusText = "Drop failed: " + ex.Message;
+            AppLog.Warn("UI", "Board drop failed.", ex);
+        }
     }
 
     /// <summary>

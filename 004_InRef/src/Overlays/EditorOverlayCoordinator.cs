@@ -75,6 +75,8 @@ public static class EditorOverlayCoordinator
                 .Where(surface => surface != openingSurface)
                 .Where(surface => System.Windows.Window.GetWindow(surface) == ownerWindow)
                 .Where(surface => surface.IsOpen)
+                // A surface holding the opening one (a menu and its submenu) stays open.
+                .Where(surface => !surface.ContainsElement(openingSurface))
                 .ToArray();
         }
 
