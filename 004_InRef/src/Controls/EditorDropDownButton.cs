@@ -11,7 +11,7 @@ namespace InRef.Controls;
 /// <summary>
 /// A trigger button that opens its DropDownContent in the shared editor popup. Content is what
 /// the trigger shows; an element written inside the tag in XAML is the drop-down content. Each
-/// click of the trigger toggles the drop-down and raises Click.
+/// click of the trigger raises Click and then toggles the drop-down.
 /// </summary>
 [ContentProperty(nameof(DropDownContent))]
 public class EditorDropDownButton : ContentControl
@@ -68,11 +68,12 @@ public class EditorDropDownButton : ContentControl
             _button.Click += OnButtonClick;
     }
 
-    /// <summary>Toggles the drop-down and raises Click, as a click of the trigger does.</summary>
+    /// <summary>Raises Click, then toggles the drop-down, as a click of the trigger does; Click
+    /// handlers read IsDropDownOpen as it was before the click.</summary>
     internal void PerformClick()
     {
-        IsDropDownOpen = !IsDropDownOpen;
         RaiseEvent(new RoutedEventArgs(ClickEvent, this));
+        IsDropDownOpen = !IsDropDownOpen;
     }
 
     private void OnButtonClick(object sender, RoutedEventArgs e)
