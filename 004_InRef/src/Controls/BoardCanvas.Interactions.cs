@@ -140,6 +140,7 @@ namespace InRef.Controls
             };
 
             _inlineEditPopup.Closed += FinishInlineEdit;
+            EnsureInlineEditorToolbar();
         }
 
         private bool PositionInlineEditorCaret(bool selectAll)
