@@ -91,7 +91,8 @@ public sealed class BoardModelOverlayHost : FrameworkElement
     /// <summary>
     /// A copy of <paramref name="source"/> drawn with the material's base colour texture. Meshes without
     /// texture coordinates get planar ones across their two widest axes; <paramref name="applied"/>
-    /// counts those meshes. Without a readable base colour the model keeps its own materials.
+    /// counts those meshes. Without a readable base colour the model keeps its own materials, and meshes
+    /// without one get the neutral material.
     /// </summary>
     public static Model3DGroup CreateMaterialPreviewModel(Model3DGroup source, ModelMaterialSettings settings, out int applied)
     {
@@ -101,7 +102,13 @@ public sealed class BoardModelOverlayHost : FrameworkElement
         var baseColor = TryLoadTexture(settings?.BaseColorPath);
         foreach (var geometry in EnumerateGeometry(copy))
         {
-            if (baseColor is null || geometry.Geometry is not MeshGeometry3D mesh || mesh.Positions.Count == 0) continue;
+            if (baseColor is null || geometry.Geometry is not MeshGeometry3D mesh || mesh.Positions.Count == 0)
+            {
+                // A mesh with no material of its own (STL, OBJ without MTL, built-in shapes) is not
+                // drawn, so it gets the neutral material the preview service uses.
+                geometry.Material ??= new DiffuseMaterial(new SolidColorBrush(Model3DPreviewService.NeutralColor));
+                continue;
+            }
             if (mesh.TextureCoordinates.Count != mesh.Positions.Count)
             {
                 mesh.TextureCoordinates = CreatePlanarCoordinates(mesh.Positions);
@@ -281,14 +288,16 @@ public sealed class BoardModelOverlayHost : FrameworkElement
                 _ = LoadAsync(item, ++_loadGeneration);
             }
         }
+        if (_item != null && _hookedCanvas != null) Visibility = Visibility.Visible;
+        // IsVisible is read only after the host is made Visible, so it reflects the ancestors; when
+        // one of them shows again, IsVisibleChanged brings the host back here.
         if (_item is null || _hookedCanvas is null || !IsVisible)
         {
             _syncTimer.Stop();
             _viewportMotionSettleTimer.Stop();
-            Visibility = _item is null || _hookedCanvas is null ? Visibility.Hidden : Visibility;
+            if (_item is null || _hookedCanvas is null) Visibility = Visibility.Hidden;
             return;
         }
-        Visibility = Visibility.Visible;
         PlaceOnCard();
         if (!_syncTimer.IsEnabled) _syncTimer.Start();
     }

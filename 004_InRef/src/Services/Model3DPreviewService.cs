@@ -21,7 +21,7 @@ public sealed class Model3DPreviewService
     private const string PreviewContractQuery = "/tEXt/{str=Software}";
     private const double FieldOfViewDegrees = 42.0;
     private static readonly Color ClayColor = Color.FromRgb(0xC9, 0xC5, 0xBF);
-    private static readonly Color NeutralColor = Color.FromRgb(0xB4, 0xB6, 0xBC);
+    internal static readonly Color NeutralColor = Color.FromRgb(0xB4, 0xB6, 0xBC);
     private static readonly Color WireColor = Color.FromRgb(0x37, 0x84, 0xEB);
     private static readonly string[] SupportedExtensions = [".obj", ".stl"];
 
