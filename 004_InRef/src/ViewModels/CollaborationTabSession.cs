@@ -831,7 +831,9 @@ internal sealed partial class CollaborationTabSession : IAsyncDisposable
         {
             // Any live local entity missing from the snapshot is removed before incoming states
             // are applied, so the board matches the server exactly.
+            // Board entities are never deleted from the view. They are only overwritten by state.
             foreach (var local in currentTracked.Where(local => !local.IsDeleted &&
+                local.EntityKind != "board" &&
                 !incomingKeys.Contains(EntityKey(local.EntityKind, local.EntityId))))
             {
                 _deleteEntity(local.EntityKind, local.EntityId);
@@ -841,7 +843,10 @@ internal sealed partial class CollaborationTabSession : IAsyncDisposable
             {
                 if (entity.IsDeleted)
                 {
-                    _deleteEntity(entity.EntityKind, entity.EntityId);
+                    if (entity.EntityKind != "board")
+                    {
+                        _deleteEntity(entity.EntityKind, entity.EntityId);
+                    }
                 }
                 else
                 {
@@ -859,7 +864,7 @@ internal sealed partial class CollaborationTabSession : IAsyncDisposable
         var currentTracked = _tracker.CaptureSnapshot();
         using (_tracker.BeginRemoteApply())
         {
-            foreach (var entity in currentTracked.Where(entity => !entity.IsDeleted))
+            foreach (var entity in currentTracked.Where(entity => !entity.IsDeleted && entity.EntityKind != "board"))
             {
                 _deleteEntity(entity.EntityKind, entity.EntityId);
             }
