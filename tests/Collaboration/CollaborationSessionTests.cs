@@ -8,7 +8,8 @@ namespace InRef.Tests.Collaboration;
 
 public sealed class CollaborationSessionTests
 {
-    private const string Claim = "inref-local-pro-development-claim-v1";
+    /// <summary>The claim the app sends (MainViewModel.LocalDevelopmentProClaim, which no linked file holds).</summary>
+    internal const string Claim = "inref-local-pro-development-claim-v1";
 
     [Fact]
     public async Task TwoClientsJoinByInviteLinkShareAnOperationAndABlob()

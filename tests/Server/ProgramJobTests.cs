@@ -1,5 +1,9 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using InRef.Collaboration.Infrastructure;
+using InRef.Collaboration.Protocol;
+using InRef.Tests.Collaboration;
 using NorveDor.Collaboration.Server;
 using Xunit;
 
@@ -24,6 +28,35 @@ public sealed class ProgramJobTests
 
         Assert.Equal(0, await Program.Main(["invite", "--config", config]));
         Assert.Equal(2, console.Text.Split('\n').Count(line => line.Trim() == "NORVEDOR_COLLAB_INVITE " + invite));
+    }
+
+    [Fact]
+    public async Task AppJoinsByTheInviteOfAServerSetUpByInitWithItsDevelopmentClaim()
+    {
+        var config = Path.Combine(ServerTestHost.NewRoot(), "srv.json");
+        var port = new TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        var origin = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port;
+        port.Stop();
+        using var console = new ConsoleCapture();
+        Assert.Equal(0, await Program.Main(["init", "--config", config, "--listen", origin, "--public-endpoint", origin]));
+        var invitation = CollaborationInviteLink.Parse(await console.LineAsync("NORVEDOR_COLLAB_INVITE "));
+        var run = Program.Main(["--config", config, "--idle-seconds", "3"]);
+        await console.LineAsync("NORVEDOR_COLLAB_READY ");
+
+        await using (var client = new CollaborationClientTransport(new() { ServiceBaseUri = invitation.Endpoint }))
+        {
+            var answer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.WelcomeReceived += welcome => answer.TrySetResult("welcome as " + welcome.Role);
+            client.ServerErrorReceived += error => answer.TrySetResult(error.Code);
+            await client.ConnectAsync(new ClientHelloMessage
+            {
+                BoardId = invitation.BoardId, InviteToken = invitation.Token, ProClaim = CollaborationSessionTests.Claim,
+                DisplayName = "new user", ClientInstanceId = "client-init"
+            });
+            Assert.Equal("welcome as editor", await answer.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        Assert.Equal(0, await run.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 
     [Fact]

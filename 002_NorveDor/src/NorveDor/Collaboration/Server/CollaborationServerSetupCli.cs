@@ -116,7 +116,7 @@ internal static class CollaborationServerSetupCli
         // admin token generated next cannot equal it.
         configuration.ProClaim = FirstNonEmpty(
             configuration.ProClaim,
-            "norvedor-local-pro-development-claim-v1");
+            "inref-local-pro-development-claim-v1");
         distinctSecrets.Add(configuration.ProClaim);
         configuration.AdminToken = PreserveOrGenerate(configuration.AdminToken, distinctSecrets, 32);
         // Preserved secrets bypass generation, so hand-edited values are checked here for length
