@@ -262,21 +262,21 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 var item = board.Items.FirstOrDefault(item => item.Id == id);
                 if (item is not null)
                 {
-                    board.Remove(item);
+                    board.Remove(item, markDirty: false);
                 }
                 break;
             case "link":
                 var link = board.Links.FirstOrDefault(link => link.Id == id);
                 if (link is not null)
                 {
-                    board.RemoveLink(link);
+                    board.RemoveLink(link, markDirty: false);
                 }
                 break;
             case "feedbackNote":
                 var note = board.FeedbackNotes.FirstOrDefault(note => note.Id == id);
                 if (note is not null)
                 {
-                    board.RemoveFeedbackNote(note);
+                    board.RemoveFeedbackNote(note, markDirty: false);
                 }
                 break;
         }
@@ -384,7 +384,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             if (existing is not null)
             {
-                board.Remove(existing);
+                board.Remove(existing, markDirty: false);
             }
             if (descriptor is not null)
             {
@@ -398,7 +398,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
 
             replacement.IsSelected = wasSelected;
-            board.Add(replacement);
+            board.Add(replacement, markDirty: false, autoAssignName: false);
             foreach (var child in directChildIds)
             {
                 child.ParentId = id;
@@ -537,10 +537,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         if (existing is not null)
         {
-            board.RemoveLink(existing);
+            board.RemoveLink(existing, markDirty: false);
         }
         // An edit is applied as remove then add. Only selection is carried over from the old link.
-        board.AddLink(replacement);
+        board.AddLink(replacement, markDirty: false);
     }
 
     private static void ApplyCollaborationFeedbackNoteState(BoardViewModel board, string entityId, JsonElement state)
@@ -556,7 +556,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var existing = board.FeedbackNotes.FirstOrDefault(note => note.Id == id);
         if (existing is not null)
         {
-            board.RemoveFeedbackNote(existing);
+            board.RemoveFeedbackNote(existing, markDirty: false);
         }
         board.AddFeedbackNote(new BoardFeedbackNoteViewModel
         {
@@ -583,6 +583,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ResolvedByUserId = dto.ResolvedByUserId ?? string.Empty,
             ResolvedByEmail = dto.ResolvedByEmail ?? string.Empty,
             ResolvedByDisplayName = dto.ResolvedByDisplayName ?? string.Empty,
-        });
+        }, markDirty: false);
     }
 }
