@@ -391,6 +391,7 @@ internal sealed class EditorMenuCoordinator
             case "Bridge":
                 return new[]
                 {
+                    CreateMenuItem("bridge.browser.settings", "Browser Extension…", "Turn on the browser bridge, copy its pairing token and prepare the Chrome or Brave extension.", true, menuPath: "Bridge/Browser Extension"),
                     CreateBlenderBridgeMenuItem()
                 };
 

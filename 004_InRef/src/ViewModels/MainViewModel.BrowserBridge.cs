@@ -86,6 +86,7 @@ public sealed partial class MainViewModel
             _browserBridge = null;
             ConfigureBrowserBridge(true);
         }
+        Raise(nameof(BrowserBridgeToken));
         NotifyBrowserBridgeStateChanged();
         return _browserBridgeToken;
     }

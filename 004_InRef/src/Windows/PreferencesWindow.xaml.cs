@@ -1,5 +1,7 @@
 using System.Linq;
 using System.Windows;
+using InRef.Services;
+using InRef.Services.Bridges;
 using InRef.ViewModels;
 
 namespace InRef.Windows;
@@ -10,10 +12,12 @@ namespace InRef.Windows;
 /// </summary>
 public partial class PreferencesWindow : Window
 {
+    private readonly MainViewModel _viewModel;
+
     public PreferencesWindow(MainViewModel viewModel)
     {
         InitializeComponent();
-        DataContext = viewModel;
+        DataContext = _viewModel = viewModel;
     }
 
     public static PreferencesWindow ShowForOwner(Window owner, MainViewModel viewModel, bool selectBoard = false, bool selectBridges = false)
@@ -44,4 +48,30 @@ public partial class PreferencesWindow : Window
     }
 
     private void OnCloseClicked(object sender, RoutedEventArgs e) => Close();
+
+    private void OnBrowserBridgeEnabledClicked(object sender, RoutedEventArgs e) =>
+        _viewModel.ConfigureBrowserBridge(((System.Windows.Controls.CheckBox)sender).IsChecked == true);
+
+    private void OnCopyBrowserBridgeToken(object sender, RoutedEventArgs e) =>
+        BrowserExtensionResultText.Text = ClipboardUtil.TrySetText(_viewModel.BrowserBridgeToken)
+            ? "Pairing token copied."
+            : "The clipboard is busy; the token was not copied.";
+
+    private void OnRegenerateBrowserBridgeToken(object sender, RoutedEventArgs e)
+    {
+        _viewModel.RegenerateBrowserBridgeToken();
+        BrowserExtensionResultText.Text = "A new pairing token was made; paste it into the extension's options.";
+    }
+
+    /// <summary>
+    /// Copies the bundled extension to the per-user folder and opens the browser's extensions page,
+    /// where the folder shown is loaded with "Load unpacked".
+    /// </summary>
+    private void OnPrepareBrowserExtension(object sender, RoutedEventArgs e)
+    {
+        var result = BrowserExtensionInstaller.PrepareAndOpen(Enum.Parse<ChromiumBrowserKind>((string)((FrameworkElement)sender).Tag));
+        BrowserExtensionResultText.Text = string.IsNullOrEmpty(result.ExtensionPath)
+            ? result.Message
+            : result.Message + Environment.NewLine + result.ExtensionPath;
+    }
 }

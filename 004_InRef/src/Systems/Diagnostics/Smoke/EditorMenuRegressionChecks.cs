@@ -188,7 +188,7 @@ public static class EditorMenuRegressionChecks {
         }
 
         if (bridge is not null) {
-            RequireCommandOrder(bridge, failures, "bridge.blender");
+            RequireCommandOrder(bridge, failures, "bridge.browser.settings", "bridge.blender");
             var blender = bridge.Items.Single(item => item.Id == "bridge.blender");
             Require(blender.Label == "Blender" && blender.MenuPath == "Bridge/Blender" && blender.Children.Count == 1,
                 "Bridge must contain one expanding Blender menu.", failures);
