@@ -451,14 +451,14 @@ internal static class CollaborationAssetCacheRegressionChecks
             {
                 ObjectId = assetId,
                 BoardObjectId = string.Empty,
-                Descriptor = new
+                CollaborationAsset = new
                 {
                     AssetId = assetId,
                     Sha256 = hash,
-                    DisplayName = assetId + ".bin",
+                    OriginalName = assetId + ".bin",
                     MimeType = "application/octet-stream",
-                    OriginalExtension = ".bin",
-                    ByteLength = (long)bytes.Length
+                    Extension = ".bin",
+                    Length = (long)bytes.Length
                 }
             },
             CollaborationProtocolJson.Options);

@@ -372,12 +372,12 @@ public static partial class CollaborationInfrastructureRegressionChecks
             var draft = JsonSerializer.SerializeToElement(new
             {
                 entityId = "item-asset",
-                state = string.Empty,
-                asset = new
+                path = string.Empty,
+                collaborationAsset = new
                 {
-                    id = "asset-local-1",
+                    assetId = "asset-local-1",
                     sha256 = string.Empty,
-                    name = "local-source.bin",
+                    originalName = "local-source.bin",
                     mimeType = "application/octet-stream",
                     extension = ".bin",
                     length = 0
@@ -416,11 +416,11 @@ public static partial class CollaborationInfrastructureRegressionChecks
     {
         var traversal = JsonSerializer.SerializeToElement(new
         {
-            asset = new
+            collaborationAsset = new
             {
-                id = "asset-1",
+                assetId = "asset-1",
                 sha256 = new string('a', 64),
-                name = "../escape.bin",
+                originalName = "../escape.bin",
                 mimeType = "application/octet-stream",
                 extension = ".bin",
                 length = 12
@@ -435,11 +435,11 @@ public static partial class CollaborationInfrastructureRegressionChecks
 
         var malformedHash = JsonSerializer.SerializeToElement(new
         {
-            asset = new
+            collaborationAsset = new
             {
-                id = "asset-1",
+                assetId = "asset-1",
                 sha256 = "not-a-sha256",
-                name = "safe.bin",
+                originalName = "safe.bin",
                 mimeType = "application/octet-stream",
                 extension = ".bin",
                 length = 12
@@ -453,11 +453,11 @@ public static partial class CollaborationInfrastructureRegressionChecks
         // finished descriptor must throw, so drafts cannot be queued.
         var unresolvedDraft = JsonSerializer.SerializeToElement(new
         {
-            asset = new
+            collaborationAsset = new
             {
-                id = "asset-local-draft",
+                assetId = "asset-local-draft",
                 sha256 = string.Empty,
-                name = "missing.bin",
+                originalName = "missing.bin",
                 mimeType = "application/octet-stream",
                 extension = ".bin",
                 length = 0
@@ -470,11 +470,11 @@ public static partial class CollaborationInfrastructureRegressionChecks
 
         var invalidLength = JsonSerializer.SerializeToElement(new
         {
-            asset = new
+            collaborationAsset = new
             {
-                id = "asset-1",
+                assetId = "asset-1",
                 sha256 = new string('b', 64),
-                name = "safe.bin",
+                originalName = "safe.bin",
                 mimeType = "application/octet-stream",
                 extension = ".bin",
                 length = -1
@@ -554,8 +554,8 @@ public static partial class CollaborationInfrastructureRegressionChecks
 
     /// <summary>
     /// Stub transport for discovery checks: it fails the run unless the probe is a GET to the
-    /// loopback health origin plus "/health", then answers with the configured status. The check
-    /// never opens a real socket.
+    /// loopback health origin plus "/health", then answers with the configured status and the body
+    /// a control plane sends. The check never opens a real socket.
     /// </summary>
     private sealed class DedicatedServerHealthHandler(HttpStatusCode statusCode) : HttpMessageHandler
     {
@@ -569,7 +569,10 @@ public static partial class CollaborationInfrastructureRegressionChecks
             Require(request.Method == HttpMethod.Get
                     && request.RequestUri?.AbsoluteUri == "http://127.0.0.1:32190/health",
                 "Dedicated-server visibility probed an unexpected endpoint.");
-            return Task.FromResult(new HttpResponseMessage(statusCode));
+            return Task.FromResult(new HttpResponseMessage(statusCode)
+            {
+                Content = new StringContent("{\"status\":\"ok\",\"service\":\"inref-control-plane\"}")
+            });
         }
     }
 }
