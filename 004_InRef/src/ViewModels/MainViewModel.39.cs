@@ -604,7 +604,7 @@ public sealed partial class MainViewModel
                 
                 // History and autosave are suppressed per item. History is reset once after the
                 // whole restore.
-                Board.Add(item);
+                Board.Add(item, markDirty: false, autoAssignName: false);
                 restoredItemCount++;
                 // Progress is reported every 1000 items and spans 0.2 to 0.8. For example, 2000 of
                 // 4000 items gives 0.2 + 0.6 × 0.5 = 0.5.
@@ -681,7 +681,7 @@ public sealed partial class MainViewModel
                         : BoardLinkViewModel.ArrowTipStyle.Arrow;
                     if (l.ColorArgb is { } linkColorArgb)
                         link.ColorArgb = linkColorArgb;
-                    Board.AddLink(link);
+                    Board.AddLink(link, markDirty: false);
                 }
             }
 

@@ -276,7 +276,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // mutation notification.
             using (var _bulk = board.BeginBulkLoad())
                 foreach (var image in items)
-                    board.Add(image);
+                    board.Add(image, autoAssignName: false);
             cancellationToken.ThrowIfCancellationRequested();
             using (var _selBatch = board.BeginSelectionUpdateBatch())
             {

@@ -573,7 +573,7 @@ public sealed partial class MainViewModel
                                 obj.SetCropNormalized(it.CropU0.Value, it.CropV0.Value, it.CropU1.Value, it.CropV1.Value);
                             }
                         }
-                        Board.Add(obj);
+                        Board.Add(obj, autoAssignName: false);
                     }
 
                     // The hierarchy is rebuilt only after every item exists, so parent references
