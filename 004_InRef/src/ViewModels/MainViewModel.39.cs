@@ -135,9 +135,10 @@ public sealed partial class MainViewModel
             // thread, because everything after this mutates the board and view models.
             var doc = await Task.Run(() =>
             {
-                // The package index must open before the document is loaded. If it does not, the
-                // throw lands in the catch below and reports "Open failed" with this message.
-                if (!InRefPackageMediaSource.TryGetOpenMediaSource(chosen, out _))
+                // A packed package's index must open before the document is loaded. If it does not,
+                // the throw lands in the catch below and reports "Open failed" with this message.
+                // Legacy zip packages have no such index; Load reads them directly.
+                if (InRefPackageReader.IsPackedPackage(chosen) && !InRefPackageMediaSource.TryGetOpenMediaSource(chosen, out _))
                     throw new InvalidDataException($"The package index could not be read safely: {chosen}");
                 return InRefPackageDocumentStore.Load(chosen);
             }).ConfigureAwait(true);
