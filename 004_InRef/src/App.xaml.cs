@@ -71,7 +71,7 @@ public partial class App : Application
     /// Null, blank and launcher-marker arguments are skipped. Paths that don't exist or lack a
     /// .inref or .pur extension are ignored silently.
     /// </summary>
-    private static void ApplyStartupArguments(ViewModels.MainViewModel? viewModel, IReadOnlyList<string> arguments)
+    private static async void ApplyStartupArguments(ViewModels.MainViewModel? viewModel, IReadOnlyList<string> arguments)
     {
         if (viewModel is null || arguments.Count == 0)
         {
@@ -104,7 +104,7 @@ public partial class App : Application
                     if (extension.Equals(".inref", StringComparison.OrdinalIgnoreCase) ||
                         extension.Equals(".pur", StringComparison.OrdinalIgnoreCase))
                     {
-                        viewModel.OpenBoardFromPath(Path.GetFullPath(possiblePath));
+                        await viewModel.OpenBoardFromPathAsync(Path.GetFullPath(possiblePath)).ConfigureAwait(true);
                     }
                 }
             }

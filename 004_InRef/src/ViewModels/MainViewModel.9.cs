@@ -442,7 +442,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    public async void OpenBoardFromPath(string filePath)
+    public async void OpenBoardFromPath(string filePath) => await OpenBoardFromPathAsync(filePath).ConfigureAwait(true);
+
+    /// <summary>Completes when this open has finished, so several files can open one after another.</summary>
+    internal async Task OpenBoardFromPathAsync(string filePath)
     {
         // A missing file is ignored silently. Only .inref and .pur extensions proceed, and the
         // extension check is case-insensitive.
