@@ -59,10 +59,13 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         editorWindow.Show();
         // ContextIdle defers argument handling until the window has loaded and rendered, so boards
-        // open into a ready view model.
+        // open into a ready view model. Untitled autosaves of an interrupted session are offered
+        // first, through the same command as File > Recover Autosaves.
         editorWindow.Dispatcher.BeginInvoke(new Action(() =>
         {
-            ApplyStartupArguments(editorWindow.DataContext as ViewModels.MainViewModel, e.Args);
+            var viewModel = editorWindow.DataContext as ViewModels.MainViewModel;
+            if (viewModel?.RecoverAutosavesCommand.CanExecute(null) == true) viewModel.RecoverAutosavesCommand.Execute(null);
+            ApplyStartupArguments(viewModel, e.Args);
         }), System.Windows.Threading.DispatcherPriority.ContextIdle);
     }
 
