@@ -59,10 +59,13 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         editorWindow.Show();
         // ContextIdle defers argument handling until the window has loaded and rendered, so boards
-        // open into a ready view model.
+        // open into a ready view model. Untitled autosaves of an interrupted session are offered
+        // first, through the same command as File > Recover Autosaves.
         editorWindow.Dispatcher.BeginInvoke(new Action(() =>
         {
-            ApplyStartupArguments(editorWindow.DataContext as ViewModels.MainViewModel, e.Args);
+            var viewModel = editorWindow.DataContext as ViewModels.MainViewModel;
+            if (viewModel?.RecoverAutosavesCommand.CanExecute(null) == true) viewModel.RecoverAutosavesCommand.Execute(null);
+            ApplyStartupArguments(viewModel, e.Args);
         }), System.Windows.Threading.DispatcherPriority.ContextIdle);
     }
 
@@ -71,7 +74,7 @@ public partial class App : Application
     /// Null, blank and launcher-marker arguments are skipped. Paths that don't exist or lack a
     /// .inref or .pur extension are ignored silently.
     /// </summary>
-    private static void ApplyStartupArguments(ViewModels.MainViewModel? viewModel, IReadOnlyList<string> arguments)
+    private static async void ApplyStartupArguments(ViewModels.MainViewModel? viewModel, IReadOnlyList<string> arguments)
     {
         if (viewModel is null || arguments.Count == 0)
         {
@@ -104,7 +107,7 @@ public partial class App : Application
                     if (extension.Equals(".inref", StringComparison.OrdinalIgnoreCase) ||
                         extension.Equals(".pur", StringComparison.OrdinalIgnoreCase))
                     {
-                        viewModel.OpenBoardFromPath(Path.GetFullPath(possiblePath));
+                        await viewModel.OpenBoardFromPathAsync(Path.GetFullPath(possiblePath)).ConfigureAwait(true);
                     }
                 }
             }

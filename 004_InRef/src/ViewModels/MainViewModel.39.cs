@@ -135,9 +135,10 @@ public sealed partial class MainViewModel
             // thread, because everything after this mutates the board and view models.
             var doc = await Task.Run(() =>
             {
-                // The package index must open before the document is loaded. If it does not, the
-                // throw lands in the catch below and reports "Open failed" with this message.
-                if (!InRefPackageMediaSource.TryGetOpenMediaSource(chosen, out _))
+                // A packed package's index must open before the document is loaded. If it does not,
+                // the throw lands in the catch below and reports "Open failed" with this message.
+                // Legacy zip packages have no such index; Load reads them directly.
+                if (InRefPackageReader.IsPackedPackage(chosen) && !InRefPackageMediaSource.TryGetOpenMediaSource(chosen, out _))
                     throw new InvalidDataException($"The package index could not be read safely: {chosen}");
                 return InRefPackageDocumentStore.Load(chosen);
             }).ConfigureAwait(true);
@@ -604,7 +605,7 @@ public sealed partial class MainViewModel
                 
                 // History and autosave are suppressed per item. History is reset once after the
                 // whole restore.
-                Board.Add(item);
+                Board.Add(item, markDirty: false, autoAssignName: false);
                 restoredItemCount++;
                 // Progress is reported every 1000 items and spans 0.2 to 0.8. For example, 2000 of
                 // 4000 items gives 0.2 + 0.6 × 0.5 = 0.5.
@@ -681,7 +682,7 @@ public sealed partial class MainViewModel
                         : BoardLinkViewModel.ArrowTipStyle.Arrow;
                     if (l.ColorArgb is { } linkColorArgb)
                         link.ColorArgb = linkColorArgb;
-                    Board.AddLink(link);
+                    Board.AddLink(link, markDirty: false);
                 }
             }
 
