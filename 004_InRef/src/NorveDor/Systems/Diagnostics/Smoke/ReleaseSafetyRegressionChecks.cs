@@ -60,7 +60,7 @@ public static class ReleaseSafetyRegressionChecks
         AssertMode(null, true, AuthServiceMode.SignedOutFree);
         AssertMode("development-stub", true, AuthServiceMode.DevelopmentStub);
         AssertMode("auth0", false, AuthServiceMode.ExternalIdentity);
-        AssertMode("norvedor-server", false, AuthServiceMode.AccountServer);
+        AssertMode("inref-server", false, AuthServiceMode.AccountServer);
         AssertMode("account-server", false, AuthServiceMode.AccountServer);
         AssertMode(null, false, AuthServiceMode.AccountServer, accountServerConfigured: true);
         AssertMode("free", true, AuthServiceMode.SignedOutFree);
