@@ -386,12 +386,12 @@ public static partial class InRefWebAssetStoreRegressionChecks
                     return new HttpResponseMessage(HttpStatusCode.Conflict);
                 }
                 return Json(new {
-                    downloadUrl = "/api/v1/me/downloads/retained-fixture",
+                    url = "/api/v1/me/downloads/retained-fixture",
                     expiresAt = DateTimeOffset.UtcNow.AddMinutes(5),
                     sha256 = state.BadGrantDigest ? new string('a', 64) : Digest,
                     byteSize = Png.Length,
-                    mediaType = "image/png",
-                    filename = "retained.png"
+                    mimeType = "image/png",
+                    fileName = "retained.png"
                 });
             }
             if (path == "/api/v1/me/downloads/retained-fixture")

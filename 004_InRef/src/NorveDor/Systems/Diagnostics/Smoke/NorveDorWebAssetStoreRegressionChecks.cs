@@ -518,7 +518,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             var uri = request.RequestUri
                 ?? throw new InvalidOperationException(
                     "The delivery fixture request had no URI.");
-            if (uri.AbsolutePath == "/api/v1/catalog")
+            if (uri.AbsolutePath is "/api/v1/catalog" or "/api/v1/me/catalog")
             {
                 return Task.FromResult(Json(Catalogue()));
             }
@@ -567,7 +567,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
                 return Task.FromResult(Json(JsonSerializer.Serialize(
                     new
                     {
-                        checkoutId = "txn_fixture_delivery",
+                        transactionId = "txn_fixture_delivery",
                         checkoutUrl = CheckoutUri.AbsoluteUri,
                     })));
             }
@@ -593,13 +593,13 @@ public static partial class InRefWebAssetStoreRegressionChecks
                 RequestedTargetId = root.GetProperty("targetId").GetString()
                     ?? string.Empty;
                 RequestedRevision = root.GetProperty("revision").GetInt32();
-                RequestedOriginal = root.GetProperty("original").GetBoolean();
-                // The grant request must be an object of exactly five properties with resume
-                // allowed, for the original file of the delivery asset at revision 3; any extra
+                RequestedOriginal = root.GetProperty("acceptOriginal").GetBoolean();
+                // The grant request must be an object of exactly five properties with the licence
+                // included, for the original file of the delivery asset at revision 3; any extra
                 // field is rejected.
                 if (root.ValueKind != JsonValueKind.Object ||
                     root.EnumerateObject().Count() != 5 ||
-                    !root.GetProperty("allowResume").GetBoolean() ||
+                    !root.GetProperty("includeLicence").GetBoolean() ||
                     RequestedTargetKind != "asset" ||
                     RequestedTargetId != AssetId || RequestedRevision != 3 ||
                     !RequestedOriginal)
@@ -607,12 +607,12 @@ public static partial class InRefWebAssetStoreRegressionChecks
                     return Task.FromResult(new HttpResponseMessage(
                         HttpStatusCode.BadRequest));
                 }
-                // The grant advertises the digest and size of the same bytes the redeem URL
+                // The grant advertises the digest and size of the same bytes the grant URL
                 // serves, so a client verifying the download against them succeeds.
                 return Task.FromResult(Json(JsonSerializer.Serialize(
                     new
                     {
-                        redeemUrl = "/api/v1/me/downloads/fixture-grant",
+                        url = "/api/v1/me/downloads/fixture-grant",
                         expiresAt = DateTimeOffset.UtcNow.AddMinutes(5).ToString("O"),
                         sha256 = Digest,
                         byteSize = (long)Png.Length,
