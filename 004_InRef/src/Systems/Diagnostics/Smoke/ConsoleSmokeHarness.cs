@@ -894,9 +894,7 @@ public static class ConsoleSmokeHarness {
     }
 
     private static void ApplyPackagedTheme(string appearance) {
-        string assets = AppContext.BaseDirectory;
-        ThemeManager.ApplyTheme(ThemeManager.LoadTheme(Path.Combine(
-            assets, "Assets", "Themes", $"theme_{appearance}_arc.json")));
+        ThemeManager.ApplyTheme(AppThemeCatalog.TryGet($"{appearance}-arc")!);
     }
 
     /// <summary>

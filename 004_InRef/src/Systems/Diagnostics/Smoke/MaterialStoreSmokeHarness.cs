@@ -46,7 +46,7 @@ internal static partial class MaterialStoreSmokeHarness
             var outerPreferences = UserPreferencesService.Current;
             if (args.Contains("--dark-theme"))
             {
-                ThemeManager.ApplyTheme(ThemeManager.LoadTheme(Path.Combine(AppContext.BaseDirectory, "Assets", "Themes", "theme_dark_arc.json")));
+                ThemeManager.ApplyTheme(AppThemeCatalog.TryGet(BuiltInThemeIds.Dark)!);
             }
             if (args.Contains("--material-preview-diagnostics"))
             {

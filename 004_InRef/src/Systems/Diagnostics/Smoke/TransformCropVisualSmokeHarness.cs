@@ -308,7 +308,7 @@ public static class TransformCropVisualSmokeHarness
             Check(PumpUntil(() => canvas.LastRenderPerformance.Sequence > 0, timeoutMs: 5000),
                 "Initial board render timed out.", report);
 
-            var lightTheme = LoadPackagedTheme("theme_light_arc.json");
+            var lightTheme = LoadPackagedTheme(BuiltInThemeIds.Light);
             ThemeManager.ApplyTheme(lightTheme);
             // Captured before S arms Scale mode. It is the baseline that proves Scale handles
             // appear only after the mode is armed.
@@ -331,7 +331,7 @@ public static class TransformCropVisualSmokeHarness
             // Handles that were already visible while idle would fail this check.
             Check(report.ScaleModeChangedPixels >= 20, "Scale handles were already visible before Scale mode or did not appear after it was armed.", report);
 
-            var darkTheme = LoadPackagedTheme("theme_dark_arc.json");
+            var darkTheme = LoadPackagedTheme(BuiltInThemeIds.Dark);
             ThemeManager.ApplyTheme(darkTheme);
             var darkBitmap = RenderCanvasAtZoom(canvas, 0.90);
             SavePng(darkBitmap, report.DarkCapturePath);
@@ -610,17 +610,12 @@ public static class TransformCropVisualSmokeHarness
     }
 
     /// <summary>
-    /// Looks next to the executable first, then under the working directory, so both published and
-    /// development runs find the theme files. Throws when neither path exists.
+    /// The theme as the app ships it (AppThemeCatalog), not the user's edited copy. Throws when the
+    /// id is not a built-in theme.
     /// </summary>
-    private static ThemeDefinition LoadPackagedTheme(string fileName)
+    private static ThemeDefinition LoadPackagedTheme(string themeId)
     {
-        var themePath = new[]
-        {
-            Path.Combine(AppContext.BaseDirectory, "Assets", "Themes", fileName),
-            Path.Combine(Environment.CurrentDirectory, "Assets", "Themes", fileName)
-        }.FirstOrDefault(File.Exists);
-        return ThemeManager.LoadTheme(themePath ?? throw new FileNotFoundException("Packaged theme was not found: " + fileName));
+        return AppThemeCatalog.TryGet(themeId) ?? throw new InvalidOperationException("Built-in theme was not found: " + themeId);
     }
 
     /// <summary>
