@@ -297,6 +297,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         Require(VirtualizingPanel.GetScrollUnit(tileRows)
                 == ScrollUnit.Pixel,
             "The mixed-height promotion gallery did not retain smooth pixel scrolling.");
+        AssertVerticalMosaicBandGaps(tileRows);
         AssertTileTitleAndSalePresentation(renderHost);
 
         // The returned ids for the report leave out the cart menu and cart icon, although both are

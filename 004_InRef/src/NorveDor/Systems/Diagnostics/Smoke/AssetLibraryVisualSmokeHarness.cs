@@ -519,6 +519,10 @@ public static partial class AssetLibraryVisualSmokeHarness
         {
             return true;
         }
+        if (TryRunProductPresentationFromArgs(args, out exitCode))
+        {
+            return true;
+        }
         string[] effectiveArgs = args ?? Array.Empty<string>();
         int switchIndex = Array.FindIndex(effectiveArgs, arg =>
             string.Equals(arg, CommandLineSwitch, StringComparison.OrdinalIgnoreCase)
