@@ -16,7 +16,8 @@ public static partial class Model3DSmokeHarness
     /// Lays the live overlay host over a real board canvas in an off-screen window, zooms the board in
     /// and out a few notches about its centre, and checks after each step that the overlay frame sits
     /// exactly on the inspected card while the host and canvas keep their size and the inspected item.
-    /// The window is closed before returning, so the host unhooks and the inspection stays open.
+    /// The wireframe close and reopen handoffs follow while the overlay is live; they end with the
+    /// inspection closed. The window is closed before returning, so the host unhooks.
     /// </summary>
     private static ModelOverlayInteractionProbe ProbeModelOverlayInteraction(
         MainViewModel main, ImageItemViewModel item, BoardModelOverlayHost overlayHost)
@@ -91,6 +92,12 @@ public static partial class Model3DSmokeHarness
                     $"The live 3D overlay did not follow the card while the board zoomed (samples={samples}, " +
                     $"zoomSteps={zoomMotionSamples}, resizes={geometrySyncs}, maxEdgeError={maximumError:F3}, " +
                     $"sceneSizeChanges={sceneSizeChanges}, sameModel={modelStable}).");
+            // The wireframe handoffs need the live overlay, so they run in this window: live
+            // Wireframe, its still published on close, and the reopen from that still, which
+            // closes again.
+            ValidateLiveWireframeHandoff(main, item);
+            ValidateClosedModelHandoff(main, item);
+            ValidateReopenedWireframeHandoff(main, item, overlayHost);
             return new ModelOverlayInteractionProbe(
                 samples, viewportSyncs, maximumError, stableScene, stableViewport, sceneSizeChanges,
                 zoomMotionSamples, geometrySyncs, movementPassed, modelStable);
