@@ -113,9 +113,9 @@ internal static partial class MaterialStoreSmokeHarness
     }
 
     /// <summary>
-    /// Writes no report itself. It collects shadow and environment evidence, then throws once with
-    /// all failures. The report path is included in the message, and the evidence is returned on
-    /// success.
+    /// Collects shadow and environment evidence and writes it, with the failures, to the report at
+    /// reportPath, then throws once with all failures. The report path is included in the message,
+    /// and the evidence is returned on success.
     /// </summary>
     private static object ValidateStudioRig(LocalAssetMaterial material, string output)
     {
@@ -129,17 +129,11 @@ internal static partial class MaterialStoreSmokeHarness
             MaterialPreviewGeometry.CreateRoundedCube(), material.Settings.Clone(),
             -32, 22, 960, 720, 1, appearance);
         // The captures of the current view stay held until DisposeLiveCapture releases them.
-        var liveCaptures = new List<System.Windows.Media.Imaging.BitmapSource>();
+        var liveCaptures = new List<byte[]>();
         byte[] Capture(string label, int width, int height, out string path)
         {
-            var source = Model3DPbrMaterialPipeline.CaptureTransparentPreview(scene, width, height);
-            liveCaptures.Add(source);
-            path = Path.Combine(output, $"{prefix}-{label}.png");
-            SaveBitmap(source, path);
-            var converted = new System.Windows.Media.Imaging.FormatConvertedBitmap(
-                source, System.Windows.Media.PixelFormats.Bgra32, null, 0);
-            var pixels = new byte[width * height * 4];
-            converted.CopyPixels(pixels, width * 4, 0);
+            var pixels = CaptureInfiniteGridVariant(label, width, height, out path, scene, output, prefix);
+            liveCaptures.Add(pixels);
             return pixels;
         }
         void DisposeLiveCapture() => liveCaptures.Clear();
@@ -309,6 +303,7 @@ internal static partial class MaterialStoreSmokeHarness
                 failures.Add("Studio lighting changed the validated-map opaque material contract.");
 
             DisposeLiveCapture();
+            WriteLightingReport(reportPath, material, shadowEvidence, environmentEvidence, failures);
             Require(failures.Count == 0,
                 "Studio rig regression: " + string.Join(" ", failures) + " Evidence: " + reportPath);
             return new
