@@ -1792,6 +1792,10 @@ public static partial class PenToolOptionsBarVisualSmokeHarness
                     "A fresh MainViewModel did not reload the Pen options authored through the bar.");
             }
 
+            // With Pen armed again, the Pen bar is configured and captured through its shared
+            // colour control and picker.
+            ConfigureAndCapture(window, viewModel, outputDirectory);
+
             window.SelectToolButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             WaitForDispatcherIdle(window.Dispatcher);
             Layout(root, 1500, 920);
