@@ -286,6 +286,9 @@ public sealed class InRefWebAssetStoreProvider :
                 if (!allowPurchase)
                     return Failed(assetId, "This asset is not owned yet. No purchase was made.");
                 InRefAccountVaultOffer? tokenOffer = FindTokenOffer(snapshot, record);
+                // The delivery publishes originals only, so a standard-only offer is refused before it is bought.
+                if (tokenOffer is { IncludesOriginal: false })
+                    return Failed(assetId, "This token offer covers only a standard rendition, which Vault does not deliver yet. No tokens were charged.");
                 if (tokenOffer is not null && _accountVault is not null && snapshot!.TokenBalance >= tokenOffer.PriceTokens
                     && (!_sampleAccountLedger() || _liveLedgerValidationEnabled()))
                 {
@@ -594,6 +597,7 @@ public sealed class InRefWebAssetStoreProvider :
     {
         AssetId = pack.Id,
         StoreAssetId = pack.Id,
+        PackId = pack.Id,
         StoreProviderId = ProviderId,
         Origin = LocalAssetLibraryOrigin.Store,
         Availability = pack.IsOwned
