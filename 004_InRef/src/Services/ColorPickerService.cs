@@ -69,6 +69,7 @@ public static partial class ColorPickerService
                     new Size(picker.ActualWidth, picker.ActualHeight),
                     SystemParameters.WorkArea,
                     verticalAnchorBounds: anchor is { IsLoaded: true } ? ScreenBounds(anchor) : null);
+                picker.PointTailAt(placement.Placement, placement.AnchorTailOffset);
                 picker.Left = placement.Position.X;
                 picker.Top = placement.Position.Y;
             };
