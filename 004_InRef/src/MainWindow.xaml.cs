@@ -552,4 +552,59 @@ public partial class MainWindow : Window
             foreach (var group in targets)
                 group.GroupSegmentation.LineArgb = argb;
     }
+
+    private void OnPickShapeFillPreview(object sender, RoutedEventArgs e)
+        => PickShapeColor(sender, e, "Pick Shape Fill", item => item.ShapeFillArgb, (item, argb) => item.ShapeFillArgb = argb);
+
+    private void OnPickShapeBorderPreview(object sender, RoutedEventArgs e)
+        => PickShapeColor(sender, e, "Pick Shape Border", item => item.ShapeBorderArgb, (item, argb) => item.ShapeBorderArgb = argb);
+
+    /// <summary>
+    /// Same target rule as the note tint: a placement recolours only its draft, otherwise every
+    /// selected shape is recoloured together.
+    /// </summary>
+    private void PickShapeColor(object sender, RoutedEventArgs e, string title, Func<ImageItemViewModel, uint> read, Action<ImageItemViewModel, uint> apply)
+    {
+        e.Handled = true;
+        var barItem = SelectionOptionsBarView.ResolveContext(sender as FrameworkElement);
+        var it = barItem?.Item ?? _vm.Board.SelectedItem;
+        if (it is not { Kind: ImageItemViewModel.BoardObjectKind.Shape })
+            return;
+
+        var targets = barItem?.IsPlacement == true
+            ? new List<ImageItemViewModel>()
+            : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == ImageItemViewModel.BoardObjectKind.Shape).ToList();
+        if (targets.Count == 0)
+            targets.Add(it);
+        var picked = PickColorWithSuppressedStatusBar(ArgbToColor(read(it)), true, title, CreateColorPreview(targets, apply), sender as FrameworkElement);
+        if (picked is not { } color)
+            return;
+
+        var argb = ColorToArgb(color);
+        foreach (var item in targets)
+            apply(item, argb);
+    }
+
+    private void OnPickLinkColourPreview(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        var barItem = SelectionOptionsBarView.ResolveContext(sender as FrameworkElement);
+        var link = barItem?.Link ?? (sender as FrameworkElement)?.DataContext as BoardLinkViewModel ?? _vm.Board.SelectedLink;
+        if (link is null)
+            return;
+
+        // A placement recolours only the arrow draft; otherwise every selected link is recoloured.
+        var targets = barItem?.IsPlacement == true
+            ? new List<BoardLinkViewModel>()
+            : _vm.Board.Links.Where(candidate => candidate.IsSelected).ToList();
+        if (targets.Count == 0)
+            targets.Add(link);
+        var picked = PickColorWithSuppressedStatusBar(ArgbToColor(link.ColorArgb), false, "Pick Arrow Colour", CreateLinkColorPreview(targets), sender as FrameworkElement);
+        if (picked is not { } color)
+            return;
+
+        var argb = ColorToArgb(color);
+        foreach (var target in targets)
+            target.ColorArgb = argb;
+    }
 }
