@@ -480,7 +480,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             Width = 132,
             Height = 28,
             Margin = new Thickness(0, 0, 6, 0),
-            IsEditable = false,
+            IsEditable = true,
             IsTextSearchEnabled = true,
             MaxDropDownHeight = 340,
             ToolTip = "Override the active cell's font, or use the table default",
@@ -489,6 +489,8 @@ public sealed partial class BoardCanvas : FrameworkElement
         foreach (string fontName in new[] { TableDefaultFontOption }.Concat(FontFamilyCatalog.InstalledFamilyNames))
             _tableEditTextFontComboBox.Items.Add(fontName);
         _tableEditTextFontComboBox.SelectionChanged += OnTableEditorTextFontSelectionChanged;
+        _tableEditTextFontComboBox.LostKeyboardFocus += OnTableEditorTextFontLostKeyboardFocus;
+        _tableEditTextFontComboBox.PreviewKeyDown += OnTableEditorTextFontPreviewKeyDown;
         AutomationProperties.SetAutomationId(_tableEditTextFontComboBox, "Board.TableEditor.TextFont");
         row.Children.Add(_tableEditTextFontComboBox);
         _tableEditTextSizeComboBox = new ComboBox
@@ -496,13 +498,15 @@ public sealed partial class BoardCanvas : FrameworkElement
             Width = 64,
             Height = 28,
             Margin = new Thickness(0, 0, 6, 0),
-            IsEditable = false,
+            IsEditable = true,
             IsTextSearchEnabled = false,
             ToolTip = "Set the active cell font size; Auto follows the table",
         };
         foreach (string size in CommonTableCellFontSizes)
             _tableEditTextSizeComboBox.Items.Add(size);
         _tableEditTextSizeComboBox.SelectionChanged += OnTableEditorTextSizeSelectionChanged;
+        _tableEditTextSizeComboBox.LostKeyboardFocus += OnTableEditorTextSizeLostKeyboardFocus;
+        _tableEditTextSizeComboBox.PreviewKeyDown += OnTableEditorTextSizePreviewKeyDown;
         AutomationProperties.SetAutomationId(_tableEditTextSizeComboBox, "Board.TableEditor.TextSize");
         row.Children.Add(_tableEditTextSizeComboBox);
         _tableEditTextBoldButton = CreateTableEditorTextToggle(Icons.FormattingBold, "Bold active cell text", "Bold");
