@@ -5,8 +5,8 @@ namespace InRef.Controls;
 public partial class BoardSecurityPreferencesView : UserControl
 {
     /// <summary>
-    /// Button, checkbox and colour-swatch wiring is done by code outside this type, so the layout
-    /// stays declarative.
+    /// Buttons, checkboxes and colour swatches are bound in XAML: the file card to MainViewModel,
+    /// the board cards to the active board's BoardDetailsViewModel, so the layout stays declarative.
     /// </summary>
     public BoardSecurityPreferencesView()
     {
