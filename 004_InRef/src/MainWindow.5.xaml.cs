@@ -185,6 +185,13 @@ public partial class MainWindow : Window
             TryExecuteActionId,
             actionId => ExecuteWorkspaceCommandSurfaceAction(actionId, null));
         ConsolePanel.RegisterCommand(DebugStatsOverlay.CreateConsoleCommand());
+        ConsolePanel.RegisterCommand(ConsoleCommandDefinition.NoArguments(
+            "segtests", "Run the group segmentation self-tests; results are logged under SegmentationSelfTests.",
+            () =>
+            {
+                _vm.RunSegmentationSelfTestsCommand.Execute(null);
+                return ConsoleCommandResult.Ok("Segmentation self-tests ran.");
+            }));
         PreviewKeyDown += OnPreviewKeyDown;
         PreviewKeyUp += OnPreviewKeyUp;
         PreviewMouseDown += OnPreviewMouseDown_CommandSearch;
