@@ -298,15 +298,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             using (targetBoard.BeginBulkLoad())
             {
                 foreach (ImageItemViewModel item in appendedItems)
-                    targetBoard.Add(item);
+                    targetBoard.Add(item, markDirty: false, autoAssignName: false);
 
                 targetBoard.RebuildHierarchyFromItems();
 
                 foreach (BoardLinkViewModel link in appendedLinks)
-                    targetBoard.AddLink(link);
+                    targetBoard.AddLink(link, markDirty: false);
 
                 foreach (BoardFeedbackNoteViewModel note in appendedNotes)
-                    targetBoard.AddFeedbackNote(note);
+                    targetBoard.AddFeedbackNote(note, markDirty: false);
             }
 
             // This is the last cancellation point. Past it the append is committed to history and
