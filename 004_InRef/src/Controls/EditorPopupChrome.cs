@@ -18,8 +18,8 @@ namespace InRef.Controls;
 /// </summary>
 public class EditorPopupChrome : ContentControl
 {
-    private const double TailWidth = 14.0;
-    private const double TailHeight = 7.0;
+    private const double TailWidth = 19.0;
+    private const double TailHeight = 9.0;
 
     public static readonly DependencyProperty ShowAnchorTailProperty = DependencyProperty.Register(
         nameof(ShowAnchorTail), typeof(bool), typeof(EditorPopupChrome),
@@ -121,21 +121,21 @@ public class EditorPopupChrome : ContentControl
         {
             case PlacementMode.Bottom:
                 // Popup below the target: the tail rises from the top edge.
-                tail = Geometry.Parse($"M0,{h} L{w / 2},0 L{w},{h} Z");
+                tail = Geometry.Parse(FormattableString.Invariant($"M0,{h} L{w / 2},0 L{w},{h} Z"));
                 AnchorTail.HorizontalAlignment = HorizontalAlignment.Center;
                 AnchorTail.VerticalAlignment = VerticalAlignment.Top;
                 AnchorTail.Margin = new Thickness(offset * 2, 1, 0, 0);
                 bodyMargin = new Thickness(0, h, 0, 0);
                 break;
             case PlacementMode.Left:
-                tail = Geometry.Parse($"M0,0 L{h},{w / 2} L0,{w} Z");
+                tail = Geometry.Parse(FormattableString.Invariant($"M0,0 L{h},{w / 2} L0,{w} Z"));
                 AnchorTail.HorizontalAlignment = HorizontalAlignment.Right;
                 AnchorTail.VerticalAlignment = VerticalAlignment.Center;
                 AnchorTail.Margin = new Thickness(0, offset * 2, 1, 0);
                 bodyMargin = new Thickness(0, 0, h, 0);
                 break;
             case PlacementMode.Right:
-                tail = Geometry.Parse($"M{h},0 L0,{w / 2} L{h},{w} Z");
+                tail = Geometry.Parse(FormattableString.Invariant($"M{h},0 L0,{w / 2} L{h},{w} Z"));
                 AnchorTail.HorizontalAlignment = HorizontalAlignment.Left;
                 AnchorTail.VerticalAlignment = VerticalAlignment.Center;
                 AnchorTail.Margin = new Thickness(1, offset * 2, 0, 0);
@@ -143,7 +143,7 @@ public class EditorPopupChrome : ContentControl
                 break;
             default:
                 // Popup above the target: the tail hangs from the bottom edge.
-                tail = Geometry.Parse($"M0,0 L{w / 2},{h} L{w},0 Z");
+                tail = Geometry.Parse(FormattableString.Invariant($"M0,0 L{w / 2},{h} L{w},0 Z"));
                 AnchorTail.HorizontalAlignment = HorizontalAlignment.Center;
                 AnchorTail.VerticalAlignment = VerticalAlignment.Bottom;
                 AnchorTail.Margin = new Thickness(offset * 2, 0, 0, 1);
