@@ -158,6 +158,12 @@ namespace InRef
             ArrowStylePaletteHost.Visibility = Visibility.Collapsed;
         }
 
+        private void OnRasterPaintSubToolClick(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement { Tag: RasterPaintSubToolKind kind })
+                _vm.RasterPaintSubTool = kind;
+        }
+
         private void OnSelectToolButtonClick(object sender, RoutedEventArgs e)
         {
             Board?.Focus();
