@@ -585,7 +585,10 @@ public sealed class InRefWebAssetStoreProvider :
             IsOwned = owned,
             IsSubscriberIncluded = tokenOffer?.SubscriberIncluded ?? false,
             IsDeveloperAccessible = developerAccessible,
-            CanRequestOriginalDownload = owned,
+            // Owned, or a token offer with the original that the account balance covers; the
+            // account server still decides the purchase and the download.
+            CanRequestOriginalDownload = owned
+                || tokenOffer is { IncludesOriginal: true } && snapshot!.TokenBalance >= tokenOffer.PriceTokens,
             UseMode = LocalAssetLibraryUseMode.Acquire,
             Kind = record.Kind,
             Material = material!
