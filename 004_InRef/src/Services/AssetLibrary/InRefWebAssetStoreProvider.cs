@@ -167,7 +167,7 @@ public sealed class InRefWebAssetStoreProvider :
             InRefAccountVaultSnapshot? snapshot = await TryGetVaultSnapshotAsync(cancellationToken).ConfigureAwait(false);
             List<LocalAssetLibraryEntry> entries = [.. page.Assets.Select(record => ToEntry(record, snapshot))];
             if (query.Kind is null or LocalAssetLibraryContentKind.AssetPack)
-                entries.AddRange(page.Packs.Select(ToPackEntry));
+                entries.AddRange(page.Packs.Select(pack => ToPackEntry(pack)));
             string message = $"Vault is connected: {page.Total:N0} store asset{(page.Total == 1 ? string.Empty : "s")}.";
             return new AssetLibraryStoreBrowsePage(entries, page.NextCursor, page.Total, message);
         }
@@ -175,13 +175,19 @@ public sealed class InRefWebAssetStoreProvider :
             or InvalidOperationException or KeyNotFoundException or TaskCanceledException
             && !cancellationToken.IsCancellationRequested)
         {
-            // The bundled materials stay browsable while the live store cannot be read.
-            IReadOnlyList<LocalAssetLibraryEntry> bundled = query.Kind is null or LocalAssetLibraryContentKind.Material
-                ? BuildBundledMaterialEntries()
-                : Array.Empty<LocalAssetLibraryEntry>();
+            // The bundled catalogue stays browsable while the live store cannot be read: its items
+            // and packs as purchasable previews, acquired only once the store answers.
+            string path = Path.Combine(AppContext.BaseDirectory, "Assets", "Store", "browser-catalog.v1.json");
+            CataloguePage bundled = File.Exists(path) ? ReadCatalogue(File.ReadAllBytes(path)) : new CataloguePage([], [], 0, string.Empty);
+            List<LocalAssetLibraryEntry> entries = [.. bundled.Assets
+                .Where(record => query.Kind is null || record.Kind == query.Kind)
+                .Select(record => ToEntry(record, null, _contentDevelopmentEnabled(), bundledStoreOrigin: _storeOrigin))];
+            if (query.Kind is null or LocalAssetLibraryContentKind.AssetPack)
+                entries.AddRange(bundled.Packs.Select(pack => ToPackEntry(pack, bundled: true)));
             return new AssetLibraryStoreBrowsePage(
-                bundled, string.Empty, bundled.Count,
-                "Live Vault is unavailable (it may be offline or private to signed-in accounts): " + exception.Message);
+                entries, string.Empty, entries.Count,
+                "Live Vault is unavailable (it may be offline or private to signed-in accounts): " + exception.Message
+                + " Showing the bundled browser catalogue.");
         }
     }
 
@@ -464,7 +470,12 @@ public sealed class InRefWebAssetStoreProvider :
         byte[] body = await InRefWebAssetStoreProtocol.ReadBoundedAsync(response, MaximumCatalogueBytes, cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
             throw InRefWebAssetStoreProtocol.CreateApiException(response.StatusCode, body, "The Vault catalogue could not be read.");
+        return ReadCatalogue(body);
+    }
 
+    /// <summary>A catalogue page (the store's answer or the bundled copy); its assets become known records.</summary>
+    private CataloguePage ReadCatalogue(byte[] body)
+    {
         using JsonDocument document = InRefWebAssetStoreProtocol.ParseJson(body, "catalogue");
         JsonElement root = InRefWebAssetStoreProtocol.RequireObject(document.RootElement, "catalogue");
         List<CatalogAssetRecord> assets = [];
@@ -543,12 +554,17 @@ public sealed class InRefWebAssetStoreProvider :
     private LocalAssetLibraryEntry ToEntry(CatalogAssetRecord record, InRefAccountVaultSnapshot? snapshot) =>
         ToEntry(record, snapshot, _contentDevelopmentEnabled());
 
-    /// <summary>A catalogue asset as a Store entry; material carries local maps when the caller has them.</summary>
+    /// <summary>
+    /// A catalogue asset as a Store entry; material carries local maps when the caller has them.
+    /// A record of the bundled catalogue (bundledStoreOrigin set) is a purchasable preview that
+    /// cannot be acquired, its artwork addressed on the store.
+    /// </summary>
     internal static LocalAssetLibraryEntry ToEntry(
         CatalogAssetRecord record,
         InRefAccountVaultSnapshot? snapshot,
         bool developerAccessible,
-        LocalAssetMaterial? material = null)
+        LocalAssetMaterial? material = null,
+        Uri? bundledStoreOrigin = null)
     {
         InRefAccountVaultOffer? tokenOffer = FindTokenOffer(snapshot, record);
         bool owned = record.IsOwned || FindOwnership(snapshot, record) is not null;
@@ -563,13 +579,15 @@ public sealed class InRefWebAssetStoreProvider :
             Origin = LocalAssetLibraryOrigin.Store,
             Availability = owned
                 ? LocalAssetLibraryAvailability.OwnedNotInstalled
-                : record.Offer is not null || tokenOffer is not null
+                : bundledStoreOrigin is not null || record.Offer is not null || tokenOffer is not null
                     ? LocalAssetLibraryAvailability.Purchasable
                     : LocalAssetLibraryAvailability.Unavailable,
             ProviderId = ProviderId,
             ProviderDisplayName = ProviderDisplayName,
             Tags = record.Tags,
-            RemotePreviewUrl = record.PreviewUrl,
+            RemotePreviewUrl = bundledStoreOrigin is null || record.PreviewUrl.Length == 0
+                ? record.PreviewUrl
+                : new Uri(bundledStoreOrigin, record.PreviewUrl).AbsoluteUri,
             OriginalFileName = record.OriginalFileName,
             MimeType = record.MimeType,
             OriginalFileSizeBytes = record.ByteSize,
@@ -589,14 +607,17 @@ public sealed class InRefWebAssetStoreProvider :
             // account server still decides the purchase and the download.
             CanRequestOriginalDownload = owned
                 || tokenOffer is { IncludesOriginal: true } && snapshot!.TokenBalance >= tokenOffer.PriceTokens,
-            UseMode = LocalAssetLibraryUseMode.Acquire,
+            UseMode = bundledStoreOrigin is null ? LocalAssetLibraryUseMode.Acquire : LocalAssetLibraryUseMode.Unavailable,
             Kind = record.Kind,
             Material = material!
         };
     }
 
-    /// <summary>A catalogue pack as one Store product; its members carry its id as PackId.</summary>
-    private LocalAssetLibraryEntry ToPackEntry(AssetStorePack pack) => new()
+    /// <summary>
+    /// A catalogue pack as one Store product; its members carry its id as PackId and are counted by
+    /// the kinds of those already read. A bundled pack is a purchasable preview like its members.
+    /// </summary>
+    private LocalAssetLibraryEntry ToPackEntry(AssetStorePack pack, bool bundled = false) => new()
     {
         AssetId = pack.Id,
         StoreAssetId = pack.Id,
@@ -605,7 +626,7 @@ public sealed class InRefWebAssetStoreProvider :
         Origin = LocalAssetLibraryOrigin.Store,
         Availability = pack.IsOwned
             ? LocalAssetLibraryAvailability.OwnedNotInstalled
-            : pack.OfferId.Length > 0 ? LocalAssetLibraryAvailability.Purchasable : LocalAssetLibraryAvailability.Unavailable,
+            : bundled || pack.OfferId.Length > 0 ? LocalAssetLibraryAvailability.Purchasable : LocalAssetLibraryAvailability.Unavailable,
         ProviderId = ProviderId,
         ProviderDisplayName = ProviderDisplayName,
         Title = pack.Title,
@@ -613,35 +634,19 @@ public sealed class InRefWebAssetStoreProvider :
         OfferLabel = pack.FormattedPrice,
         IsOwned = pack.IsOwned,
         IsDeveloperAccessible = _contentDevelopmentEnabled(),
-        UseMode = LocalAssetLibraryUseMode.Acquire,
+        ItemCount = pack.MemberAssetIds.Count,
+        ImageCount = CountMembers(pack, LocalAssetLibraryContentKind.Image),
+        VideoCount = CountMembers(pack, LocalAssetLibraryContentKind.Video),
+        ModelCount = CountMembers(pack, LocalAssetLibraryContentKind.Model),
+        AudioCount = CountMembers(pack, LocalAssetLibraryContentKind.Audio),
+        OtherItemCount = pack.MemberAssetIds.Count - CountMembers(pack, LocalAssetLibraryContentKind.Image,
+            LocalAssetLibraryContentKind.Video, LocalAssetLibraryContentKind.Model, LocalAssetLibraryContentKind.Audio),
+        UseMode = bundled ? LocalAssetLibraryUseMode.Unavailable : LocalAssetLibraryUseMode.Acquire,
         Kind = LocalAssetLibraryContentKind.AssetPack
     };
 
-    private static IReadOnlyList<LocalAssetLibraryEntry> BuildBundledMaterialEntries()
-    {
-        List<LocalAssetLibraryEntry> entries = [];
-        foreach (string assetId in BundledMaterialCatalog.AssetIds)
-        {
-            if (!BundledMaterialCatalog.TryGetLatestRevision(assetId, out int revision)) continue;
-            LocalAssetMaterial? material = BundledMaterialCatalog.TryLoad(assetId, revision);
-            if (material is null) continue;
-            entries.Add(new LocalAssetLibraryEntry
-            {
-                AssetId = assetId,
-                AssetRevision = revision,
-                Origin = LocalAssetLibraryOrigin.BuiltIn,
-                Availability = LocalAssetLibraryAvailability.Installed,
-                ProviderId = ProviderId,
-                ProviderDisplayName = ProviderDisplayName,
-                PreviewFilePath = BundledMaterialCatalog.TryGetBoardAssetPreviewPath(assetId),
-                Title = material.Title,
-                UseMode = LocalAssetLibraryUseMode.ApplyMaterial,
-                Kind = LocalAssetLibraryContentKind.Material,
-                Material = material
-            });
-        }
-        return entries;
-    }
+    private int CountMembers(AssetStorePack pack, params LocalAssetLibraryContentKind[] kinds) =>
+        pack.MemberAssetIds.Count(id => _records.TryGetValue(id, out CatalogAssetRecord? member) && kinds.Contains(member.Kind));
 
     private async Task<InRefAccountVaultSnapshot?> TryGetVaultSnapshotAsync(CancellationToken cancellationToken)
     {

@@ -542,6 +542,7 @@ public static partial class InRefWebAssetStoreRegressionChecks
             var fantasyPack = privateFallback.Entries.Single(entry =>
                 entry.AssetId == "pack-fantasy-wood-stone");
             var fantasyChildren = privateFallback.Entries.Where(entry =>
+                entry.Kind != LocalAssetLibraryContentKind.AssetPack &&
                 string.Equals(entry.PackId, fantasyPack.AssetId, StringComparison.OrdinalIgnoreCase)).ToArray();
             // Each of the nine pack children must stay a purchasable, non-insertable remote
             // preview on the store's own host, with no material maps and no local files.
