@@ -204,6 +204,15 @@ public partial class MainWindow
         window.Top = Math.Max(0, anchor.Y);
     }
 
+    private void OnOutlinerColumnVisibilityButtonClicked(object sender, RoutedEventArgs e)
+    {
+        // A left click opens the button's own column menu below it, as a right click does.
+        if (sender is not FrameworkElement { ContextMenu: ContextMenu menu } button)
+            return;
+        menu.PlacementTarget = button;
+        menu.IsOpen = true;
+    }
+
     private void OnOutlinerUtilityButtonPreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         // Clicking a utility button (visibility, search, filter, lock) must
