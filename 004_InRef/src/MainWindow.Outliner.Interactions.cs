@@ -210,6 +210,7 @@ public partial class MainWindow
         if (sender is not FrameworkElement { ContextMenu: ContextMenu menu } button)
             return;
         menu.PlacementTarget = button;
+        menu.DataContext = button.DataContext;
         menu.IsOpen = true;
     }
 
