@@ -35,7 +35,7 @@ internal static class EditorContextMenuPresenter
             HasDropShadow = false,
             Template = ChromeTemplate
         };
-        AutomationProperties.SetAutomationId(menu, definition.Id);
+        AutomationProperties.SetAutomationId(menu, "ContextMenu." + definition.Id);
         foreach (var item in definition.Items)
             menu.Items.Add(CreateEntry(item));
         return menu;
