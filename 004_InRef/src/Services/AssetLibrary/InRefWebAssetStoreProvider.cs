@@ -177,8 +177,7 @@ public sealed class InRefWebAssetStoreProvider :
         {
             // The bundled catalogue stays browsable while the live store cannot be read: its items
             // and packs as purchasable previews, acquired only once the store answers.
-            string path = Path.Combine(AppContext.BaseDirectory, "Assets", "Store", "browser-catalog.v1.json");
-            CataloguePage bundled = File.Exists(path) ? ReadCatalogue(File.ReadAllBytes(path)) : new CataloguePage([], [], 0, string.Empty);
+            CataloguePage bundled = ReadBundledCatalogue();
             List<LocalAssetLibraryEntry> entries = [.. bundled.Assets
                 .Where(record => query.Kind is null || record.Kind == query.Kind)
                 .Select(record => ToEntry(record, null, _contentDevelopmentEnabled(), bundledStoreOrigin: _storeOrigin))];
@@ -402,10 +401,21 @@ public sealed class InRefWebAssetStoreProvider :
         }, $"{material.Title} is ready.");
     }
 
-    public LocalAssetLibraryEntry? ResolveLibraryEntry(string assetId) =>
-        !string.IsNullOrWhiteSpace(assetId) && _records.TryGetValue(assetId, out CatalogAssetRecord? record)
-            ? ToEntry(record, _lastSnapshot)
-            : null;
+    public LocalAssetLibraryEntry? ResolveLibraryEntry(string assetId)
+    {
+        if (string.IsNullOrWhiteSpace(assetId)) return null;
+        // An id never browsed in this session (a cart restored at start) is looked up in the
+        // packaged catalogue, whose records join those the store has already sent.
+        if (!_records.ContainsKey(assetId)) ReadBundledCatalogue(replaceKnown: false);
+        return _records.TryGetValue(assetId, out CatalogAssetRecord? record) ? ToEntry(record, _lastSnapshot) : null;
+    }
+
+    /// <summary>The catalogue packaged with the app; an empty page when it is missing.</summary>
+    private CataloguePage ReadBundledCatalogue(bool replaceKnown = true)
+    {
+        string path = Path.Combine(AppContext.BaseDirectory, "Assets", "Store", "browser-catalog.v1.json");
+        return File.Exists(path) ? ReadCatalogue(File.ReadAllBytes(path), replaceKnown) : new CataloguePage([], [], 0, string.Empty);
+    }
 
     /// <summary>
     /// Downloads the asset's catalogue preview once into the cache (concurrent callers share one
@@ -473,8 +483,11 @@ public sealed class InRefWebAssetStoreProvider :
         return ReadCatalogue(body);
     }
 
-    /// <summary>A catalogue page (the store's answer or the bundled copy); its assets become known records.</summary>
-    private CataloguePage ReadCatalogue(byte[] body)
+    /// <summary>
+    /// A catalogue page (the store's answer or the bundled copy); its assets become known records,
+    /// replacing those already read unless replaceKnown is false.
+    /// </summary>
+    private CataloguePage ReadCatalogue(byte[] body, bool replaceKnown = true)
     {
         using JsonDocument document = InRefWebAssetStoreProtocol.ParseJson(body, "catalogue");
         JsonElement root = InRefWebAssetStoreProtocol.RequireObject(document.RootElement, "catalogue");
@@ -484,7 +497,8 @@ public sealed class InRefWebAssetStoreProvider :
             CatalogAssetRecord? record = ReadAsset(item);
             if (record is null) continue;
             assets.Add(record);
-            _records[record.Id] = record;
+            if (replaceKnown) _records[record.Id] = record;
+            else _records.TryAdd(record.Id, record);
         }
         List<AssetStorePack> packs = [];
         if (root.TryGetProperty("packs", out JsonElement rawPacks) && rawPacks.ValueKind == JsonValueKind.Array)
