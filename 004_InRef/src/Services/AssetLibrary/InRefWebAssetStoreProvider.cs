@@ -44,6 +44,7 @@ public sealed class InRefWebAssetStoreProvider :
     private readonly Func<bool> _liveLedgerValidationEnabled;
     private readonly Func<bool> _contentDevelopmentEnabled;
     private readonly ConcurrentDictionary<string, CatalogAssetRecord> _records = new(StringComparer.Ordinal);
+    private bool _bundledCatalogueJoined;
     private readonly ConcurrentDictionary<string, Lazy<Task<string>>> _previews = new(StringComparer.Ordinal);
     private InRefAccountVaultSnapshot? _lastSnapshot;
     private bool _ownsAccountVault;
@@ -405,8 +406,12 @@ public sealed class InRefWebAssetStoreProvider :
     {
         if (string.IsNullOrWhiteSpace(assetId)) return null;
         // An id never browsed in this session (a cart restored at start) is looked up in the
-        // packaged catalogue, whose records join those the store has already sent.
-        if (!_records.ContainsKey(assetId)) ReadBundledCatalogue(replaceKnown: false);
+        // packaged catalogue, read once, whose records join those the store has already sent.
+        if (!_records.ContainsKey(assetId) && !_bundledCatalogueJoined)
+        {
+            _bundledCatalogueJoined = true;
+            ReadBundledCatalogue(replaceKnown: false);
+        }
         return _records.TryGetValue(assetId, out CatalogAssetRecord? record) ? ToEntry(record, _lastSnapshot) : null;
     }
 
