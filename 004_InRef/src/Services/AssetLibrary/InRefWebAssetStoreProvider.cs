@@ -71,6 +71,8 @@ public sealed class InRefWebAssetStoreProvider :
         ManagedLibraryRoot = Path.GetFullPath(string.IsNullOrWhiteSpace(managedLibraryRoot)
             ? LocalAssetLibraryScanner.GetDefaultLibraryRoot()
             : managedLibraryRoot);
+        // The Vault library scans this folder before anything is installed into it.
+        Directory.CreateDirectory(ManagedLibraryRoot);
         _http = handler is null ? new HttpClient() : new HttpClient(handler, disposeHandler: false);
         _http.Timeout = TimeSpan.FromMinutes(10);
         _accessToken = accessToken ?? DefaultAccessToken;
@@ -225,7 +227,8 @@ public sealed class InRefWebAssetStoreProvider :
 
     /// <summary>
     /// The asset and pack ids the signed-in account is entitled to, read from the store
-    /// (GET /api/v1/me/entitlements); only active entitlements count.
+    /// (GET /api/v1/me/entitlements), with the targets the account's Vault owns; only active
+    /// entitlements count.
     /// </summary>
     public async Task<IReadOnlySet<string>> GetEntitlementIdsAsync(CancellationToken cancellationToken = default)
     {
@@ -249,6 +252,8 @@ public sealed class InRefWebAssetStoreProvider :
                     owned.Add(InRefWebAssetStoreProtocol.ReadSafeId(entitlement, "targetId"));
             }
         }
+        InRefAccountVaultSnapshot? snapshot = await TryGetVaultSnapshotAsync(cancellationToken).ConfigureAwait(false);
+        owned.UnionWith(snapshot?.Ownership.Where(ownership => ownership.Quantity > 0).Select(ownership => ownership.TargetId) ?? []);
         return owned;
     }
 
@@ -269,10 +274,11 @@ public sealed class InRefWebAssetStoreProvider :
         AcquireAsync(assetId, allowPurchase: true, cancellationToken);
 
     /// <summary>
-    /// Downloads an owned asset into the managed library. An unowned one is bought first only when
-    /// allowPurchase is set: with account tokens when the account holds a matching offer and
-    /// enough balance, otherwise through the website's checkout, after which the store must report
-    /// the asset owned before anything is downloaded.
+    /// Downloads an owned asset into the managed library. For an unowned one the account is asked
+    /// first and, when it allows the original, nothing is bought. Otherwise it is bought only when
+    /// allowPurchase is set: with account tokens when websiteTransactionAuthority allows them and the
+    /// account holds a matching offer and enough balance, otherwise through the website's checkout,
+    /// after which the store must report the asset owned before anything is downloaded.
     /// </summary>
     public async Task<NetworkTestAssetAcquireResult> AcquireAsync(
         string assetId,
@@ -287,19 +293,25 @@ public sealed class InRefWebAssetStoreProvider :
             InRefAccountVaultSnapshot? snapshot = await TryGetVaultSnapshotAsync(cancellationToken).ConfigureAwait(false);
             InRefAccountVaultOwnership? ownership = FindOwnership(snapshot, record);
             bool owned = record.IsOwned || ownership is not null;
-            if (!owned)
+            InRefAccountVaultOffer? tokenOffer = owned ? null : FindTokenOffer(snapshot, record);
+            // The delivery publishes originals only, so a standard-only offer is refused before it is bought.
+            if (allowPurchase && tokenOffer is { IncludesOriginal: false })
+                return Failed(assetId, "This token offer covers only a standard rendition, which Vault does not deliver yet. No tokens were charged.");
+            // Unowned, the account is asked for the original first: when it already allows it (Dev
+            // access, an existing grant) the asset downloads with no purchase.
+            bool boughtWithTokens = false;
+            if (!owned && !(_accountVault is not null && (await _accountVault.AuthorizeAsync(
+                    "asset", record.Id, record.Revision, true, cancellationToken).ConfigureAwait(false)).Allowed))
             {
                 if (!allowPurchase)
                     return Failed(assetId, "This asset is not owned yet. No purchase was made.");
-                InRefAccountVaultOffer? tokenOffer = FindTokenOffer(snapshot, record);
-                // The delivery publishes originals only, so a standard-only offer is refused before it is bought.
-                if (tokenOffer is { IncludesOriginal: false })
-                    return Failed(assetId, "This token offer covers only a standard rendition, which Vault does not deliver yet. No tokens were charged.");
-                if (tokenOffer is not null && _accountVault is not null && snapshot!.TokenBalance >= tokenOffer.PriceTokens
+                if (tokenOffer is not null && _accountVault is not null && _websiteTransactionAuthority()
+                    && snapshot!.TokenBalance >= tokenOffer.PriceTokens
                     && (!_sampleAccountLedger() || _liveLedgerValidationEnabled()))
                 {
                     await _accountVault.PurchaseAsync(
                         tokenOffer.Id, "vault-purchase-" + Guid.NewGuid().ToString("N"), cancellationToken).ConfigureAwait(false);
+                    boughtWithTokens = true;
                     if (_liveLedgerValidationEnabled())
                     {
                         snapshot = await _accountVault.GetSnapshotAsync(cancellationToken).ConfigureAwait(false);
@@ -311,7 +323,7 @@ public sealed class InRefWebAssetStoreProvider :
                 }
                 else
                 {
-                    if (record.Offer is not { CheckoutAvailable: true } || !_websiteTransactionAuthority())
+                    if (record.Offer is not { CheckoutAvailable: true })
                         return Failed(assetId, "This asset cannot be bought from InRef yet. No purchase was made.");
                     AssetStoreCheckoutStart checkout = await _delivery
                         .StartCheckoutAsync("asset", record.Id, cancellationToken).ConfigureAwait(false);
@@ -327,8 +339,8 @@ public sealed class InRefWebAssetStoreProvider :
 
             // A token ownership without the original asks the store for its standard rendition.
             bool original = ownership?.IncludesOriginal ?? true;
-            // Token ownership is rechecked by the account server before anything is delivered.
-            if (ownership is not null && _accountVault is not null)
+            // Token ownership and a token purchase are rechecked by the account server before anything is delivered.
+            if ((ownership is not null || boughtWithTokens) && _accountVault is not null)
             {
                 InRefAccountVaultAuthorization authorization = await _accountVault.AuthorizeAsync(
                     "asset", record.Id, record.Revision, original, cancellationToken).ConfigureAwait(false);
