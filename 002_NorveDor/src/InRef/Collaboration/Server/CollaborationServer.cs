@@ -40,7 +40,8 @@ internal sealed class BoardRoomRegistry : IHostedLifecycleService
         Lazy<Task<BoardRoom>> roomTask;
         lock (_gate)
         {
-            if (!_rooms.TryGetValue(boardId, out roomTask!))
+            if (!_rooms.TryGetValue(boardId, out roomTask!) ||
+                (roomTask.IsValueCreated && roomTask.Value.IsCompleted && !roomTask.Value.IsCompletedSuccessfully))
             {
                 // The factory runs outside the lock when Value is first read, so the slow room
                 // creation never blocks lookups for other boards.
@@ -54,7 +55,7 @@ internal sealed class BoardRoomRegistry : IHostedLifecycleService
                         _options.MaximumDurableOperationReceiptsPerBoard),
                     _loggerFactory.CreateLogger<BoardRoom>(),
                     CancellationToken.None));
-                _rooms.Add(boardId, roomTask);
+                _rooms[boardId] = roomTask;
             }
         }
 
