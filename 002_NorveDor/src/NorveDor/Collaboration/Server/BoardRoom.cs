@@ -429,12 +429,19 @@ internal sealed partial class BoardRoom
         _operationReceipts.Add(operation.OperationId, DurableOperationReceipt.FromOperation(operation));
         _revision = operation.Revision;
 
-        await command.Client.SendAsync(new ServerOperationAckMessage
+        try
         {
-            OperationId = operation.OperationId,
-            Revision = operation.Revision,
-            EntityVersion = operation.EntityVersion,
-        }).ConfigureAwait(false);
+            await command.Client.SendAsync(new ServerOperationAckMessage
+            {
+                OperationId = operation.OperationId,
+                Revision = operation.Revision,
+                EntityVersion = operation.EntityVersion,
+            }).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            _logger.LogDebug(exception, "Could not acknowledge operation to participant {ParticipantId}.", command.Client.Participant.ParticipantId);
+        }
         await BroadcastAcceptedOperationAsync(operation, command.Client.Participant.ParticipantId).ConfigureAwait(false);
 
         // Checkpoints every 128 accepted revisions since the last snapshot, for example at
