@@ -47,6 +47,11 @@ internal sealed record CollaborationConnectionAuthorization(
             && HostedBoardId is not null
         )
         {
+            if (
+                AuthorizationInvalidated.IsCancellationRequested
+                || !CollaborationAuthorizationPolicy.CanMutateBoard(Role)
+            )
+                return false;
             if (ExpiresAt.HasValue)
             {
                 // An expiry equal to the current time already counts as expired, as in IsActive.
