@@ -378,7 +378,7 @@ internal static class CollaborationServerSetupCli
 
     private static bool IsWildcardHost(string host)
     {
-        return host is "0.0.0.0" or "::" or "*" or "+";
+        return host is "0.0.0.0" or "::" or "[::]" or "*" or "+";
     }
 
     private static string PreserveOrGenerate(
