@@ -221,6 +221,7 @@ public sealed class CollaborationClientTransport
     {
         ClientWebSocket? closingSocket;
         Task? receiveLoop;
+        CancellationTokenSource? connectionCancellation;
 
         await _lifecycleGate.WaitAsync(cancellationToken)
             .ConfigureAwait(false);
@@ -242,9 +243,9 @@ public sealed class CollaborationClientTransport
             // Marking the socket as expected lets the receive loop report this close as requested
             // rather than as a server or network drop.
             _expectedCloseSocket = _socket;
-            // Cancelling stops the receive loop's pending ReceiveAsync; the close handshake below
-            // is then driven from here.
-            _connectionCancellation?.Cancel();
+            // The receive loop keeps reading so it can take the server's reply to the close
+            // handshake driven below.
+            connectionCancellation = _connectionCancellation;
             ChangeState(CollaborationTransportState.Closing);
         }
         finally
@@ -290,6 +291,7 @@ public sealed class CollaborationClientTransport
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
+            connectionCancellation?.Cancel();
             closingSocket.Abort();
         }
         finally
