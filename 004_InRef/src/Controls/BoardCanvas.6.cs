@@ -355,8 +355,8 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Key width is in hundredths of a pixel, clamped to 16 bits; the pen itself clamps to
         // 0.25..16 px.
         ushort wq = (ushort)Math.Clamp((int)Math.Round(seg.LineWidthPx * 100), 0, 65535);
-        // DashStyle shares bits 8-15 with nothing else, so values up to 255 key uniquely.
-        ulong key = ((ulong)seg.LineArgb << 16) | ((ulong)seg.DashStyle << 8) | wq;
+        // DashStyle shares bits 16-23 with nothing else, so values up to 255 key uniquely.
+        ulong key = ((ulong)seg.LineArgb << 24) | ((ulong)seg.DashStyle << 16) | wq;
         if (_segmentationPenCache.TryGetValue(key, out var cached))
             return cached;
 
