@@ -243,7 +243,11 @@ public sealed partial class BoardCanvas : FrameworkElement
                 }
                 else
                 {
+                    entry.Initialized = true;
                     BuildCell(pair, true);
+                    buildBudget--;
+                    built++;
+                    builtKeys.Add(pair.Key);
                     _cellOverviewProbeCursor = (firstProbe + offset + 1) % visibleCells.Count;
                 }
             }
