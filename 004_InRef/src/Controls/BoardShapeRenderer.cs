@@ -409,7 +409,7 @@ internal static class BoardShapeRenderer
         // DrawShape.
         var textTop = bounds.Top + 14;
         var textBottom = bounds.Bottom - 14;
-        if (!string.IsNullOrWhiteSpace(item.Name))
+        if (!string.IsNullOrWhiteSpace(item.Name) && bounds.Height * 0.35 - 14 > 0)
         {
             // The header is the item name at 60% of the text size, with a minimum of 7. It is
             // limited to about the top 35% of the box.
@@ -422,6 +422,12 @@ internal static class BoardShapeRenderer
             drawingContext.DrawText(headerText, new Point(bounds.Left + 14, textTop));
             // The body starts 6px below the header.
             textTop += headerText.Height + 6;
+        }
+
+        // With no room left for the body text, nothing more is drawn.
+        if (textBottom - textTop <= 0)
+        {
+            return;
         }
 
         var formattedText = new FormattedText(item.TextContent ?? string.Empty, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface("Segoe UI Semibold"), Math.Max(8, item.TextSize), item.FlowTextBrush, pixelsPerDip)
