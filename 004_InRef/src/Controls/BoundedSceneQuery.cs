@@ -157,24 +157,28 @@ internal sealed class BoundedSceneQuery
             int right = Math.Min(range.X1, centerX + radius);
             int top = Math.Max(range.Y0, centerY - radius);
             int bottom = Math.Min(range.Y1, centerY + radius);
+            bool topOnRing = top == centerY - radius;
+            bool bottomOnRing = bottom == centerY + radius;
+            bool leftOnRing = left == centerX - radius;
+            bool rightOnRing = right == centerX + radius;
 
             for (int x = left; x <= right; x++)
             {
-                if (!Visit(x, top))
+                if (topOnRing && !Visit(x, top))
                     return;
                 // On radius 0, or where a ring is clipped to one row, the top and bottom coincide,
                 // so the cell is visited only once.
-                if (bottom != top && !Visit(x, bottom))
+                if (bottomOnRing && bottom != top && !Visit(x, bottom))
                     return;
             }
 
-            // The corners were covered by the top and bottom rows, so the sides run only strictly
-            // between them.
-            for (int y = top + 1; y < bottom; y++)
+            // Rows and columns clipped by the range edge were visited on smaller rings, so only
+            // edges lying on this ring are walked, and the sides skip rows already covered.
+            for (int y = topOnRing ? top + 1 : top; y <= (bottomOnRing ? bottom - 1 : bottom); y++)
             {
-                if (!Visit(left, y))
+                if (leftOnRing && !Visit(left, y))
                     return;
-                if (right != left && !Visit(right, y))
+                if (rightOnRing && right != left && !Visit(right, y))
                     return;
             }
         }
