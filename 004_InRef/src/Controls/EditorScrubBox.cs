@@ -287,7 +287,8 @@ public class EditorScrubBox : EditorTextBox
         }
 
         // Unparseable text leaves Value unchanged; the text is then reset to the current value.
-        if (TryParseText(Text, out double parsed))
+        if (!string.Equals(Text, FormatValue(Value), StringComparison.Ordinal)
+            && TryParseText(Text, out double parsed))
         {
             Value = CoerceValue(parsed);
         }
