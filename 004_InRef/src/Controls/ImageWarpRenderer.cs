@@ -130,11 +130,11 @@ internal static class ImageWarpRenderer
             return new Rect(0, 0, 1, 1);
         }
 
-        var x = Math.Clamp(crop.X, 0.0, 1.0);
-        var y = Math.Clamp(crop.Y, 0.0, 1.0);
+        var x = Math.Clamp(crop.X, 0.0, 1.0 - 0.00001);
+        var y = Math.Clamp(crop.Y, 0.0, 1.0 - 0.00001);
         // Width is capped at 1 - x, so a crop at x 0.8 with width 0.5 becomes width 0.2.
-        var width = Math.Clamp(crop.Width, 0.00001, 1.0 - x);
-        var height = Math.Clamp(crop.Height, 0.00001, 1.0 - y);
+        var width = Math.Clamp(crop.Width, 0.00001, Math.Max(0.00001, 1.0 - x));
+        var height = Math.Clamp(crop.Height, 0.00001, Math.Max(0.00001, 1.0 - y));
         return new Rect(x, y, width, height);
     }
 
