@@ -91,9 +91,10 @@ public static class GroupBoundaryGeometry
     /// </summary>
     public static Geometry? BuildWorldFromNormalized(ImageItemViewModel group, Rect bounds, bool freeze = true)
     {
-        // Built unfrozen because a Transform cannot be set on a frozen geometry.
+        // Built (or copied) unfrozen because a Transform cannot be set on a frozen geometry.
         Geometry? normalized = BuildNormalized(group, freeze: false);
         if (normalized is null) return null;
+        if (normalized.IsFrozen) normalized = normalized.Clone();
 
         double w = Math.Max(1e-4, Math.Abs(bounds.Width));
         double h = Math.Max(1e-4, Math.Abs(bounds.Height));
