@@ -349,8 +349,9 @@ namespace InRef
             }
 
             // The picker starts from the first target's tint. The preview callback writes tints
-            // live while picking; on cancel nothing further is applied here.
+            // live while picking; on cancel each folder gets its own tint back.
             var initial = ArgbToColor(targets[0].TintArgb);
+            var originalTints = targets.Select(folder => folder.TintArgb).ToList();
             var selected = PickColorWithSuppressedStatusBar(
                 initial,
                 allowAlpha: true,
@@ -358,6 +359,8 @@ namespace InRef
                 previewChanged: CreateColorPreview(targets, (folder, argb) => folder.TintArgb = argb));
             if (!selected.HasValue)
             {
+                for (var i = 0; i < targets.Count; i++)
+                    targets[i].TintArgb = originalTints[i];
                 return;
             }
 

@@ -15,6 +15,8 @@ namespace InRef;
 /// <summary>Top-level window: hosts the <see cref="Controls.BoardCanvas"/>.</summary>
 public partial class MainWindow : Window
 {
+    // Restores the font family, path and asset id an item held when its font edit began.
+    private readonly Dictionary<ComboBox, Action> _textFontEditRestores = new();
     /// <summary>Opens the colour picker while status bar refreshes are suppressed.</summary>
     private Color? PickColorWithSuppressedStatusBar(Color initial,
         bool allowAlpha,
@@ -133,6 +135,15 @@ public partial class MainWindow : Window
             && !_textFontEditBaselines.ContainsKey(comboBox))
         {
             _textFontEditBaselines[comboBox] = FontFamilyCatalog.NormalizeFamilyName(item.TextFontFamilyName);
+            var startFamily = item.TextFontFamilyName;
+            var startPath = item.TextFontSourcePath;
+            var startAssetId = item.TextFontAssetId;
+            _textFontEditRestores[comboBox] = () =>
+            {
+                item.TextFontFamilyName = startFamily;
+                item.TextFontSourcePath = startPath;
+                item.TextFontAssetId = startAssetId;
+            };
         }
     }
 
@@ -149,10 +160,14 @@ public partial class MainWindow : Window
             return;
 
         var family = FontFamilyCatalog.NormalizeFamilyName((e.OriginalSource as TextBox)?.Text ?? comboBox.Text);
-        // Typing that normalizes back to the starting family, ignoring case, leaves the item
-        // untouched. Its path and asset id are then kept.
+        // Typing that normalizes back to the starting family, ignoring case, restores the item's
+        // starting family, path and asset id.
         if (string.Equals(family, baseline, StringComparison.CurrentCultureIgnoreCase))
+        {
+            if (_textFontEditRestores.TryGetValue(comboBox, out var restore))
+                restore();
             return;
+        }
 
         item.TextFontFamilyName = family;
         item.TextFontSourcePath = null;
@@ -171,6 +186,7 @@ public partial class MainWindow : Window
         }
 
         var family = FontFamilyCatalog.NormalizeFamilyName(comboBox.Text);
+        _textFontEditRestores.Remove(comboBox);
         // Removing the baseline ends this edit session. With no baseline, or an unchanged family,
         // nothing is written.
         if (!_textFontEditBaselines.Remove(comboBox, out var baseline) || string.Equals(family, baseline, StringComparison.CurrentCultureIgnoreCase))
@@ -239,6 +255,7 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == ImageItemViewModel.BoardObjectKind.Note).ToList();
         if (targets.Count == 0)
             targets.Add(it);
+        var originalTints = targets.Select(item => item.TintArgb).ToList();
 
         // Set from the gradient callback while the picker is open, and read only after it returns.
         System.Collections.Generic.IReadOnlyList<uint>? pickedGradient = null;
@@ -263,7 +280,11 @@ public partial class MainWindow : Window
             return;
         }
         if (picked is not { } color)
+        {
+            for (var i = 0; i < targets.Count; i++)
+                targets[i].TintArgb = originalTints[i];
             return;
+        }
 
         var argb = ColorToArgb(color);
         foreach (var item in targets)
@@ -286,6 +307,7 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == kind).ToList();
         if (targets.Count == 0)
             targets.Add(it);
+        var originalTints = targets.Select(item => item.TintArgb).ToList();
 
         var title = kind == ImageItemViewModel.BoardObjectKind.Group ? "Pick Group Colour" : "Pick Frame Colour";
         System.Collections.Generic.IReadOnlyList<uint>? pickedGradient = null;
@@ -311,7 +333,11 @@ public partial class MainWindow : Window
             return;
         }
         if (picked is not { } color)
+        {
+            for (var i = 0; i < targets.Count; i++)
+                targets[i].TintArgb = originalTints[i];
             return;
+        }
 
         var argb = ColorToArgb(color);
         foreach (var item in targets)
@@ -537,11 +563,16 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(x => x.IsSelected && x.Kind == ImageItemViewModel.BoardObjectKind.Group).ToList();
         if (targets.Count == 0)
             targets.Add(it);
+        var originalLines = targets.Select(group => group.GroupSegmentation.LineArgb).ToList();
         var picked = PickColorWithSuppressedStatusBar(initial, true, "Pick Segmentation Line",
             CreateColorPreview(targets, (group, argb) => group.GroupSegmentation.LineArgb = argb),
             sender as FrameworkElement);
         if (picked is not { } color)
+        {
+            for (var i = 0; i < targets.Count; i++)
+                targets[i].GroupSegmentation.LineArgb = originalLines[i];
             return;
+        }
 
         var argb = ColorToArgb(color);
         // Applies the confirmed colour after the live previews, so the stored value matches the
@@ -576,9 +607,14 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == ImageItemViewModel.BoardObjectKind.Shape).ToList();
         if (targets.Count == 0)
             targets.Add(it);
+        var originals = targets.Select(read).ToList();
         var picked = PickColorWithSuppressedStatusBar(ArgbToColor(read(it)), true, title, CreateColorPreview(targets, apply), sender as FrameworkElement);
         if (picked is not { } color)
+        {
+            for (var i = 0; i < targets.Count; i++)
+                apply(targets[i], originals[i]);
             return;
+        }
 
         var argb = ColorToArgb(color);
         foreach (var item in targets)
@@ -599,9 +635,14 @@ public partial class MainWindow : Window
             : _vm.Board.Links.Where(candidate => candidate.IsSelected).ToList();
         if (targets.Count == 0)
             targets.Add(link);
+        var originalColours = targets.Select(target => target.ColorArgb).ToList();
         var picked = PickColorWithSuppressedStatusBar(ArgbToColor(link.ColorArgb), false, "Pick Arrow Colour", CreateLinkColorPreview(targets), sender as FrameworkElement);
         if (picked is not { } color)
+        {
+            for (var i = 0; i < targets.Count; i++)
+                targets[i].ColorArgb = originalColours[i];
             return;
+        }
 
         var argb = ColorToArgb(color);
         foreach (var target in targets)

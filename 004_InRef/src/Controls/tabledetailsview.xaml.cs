@@ -16,6 +16,7 @@ public partial class TableDetailsView : UserControl
     /// progress.
     /// </summary>
     private string? _fontEditBaseline;
+    private (string? Family, string? Path, string? AssetId) _fontEditStart;
 
     public IReadOnlyList<string> InstalledFontFamilyNames => FontFamilyCatalog.InstalledFamilyNames;
 
@@ -46,6 +47,7 @@ public partial class TableDetailsView : UserControl
             return;
 
         _fontEditBaseline = FontFamilyCatalog.NormalizeFamilyName(table.TextFontFamilyName);
+        _fontEditStart = (table.TextFontFamilyName, table.TextFontSourcePath, table.TextFontAssetId);
     }
 
     private void OnTableFontInputTextChanged(object sender, TextChangedEventArgs e)
@@ -60,10 +62,11 @@ public partial class TableDetailsView : UserControl
         // latest keystroke.
         var editable = FontFamilyCatalog.NormalizeFamilyName(
             (e.OriginalSource as TextBox)?.Text ?? comboBox.Text);
-        // Typing back to the starting name applies nothing, leaving the original font source
-        // untouched.
+        // Typing back to the starting name restores the starting family, path and asset id.
         if (!string.Equals(editable, _fontEditBaseline, StringComparison.CurrentCultureIgnoreCase))
             ApplyInstalledFont(table, editable);
+        else
+            (table.TextFontFamilyName, table.TextFontSourcePath, table.TextFontAssetId) = _fontEditStart;
     }
 
     private void OnTableFontInputLostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
