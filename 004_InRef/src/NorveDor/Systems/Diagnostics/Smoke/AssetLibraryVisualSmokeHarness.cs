@@ -307,6 +307,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // review and every action fully clear of its horizontal edges.
         Layout(renderHost, 240, NarrowHeight);
         openCart();
+        Layout(renderHost, 240, NarrowHeight);
         var populatedNarrowBounds = AssertFullCartPanel(renderHost, cartHost, cartPage, topBar, browsePage, preexistingVisibleWindows);
         // Every visible button is checked horizontally only. At 240 pixels the page may scroll
         // vertically, so top and bottom are not constrained here.
