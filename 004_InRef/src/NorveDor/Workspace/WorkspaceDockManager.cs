@@ -42,11 +42,11 @@ public sealed class WorkspaceDockManager
     {
         var panelArray = panels?.ToArray() ?? Array.Empty<WorkspacePanelState>();
         var documentArray = documents?.ToArray() ?? Array.Empty<WorkspaceDocumentState>();
-        // The node counter is set after the layout is built, so new IDs follow the count of nodes
-        // that survived cleanup. Nodes dropped by the build had already used numbers from the
-        // counter.
+        // The node counter is set after the layout is built, past both the count of nodes that
+        // survived cleanup and the highest number in their IDs, so NextNodeId does not issue an ID
+        // that is already in use.
         _layout = BuildDefaultLayout(panelArray, documentArray);
-        _nodeSequence = EnumerateAllNodes().Count();
+        _nodeSequence = Math.Max(EnumerateAllNodes().Count(), HighestNodeNumber());
         ReconcileWithRuntime(panelArray, documentArray);
         CancelDrag();
     }
@@ -59,10 +59,9 @@ public sealed class WorkspaceDockManager
         // A null layout, or one without a Root, falls back to the default arrangement. Otherwise a
         // copy is stored, so the caller's object is not changed by the reconcile that follows.
         _layout = layout?.Root is not null ? CloneLayout(layout) : BuildDefaultLayout(panels, documents);
-        // The counter is reset to the node count of the loaded layout. A loaded ID with a higher
-        // number, such as stack_007 in a layout of three nodes, can therefore be issued again by
-        // NextNodeId.
-        _nodeSequence = EnumerateAllNodes().Count();
+        // The counter is set past both the node count and the highest number in any loaded ID, so
+        // NextNodeId does not issue an ID that is already in use.
+        _nodeSequence = Math.Max(EnumerateAllNodes().Count(), HighestNodeNumber());
         ReconcileWithRuntime(panels, documents);
         CancelDrag();
     }
@@ -248,9 +247,9 @@ public sealed class WorkspaceDockManager
 
         var sourceItemId = _preview.SourceItemId.Trim();
         var sourceStack = FindStackByItemId(sourceItemId);
-        // The target is looked up only in the main tree, so a preview aimed at a node inside a
-        // floating window fails at this step. Non-stack targets are rejected as well.
-        var targetNode = FindNodeById(_layout.Root, _preview.TargetNodeId);
+        // The target is looked up in the main tree and in every floating window. Non-stack
+        // targets are rejected.
+        var targetNode = FindNodeByIdAll(_preview.TargetNodeId);
         if (sourceStack is null || targetNode is null)
         {
             return false;
@@ -290,11 +289,18 @@ public sealed class WorkspaceDockManager
             var splitRoot = _layout.Root;
             SplitAroundTarget(ref splitRoot, targetNode.Id, insertedStack, _preview.Placement);
             _layout.Root = splitRoot;
+            foreach (var floatingWindow in _layout.FloatingWindows)
+            {
+                var windowRoot = floatingWindow.Root;
+                SplitAroundTarget(ref windowRoot, targetNode.Id, insertedStack, _preview.Placement);
+                floatingWindow.Root = windowRoot;
+            }
         }
 
         var root = _layout.Root;
         CleanupEmptyNodes(ref root);
         _layout.Root = root;
+        CleanupFloatingWindows();
         CancelDrag();
         return true;
     }
@@ -410,9 +416,8 @@ public sealed class WorkspaceDockManager
             return false;
         }
 
-        // A window with no items is simply removed. Otherwise every item is placed first and the
-        // window is removed afterwards, so each item still exists in the window until it has been
-        // placed.
+        // A window with no items is simply removed. Otherwise every item is taken out of the
+        // window and placed in turn, and the window is removed afterwards.
         var items = EnumerateItems(floatingWindow.Root).ToArray();
         if (items.Length == 0)
         {
@@ -422,8 +427,9 @@ public sealed class WorkspaceDockManager
 
         foreach (var item in items)
         {
-            // EnsureItemInSurfaceStack still finds the item in this window, so it returns without
-            // moving it. The item is then lost when the window is removed below.
+            // The item leaves this window first, so EnsureItemInSurfaceStack places it in the
+            // main tree.
+            RemoveItemFromFloatingWindow(floatingWindow, item);
             EnsureItemInSurfaceStack(
                 item,
                 string.IsNullOrWhiteSpace(targetSurfaceHint) ? GetSurfaceHintForItem(item) : targetSurfaceHint.Trim());
@@ -868,6 +874,21 @@ public sealed class WorkspaceDockManager
         // Window IDs come from a GUID rather than the node counter, so they do not collide with
         // node IDs or with each other across loads.
         return $"float_{Guid.NewGuid():N}";
+    }
+
+    private int HighestNodeNumber()
+    {
+        var highest = 0;
+        foreach (var node in EnumerateAllNodes())
+        {
+            var separator = node.Id?.LastIndexOf('_') ?? -1;
+            if (separator >= 0 && int.TryParse(node.Id.Substring(separator + 1), out var number) && number > highest)
+            {
+                highest = number;
+            }
+        }
+
+        return highest;
     }
 
     private string NextNodeId(string prefix)
