@@ -467,16 +467,23 @@ public static class AssetPackManifestResolver
         {
             return FileResolution.Rejected("byte_length_mismatch", $"Resolved asset file {asset.FileName} does not match byteLength.");
         }
-        using (var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan))
-        using (var digest = SHA256.Create())
+        try
         {
-            // The digest is lowercased here, but the comparison ignores case anyway, so the
-            // manifest may give the digest in either case.
-            var actualDigest = Convert.ToHexString(digest.ComputeHash(stream)).ToLowerInvariant();
-            if (!string.Equals(actualDigest, asset.Sha256, StringComparison.OrdinalIgnoreCase))
+            using (var stream = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.Read, 64 * 1024, FileOptions.SequentialScan))
+            using (var digest = SHA256.Create())
             {
-                return FileResolution.Rejected("sha256_mismatch", $"Resolved asset file {asset.FileName} does not match its SHA-256 digest.");
+                // The digest is lowercased here, but the comparison ignores case anyway, so the
+                // manifest may give the digest in either case.
+                var actualDigest = Convert.ToHexString(digest.ComputeHash(stream)).ToLowerInvariant();
+                if (!string.Equals(actualDigest, asset.Sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    return FileResolution.Rejected("sha256_mismatch", $"Resolved asset file {asset.FileName} does not match its SHA-256 digest.");
+                }
             }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return FileResolution.Rejected("missing_file", $"Resolved asset file {asset.FileName} could not be read: {exception.Message}");
         }
 
         return FileResolution.Resolved(fullPath, info.Length);
