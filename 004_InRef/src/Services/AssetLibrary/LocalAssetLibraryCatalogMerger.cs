@@ -105,7 +105,8 @@ internal static class LocalAssetLibraryCatalogMerger
 	}
 
 	private static bool Prefer(LocalAssetLibraryEntry candidate, LocalAssetLibraryEntry existing) =>
-		(candidate.Origin == LocalAssetLibraryOrigin.ManagedLibrary &&
-		 existing.Origin != LocalAssetLibraryOrigin.ManagedLibrary) ||
-		candidate.ModifiedUtc > existing.ModifiedUtc;
+		(candidate.Origin == LocalAssetLibraryOrigin.ManagedLibrary) !=
+		(existing.Origin == LocalAssetLibraryOrigin.ManagedLibrary)
+			? candidate.Origin == LocalAssetLibraryOrigin.ManagedLibrary
+			: candidate.ModifiedUtc > existing.ModifiedUtc;
 }
