@@ -191,8 +191,15 @@ internal static class BoardExternalReferencePolicy
                 videoFile ? item.VideoUrl : null,
                 material);
 
-            // Only poster and video file links are cleared here; the other denied links stay on
-            // the item and are only recorded.
+            // Denied links are recorded above and cleared here until the board is trusted.
+            if (path)
+                item.Path = string.Empty;
+            if (linked)
+                item.LinkedFolderPath = string.Empty;
+            if (preview)
+                item.ModelPreviewPath = string.Empty;
+            if (font)
+                item.TextFontSourcePath = string.Empty;
             if (poster)
                 item.VideoPosterPath = string.Empty;
             if (videoFile)
