@@ -196,12 +196,11 @@ internal static class CodeBlockClipboardParser
         }
         if (Contains(normalized, "<?xml") || Contains(normalized, "xmlns="))
             return Result("xml", 18, out language, out confidence);
-        // Any tag-like text counts as HTML with confidence 14, ahead of all scoring, so a C++
-        // snippet containing "<vector>" or generics such as "List<int>" followed by ">" elsewhere
-        // will be reported as HTML.
+        // Text with a closing tag counts as HTML with confidence 14, ahead of all scoring; an
+        // opening-only form such as "<vector>" or generics such as "List<int>" is left to scoring.
         if (Regex.IsMatch(
                 normalized,
-                @"</?[a-zA-Z][^>]*>",
+                @"</[a-zA-Z][^>]*>",
                 RegexOptions.CultureInvariant,
                 RegexTimeout))
         {
