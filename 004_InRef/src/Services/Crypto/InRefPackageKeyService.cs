@@ -146,6 +146,7 @@ namespace InRef.Services.Crypto
             key = Array.Empty<byte>();
             if (!IsSupportedHeader(header)) return false;
             if (!TryGetSessionPassword(packagePath, out string password)) return false;
+            if (!VerifyPassword(header, password)) return false;
 
             try
             {
