@@ -122,7 +122,11 @@ internal static class ExternalLaunchPolicy
             candidate,
             purpose,
             explicitlyTrustedLocalFile,
-            launchTarget => Process.Start(new ProcessStartInfo(launchTarget) { UseShellExecute = true }) is not null,
+            launchTarget =>
+            {
+                Process.Start(new ProcessStartInfo(launchTarget) { UseShellExecute = true })?.Dispose();
+                return true;
+            },
             out message);
 
     /// <summary>
