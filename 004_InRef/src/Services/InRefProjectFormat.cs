@@ -134,11 +134,16 @@ static class InRefProjectFormat
 
     static void AtomicWriteText(string path, string text)
     {
-        // The text is written to a ".tmp" file beside the target and then copied over the target.
+        // The text is written to a ".tmp" file beside the target, flushed to disk and then moved over the target.
         var temp = path + ".tmp";
-        File.WriteAllText(temp, text);
-        File.Copy(temp, path, true);
-        File.Delete(temp);
+        using (var tempStream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+        using (var writer = new StreamWriter(tempStream))
+        {
+            writer.Write(text);
+            writer.Flush();
+            tempStream.Flush(true);
+        }
+        File.Move(temp, path, true);
     }
 
     static FileStream OpenBoundedRead(string path, long maximumLength, string description)
