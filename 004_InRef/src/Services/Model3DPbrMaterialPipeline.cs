@@ -1791,7 +1791,7 @@ internal static class Model3DPbrMaterialPipeline
                 var color = diffuse.Color;
                 // Overall opacity is the colour alpha times the brush opacity, clamped to 0..1.
                 var opacity = (float)Math.Clamp(
-                    color.ScA * diffuse.Brush.Opacity, 0, 1);
+                    color.ScA * (diffuse.Brush?.Opacity ?? 1.0), 0, 1);
                 switch (diffuse.Brush)
                 {
                     case SolidColorBrush solid:
