@@ -33,20 +33,9 @@ public sealed class ModelMaterialLibraryService
     {
         try
         {
-            if (!File.Exists(_libraryPath))
-            {
-                return [];
-            }
-
             // Entries with blank names are dropped and the rest sorted case-insensitively; an
             // unreadable or malformed file is logged and treated as empty.
-            return JsonSerializer.Deserialize<List<ModelMaterialSettings>>(
-                    File.ReadAllText(_libraryPath),
-                    JsonOptions)?
-                .Where(material => !string.IsNullOrWhiteSpace(material.Name))
-                .OrderBy(material => material.Name, StringComparer.OrdinalIgnoreCase)
-                .ToArray()
-                ?? [];
+            return ReadLibrary();
         }
         catch (Exception exception)
         {
@@ -56,6 +45,22 @@ public sealed class ModelMaterialLibraryService
                 exception);
             return [];
         }
+    }
+
+    private IReadOnlyList<ModelMaterialSettings> ReadLibrary()
+    {
+        if (!File.Exists(_libraryPath))
+        {
+            return [];
+        }
+
+        return JsonSerializer.Deserialize<List<ModelMaterialSettings>>(
+                File.ReadAllText(_libraryPath),
+                JsonOptions)?
+            .Where(material => !string.IsNullOrWhiteSpace(material.Name))
+            .OrderBy(material => material.Name, StringComparer.OrdinalIgnoreCase)
+            .ToArray()
+            ?? [];
     }
 
     /// <summary>
@@ -71,7 +76,18 @@ public sealed class ModelMaterialLibraryService
         }
 
         material.Name = material.Name.Trim();
-        var materials = Load().Select(entry => entry.Clone()).ToList();
+        IReadOnlyList<ModelMaterialSettings> saved;
+        try
+        {
+            saved = ReadLibrary();
+        }
+        catch (JsonException)
+        {
+            // A malformed library holds nothing that can be kept, so it is replaced.
+            saved = [];
+        }
+
+        var materials = saved.Select(entry => entry.Clone()).ToList();
         // Names match case-insensitively, so "Oak" replaces "oak" instead of adding a duplicate.
         int index = materials.FindIndex(entry =>
             string.Equals(entry.Name, material.Name, StringComparison.OrdinalIgnoreCase));
@@ -85,7 +101,7 @@ public sealed class ModelMaterialLibraryService
             materials.Add(material.Clone());
         }
 
-        // The whole file is rewritten; if Load failed, saving leaves only this one entry.
+        // The whole file is rewritten; a library that cannot be read (say, locked) stops the save.
         File.WriteAllText(
             _libraryPath,
             JsonSerializer.Serialize(
