@@ -480,7 +480,29 @@ internal static class InRefBlobStore
     {
         if (!string.IsNullOrWhiteSpace(asset.SourcePathHint) && File.Exists(asset.SourcePathHint))
         {
-            return File.ReadAllBytes(asset.SourcePathHint);
+            var initialStamp = FileStamp.FromPath(asset.SourcePathHint);
+            ValidateDeferredSourceStamp(asset, initialStamp);
+            var content = File.ReadAllBytes(asset.SourcePathHint);
+            if (content.Length != initialStamp.FileSize)
+            {
+                throw new IOException($"Packed asset source changed length while it was being saved: '{asset.OriginalName}'.");
+            }
+
+            var contentHash = Convert.ToHexString(SHA256.HashData(content));
+            if (string.IsNullOrWhiteSpace(asset.ContentHash) ||
+                !string.Equals(contentHash, asset.ContentHash, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidDataException($"Packed asset source changed after preparation: '{asset.OriginalName}'. Try saving again.");
+            }
+
+            var finalStamp = FileStamp.FromPath(asset.SourcePathHint);
+            ValidateDeferredSourceStamp(asset, finalStamp);
+            if (finalStamp != initialStamp)
+            {
+                throw new IOException($"Packed asset source changed while it was being saved: '{asset.OriginalName}'.");
+            }
+
+            return content;
         }
 
         throw new FileNotFoundException($"Packed asset source is missing for '{asset.PackedAssetId}'.", asset.SourcePathHint);
