@@ -43,9 +43,11 @@ internal static class InRefPackageWriter
             return;
         }
 
-        // A compact save, a missing file, or a file that is not a packed package all get a full
-        // fresh write; only an existing packed package is appended to.
-        if (options.SaveKind == InRefPackageSaveKind.Compact || !File.Exists(path) || !InRefPackageReader.IsPackedPackage(path))
+        // A compact save, a missing file, a file that is not a packed package, or a change of
+        // encryption all get a full fresh write; otherwise an existing packed package is appended to.
+        if (options.SaveKind == InRefPackageSaveKind.Compact || !File.Exists(path) || !InRefPackageReader.IsPackedPackage(path)
+            || options.EncryptPackage == true
+            || (options.EncryptPackage == false && InRefPackageReader.ReadMetadata(path).IsEncrypted))
         {
             var protection = WriteFreshPackage(path, doc, options);
             writeMarker.Complete();
