@@ -162,6 +162,8 @@ namespace InRef.Services.Package
                                 seekTo = TimeSpan.FromMilliseconds(Math.Clamp(total * 0.10, 250, 2000));
                         }
 
+                        player!.ScrubbingEnabled = true;
+                        player!.Pause();
                         player!.Position = seekTo;
 
                         // The frame is grabbed 250 ms after the seek so the player has time to
