@@ -332,9 +332,9 @@ public static class TextHyperlinkService
             // Removing a middle range splits a link into the part before the range and the part
             // after it.
             if (link.Start < rangeStart)
-                remaining.Add(link with { Length = rangeStart - link.Start });
+                remaining.Add(CarryLocalLaunchTrust(link, link with { Length = rangeStart - link.Start }));
             if (link.End > rangeEnd)
-                remaining.Add(link with { Start = rangeEnd, Length = link.End - rangeEnd });
+                remaining.Add(CarryLocalLaunchTrust(link, link with { Start = rangeEnd, Length = link.End - rangeEnd }));
         }
         return NormalizeSpans(text, remaining);
     }
@@ -384,9 +384,9 @@ public static class TextHyperlinkService
                 if (link.End <= prefix)
                     adjusted.Add(link);
                 else if (link.Start >= prefix)
-                    adjusted.Add(link with { Start = link.Start + delta });
+                    adjusted.Add(CarryLocalLaunchTrust(link, link with { Start = link.Start + delta }));
                 else
-                    adjusted.Add(link with { Length = link.Length + newChangedLength });
+                    adjusted.Add(CarryLocalLaunchTrust(link, link with { Length = link.Length + newChangedLength }));
                 continue;
             }
 
@@ -397,7 +397,7 @@ public static class TextHyperlinkService
             }
             if (link.Start >= oldChangedEnd)
             {
-                adjusted.Add(link with { Start = link.Start + delta });
+                adjusted.Add(CarryLocalLaunchTrust(link, link with { Start = link.Start + delta }));
                 continue;
             }
 
@@ -409,11 +409,11 @@ public static class TextHyperlinkService
                 : newChangedEnd;
             if (adjustedEnd > adjustedStart)
             {
-                adjusted.Add(link with
+                adjusted.Add(CarryLocalLaunchTrust(link, link with
                 {
                     Start = adjustedStart,
                     Length = adjustedEnd - adjustedStart
-                });
+                }));
             }
         }
         return NormalizeSpans(newText, adjusted);
@@ -482,6 +482,14 @@ public static class TextHyperlinkService
     {
         if (TrustedLocalLinks.TryGetValue(source, out _))
             TrustLocalLaunch(target);
+    }
+
+    private static TextHyperlinkSpan CarryLocalLaunchTrust(
+        TextHyperlinkSpan source,
+        TextHyperlinkSpan target)
+    {
+        CopyLocalLaunchTrust(source, target);
+        return target;
     }
 
     private sealed class ExplicitLocalLaunchTrust
