@@ -160,6 +160,12 @@ public sealed class VideoThumbnailService : IDisposable
             }
         }
 
+        var refreshKey = ComputeRemoteKey(remoteUrl);
+        foreach (var extension in CacheExtensions)
+        {
+            try { File.Delete(Path.Combine(_rootDir, refreshKey + extension)); } catch { }
+        }
+
         _resolvedByRemoteUrl.TryRemove(remoteUrl, out _);
         _retryNotBeforeUtc.TryRemove(remoteUrl, out _);
         EnsurePosterAvailable(item);
