@@ -174,6 +174,19 @@ public static class WorkspaceFocusNavigator
                 return i;
         }
 
+        // Focus may sit elsewhere inside a tagged surface; the nearest tagged ancestor names it.
+        for (DependencyObject? current = focused; current is not null; current = GetParent(current))
+        {
+            var id = WorkspaceSurface.GetId(current);
+            if (string.IsNullOrWhiteSpace(id))
+                continue;
+            for (var i = 0; i < surfaces.Count; i++)
+            {
+                if (string.Equals(surfaces[i].Id, id, StringComparison.OrdinalIgnoreCase))
+                    return i;
+            }
+        }
+
         return -1;
     }
 
