@@ -1032,8 +1032,8 @@ public static class BoardPackageAppendSmokeHarness
         Require(attached.Id != collidingDestinationLinkId &&
                 attached.FromId == imported[TextName].Id &&
                 attached.ToId == imported[ShapeName].Id &&
-                attached.FromPort == BoardLinkViewModel.Port.Bottom &&
-                attached.ToPort == BoardLinkViewModel.Port.Top,
+                attached.FromPort == BoardLinkViewModel.Port.Right &&
+                attached.ToPort == BoardLinkViewModel.Port.Left,
             "The attached source link was not remapped to imported endpoints.");
 
         var free = board.Links.Single(link => link.ColorArgb == FreeLinkColor);
