@@ -220,6 +220,11 @@ public static class YouTubeTitleSmokeHarness
             }
 
             bool restoredBlankTitleResolved = VerifyRestoredBlankTitleResolution();
+            if (!restoredBlankTitleResolved)
+            {
+                throw new InvalidOperationException("A restored YouTube item's resolved title did not become its display name.");
+            }
+
             return new Report
             {
                 MetadataResponseParsed = metadataParsed,
