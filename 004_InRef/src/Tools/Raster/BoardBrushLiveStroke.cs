@@ -33,6 +33,7 @@ namespace InRef.Tools.Raster
         private readonly RasterBrushDynamics _dynamics;
         private Rect _contentBounds = Rect.Empty;
         private Rect _capacityBounds = Rect.Empty;
+        private Rect _densityBounds = Rect.Empty;
         private double _density;
         private RasterDocumentViewModel _document;
         private bool _hasPaint;
@@ -257,9 +258,9 @@ namespace InRef.Tools.Raster
             }
 
             // Density can only shrink as the bounds grow, so a rebuild is also forced when the
-            // current capacity would now exceed the pixel budget at the present density. The small
-            // tolerance keeps floating-point noise from triggering a rebuild on every sample.
-            return ResolveDensity(_capacityBounds) + 0.0001 < _density;
+            // bounds the present density was resolved for would now exceed the pixel budget. The
+            // small tolerance keeps floating-point noise from triggering a rebuild on every sample.
+            return ResolveDensity(_densityBounds) + 0.0001 < _density;
         }
 
         private bool TryReserveForwardCapacity()
@@ -335,6 +336,7 @@ namespace InRef.Tools.Raster
             var bottom = requiredBounds.Bottom + (extend.Bottom ? padding : 0.0);
             requiredBounds = new Rect(left, top, right - left, bottom - top);
             _density = ResolveDensity(requiredBounds);
+            _densityBounds = requiredBounds;
             _capacityBounds = AlignToPixels(
                 requiredBounds,
                 _density,
