@@ -75,7 +75,7 @@ public sealed class BoardParentingModeController : ObservableObject
     /// twice.
     /// </summary>
     public bool CanAddSource(BoardViewModel board, ImageItemViewModel source)
-        => IsActive && !IsAwaitingSource && !_sourceIds.Contains(source.Id) && IsEligibleSource(board, source);
+        => IsActive && _sourceIds.Count > 0 && !_sourceIds.Contains(source.Id) && IsEligibleSource(board, source);
 
     public bool TryCaptureSource(
         MainViewModel vm,
