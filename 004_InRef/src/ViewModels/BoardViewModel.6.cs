@@ -482,12 +482,14 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         yield return item;
         if (!OutlinerItemKinds.IsFolder(item.Kind)) yield break;
         var queue = new Stack<Guid>();
+        var visited = new HashSet<Guid> { item.Id };
         queue.Push(item.Id);
         while (queue.Count > 0)
         {
             var folderId = queue.Pop();
             foreach (var member in Items.Where(i => i.FolderId == folderId))
             {
+                if (!visited.Add(member.Id)) continue;
                 yield return member;
                 if (OutlinerItemKinds.IsFolder(member.Kind)) queue.Push(member.Id);
             }
