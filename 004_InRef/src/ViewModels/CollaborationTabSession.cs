@@ -2122,21 +2122,35 @@ internal sealed partial class CollaborationTabSession : IAsyncDisposable
             throw new InvalidOperationException("The collaboration checkpoint belongs to another room.");
         }
 
-        var currentEntities = _tracker.CaptureSnapshot()
-            .Where(entity => !entity.IsDeleted)
-            .Select(CloneTrackedState)
-            .ToArray();
-        _checkpointBaseline = _resumeCheckpoint.Entities.Select(CloneTrackedState).ToArray();
-        foreach (var entity in currentEntities)
+        Action rebase = () =>
         {
-            // Snapshots the detached board first, so it can be restored if reconciliation fails.
-            _detachedLocalEntities.Add(EntityKey(entity.EntityKind, entity.EntityId), entity);
+            var currentEntities = _tracker.CaptureSnapshot()
+                .Where(entity => !entity.IsDeleted)
+                .Select(CloneTrackedState)
+                .ToArray();
+            _checkpointBaseline = _resumeCheckpoint.Entities.Select(CloneTrackedState).ToArray();
+            foreach (var entity in currentEntities)
+            {
+                // Snapshots the detached board first, so it can be restored if reconciliation fails.
+                _detachedLocalEntities.Add(EntityKey(entity.EntityKind, entity.EntityId), entity);
+            }
+            // Rebases the tracker onto the saved server baseline so offline edits can be diffed
+            // against what the server last confirmed.
+            using (_tracker.BeginRemoteApply())
+            {
+                _tracker.ReplaceAuthoritativeSnapshot(_checkpointBaseline);
+            }
+            Interlocked.Exchange(ref _currentRevision, _resumeCheckpoint.LastAppliedRevision);
+            _offlineReconciliationPending = true;
+        };
+        if (_dispatcher.CheckAccess())
+        {
+            rebase();
         }
-        // Rebases the tracker onto the saved server baseline so offline edits can be diffed
-        // against what the server last confirmed.
-        _tracker.ReplaceAuthoritativeSnapshot(_checkpointBaseline);
-        Interlocked.Exchange(ref _currentRevision, _resumeCheckpoint.LastAppliedRevision);
-        _offlineReconciliationPending = true;
+        else
+        {
+            _dispatcher.Invoke(rebase, DispatcherPriority.DataBind);
+        }
     }
 
     private void RecordDetachedLocalMutations(
