@@ -188,7 +188,13 @@ public sealed partial class ImageItemViewModel : ObservableObject
   public double? VideoDurationSeconds
   {
     get => _videoDurationSeconds;
-    set => SetField(ref _videoDurationSeconds, value);
+    set
+    {
+      if (SetField(ref _videoDurationSeconds, value))
+      {
+        Raise(nameof(VideoDurationLabel));
+      }
+    }
   }
 
   public bool VideoAllowAutoplay
@@ -231,13 +237,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
   public double? VideoLastPlaybackPositionSeconds
   {
     get => _videoLastPlaybackPositionSeconds;
-    set
-    {
-      if (SetField(ref _videoLastPlaybackPositionSeconds, value))
-      {
-        Raise(nameof(VideoDurationLabel));
-      }
-    }
+    set => SetField(ref _videoLastPlaybackPositionSeconds, value);
   }
 
   public VideoTimestampMarker AddVideoTimestamp(double seconds, string? label = null)
