@@ -592,10 +592,10 @@ public sealed partial class ImageItemViewModel : ObservableObject
             }
         }
 
-        // A ready coarser level is preferred even when the ideal level is also ready. The ideal
-        // level is returned only when no coarser level is ready.
+        // The ideal level is returned when it is ready. Otherwise the nearest ready coarser level
+        // is returned.
         if (readyCoarserFallback is not null || idealReady)
-            return readyCoarserFallback ?? ideal;
+            return idealReady ? ideal : readyCoarserFallback!;
 
         //Otherwise use the ready level whose scale comes closest to the ideal
         Level? bestReady = null;
