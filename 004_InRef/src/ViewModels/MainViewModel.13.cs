@@ -497,12 +497,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Sequence caps the flush, so strokes queued during the wait are not required to finish.
         var lastSequence = pendingForBoard.Max(pending => pending.Sequence);
 
-        // Restarts only items that have not started staging and have not failed.
+        // Restarts items that have not started staging or whose staging did not complete.
         foreach (var pending in _pendingBoardBrushCommits
                      .Where(pending => ReferenceEquals(pending.TargetBoard, board) &&
                                        pending.Sequence <= lastSequence &&
-                                       pending.StageTask is null &&
-                                       pending.StageFailure is null &&
+                                       (pending.StageTask is null ||
+                                        (pending.StageTask.IsCompleted &&
+                                         pending.StageTask.Status != TaskStatus.RanToCompletion)) &&
                                        !pending.Cancellation.IsCancellationRequested)
                      .ToArray())
         {
