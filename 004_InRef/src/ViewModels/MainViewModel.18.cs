@@ -122,17 +122,40 @@ namespace InRef.ViewModels
                     return false;
                 }
 
-                // Fresh packed asset ids are issued so the new mesh and preview never reuse the
-                // asset entries of the mesh being replaced.
-                item.PackedAssetId = Guid.NewGuid().ToString("N");
-                item.PackedPreviewAssetId = Guid.NewGuid().ToString("N");
-                item.ReplaceModelSource(sourcePath);
-                item.ModelPreviewPath = previewPath;
-                item.ModelPreviewBitmapOverride = preview;
-                item.Name = displayName;
-                destinationBoard.EnsureGeneratedSceneItemName(item);
-                await _packedModelImportService.InitializePackedModelAsync(item, sourcePath, previewPath, cancellationToken).ConfigureAwait(true);
-                Board.MarkDirtyAndEdited();
+                var previousPackedAssetId = item.PackedAssetId;
+                var previousPackedPreviewAssetId = item.PackedPreviewAssetId;
+                var previousPath = item.Path;
+                var previousPackagePath = item.PackedPackagePath;
+                var previousMaterializedPath = item.PackedModelMaterializedPath;
+                var previousPreviewPath = item.ModelPreviewPath;
+                var previousPreviewBitmap = item.ModelPreviewBitmapOverride;
+                var previousName = item.Name;
+                try
+                {
+                    // Fresh packed asset ids are issued so the new mesh and preview never reuse the
+                    // asset entries of the mesh being replaced.
+                    item.PackedAssetId = Guid.NewGuid().ToString("N");
+                    item.PackedPreviewAssetId = Guid.NewGuid().ToString("N");
+                    item.ReplaceModelSource(sourcePath);
+                    item.ModelPreviewPath = previewPath;
+                    item.ModelPreviewBitmapOverride = preview;
+                    item.Name = displayName;
+                    destinationBoard.EnsureGeneratedSceneItemName(item);
+                    await _packedModelImportService.InitializePackedModelAsync(item, sourcePath, previewPath, cancellationToken).ConfigureAwait(true);
+                }
+                catch
+                {
+                    item.PackedAssetId = previousPackedAssetId;
+                    item.PackedPreviewAssetId = previousPackedPreviewAssetId;
+                    item.ReplaceModelSource(previousPath);
+                    item.PackedPackagePath = previousPackagePath;
+                    item.PackedModelMaterializedPath = previousMaterializedPath;
+                    item.ModelPreviewPath = previousPreviewPath;
+                    item.ModelPreviewBitmapOverride = previousPreviewBitmap;
+                    item.Name = previousName;
+                    throw;
+                }
+                destinationBoard.MarkDirtyAndEdited();
                 Raise(nameof(ActiveModelItem));
                 BoardCanvasInvalidateRequested?.Invoke(this, EventArgs.Empty);
                 ShowTransientStatus($"Mesh changed to {displayName}.");
