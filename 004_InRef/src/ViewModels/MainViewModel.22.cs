@@ -145,7 +145,7 @@ namespace InRef.ViewModels
                 int height = dto.H > 0 ? dto.H : defaultSize.Height;
                 // When the item has no explicit size, the packed media's own dimensions replace
                 // the per-kind default. An explicit W or H always wins.
-                if (dto.PackedMedia != null && assetsById.TryGetValue(dto.PackedMedia.PackedAssetId, out var media))
+                if (dto.PackedMedia?.PackedAssetId != null && assetsById.TryGetValue(dto.PackedMedia.PackedAssetId, out var media))
                 {
                     if (dto.W <= 0 && media.Width > 0) width = media.Width;
                     if (dto.H <= 0 && media.Height > 0) height = media.Height;
