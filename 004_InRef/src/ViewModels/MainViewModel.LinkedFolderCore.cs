@@ -248,7 +248,7 @@ public sealed partial class MainViewModel
                 {
                     // When no path can be rewritten yet, align the saved baseline without
                     // changing user-authored undo history.
-                    ReplaceCurrentHistorySnapshotWithoutUndo(targetBoard, mergeHistory);
+                    ReplaceCurrentHistorySnapshotWithoutUndo(targetBoard, mergeHistory ?? EnsureHistoryState(targetBoard));
                 }
             }
             catch
