@@ -15,11 +15,13 @@ public partial class OutlinerFilterWindow : Window
 		DataContext = viewModel;
 
 		Loaded += (_, _) => ImagesCheckBox.Focus();
+		var closing = false;
+		Closing += (_, _) => closing = true;
 		// The IsLoaded check ignores a deactivation that arrives before the window has finished
 		// loading.
 		Deactivated += (_, _) =>
 		{
-			if (IsLoaded)
+			if (IsLoaded && !closing)
 				Close();
 		};
 	}
