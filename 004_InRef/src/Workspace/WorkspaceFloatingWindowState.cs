@@ -110,7 +110,7 @@ public sealed class WorkspaceFloatingWindowState : ObservableObject
         // is empty.
         if (!string.IsNullOrWhiteSpace(_selectedItemId) && !_itemIds.Contains(_selectedItemId, StringComparer.OrdinalIgnoreCase))
         {
-            // This writes the field directly and raises no SelectedItemId change.
+            // This writes the field directly; the SelectedItemId change is raised below.
             _selectedItemId = _itemIds.FirstOrDefault();
         }
         else if (string.IsNullOrWhiteSpace(_selectedItemId))
@@ -119,6 +119,7 @@ public sealed class WorkspaceFloatingWindowState : ObservableObject
         }
 
         Raise(nameof(ItemIds));
+        Raise(nameof(SelectedItemId));
         RaiseFloatingDerivedState();
     }
 
