@@ -185,9 +185,9 @@ public sealed class WorkspaceRuntimeManager
             ? WorkspacePresentationMode.Docked
             : WorkspacePresentationMode.Hidden;
 
-        // When the active panel closes, focus moves to the first other open and visible panel by
-        // title. If there is none, the active item falls back to the active document, which may be
-        // null.
+        // When the active panel closes, ActivePanelId moves to the first other open and visible panel
+        // by title, and focus follows it only if the closed panel held focus. If there is none, the
+        // active item falls back to the active document, which may be null.
         if (!isOpen && string.Equals(ActivePanelId, panel.Id, StringComparison.OrdinalIgnoreCase))
         {
             panel.IsActive = false;
@@ -197,7 +197,8 @@ public sealed class WorkspaceRuntimeManager
                 .Select(x => x.Id)
                 .FirstOrDefault();
 
-            if (!string.IsNullOrWhiteSpace(ActivePanelId) && _panels.TryGetValue(ActivePanelId!, out var replacement))
+            if (string.Equals(ActiveItemId, panel.Id, StringComparison.OrdinalIgnoreCase) &&
+                !string.IsNullOrWhiteSpace(ActivePanelId) && _panels.TryGetValue(ActivePanelId!, out var replacement))
             {
                 replacement.IsActive = true;
                 ActiveItemId = replacement.Id;
