@@ -34,6 +34,17 @@ public sealed class HostJobTests
     }
 
     [Fact]
+    public async Task JoinWorksAgainAfterTheRoomFailedToLoad()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        var log = Directory.CreateDirectory(Path.Combine(host.Root, "data", "boards", ServerTestHost.Board, "operations.log"));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => host.JoinAsync(ServerTestHost.Editor, "editor-client"));
+        log.Delete();
+        using var editor = await host.JoinAsync(ServerTestHost.Editor, "editor-client");
+        Assert.Equal("editor", editor.Welcome.Role);
+    }
+
+    [Fact]
     public async Task BlobsAreStoredByHashAndReadBack()
     {
         await using var host = await ServerTestHost.StartAsync();
