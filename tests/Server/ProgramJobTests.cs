@@ -31,6 +31,20 @@ public sealed class ProgramJobTests
     }
 
     [Fact]
+    public async Task InitInvitesTheSameLanAddressForTheIpv6AsForTheIpv4Wildcard()
+    {
+        using var console = new ConsoleCapture();
+        var codes = new List<int>();
+        foreach (var listen in new[] { "http://0.0.0.0:32190", "http://[::]:32190" })
+            codes.Add(await Program.Main(["init", "--config", Path.Combine(ServerTestHost.NewRoot(), "srv.json"), "--listen", listen]));
+        var endpoints = console.Text.Split('\n').Where(line => line.StartsWith("NORVEDOR_COLLAB_INVITE "))
+            .Select(line => CollaborationInviteLink.Parse(line["NORVEDOR_COLLAB_INVITE ".Length..].Trim()).Endpoint).Distinct().ToArray();
+        // With a LAN address both invite it; on a machine without one both refuse.
+        Assert.Equal(codes[0], codes[1]);
+        Assert.True(endpoints.Length <= 1, string.Join(", ", endpoints));
+    }
+
+    [Fact]
     public async Task AppJoinsByTheInviteOfAServerSetUpByInitWithItsDevelopmentClaim()
     {
         var config = Path.Combine(ServerTestHost.NewRoot(), "srv.json");
