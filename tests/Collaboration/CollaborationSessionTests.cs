@@ -1,7 +1,9 @@
+using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using InRef.Collaboration.Infrastructure;
 using InRef.Collaboration.Protocol;
+using InRef.Tests.Server;
 using Xunit;
 
 namespace InRef.Tests.Collaboration;
@@ -47,6 +49,25 @@ public sealed class CollaborationSessionTests
         using var copy = new MemoryStream();
         await second.CopyBlobToAsync(sha, copy, timeout.Token);
         Assert.Equal(bytes, copy.ToArray());
+    }
+
+    [Fact]
+    public async Task DisconnectEndsWithTheServersNormalCloseReply()
+    {
+        await using var host = await ServerTestHost.StartAsync();
+        await using var client = new CollaborationClientTransport(new() { ServiceBaseUri = host.Url });
+        var welcome = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var closed = new TaskCompletionSource<CollaborationConnectionClosed>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.WelcomeReceived += _ => welcome.TrySetResult();
+        client.ConnectionClosed += close => closed.TrySetResult(close);
+        await client.ConnectAsync(new ClientHelloMessage
+        {
+            BoardId = ServerTestHost.Board, InviteToken = ServerTestHost.Editor, ProClaim = ServerTestHost.Claim,
+            DisplayName = "editor", ClientInstanceId = "client-editor"
+        });
+        await welcome.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        await client.DisconnectAsync();
+        Assert.Equal(WebSocketCloseStatus.NormalClosure, (await closed.Task.WaitAsync(TimeSpan.FromSeconds(30))).Status);
     }
 
     [Fact]
