@@ -1,5 +1,0 @@
-namespace InRef.Systems.Diagnostics.Smoke;
-
-public static partial class ContextBarVisualSmokeHarness
-{
-}
