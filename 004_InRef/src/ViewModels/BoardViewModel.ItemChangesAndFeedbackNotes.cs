@@ -111,7 +111,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
             return;
         }
 
-        // Phase 110: visibility/selectable state affects outliner visibility.
+        // Visibility/selectable state affects outliner visibility.
         if (e.PropertyName is nameof(ImageItemViewModel.OutlinerVisible) or nameof(ImageItemViewModel.OutlinerSelectable) or nameof(ImageItemViewModel.OutlinerPinned) or nameof(ImageItemViewModel.OutlinerSortIndex) or nameof(ImageItemViewModel.OutlinerRowLabelArgb) or nameof(ImageItemViewModel.OutlinerTagText))
         {
             if (e.PropertyName == nameof(ImageItemViewModel.OutlinerSortIndex))
@@ -257,7 +257,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
             }
 
             MarkDirty();
-            // Phase 5: only selected items can affect inspectors (coords), and only unselected items matter for snapping.
+            // Only selected items can affect inspectors (coords), and only unselected items matter for snapping.
             if (it.IsSelected)
             {
                 SelectionPresentationChanged?.Invoke();
@@ -431,7 +431,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         }
     }
 
-    // Phase 201: properties that belong to an in-place interactive manipulation can be acknowledged
+    // Properties that belong to an in-place interactive manipulation can be acknowledged
     // individually if they occur outside the explicit manipulation batch.
     private static bool ShouldNotifySelectionPresentationChanged(string propertyName) => propertyName switch
     {
@@ -612,7 +612,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         }
     }
 
-    // --- Phase 227: board-level feedback notes -----------------------------------------
+    // --- Board-level feedback notes -----------------------------------------------------
 
     public ReadOnlyObservableCollection<BoardFeedbackNoteViewModel> FeedbackNotes =>
         _readOnlyFeedbackNotes ??= new ReadOnlyObservableCollection<BoardFeedbackNoteViewModel>(_feedbackNotes);

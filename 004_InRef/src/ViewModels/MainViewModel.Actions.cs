@@ -161,7 +161,7 @@ public sealed partial class MainViewModel
                         // text as code. The language itself defaults to plaintext only after this
                         // test has used the raw value.
                         pasted.IsCodeBlock = it.IsCodeBlock ?? !string.IsNullOrWhiteSpace(it.CodeLanguage);
-                        // Issue #681 - round-trip the per-text-block fit flag. Pre-#681
+                        // Round-trip the per-text-block fit flag. Older
                         // clipboard / DTO payloads have null here; default to `true` so
                         // the paste preserves the runtime default for that kind.
                         pasted.TextAutoSize = it.TextAutoSize ?? true;
@@ -246,14 +246,14 @@ public sealed partial class MainViewModel
                     };
                     if (it.StrokeColorArgb.HasValue)
                         pasted.StrokeColorArgb = it.StrokeColorArgb.Value;
-                    // Issue #632 - preserve the gradient end stop through copy/paste.
+                    // Preserve the gradient end stop through copy/paste.
                     pasted.SetStrokeGradient(it.StrokeGradientArgb);
                     if (it.StrokeWidthPx.HasValue) pasted.StrokeWidthPx = it.StrokeWidthPx.Value;
                     if (it.StrokeSmoothing.HasValue) pasted.StrokeSmoothing = it.StrokeSmoothing.Value;
-                    // Issue #711 - pens preserve their advanced ink kind.
+                    // Pens preserve their advanced ink kind.
                     pasted.StrokeInkKind = ImageItemViewModel.ResolveStrokeInkKind(it.StrokeInkKind, pasted.StrokeColorArgb);
                     if (it.StrokeStraightLine.HasValue) pasted.StrokeStraightLine = it.StrokeStraightLine.Value;
-                    // Issue #685 - multi-part strokes serialise their `StrokePaths` list; single-path payloads fall back to `StrokePoints`.
+                    // Multi-part strokes serialise their `StrokePaths` list; single-path payloads fall back to `StrokePoints`.
                     List<List<System.Windows.Point>>? sourceStrokePaths = null;
                     // StrokePaths take precedence over StrokePoints. Paths that are null or empty
                     // are filtered out before normalization.
@@ -412,7 +412,7 @@ public sealed partial class MainViewModel
                 // while pinned defaults to false.
                 pasted.OutlinerVisible = it.OutlinerVisible ?? true;
                 pasted.OutlinerSelectable = it.OutlinerSelectable ?? true;
-                // Issue #609 - extended org-chart attributes. Pre-#609 clipboard payloads keep their 0/true/null defaults.
+                // Extended org-chart attributes. Older clipboard payloads keep their 0/true/null defaults.
                 pasted.OutlinerPinned = it.OutlinerPinned == true;
                 pasted.OutlinerExpanded = it.OutlinerExpanded ?? true;
                 pasted.OutlinerRowLabelArgb = it.OutlinerRowLabelArgb;
@@ -483,7 +483,7 @@ public sealed partial class MainViewModel
                         ToWorldX = l.ToWorldX + deltaX,
                         ToWorldY = l.ToWorldY + deltaY,
                         Style = (BoardLinkViewModel.ArrowStyle)(byte)(Enum.IsDefined(typeof(BoardLinkViewModel.ArrowStyle), l.Style) ? l.Style : 0),
-                        // Issue #535 - preserve the line-pattern + tip-style on paste.
+                        // Preserve the line-pattern + tip-style on paste.
                         LinePattern = (BoardLinkViewModel.ArrowLinePattern)(byte)(Enum.IsDefined(typeof(BoardLinkViewModel.ArrowLinePattern), l.LinePattern.GetValueOrDefault()) ? l.LinePattern.GetValueOrDefault() : 0),
                         StrokeWidthPx = l.StrokeWidthPx ?? 2.0,
                         TipStyle = (BoardLinkViewModel.ArrowTipStyle)(byte)(Enum.IsDefined(typeof(BoardLinkViewModel.ArrowTipStyle), l.TipStyle.GetValueOrDefault()) ? l.TipStyle.GetValueOrDefault() : 0),

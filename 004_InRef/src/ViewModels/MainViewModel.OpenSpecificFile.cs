@@ -731,7 +731,7 @@ public sealed partial class MainViewModel
                 BoardExternalReferencePolicy.RememberTrusted(referenceEvaluation);
             }
 
-            // v0.0.5 Workstream A70 step 4: carry any path.json alias
+            // Carry any path.json alias
             // file the user wrote next to the source .inrefp into the
             // destination folder so a subsequent Pack Project / Save As
             // from the just-opened package keeps the aliases without
@@ -740,7 +740,7 @@ public sealed partial class MainViewModel
 
             InvalidateActivePackageValidationState();
             RefreshPackageCommandSurfaces();
-            // v0.0.5 Workstream D – plain-language success message.
+            // Plain-language success message.
             var openStatusMessage = BuildPackageWorkflowStatusMessage(
                 "Opened",
                 normalizedPath);
