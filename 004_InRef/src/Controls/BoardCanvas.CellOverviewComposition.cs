@@ -450,8 +450,8 @@ public sealed partial class BoardCanvas : FrameworkElement
     /// ceil(204.8) = 205.
     /// </summary>
     private static (int Width, int Height) GetCellOverviewFallbackPixelSize(ViewportState view) =>
-        (Math.Clamp((int)Math.Ceiling(2048d * view.WorldToScreenScale), 16, 256),
-         Math.Clamp((int)Math.Ceiling(PanRenderCacheOverscanScreenPixels * view.WorldToScreenScale), 8,
+        (Math.Clamp((int)Math.Ceiling(SceneCellLayout.CellWidth * view.WorldToScreenScale), 16, 256),
+         Math.Clamp((int)Math.Ceiling(SceneCellLayout.CellHeight * view.WorldToScreenScale), 8,
              CellOverviewPixelHeight));
 
     private void InspectCellOverview(
@@ -661,8 +661,8 @@ public sealed partial class BoardCanvas : FrameworkElement
         var cellRect = GetCellWorldRect(key);
         // These scales match GetCellOverviewFallbackPixelSize, so these commands fill the fallback
         // bitmap at the same size.
-        double scaleX = pixelWidth / 2048d;
-        double scaleY = pixelHeight / PanRenderCacheOverscanScreenPixels;
+        double scaleX = pixelWidth / SceneCellLayout.CellWidth;
+        double scaleY = pixelHeight / SceneCellLayout.CellHeight;
         var commands = new List<CellOverviewDrawCommand>(items.Count);
         foreach (var item in items)
         {

@@ -59,11 +59,10 @@ public sealed partial class BoardCanvas : FrameworkElement
 
     private static Rect GetCellWorldRect((int X, int Y) key)
     {
-        // Cells are 2048 world units wide but PanRenderCacheOverscanScreenPixels tall, so cell (2,
-        // 3) spans X 4096..6144 and Y from 3 times that height. Any change here must match how
-        // membership assigns cells.
-        return new Rect(key.X * 2048.0, key.Y * PanRenderCacheOverscanScreenPixels,
-            2048.0, PanRenderCacheOverscanScreenPixels);
+        // Cells are 2048 world units wide and 1024 tall, so cell (2, 3) spans X 4096..6144 and
+        // Y 3072..4096. Any change here must match how membership assigns cells.
+        return new Rect(key.X * SceneCellLayout.CellWidth, key.Y * SceneCellLayout.CellHeight,
+            SceneCellLayout.CellWidth, SceneCellLayout.CellHeight);
     }
 
     private void InvalidateCellOverviewMembership(SceneMembership membership)
