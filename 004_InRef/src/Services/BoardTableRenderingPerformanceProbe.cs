@@ -56,8 +56,8 @@ public static class BoardTableRenderingPerformanceProbe
             bool rotated = scenario != 0;
             // The rotated cases use 200×50 = 10,000 cells with a 500×500 viewport at the centre of
             // the 5000×6000 host. The plain case draws all 40×20 = 800 cells.
-            int columns = rotated ? 200 : 40;
-            int rows = rotated ? 50 : 20;
+            int rows = rotated ? 200 : 40;
+            int columns = rotated ? 50 : 20;
             int width = rotated ? 5000 : 1600;
             int height = rotated ? 6000 : 1000;
             object image = imageConstructor.Invoke(new object?[] { string.Empty, Activator.CreateInstance(imageConstructor.GetParameters()[1].ParameterType)!,
@@ -70,7 +70,7 @@ public static class BoardTableRenderingPerformanceProbe
             if (scenario == 2)
             {
                 Type cellType = Type(targetAssembly, "InRef.Models.TableCellFillStyleEntry");
-                fillStyles = Array.CreateInstance(cellType, columns * rows);
+                fillStyles = Array.CreateInstance(cellType, rows * columns);
                 PropertyInfo rowProperty = cellType.GetProperty("Row")!;
                 PropertyInfo columnProperty = cellType.GetProperty("Column")!;
                 PropertyInfo fillKindProperty = cellType.GetProperty("FillKind")!;
@@ -80,9 +80,9 @@ public static class BoardTableRenderingPerformanceProbe
                 for (int index = 0; index < fillStyles.Length; index++)
                 {
                     object style = Activator.CreateInstance(cellType)!;
-                    // Row is index / rows and column is index % rows, as the loop sets them.
-                    rowProperty.SetValue(style, index / rows);
-                    columnProperty.SetValue(style, index % rows);
+                    // Row is index / columns and column is index % columns, as the loop sets them.
+                    rowProperty.SetValue(style, index / columns);
+                    columnProperty.SetValue(style, index % columns);
                     fillKindProperty.SetValue(style, crosshatch);
                     primaryProperty.SetValue(style, 0xFF_70_90_B0);
                     secondaryProperty.SetValue(style, 0xFF_20_24_2C);
@@ -91,8 +91,8 @@ public static class BoardTableRenderingPerformanceProbe
             }
             imageType.GetMethod("SetTableData")!.Invoke(image, new object?[]
             {
-                columns, rows,
-                Enumerable.Range(0, columns * rows).Select(index => $"Cell {index}"),
+                rows, columns,
+                Enumerable.Range(0, rows * columns).Select(index => $"Cell {index}"),
                 true, fillStyles, null
             });
             var hostBounds = new Rect(0, 0, width, height);
@@ -147,7 +147,7 @@ public static class BoardTableRenderingPerformanceProbe
             // counted afterwards come from the removed text and not from the cell fills.
             imageType.GetMethod("SetTableData")!.Invoke(image, new object?[]
             {
-                columns, rows, Enumerable.Repeat(string.Empty, rows * columns), true, fillStyles, null
+                rows, columns, Enumerable.Repeat(string.Empty, columns * rows), true, fillStyles, null
             });
             DrawFrame(iterations - 1);
             byte[] after = ReadPixels(visual.Drawing, viewport);
@@ -162,7 +162,7 @@ public static class BoardTableRenderingPerformanceProbe
             {
                 Scenario = scenario == 0 ? "800-visible-cell-zoom" : scenario == 1 ? "rotated-10000-cell-local-viewport"
                     : "styled-rotated-10000-cell-local-viewport",
-                Cells = columns * rows,
+                Cells = rows * columns,
                 FirstDrawingCreationMs = firstDrawingCreationMs,
                 AverageMs = samples.Average(),
                 P95Ms = samples[(int)Math.Ceiling(iterations * .95) - 1],
