@@ -190,7 +190,7 @@ internal static class EmptyWorkspaceDropPolicy
         return true;
     }
 
-    internal static async Task<(bool FileDrop, bool DecodableImage, bool AnyVideo)>
+    internal static async Task<(bool FileDrop, bool DecodableImage, bool ImageLoadFailed)>
         ClassifyFileDropImagePasteAsync(IDataObject data, CancellationToken cancellationToken)
     {
         var paths = GetNormalizedDroppedFiles(data);
@@ -222,7 +222,7 @@ internal static class EmptyWorkspaceDropPolicy
             break;
         }
 
-        // AnyVideo is set only when every file is an image path and none decodes.
+        // ImageLoadFailed is set only when every file is an image path and none decodes.
         return (true, hasDecodableImage, imagePaths.Length == paths.Length && !hasDecodableImage);
     }
 
