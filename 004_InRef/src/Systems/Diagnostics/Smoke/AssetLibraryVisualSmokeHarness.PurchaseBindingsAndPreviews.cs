@@ -163,19 +163,19 @@ public static partial class AssetLibraryVisualSmokeHarness
                     renderHost.Resources.MergedDictionaries.Add(
                         Application.Current.Resources);
                     PumpDispatcher(TimeSpan.FromMilliseconds(25));
-                    foreach (var renderHeight in new[] { NarrowHeight, 320, 200 })
+                    foreach (var renderWidth in new[] { NarrowHeight, 320, 200 })
                     {
-                        Layout(renderHost, renderHeight, 1100);
+                        Layout(renderHost, renderWidth, 1100);
                         AssertProductPurchasePresentation(page);
                         // The NarrowHeight render keeps the plain file name, and only the extra
-                        // heights add a suffix.
-                        var themeOutput = renderHeight == NarrowHeight
+                        // widths add a suffix.
+                        var themeOutput = renderWidth == NarrowHeight
                             ? $"asset-library-purchase-{themeId}.png"
-                            : $"asset-library-purchase-{themeId}-{renderHeight}.png";
+                            : $"asset-library-purchase-{themeId}-{renderWidth}.png";
                         Render(renderHost, Path.Combine(
                             outputDirectory,
                             themeOutput),
-                            renderHeight,
+                            renderWidth,
                             1100,
                             12000);
                     }
