@@ -428,9 +428,8 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
     {
         var selected = GetSelectedCanvasRoots();
         if (selected.Count == 0) return;                           // 選択なしなら何もしない
-        // NextZ does not reserve the values it returns. So _nextZ is not advanced here, and later
-        // items may get Z values equal to these. Example: with NextZ = 10 and three items, they
-        // get 10, 11 and 12.
+        // Each Z set here passes through ObserveZ, which moves _nextZ past it, so later items get
+        // higher values. Example: with NextZ = 10 and three items, they get 10, 11 and 12.
         int z = NextZ();                                           // いまの最前面のさらに上からスタート
         foreach (var item in selected.OrderBy(i => i.Z))           // もとの前後関係を保ったまま
             item.Z = z++;                                          //   前面度をふり直して最前面へ
