@@ -1068,7 +1068,7 @@ internal sealed partial class BoardRoom
     private static bool Finite(params double[] values) => values.All(double.IsFinite);
 
     private static bool WorldCoordinatesWithinBounds(double x, double y) =>
-        Math.Abs(x) <= 1_000_000_000d && Math.Abs(y) <= 1_000_000_000d;
+        Math.Abs(x) <= CollaborationProtocol.MaximumWorldCoordinateMagnitude && Math.Abs(y) <= CollaborationProtocol.MaximumWorldCoordinateMagnitude;
 
     /// <summary>
     /// The NUL separator keeps kind/id pairs apart, since SafeIdentifier never allows a NUL in
@@ -1334,10 +1334,10 @@ internal sealed partial class BoardRoom
             else if (!CollaborationOperationActions.IsSupported(message.Action) || message.Action == "delete") error = "Chunked transfers require an upsert or patch object payload.";
             else if (message.ExpectedEntityVersion is not >= 0) error = "expectedEntityVersion must be a non-negative value.";
             else if (!string.Equals(message.Encoding, client.TransferEncoding, StringComparison.Ordinal)) error = "The operation transfer encoding does not match the negotiated room encoding.";
-            else if (message.ChunkCount <= 0 || message.ChunkCount > 4096 || message.ChunkCount > message.EncodedLength) error = "The operation transfer chunk count is outside the allowed range.";
+            else if (message.ChunkCount <= 0 || message.ChunkCount > CollaborationProtocol.MaximumTransferChunkCount || message.ChunkCount > message.EncodedLength) error = "The operation transfer chunk count is outside the allowed range.";
             else
             {
-                CollaborationTransferCodec.ValidateDescriptor(message.Encoding, message.EncodedLength, message.PayloadLength, message.PayloadSha256, 16777216);
+                CollaborationTransferCodec.ValidateDescriptor(message.Encoding, message.EncodedLength, message.PayloadLength, message.PayloadSha256, CollaborationProtocol.MaximumOperationPayloadBytes);
                 return true;
             }
         }
@@ -1479,7 +1479,7 @@ internal sealed partial class BoardRoom
     private byte[][] CreateAcceptedOperationTransferFrames(AcceptedBoardOperation operation, string transferEncoding)
     {
         var payloadBytes = Encoding.UTF8.GetBytes(operation.Payload.GetRawText());
-        var encoded = CollaborationTransferCodec.Encode(payloadBytes, 16777216, transferEncoding);
+        var encoded = CollaborationTransferCodec.Encode(payloadBytes, CollaborationProtocol.MaximumOperationPayloadBytes, transferEncoding);
         var chunkBytes = CollaborationTransferCodec.GetChunkByteCount(_maximumMessageBytes);
         var chunkCount = CollaborationTransferCodec.GetChunkCount(encoded.Bytes.Length, chunkBytes);
         // Room for the start frame, one frame per chunk, and the end frame.
@@ -1524,7 +1524,7 @@ internal sealed partial class BoardRoom
         var payload = CollaborationProtocolJson.Serialize(snapshot);
         // Snapshots may be up to 64 MiB before encoding, where operation payloads are limited to
         // 16 MiB.
-        var encoded = CollaborationTransferCodec.Encode(payload, 67108864, client.TransferEncoding);
+        var encoded = CollaborationTransferCodec.Encode(payload, CollaborationProtocol.MaximumSnapshotPayloadBytes, client.TransferEncoding);
         var chunkBytes = CollaborationTransferCodec.GetChunkByteCount(_maximumMessageBytes);
         var chunkCount = CollaborationTransferCodec.GetChunkCount(encoded.Bytes.Length, chunkBytes);
         var transferId = $"snapshot_{snapshot.Revision}_{Guid.NewGuid():N}";
@@ -1649,7 +1649,7 @@ internal sealed partial class BoardRoom
             {
                 throw new InvalidDataException("The large operation transfer is incomplete.");
             }
-            return CollaborationTransferCodec.Decode(_encoded.ToArray(), Start.Encoding, Start.EncodedLength, Start.PayloadLength, Start.PayloadSha256, 16777216);
+            return CollaborationTransferCodec.Decode(_encoded.ToArray(), Start.Encoding, Start.EncodedLength, Start.PayloadLength, Start.PayloadSha256, CollaborationProtocol.MaximumOperationPayloadBytes);
         }
 
         public void Dispose()
