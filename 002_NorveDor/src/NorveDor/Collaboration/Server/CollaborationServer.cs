@@ -124,7 +124,9 @@ internal sealed class BoardRoomRegistry : IHostedLifecycleService
 
 internal readonly record struct CollaborationRoomCapacityLimits(int MaximumEntities, int MaximumDurableOperationReceipts)
 {
-    public static CollaborationRoomCapacityLimits Default { get; } = new(100000, 250000);
+    public static CollaborationRoomCapacityLimits Default { get; } = new(
+        CollaborationServerOptions.DefaultMaximumEntitiesPerBoard,
+        CollaborationServerOptions.DefaultMaximumDurableOperationReceiptsPerBoard);
 
     /// <summary>
     /// Both limits must be positive; zero or negative throws, otherwise the same value is returned

@@ -17,7 +17,7 @@ internal sealed class FileBoardEventStore : IBoardEventStore
     private readonly int _maximumEntitiesPerBoard;
     private readonly int _maximumDurableOperationReceiptsPerBoard;
 
-    public FileBoardEventStore(string dataPath, int maximumEntitiesPerBoard = 100_000, int maximumDurableOperationReceiptsPerBoard = 250_000)
+    public FileBoardEventStore(string dataPath, int maximumEntitiesPerBoard = CollaborationServerOptions.DefaultMaximumEntitiesPerBoard, int maximumDurableOperationReceiptsPerBoard = CollaborationServerOptions.DefaultMaximumDurableOperationReceiptsPerBoard)
     {
         if (maximumEntitiesPerBoard <= 0) throw new ArgumentOutOfRangeException(nameof(maximumEntitiesPerBoard));
         if (maximumDurableOperationReceiptsPerBoard <= 0) throw new ArgumentOutOfRangeException(nameof(maximumDurableOperationReceiptsPerBoard));
