@@ -1,4 +1,5 @@
 using System.Globalization;
+using InRef.Collaboration.Protocol;
 
 namespace NorveDor.Collaboration.Server;
 
@@ -35,7 +36,7 @@ internal sealed class CollaborationServerOptions
     public string ManagedConnectionAudience { get; init; } = "norvedor-room";
     public IReadOnlyList<string> ManagedAllowedOrigins { get; init; } = Array.Empty<string>();
     public bool ManagedAllowLoopbackWithoutOrigin { get; init; }
-    public int MaximumWebSocketMessageBytes { get; init; } = 256 * 1024;
+    public int MaximumWebSocketMessageBytes { get; init; } = CollaborationProtocol.DefaultMaximumWebSocketMessageBytes;
     public long MaximumBlobBytes { get; init; } = 20L * 1024L * 1024L * 1024L;
     public int MaximumParticipantsPerBoard { get; init; } = 64;
     public int MaximumEntitiesPerBoard { get; init; } = DefaultMaximumEntitiesPerBoard;
@@ -153,9 +154,9 @@ internal sealed class CollaborationServerOptions
         // replace each other.
         List<string> managedOrigins = (Environment.GetEnvironmentVariable("NORVEDOR_COLLAB_ALLOWED_ORIGINS") ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
         bool managedAllowLoopbackWithoutOrigin = string.Equals(Environment.GetEnvironmentVariable("NORVEDOR_COLLAB_ALLOW_LOOPBACK_NO_ORIGIN"), "true", StringComparison.OrdinalIgnoreCase);
-        // 256 * 1024 = 262144 bytes. The value is clamped into 4 KiB..4 MiB when the options are
+        // 256 KiB = 262144 bytes. The value is clamped into 4 KiB..4 MiB when the options are
         // built.
-        int maximumMessageBytes = 256 * 1024;
+        int maximumMessageBytes = CollaborationProtocol.DefaultMaximumWebSocketMessageBytes;
         // 20 * 1024^3 = 21474836480 bytes (20 GiB). The long literal keeps the product from
         // overflowing int.
         long maximumBlobBytes = 20L * 1024 * 1024 * 1024;
