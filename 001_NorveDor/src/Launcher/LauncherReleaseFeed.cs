@@ -87,7 +87,7 @@ internal sealed class LauncherReleaseFeed : ILauncherReleaseFeed, IDisposable
         }
 
         // Package size must be from 1 byte up to 2 GiB (2 147 483 648 bytes).
-        if (manifest.PackageSizeBytes is <= 0 or > 2L * 1024L * 1024L * 1024L)
+        if (manifest.PackageSizeBytes is <= 0 or > LauncherUpdateInstaller.MaximumPackageBytes)
         {
             throw new InvalidDataException("The update manifest contained an invalid packageSizeBytes.");
         }
