@@ -228,8 +228,8 @@ namespace InRef.Geom
             double dy = (worldPoint.Y - cy) / hh;
             // This is the normalized elliptical radius, where 1 lies on the inscribed ellipse. It
             // uses the same ring fractions as the drawn circles.
-            double ovr = Math.Sqrt(dx * dx + dy * dy);
-            ovr = Math.Clamp(ovr, 0d, 1d);
+            double normalizedRadius = Math.Sqrt(dx * dx + dy * dy);
+            normalizedRadius = Math.Clamp(normalizedRadius, 0d, 1d);
 
             // Ring and sector counts must stay equal to those in GroupSegmentationGeometry, which
             // uses the same cap of 256.
@@ -237,7 +237,7 @@ namespace InRef.Geom
             int ringIdx = 0;
             foreach (double f in ringsF)
             {
-                if (ovr >= f)
+                if (normalizedRadius >= f)
                     ringIdx++;
                 else
                     break;
