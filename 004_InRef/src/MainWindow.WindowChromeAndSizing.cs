@@ -363,7 +363,7 @@ namespace InRef
 
         private void OnWindowMinimize(object sender, System.Windows.RoutedEventArgs e)
         {
-            System.Windows.Input.RoutedCommand minimizeCommand = (System.Windows.Input.RoutedCommand)EditorWindowChrome.MinimizeCommand;
+            System.Windows.Input.RoutedCommand minimizeCommand = EditorWindowChrome.MinimizeCommand;
             minimizeCommand.Execute(null, this);
         }
 
@@ -381,7 +381,7 @@ namespace InRef
 
         private void OnWindowClose(object sender, System.Windows.RoutedEventArgs e)
         {
-            System.Windows.Input.RoutedCommand closeCommand = (System.Windows.Input.RoutedCommand)EditorWindowChrome.CloseCommand;
+            System.Windows.Input.RoutedCommand closeCommand = EditorWindowChrome.CloseCommand;
             closeCommand.Execute(null, this);
         }
 

@@ -196,7 +196,7 @@ public static class GroupSegmentationClipGeometry
             MixLong(ref h, qy, 1099511628211UL);
             MixLong(ref h, qw, 1099511628211UL);
             MixLong(ref h, qh, 1099511628211UL);
-            MixU32(ref h, (uint)(byte)g.GroupShape, 1099511628211UL);
+            MixU32(ref h, (byte)g.GroupShape, 1099511628211UL);
             if (g.GroupShape == ImageItemViewModel.GroupShapeKind.Polygon)
                 MixU32(ref h, (uint)HashPoly(g.GroupPolygonPoints), 1099511628211UL);
         }

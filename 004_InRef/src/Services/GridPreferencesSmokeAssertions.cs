@@ -55,7 +55,7 @@ internal static class GridPreferencesSmokeAssertions {
         // has run.
         element.Dispatcher.Invoke(
             System.Windows.Threading.DispatcherPriority.Render,
-            (Action)(() => { }));
+            () => { });
         element.UpdateLayout();
     }
 

@@ -903,7 +903,7 @@ public static class PhotoshopDocumentDecoder
         ushort value = BinaryPrimitives.ReadUInt16BigEndian(row.AsSpan(offset, 2));
         // Rounds rather than truncates when narrowing 16-bit samples: 65535 maps to 255, 0 to 0,
         // and 32768 maps to 128 because the 32767 bias adds half of the divisor.
-        return (byte)((((uint)value * 255u) + 32767u) / 65535u);
+        return (byte)(((value * 255u) + 32767u) / 65535u);
     }
 
     private static void MakeLayerBoundsOpaque(byte[] pixels, PsdHeader header, LayerRecord record)

@@ -694,7 +694,7 @@ public static partial class RealMousePerformanceHarness
             {
                 postReleaseHeartbeat = MeasureCompositionHeartbeat(
                     ReleaseTrackedPostReleaseObservationMilliseconds,
-                    denseVectorFixture ? () => canvas.IsNavigationInteractionActiveForMedia : (Func<bool>?)null);
+                    denseVectorFixture ? () => canvas.IsNavigationInteractionActiveForMedia : null);
             }
             else
             {

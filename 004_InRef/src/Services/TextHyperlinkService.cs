@@ -115,7 +115,7 @@ public static class TextHyperlinkService
             var normalizedTarget = NormalizeTarget(link.Target);
             if (normalizedTarget is null)
                 continue;
-            var start = (int)Math.Clamp(link.Start, 0, text.Length);
+            var start = Math.Clamp(link.Start, 0, text.Length);
             // The sum is taken as a long so that Start + Length cannot overflow int.
             var end = (int)Math.Clamp((long)link.Start + link.Length, 0, text.Length);
             if (end <= start)

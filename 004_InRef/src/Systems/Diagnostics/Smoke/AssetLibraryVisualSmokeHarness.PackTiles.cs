@@ -304,7 +304,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // case-insensitively catches a cover taken from unrelated artwork even when both files
         // exist.
         Require(File.Exists(expectedCoverPath) &&
-                ((FrameworkElement)image).Tag is string sourcePath &&
+                image.Tag is string sourcePath &&
                 File.Exists(sourcePath) &&
                 string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(expectedCoverPath!),
                     StringComparison.OrdinalIgnoreCase),

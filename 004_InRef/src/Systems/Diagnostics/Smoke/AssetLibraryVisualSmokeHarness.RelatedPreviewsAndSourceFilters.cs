@@ -299,7 +299,7 @@ public static partial class AssetLibraryVisualSmokeHarness
         // passed in.
         Require(
             items.Count(item => item.IsSelected) == 1 &&
-                ((FrameworkElement)items.Single(item => item.IsSelected)).DataContext == selectedSource,
+                items.Single(item => item.IsSelected).DataContext == selectedSource,
             "The source dropdown did not show the active source scope.");
         return new
         {

@@ -1188,12 +1188,12 @@ public static class BoardPackageAppendSmokeHarness
         {
             // Only free endpoints extend the bounds. An attached endpoint follows its item, and
             // that item's rectangle has already been included above.
-            if (((int?)link.FromEndpointKind) == (int)BoardLinkViewModel.EndpointKind.Free)
+            if (link.FromEndpointKind == (int)BoardLinkViewModel.EndpointKind.Free)
             {
                 Include(link.FromWorldX, link.FromWorldY, ref minX, ref minY, ref maxX, ref maxY);
             }
 
-            if (((int?)link.ToEndpointKind) == (int)BoardLinkViewModel.EndpointKind.Free)
+            if (link.ToEndpointKind == (int)BoardLinkViewModel.EndpointKind.Free)
             {
                 Include(link.ToWorldX, link.ToWorldY, ref minX, ref minY, ref maxX, ref maxY);
             }

@@ -29,15 +29,15 @@ public static partial class ContextBarVisualSmokeHarness
         // Capture every setting this probe changes, so the finally block can restore the window
         // exactly and later checks run against the original layout and scale.
         double savedUiScale = InRef.Services.UiScaleService.Instance.UiScale;
-        double savedWidth = ((FrameworkElement)window).Width;
-        double savedHeight = ((FrameworkElement)window).Height;
+        double savedWidth = window.Width;
+        double savedHeight = window.Height;
         double savedLeft = window.Left;
         double savedTop = window.Top;
         List<NoteResponsiveGeometry> samples = new List<NoteResponsiveGeometry>();
         (string ViewportKind, double WindowWidth, double WindowHeight)[] viewports =
         {
             ("wide", savedWidth, savedHeight),
-            ("narrow", ((FrameworkElement)window).MinWidth, ((FrameworkElement)window).MinHeight)
+            ("narrow", window.MinWidth, window.MinHeight)
         };
         // The try/finally keeps the saved size, position and UI scale restored even when a Require
         // throws partway through the sweep, so one failure does not leave the window narrow or
@@ -46,8 +46,8 @@ public static partial class ContextBarVisualSmokeHarness
         {
             foreach (var viewport in viewports)
             {
-                ((FrameworkElement)window).Width = viewport.WindowWidth;
-                ((FrameworkElement)window).Height = viewport.WindowHeight;
+                window.Width = viewport.WindowWidth;
+                window.Height = viewport.WindowHeight;
                 // Every scale runs inside every viewport, so each window size is checked at 0.75x,
                 // 1.0x and 1.5x: six samples and six rendered frames in all.
                 foreach (double scale in new[] { 0.75, 1.0, 1.5 })
@@ -169,8 +169,8 @@ public static partial class ContextBarVisualSmokeHarness
         }
         finally
         {
-            ((FrameworkElement)window).Width = savedWidth;
-            ((FrameworkElement)window).Height = savedHeight;
+            window.Width = savedWidth;
+            window.Height = savedHeight;
             // The position is restored along with the size, because resizing to the minimum may
             // have moved the window.
             window.Left = savedLeft;

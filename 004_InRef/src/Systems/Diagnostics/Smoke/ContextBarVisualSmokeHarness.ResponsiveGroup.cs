@@ -177,7 +177,7 @@ public static partial class ContextBarVisualSmokeHarness
                     // widths of grid columns 1 and 2. Column 0 is left out; it appears only in the
                     // failure message.
                     var primaryWidth =
-                        ((UIElement)primary).DesiredSize.Width +
+                        primary.DesiredSize.Width +
                         columns[1].ActualWidth +
                         columns[2].ActualWidth;
                     var horizontalInset =
@@ -196,7 +196,7 @@ public static partial class ContextBarVisualSmokeHarness
                     // of 400, expanded of 520 and an inset of 16 give 536. With only 500
                     // available, the expected width is 500.
                     var desiredWidth =
-                        Math.Max(contentWidth, ((UIElement)expanded).DesiredSize.Width) +
+                        Math.Max(contentWidth, expanded.DesiredSize.Width) +
                         horizontalInset;
                     var expectedWidth = Math.Min(desiredWidth, availableWidth);
                     // A 3 px tolerance allows for rounding across the several measured parts. The
@@ -205,8 +205,8 @@ public static partial class ContextBarVisualSmokeHarness
                         Math.Abs(chrome.ActualWidth - expectedWidth) <= 3,
                         $"Group chrome did not hug its intrinsic content or viewport cap at {windowProfile} {scale:0.##}x " +
                         $"(actual={chrome.ActualWidth:0.##}, expected={expectedWidth:0.##}, " +
-                        $"primary desired/actual={((UIElement)primary).DesiredSize.Width:0.##}/{primary.ActualWidth:0.##}, " +
-                        $"expanded desired/actual={((UIElement)expanded).DesiredSize.Width:0.##}/{expanded.ActualWidth:0.##}, " +
+                        $"primary desired/actual={primary.DesiredSize.Width:0.##}/{primary.ActualWidth:0.##}, " +
+                        $"expanded desired/actual={expanded.DesiredSize.Width:0.##}/{expanded.ActualWidth:0.##}, " +
                         $"columns={columns[0].ActualWidth:0.##}/{columns[1].ActualWidth:0.##}/{columns[2].ActualWidth:0.##}, " +
                         $"content offset={contentOffset:0.##}, margin={window.ToolOptionsBarHost.FullBarContentMargin.Left:0.##}).");
                     results.Add(new GroupResponsiveGeometry(

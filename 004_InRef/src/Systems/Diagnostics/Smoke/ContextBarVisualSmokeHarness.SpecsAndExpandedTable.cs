@@ -216,7 +216,7 @@ public static partial class ContextBarVisualSmokeHarness
 		// SetCurrentValue keeps the binding in place, and UpdateSource pushes the change to the
 		// view model just as a user click would.
 		window.TextToolButton.SetCurrentValue(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, true);
-		((FrameworkElement)window.TextToolButton).GetBindingExpression(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty)?.UpdateSource();
+		window.TextToolButton.GetBindingExpression(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty)?.UpdateSource();
 		WaitForDispatcherIdle(window.Dispatcher);
 		Layout(root);
 		var textBar = viewModel.ToolOptionsBar.Content as SelectionOptionsBarContext

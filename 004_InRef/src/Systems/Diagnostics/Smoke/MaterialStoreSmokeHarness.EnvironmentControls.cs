@@ -314,7 +314,7 @@ internal static partial class MaterialStoreSmokeHarness
                 var replacementScene = replacement.PreviewScene!;
                 var replacementLighting = replacement.LightingButton.DropDownContent as FrameworkElement
                     ?? throw new InvalidDataException("The replacement material lighting controls are missing.");
-                var reset = (Button)Element<Button>(replacementLighting, "AssetLibrary.Material.ResetLighting")!;
+                var reset = Element<Button>(replacementLighting, "AssetLibrary.Material.ResetLighting")!;
                 reset.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 Require(SameShowcaseSettings(new MaterialShowcaseSettings(), replacement.CurrentShowcaseSettings) &&
                     ReferenceEquals(replacementScene, replacement.PreviewScene),

@@ -541,11 +541,11 @@ internal static class RemoteCollaborationRegressionChecks
             {
                 // Input is posted during the first operation. inputAt records how many operations
                 // had been applied when it ran.
-                dispatcher.BeginInvoke(DispatcherPriority.Input, (Action)(() =>
+                dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
                 {
                     inputAt = applied;
                     slicedInputDelay = slicedClock.Elapsed.TotalMilliseconds;
-                }));
+                });
             }
             SimulateAtomicEdit();
         }, CancellationToken.None);

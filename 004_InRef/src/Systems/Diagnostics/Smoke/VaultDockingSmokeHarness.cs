@@ -430,7 +430,7 @@ public static class VaultDockingSmokeHarness
             Rect vaultBoundsForAutoHideCheck = BoundsIn(
                 Grid.GetColumn(window.VaultDockHost) == 2
                     ? window.VaultDockHost
-                    : (FrameworkElement)window.BoardViewportBorder,
+                    : window.BoardViewportBorder,
                 rootForAutoHideCheck);
             double autoHideEdgeGap = rootForAutoHideCheck.ActualWidth - vaultBoundsForAutoHideCheck.Right;
             // Auto-hide only affects presentation. IsSidebarOpen must stay true while the column
