@@ -26,10 +26,9 @@ public static class GroupBoundaryGeometry
 
     public static Geometry? Build(ImageItemViewModel group, Rect bounds, GeometrySpace space = GeometrySpace.World, bool freeze = true)
     {
-        Geometry? geo = space == GeometrySpace.Normalized
+        return space == GeometrySpace.Normalized
             ? BuildNormalized(group, freeze)
             : BuildWorld(group, bounds, freeze);
-        return geo;
     }
 
     /// <summary>

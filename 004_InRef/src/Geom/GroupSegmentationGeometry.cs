@@ -52,10 +52,9 @@ namespace InRef.Geom
 
             // Both branches build from the same unit-square drawing, so the lines and the resolver
             // agree in both spaces.
-            Geometry geom = space == GeometrySpace.Normalized
+            return space == GeometrySpace.Normalized
                 ? BuildNormalized(group, settings, freeze)
                 : BuildWorldFromNormalized(group, settings, bounds, freeze);
-            return geom;
         }
 
         /// <summary>Nezávislé na šířce/výšce bounds; do world se mapuje transformem.</summary>

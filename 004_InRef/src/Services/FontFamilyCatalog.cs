@@ -38,8 +38,7 @@ public static class FontFamilyCatalog
             return Resolved.GetOrAdd(path + "|" + name, _ =>
             {
                 var directory = Path.GetDirectoryName(Path.GetFullPath(path))!;
-                var family = new FontFamily(new Uri(directory + Path.DirectorySeparatorChar), "./" + Path.GetFileName(path) + "#" + name);
-                return family;
+                return new FontFamily(new Uri(directory + Path.DirectorySeparatorChar), "./" + Path.GetFileName(path) + "#" + name);
             });
         }
 
