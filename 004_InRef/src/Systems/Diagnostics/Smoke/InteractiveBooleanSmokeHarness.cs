@@ -1049,7 +1049,7 @@ public static class InteractiveBooleanSmokeHarness
             {
                 var x = 12 + index * (CellWidth + Gap);
                 // The label goes at y 124, below the 96-pixel cell that starts at y 24.
-                context.DrawImage(specimens[index], new WpfRect(x, 24, 120, 96));
+                context.DrawImage(specimens[index], new WpfRect(x, 24, CellWidth, 96));
                 context.DrawText(
                     CreateText(
                         ImageItemViewModel.GetInteractiveStyleDisplayName(ExpectedStyles[index]),
