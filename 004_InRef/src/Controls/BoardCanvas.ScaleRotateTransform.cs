@@ -163,13 +163,12 @@ namespace InRef.Controls {
             var startWidth = Math.Max(0.0001d, startBounds.Width);
             var startHeight = Math.Max(0.0001d, startBounds.Height);
             var rotationRad = DegToRad(_transformStartRotation);
-            // The && binds tighter than "is", so this is true for any Top/Right/Bottom/Left corner
-            // handle alone, or for a BottomLeft corner on an Image item; corner drags of images
-            // therefore always keep proportions.
-            var boardBendText = _transformHandle is TransformHandle.TopLeft or TransformHandle.TopRight or TransformHandle.BottomRight or TransformHandle.BottomLeft &&
+            // True for a corner handle on an Image item ("is" binds tighter than &&), so corner
+            // drags of images always keep proportions.
+            var imageCornerDrag = _transformHandle is TransformHandle.TopLeft or TransformHandle.TopRight or TransformHandle.BottomRight or TransformHandle.BottomLeft &&
                 item.Kind is ImageItemViewModel.BoardObjectKind.Image;
             var preserveUniform = _transformHandle == TransformHandle.UniformScale
-                || boardBendText
+                || imageCornerDrag
                 || Keyboard.IsKeyDown(Key.LeftShift)
                 || Keyboard.IsKeyDown(Key.RightShift);
 
@@ -412,30 +411,30 @@ namespace InRef.Controls {
                 && item.Kind != ImageItemViewModel.BoardObjectKind.Frame
                 && item.Kind != ImageItemViewModel.BoardObjectKind.Group) {
                 var frameBounds = GetSelectionFrameBounds(item, item.WorldBounds);
-                var haloSource = item.WorldBounds;
+                var itemBounds = item.WorldBounds;
                 var preserveAspectModifier = Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt);
                 if (_transformMode == TransformMode.Scale
                     && TryHitScaleHandle(item, frameBounds, world, preserveAspectModifier, includeUniform: true, out var handle)
                     && handle != TransformHandle.None) {
-                    BeginScaleTransform(item, haloSource, handle, world);
+                    BeginScaleTransform(item, itemBounds, handle, world);
                     e.Handled = true;
                     return true;
                 }
 
                 if (_transformMode == TransformMode.Rotate
                     && TryHitRotateHandle(item, frameBounds, world)) {
-                    BeginRotateTransform(item, haloSource, world);
+                    BeginRotateTransform(item, itemBounds, world);
                     e.Handled = true;
                     return true;
                 }
 
                 if ((_transformMode == TransformMode.Skew || _transformMode == TransformMode.Perspective)
                     && item.IsImage
-                    && InRef.Tools.Transform.ImageWarpHandleGeometry.TryHit(item, haloSource, WorldScale, _transformMode == TransformMode.Perspective, world, out var warpHandle)) {
+                    && InRef.Tools.Transform.ImageWarpHandleGeometry.TryHit(item, itemBounds, WorldScale, _transformMode == TransformMode.Perspective, world, out var warpHandle)) {
                     _transformDragging = true;
                     _transformItem = item;
                     _imageWarpHandle = warpHandle;
-                    _imageWarpInteraction.Begin(item, haloSource, world, _transformMode == TransformMode.Perspective, warpHandle);
+                    _imageWarpInteraction.Begin(item, itemBounds, world, _transformMode == TransformMode.Perspective, warpHandle);
                     BeginTransformEditBatch();
                     if (ViewModel != null) {
                         TryBuildItemDragRenderCache(ViewModel, [item]);
