@@ -91,7 +91,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
 			}
 			int videoPreviewWidth=
 				GetAdaptivePreviewWidth(settings,view);
-			return streamer.Cache.TryGetBestPreview(videoPoster,videoPreviewWidth,GetMaximumPreviewWidth(settings),out BitmapSource? resetus) ? resetus : null;
+			return streamer.Cache.TryGetBestPreview(videoPoster,videoPreviewWidth,GetMaximumPreviewWidth(settings),out BitmapSource? posterPreview) ? posterPreview : null;
 		}
 		// Every kind except Image has returned by this point, so the remaining kinds render no
 		// bitmap.
@@ -116,19 +116,19 @@ public sealed partial class ImageItemViewModel : ObservableObject
 			string? previewKey = GetPreferredPreviewSource();
 			int previewWidth=GetAdaptivePreviewWidth(settings,view);
 			//Never request a heavier replacement from the UI path.
-			if(streamer.Cache.TryGetBestPreview(previewKey,previewWidth,GetMaximumPreviewWidth(settings),out BitmapSource? cropOverview))
+			if(streamer.Cache.TryGetBestPreview(previewKey,previewWidth,GetMaximumPreviewWidth(settings),out BitmapSource? preview))
 			{	_boardBrushHandoffBitmap=null;
-				return cropOverview;
+				return preview;
 			}
 			// With nothing resident, the bitmap handed off from the board brush keeps the card
 			// from going blank.
 			return GetBoardBrushHandoffBitmap();
 		}
-		string? source2 = GetPreferredPreviewSource();
-		int previewWidth2=GetAdaptivePreviewWidth(settings,view);
-		if (streamer.Cache.TryGetBestPreview(source2, previewWidth2, GetMaximumPreviewWidth(settings), out BitmapSource? best2)){
+		string? overviewKey = GetPreferredPreviewSource();
+		int overviewWidth=GetAdaptivePreviewWidth(settings,view);
+		if (streamer.Cache.TryGetBestPreview(overviewKey, overviewWidth, GetMaximumPreviewWidth(settings), out BitmapSource? overview)){
 			_boardBrushHandoffBitmap=null;
-			return best2;}
+			return overview;}
 		return GetBoardBrushHandoffBitmap();
 	}
 
@@ -493,7 +493,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
 		get => _flowTextArgb;
 		set
 		{	value=ForceOpaqueRgb(value);
-			if(SetField(ref _flowTextArgb,value)){_flowTextBrush2=null;Raise(nameof(FlowTextHex));Raise(nameof(FlowTextBrush));}
+			if(SetField(ref _flowTextArgb,value)){_flowTextBrush=null;Raise(nameof(FlowTextHex));Raise(nameof(FlowTextBrush));}
 		}
 	}
 	public string FlowTextHex
@@ -502,7 +502,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
 		set { if(TryParseArgbHex(value,out uint v))FlowTextArgb=ForceOpaqueRgb(v); }
 	}
 	/// <summary>Live swatch bound by the picker cards; UI thread only.</summary>
-	public Brush FlowTextBrush=>_flowTextBrush2??=CreateBrush(FlowTextArgb);
+	public Brush FlowTextBrush=>_flowTextBrush??=CreateBrush(FlowTextArgb);
 
 	/// <summary>Unit-space (0..1) vertices for a Polygon group, traversed in order; null for every other
 	/// kind or group shape, or when fewer than three vertices exist.</summary>

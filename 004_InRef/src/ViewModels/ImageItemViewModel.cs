@@ -103,7 +103,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
     private FlowBoxShapeKind _flowShape;
     private Brush _flowFillBrush;
     private Brush _flowBorderBrush;
-    private Brush _flowTextBrush2;
+    private Brush _flowTextBrush;
     private Brush _segLineColorBrush;
     private long _strokeGeometryRevision;
     private Brush _strokeColorBrush;
