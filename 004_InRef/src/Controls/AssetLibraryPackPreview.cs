@@ -44,7 +44,7 @@ internal sealed class AssetLibraryPackPreview : StackPanel, IDisposable
         // A selected image is added so it counts among its pack's entries even if the list passed
         // in lacks it. Packs themselves are excluded, and so are other providers and blank
         // PackIds.
-        var scienceVersions = deduplicated.Concat(selected.Kind == LocalAssetLibraryContentKind.Image
+        var packEntries = deduplicated.Concat(selected.Kind == LocalAssetLibraryContentKind.Image
                 ? [selected]
                 : [])
             .Where(entry => entry.Kind != LocalAssetLibraryContentKind.AssetPack && SameProvider(entry, selected) && !string.IsNullOrWhiteSpace(entry.PackId) && SameId(entry.PackId, packId))
@@ -53,7 +53,7 @@ internal sealed class AssetLibraryPackPreview : StackPanel, IDisposable
         var relatedEntries = selected.Kind == LocalAssetLibraryContentKind.Image ? RelatedEntries(selected, deduplicated) : [];
         var members = selected.Kind == LocalAssetLibraryContentKind.Image
             ? relatedEntries.Where(entry => entry.Kind == LocalAssetLibraryContentKind.Image).ToArray()
-            : scienceVersions.Where(entry => !SameAsset(entry, selected)).ToArray();
+            : packEntries.Where(entry => !SameAsset(entry, selected)).ToArray();
         // The parent is only present for image selections, because only that path fills
         // relatedEntries.
         var parent = relatedEntries.FirstOrDefault(entry => entry.Kind == LocalAssetLibraryContentKind.AssetPack);
@@ -88,7 +88,7 @@ internal sealed class AssetLibraryPackPreview : StackPanel, IDisposable
         var cover = parent is null ? null : AddParentTile(parent);
         // The parent is tried first, then the pack's entries, capped at 65 candidates. The first
         // one that loads becomes the cover.
-        var coverCandidates = parent is null ? [] : new[] { parent }.Concat(scienceVersions).Where(HasImagePreview).Take(MaximumThumbnails + 1).ToArray();
+        var coverCandidates = parent is null ? [] : new[] { parent }.Concat(packEntries).Where(HasImagePreview).Take(MaximumThumbnails + 1).ToArray();
         // The load is fire-and-forget. Dispose stops it through the token.
         _ = LoadThumbnailsAsync(visibleMembers, cover, coverCandidates, _loading.Token);
     }

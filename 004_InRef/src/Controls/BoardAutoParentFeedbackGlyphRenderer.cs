@@ -156,22 +156,22 @@ internal static class BoardAutoParentFeedbackGlyphRenderer
 
         // Two pens share the dash pattern, and the counter pen's dash offset of 3 fills the gaps
         // of the accent pen, so the outline stays visible on light or dark content.
-        Pen epimysium = new Pen(stroke, 2.5 / scale)
+        Pen accentPen = new Pen(stroke, 2.5 / scale)
         {
             DashStyle = new DashStyle(new double[] { 3, 3 }, 0),
             DashCap = PenLineCap.Flat
         };
-        Pen perimysium = new Pen(counterStroke, 2.5 / scale)
+        Pen counterPen = new Pen(counterStroke, 2.5 / scale)
         {
             DashStyle = new DashStyle(new double[] { 3, 3 }, 3),
             DashCap = PenLineCap.Flat
         };
-        epimysium.Freeze();
-        perimysium.Freeze();
+        accentPen.Freeze();
+        counterPen.Freeze();
 
         // The counter stroke is drawn first so the accent dashes sit on top.
-        DrawTargetOutline(drawingContext, item, bounds, null, perimysium, scale);
-        DrawTargetOutline(drawingContext, item, bounds, null, epimysium, scale);
+        DrawTargetOutline(drawingContext, item, bounds, null, counterPen, scale);
+        DrawTargetOutline(drawingContext, item, bounds, null, accentPen, scale);
     }
 
     public static void DrawRelationshipLine(

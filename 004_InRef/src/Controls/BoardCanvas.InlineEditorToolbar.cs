@@ -29,13 +29,13 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Only body text of Text, Note and Shape items gets an editor laid out and rotated like
         // the item itself. Names and image bodies are placed over the axis-aligned box of the
         // rotated item and shown unrotated.
-        var usesImplementedProgrammaticLayout = !_inlineEditIsName && (
+        var rotatesWithItem = !_inlineEditIsName && (
             _inlineEditItem.Kind == ImageItemViewModel.BoardObjectKind.Text ||
             _inlineEditItem.Kind == ImageItemViewModel.BoardObjectKind.Note ||
             _inlineEditItem.Kind == ImageItemViewModel.BoardObjectKind.Shape);
         var editsImageTitle = _inlineEditIsName && _inlineEditItem.Kind == ImageItemViewModel.BoardObjectKind.Image;
-        var placementRotation = usesImplementedProgrammaticLayout ? _inlineEditItem.Rotation : 0.0;
-        var visibleAabb = usesImplementedProgrammaticLayout ? _inlineEditItem.WorldBounds : _inlineEditItem.RotatedWorldAabb;
+        var placementRotation = rotatesWithItem ? _inlineEditItem.Rotation : 0.0;
+        var visibleAabb = rotatesWithItem ? _inlineEditItem.WorldBounds : _inlineEditItem.RotatedWorldAabb;
         // An image title sits in a bar of title height directly above the image. It rotates about
         // the image centre, not the bar's own centre, so its box is found by rotating that bar
         // around the image pivot.

@@ -444,7 +444,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         byte baseA = (byte)((resolvedTintArgb >> 24) & 0xFF);
         byte r = (byte)((resolvedTintArgb >> 16) & 0xFF);
         byte g = (byte)((resolvedTintArgb >> 8) & 0xFF);
-        byte bch = (byte)(resolvedTintArgb & 0xFF);
+        byte b = (byte)(resolvedTintArgb & 0xFF);
         Brush fill = item.HasTintGradient
             ? ColorGradientPaint.CreateBrush(
                 item.TintGradientArgb,
@@ -452,11 +452,11 @@ public sealed partial class BoardCanvas : FrameworkElement
                 new Point(1, 0.5),
                 BrushMappingMode.RelativeToBoundingBox,
                 232.0 / 255.0)
-            : new SolidColorBrush(Color.FromArgb(ScaleAlpha(baseA, 232), r, g, bch));
+            : new SolidColorBrush(Color.FromArgb(ScaleAlpha(baseA, 232), r, g, b));
         if (fill.CanFreeze && !fill.IsFrozen) { fill.Freeze(); }
         // The border is the tint darkened by 26 per channel. Each channel is floored at 0 before
         // the cast so it cannot wrap around.
-        var stroke = new SolidColorBrush(Color.FromArgb(ScaleAlpha(baseA, 204), (byte)Math.Max(0, r - 26), (byte)Math.Max(0, g - 26), (byte)Math.Max(0, bch - 26)));
+        var stroke = new SolidColorBrush(Color.FromArgb(ScaleAlpha(baseA, 204), (byte)Math.Max(0, r - 26), (byte)Math.Max(0, g - 26), (byte)Math.Max(0, b - 26)));
         stroke.Freeze();
         var pen = new Pen(stroke, 1.6 * scale);
         pen.Freeze();
@@ -520,7 +520,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         foldFill.Freeze();
 
         var foldEdge = new Pen(
-            new SolidColorBrush(Color.FromArgb(ScaleAlpha(baseA, 136), (byte)Math.Max(0, r - 38), (byte)Math.Max(0, g - 38), (byte)Math.Max(0, bch - 38))),
+            new SolidColorBrush(Color.FromArgb(ScaleAlpha(baseA, 136), (byte)Math.Max(0, r - 38), (byte)Math.Max(0, g - 38), (byte)Math.Max(0, b - 38))),
             1.0 * scale);
         foldEdge.Brush.Freeze();
         foldEdge.Freeze();
@@ -534,7 +534,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         // The text colour is chosen from Rec. 601 luma of the centre tint. Tints with luma of 150
         // or more get near-black text, and darker tints get white.
-        Color textColor = 0.299 * r + 0.587 * g + 0.114 * bch >= 150
+        Color textColor = 0.299 * r + 0.587 * g + 0.114 * b >= 150
             ? Color.FromArgb(0xFF, 0x08, 0x08, 0x08)
             : Color.FromArgb(0xFF, 0xFF, 0xFF, 0xFF);
         // While the note is being edited in place, only the body is drawn, and the text is left to

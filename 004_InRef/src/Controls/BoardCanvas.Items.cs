@@ -173,7 +173,7 @@ public sealed partial class BoardCanvas
         var renderScale = Math.Max(0.001, WorldScale);
         var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         var pixelsPerDip = dpi.PixelsPerDip;
-        var pty = new FormattedText(
+        var unavailableText = new FormattedText(
             "Preview unavailable",
             CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight,
@@ -186,9 +186,9 @@ public sealed partial class BoardCanvas
             TextAlignment = TextAlignment.Center,
             Trimming = TextTrimming.CharacterEllipsis
         };
-        dc.DrawText(pty, new Point(
+        dc.DrawText(unavailableText, new Point(
             imageBounds.X + ImageTitleFontSizeWorld / renderScale,
-            imageBounds.Y + (imageBounds.Height - pty.Height) * 0.5));
+            imageBounds.Y + (imageBounds.Height - unavailableText.Height) * 0.5));
     }
 
     private void DrawVideoPlaceholder(DrawingContext dc, ImageItemViewModel item, Rect imageBounds)

@@ -474,12 +474,12 @@ public sealed partial class BoardCanvas
                 break;
             }
         }
-        var background2 = fallback;
+        var composite = fallback;
         // Composites bottom to top over the board background. The background already includes the
         // presented background brush and the board gradient.
         for (var i = firstOpaque; i < _smartPenSurfaces.Count; i++)
-            background2 = CompositeSmartPenPaint(_smartPenSampledPaint[i], background2, _smartPenSurfaces[i].Opacity);
-        return background2;
+            composite = CompositeSmartPenPaint(_smartPenSampledPaint[i], composite, _smartPenSurfaces[i].Opacity);
+        return composite;
     }
 
     private uint SmartPenFallback(uint background) { SmartPenBackgroundUsedFallback = true; return background; }
@@ -736,14 +736,14 @@ public sealed partial class BoardCanvas
         }
         else if (brush is ImageBrush { ImageSource: BitmapSource source } image)
         {
-            var image2 = Rect.Empty;
+            var viewport = Rect.Empty;
             if (image.ViewportUnits == BrushMappingMode.Absolute)
-                image2 = image.Viewport;
+                viewport = image.Viewport;
             else
-                image2 = bounds;
-            if (image2.Width <= 0 || image2.Height <= 0) return false;
-            var u = (point.X - image2.X) / image2.Width;
-            var v = (point.Y - image2.Y) / image2.Height;
+                viewport = bounds;
+            if (viewport.Width <= 0 || viewport.Height <= 0) return false;
+            var u = (point.X - viewport.X) / viewport.Width;
+            var v = (point.Y - viewport.Y) / viewport.Height;
             // Tiling wraps u and v into 0..1. Otherwise a point outside the viewport misses the
             // brush.
             if (image.TileMode == TileMode.Tile)
@@ -758,9 +758,9 @@ public sealed partial class BoardCanvas
                 // UniformToFill scales the source to cover the viewport, then centre-crops it. u
                 // is rescaled about 0.5 into the visible part of the source. Only Fill and
                 // UniformToFill are sampled.
-                var cover = Math.Max(image2.Width / source.Width, image2.Height / source.Height);
-                u = 0.5 + ((u - 0.5) * image2.Width / (source.Width * cover));
-                v = 0.5 + ((v - 0.5) * image2.Height / (source.Height * cover));
+                var cover = Math.Max(viewport.Width / source.Width, viewport.Height / source.Height);
+                u = 0.5 + ((u - 0.5) * viewport.Width / (source.Width * cover));
+                v = 0.5 + ((v - 0.5) * viewport.Height / (source.Height * cover));
             }
             else if (image.Stretch != Stretch.Fill)
                 return false;

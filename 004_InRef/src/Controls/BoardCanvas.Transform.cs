@@ -410,18 +410,18 @@ public sealed partial class BoardCanvas : FrameworkElement
         _ => TransformHandle.None,
     };
 
-    private static Point HandleLocalPoint(TransformHandle h, double w, double hgt) => h switch
+    private static Point HandleLocalPoint(TransformHandle handle, double w, double h) => handle switch
     {
         TransformHandle.TopLeft => new Point(0, 0),
         TransformHandle.Top => new Point(w * 0.5, 0),
         TransformHandle.TopRight => new Point(w, 0),
-        TransformHandle.Right => new Point(w, hgt * 0.5),
-        TransformHandle.BottomRight => new Point(w, hgt),
-        TransformHandle.Bottom => new Point(w * 0.5, hgt),
-        TransformHandle.BottomLeft => new Point(0, hgt),
-        TransformHandle.Left => new Point(0, hgt * 0.5),
-        TransformHandle.UniformScale => new Point(w, hgt),
-        _ => new Point(w * 0.5, hgt * 0.5),
+        TransformHandle.Right => new Point(w, h * 0.5),
+        TransformHandle.BottomRight => new Point(w, h),
+        TransformHandle.Bottom => new Point(w * 0.5, h),
+        TransformHandle.BottomLeft => new Point(0, h),
+        TransformHandle.Left => new Point(0, h * 0.5),
+        TransformHandle.UniformScale => new Point(w, h),
+        _ => new Point(w * 0.5, h * 0.5),
     };
 
     private static Cursor CursorForScaleHandle(TransformHandle h, double rotationDegrees)

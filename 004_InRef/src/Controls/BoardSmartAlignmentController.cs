@@ -54,7 +54,7 @@ internal sealed class BoardSmartAlignmentController
                 : bounds;
         }
         // No moved item had finite, non-zero bounds, so there is nothing to align.
-        if (movementBounding is not { } movementBounds2)
+        if (movementBounding is not { } movementUnion)
             return;
 
         // The moved items, their descendants and their ancestors are excluded so the selection
@@ -66,15 +66,15 @@ internal sealed class BoardSmartAlignmentController
         // searched within a radius that is 192 screen pixels at the current zoom.
         Point[] anchors =
         {
-            new(movementBounds2.Left, movementBounds2.Top),
-            new(movementBounds2.Left + movementBounds2.Width * .5, movementBounds2.Top),
-            new(movementBounds2.Right, movementBounds2.Top),
-            new(movementBounds2.Left, movementBounds2.Top + movementBounds2.Height * .5),
-            new(movementBounds2.Left + movementBounds2.Width * .5, movementBounds2.Top + movementBounds2.Height * .5),
-            new(movementBounds2.Right, movementBounds2.Top + movementBounds2.Height * .5),
-            new(movementBounds2.Left, movementBounds2.Bottom),
-            new(movementBounds2.Left + movementBounds2.Width * .5, movementBounds2.Bottom),
-            new(movementBounds2.Right, movementBounds2.Bottom)
+            new(movementUnion.Left, movementUnion.Top),
+            new(movementUnion.Left + movementUnion.Width * .5, movementUnion.Top),
+            new(movementUnion.Right, movementUnion.Top),
+            new(movementUnion.Left, movementUnion.Top + movementUnion.Height * .5),
+            new(movementUnion.Left + movementUnion.Width * .5, movementUnion.Top + movementUnion.Height * .5),
+            new(movementUnion.Right, movementUnion.Top + movementUnion.Height * .5),
+            new(movementUnion.Left, movementUnion.Bottom),
+            new(movementUnion.Left + movementUnion.Width * .5, movementUnion.Bottom),
+            new(movementUnion.Right, movementUnion.Bottom)
         };
 
         List<ImageItemViewModel> candidates = new(MaximumCandidates);
@@ -117,7 +117,7 @@ internal sealed class BoardSmartAlignmentController
         }
 
         _preview = BoardSmartAlignmentPlanner.ChooseAlignment(
-            movementBounds2,
+            movementUnion,
             plannedCandidates,
             ToleranceScreen / scale);
 

@@ -125,10 +125,10 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
             foreach (var target in targets)
             {
                 var placement = placements[target.Item.Id];
-                var arrangedBounds2 = new Rect(placement, target.Bounds.Size);
+                var placedBounds = new Rect(placement, target.Bounds.Size);
                 arrangedBounds = arrangedBounds.HasValue
-                    ? Rect.Union(arrangedBounds.Value, arrangedBounds2)
-                    : arrangedBounds2;
+                    ? Rect.Union(arrangedBounds.Value, placedBounds)
+                    : placedBounds;
             }
 
             if (arrangedBounds.HasValue)

@@ -671,7 +671,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
         // the bounding box of those corners is intersected with the content.
         double radians = -Rotation * Math.PI / 180.0;
         double cos = Math.Cos(radians);
-        double sinus = Math.Sin(radians);
+        double sin = Math.Sin(radians);
         double px = contentWorld.X + contentWorld.Width * 0.5;
         double py = contentWorld.Y + contentWorld.Height * 0.5;
 
@@ -692,8 +692,8 @@ public sealed partial class ImageItemViewModel : ObservableObject
         {
             double lx = p.X - px;
             double ly = p.Y - py;
-            double x = px + lx * cos - ly * sinus;
-            double y = py + lx * sinus + ly * cos;
+            double x = px + lx * cos - ly * sin;
+            double y = py + lx * sin + ly * cos;
 
             Point reflected = ReflectContentPoint(new Point(x, y));
             x = reflected.X;
@@ -764,13 +764,13 @@ public sealed partial class ImageItemViewModel : ObservableObject
                     Rect b = this.WorldBounds;
                     double radians = this.Rotation * (Math.PI / 180.0);
                     double cos = Math.Cos(radians);
-                    double sinus = Math.Sin(radians);
+                    double sin = Math.Sin(radians);
                     double px = b.X + b.Width * 0.5;
                     double py = b.Y + b.Height * 0.5;
                     double lx = x - px;
                     double ly = y - py;
-                    x = px + (lx * cos - ly * sinus);
-                    y = py + (lx * sinus + ly * cos);
+                    x = px + (lx * cos - ly * sin);
+                    y = py + (lx * sin + ly * cos);
                 }
 
                 double dx = x - cx;

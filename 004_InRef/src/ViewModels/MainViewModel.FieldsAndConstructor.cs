@@ -263,11 +263,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         InRef.Services.ThemeManager.ThemeApplied += OnThemeApplied;
         AuthSessionCoordinator.SessionStateChanged += OnAuthSessionStateChanged;
 
-        BoardTabViewModel tab1;
+        BoardTabViewModel initialTab;
         // Without an initial board the active tab is EmptyWorkspaceTab, which is not added to
         // BoardTabs, so BoardTabs stays empty.
-        if (createInitialBoard) { tab1 = new BoardTabViewModel(new BoardViewModel(), "Board 1"); BoardTabs.Add(tab1); }
-        else tab1 = EmptyWorkspaceTab;
+        if (createInitialBoard) { initialTab = new BoardTabViewModel(new BoardViewModel(), "Board 1"); BoardTabs.Add(initialTab); }
+        else initialTab = EmptyWorkspaceTab;
 
         string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         string cacheRoot = Path.Combine(localAppData, "InRef", "TileCache");
@@ -581,7 +581,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // The active tab is set before the collection hook and initializers so they start with a
         // tab to read.
-        DocumentsState.ActiveBoardTab = tab1;
+        DocumentsState.ActiveBoardTab = initialTab;
         BoardTabs.CollectionChanged += (_, _) => NotifyBoardTabCollectionChanged();
         // Called once directly because the CollectionChanged handler only reacts to later changes,
         // not the tab already added.

@@ -463,10 +463,10 @@ namespace InRef.ViewModels
             }
 
             int requestCount = 0, packedRequestCount = 0, expensiveRequestCount = 0;
-            bool visualisationResizeInteraction = interactionActive && !overviewModeActive;
+            bool interactingOutsideOverview = interactionActive && !overviewModeActive;
             int attempts = overviewModeActive
                 ? (interactionActive ? 44 : MaxNewOverviewMediaRequestsPerUpdate)
-                : (visualisationResizeInteraction ? 4 : MaxNewMediaRequestsPerUpdate);
+                : (interactingOutsideOverview ? 4 : MaxNewMediaRequestsPerUpdate);
             int packedPreviewRequestCount = overviewModeActive && interactionActive
                 ? MaxNewPackedOverviewMediaRequestsPerUpdate : 0;
             const int maxExpensivePreviewRequestsDuringInteraction = 4;
@@ -484,7 +484,7 @@ namespace InRef.ViewModels
                 if (overviewModeActive && !interactionActive
                     && _streamer.PendingPreviewBitmapCount >= maxQueuedOverviewPreviewResolves)
                     break;
-                if (visualisationResizeInteraction && _streamer.PendingPreviewBitmapCount >= 16)
+                if (interactingOutsideOverview && _streamer.PendingPreviewBitmapCount >= 16)
                     break;
                 // During overview interaction, the loop stops only when both lanes are full: the
                 // compact embedded-preview lane and the expensive-preview lane. While either lane
@@ -524,7 +524,7 @@ namespace InRef.ViewModels
                 // get 3.
                 bool admitted = item.RequestContent(_streamer, _videoThumbnailService, view,
                     Board.Settings, priority: intersectsView ? 1 : 3,
-                    previewOnly: overviewModeActive || visualisationResizeInteraction,
+                    previewOnly: overviewModeActive || interactingOutsideOverview,
                     resolvedOverviewPreviewSource: overviewSource);
                 if (admitted)
                 {
