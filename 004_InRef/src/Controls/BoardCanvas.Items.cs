@@ -93,7 +93,7 @@ public sealed partial class BoardCanvas
         var pixelsPerDip = dpi.PixelsPerDip;
         var fontSize = ImageTitleFontSizeWorld;
 
-        var proof = GetThemeBrush("Brush.Board.PopupText", _fallbackImageTitleText);
+        var textBrush = GetThemeBrush("Brush.Board.PopupText", _fallbackImageTitleText);
         var bgBrush = bg as SolidColorBrush;
         if (bgBrush is not null)
         {
@@ -103,30 +103,30 @@ public sealed partial class BoardCanvas
                 ? GetArgbBrush(0xFFFFFFFF)
                 : GetArgbBrush(0xFF000000);
 
-            if (proof is SolidColorBrush sb)
+            if (textBrush is SolidColorBrush sb)
             {
                 // 4.5 is the minimum contrast ratio kept for the title text; a theme text brush
                 // below it is swapped for white or black, whichever contrasts more with the bar.
                 if (Contrast(sb.Color, bgBrush.Color) < 4.5)
-                    proof = accessible;
+                    textBrush = accessible;
             }
             else
             {
                 // Non-solid text brushes have no single colour to test, so the accessible solid
                 // colour is used over a solid bar.
-                proof = accessible;
+                textBrush = accessible;
             }
         }
 
-        var proofBrush = proof as SolidColorBrush;
+        var solidTextBrush = textBrush as SolidColorBrush;
         // Channel sum at most 384 (of 765) counts as dark text and gets a light shadow; otherwise
         // a dark shadow. A non-solid brush gets the light shadow.
-        var shadowArgb = proofBrush is null || proofBrush.Color.R + proofBrush.Color.G + proofBrush.Color.B <= 384
+        var shadowArgb = solidTextBrush is null || solidTextBrush.Color.R + solidTextBrush.Color.G + solidTextBrush.Color.B <= 384
             ? 0x80FFFFFFu
             : 0xA0000000u;
         var shadowBrush = GetArgbBrush(shadowArgb);
         var textEntry = GetMediaTitleText(item, title, fontSize, textRect.Width, textRect.Height,
-            proof, shadowBrush, pixelsPerDip);
+            textBrush, shadowBrush, pixelsPerDip);
         var textToDraw = textEntry.Foreground;
         var shadow = textEntry.Shadow;
         // Text is centred vertically in the padded area and pinned to the top if it is taller than
