@@ -30,14 +30,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             FilePath = path,
             Version = 57,
             LocalDocumentId = board.LocalDocumentId,
-            BoardIconCatalogId = BoardTabs.FirstOrDefault<BoardTabViewModel>((System.Func<BoardTabViewModel, bool>) (tab => (object) tab.Board == (object) board))?.IconCatalogId,
+            BoardIconCatalogId = BoardTabs.FirstOrDefault<BoardTabViewModel>(tab => tab.Board == board)?.IconCatalogId,
             Items = new System.Collections.Generic.List<BoardDocument.BoardItemDto>(),
             Links = new System.Collections.Generic.List<BoardDocument.BoardLinkDto>(),
             ViewBookmarks = includeViewBookmarks ? board.ViewBookmarks.CaptureDtos() : new System.Collections.Generic.List<BoardDocument.ViewBookmarkDto>(),
             ViewCamera = includeViewCamera ? board.CaptureViewCamera() : null,
             PackedAssets = new System.Collections.Generic.List<PackedAssetRecord>(),
             ColorPaletteArgb = board.ColorPaletteArgb.ToList<uint>(),
-            ColorGradientPaletteArgb = board.ColorGradientPaletteArgb.Select<System.Collections.Generic.List<uint>, System.Collections.Generic.List<uint>>((System.Func<System.Collections.Generic.List<uint>, System.Collections.Generic.List<uint>>) (gradient => gradient.ToList<uint>())).ToList<System.Collections.Generic.List<uint>>(),
+            ColorGradientPaletteArgb = board.ColorGradientPaletteArgb.Select<System.Collections.Generic.List<uint>, System.Collections.Generic.List<uint>>(gradient => gradient.ToList<uint>()).ToList<System.Collections.Generic.List<uint>>(),
             Security = board.Security.ToDocument(),
             UseRelativePaths = board.Settings.UseRelativePaths,
             HugeImageThreshold = board.Settings.HugeImageThreshold,
@@ -65,7 +65,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Index of packed assets by id, case-insensitive. Dictionary.Add throws on a duplicate
         // key, so assets already in the document must have unique ids when compared without case.
         // Entries that are null or have blank ids are skipped and never indexed.
-        Dictionary<string, PackedAssetRecord> packedAssetsById = new Dictionary<string, PackedAssetRecord>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, PackedAssetRecord> packedAssetsById = new Dictionary<string, PackedAssetRecord>(StringComparer.OrdinalIgnoreCase);
         foreach (PackedAssetRecord packedAsset in doc.PackedAssets)
         {
             if (!string.IsNullOrWhiteSpace(packedAsset?.PackedAssetId))
@@ -83,8 +83,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // isTextBearing marks the text-bearing kinds (Text, Shape, Table), which are the only ones
             // that carry font data.
             bool isTextBearing = it.Kind == ImageItemViewModel.BoardObjectKind.Text || it.Kind == ImageItemViewModel.BoardObjectKind.Shape || it.Kind == ImageItemViewModel.BoardObjectKind.Table;
-            string fontSourcePath = isTextBearing ? it.TextFontSourcePath : (string) null;
-            string fontAssetId = isTextBearing ? it.TextFontAssetId : (string) null;
+            string fontSourcePath = isTextBearing ? it.TextFontSourcePath : null;
+            string fontAssetId = isTextBearing ? it.TextFontAssetId : null;
             // In a package the font source path and asset id start out cleared. The record then
             // holds either a freshly built embedded asset or only the family name, never an
             // external font path.
@@ -97,7 +97,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 PackedAssetRecord record = this._packedFontImportService.BuildAssetRecord(it, board.FilePath, out FontEmbeddingAssessment assessment);
                 if (record != null)
                 {
-                    AddPackedAssetIfMissing((ICollection<PackedAssetRecord>) doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, record, "font");
+                    AddPackedAssetIfMissing(doc.PackedAssets, packedAssetsById, record, "font");
                     // The item refers to the font by the id of the asset it just built, not by any
                     // asset id it had before.
                     fontAssetId = record.PackedAssetId;
@@ -115,7 +115,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 PackedAssetRecord packedAsset = this._packedImageImportService.BuildLinkedFolderPreviewRecord(it, board.Settings.PreviewDecodeWidth);
                 if (packedAsset != null)
                 {
-                    AddPackedAssetIfMissing((ICollection<PackedAssetRecord>) doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, packedAsset, "linked-folder preview");
+                    AddPackedAssetIfMissing(doc.PackedAssets, packedAssetsById, packedAsset, "linked-folder preview");
                     // PackedAssetId is left empty on purpose. The check after this chain then
                     // treats the item as unpacked and keeps its absolute Path, while the preview
                     // is still embedded.
@@ -137,20 +137,20 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 {
                     if (it.RasterDocument != null)
                     {
-                        AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, (IEnumerable<PackedAssetRecord>) collection, "editable raster media");
+                        AddPackedAssetsIfMissing(doc.PackedAssets, packedAssetsById, collection, "editable raster media");
                         // The raster document is only serialized alongside packed media. A
                         // non-package save does not write it from here.
                         rasterDocumentDto = BuildRasterDocumentDto(it.RasterDocument);
                     }
                     else
-                        AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, (IEnumerable<PackedAssetRecord>) collection, "image media");
+                        AddPackedAssetsIfMissing(doc.PackedAssets, packedAssetsById, collection, "image media");
                     // The preview id is written only if this batch really holds a Preview record
                     // with that id (case-insensitive). This keeps a stale preview id on the item
                     // from being saved.
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId,
-                        PreviewAssetId = collection.Any<PackedAssetRecord>((System.Func<PackedAssetRecord, bool>) (record => record.Kind == PackedAssetKind.Preview && string.Equals(record.PackedAssetId, it.PackedPreviewAssetId, StringComparison.OrdinalIgnoreCase))) ? it.PackedPreviewAssetId : (string) null
+                        PreviewAssetId = collection.Any<PackedAssetRecord>(record => record.Kind == PackedAssetKind.Preview && string.Equals(record.PackedAssetId, it.PackedPreviewAssetId, StringComparison.OrdinalIgnoreCase)) ? it.PackedPreviewAssetId : null
                     };
                 }
             }
@@ -161,11 +161,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 System.Collections.Generic.List<PackedAssetRecord> records = this._packedVideoImportService.BuildAssetRecords(it, 640, DefaultMaterialAssetCardSize);
                 if (records.Count > 0)
                 {
-                    AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, (IEnumerable<PackedAssetRecord>) records, "video media");
+                    AddPackedAssetsIfMissing(doc.PackedAssets, packedAssetsById, records, "video media");
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId,
-                        PosterAssetId = string.IsNullOrWhiteSpace(it.PackedPosterAssetId) ? (string) null : it.PackedPosterAssetId
+                        PosterAssetId = string.IsNullOrWhiteSpace(it.PackedPosterAssetId) ? null : it.PackedPosterAssetId
                     };
                 }
             }
@@ -174,11 +174,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 System.Collections.Generic.List<PackedAssetRecord> records = this._packedModelImportService.BuildAssetRecords(it);
                 if (records.Count > 0)
                 {
-                    AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, (IEnumerable<PackedAssetRecord>) records, "3D model media");
+                    AddPackedAssetsIfMissing(doc.PackedAssets, packedAssetsById, records, "3D model media");
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId,
-                        PreviewAssetId = string.IsNullOrWhiteSpace(it.PackedPreviewAssetId) ? (string) null : it.PackedPreviewAssetId
+                        PreviewAssetId = string.IsNullOrWhiteSpace(it.PackedPreviewAssetId) ? null : it.PackedPreviewAssetId
                     };
                 }
             }
@@ -187,7 +187,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 System.Collections.Generic.List<PackedAssetRecord> records = this._packedAudioImportService.BuildAssetRecords(it);
                 if (records.Count > 0)
                 {
-                    AddPackedAssetsIfMissing(doc.PackedAssets, (IDictionary<string, PackedAssetRecord>) packedAssetsById, (IEnumerable<PackedAssetRecord>) records, "audio media");
+                    AddPackedAssetsIfMissing(doc.PackedAssets, packedAssetsById, records, "audio media");
                     packedBoardMediaRef = new PackedBoardMediaRef()
                     {
                         PackedAssetId = it.PackedAssetId
@@ -231,10 +231,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.FolderId = it.FolderId;
             // Folder settings are written only for the linked-folder group. Child items write only
             // their group id and relative path.
-            itemDto.LinkedFolderPath = it.IsLinkedFolderGroup ? it.LinkedFolderPath : (string) null;
+            itemDto.LinkedFolderPath = it.IsLinkedFolderGroup ? it.LinkedFolderPath : null;
             itemDto.LinkedFolderIncludeSubdirectories = it.IsLinkedFolderGroup ? new bool?(it.LinkedFolderIncludeSubdirectories) : new bool?();
             itemDto.LinkedFolderGroupId = it.IsLinkedFolderItem ? it.LinkedFolderGroupId : new System.Guid?();
-            itemDto.LinkedFolderRelativePath = it.IsLinkedFolderItem ? it.LinkedFolderRelativePath : (string) null;
+            itemDto.LinkedFolderRelativePath = it.IsLinkedFolderItem ? it.LinkedFolderRelativePath : null;
             itemDto.Name = it.Name;
             itemDto.OutlinerSortIndex = it.OutlinerSortIndex;
             itemDto.OutlinerVisible = new bool?(it.OutlinerVisible);
@@ -242,7 +242,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.OutlinerPinned = new bool?(it.OutlinerPinned);
             itemDto.OutlinerExpanded = new bool?(it.OutlinerExpanded);
             itemDto.OutlinerRowLabelArgb = it.OutlinerRowLabelArgb;
-            itemDto.OutlinerTagText = string.IsNullOrWhiteSpace(it.OutlinerTagText) ? (string) null : it.OutlinerTagText;
+            itemDto.OutlinerTagText = string.IsNullOrWhiteSpace(it.OutlinerTagText) ? null : it.OutlinerTagText;
             itemDto.Kind = (byte) it.Kind;
             itemDto.GaugeStyle = it.IsGauge ? new byte?((byte) it.GaugeStyle) : new byte?();
             itemDto.GaugeVoteFields = it.IsGauge ? it.ExportGaugeVoteFields() : null;
@@ -259,7 +259,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             else
                 savesFillGradient = 1;
-            itemDto.GroupFillGradientArgb = (savesFillGradient != 0 && it.HasTintGradient ? it.TintGradientArgb.ToList<uint>() : (System.Collections.Generic.List<uint>) null);
+            itemDto.GroupFillGradientArgb = (savesFillGradient != 0 && it.HasTintGradient ? it.TintGradientArgb.ToList<uint>() : null);
             // Image title, frame and strike flags are written as null unless they are set or
             // non-zero, so the defaults are left out of the record.
             itemDto.ImageTitleVisible = it.Kind == ImageItemViewModel.BoardObjectKind.Image && it.ImageTitleVisible ? new bool?(true) : new bool?();
@@ -281,10 +281,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.ShapeFillArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Shape ? new uint?(it.ShapeFillArgb) : new uint?();
             itemDto.ShapeBorderArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Shape ? new uint?(it.ShapeBorderArgb) : new uint?();
             itemDto.ShapeBorderWidthPx = it.Kind == ImageItemViewModel.BoardObjectKind.Shape ? new double?(it.ShapeBorderWidthPx) : new double?();
-            itemDto.ShapeGeometryData = it.Kind == ImageItemViewModel.BoardObjectKind.Shape ? it.ShapeGeometryData : (string) null;
+            itemDto.ShapeGeometryData = it.Kind == ImageItemViewModel.BoardObjectKind.Shape ? it.ShapeGeometryData : null;
             itemDto.TableRows = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? new int?(it.TableRowCount) : new int?();
             itemDto.TableColumns = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? new int?(it.TableColumnCount) : new int?();
-            itemDto.TableCells = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCells() : (System.Collections.Generic.List<string>) null;
+            itemDto.TableCells = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCells() : null;
             itemDto.TableHasHeaderRow = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? new bool?(it.TableHasHeaderRow) : new bool?();
             itemDto.TableCellFillStyles = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCellFillStyles() : null;
             itemDto.TableCellTextStyles = it.Kind == ImageItemViewModel.BoardObjectKind.Table ? it.CopyTableCellTextStyles() : null;
@@ -293,11 +293,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.FlowTextArgb = it.Kind == ImageItemViewModel.BoardObjectKind.FlowBox ? new uint?(it.FlowTextArgb) : new uint?();
             // Polygon points are written only for polygon-shaped groups. Any other group shape
             // saves null even if points exist.
-            itemDto.GroupPolygon = it.Kind == ImageItemViewModel.BoardObjectKind.Group && it.GroupShape == ImageItemViewModel.GroupShapeKind.Polygon ? it.GroupPolygonPoints.Select<MediaPoint, BoardDocument.Vec2Dto>((System.Func<MediaPoint, BoardDocument.Vec2Dto>) (p => new BoardDocument.Vec2Dto()
+            itemDto.GroupPolygon = it.Kind == ImageItemViewModel.BoardObjectKind.Group && it.GroupShape == ImageItemViewModel.GroupShapeKind.Polygon ? it.GroupPolygonPoints.Select<MediaPoint, BoardDocument.Vec2Dto>(p => new BoardDocument.Vec2Dto()
             {
                 X = p.X,
                 Y = p.Y
-            })).ToList<BoardDocument.Vec2Dto>() : (System.Collections.Generic.List<BoardDocument.Vec2Dto>) null;
+            }).ToList<BoardDocument.Vec2Dto>() : null;
             itemDto.GroupSegEnabled = it.Kind == ImageItemViewModel.BoardObjectKind.Group ? new bool?(it.GroupSegmentation.Enabled) : new bool?();
             itemDto.GroupSegMode = it.Kind == ImageItemViewModel.BoardObjectKind.Group ? new byte?((byte) it.GroupSegmentation.Mode) : new byte?();
             itemDto.GroupSegRectX1 = it.Kind == ImageItemViewModel.BoardObjectKind.Group ? new bool?(it.GroupSegmentation.RectDivX1) : new bool?();
@@ -321,23 +321,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.VideoPlaybackHostKind = it.Kind == ImageItemViewModel.BoardObjectKind.Video ? new byte?((byte) it.VideoPlaybackHostKind) : new byte?();
             // A direct local video file that was packed has its URL dropped, because the asset
             // replaces it. Remote or provider videos keep their URL even inside a package.
-            itemDto.VideoUrl = it.Kind == ImageItemViewModel.BoardObjectKind.Video && (!isPackage || packedBoardMediaRef == null || it.VideoProvider != VideoProviderKind.DirectVideo || it.VideoSourceKind != VideoSourceKind.LocalFile) && !string.IsNullOrWhiteSpace(it.VideoUrl) ? it.VideoUrl : (string) null;
-            itemDto.VideoEmbedUrl = it.Kind == ImageItemViewModel.BoardObjectKind.Video && !string.IsNullOrWhiteSpace(it.VideoEmbedUrl) ? it.VideoEmbedUrl : (string) null;
-            itemDto.VideoId = it.Kind == ImageItemViewModel.BoardObjectKind.Video && !string.IsNullOrWhiteSpace(it.VideoId) ? it.VideoId : (string) null;
+            itemDto.VideoUrl = it.Kind == ImageItemViewModel.BoardObjectKind.Video && (!isPackage || packedBoardMediaRef == null || it.VideoProvider != VideoProviderKind.DirectVideo || it.VideoSourceKind != VideoSourceKind.LocalFile) && !string.IsNullOrWhiteSpace(it.VideoUrl) ? it.VideoUrl : null;
+            itemDto.VideoEmbedUrl = it.Kind == ImageItemViewModel.BoardObjectKind.Video && !string.IsNullOrWhiteSpace(it.VideoEmbedUrl) ? it.VideoEmbedUrl : null;
+            itemDto.VideoId = it.Kind == ImageItemViewModel.BoardObjectKind.Video && !string.IsNullOrWhiteSpace(it.VideoId) ? it.VideoId : null;
             // The external poster path is kept unless a packed poster asset takes its place.
-            itemDto.VideoPosterPath = it.Kind == ImageItemViewModel.BoardObjectKind.Video && (!isPackage || packedBoardMediaRef == null || string.IsNullOrWhiteSpace(it.PackedPosterAssetId)) && !string.IsNullOrWhiteSpace(it.VideoPosterPath) ? it.VideoPosterPath : (string) null;
-            itemDto.VideoTitle = it.Kind == ImageItemViewModel.BoardObjectKind.Video && !string.IsNullOrWhiteSpace(it.VideoTitle) ? it.VideoTitle : (string) null;
+            itemDto.VideoPosterPath = it.Kind == ImageItemViewModel.BoardObjectKind.Video && (!isPackage || packedBoardMediaRef == null || string.IsNullOrWhiteSpace(it.PackedPosterAssetId)) && !string.IsNullOrWhiteSpace(it.VideoPosterPath) ? it.VideoPosterPath : null;
+            itemDto.VideoTitle = it.Kind == ImageItemViewModel.BoardObjectKind.Video && !string.IsNullOrWhiteSpace(it.VideoTitle) ? it.VideoTitle : null;
             itemDto.VideoDurationSeconds = it.Kind == ImageItemViewModel.BoardObjectKind.Video ? it.VideoDurationSeconds : new double?();
             itemDto.VideoAllowAutoplay = it.Kind == ImageItemViewModel.BoardObjectKind.Video ? new bool?(it.VideoAllowAutoplay) : new bool?();
             itemDto.VideoMuted = it.Kind == ImageItemViewModel.BoardObjectKind.Video ? new bool?(it.VideoMuted) : new bool?();
             itemDto.VideoLoop = it.Kind == ImageItemViewModel.BoardObjectKind.Video ? new bool?(it.VideoLoop) : new bool?();
             itemDto.VideoLastPlaybackPositionSeconds = it.Kind == ImageItemViewModel.BoardObjectKind.Video ? it.VideoLastPlaybackPositionSeconds : new double?();
-            itemDto.VideoTimestamps = it.Kind == ImageItemViewModel.BoardObjectKind.Video && it.VideoTimestamps.Count > 0 ? it.VideoTimestamps.Select<VideoTimestampMarker, BoardDocument.VideoTimestampDto>((System.Func<VideoTimestampMarker, BoardDocument.VideoTimestampDto>) (marker => new BoardDocument.VideoTimestampDto()
+            itemDto.VideoTimestamps = it.Kind == ImageItemViewModel.BoardObjectKind.Video && it.VideoTimestamps.Count > 0 ? it.VideoTimestamps.Select<VideoTimestampMarker, BoardDocument.VideoTimestampDto>(marker => new BoardDocument.VideoTimestampDto()
             {
                 Id = marker.Id,
                 Seconds = marker.Seconds,
                 Label = marker.Label
-            })).ToList<BoardDocument.VideoTimestampDto>() : (System.Collections.Generic.List<BoardDocument.VideoTimestampDto>) null;
+            }).ToList<BoardDocument.VideoTimestampDto>() : null;
             itemDto.AudioRole = it.Kind == ImageItemViewModel.BoardObjectKind.Audio ? new byte?((byte) it.AudioRole) : new byte?();
             itemDto.AudioDurationSeconds = it.Kind == ImageItemViewModel.BoardObjectKind.Audio ? it.AudioDurationSeconds : new double?();
             itemDto.AudioVolume = it.Kind == ImageItemViewModel.BoardObjectKind.Audio ? new double?(it.AudioVolume) : new double?();
@@ -345,7 +345,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.AudioLastPlaybackPositionSeconds = it.Kind == ImageItemViewModel.BoardObjectKind.Audio ? it.AudioLastPlaybackPositionSeconds : new double?();
             // In a package, the external model preview path is dropped whenever a packed reference
             // exists, even if that reference has no preview id.
-            itemDto.ModelPreviewPath = it.Kind == ImageItemViewModel.BoardObjectKind.Model && (!isPackage || packedBoardMediaRef == null) && !string.IsNullOrWhiteSpace(it.ModelPreviewPath) ? it.ModelPreviewPath : (string) null;
+            itemDto.ModelPreviewPath = it.Kind == ImageItemViewModel.BoardObjectKind.Model && (!isPackage || packedBoardMediaRef == null) && !string.IsNullOrWhiteSpace(it.ModelPreviewPath) ? it.ModelPreviewPath : null;
             itemDto.ModelYawDegrees = it.Kind == ImageItemViewModel.BoardObjectKind.Model ? new double?(it.ModelYawDegrees) : new double?();
             itemDto.ModelPitchDegrees = it.Kind == ImageItemViewModel.BoardObjectKind.Model ? new double?(it.ModelPitchDegrees) : new double?();
             itemDto.ModelZoom = it.Kind == ImageItemViewModel.BoardObjectKind.Model ? new double?(it.ModelZoom) : new double?();
@@ -381,14 +381,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
             itemDto.Text = savesText != 0 ? it.TextContent : null;
             itemDto.IsCodeBlock = it.Kind == ImageItemViewModel.BoardObjectKind.Text && it.IsCodeBlock ? new bool?(true) : new bool?();
-            itemDto.CodeLanguage = it.Kind == ImageItemViewModel.BoardObjectKind.Text && it.IsCodeBlock ? it.CodeLanguage : (string) null;
-            itemDto.IconCatalogId = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? it.IconCatalogId : (string) null;
+            itemDto.CodeLanguage = it.Kind == ImageItemViewModel.BoardObjectKind.Text && it.IsCodeBlock ? it.CodeLanguage : null;
+            itemDto.IconCatalogId = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? it.IconCatalogId : null;
             itemDto.IconPrimaryColorArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? new uint?(it.IconPrimaryColorArgb) : new uint?();
             itemDto.IconSecondaryColorArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? new uint?(it.IconSecondaryColorArgb) : new uint?();
             itemDto.IconTertiaryColorArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? new uint?(it.IconTertiaryColorArgb) : new uint?();
-            itemDto.IconPrimaryGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon && it.HasIconPrimaryGradient ? it.IconPrimaryGradientArgb.ToList<uint>() : (System.Collections.Generic.List<uint>) null;
-            itemDto.IconSecondaryGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon && it.HasIconSecondaryGradient ? it.IconSecondaryGradientArgb.ToList<uint>() : (System.Collections.Generic.List<uint>) null;
-            itemDto.IconTertiaryGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon && it.HasIconTertiaryGradient ? it.IconTertiaryGradientArgb.ToList<uint>() : (System.Collections.Generic.List<uint>) null;
+            itemDto.IconPrimaryGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon && it.HasIconPrimaryGradient ? it.IconPrimaryGradientArgb.ToList<uint>() : null;
+            itemDto.IconSecondaryGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon && it.HasIconSecondaryGradient ? it.IconSecondaryGradientArgb.ToList<uint>() : null;
+            itemDto.IconTertiaryGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon && it.HasIconTertiaryGradient ? it.IconTertiaryGradientArgb.ToList<uint>() : null;
             itemDto.IconIsMonochrome = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? new bool?(it.IconIsMonochrome) : new bool?();
             itemDto.IconMonoColorArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Icon ? new uint?(it.IconMonoColorArgb) : new uint?();
             int savesTextSize;
@@ -421,7 +421,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     break;
             }
             itemDto.TextAlign = (byte) (savesTextAlign != 0 ? (int) it.TextAlignment : 0);
-            itemDto.NoteText = it.Kind == ImageItemViewModel.BoardObjectKind.Note ? it.NoteText : (string) null;
+            itemDto.NoteText = it.Kind == ImageItemViewModel.BoardObjectKind.Note ? it.NoteText : null;
             itemDto.NoteAutoFitText = it.Kind == ImageItemViewModel.BoardObjectKind.Note ? new bool?(it.NoteAutoFitText) : new bool?();
             int savesVerticalAlign;
             // Vertical alignment is saved for both Text and Note. It is read from the note
@@ -435,17 +435,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.NoteVerticalAlign = savesVerticalAlign != 0 ? new byte?((byte) it.NoteVerticalAlignment) : new byte?();
             // The font family name is always kept for text-bearing kinds, so a package that cannot
             // embed the font still names it.
-            itemDto.TextFontFamilyName = isTextBearing ? it.TextFontFamilyName : (string) null;
+            itemDto.TextFontFamilyName = isTextBearing ? it.TextFontFamilyName : null;
             itemDto.TextFontSourcePath = fontSourcePath;
             itemDto.TextFontAssetId = fontAssetId;
             itemDto.TextAutoSize = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new bool?(it.TextAutoSize) : new bool?();
-            itemDto.TextHyperlinks = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? it.TextHyperlinks.ToList<TextHyperlinkSpan>() : (System.Collections.Generic.List<TextHyperlinkSpan>) null;
+            itemDto.TextHyperlinks = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? it.TextHyperlinks.ToList<TextHyperlinkSpan>() : null;
             itemDto.TextColorArgb = isTextBearing ? new uint?(it.TextColorArgb) : new uint?();
             itemDto.TextBold = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new bool?(it.TextBold) : new bool?();
             itemDto.TextItalic = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new bool?(it.TextItalic) : new bool?();
             itemDto.TextUnderline = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new bool?(it.TextUnderline) : new bool?();
             itemDto.TextStrikethrough = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new bool?(it.TextStrikethrough) : new bool?();
-            itemDto.TextEffects = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? TextEffectStyleDto.Capture(it.TextEffects) : (TextEffectStyleDto) null;
+            itemDto.TextEffects = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? TextEffectStyleDto.Capture(it.TextEffects) : null;
             itemDto.TextBoxEnabled = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new bool?(it.TextBoxEnabled) : new bool?();
             itemDto.TextBoxShape = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new byte?((byte) it.TextBoxShape) : new byte?();
             itemDto.TextBoxBorderArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new uint?(it.TextBoxBorderArgb) : new uint?();
@@ -456,7 +456,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             itemDto.TextBoxCornerRadiusPx = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new double?(it.TextBoxCornerRadiusPx) : new double?();
             itemDto.TextBoxPaddingPx = it.Kind == ImageItemViewModel.BoardObjectKind.Text ? new double?(it.TextBoxPaddingPx) : new double?();
             itemDto.StrokeColorArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Stroke ? new uint?(it.StrokeColorArgb) : new uint?();
-            itemDto.StrokeGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Stroke && it.HasStrokeGradient ? it.StrokeGradientArgb.ToList<uint>() : (System.Collections.Generic.List<uint>) null;
+            itemDto.StrokeGradientArgb = it.Kind == ImageItemViewModel.BoardObjectKind.Stroke && it.HasStrokeGradient ? it.StrokeGradientArgb.ToList<uint>() : null;
             itemDto.StrokeWidthPx = it.Kind == ImageItemViewModel.BoardObjectKind.Stroke ? new double?(it.StrokeWidthPx) : new double?();
             itemDto.StrokeSmoothing = it.Kind == ImageItemViewModel.BoardObjectKind.Stroke ? new double?(it.StrokeSmoothing) : new double?();
             itemDto.StrokeInkKind = it.Kind == ImageItemViewModel.BoardObjectKind.Stroke ? new byte?((byte) it.StrokeInkKind) : new byte?();
