@@ -492,9 +492,9 @@ public partial class SelectionOptionsBarView : UserControl
     {
         // Alpha is forced to 0xFF, so any transparency in the picked colour is dropped. For
         // example, #80112233 becomes 0xFF112233.
-        return (uint)(0xFF000000
-                      | ((uint)color.R << 16)
-                      | ((uint)color.G << 8)
-                      | color.B);
+        return 0xFF000000
+               | ((uint)color.R << 16)
+               | ((uint)color.G << 8)
+               | color.B;
     }
 }

@@ -114,7 +114,7 @@ public sealed partial class MainViewModel
                     {
                         // Kind 0 means Image. Legacy FlowBox items are shown as Shapes, but
                         // boardKind keeps the stored kind for default sizing and naming.
-                        var boardKind = (ImageItemViewModel.BoardObjectKind)(byte)(it.Kind == 0 ? (byte)ImageItemViewModel.BoardObjectKind.Image : it.Kind);
+                        var boardKind = (ImageItemViewModel.BoardObjectKind)(it.Kind == 0 ? (byte)ImageItemViewModel.BoardObjectKind.Image : it.Kind);
                         var isLegacyFlowBox = boardKind == ImageItemViewModel.BoardObjectKind.FlowBox;
                         var displayKind = BoardObjectKindCompatibility.NormalizeRuntimeKind(
                             isLegacyFlowBox ? ImageItemViewModel.BoardObjectKind.Shape : boardKind);

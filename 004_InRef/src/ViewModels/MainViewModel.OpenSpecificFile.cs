@@ -373,7 +373,7 @@ public sealed partial class MainViewModel
                         if (dto.GroupSegLineArgb is { } segLineArgb) item.GroupSegmentation.LineArgb = segLineArgb;
                         if (dto.GroupSegLineWidthPx is { } segLineWidthPx) item.GroupSegmentation.LineWidthPx = segLineWidthPx;
                         if (dto.GroupSegDashStyle is { } segDashStyle)
-                            item.GroupSegmentation.DashStyle = (byte)Math.Clamp(segDashStyle, (byte)0, (byte)2);
+                            item.GroupSegmentation.DashStyle = Math.Clamp(segDashStyle, (byte)0, (byte)2);
                     }
 
                     if (runtimeKind == ImageItemViewModel.BoardObjectKind.Shape)

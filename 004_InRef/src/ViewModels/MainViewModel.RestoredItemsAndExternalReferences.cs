@@ -17,7 +17,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // A stored kind of 0 is treated as an image, so items saved without a kind still restore
         // as images.
-        ImageItemViewModel.BoardObjectKind kind = (ImageItemViewModel.BoardObjectKind)(byte)(dto.Kind != 0 ? dto.Kind : (byte)ImageItemViewModel.BoardObjectKind.Image);
+        ImageItemViewModel.BoardObjectKind kind = (ImageItemViewModel.BoardObjectKind)(dto.Kind != 0 ? dto.Kind : (byte)ImageItemViewModel.BoardObjectKind.Image);
         // Legacy flow boxes are rebuilt as shapes; this flag drives the later preset, colour, text
         // and alignment mapping, so it must be computed from the raw kind before normalization.
         bool forceMigrateLegacyFlowBox = kind == ImageItemViewModel.BoardObjectKind.FlowBox;
