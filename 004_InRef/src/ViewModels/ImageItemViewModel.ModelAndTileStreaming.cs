@@ -555,13 +555,12 @@ public sealed partial class ImageItemViewModel : ObservableObject
 
         // Only ready levels at or coarser than ideal are kept, ordered coarsest first. The caller
         // requests tiles in this order, treating index 0 as the first pass.
-        List<Level> levels = _manifest.Levels
+        return _manifest.Levels
             .Where(level =>
                 level.Downscale >= idealDownscale &&
                 !string.IsNullOrWhiteSpace(PyramidId) && streamer.IsLevelReady(PyramidId, level.Downscale))
             .OrderByDescending(level => level.Downscale)
             .ToList();
-        return levels;
     }
 
     public Level ChooseDrawableLevel(ImageStreamingManager streamer, double effectiveScale, out Level ideal)

@@ -53,7 +53,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var placementScale = GetViewportAwarePlacementScale(1.0, 0.5, 2.0);
         // The shape's base width reuses LinkedFolderTileWorldSize and its height is fixed at 140;
         // X and Y subtract half the scaled size so centerWorld ends up as the centre.
-        var item = new ImageItemViewModel("", default, (int)LinkedFolderTileWorldSize, 140, false, false, false, null)
+        return new ImageItemViewModel("", default, (int)LinkedFolderTileWorldSize, 140, false, false, false, null)
         {
             Kind = ImageItemViewModel.BoardObjectKind.Shape,
             X = centerWorld.X - LinkedFolderTileWorldSize * placementScale * 0.5,
@@ -70,7 +70,6 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             TextSize = 22,
             TextAlignment = TextAlignment.Center
         };
-        return item;
     }
 
     internal void ApplyShapePlacementBounds(ImageItemViewModel item, Rect worldBounds)

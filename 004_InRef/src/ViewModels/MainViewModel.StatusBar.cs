@@ -405,13 +405,12 @@ namespace InRef.ViewModels
 
             if (IsEyedropperInteractionModeActive())
             {
-                string mode = EyedropperMode switch
+                return EyedropperMode switch
                 {
                     EyedropperSamplingMode.Average => $"Average a {EyedropperAverageRadiusPx} px radius · Sample can leave InRef",
                     EyedropperSamplingMode.Gradient => "Drag across a transition to create an 8-stop gradient · Sample can leave InRef",
                     _ => "Sample one screen pixel · Sample can leave InRef",
                 };
-                return mode;
             }
 
             if (IsSnipInteractionModeActive())
