@@ -145,7 +145,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private int _eyedropperAverageRadiusPx = 5;
     private uint _penColorArgb = 0xFFF2F2F2u;
     private bool _penSmartColor = true;
-    private uint _penHighlighterColorArgb = 0x66FFE34Du;
+    private uint _penHighlighterColorArgb = DefaultPenHighlighterColorArgb;
     private double _penWidthPx = 4d;
     private double _penHighlighterWidthPx = 18d;
     private bool _penHighlighterSmartSizing = true;

@@ -503,8 +503,8 @@ public sealed partial class MainViewModel
                 return null;
 
             // Use deliberately small DTO batches so each step stays bounded.
-            var itemCount = Math.Min(8, items.Length - itemOffset);
-            var linkCount = Math.Min(16, links.Length - linkOffset);
+            var itemCount = Math.Min(HistoryCaptureItemSliceSize, items.Length - itemOffset);
+            var linkCount = Math.Min(HistoryCaptureLinkSliceSize, links.Length - linkOffset);
             // Batches hold at most 8 items and 16 links. For example, 20 items and 5 links run as
             // items 8, 8, 4 with links 5, 0, 0.
             var itemBatch = itemCount == 0
@@ -551,7 +551,7 @@ public sealed partial class MainViewModel
             {
                 // After about 2 ms of accumulated work the loop waits for the next frame, so
                 // rendering keeps its share of each frame.
-                if (Stopwatch.GetElapsedTime(yieldStarted).TotalMilliseconds >= 2d)
+                if (Stopwatch.GetElapsedTime(yieldStarted).TotalMilliseconds >= HistoryCaptureSliceBudgetMilliseconds)
                 {
                     await YieldHistoryCaptureAfterNextFrameAsync(dispatcher);
                     yieldStarted = Stopwatch.GetTimestamp();
@@ -597,11 +597,11 @@ public sealed partial class MainViewModel
 
         // Media is stabilized 8 items at a time, with the same 2 ms yield and a cancellation check
         // after each wait.
-        for (var offset = 0; offset < mediaItems.Length; offset += 8)
+        for (var offset = 0; offset < mediaItems.Length; offset += HistoryCaptureItemSliceSize)
         {
             if (!CanContinueIncrementalHistoryCapture(board, history, ticket))
                 return null;
-            if (Stopwatch.GetElapsedTime(yieldStarted).TotalMilliseconds >= 2d)
+            if (Stopwatch.GetElapsedTime(yieldStarted).TotalMilliseconds >= HistoryCaptureSliceBudgetMilliseconds)
             {
                 await YieldHistoryCaptureAfterNextFrameAsync(dispatcher);
                 yieldStarted = Stopwatch.GetTimestamp();
@@ -609,7 +609,7 @@ public sealed partial class MainViewModel
                     return null;
             }
 
-            var count = Math.Min(8, mediaItems.Length - offset);
+            var count = Math.Min(HistoryCaptureItemSliceSize, mediaItems.Length - offset);
             StabilizeHistoryMediaReferences(
                 board,
                 doc,
