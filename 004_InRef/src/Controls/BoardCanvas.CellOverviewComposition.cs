@@ -93,8 +93,8 @@ public sealed partial class BoardCanvas : FrameworkElement
     /// </summary>
     private static int GetCellOverviewPendingLimit(ImageItemViewModel.ResolvedOverviewPreviewSource source) =>
         source.IsCompactEmbeddedPackagePreview
-            ? 256
-            : 32;
+            ? MaxPendingPackedCellOverviewRequests
+            : MaxPendingCellOverviewRequests;
 
     private static int GetCellOverviewPendingCount(
         MainViewModel vm,
@@ -602,7 +602,7 @@ public sealed partial class BoardCanvas : FrameworkElement
     {
         // At most 8 compositions run at once. The increment comes first and is undone on overflow,
         // so concurrent callers can never push the count past the limit.
-        if (Interlocked.Increment(ref _pendingCellOverviewCompositions) > 8)
+        if (Interlocked.Increment(ref _pendingCellOverviewCompositions) > MaxPendingCellOverviewCompositions)
         {
             Interlocked.Decrement(ref _pendingCellOverviewCompositions);
             return false;

@@ -581,7 +581,7 @@ public sealed partial class BoardCanvas
         var renderScale = Math.Max(SmoothZoomSnapLogScale, WorldScale);
         // The scale-handle hit box is a fixed 22 px square. It is checked in layout order, so the
         // first corner that contains the point wins.
-        var handleSizeWorld = 22.0 / renderScale;
+        var handleSizeWorld = ResizeHandleHitSizePx / renderScale;
         foreach (var entry in GetLinkScaleHandleLayout(bounds))
         {
             var handleRect = new Rect(entry.Point.X - (handleSizeWorld * 0.5), entry.Point.Y - (handleSizeWorld * 0.5), handleSizeWorld, handleSizeWorld);

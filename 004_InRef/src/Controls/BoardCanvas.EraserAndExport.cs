@@ -23,7 +23,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // The scale is clamped from below so the world radius stays bounded when zoomed far out.
         // The default diameter of 22 px applies when there is no view model.
         double scale = Math.Max(SmoothZoomSnapLogScale, view?.WorldToScreenScale ?? WorldScale);
-        double diameterPx = ViewModel?.EraserDiameterPx ?? 22d;
+        double diameterPx = ViewModel?.EraserDiameterPx ?? DefaultEraserDiameterPx;
         return diameterPx * 0.5 / scale;
     }
 

@@ -518,12 +518,12 @@ public sealed partial class BoardCanvas : FrameworkElement
         // thickness of 0 or less falls back to 3.
         if (includeFrame && item.ImageFrameArgb != 0)
         {
-            var frameThickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : 3.0;
+            var frameThickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : ImageFrameThicknessScreenPx;
             inflate = Math.Max(inflate, Math.Max(0, frameThickness * 0.5));
         }
         if (item.ImageStrikeThrough && !item.IsMissing && !item.IsUnsupported)
         {
-            var strikeThickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : 3.0;
+            var strikeThickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : ImageFrameThicknessScreenPx;
             // The strike-through inflates by half of (thickness + 1), at least 0.5, so its caps
             // stay inside the repaint area.
             var strikeInflate = Math.Max(1.0, strikeThickness + 1.0) * 0.5;

@@ -86,7 +86,7 @@ public sealed partial class BoardCanvas
         if (string.IsNullOrWhiteSpace(title))
             title = "Image";
 
-        double padX = 8, padY = 2;
+        double padX = ImageTitleBarPadXWorld, padY = ImageTitleBarPadYWorld;
         var textRect = new Rect(bar.X + padX, bar.Y + padY, Math.Max(0, bar.Width - padX * 2), Math.Max(0, bar.Height - padY * 2));
 
         var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
@@ -153,7 +153,7 @@ public sealed partial class BoardCanvas
         if (string.IsNullOrWhiteSpace(title))
             title = "Video";
 
-        double padX = 8, padY = 2;
+        double padX = ImageTitleBarPadXWorld, padY = ImageTitleBarPadYWorld;
         var textRect = new Rect(bar.X + padX, bar.Y + padY, Math.Max(0, bar.Width - padX * 2), Math.Max(0, bar.Height - padY * 2));
         var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         var pixelsPerDip = dpi.PixelsPerDip;
@@ -310,7 +310,7 @@ public sealed partial class BoardCanvas
             return;
 
         // Zero or negative thickness falls back to 3, so the later check never returns.
-        var thickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : 3;
+        var thickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : ImageFrameThicknessScreenPx;
         if (thickness <= 0)
             return;
 
@@ -340,7 +340,7 @@ public sealed partial class BoardCanvas
 
     private void DrawImageStrikeLine(DrawingContext dc, ImageItemViewModel item, Rect cardBounds)
     {
-        var thickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : 3;
+        var thickness = item.ImageFrameThicknessPx > 0 ? item.ImageFrameThicknessPx : ImageFrameThicknessScreenPx;
         // The strike line is one unit thicker than the frame so it stays visible across it.
         var strokeThickness = Math.Max(1, thickness + 1);
 

@@ -20,7 +20,7 @@ public sealed partial class BoardCanvas
         {
             // The clip keeps draw commands that reach past the fixed 256-pixel-wide cell from
             // spilling outside the bitmap.
-            dc.PushClip(new RectangleGeometry(new Rect(0, 0, 256, CellOverviewPixelHeight)));
+            dc.PushClip(new RectangleGeometry(new Rect(0, 0, CellOverviewPixelWidth, CellOverviewPixelHeight)));
             foreach (CellOverviewDrawCommand command in commands)
             {
                 if (command.Bitmap != null)
@@ -38,7 +38,7 @@ public sealed partial class BoardCanvas
         }
 
         var bitmap = new RenderTargetBitmap(
-            256,
+            CellOverviewPixelWidth,
             CellOverviewPixelHeight,
             96,
             96,

@@ -454,7 +454,7 @@ public sealed partial class BoardCanvas : FrameworkElement
             // The marker scales with the note, plus a 4 px screen slop converted to world units.
             // At scale 2 the slop is 2 world units, giving radius 12 at MarkerScale 1. The scale
             // is clamped against division by zero.
-            double markerRadiusWorld = 10.0 * note.MarkerScale + (4.0 / Math.Max(0.0001, WorldScale));
+            double markerRadiusWorld = FeedbackMarkerRadiusWorld * note.MarkerScale + (4.0 / Math.Max(0.0001, WorldScale));
             double markerRadiusSq = markerRadiusWorld * markerRadiusWorld;
             double dx = note.X - world.X;
             double dy = note.Y - world.Y;

@@ -586,7 +586,7 @@ public sealed partial class BoardCanvas
                 _lastCellOverviewBuildCount = 0;
                 // At most 32 items per slice, and fewer if the time budget runs out first; an item
                 // is only counted after it is drawn.
-                var end = System.Math.Min(build.Items.Count, build.NextItem + 32);
+                var end = System.Math.Min(build.Items.Count, build.NextItem + PanCacheMaximumItemsPerSlice);
                 while (build.NextItem < end)
                 {
                     DrawItem(gc, build.ViewModel, build.Items[build.NextItem++], build.CacheView, build.ChildrenByParent, build.FrameBounds);
@@ -698,7 +698,7 @@ public sealed partial class BoardCanvas
         {
             timer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher)
             {
-                Interval = TimeSpan.FromMilliseconds(750)
+                Interval = TimeSpan.FromMilliseconds(PanRenderCachePrimeIdleDelayMilliseconds)
             };
             timer.Tick += OnPanRenderCachePrimeTick;
             _panRenderPrimeTimer = timer;

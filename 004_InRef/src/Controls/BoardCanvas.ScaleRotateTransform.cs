@@ -364,9 +364,9 @@ namespace InRef.Controls {
             var glyphBrush = isActive ? _handleFill! : _handleGlyph!;
             var pen = locked ? _penHandleLocked! : _penHandle!;
             // The handle size and stem are divided by zoom so they keep a constant on-screen size.
-            var stemEnd = new Point(handlePoint.X, handlePoint.Y + (10d / zoom));
+            var stemEnd = new Point(handlePoint.X, handlePoint.Y + (RotateHandleRadiusPx / zoom));
             dc.DrawLine(pen, boundsCenterTop, stemEnd);
-            dc.DrawEllipse(fillBrush, pen, handlePoint, 10d / zoom, 10d / zoom);
+            dc.DrawEllipse(fillBrush, pen, handlePoint, RotateHandleRadiusPx / zoom, RotateHandleRadiusPx / zoom);
             var glyphSize = RotateHandleGlyphSizePx / zoom;
             var glyphRect = new Rect(
                 handlePoint.X - (glyphSize / 2d),

@@ -275,7 +275,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
         // Anything under 3 layout units on either side is refused. The tool stays armed so the
         // user can drag again.
-        if (selection.Width < 3 || selection.Height < 3)
+        if (selection.Width < MinimumSnipSelectionScreenSize || selection.Height < MinimumSnipSelectionScreenSize)
         {
             vm.StatusText = "Snip needs a larger area. Drag again or press Esc to cancel.";
             e.Handled = true;
@@ -558,7 +558,7 @@ public sealed partial class BoardCanvas : FrameworkElement
 
     internal ImageItemViewModel? CreateSnipFromScreenRectForDiagnostics(Rect selectionScreenBounds)
     {
-        if (selectionScreenBounds.Width < 3 || selectionScreenBounds.Height < 3)
+        if (selectionScreenBounds.Width < MinimumSnipSelectionScreenSize || selectionScreenBounds.Height < MinimumSnipSelectionScreenSize)
             return null;
 
         var backdrop = CaptureSnipBoardSurface();

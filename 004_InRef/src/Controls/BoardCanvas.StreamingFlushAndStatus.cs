@@ -26,7 +26,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Keep UI-thread publication time bounded. The rest wait for the next flush.
         var published = 0;
         var durationStart = Stopwatch.GetTimestamp();
-        while (published < 256
+        while (published < MaxStreamingNotificationsPerTick
             && _pendingBitmapAvailableSources.TryDequeue(out var source))
         {
             // Drops the source from the de-duplication set before notifying, so it can be queued

@@ -566,7 +566,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         if (IsTransformEffectivelyLocked(item)) return false;
 
         double worldScale = Math.Max(SmoothZoomSnapLogScale, WorldScale);
-        double size = 22.0 / worldScale;
+        double size = ResizeHandleHitSizePx / worldScale;
         double half = size * 0.5;
         var center = new Point(bounds.X + bounds.Width * 0.5, bounds.Y + bounds.Height * 0.5);
 

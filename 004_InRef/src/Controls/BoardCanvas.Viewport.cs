@@ -332,7 +332,7 @@ public sealed partial class BoardCanvas
         var lastActivity = Volatile.Read(ref _lastNavigationActivityTick);
         // A tick of zero means navigation has never happened; the 90 ms window is shorter than the
         // 120 ms timer, so by the time the timer fires the window has usually closed.
-        return lastActivity > 0 && Environment.TickCount64 - lastActivity < 90;
+        return lastActivity > 0 && Environment.TickCount64 - lastActivity < StreamingNavigationQuietMilliseconds;
     }
 
     internal event EventHandler? ViewportTransformChanged;
