@@ -64,9 +64,9 @@ public sealed partial class ImageItemViewModel : ObservableObject
     private string _videoId = string.Empty;
     private string _videoPosterPath = string.Empty;
     private string _videoTitle = string.Empty;
-    private bool _videoAllowAutoplay = true;
-    private bool _videoMuted = true;
-    private bool _videoLoop = true;
+    private bool _videoAllowAutoplay = DefaultVideoAllowAutoplay;
+    private bool _videoMuted = DefaultVideoMuted;
+    private bool _videoLoop = DefaultVideoLoop;
 
     public ObservableCollection<VideoTimestampMarker> VideoTimestamps { get; } = new();
 

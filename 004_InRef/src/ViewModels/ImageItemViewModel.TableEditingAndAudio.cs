@@ -682,7 +682,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
                 {
                     // Enabling a frame with zero thickness gives it 2 px so the frame is visible.
                     // Disabling clears both colour and thickness.
-                    ImageFrameThicknessPx = 2;
+                    ImageFrameThicknessPx = DefaultImageFrameThicknessPx;
                 }
             }
             else
@@ -714,7 +714,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
             ImageFrameArgb = argb;
             if (ImageFrameThicknessPx <= 0)
             {
-                ImageFrameThicknessPx = 2;
+                ImageFrameThicknessPx = DefaultImageFrameThicknessPx;
             }
         }
     }
@@ -725,7 +725,7 @@ public sealed partial class ImageItemViewModel : ObservableObject
 
     /// <summary>Readable on-screen stroke width for thin / sub-pixel frames while editing.</summary>
     public double ImageFramePreviewStrokeThickness =>
-        Math.Clamp(ImageFrameThicknessPx > 0 ? ImageFrameThicknessPx : 2.0, 1, 12);
+        Math.Clamp(ImageFrameThicknessPx > 0 ? ImageFrameThicknessPx : DefaultImageFrameThicknessPx, 1, 12);
 
     public double ImageFrameThicknessPx
     {

@@ -812,9 +812,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         item.VideoPosterPath = dto.VideoPosterPath ?? string.Empty;
         item.VideoTitle = dto.VideoTitle ?? string.Empty;
         item.VideoDurationSeconds = dto.VideoDurationSeconds;
-        item.VideoAllowAutoplay = dto.VideoAllowAutoplay ?? true;
-        item.VideoMuted = dto.VideoMuted ?? true;
-        item.VideoLoop = dto.VideoLoop ?? true;
+        item.VideoAllowAutoplay = dto.VideoAllowAutoplay ?? ImageItemViewModel.DefaultVideoAllowAutoplay;
+        item.VideoMuted = dto.VideoMuted ?? ImageItemViewModel.DefaultVideoMuted;
+        item.VideoLoop = dto.VideoLoop ?? ImageItemViewModel.DefaultVideoLoop;
         item.VideoLastPlaybackPositionSeconds = dto.VideoLastPlaybackPositionSeconds;
         item.LoadVideoTimestamps(dto.VideoTimestamps?.Select(marker => new VideoTimestampMarker
         {

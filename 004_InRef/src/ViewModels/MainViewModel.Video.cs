@@ -54,9 +54,9 @@ public sealed partial class MainViewModel
         item.VideoTitle = ci.VideoTitle ?? string.Empty;
         item.VideoDurationSeconds = ci.VideoDurationSeconds;
         // Autoplay, mute and loop default to true when the clipboard omits them.
-        item.VideoAllowAutoplay = ci.VideoAllowAutoplay ?? true;
-        item.VideoMuted = ci.VideoMuted ?? true;
-        item.VideoLoop = ci.VideoLoop ?? true;
+        item.VideoAllowAutoplay = ci.VideoAllowAutoplay ?? ImageItemViewModel.DefaultVideoAllowAutoplay;
+        item.VideoMuted = ci.VideoMuted ?? ImageItemViewModel.DefaultVideoMuted;
+        item.VideoLoop = ci.VideoLoop ?? ImageItemViewModel.DefaultVideoLoop;
         item.VideoLastPlaybackPositionSeconds = ci.VideoLastPlaybackPositionSeconds;
         item.LoadVideoTimestamps(ci.VideoTimestamps);
         // A missing host kind is inferred from the URL or embed URL when one of them parses.
