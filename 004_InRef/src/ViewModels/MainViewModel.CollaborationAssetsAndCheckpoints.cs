@@ -363,7 +363,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // Non-indexed sequences have no stable positions to resume from, so only the first 256
             // items are ever examined here.
-            if (examined++ >= 256) break;
+            if (examined++ >= MaxCollaborationAssetCandidatesPerViewportPass) break;
             if (!ShouldMaterializeVisibleCollaborationAsset(item, visibleWorldRect)) continue;
             var result = session.TryRequestAssetMaterialization(item.Id);
             if (result == CollaborationAssetMaterializationRequestResult.CapacityExhausted) break;
@@ -389,7 +389,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var examined = 0;
         // Each pass examines at most 256 items, so a single viewport change on a large board does
         // bounded work.
-        var limit = Math.Min(candidates.Count, 256);
+        var limit = Math.Min(candidates.Count, MaxCollaborationAssetCandidatesPerViewportPass);
         while (examined < limit)
         {
             var item = candidates[(start + examined) % candidates.Count];

@@ -457,9 +457,9 @@ public sealed partial class MainViewModel
     {
         var layout = CalculateLinkedFolderGroupSize(members.Count);
         const double tile = LinkedFolderTileWorldSize;
-        const double padding = 32;
+        const double padding = LinkedFolderHorizontalPaddingWorld;
         const double topPadding = LinkedFolderTopPaddingWorld;
-        const double gap = 24;
+        const double gap = LinkedFolderTileGapWorld;
         group.SetVirtualPixelSize(layout.Width, layout.Height);
 
         int columns = Math.Max(1, layout.Columns);
@@ -485,10 +485,10 @@ public sealed partial class MainViewModel
     private static (int Width, int Height, int Columns) CalculateLinkedFolderGroupSize(int count)
     {
         const double tile = LinkedFolderTileWorldSize;
-        const double padding = 32;
-        const double gap = 24;
+        const double padding = LinkedFolderHorizontalPaddingWorld;
+        const double gap = LinkedFolderTileGapWorld;
         const double topPadding = LinkedFolderTopPaddingWorld;
-        const double bottomPadding = 32;
+        const double bottomPadding = LinkedFolderBottomPaddingWorld;
         // Columns are the ceiling of the square root of the count, capped at 4. For example, 10
         // files give 4 columns and 3 rows, and 0 files still give 1 column and 1 row.
         int maxColumns = Math.Clamp((int)Math.Ceiling(Math.Sqrt(Math.Max(1, count))), 1, 4);

@@ -285,7 +285,7 @@ public sealed partial class MainViewModel
         Point anchor,
         CancellationToken cancellationToken = default)
     {
-        if (request == null || request.SchemaVersion != 1)
+        if (request == null || request.SchemaVersion != LinkedFolderSchemaVersion)
             return LinkedFolderOperationResult.Rejected(LinkedFolderFailureKind.InvalidRequest, "The linked-folder request is invalid or uses an unsupported version.");
 
         var normalizedRoots = NormalizeRequestedRoots(request.FolderPaths);

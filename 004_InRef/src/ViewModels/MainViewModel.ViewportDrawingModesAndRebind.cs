@@ -469,7 +469,7 @@ namespace InRef.ViewModels
                 : (interactingOutsideOverview ? 4 : MaxNewMediaRequestsPerUpdate);
             int packedPreviewRequestCount = overviewModeActive && interactionActive
                 ? MaxNewPackedOverviewMediaRequestsPerUpdate : 0;
-            const int maxExpensivePreviewRequestsDuringInteraction = 4;
+            const int maxExpensivePreviewRequestsDuringInteraction = MaxNewInteractiveExternalOverviewRequestsPerUpdate;
             // The number of items inspected is capped at a multiple of the request allowance, with
             // a floor of 64 for overview and 128 otherwise. This caps the work per call when most
             // items are declined. For example, 10 allowed requests in normal mode can inspect up
@@ -490,9 +490,9 @@ namespace InRef.ViewModels
                 // compact embedded-preview lane and the expensive-preview lane. While either lane
                 // has room, the loop goes on.
                 if (interactionActive && overviewModeActive && (packedRequestCount >= packedPreviewRequestCount
-                        || _streamer.PendingCompactEmbeddedPreviewBitmapCount >= 256)
+                        || _streamer.PendingCompactEmbeddedPreviewBitmapCount >= MaxPendingPackedOverviewBitmapRequests)
                     && (expensiveRequestCount >= maxExpensivePreviewRequestsDuringInteraction
-                        || _streamer.PendingExpensivePreviewBitmapCount >= 16))
+                        || _streamer.PendingExpensivePreviewBitmapCount >= MaxPendingInteractiveExternalOverviewRequests))
                     break;
                 // The cursor wraps around, so successive updates keep cycling through the order
                 // instead of restarting at the front each time.
@@ -512,11 +512,11 @@ namespace InRef.ViewModels
                     if (overviewSource?.IsCompactEmbeddedPackagePreview == true)
                     {
                         if (packedRequestCount >= packedPreviewRequestCount) continue;
-                        if (_streamer.PendingCompactEmbeddedPreviewBitmapCount >= 256) continue;
+                        if (_streamer.PendingCompactEmbeddedPreviewBitmapCount >= MaxPendingPackedOverviewBitmapRequests) continue;
                     }
                     else if (expensiveRequestCount >= maxExpensivePreviewRequestsDuringInteraction)
                         continue;
-                    else if (_streamer.PendingExpensivePreviewBitmapCount >= 16)
+                    else if (_streamer.PendingExpensivePreviewBitmapCount >= MaxPendingInteractiveExternalOverviewRequests)
                         continue;
                 }
                 bool intersectsView = item.RotatedWorldAabb.IntersectsWith(view.VisibleWorldRect);
