@@ -248,7 +248,7 @@ public partial class Model3DOptionsBarView : UserControl
 			return;
 		}
 
-		// Never orphan the CTS owned by the active scan (PDC-197).
+		// Never orphan the CTS owned by the active scan.
 		if (_textureThumbnailCancellation is not null)
 		{
 			// A scan for this same context is already running, so mark a reload to run after it

@@ -936,7 +936,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         nameof(BoardFeedbackNoteViewModel.Y) => true,
         _ => false,
     };
-    // --- ER11/ER13: normalize sizes → arrange --------------------------------
+    // --- Normalize sizes → arrange --------------------------------
 
     public Guid LocalDocumentId
     {
@@ -1010,7 +1010,7 @@ public sealed partial class BoardViewModel : ObservableObject, IColorPaletteHost
         }
     }
 
-    // Phase 174B (V17): "magic effect" — the toolbar Arrange button serves as both a
+    // "Magic effect": the toolbar Arrange button serves as both a
     // one-tap default trigger (CompactGrid) and a reapply button: once the user picks a pattern,
     // it is remembered (_lastArrangementPattern) and later calls can reapply the same pattern.
     public void ArrangeSelected() => ArrangeSelected(BoardArrangementPattern.CompactGrid, BoardArrangementSpacing.Balanced);
