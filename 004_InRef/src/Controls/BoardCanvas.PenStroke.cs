@@ -12,7 +12,6 @@ using InRef.Collaboration.Protocol;
 using InRef.Services;
 using InRef.Tools.Arrow;
 using InRef.ViewModels;
-using AppImage = InRef.ViewModels.ImageItemViewModel;
 using Point = System.Windows.Point;
 
 namespace InRef.Controls;

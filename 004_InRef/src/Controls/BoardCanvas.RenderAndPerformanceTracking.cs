@@ -17,7 +17,6 @@ using InRef.ViewModels;
 using Shapes = System.Windows.Shapes;
 using InRef.Tools.Placement;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
-using DrawingPresenter = System.Windows.Controls.Image;
 using InRef.Tools.Selection;
 using TextBox = System.Windows.Controls.TextBox;
 using Brushes = System.Windows.Media.Brushes;

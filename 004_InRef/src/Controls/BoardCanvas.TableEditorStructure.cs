@@ -53,7 +53,6 @@ using WpfMatrix3D = System.Windows.Media.Media3D.Matrix3D;
 using WpfVectorConverter = System.Windows.VectorConverter;
 using WpfMouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using WpfVector = System.Windows.Vector;
-using SmoothZoomTimer = System.Timers.Timer;
 
 namespace InRef.Controls;
 

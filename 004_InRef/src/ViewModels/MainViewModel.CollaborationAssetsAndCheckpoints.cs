@@ -24,7 +24,6 @@ using MediaBrushes = System.Windows.Media.Brushes;
 using MediaColor = System.Windows.Media.Color;
 using MediaRect = System.Windows.Rect;
 using TransformGroup = System.Windows.Media.TransformGroup;
-using VectorsVector3 = System.Windows.Media.Media3D.Vector3D;
 
 namespace InRef.ViewModels;
 

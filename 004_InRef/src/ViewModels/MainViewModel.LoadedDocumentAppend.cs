@@ -13,8 +13,7 @@ using InRef.Models.Assets;
 using InRef.Services;
 using InRef.Services.Package;
 using Application = System.Windows.Application;
-using HerePoint = System.Windows.Point;
-using HereSize = System.Windows.Size;
+using Point = System.Windows.Point;
 using MessageBox = System.Windows.MessageBox;
 
 namespace InRef.ViewModels;
@@ -30,7 +29,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         BoardDocument sourceDocument,
         IReadOnlyDictionary<string, PackedAssetRecord> detachedAssetsById,
         string sourcePath,
-        HerePoint anchorWorld,
+        Point anchorWorld,
         bool sourceExternalReferencesAllowed,
         IReadOnlyList<string> sourceExternalReferences,
         IReadOnlyDictionary<BoardDocument.BoardItemDto, QuarantinedBoardItemReferences> quarantinedSourceReferences,

@@ -27,7 +27,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using SkiaSharp;
-using BrushRenderingMode = System.Windows.Media.BrushMappingMode;
 
 namespace InRef.ViewModels;
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using Path = System.IO.Path;
-using SysDiag = System.Diagnostics;
 
 namespace InRef.ViewModels;
 

@@ -14,7 +14,6 @@ using InRef.Services.AssetLibrary;
 using InRef.Services.Bridges;
 using InRef.Services.Package;
 using InRef.Systems.Boards.Application;
-using MediaPlayerClock = System.Windows.Threading.DispatcherTimer;
 using SysPoint = System.Windows.Point;
 using InRef.Collaboration.Infrastructure;
 using InRef.Collaboration.Protocol;

@@ -15,7 +15,6 @@ using System.Windows.Media.Media3D;
 using InRef.Foundation;
 using InRef.Services;
 using SkiaSharp;
-using MediaText = System.Windows.Media.FormattedText;
 
 namespace InRef.ViewModels;
 
