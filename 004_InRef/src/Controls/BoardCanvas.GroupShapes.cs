@@ -208,14 +208,14 @@ public sealed partial class BoardCanvas : FrameworkElement
         // Multiplies two alphas on a 0..255 scale with rounding, so 255 and 184 give 184, and 128
         // and 184 give 92.
         static byte ScaleAlpha(byte baseA, byte targetA) => (byte)(((baseA * targetA) + 127) / 255);
-        var rgba = item.TintArgb;
-        // TintArgb is packed as A,B,G,R from high byte to low, so red is the lowest byte.
-        var ba = (byte)((rgba >> 24) & 0xFF);
-        var bb = (byte)((rgba >> 16) & 0xFF);
-        var bg = (byte)((rgba >> 8) & 0xFF);
-        var br = (byte)(rgba & 0xFF);
+        var argb = item.TintArgb;
+        // TintArgb is packed as A,R,G,B from high byte to low, so blue is the lowest byte.
+        var a = (byte)((argb >> 24) & 0xFF);
+        var r = (byte)((argb >> 16) & 0xFF);
+        var g = (byte)((argb >> 8) & 0xFF);
+        var b = (byte)(argb & 0xFF);
         var fill = item.GroupFillBrush;
-        var border = new SolidColorBrush(Color.FromArgb(ScaleAlpha(ba, 184), bb, bg, br));
+        var border = new SolidColorBrush(Color.FromArgb(ScaleAlpha(a, 184), r, g, b));
         border.Freeze();
 
         var scale = Math.Max(SmoothZoomSnapLogScale, WorldScale);
@@ -302,7 +302,7 @@ public sealed partial class BoardCanvas : FrameworkElement
         var pixelsPerDip = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         // Rec. 709 luma weights; a tint brighter than 0.64 gets dark text and anything else gets
         // white text.
-        var luminance = (0.2126 * bb + 0.7152 * bg + 0.0722 * br) / 255.0;
+        var luminance = (0.2126 * r + 0.7152 * g + 0.0722 * b) / 255.0;
         var textBrush = new SolidColorBrush(luminance > 0.64
             ? Color.FromArgb(242, 11, 13, 16)
             : Color.FromArgb(248, 255, 255, 255));
@@ -338,9 +338,9 @@ public sealed partial class BoardCanvas : FrameworkElement
         }
 
         var badgeRect = new Rect(left, top, width, height);
-        var badgeBackground = new SolidColorBrush(Color.FromArgb(ScaleAlpha(ba, 216), bb, bg, br));
+        var badgeBackground = new SolidColorBrush(Color.FromArgb(ScaleAlpha(a, 216), r, g, b));
         badgeBackground.Freeze();
-        var badgeBorder = new SolidColorBrush(Color.FromArgb(ScaleAlpha(ba, 240), bb, bg, br));
+        var badgeBorder = new SolidColorBrush(Color.FromArgb(ScaleAlpha(a, 240), r, g, b));
         badgeBorder.Freeze();
         var pen = new Pen(badgeBorder, 1.0);
         pen.Freeze();
