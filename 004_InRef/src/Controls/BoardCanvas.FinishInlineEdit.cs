@@ -33,7 +33,7 @@ public sealed partial class BoardCanvas
 
         // The edited item is captured before the field is nulled so both branches still have it.
         var item      = _inlineEditItem;
-        bool nm       = _inlineEditIsName;
+        bool editsName = _inlineEditIsName;
         // All editor state is copied into locals first because the fields are cleared below,
         // before the item is changed.
         string backup = _inlineEditBackup;
@@ -69,7 +69,7 @@ public sealed partial class BoardCanvas
         if (revert)
         {
             // Renaming only touches the name, leaving text, links and size untouched.
-            if (nm) item.Name = backup;
+            if (editsName) item.Name = backup;
             else
             {
                 // Notes keep their editable text in the title, not in the text content, so that is
@@ -103,17 +103,17 @@ public sealed partial class BoardCanvas
         }
         else
         {
-            if (nm) item.Name = edited;
+            if (editsName) item.Name = edited;
             else if (item.Kind == ImageItemViewModel.BoardObjectKind.Note)
                 item.NoteTitleText = edited;
             else item.TextContent = edited;
             // Code blocks and names are skipped, so only plain text items get auto-detected links.
-            if (!nm && item.Kind == ImageItemViewModel.BoardObjectKind.Text && !item.IsCodeBlock)
+            if (!editsName && item.Kind == ImageItemViewModel.BoardObjectKind.Text && !item.IsCodeBlock)
             {
                 // URLs set in the inline editor are auto-detected.
                 item.TextHyperlinks = TextHyperlinkService.DetectUrls(edited, editedLinks);
             }
-            if (!nm)
+            if (!editsName)
             {
                 // Drive bounds expansion after the text and links are
                 // committed so it sees the final string.

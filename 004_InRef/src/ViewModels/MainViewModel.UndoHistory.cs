@@ -22,12 +22,12 @@ namespace InRef.ViewModels
 
             // Relative references are judged against the board's folder. An unsaved board uses the
             // working directory.
-            string bd = string.IsNullOrWhiteSpace(board.FilePath)
+            string boardDirectory = string.IsNullOrWhiteSpace(board.FilePath)
                 ? Environment.CurrentDirectory
                 : Path.GetDirectoryName(Path.GetFullPath(board.FilePath)) ??
                   Environment.CurrentDirectory;
             var access = GetExternalReferenceAccess(board);
-            return BoardExternalReferencePolicy.IsReferenceAllowed(rootPath, bd,
+            return BoardExternalReferencePolicy.IsReferenceAllowed(rootPath, boardDirectory,
                 access.AllowPersistedExternalReferences, access.ExplicitRoots,
                 out _);
         }
