@@ -351,7 +351,7 @@ namespace InRef
             // The picker starts from the first target's tint. The preview callback writes tints
             // live while picking; on cancel each folder gets its own tint back.
             var initial = ArgbToColor(targets[0].TintArgb);
-            var originalTints = targets.Select(folder => folder.TintArgb).ToList();
+            var restoreTints = CaptureColors(targets, folder => folder.TintArgb, (folder, argb) => folder.TintArgb = argb);
             var selected = PickColorWithSuppressedStatusBar(
                 initial,
                 allowAlpha: true,
@@ -359,8 +359,7 @@ namespace InRef
                 previewChanged: CreateColorPreview(targets, (folder, argb) => folder.TintArgb = argb));
             if (!selected.HasValue)
             {
-                for (var i = 0; i < targets.Count; i++)
-                    targets[i].TintArgb = originalTints[i];
+                restoreTints();
                 return;
             }
 

@@ -41,6 +41,20 @@ public partial class MainWindow : Window
         => color => applyArgb(ColorToArgb(color));
 
     /// <summary>
+    /// Records each target's colour before a picker opens; the returned action gives every target
+    /// its own colour back when the pick is cancelled.
+    /// </summary>
+    private static Action CaptureColors<T>(IReadOnlyList<T> targets, Func<T, uint> read, Action<T, uint> write)
+    {
+        var originals = targets.Select(read).ToList();
+        return () =>
+        {
+            for (var i = 0; i < targets.Count; i++)
+                write(targets[i], originals[i]);
+        };
+    }
+
+    /// <summary>
     /// The items are copied to a list once, so every preview tick updates the same set even if the
     /// source changes.
     /// </summary>
@@ -255,7 +269,7 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == ImageItemViewModel.BoardObjectKind.Note).ToList();
         if (targets.Count == 0)
             targets.Add(it);
-        var originalTints = targets.Select(item => item.TintArgb).ToList();
+        var restoreTints = CaptureColors(targets, item => item.TintArgb, (item, argb) => item.TintArgb = argb);
 
         // Set from the gradient callback while the picker is open, and read only after it returns.
         System.Collections.Generic.IReadOnlyList<uint>? pickedGradient = null;
@@ -281,8 +295,7 @@ public partial class MainWindow : Window
         }
         if (picked is not { } color)
         {
-            for (var i = 0; i < targets.Count; i++)
-                targets[i].TintArgb = originalTints[i];
+            restoreTints();
             return;
         }
 
@@ -307,7 +320,7 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == kind).ToList();
         if (targets.Count == 0)
             targets.Add(it);
-        var originalTints = targets.Select(item => item.TintArgb).ToList();
+        var restoreTints = CaptureColors(targets, item => item.TintArgb, (item, argb) => item.TintArgb = argb);
 
         var title = kind == ImageItemViewModel.BoardObjectKind.Group ? "Pick Group Colour" : "Pick Frame Colour";
         System.Collections.Generic.IReadOnlyList<uint>? pickedGradient = null;
@@ -334,8 +347,7 @@ public partial class MainWindow : Window
         }
         if (picked is not { } color)
         {
-            for (var i = 0; i < targets.Count; i++)
-                targets[i].TintArgb = originalTints[i];
+            restoreTints();
             return;
         }
 
@@ -563,14 +575,13 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(x => x.IsSelected && x.Kind == ImageItemViewModel.BoardObjectKind.Group).ToList();
         if (targets.Count == 0)
             targets.Add(it);
-        var originalLines = targets.Select(group => group.GroupSegmentation.LineArgb).ToList();
+        var restoreLines = CaptureColors(targets, group => group.GroupSegmentation.LineArgb, (group, argb) => group.GroupSegmentation.LineArgb = argb);
         var picked = PickColorWithSuppressedStatusBar(initial, true, "Pick Segmentation Line",
             CreateColorPreview(targets, (group, argb) => group.GroupSegmentation.LineArgb = argb),
             sender as FrameworkElement);
         if (picked is not { } color)
         {
-            for (var i = 0; i < targets.Count; i++)
-                targets[i].GroupSegmentation.LineArgb = originalLines[i];
+            restoreLines();
             return;
         }
 
@@ -607,12 +618,11 @@ public partial class MainWindow : Window
             : _vm.Board.Items.Where(item => item.IsSelected && item.Kind == ImageItemViewModel.BoardObjectKind.Shape).ToList();
         if (targets.Count == 0)
             targets.Add(it);
-        var originals = targets.Select(read).ToList();
+        var restoreColors = CaptureColors(targets, read, apply);
         var picked = PickColorWithSuppressedStatusBar(ArgbToColor(read(it)), true, title, CreateColorPreview(targets, apply), sender as FrameworkElement);
         if (picked is not { } color)
         {
-            for (var i = 0; i < targets.Count; i++)
-                apply(targets[i], originals[i]);
+            restoreColors();
             return;
         }
 
@@ -635,12 +645,11 @@ public partial class MainWindow : Window
             : _vm.Board.Links.Where(candidate => candidate.IsSelected).ToList();
         if (targets.Count == 0)
             targets.Add(link);
-        var originalColours = targets.Select(target => target.ColorArgb).ToList();
+        var restoreColours = CaptureColors(targets, target => target.ColorArgb, (target, argb) => target.ColorArgb = argb);
         var picked = PickColorWithSuppressedStatusBar(ArgbToColor(link.ColorArgb), false, "Pick Arrow Colour", CreateLinkColorPreview(targets), sender as FrameworkElement);
         if (picked is not { } color)
         {
-            for (var i = 0; i < targets.Count; i++)
-                targets[i].ColorArgb = originalColours[i];
+            restoreColours();
             return;
         }
 
