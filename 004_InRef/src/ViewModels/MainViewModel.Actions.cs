@@ -103,7 +103,7 @@ public sealed partial class MainViewModel
                     pasted.TextSize = it.TextSize > 0 ? it.TextSize : kind switch
                     {
                         ImageItemViewModel.BoardObjectKind.Shape => 22,
-                        ImageItemViewModel.BoardObjectKind.Icon => MaxNewMediaRequestsPerUpdate,
+                        ImageItemViewModel.BoardObjectKind.Icon => 48,
                         ImageItemViewModel.BoardObjectKind.Note => 18,
                         _ => 28,
                     };
