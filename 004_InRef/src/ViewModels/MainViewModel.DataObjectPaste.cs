@@ -279,7 +279,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             }
 
             if (PureRefSceneImportService.IsPureRefScenePath(boardFiles[0]))
-                await AppendPureRefSceneAsync(boardFiles[0], anchorWorld);
+            {
+                var imported = await AppendPureRefSceneAsync(boardFiles[0], anchorWorld);
+                if (!imported.Success) StatusText = imported.Message;
+            }
             else
                 await AppendBoardFromPackageAsync(boardFiles[0], anchorWorld);
             return;

@@ -81,14 +81,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // import lands.
         var importAnchor = GetViewportCenterWorld();
         if (PureRefSceneImportService.IsPureRefScenePath(dlg.FileName))
-            await AppendPureRefSceneAsync(dlg.FileName, importAnchor).ConfigureAwait(true);
+        {
+            var imported = await AppendPureRefSceneAsync(dlg.FileName, importAnchor).ConfigureAwait(true);
+            if (!imported.Success) StatusText = imported.Message;
+        }
         else
             await AppendBoardFromPackageAsync(dlg.FileName, importAnchor).ConfigureAwait(true);
     }
 
     private async Task OpenPureRefSceneFromPathAsync(string sourcePath)
     {
-        await ImportPureRefSceneAsync(sourcePath, new Point(0, 0), openInNewTab: true, CancellationToken.None).ConfigureAwait(true);
+        var imported = await ImportPureRefSceneAsync(sourcePath, new Point(0, 0), openInNewTab: true, CancellationToken.None).ConfigureAwait(true);
+        // A failed import reports only through its result, so its message replaces the importing text.
+        if (!imported.Success) StatusText = imported.Message;
     }
 
     public Task<PureRefImportResult> AppendPureRefSceneAsync(
