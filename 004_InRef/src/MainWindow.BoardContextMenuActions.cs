@@ -120,7 +120,7 @@ public partial class MainWindow : Window
                 DistributeSelection(BoardSelectionDistribution.Vertical, "Distributed selection vertically.");
                 break;
             case "board.context.edit-text":
-                // editText false here and true for rename: the same inline editor is opened in its
+                // editName false here and true for rename: the same inline editor is opened in its
                 // two modes.
                 Board.BeginContextInlineEdit(imageItem, editName: false);
                 break;

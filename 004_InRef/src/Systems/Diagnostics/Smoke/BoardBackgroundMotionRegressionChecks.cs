@@ -46,14 +46,14 @@ internal static class BoardBackgroundMotionRegressionChecks
             viewport.Height * 0.5 + 2 * (10 - viewport.Height * 0.5));
         var compositeTransform = BoardBackgroundPresenter.CalculateTransform(composite, viewport, paperTile, paper);
         // The two cameras share the same zoom about the viewport centre and differ only by the
-        // anchor's (20, 10) world displacement, so the offset difference must equal 20 × 0.82 =
-        // 16.4 and 10 × 0.82 = 8.2.
+        // anchor's (20, 10) world displacement, so the offset difference must equal 20 × 0.12 =
+        // 2.4 and 10 × 0.12 = 1.2.
         Require(Near(compositeTransform.OffsetX - paperZoom.OffsetX, 20 * paper.PanFactor)
             && Near(compositeTransform.OffsetY - paperZoom.OffsetY, 10 * paper.PanFactor),
             "A centre-pivoted zoom amplified or discarded the existing background parallax signal.");
 
         // A camera scale of 0.005 and one of 32 both lie outside the profile's range, so the
-        // resulting scales must land exactly on MinimumScale (0.12) and MaximumScale (0.14).
+        // resulting scales must land exactly on MinimumScale (0.82) and MaximumScale (1.22).
         var minimum = BoardBackgroundPresenter.CalculateTransform(new Matrix(0.005, 0, 0, 0.005, 0, 0), viewport, paperTile, paper);
         var maximum = BoardBackgroundPresenter.CalculateTransform(new Matrix(32, 0, 0, 32, 0, 0), viewport, paperTile, paper);
         Require(Near(minimum.M11, paper.MinimumScale) && Near(maximum.M11, paper.MaximumScale),
