@@ -322,9 +322,8 @@ public static class PhotoshopDocumentDecoder
         reader.MoveTo(layerInfoEnd, "layer information");
         reader.MoveTo(sectionEnd, "layer and mask information");
 
-        // PSD stores top-most layers first. InRef composites index zero first, so keep
-        // that convenient index order but paint the last PSD record first.
-        decodedLayers.Reverse();
+        // PSD stores the bottom-most layer first, and InRef composites index zero first, so the
+        // records keep their file order.
         return decodedLayers;
     }
 
