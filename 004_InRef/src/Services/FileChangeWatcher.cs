@@ -61,12 +61,11 @@ public sealed class FileChangeWatcher : IDisposable
     private void OnRenamed(object sender, RenamedEventArgs e)
     {
         // The notice is keyed by the new name, so a temporary file renamed onto a tracked path
-        // fires. Renaming a tracked file away fires nothing, but tracking then follows the new
-        // name.
+        // fires. Renaming a tracked file away fires nothing; the new name is tracked as well and
+        // the old path stays tracked, so a save that renames a temporary file back onto it fires.
         OnFsEvent(sender, e);
-        if (!string.IsNullOrWhiteSpace(e.OldFullPath))
-            _files.TryRemove(e.OldFullPath, out _);
-        if (!string.IsNullOrWhiteSpace(e.FullPath))
+        if (!string.IsNullOrWhiteSpace(e.OldFullPath) && _files.ContainsKey(e.OldFullPath) &&
+            !string.IsNullOrWhiteSpace(e.FullPath))
             _files[e.FullPath] = 1;
     }
 
